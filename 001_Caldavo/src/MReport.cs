@@ -1,0 +1,10 @@
+namespace Caldavo
+{
+    /// <summary>
+    /// Declares no members, so instances carry no data.
+    /// </summary>
+    public class MReport
+    {
+        
+    }
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+using BrisaTec.Network;
+using BrisaTec.Util;
+
+namespace BrisaTec.Ccg {
+  //------------------------------------------------------------------------------
+  // DeckManagerScrollView
+  //------------------------------------------------------------------------------
+
+  public class DeckManagerScrollView : SlugScrollView<DeckSlug> {
+  }
+
+} // namespace BrisaTec.Ccg

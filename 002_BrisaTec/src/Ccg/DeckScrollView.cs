@@ -1,0 +1,11 @@
+using BrisaTec.Util;
+
+namespace BrisaTec.Ccg
+{
+    /// <summary>
+    /// Scroll view specialised for deck slugs, with all behaviour inherited.
+    /// </summary>
+    public class DeckScrollView : SlugScrollView<DeckSlug>
+    {
+    }
+}

@@ -1,0 +1,36 @@
+using BrisaTec.Util;
+
+namespace BrisaTec.Ccg
+{
+	public static class FxLaneConstraintTypeFxns
+	{
+		//--------------------------------------------------------------------------
+		public static FxLaneConstraintType? GetLaneConstraintType( this FxEntity fxEntity )
+		{
+			if ( fxEntity == null || fxEntity.Entity == null )
+				return null;
+
+			var entity = fxEntity.Entity.IEntity;
+			var actionTargetType = entity.ActionTargetType;
+
+			if ( actionTargetType != ActionTarget.Type.Creature && actionTargetType != ActionTarget.Type.LaneEnchantment && actionTargetType != ActionTarget.Type.Lane )
+				return null;
+
+			var lane = entity.Lane;
+
+			// A negative lane means the entity sits in no lane, so no constraint applies.
+			if ( lane < 0 )
+				return null;
+
+			var sGame = GameController.Instance.SGame;
+			var isMyPlayer = GameController.Instance.Players[entity.PlayerIdx].IsOnFrontTeam;
+			var isInnerLane = lane == 0;
+			var isOuterLane = lane == sGame.LanesPerSide - 1;
+
+			// Inner lane 0 maps to the opposite side's outer constraint, while the last lane maps
+			// to the same side's; every other lane is Inner.
+			return (( isMyPlayer && isInnerLane ) ? FxLaneConstraintType.OpponentOuter : ( !isMyPlayer && isInnerLane ) ? FxLaneConstraintType.MyOuter :
+					( isMyPlayer && isOuterLane ) ? FxLaneConstraintType.MyOuter : ( !isMyPlayer && isOuterLane ) ? FxLaneConstraintType.OpponentOuter : FxLaneConstraintType.Inner );
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace BrisaTec.Ccg
+{
+    /// <summary>
+    /// Slug scroll view specialised for portrait tiles.
+    /// </summary>
+    public class PortraitScrollView : SlugScrollView<PortraitSlug>
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using UnityEngine;
+
+namespace BrisaTec.Ccg {
+/// <summary>
+/// The SecondPhase styles follow their first phase in order.
+/// </summary>
+public enum TargetingStyle {
+    Default = 0,
+    Summon,
+    SummonSecondPhase,
+    SpellAbility,
+    SpellAbilitySecondPhase,
+    StandardAction,
+    ActivateTargetedAbility,
+    ActivateTargetedAbilityCancellable,
+}
+}

@@ -1,0 +1,15 @@
+using FullInspector;
+using BrisaTec.Json;
+using UnityEngine;
+
+namespace BrisaTec.Ccg
+{
+    /// <summary>
+    /// Lower-case field names; a tourney payout in coin and packs.
+    /// </summary>
+    public struct TourCash
+    {
+        public int coin;
+        public int packs;
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using UnityEngine;
+
+namespace BrisaTec.Ccg.Unity
+{
+    /// <summary>
+    /// OnFade reports fade completion with a bool for the fade direction.
+    /// </summary>
+    public interface ITooltip
+    {
+        Action<bool> OnFade { get; set; }
+        void FadeIn();
+        void FadeOut();
+        void Destroy();
+        void SetBias(Vector3 bias);
+    }
+}

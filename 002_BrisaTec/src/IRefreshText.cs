@@ -1,0 +1,7 @@
+/// <summary>
+/// Implemented by UI elements that rebuild their displayed text on demand.
+/// </summary>
+public interface IRefreshText
+{
+    void RefreshText();
+}

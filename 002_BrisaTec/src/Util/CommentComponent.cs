@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace BrisaTec.Util
+{
+    public class CommentComponent : MonoBehaviour
+    {
+    }
+}
