@@ -279,7 +279,7 @@ namespace Caldavo
                         float triggerVol = 1f;
                         if (pItem.Rtpc != null)
                             if (pItem.Rtpc.Count > 0)
-                                if (pItem.Rtpc[0].Output == MRtpcManager.Outputs.Volume)
+                                if (pItem.Rtpc[0].Output == MRtpcManager.Targets.volume)
                                 {
                                     MModulationItem blendMod = pItem.Rtpc[0];
                                     if (blendMod.TriggerOnly)
@@ -374,7 +374,7 @@ namespace Caldavo
                     {
                         nextIndex = Random.Range(0, pCount);
                     }
-                    while (!LastPlayedCheck(nextIndex, input.LastPlayed, input.DontRepeatLast));
+                    while (!LastPlayedCheck(nextIndex, input.LastPlayed, Mathf.Min(input.DontRepeatLast, pCount - 1)));
                     break;
                 case MPlayMode.Weighted:
                     int totalWeight = 0;
@@ -401,7 +401,7 @@ namespace Caldavo
                             }
                         }
                     }
-                    while (!LastPlayedCheck(nextIndex, input.LastPlayed, input.DontRepeatLast));
+                    while (!LastPlayedCheck(nextIndex, input.LastPlayed, Mathf.Min(input.DontRepeatLast, pCount - 1)));
                     break;
                 default:
                     Debug.LogError("can't " + input.Playmode + " in MPlalist!");

@@ -429,7 +429,7 @@ namespace Caldavo
         /// A negative fadeTime means an immediate stop, and only then do follow actions run. A
         /// fading stop drops them at Reset. bypassFollowActions skips them as well.
         /// </summary>
-        public void Stop(float fadeTime = -1, bool bypassFollowActions = false)
+        public void Stop(float fadeTime = -1, bool bypassFollowActions = false, MUtil.EasingCurve? fadeOutCurve = null)
         {
             // set global stopping flag
             isStopping = true;
@@ -439,6 +439,7 @@ namespace Caldavo
             {
                 if (_voices[i] != null)
                 {
+                    if (fadeOutCurve.HasValue) _voices[i].FadeOutCurve = fadeOutCurve.Value;
                     _voices[i].Stop(fadeTime);
                 }
             }
@@ -977,6 +978,14 @@ namespace Caldavo
             {
                 return null;
             }
+            // The caller's delay and the object's own delay hold the start back; MObject.Delay
+            // plays the instance once they have passed.
+            float delay = obj.ParentObject == null ? 0 : MRtpcManager.GetInstanceParameters(obj).Delay + obj.ParentObject._delayTime;
+            if (delay > 0)
+            {
+                MDelay.Instance.StartCoroutine(obj.ParentObject.Delay(delay, obj));
+                return obj.Handle ?? new MHandle(obj);
+            }
             return obj.PlayInternal(fadeTime, scheduledTime);
         }
     }
@@ -1070,7 +1079,7 @@ namespace Caldavo
         }
     }
 
-    public static class MHandleExtension
+    public static partial class MHandleExtension
 	{
         internal static void SetInstance(this MHandle handle, Instance inst)
         {

@@ -252,7 +252,7 @@ namespace Caldavo
         }
 
         /// <summary>
-        /// Stops the oldest voice in this group, or a child group. Returns true if a voice was stopped.
+        /// Stops the oldest voice in this group. Returns true if a voice was stopped.
         /// </summary>
         public bool StopOldestVoice()
         {
@@ -260,7 +260,7 @@ namespace Caldavo
             Voice toBeStopped = null;
             Voice toBeStoppedLower = null;
 
-            for (int i = GetVoiceCount() - 1; i >= 0; i--)
+            for (int i = _voices.Count - 1; i >= 0; i--)
             {
                 Voice v = _voices[i];
 
@@ -326,12 +326,12 @@ namespace Caldavo
                 return false;
             }
 
-            int available = MaxVoices - activeVoices.Count;
+            int available = MaxVoices - _voices.Count;
 
-            // A context voice already in activeVoices keeps its slot when the group is exactly
+            // A context voice already in _voices keeps its slot when the group is exactly
             // full. With a maximum of 4 and 4 active voices, this returns false if context is
             // among them and true otherwise.
-            if (available > 0 || (context != null && activeVoices.Contains(context) && available >= 0))
+            if (available > 0 || (context != null && _voices.Contains(context) && available >= 0))
             {
                 return false;
             }
@@ -347,7 +347,7 @@ namespace Caldavo
             float limTs = limiting.TimeStamp >= 0 ? limiting.TimeStamp : ts;
 
             //find playing voice, which should be stopped
-            for (int i = GetVoiceCount() - 1; i >= 0; i--)
+            for (int i = _voices.Count - 1; i >= 0; i--)
             {
                 Voice candidate = _voices[i];
                 float candidateTs = candidate.TimeStamp >= 0 ? candidate.TimeStamp : ts;

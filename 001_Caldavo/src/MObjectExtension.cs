@@ -11,7 +11,7 @@ namespace Caldavo
         public static MHandle Play2D(this MObject obj, float panning = 0 , float inputParameter=-1, float volume = 1, float delayTime = 0)
         {
             if(obj == null) return null;
-            var parameters = new MInstanceParameters(inputParameter){Volume=volume , Delay=delayTime};
+            var parameters = new MInstanceParameters(inputParameter){Volume=volume , Delay=delayTime, Pan=panning};
             return obj.Play2D(parameters);
         }
 
@@ -92,7 +92,7 @@ namespace Caldavo
                 case StopMode.all:
                     // Null entries are skipped; every other active instance is stopped.
                     for (var i = 0; i < instances.Count; i++)
-                        if (instances[i] != null) instances[i].Stop(fadeTime, false);
+                        if (instances[i] != null) instances[i].Stop(fadeTime, false, fadeOutCurve);
                     return true;
 
                 case StopMode.oldest:
@@ -110,7 +110,7 @@ namespace Caldavo
 
                     if (oldest != null)
                     {
-                        oldest.Stop(fadeTime, false);
+                        oldest.Stop(fadeTime, false, fadeOutCurve);
                         return true;
                     }
                     break;
@@ -129,7 +129,7 @@ namespace Caldavo
 
                     if (youngest != null)
                     {
-                        youngest.Stop(fadeTime, false);
+                        youngest.Stop(fadeTime, false, fadeOutCurve);
                         return true;
                     }
                     break;

@@ -242,7 +242,7 @@ namespace Caldavo
             FadeInCurve = data.FadeInCurve;
             FadeOutCurve = data.FadeOutCurve;
             BypassFx = data.BypassFx;
-            BypassEarFx = data.BypassEarVolume;
+            BypassEarFx = data.BypassEarFx;
             BypassEarPause = data.BypassEarPause;
             BypassEarVolume = data.BypassEarVolume;
             PlayOffsetTime = data.PlayOffsetTime;
@@ -277,8 +277,8 @@ namespace Caldavo
             Source.Spread = Spread;
             Source.Doppler = Doppler;
             Source.ReverbZoneMix = ReverbZoneMix;
-            CachedLpf = LpfQ;
-            CachedHpf = HpfQ;
+            Source.LpfQ = LpfQ;
+            Source.HpfQ = HpfQ;
             Source.BypassFx = BypassFx;
             Source.BypassEarFx = BypassEarFx;
             Source.BypassEarPause = BypassEarPause;
@@ -566,7 +566,7 @@ namespace Caldavo
             Source.LpfFreq = CachedLpf;
             Source.HpfFreq = CachedHpf;
             Source.Reverse = Reverse;
-            Source.Pan = Pan;
+            Source.Pan = Pan + (MRtpcManager.GetInstanceParameters(ParentInstance)?.Pan ?? 0f);
         }
 
         /// <summary>

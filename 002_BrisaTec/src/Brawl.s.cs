@@ -1,4 +1,3 @@
-using BrisaTec.Crypto;
 using BrisaTec.Util;
 
 namespace BrisaTec

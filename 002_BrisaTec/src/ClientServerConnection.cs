@@ -496,7 +496,7 @@ namespace BrisaTec
 								{
 									byte[] bytes = buffer.GetConsolidatedBuffer(out readOffset);
 									UInt64 rseq;
-									var message = NetMessageReliableProtocol.GetFromString(Encoding.UTF8.GetString(bytes), out rseq);
+									var message = NetMessageReliableProtocol.GetFromString(Encoding.UTF8.GetString(bytes), out rseq, DefaultSerializationFlags);
 									if (message != null)
 									{
 										incomingMessageQueue.Enqueue(new MessageDesc { Message = message, Seq = rseq });

@@ -1,4 +1,3 @@
-using XDebug;
 
 namespace BrisaTec {
 	/// <summary>

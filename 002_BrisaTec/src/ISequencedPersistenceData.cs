@@ -1,7 +1,4 @@
 using BrisaTec;
-using BrisaTec.Db;
-using BrisaTec.SerializerLib;
-using BrisaTec.SchemaLib;
 
 namespace BrisaTec {
 	/// <summary>

@@ -439,7 +439,7 @@ public class MusicController : MonoBehaviour
         MonoBehaviourUtil.SafeStopCoroutine(this, ref playTimerWarningCoroutine);
         timerWarningStartDspTimeStamp = 0;
 
-        timerWarningTension?.Stop(Caldavo.MUtil.StopMode.Ease, TimerWarningTensionFadeOutTime, Caldavo.MUtil.EasingCurve.Linear);
+        timerWarningTension?.Stop(Caldavo.MUtil.StopMode.all, TimerWarningTensionFadeOutTime, Caldavo.MUtil.EasingCurve.linear);
         // Fades the music back to full from wherever the warning fade had reached, over the
         // tension fade-out time.
         musicFadeDeltaRemaining = 1f - musicFadeFactor;

@@ -2,6 +2,8 @@ using BrisaTec.Ccg;
 using System.Collections.Generic;
 using UnityEngine;
 
+namespace BrisaTec.Util;
+
 public class XAnimatedPanel : XPanel
 {
     private class AnimatorData

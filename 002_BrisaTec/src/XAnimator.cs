@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using BrisaTec.Ccg;
-using MSingular;
 using UnityEngine;
 using UnityEngine.UI;
+using BrisaTec.Util;
 
 public class XAnimator : MonoBehaviour
 {

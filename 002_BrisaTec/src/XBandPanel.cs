@@ -3,6 +3,8 @@ using Caldavo;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
+namespace BrisaTec.Util;
+
 /// <summary>
 /// Lets you show or hide a panel without destroying it.
 /// You manually control whether the panel exists or not.

@@ -21,7 +21,7 @@ namespace Caldavo.Extended
                 MHandle handle = new MHandle(MObjectExtension.Trigger2D(target, parameters));
                 // The seek comes before Play so playback starts at the offset.
                 MHandleExtension.SeekTo(handle, seekPosition);
-                global::MHandleExtension.Play(handle, -1f, 0d);
+                MHandleExtension.Play(handle, -1f, 0d);
                 return handle;
             }
             return null;
@@ -40,7 +40,7 @@ namespace Caldavo.Extended
                 MHandle handle = new MHandle(MObjectExtension.Trigger(target, parent, parameters));
                 // Here Play comes before SeekTo, so the voice starts first and is then moved to
                 // the offset.
-                global::MHandleExtension.Play(handle, -1f, 0d);
+                MHandleExtension.Play(handle, -1f, 0d);
                 MHandleExtension.SeekTo(handle, seekPosition);
                 return handle;
             }
@@ -61,7 +61,7 @@ namespace Caldavo.Extended
             {
                 if (MConfig.DebugMode)
                     Debug.Log("Can't play " + target.name + " synced! No synchronisation method present!");
-                return global::MObjectExtension.Play(target, parent, parameters);
+                return MObjectExtension.Play(target, parent, parameters);
             }
             // The sync clock is wrapped to the object length, e.g. 25 s on a 10 s object starts at
             // 5 s.

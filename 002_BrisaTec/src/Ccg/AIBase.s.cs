@@ -1,5 +1,3 @@
-using BrisaTec.Ccg.Card.UI;
-using BrisaTec.Ccg.UI;
 using BrisaTec.Util;
 using System;
 using System.Collections;
@@ -473,7 +471,7 @@ namespace BrisaTec.Ccg
 
 				float scoremod;
 				uint weight = evaluator.EvalEndTurn(gs, curp, out scoremod);
-				EndTurnStage endTurnStage = (gs.IsFourPlayer) ? EndTurnStage.Soft : EndTurnStage.Hard;
+				EndTurnStage endTurnStage = (gs.IsFourPlayer) ? EndTurnStage.Ready : EndTurnStage.Hard;
 				evaluator.AddAction(gs, curp, GameAction.BuildEndTurn(curp, endTurnStage), weight, scoremod);
 			}
 		}

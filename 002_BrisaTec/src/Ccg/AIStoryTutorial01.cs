@@ -1,3 +1,4 @@
+using BrisaTec.Util;
 namespace BrisaTec.Ccg {
 	public class AIStoryTutorial01 : ScriptAI {
 
@@ -50,7 +51,7 @@ namespace BrisaTec.Ccg {
 						var cardBrood = splayer.GetCardInHand(idx);
 						if (XDebug.Verify(cardBrood != null))
 							return GameAction.BuildBurn(cardBrood);
-					} else if (splayer.mana[(int)MagicType.Fortune] > 0) {
+					} else if (splayer.mana[(int)ManaType.Yellow] > 0) {
 						var idx = 0;
 						var cardBrood = splayer.GetCardInHand(idx);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {
 	public class AIStoryTutorial02 : ScriptAI {
@@ -52,7 +53,7 @@ namespace BrisaTec.Ccg {
 
 						if (XDebug.Verify(cardFortune!=null))
 							return GameAction.BuildBurn(cardFortune);
-					} else if (splayer.mana[(int)MagicType.Fortune] > 0) {
+					} else if (splayer.mana[(int)ManaType.Yellow] > 0) {
 
 						var cardBrood = splayer.hand.Find((SCard card) => { return card.CardGuid == StrigoiPupCardGuid; });
 
@@ -98,7 +99,7 @@ namespace BrisaTec.Ccg {
 							return GameAction.BuildAttack(attackingCreature, ActionTarget.BuildPlayer(op, attackingCreature.lane));
 						}
 
-						if (splayer.mana[(int)MagicType.Fortune] > 0) {
+						if (splayer.mana[(int)ManaType.Yellow] > 0) {
 							// With an opposing creature on the board a blocker is summoned;
 							// otherwise Ignition is cast at the opponent when it is in hand.
 							var opCreature = op.Lanes.Creatures.FirstOrDefault();
@@ -215,7 +216,7 @@ namespace BrisaTec.Ccg {
 		/// hand whose cost can be paid.
 		/// </summary>
 		private GameAction TrySummonBlocker(SPlayer splayer, SPlayer opponent, bool allowAnyCreature) {
-			if( splayer.mana[(int)MagicType.Fortune] > 0) {
+			if( splayer.mana[(int)ManaType.Yellow] > 0) {
 				SCard cardBrood = null;
 
 				//prefer creatures on board to buff it

@@ -1,4 +1,5 @@
 using System.Linq;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {
 	public class AIStoryTutorial03 : ScriptAI {
@@ -84,7 +85,7 @@ namespace BrisaTec.Ccg {
 		/// out of range, so CanSummonInLane has to reject them.
 		/// </summary>
 		private GameAction TrySummonBlocker(SPlayer splayer, SPlayer opponent) {
-			if( splayer.mana[(int)MagicType.Fortune] > 0) {
+			if( splayer.mana[(int)ManaType.Yellow] > 0) {
 				SCard cardBrood = null;
 
 				var stoneMotherCount = splayer.Lanes.Creatures.Count((SCreature creature) => { return creature.CardGuid == StoneMotherCardGuid; });

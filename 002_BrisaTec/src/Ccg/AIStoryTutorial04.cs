@@ -1,3 +1,4 @@
+using BrisaTec.Util;
 namespace BrisaTec.Ccg {
 	public class AIStoryTutorial04 : ScriptAI {
 
@@ -65,7 +66,7 @@ namespace BrisaTec.Ccg {
 						}
 
 						// Summons the scout only after the burn and attack steps are done.
-						if( splayer.mana[(int)MagicType.Fortune] > 0) {
+						if( splayer.mana[(int)ManaType.Yellow] > 0) {
 							var cardScout = splayer.hand.Find((SCard card) => { return card.CardGuid == FrekiScoutCardGuid; });
 
 							if( XDebug.Verify(cardScout != null) ) {

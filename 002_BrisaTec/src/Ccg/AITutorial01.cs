@@ -1,3 +1,4 @@
+using BrisaTec.Util;
 namespace BrisaTec.Ccg {
 	public class AITutorial01 : ScriptAI {
 		public AITutorial01(AIData aiData, SGame sgame, int playerIndex, ulong rngseed) : base(aiData, sgame, playerIndex, rngseed) {
@@ -25,7 +26,7 @@ namespace BrisaTec.Ccg {
 						var drop = splayer.GetCardInHand(idx);
 						if (XDebug.Verify(drop != null))
 							return GameAction.BuildBurn(drop);
-					} else if (splayer.mana[(int)MagicType.Fortune] > 0) {
+					} else if (splayer.mana[(int)ManaType.Yellow] > 0) {
 						var idx = 0;
 						var cardStrigoi = splayer.GetCardInHand(idx);
 

@@ -32,7 +32,7 @@ namespace BrisaTec.Ccg
 				if(!XDebug.Verify((ability.Data.effects != null) && (ability.Data.effects.Length > effectIndex))) { return new ActivationResult(ActivationResultType.Error, "invalid effect index"); }
 				CardAbilityData.EffectData effectData = ability.Data.effects[effectIndex];
 				if(!XDebug.Verify(effectData != null && effectData.secondaryEffectType == Type.ActivateAbility)) { return new ActivationResult(ActivationResultType.Error, "invalid effect"); }
-				SCardAbility nestedAbiliy = effectData.SecondaryAbility;
+				CardAbilityData nestedAbiliy = effectData.SecondaryAbility;
 				if(!XDebug.Verify((nestedAbiliy != null))) { return new ActivationResult(ActivationResultType.Error, "missing secondary ability"); }
 
 				SCardAbility.Flags extraFlags = effectData.secondaryAbilityFlags;

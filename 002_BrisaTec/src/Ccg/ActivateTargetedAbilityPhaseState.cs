@@ -28,13 +28,13 @@ namespace BrisaTec.Ccg
       this.actorController = actor.GetPlayerIdx(sgame);
       this.actorLane = actor.Lane;
       this.cardGuid = actor.CardGuid;
-      this.burnState = actor.HasCard ? actor.SCard.BurnState : BurnState.NotBurning;
+      this.burnState = actor.HasCard ? actor.SCard.BurnState : BurnState.Available;
       // Kept as a clone so later changes to the source ability do not alter what this phase
       // resolves.
       this.ability = ability.Clone(false);
     }
 
-    public override PhaseState Clone(SGame sgame) {
+    public override PhaseState Clone(SGame sgame = null) {
       var phaseState = new ActivateTargetedAbilityPhaseState();
       phaseState.clone(this);
       phaseState.actorIID = this.actorIID;
@@ -186,7 +186,7 @@ namespace BrisaTec.Ccg
       return null;
     }
 
-    public override void Present(SGame sgame, Presentation presentation, bool isReload) {
+    public override void Present(SGame sgame, Presentation presentation, bool isReload = false) {
       base.Present(sgame, presentation, isReload);
       TriggeredTargetedAbilityEffect.PresentTriggeredTargeting(sgame, presentation, this, isReload);
     }

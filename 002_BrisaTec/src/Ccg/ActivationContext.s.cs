@@ -1,6 +1,5 @@
+using BrisaTec.Util;
 namespace BrisaTec.Ccg {
-  using BrisaTec.Console;
-  using BrisaTec.SGS;
 
   using System;
   using System.Collections.Generic;

@@ -23,5 +23,6 @@ namespace BrisaTec.Ccg {
 		/// Error, Destroyed and Fizzled together, so one mask test finds any of the three failures.
 		/// </summary>
 		DefaultFailed = Error | Destroyed | Fizzled,
+		StealthFlagsMask = HasStealth | IsAbilityRevealedToLocalPlayer,
 	}
 }

@@ -49,7 +49,7 @@ namespace BrisaTec.Ccg
             card.RevealAll(context.sgame);
             // Burn state is fixed from card data here, before the card reaches the hand or any
             // secondary effect can read it.
-            card.BurnState = data.IsBurnable ? BurnState.NotBurnt : BurnState.Unburnable;
+            card.BurnState = data.IsBurnable ? BurnState.Available : BurnState.Unburnable;
 
             target.AddCardToHand(card);
 

@@ -7,7 +7,6 @@ namespace BrisaTec.Ccg {
   using UnityEngine;
   using System.Collections.Generic;
   using System;
-  using BrisaTec.Platform;
   using System.Diagnostics;
   using System.Linq;
 

@@ -599,7 +599,7 @@ namespace BrisaTec.Ccg
 
             // Without a configured secondary effect there is nothing to apply, so activation fails
             // with an error.
-            if (effectData.secondaryEffectType == CardAbilityData.EffectType.None ||
+            if (effectData.secondaryEffectType == CardEffect.Type.None ||
                 effectData.SecondaryEffect == null)
             {
                 return new ActivationResult(ActivationResultType.Error, "simulate ApplyAllEffect: missing secondary effect");

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using BrisaTec.Util;
-using BrisaTec.Util.Xml;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 
 using UnityEngine;
 
@@ -338,7 +337,7 @@ namespace BrisaTec.Ccg
             Collection = new CardList();
             AvailableDraftColors = new HashSet<ManaType>();
             // Relies on the enum order: every color from Blue up to, but not including, Colorless.
-            for (ManaType type = ManaType.Blue; type < ManaType.Colorless; type++)
+            for (ManaType type = ManaType.Blue; type < ManaType.Clear; type++)
             {
                 AvailableDraftColors.Add(type);
             }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
-using BrisaTec.Util.XVersion;
+using static BrisaTec.Util.XVersion;
 using BrisaTec.Util.Versioner;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using BrisaTec.Framework;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 
-using BrisaTec.Framework;
 using BrisaTec.Util;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,9 +1,8 @@
 using System;
 
-using BrisaTec.Util.Xml;
-using BrisaTec.Ccg.Assets;
 
 using UnityEngine;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -1,6 +1,5 @@
 namespace BrisaTec.Ccg {
 
-  using BrisaTec.Platform;
   using BrisaTec.Util;
   using System;
 	using System.Collections.Generic;

@@ -2,7 +2,7 @@ using System;
 
 namespace BrisaTec.Ccg
 {
-	[AttributeUsage(AttributeTargets.Property)]
+	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
 	class SettingDescriptionAttribute : System.Attribute
 	{
 		public readonly string Text;

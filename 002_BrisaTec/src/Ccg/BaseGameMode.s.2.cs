@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Assets.Scripts.GameCore;
 using BrisaTec.Ccg;
-using BrisaTec.Ccg.Device;
 using BrisaTec.Server;
 using BrisaTec.Util;
-using BrisaTec.Util.Client;
 using UnityEngine;
-using Assets.Scripts.GameLogic;
-using Assets.Scripts.Cards;
 
 namespace BrisaTec.Ccg
 {
@@ -379,14 +374,14 @@ namespace BrisaTec.Ccg
                                                  IPlayerData playerData,
                                                  GameResult gameResult,
                                                  string source,
-                                                 float gameTypeScaler,
-                                                 bool rewardTrickleGold,
-                                                 bool rewardExperience,
-                                                 bool rewardDailyWins,
-                                                 bool rewardEmblems,
-                                                 bool rewardUnownedRelic,
-                                                 bool rewardPortrait,
-                                                 bool rewardCardback)
+                                                 float gameTypeScaler = 1f,
+                                                 bool rewardTrickleGold = true,
+                                                 bool rewardExperience = true,
+                                                 bool rewardDailyWins = true,
+                                                 bool rewardEmblems = true,
+                                                 bool rewardUnownedRelic = false,
+                                                 bool rewardPortrait = true,
+                                                 bool rewardCardback = true)
         {
             // The order of the checks and reward steps below fixes how many values are drawn from
             // rng. The flags that are enabled also change that count. Any reordering changes which
@@ -744,7 +739,7 @@ namespace BrisaTec.Ccg
             if (!XDebug.Verify(lootTable.GenerateItems(loot, serverSettings, playerData, rng) == LootTableResult.Success)) { return false; }
 
             // markLoot is passed as true for every loot-table reward added through this helper.
-            return rewards.AddLootTableResults(loot, markLoot: true);
+            return rewards.AddLootTableResults(loot, sanityCheck: true);
         }
 
         /// <summary>

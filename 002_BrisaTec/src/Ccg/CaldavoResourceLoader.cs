@@ -1,5 +1,6 @@
 using Caldavo;
 using UnityEngine;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

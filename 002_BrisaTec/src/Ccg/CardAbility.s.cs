@@ -718,7 +718,7 @@ namespace BrisaTec.Ccg {
 		/// same as before those fields were added. Source and iid are never included. Print must
 		/// add the same fields in the same order.
 		/// </summary>
-		public uint Checksum(uint crc, ChecksumFlags checksumFlags) {
+		public uint Checksum(uint crc, ChecksumFlags checksumFlags = 0) {
 			//guid does not have a checksum
 			crc = CRC32.Add(Data.guid, crc);
 			crc = CRC32.Add(cardguid, crc);
@@ -1671,7 +1671,7 @@ namespace BrisaTec.Ccg {
 				effect.TryEvaluateSideEffect(ref validateCtxt);
 
 				if (effect.Effect.CanTarget(validateCtxt, this, i, true)) {
-					if (Data.effectCascadeType == AbilityCascadeType.PriorIndependent) {
+					if (Data.effectCascadeType == AbilityCascadeType.Independent) {
 						return true;   //Okay! The effect can target the target!
 					}
 				}

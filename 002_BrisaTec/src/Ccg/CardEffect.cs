@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrisaTec;
-using GameAction.Targeting;
 using UnityEngine;
 
 namespace BrisaTec.Ccg
@@ -351,16 +350,16 @@ namespace BrisaTec.Ccg
 			Register(Type.Warded, new NullEffect(), CardEffectFlag.Warded, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			// Max means several sources do not stack. For example, reductions of 2 and 3 give a
 			// cached value of 3, not 5.
-			Register(Type.DamageReduction, new NullEffect(), CardEffectFlag.None, EffectCache.DamageReduction, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
-			Register(Type.DefenderDamageReductionLane, new NullEffect(), CardEffectFlag.None, EffectCache.ModifyAttack, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
-			Register(Type.Frailty, new NullEffect(), CardEffectFlag.None, EffectCache.Frailty, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
+			Register(Type.DamageReduction, new NullEffect(), CardEffectFlagSet.None, EffectCache.DamageReduction, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
+			Register(Type.DefenderDamageReductionLane, new NullEffect(), CardEffectFlagSet.None, EffectCache.ModifyAttack, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
+			Register(Type.Frailty, new NullEffect(), CardEffectFlagSet.None, EffectCache.Frailty, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
 			Register(Type.Haste, new NullEffect(), CardEffectFlag.Haste, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.FirstStrike, new NullEffect(), CardEffectFlag.FirstStrike, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.DoubleStrike, new NullEffect(), CardEffectFlag.DoubleStrike, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.Overrun, new NullEffect(), CardEffectFlag.Overrun, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.DeathTouch, new NullEffect(), CardEffectFlag.DeathTouch, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.Piercing, new NullEffect(), CardEffectFlag.Piercing, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
-			Register(Type.Regenerate, new NullEffect(), CardEffectFlag.None, EffectCache.Regenerate, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
+			Register(Type.Regenerate, new NullEffect(), CardEffectFlagSet.None, EffectCache.Regenerate, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
 			Register(Type.LifeSteal, new NullEffect(), CardEffectFlag.LifeSteal, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.LifeLink, new NullEffect(), CardEffectFlag.LifeLink, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.Teleport, new NullEffect(), CardEffectFlag.Teleport, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
@@ -369,25 +368,25 @@ namespace BrisaTec.Ccg
 			Register(Type.Silenced, new NullEffect(), CardEffectFlag.Silenced, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.Unsilenceable, new NullEffect(), CardEffectFlag.Unsilenceable, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.SuppressEffect, new NullEffect());
-			Register(Type.Blight, new NullEffect(), CardEffectFlag.None, EffectCache.Blight, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
+			Register(Type.Blight, new NullEffect(), CardEffectFlagSet.None, EffectCache.Blight, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
 			Register(Type.Pawn, new NullEffect(), CardEffectFlag.Pawn, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.ZeroPower, new NullEffect(), CardEffectFlag.ZeroPower, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
-            Register(Type.Focused, new NullEffect(), CardEffectFlag.None, EffectCache.Focused, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
+            Register(Type.Focused, new NullEffect(), CardEffectFlagSet.None, EffectCache.Focused, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
             // Sum means sources stack. For example, +1 and +2 give a cached value of 3.
-            Register(Type.ModifyCastingCostClear, new NullEffect(), CardEffectFlag.None, EffectCache.ManaCastingCostClear, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
+            Register(Type.ModifyCastingCostClear, new NullEffect(), CardEffectFlagSet.None, EffectCache.ManaCastingCostClear, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
             Register(Type.Scarred, new NullEffect(), CardEffectFlag.Scarred, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
             Register(Type.DefenderDoesntStrike, new NullEffect(), CardEffectFlag.DefenderDoesntStrike, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
             // Min keeps the tightest clamp. For example, clamps of 5 and 3 give 3, and with no
             // clamp the value stays at the int.MaxValue default.
-            Register(Type.CombatDamageClamp, new NullEffect(), CardEffectFlag.None, EffectCache.CombatDamageClamp, EffectCacheOperation.Min, DefaultCacheAbsMaxValue);
+            Register(Type.CombatDamageClamp, new NullEffect(), CardEffectFlagSet.None, EffectCache.CombatDamageClamp, EffectCacheOperation.Min, DefaultCacheAbsMaxValue);
             Register(Type.TridentAttack, new NullEffect(), CardEffectFlag.TridentAttack, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
             Register(Type.BanishOnKilled, new NullEffect(), CardEffectFlag.BanishOnKilled, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.CannotAttack, new NullEffect(), CardEffectFlag.CannotAttack, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.HandRevealed, new NullEffect(), CardEffectFlag.HandRevealed, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.Swift, new NullEffect(), CardEffectFlag.Swift, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
-			Register(Type.Slayer, new NullEffect(), CardEffectFlag.None, EffectCache.Slayer, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
+			Register(Type.Slayer, new NullEffect(), CardEffectFlagSet.None, EffectCache.Slayer, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
 			Register(Type.DoubleDamageVsMinions, new NullEffect(), CardEffectFlag.DoubleDamageVsMinions, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
-			Register(Type.Blast, new NullEffect(), CardEffectFlag.None, EffectCache.Blast, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
+			Register(Type.Blast, new NullEffect(), CardEffectFlagSet.None, EffectCache.Blast, EffectCacheOperation.Max, DefaultCacheAbsMaxValue);
 			Register(Type.Flare, new NullEffect(), CardEffectFlag.Flare, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.AllowEnchantmentClobber, new NullEffect(), CardEffectFlag.AllowEnchantmentClobber, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 			Register(Type.CastingCostNoGems, new NullEffect(), CardEffectFlag.CastingCostNoGems, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
@@ -396,10 +395,10 @@ namespace BrisaTec.Ccg
 			Register(Type.Stealth, new NullEffect(), CardEffectFlag.Stealth, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 
 			// Cached effect modifications
-			Register(Type.ModifyAttack, new NullEffect(), CardEffectFlag.None, EffectCache.ModifyAttack, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
-			Register(Type.ModifyHealth, new NullEffect(), CardEffectFlag.None, EffectCache.ModifyHealth, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
-			Register(Type.ModifyTemporaryHealth, new NullEffect(), CardEffectFlag.None, EffectCache.ModifyTemporaryHealth, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
-			Register(Type.ModifyMana, new NullEffect(), CardEffectFlag.None, EffectCache.ModifyAttack, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
+			Register(Type.ModifyAttack, new NullEffect(), CardEffectFlagSet.None, EffectCache.ModifyAttack, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
+			Register(Type.ModifyHealth, new NullEffect(), CardEffectFlagSet.None, EffectCache.ModifyHealth, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
+			Register(Type.ModifyTemporaryHealth, new NullEffect(), CardEffectFlagSet.None, EffectCache.ModifyTemporaryHealth, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
+			Register(Type.ModifyMana, new NullEffect(), CardEffectFlagSet.None, EffectCache.ModifyAttack, EffectCacheOperation.Sum, DefaultCacheAbsMaxValue);
 
 			// The integer argument is passed through to HarmOrHealEffect unchanged. Types that
 			// share a class differ only in these constructor arguments.
@@ -573,7 +572,7 @@ namespace BrisaTec.Ccg
 		/// </summary>
 		protected static void Register(Type type, CardEffect effect)
 		{
-			Register(type, effect, CardEffectFlag.None, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
+			Register(type, effect, CardEffectFlagSet.None, EffectCache.None, EffectCacheOperation.None, DefaultCacheAbsMaxValue);
 		}
 
 		protected static void Register(Type type, CardEffect effect, CardEffectFlagSet flag, EffectCache cacheIndex = EffectCache.None, EffectCacheOperation cacheOperation = EffectCacheOperation.None, int maxabsval = DefaultCacheAbsMaxValue)
@@ -693,7 +692,7 @@ namespace BrisaTec.Ccg
 		/// Used by effects to evaluate and reveal stealthed creatures.  MergeStealthActivationResult can be used to modify ActivationResultType flags in activator's return
 		/// </summary>
 
-		public static ActivationResult TryRevealStealthAndPresent(ref ActivationResult result, SGame sgame, ISEntity sactor, ISEntity starget, Presentation presentation, bool perform)
+		public static ActivationResult TryRevealStealthAndPresent(ref ActivationResult result, SGame sgame, ISEntity sactor, ISEntity starget, Presentation presentation = null, bool perform = true)
 		{
 			// Only an unbroken stealth creature is affected. Other actors, and creatures that have
 			// already broken stealth, return the result unchanged.
@@ -758,7 +757,7 @@ namespace BrisaTec.Ccg
 		/// Combines the two steps in this order: the initial stealth state has to be set before a
 		/// reveal can clear HasStealth.
 		/// </summary>
-		public static ActivationResult InitializeAndTryRevealStealthAndPresent(SGame sgame, ISEntity sactor, SCardAbility ability, ISEntity starget, Presentation presentation, bool perform)
+		public static ActivationResult InitializeAndTryRevealStealthAndPresent(SGame sgame, ISEntity sactor, SCardAbility ability, ISEntity starget, Presentation presentation = null, bool perform = true)
 		{
 			var result = new ActivationResult(ActivationResultType.Success);
 

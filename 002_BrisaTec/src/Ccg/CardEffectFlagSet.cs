@@ -64,6 +64,7 @@ public struct CardEffectFlagSet
     // properties
 
     public bool HasAnyFlags => this.bits.HasBits;
+    public int TotalFlags => Enum.GetValues(typeof(CardEffectFlag)).Length;
 
     // ================================================================================
     // operators

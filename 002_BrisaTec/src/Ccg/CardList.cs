@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 
 
 namespace BrisaTec.Ccg
@@ -10,7 +10,7 @@ namespace BrisaTec.Ccg
 	/// <summary>
 	/// A CardList is a versioned cards with the number of copies the user owns.
 	/// </summary>
-	[ReadableAttribute]
+	[Readable]
 	public class CardList : ICardCollection, IEnumerable<KeyValuePair<GUID, CardList.CardInfo> >, IJsonSerializeReceiver
 	{
 		/// <summary>
@@ -514,7 +514,7 @@ namespace BrisaTec.Ccg
 		{
 			public GUID CardGuid;
 			public uint Count;
-			[OmitIfDefaultAttribute]
+			[OmitIfDefault]
 			public Flags Flags;
 
 			CardInfo()

@@ -1,4 +1,3 @@
-using BrisaTec.Network;
 using BrisaTec.Util;
 using UnityEngine;
 

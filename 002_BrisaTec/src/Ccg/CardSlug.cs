@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BrisaTec.UI;
 using BrisaTec.Util;
 using TMPro;
 using UnityEngine;

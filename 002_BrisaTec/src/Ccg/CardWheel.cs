@@ -7,7 +7,7 @@ using Caldavo;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static XDebug;
+using static BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

@@ -1,5 +1,4 @@
 using BrisaTec.Util;
-using BrisaTec.Util.UI;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BrisaTec;
-using BrisaTec.Animations;
 using BrisaTec.Util;
 using Random=System.Random;
 

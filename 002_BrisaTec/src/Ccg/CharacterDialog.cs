@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using BrisaTec.Util;
-using BrisaTec.Ccg.Art;
 
 namespace BrisaTec.Ccg {
 	public class CharacterDialog : MonoBehaviour {

@@ -6,6 +6,7 @@ namespace BrisaTec.Ccg {
 	/// </summary>
 	[Flags]
 	public enum ChecksumFlags {
+		None = 0,
 		IgnoreIid = 1,
 		ForceRecalculate = 1 << 1,
 	}

@@ -1,33 +1,19 @@
 using System.Collections.Generic;
 using System;
 using System.IO;
-using XPlatform.NetCommon;
-using XPlatform;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
-using BrisaTec.Util.Diagnostics;
-using BrisaTec.Ccg.Parsers;
-using BrisaTec.Ccg.Personal;
-using BrisaTec.Ccg.Matchmaking;
-using BrisaTec.Ccg.Message.Social;
-using BrisaTec.Unity;
 
-using BrisaTec.Ccg.Message.Match;
-using BrisaTec.Ccg.Message.Authorization;
 using Screen = UnityEngine.Screen;
 using MonoBehaviour = UnityEngine.MonoBehaviour;
 using Transform = UnityEngine.Transform;
 using System.Collections.ObjectModel;
 using System.Linq;
-using BrisaTec.Ccg.Telemetry;
-using XArtToolsCore;
 using System.Threading;
 using UnityEngine.Purchasing;
-using BrisaTec.IAP;
 using UtilityResult = XPlatform.Result;
 
 #if StandAlone
-using BrisaTec.Ccg.StandAlone;
 #endif
 
 namespace BrisaTec.Ccg
@@ -627,6 +613,14 @@ namespace BrisaTec.Ccg
 
 		#region [Crafting]
 
+		/// <summary>
+		/// The gallery is offered for owned cards.
+		/// </summary>
+		public bool AllowGallery(GUID cardGuid)
+		{
+			return HasCollection && Collection.GetCardInfo(cardGuid, out uint count, out bool isNew);
+		}
+
 		public uint GetApplicableWildCardCount(CardData carddata)
 		{
 			CardList cards = Collection;
@@ -653,7 +647,7 @@ namespace BrisaTec.Ccg
 			if (wildGuid == GUID.Invalid)
 				return false;
 
-			if (!cards.RemoveCard(wildGuid))
+			if (!cards.RemoveCard(wildGuid, 1))
 				return false;
 
 			return true;

@@ -8,11 +8,7 @@ using System.Text;
 using System.Threading;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Dialog;
-using BrisaTec.Serialization;
 using BrisaTec.Util;
-using BrisaTec.Validation;
-using Stores;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using AppController = BrisaTec.Ccg.AppController;
@@ -211,6 +207,7 @@ namespace BrisaTec.Ccg
             {
                 ServerAddress = SiteConfig.ServerInstance.FrontendServerAddress;
             }
+            ServerAddress = PlayerPrefs.GetString(ServerAddressKey, ServerAddress);
         }
 
 #endregion
@@ -406,6 +403,48 @@ namespace BrisaTec.Ccg
             }
         }
         
+        /// <summary>
+        /// Reads the site config from the client settings' SiteConfigUrl and keeps it as
+        /// SiteConfig.ServerInstance. The callback gets the config, or null and an error key.
+        /// </summary>
+        public void GetSiteConfig(Action<SiteConfig, string> callback)
+        {
+            StartCoroutine(getSiteConfig(callback));
+        }
+
+        IEnumerator getSiteConfig(Action<SiteConfig, string> callback)
+        {
+            using (var request = UnityEngine.Networking.UnityWebRequest.Get(MTSingleton<ClientSettings>.Instance.SiteConfigUrl))
+            {
+                yield return request.SendWebRequest();
+                SiteConfig siteConfig = null;
+                string error = null;
+                if (request.isNetworkError || request.isHttpError || !Json.Parse(request.downloadHandler.text, out siteConfig, out error))
+                {
+                    XDebug.LogWarning("GetSiteConfig failed: {0} {1}", request.error, error);
+                    callback?.Invoke(null, "ConnectFailed");
+                    yield break;
+                }
+                SiteConfig.ServerInstance = siteConfig;
+                callback?.Invoke(siteConfig, null);
+            }
+        }
+
+        public void GetSiteConfigRetry(Action<SiteConfig, string> callback, int attempts = 3)
+        {
+            GetSiteConfig((siteConfig, error) =>
+            {
+                if (error != null && attempts > 1)
+                {
+                    GetSiteConfigRetry(callback, attempts - 1);
+                }
+                else
+                {
+                    callback?.Invoke(siteConfig, error);
+                }
+            });
+        }
+
         public void CancelConnectAndLogin()
         {
             AllowAutoConnect = false;

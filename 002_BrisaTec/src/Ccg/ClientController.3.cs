@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.Networking;
 using BrisaTec.Util;
+using BrisaTec.Base;
 
 namespace BrisaTec.Ccg
 {
@@ -31,7 +32,7 @@ namespace BrisaTec.Ccg
 			// reply arrives.
 			XResult result = XResult.FromError("Canceled");
 
-			YieldInstructionBasic receivedResponseYieldInstruction = new YieldInstructionBasic();
+			YieldInstructionBasic receivedResponseYieldInstruction = new YieldInstructionBasic(true);
 			
 			// The handler ignores the reply once cancel is set, so a late reply leaves the result
 			// at "Canceled" and does not touch PlayerData.

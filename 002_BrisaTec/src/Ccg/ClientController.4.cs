@@ -1,20 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrisaTec.Casual;
 using BrisaTec.Ccg;
-using BrisaTec.Profiling;
-using BrisaTec.Ccg.Analytics;
-using BrisaTec.Ccg.Cards;
-using BrisaTec.Ccg.Gauntlet;
-using BrisaTec.Ccg.Hints;
-using BrisaTec.Ccg.Quest;
-using BrisaTec.Ccg.TempClientData;
-using BrisaTec.Net;
 using BrisaTec.Util;
 using UnityEngine;
 using AccountFlags = BrisaTec.Ccg.TempClientData.AccountFlags;
-using DBID = BrisaTec.Ccg.DBID;
+using DBID = BrisaTec.DBID;
 
 namespace BrisaTec.Ccg
 {

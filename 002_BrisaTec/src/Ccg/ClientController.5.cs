@@ -141,7 +141,7 @@ namespace BrisaTec.Ccg
             if (IsStandAlone)
             {
                 SLoginNotificationController.AcknowledgeNotification(XDebug.LogInstance, loginNotificationGuid, playerData!);
-                SaveLocal(force: false, clearGameState: true);
+                SaveLocal(false, true);
             }
             else
             {
@@ -537,7 +537,7 @@ namespace BrisaTec.Ccg
             {
                 if (this.PlayerData!.GauntletState == null)
                 {
-                    Send(new GetGauntletState_ClFe(startOffset: 0));
+                    Send(new GetGauntletState_ClFe(0));
                 }
                 SubScene = "Gauntlet";
                 Parameters = null;
@@ -546,7 +546,7 @@ namespace BrisaTec.Ccg
             {
                 if (this.PlayerData!.ArenaState == null)
                 {
-                    Send(new GetArenaState_ClFe(startOffset: 0));
+                    Send(new GetArenaState_ClFe(0));
                 }
                 SubScene = "Arena";
                 Parameters = null;
@@ -622,7 +622,7 @@ namespace BrisaTec.Ccg
 
             // Only an explicit false for Live counts as a finished replay; any other value is
             // treated as watching a live game.
-            var type = message.Live == false ? (ReplayType.Replay) : (ReplayType.Watching);
+            var type = message.Live == false ? (ReplayType.Replay) : (ReplayType.Spectate);
             SetGameId(message.GameId, type);
             LoadCombatSceneReplay(panel!, parameters!, gameRecord.GameState!, gameRecord.History, pov, type, ReplaySpeed.Short, -1, -1, fromClientReplayMessage: false);
 

@@ -3,11 +3,11 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using BrisaTec.Query;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.Serialization;
 using Object = UnityEngine.Object;
+using BrisaTec.Base;
 
 #endregion
 
@@ -444,7 +444,7 @@ namespace BrisaTec.Ccg
         return false;
       }
 
-      GamePerformer.Instance.Perform(message.GameEvent);
+      GamePerformer.Instance.Perform(message.GameEvent, false);
       return true;
     }
 

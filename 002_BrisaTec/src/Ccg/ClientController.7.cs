@@ -5,7 +5,6 @@ namespace BrisaTec.Ccg {
 	using System.Linq;
 	using UnityEngine;
 	using UnityEngine.SceneManagement;
-	using BrisaTec.Lib;
 	using BrisaTec.Util;
 
 
@@ -124,7 +123,7 @@ namespace BrisaTec.Ccg {
 			string responseKey) {
 			if (!IsStandAlone) {
 				Send(new PlayerSurveyIncrementalMessage(
-					welcomeScreen: welcomeStage.ToString(),
+					stage: welcomeStage.ToString(),
 					responseKey: responseKey));
 			}
 		}
@@ -703,7 +702,7 @@ namespace BrisaTec.Ccg {
 						if (MainMenu2.IsInstantiated) {
 							MainMenu2.Instance.PopPanel(
 								panel,
-								instantAction: true);
+								immediate: true);
 						}
 						else {
 							if (closeAction != null) {
@@ -845,6 +844,89 @@ namespace BrisaTec.Ccg {
 			LoadCombatScene();
 
 			return true;
+		}
+
+		bool loadCombatScene(GameSetup gameSetup, string subscene, object sceneval, int playerIndex) {
+			SetGameSetup(gameSetup, playerIndex: System.Math.Max(0, playerIndex));
+			return LoadCombatScene(subscene, sceneval);
+		}
+
+		/// <summary>
+		/// Without a game state the setup already set through SetGameSetup is played live.
+		/// </summary>
+		public bool LoadCombatScene(string subscene, object sceneval = null, SGame sgame = null, GameHistory history = null) {
+			var setup = GetGameSetup();
+			if (sgame == null && setup != null) {
+				SetGameId(setup.id, ReplayType.Live);
+			}
+			return loadCombatScene(subscene, sceneval, sgame, history, AccountId);
+		}
+
+		public bool LoadCombatSceneReplay(string subscene, object sceneval, SGame sgame, GameHistory history, DBID pov, ReplayType replayType, ReplaySpeed replaySpeed, int targetGameActionIndex, int replayToTurn, bool fromClientReplayMessage) {
+			return loadCombatScene(subscene, sceneval, sgame, history, pov, replayType, replaySpeed, targetGameActionIndex, replayToTurn);
+		}
+
+		/// <summary>
+		/// Reloads combat from the given state, keeping the menu sub-scene to return to.
+		/// </summary>
+		public void ReloadCombatScene(ReplayType replayType, SGame sgame, GameHistory history, DBID pov, int targetGameActionIndex = -1) {
+			var combatSceneParameters = GlobalSingleton<CombatSceneParameters>.GetOrCreateInstance();
+			SetGameId(sgame.GameSetup.id, replayType);
+			combatSceneParameters.SGame = sgame;
+			combatSceneParameters.History = history;
+			combatSceneParameters.ReplayType = replayType;
+			combatSceneParameters.ReplaySpeed = ReplaySpeed.Short;
+			combatSceneParameters.TargetGameActionIndex = targetGameActionIndex;
+			combatSceneParameters.ReplayToTurn = -1;
+			combatSceneParameters.GameSetup = sgame.GameSetup;
+			combatSceneParameters.PlayerIndex = System.Math.Max(0, getPlayerIndex(sgame.GameSetup, pov));
+			LoadCombatScene();
+		}
+
+		public void LoadCombatScene() {
+			if (ReplayType == ReplayType.Live) {
+				gameState = GameState.InGame;
+			}
+			LoadScene("combat");
+		}
+
+		public GameSetup GetGameSetup() {
+			return GlobalSingleton<CombatSceneParameters>.IsInstantiated ? GlobalSingleton<CombatSceneParameters>.Instance.GameSetup : null;
+		}
+
+		public void SetGameSetup(GameSetup gameSetup, int replayLength = -1, int playerIndex = 0) {
+			var combatSceneParameters = GlobalSingleton<CombatSceneParameters>.GetOrCreateInstance();
+			combatSceneParameters.SGame = null;
+			combatSceneParameters.History = null;
+			combatSceneParameters.ReplayType = ReplayType.Live;
+			combatSceneParameters.TargetGameActionIndex = replayLength;
+			combatSceneParameters.GameSetup = gameSetup;
+			combatSceneParameters.PlayerIndex = playerIndex;
+		}
+
+		/// <summary>
+		/// Leaves the finished or abandoned game; the server is told when it was a live one.
+		/// </summary>
+		public void EndCombat() {
+			SendExitGame();
+			gameState = GameState.Idle;
+		}
+
+		void OnSceneLoaded(Scene scene, LoadSceneMode mode) {
+			IsSceneChanging = false;
+			this.DoNextFrame(() => {
+				var afterSceneStarted = AfterSceneStarted;
+				AfterSceneStarted = null;
+				afterSceneStarted?.Invoke(this, EventArgs.Empty);
+			});
+		}
+
+		public void ShowCardCollection() {
+			CardCollectionUi.ShowCardCollection(Collection);
+		}
+
+		public void ShowEditor(EditorSettings settings) {
+			DeckEditorUi.ShowDeckEditor(settings);
 		}
 
 		#endregion Scene Management

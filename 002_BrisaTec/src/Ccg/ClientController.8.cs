@@ -11,7 +11,7 @@ namespace BrisaTec.Ccg
         /// <summary>
         /// Enter the match making queue for the specified match type. A MatchOnDeck message will be received if a match is found to play.
         /// </summary>
-        public void JoinMatchmakingQueue(MatchType matchType, ulong token, Action<NetMessage, ResponseTable.CallbackContext> callback, DBID deckId)
+        public void JoinMatchmakingQueue(MatchType matchType, ulong token, Action<NetMessage, ResponseTable.CallbackContext> callback = null, DBID deckId = default(DBID))
         {
             // Leave any queue or on-deck match first, since the server handles one queue entry at
             // a time.
@@ -91,7 +91,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        public void MatchReady(bool value)
+        public void MatchReady(bool value = true)
         {
             if (XDebug.Verify(IsMatchOnDeck))
             {
@@ -369,6 +369,134 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
+        /// Asks the server for the next gauntlet bout; on success its setup is ready for LoadCombatScene.
+        /// </summary>
+        public void BeginGauntletBout(Action<bool> onComplete)
+        {
+            if (!XDebug.Verify(IsLoggedIn))
+            {
+                doOnComplete(onComplete, false);
+                return;
+            }
+            ulong token = RegisterMessageHandler(this, (untypedResponse, callbackContext) =>
+            {
+                GauntletActionNextBout_FeCl action = untypedResponse as GauntletActionNextBout_FeCl;
+                bool flag = action != null && action.GameSetup != null && action.Stage != null && GauntletState != null;
+                if (flag)
+                {
+                    SetGameSetup(action.GameSetup);
+                    GauntletState.HandleNextBout(action.Stage);
+                }
+                doOnComplete(onComplete, flag);
+            });
+            Send(new GauntletAction_ClFe(token, GauntletState.EAction.Next));
+        }
+
+        /// <summary>
+        /// An arena bout is played against another player, so it enters the arena queue.
+        /// </summary>
+        public void BeginArenaBout(ulong token)
+        {
+            JoinMatchmakingQueue(MatchType.Arena, token, null);
+        }
+
+        private void beginMatchmakingQueueChallenge(MatchType matchType, DBID matchGroupId, DBID deckId)
+        {
+            AudioData.Instance.MusicController.SetMatchmaking(true);
+            ClearMatchMakingData();
+            matchMakingData.matchType = matchType;
+            matchMakingData.matchGroupId = matchGroupId;
+            matchMakingData.matchDeckId = deckId;
+            matchMakingData.matchQueueEnterTime = XTime.Milliseconds;
+        }
+
+        /// <summary>
+        /// The server builds the game and answers with StartSinglePlayerGame, which loads combat.
+        /// </summary>
+        private void beginSinglePlayerGame(MatchType matchType, GUID missionGuid, DBID deckId)
+        {
+            if (XDebug.Verify(IsLoggedIn))
+            {
+                gameState = GameState.StartingGame_SP;
+                Send(new StartSinglePlayerGameMessage_ClFe(matchType, missionGuid, deckId));
+            }
+        }
+
+        public void BeginSinglePlayerPractice(DBID deckId)
+        {
+            PracticeDeckId = deckId;
+            beginSinglePlayerGame(MatchType.Practice, GUID.Invalid, deckId);
+        }
+
+        public void BeginSinglePlayerBrawl()
+        {
+            beginSinglePlayerGame(MatchType.Brawl, GUID.Invalid, playerData.EquippedDeckId);
+        }
+
+        public void BeginPuzzleGame(GUID puzzleGuid)
+        {
+            beginSinglePlayerGame(MatchType.Puzzle, puzzleGuid, DBID.Invalid);
+        }
+
+        /// <summary>
+        /// An invalid mission stands for the current story mission.
+        /// </summary>
+        public void BeginStoryMission(GUID missionGuid, int chapter)
+        {
+            beginStoryMission(missionGuid, false);
+        }
+
+        public void BeginStoryMission(int chapter)
+        {
+            BeginStoryMission(GUID.Invalid, chapter);
+        }
+
+        public void BeginStoryMission(MissionData missionData)
+        {
+            BeginStoryMission(missionData != null ? missionData.Guid : GUID.Invalid, 0);
+        }
+
+        public void RetryStoryMission(GUID missionGuid, int chapter)
+        {
+            beginStoryMission(missionGuid, true);
+        }
+
+        private void beginStoryMission(GUID missionGuid, bool retry)
+        {
+            if (!missionGuid.IsValid)
+            {
+                MissionData current = GetCurrentStoryMission();
+                missionGuid = current != null ? current.Guid : GUID.Invalid;
+            }
+            GlobalSingleton<CombatSceneParameters>.GetOrCreateInstance().IsStoryModeMissionRetry = retry;
+            beginSinglePlayerGame(MatchType.Story, missionGuid, DBID.Invalid);
+        }
+
+        public MissionData GetCurrentStoryMission()
+        {
+            return HasMissionState ? MissionState.GetFirstInProgress(true) : null;
+        }
+
+        /// <summary>
+        /// The server answers with ResumeGame, which loads combat; onComplete runs on any answer.
+        /// </summary>
+        public void ContinueSavedGame(Action onComplete)
+        {
+            resumeGame(StoryGameInProgress ? MatchType.Story : BrawlGameInProgress ? MatchType.Brawl : MatchType.Practice, onComplete);
+        }
+
+        public void ContinueSavedPuzzle(Action onComplete)
+        {
+            resumeGame(MatchType.Puzzle, onComplete);
+        }
+
+        private void resumeGame(MatchType matchType, Action onComplete)
+        {
+            ulong token = RegisterMessageHandler(this, (untypedResponse, callbackContext) => onComplete?.Invoke());
+            Send(new ResumeGameMessage_ClFe(token, matchType));
+        }
+
+        /// <summary>
         /// Loads an existing draft, allowing the player to continue drafting.
         /// </summary>
         public void LoadDraft(SDraft draftState, string subscene, object sceneval, string title, Action pickAction, Action<Draft> doneAction)
@@ -515,7 +643,7 @@ namespace BrisaTec.Ccg
                     // be in the same order.
                     PlayerSetup ps = state.GameSetup.players[i];
                     SPlayer sp = state.players[i];
-                    gameResult.Add(new GameResultPlayer(ps.id, ps.flags, ps.MatchType, ps.name, ps.portrait, ps.mobGuid, ps.deckId, ps.RP, ps.Level, sp.IsWinner, sp.IsLoser));
+                    gameResult.Add(new GameResultPlayer(ps.id, ps.flags, ps.MatchType, ps.name, ps.portrait, ps.mobGuid, ps.deckId, ps.RP, ps.Level, sp.IsWinner, sp.IsLoser, false, null));
                 }
 
                 GameSetup gameSetup = GetGameSetup();
@@ -707,7 +835,7 @@ namespace BrisaTec.Ccg
                                     // add local instead of pushing a deck update.
                                     if (XDebug.Verify(deck != null) && deck.GetCardCount(cardguid) == deckCount)
                                     {
-                                        deck.AddCard(cardguid, addToDeck, suppressDeckSet: true);
+                                        deck.AddCard(cardguid, addToDeck);
                                     }
                                 });
                             }

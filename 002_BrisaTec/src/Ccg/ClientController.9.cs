@@ -22,7 +22,7 @@ namespace BrisaTec.Ccg
         /// <param name="matchType">Type of match if rewards given due to match completion.</param>
         /// <param name="fromServer">True if the rewards came from the server.</param>
         /// <returns>True if any rewards were committed. False if none were applied.</returns>
-        public bool ApplyRewards(Rewards rewards, MatchType matchType, bool fromServer)
+        public bool ApplyRewards(Rewards rewards, MatchType matchType, bool fromServer = false)
         {
             // A null or empty list returns before GameController is told anything.
             if (rewards == null || rewards.Count == 0)
@@ -539,7 +539,7 @@ namespace BrisaTec.Ccg
                         result = PurchaseResult.Failed("InternalError", false);
                         break;
                 }
-                if (result.Resolution == PurchaseResult.StandardResolutionSuccess)
+                if (result.Resolution == PurchaseResult.ResolutionT.Succeeded)
                 {
                     if (result.Rewards != null)
                     {
@@ -764,7 +764,7 @@ namespace BrisaTec.Ccg
             // CardsInCollection is refreshed from the collection's total. Completion is updated
             // only when PlayerData is a PlayerData instance.
             this.PlayerData.CardsInCollection = (int)collection.Count;
-            var data = this.PlayerData as PlayerData;
+            IPlayerData data = this.PlayerData as PlayerData;
             data?.UpdateCardCompletion();
 
             return true;

@@ -720,7 +720,7 @@ namespace BrisaTec.Ccg
         private void updateMatchmakingPreferences(MatchType matchType)
         {
             if (InMatchQueue) {
-                if (XDebug.Verify(MatchQueueMatchType != MatchType.Invalid) && MatchQueueMatchType == matchType) {
+                if (XDebug.Verify(MatchQueueMatchType != MatchType.None) && MatchQueueMatchType == matchType) {
                     var allowAi = GetPlayerPrefs_AllowAiMatch(MatchQueueMatchType);
                     var allowExpanded = GetPlayerPrefs_AllowMatchExpandedWindow(MatchQueueMatchType);
                     var message = new MatchmakingUpdatePreferences_ClFe(0, MatchSessionId, allowAi, allowExpanded);

@@ -1061,7 +1061,6 @@ namespace BrisaTec.Ccg
                 case SocialNotify.Block:
                 case SocialNotify.Unblock:
                 case SocialNotify.FollowedBy:
-                case SocialNotify.UnfollowedBy:
                     return handleSocialNotifyFriend(message);
 
                 default:

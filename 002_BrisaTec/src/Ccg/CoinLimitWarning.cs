@@ -4,8 +4,7 @@ using UnityEngine;
 
 using BrisaTec.Util;
 using BrisaTec.Ccg;
-using XD;
-using D = XD.XDebug;
+using D = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

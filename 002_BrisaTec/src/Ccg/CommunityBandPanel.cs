@@ -1,7 +1,6 @@
 using UnityEngine;
 using BrisaTec.Util;
-using XD;
-using D = XD.XDebug;
+using D = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

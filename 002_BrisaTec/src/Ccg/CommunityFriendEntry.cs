@@ -1,8 +1,7 @@
 using System;
 using UnityEngine;
 using BrisaTec.Util;
-using XD;
-using D = XD.XDebug;
+using D = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BrisaTec.Sim;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using BrisaTec.Util;
-using BrisaTec.UnityXml;
-using Events;
 using System;
 
 namespace BrisaTec.Ccg

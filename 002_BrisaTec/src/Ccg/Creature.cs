@@ -7,7 +7,6 @@ using BrisaTec.Util;
 using Caldavo;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
-using BrisaTec.Ccg.Tooltip;
 
 namespace BrisaTec.Ccg {
 /// <summary>
@@ -1791,7 +1790,7 @@ public class Creature
         // the request.
         if(GlobalSingleton<QualitySettingsManager>.Instance.ShadowQuality == ShadowQualityT.High)
             value = true;
-        else if(GlobalSingleton<QualitySettingsManager>.Instance.ShadowQuality == ShadowQualityT.Off)
+        else if(GlobalSingleton<QualitySettingsManager>.Instance.ShadowQuality == ShadowQualityT.Disabled)
             value = false;
 
         var shadowCastingModel = value

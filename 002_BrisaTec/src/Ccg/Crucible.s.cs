@@ -144,7 +144,8 @@ namespace BrisaTec.Ccg
 				// Verify that the tile list exists
 				if (!tileLists.TryGetValue(nodeLayout.TileList, out var tileListPicker))
 				{
-					if (XDebug.Verify(CrucibleTileListDatabase.Instance.Get(nodeLayout.TileList) is CrucibleTileListData tileList))
+					var tileList = CrucibleTileListDatabase.Instance.Get(nodeLayout.TileList) as CrucibleTileListData;
+					if (XDebug.Verify(tileList != null))
 					{
 						var tileListList = new List<CrucibleTileListEntry>(tileList.TileTable);
 						tileListList.Sort(Compare);
@@ -167,7 +168,8 @@ namespace BrisaTec.Ccg
 				// Every node draws from rng in layout order; reordering nodes or draws changes all
 				// later picks.
 				var tile = tileListPicker.Pick(rng);
-				if (XDebug.Verify(CrucibleTileDatabase.Instance.Get(tile.TileGuid) is CrucibleTileData tileData))
+				var tileData = CrucibleTileDatabase.Instance.Get(tile.TileGuid) as CrucibleTileData;
+				if (XDebug.Verify(tileData != null))
 				{
 					GUID mobGuid = GUID.Invalid;
 					// Node with Id 0 is the start node, marked complete by UpdateIsReachable, so
@@ -177,7 +179,8 @@ namespace BrisaTec.Ccg
 						var mobkey = STuple.Create(tileData.MobSpawnList, minLevel, maxLevel);
 						if (!mobList.TryGetValue(mobkey, out var mobPicker))
 						{
-							if (XDebug.Verify(CrucibleMobSpawnListDatabase.Instance.Get(tileData.MobSpawnList) is CrucibleMobSpawnListData mobSpawnList))
+							var mobSpawnList = CrucibleMobSpawnListDatabase.Instance.Get(tileData.MobSpawnList) as CrucibleMobSpawnListData;
+							if (XDebug.Verify(mobSpawnList != null))
 							{
 								mobPicker = new Picker<CrucibleMobTableEntry>(GetWeight);
 								var mobSpawnCandidates = new List<CrucibleMobTableEntry>();

@@ -1,6 +1,7 @@
 using BrisaTec.Ccg;
 using System;
 using UnityEngine;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

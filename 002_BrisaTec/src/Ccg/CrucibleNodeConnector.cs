@@ -1,6 +1,7 @@
 using System;
 
 using UnityEngine;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -122,7 +122,7 @@ namespace BrisaTec.Ccg
 
 				var mode = playerResult.CompactGameMode;
 
-				if (mode != CompactGameMode.None)
+				if (mode != CompactGameMode.Nil)
 				{
 					// Record is created lazily, so it stays null until a game with a real mode is
 					// applied.

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BrisaTec.Util.XVersion;
+using static BrisaTec.Util.XVersion;
 using BrisaTec.Util.Versioner;
 
 namespace BrisaTec.Ccg

@@ -8,6 +8,7 @@ using UnityEngine.EventSystems;
 using Caldavo;
 
 using Object=UnityEngine.Object;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {
 	public class DeckEditorCollectionUi : CardScrollUi, IEditorCardContainer, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IBeginDragHandler, IEndDragHandler {

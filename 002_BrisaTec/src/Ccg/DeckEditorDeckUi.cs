@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;
+using Caldavo;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
-using static XDebug;
+using static BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

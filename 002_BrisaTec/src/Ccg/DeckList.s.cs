@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 
 namespace BrisaTec.Ccg
 {
@@ -361,7 +361,7 @@ namespace BrisaTec.Ccg
 
             // LastUsed is updated even for an unknown mode, but the result is only recorded under
             // a known mode.
-            if (playerResult.CompactGameMode != CompactGameMode.Unknown)
+            if (playerResult.CompactGameMode != CompactGameMode.Nil)
             {
                 if (Record == null)
                 {

@@ -1,4 +1,5 @@
 using BrisaTec.Util;
+using Caldavo;
 using System;
 using System.Collections;
 using System.Collections.Generic;

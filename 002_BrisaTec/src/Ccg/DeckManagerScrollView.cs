@@ -1,5 +1,4 @@
 using UnityEngine;
-using BrisaTec.Network;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {

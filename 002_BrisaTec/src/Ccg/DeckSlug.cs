@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using System;
 using System.Collections.Generic;
-using BrisaTec.Network;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

@@ -59,7 +59,7 @@ namespace BrisaTec.Ccg
           foreach (var player in sgame.players) {
             // Players still before SelectNextTurn are moved to a hard end so the turn cannot be
             // prolonged.
-            if (player.IsCurrentTurn && player.EndTurnStage < EndTurnStage.SelectNextTurn) {
+            if (player.IsCurrentTurn && player.EndTurnStage < EndTurnStage.Hard) {
               player.EndTurnStage = EndTurnStage.Hard;
             }
           }

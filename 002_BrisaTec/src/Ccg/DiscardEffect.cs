@@ -643,7 +643,7 @@ public class DiscardEffect : CardEffect
 				}
 
 				// One sequence moves all players' cards at the end of the shared block time.
-				presentation.Sequence(IID.Invalid, 0, graveyardSec, () =>
+				presentation.Sequence(IID.Invalid, 0f, graveyardSec, () =>
 				{
 					foreach (var kvp in discardList)
 					{
@@ -693,7 +693,7 @@ public class DiscardEffect : CardEffect
 						card.Flags,
 						sgame.AllPlayersRevealedFlags,
 						card.IsEphemeral
-							? CardTracker.TrackedZone.Ephemeral
+							? CardTracker.TrackedZone.Banished
 							: CardTracker.TrackedZone.Graveyard);
 				}
 			}

@@ -169,7 +169,7 @@ namespace BrisaTec.Ccg {
                             Card card = SceneSingleton<GameController>.Instance.TryGetObject<Card>(pcard.Iid);
                             // A card object is reused when it already exists, otherwise it is
                             // created at the top of the target's library.
-                            if (card == null) { card = targetPlayer.Library.InstantiateCardAtTop(pcard.Iid, pcard.Guid, pcard.BurnState, pcard.Revealed, pcard.RevealedStealth, pcard.Flags, CardTracker.TrackedZone.NoChange, alwaysVisible: true, spawned); }
+                            if (card == null) { card = targetPlayer.Library.InstantiateCardAtTop(pcard.Iid, pcard.Guid, pcard.BurnState, pcard.Revealed, pcard.RevealedStealth, pcard.Flags, CardTracker.TrackedZone.NoChange, addToGame: true, spawned); }
                             // Inserting at index 0 reverses the candidate order, so the first
                             // candidate drawn ends up last in the wheel list.
                             cards.Insert(0, card);
@@ -244,7 +244,7 @@ namespace BrisaTec.Ccg {
                                         } else {
                                             var material = card.ArtMesh.material;
                                             oldCardMaterials.Add(material);
-                                            card.ArtMesh.material = CardUtil.GetMeshArtMaterial(isArt: true, isBlackWhite: false);
+                                            card.ArtMesh.material = CardUtil.GetMeshArtMaterial(grayedOut: true, transparent: false);
                                             card.ArtMesh.material.mainTexture = material.mainTexture;
                                             card.ArtMesh.material.mainTextureOffset = material.mainTextureOffset;
                                             card.ArtMesh.material.mainTextureScale = material.mainTextureScale;
@@ -287,7 +287,7 @@ namespace BrisaTec.Ccg {
                                 }
                             }
                             // The predicate returning false is passed for every card.
-                            cardWheel.Show(CardWheelType.Divination, targetPlayer.Library, cards, (Card cc) => false, toLibraryTop: true);
+                            cardWheel.Show(CardWheelType.Divination, targetPlayer.Library, cards, (Card cc) => false);
                         }
                     });
                 }

@@ -115,7 +115,7 @@ namespace BrisaTec.Ccg
             }
 
             // Init color counts
-            cardCountByManaType = new int[(int)ManaType.All];
+            cardCountByManaType = new int[(int)ManaType.Count];
 
             if (collection != null)
             {
@@ -295,14 +295,14 @@ namespace BrisaTec.Ccg
                 }
             }
 
-            uint[] countByManaColor = new uint[(int)ManaType.All];
+            uint[] countByManaColor = new uint[(int)ManaType.Count];
             foreach (CardData cd in allDraftedCards)
             {
                 countByManaColor[(int)cd.burn]++;
             }
 
-            ManaType[] sortByCount = new ManaType[(int)ManaType.All];
-            for (int i = 0; i < (int)ManaType.All; i++)
+            ManaType[] sortByCount = new ManaType[(int)ManaType.Count];
+            for (int i = 0; i < (int)ManaType.Count; i++)
             {
                 sortByCount[i] = (ManaType)i;
             }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -130,7 +130,7 @@ namespace BrisaTec.Ccg
                 // Draftable cards need a listed set, a positive weight, visibility and a type
                 // below Hero. Other rarities that pass this check go into no pool. Path and Power
                 // cards are only checked when they fail this test.
-                if (CardSets.Contains(cd.set) && cd.DraftWeight > 0 && !cd.Hide && cd.type < CardType.Hero)
+                if (CardSets.Contains(cd.set) && cd.DraftWeight > 0 && !cd.Hide && cd.type < CardType.NumCardTypes)
                 {
                     switch (cd.rarity)
                     {
@@ -224,7 +224,7 @@ namespace BrisaTec.Ccg
                 IsPathOrPower = isPathOrPower;
                 // The loop assumes Blue is the first colour value and goes up to All, so Clear
                 // also gets its own picker.
-                for (ManaType type = ManaType.Blue; type < ManaType.All; type++)
+                for (ManaType type = ManaType.Blue; type < ManaType.Count; type++)
                 {
                     manaTypeToPicker[type] = new Picker<CardData>(GetDraftWeight);
                 }
@@ -395,7 +395,7 @@ namespace BrisaTec.Ccg
                             // In general, we only allow up to n of a given card, unless we've exhausted our
                             // full budget of x choices, in which case we allow repeat x choices,
                             // up to an n bound as well.
-                            uint limit = (pick.type < CardType.Hero) ? GameDatabase.GetMaxCountInDeckByRarity(pick.rarity) : 1;
+                            uint limit = (pick.type < CardType.NumCardTypes) ? GameDatabase.GetMaxCountInDeckByRarity(pick.rarity) : 1;
 
                             if (cardCountInCollection >= limit)
                             {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using BrisaTec;
-using BrisaTec.Network;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {

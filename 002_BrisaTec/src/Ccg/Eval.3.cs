@@ -3,10 +3,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using BrisaTec.Extensions;
 using UnityEngine.Scripting;
 using BrisaTec.Util;
-using Com.Smartfoxserver.V2.Entities.Data;
 
 namespace BrisaTec.Ccg
 {

@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using XDebug = XLibrary.XDebug;
+using XDebug = BrisaTec.Util.XDebug;
 namespace BrisaTec.Ccg
 {
     /// <summary>

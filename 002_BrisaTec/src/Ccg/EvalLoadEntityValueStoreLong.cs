@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Scripting;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

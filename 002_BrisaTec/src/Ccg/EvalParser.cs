@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {
@@ -303,7 +304,7 @@ namespace BrisaTec.Ccg
             var lhsString = lhs as IEval<string>;
             if (lhsString != null)
             {
-                return ParseEquality(lhsString, EvalEqualsEqualsString.Create, EvalNotEqualsString.Create);
+                return ParseEquality<string>(lhsString, EvalEqualsEqualsString.Create, EvalNotEqualsString.Create);
             }
 
 
@@ -312,10 +313,10 @@ namespace BrisaTec.Ccg
             {
                 // The entity branch passes the equals factory for both == and !=, so "a != b" on
                 // entities builds the same node as "a == b".
-                return ParseEquality(lhsEntity, EvalEqualsEqualsSEntity.Create, EvalEqualsEqualsSEntity.Create);
+                return ParseEquality<ISEntity>(lhsEntity, EvalEqualsEqualsSEntity.Create, EvalEqualsEqualsSEntity.Create);
             }
 
-            return ParseEquality(lhs, EvalEqualsEquals.Create, EvalNotEquals.Create);
+            return ParseEquality<long>(lhs, EvalEqualsEquals.Create, EvalNotEquals.Create);
         }
 
         /// <summary>
@@ -666,32 +667,32 @@ namespace BrisaTec.Ccg
 
             if (Accept(TokenType.ManaColorBlue))
             {
-                return new EvalConstant<long>((long)CardData.ManaColor.Blue);
+                return new EvalConstant<long>((long)ManaType.Blue);
             }
 
             if (Accept(TokenType.ManaColorRed))
             {
-                return new EvalConstant<long>((long)CardData.ManaColor.Red);
+                return new EvalConstant<long>((long)ManaType.Red);
             }
 
             if (Accept(TokenType.ManaColorYellow))
             {
-                return new EvalConstant<long>((long)CardData.ManaColor.Yellow);
+                return new EvalConstant<long>((long)ManaType.Yellow);
             }
 
             if (Accept(TokenType.ManaColorGreen))
             {
-                return new EvalConstant<long>((long)CardData.ManaColor.Green);
+                return new EvalConstant<long>((long)ManaType.Green);
             }
 
             if (Accept(TokenType.ManaColorOrange))
             {
-                return new EvalConstant<long>((long)CardData.ManaColor.Orange);
+                return new EvalConstant<long>((long)ManaType.Orange);
             }
 
             if (Accept(TokenType.ManaColorPurple))
             {
-                return new EvalConstant<long>((long)CardData.ManaColor.Purple);
+                return new EvalConstant<long>((long)ManaType.Purple);
             }
 
             if (Accept(TokenType.MatchType))
@@ -701,57 +702,57 @@ namespace BrisaTec.Ccg
 
             if (Accept(TokenType.MatchTypeNone))
             {
-                return new EvalConstant<long>((long)CardData.MatchType.None);
+                return new EvalConstant<long>((long)MatchType.None);
             }
 
             if (Accept(TokenType.CardTypeCreature))
             {
-                return new EvalConstant<long>((long)CardData.CardType.Creature);
+                return new EvalConstant<long>((long)CardType.Creature);
             }
 
             if (Accept(TokenType.CardTypeSpell))
             {
-                return new EvalConstant<long>((long)CardData.CardType.Spell);
+                return new EvalConstant<long>((long)CardType.Spell);
             }
 
             if (Accept(TokenType.CardTypeLaneEnchantment))
             {
-                return new EvalConstant<long>((long)CardData.CardType.LaneEnchantment);
+                return new EvalConstant<long>((long)CardType.LaneEnchantment);
             }
 
             if (Accept(TokenType.CardTypeArtifact))
             {
-                return new EvalConstant<long>((long)CardData.CardType.Artifact);
+                return new EvalConstant<long>((long)CardType.Artifact);
             }
 
             if (Accept(TokenType.CardTypeItem))
             {
-                return new EvalConstant<long>((long)CardData.CardType.Item);
+                return new EvalConstant<long>((long)CardType.Item);
             }
 
             if (Accept(TokenType.CardTypePath))
             {
-                return new EvalConstant<long>((long)CardData.CardType.Path);
+                return new EvalConstant<long>((long)CardType.Path);
             }
 
             if (Accept(TokenType.CardTypePower))
             {
-                return new EvalConstant<long>((long)CardData.CardType.Power);
+                return new EvalConstant<long>((long)CardType.Power);
             }
 
             if (Accept(TokenType.CardTypePlayer))
             {
-                return new EvalConstant<long>((long)CardData.CardType.Player);
+                return new EvalConstant<long>((long)CardType.Player);
             }
 
             if (Accept(TokenType.CardTypeBrand))
             {
-                return new EvalConstant<long>((long)CardData.CardType.Brand);
+                return new EvalConstant<long>((long)CardType.Brand);
             }
 
             if (Accept(TokenType.CardTypeWild))
             {
-                return new EvalConstant<long>((long)CardData.CardType.Wild);
+                return new EvalConstant<long>((long)CardType.Wild);
             }
 
             if (Accept(TokenType.IsPlatformWindows))
@@ -1582,7 +1583,7 @@ namespace BrisaTec.Ccg
             // other token, keywords included, is taken as tag text. Reordering TokenType changes
             // which words can be tags.
             if (tokenType <= TokenType.Eval
-                || (TokenType.IsTrue <= tokenType && tokenType <= TokenType.OriginalTargetLane)
+                || (TokenType.Comma <= tokenType && tokenType <= TokenType.OriginalTargetLane)
                 || TokenType.BoolAnd <= tokenType && tokenType <= TokenType.BoolOr)
             {
                 return false;

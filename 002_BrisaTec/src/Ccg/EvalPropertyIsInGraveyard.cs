@@ -2,6 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Scripting;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

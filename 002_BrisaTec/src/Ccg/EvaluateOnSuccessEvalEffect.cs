@@ -1,4 +1,5 @@
 using BrisaTec;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

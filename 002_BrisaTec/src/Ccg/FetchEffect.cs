@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {
@@ -40,24 +41,24 @@ namespace BrisaTec.Ccg
                 SLibCardEntity sLibCardEntity = item as SLibCardEntity;
                 if (sLibCardEntity == null)
                 {
-                    return new ActivationResult(ActivationResultType.Error, "simulate FetchEffect: invalid library card", null);
+                    return new ActivationResult(ActivationResultType.Error, "simulate FetchEffect: invalid library card");
                 }
                 SPlayer player = context.sgame.GetPlayer(sLibCardEntity.GetPlayerIdx(context.sgame));
                 if (player == null)
                 {
-                    return new ActivationResult(ActivationResultType.Error, "simulate FetchEffect: invalid target player", null);
+                    return new ActivationResult(ActivationResultType.Error, "simulate FetchEffect: invalid target player");
                 }
                 // The library entry is matched by iid, and then its guid must also match the
                 // entity's, so a stale entity cannot fetch a different card.
                 int libraryIndex = player.library.FindIndex((SLibCard jj) => jj.iid == sLibCardEntity.Iid);
                 if (libraryIndex < 0)
                 {
-                    return new ActivationResult(ActivationResultType.Error, "simulate FetchEffect: libary card not found", null);
+                    return new ActivationResult(ActivationResultType.Error, "simulate FetchEffect: libary card not found");
                 }
                 SLibCard sLibCard = player.library[libraryIndex];
                 if (sLibCard.Guid != sLibCardEntity.CardGuid)
                 {
-                    return new ActivationResult(ActivationResultType.Error, "simulate FetchEffect: SLibCard vs SLibCardEntity guid mismatch", null);
+                    return new ActivationResult(ActivationResultType.Error, "simulate FetchEffect: SLibCard vs SLibCardEntity guid mismatch");
                 }
                 TryRevealStealthAndPresent(ref result, context.sgame, context.sactor, context.STarget, null, perform);
                 if (perform)

@@ -5,7 +5,7 @@ using BrisaTec.Util;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static XDebug;
+using static BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

@@ -1,8 +1,9 @@
 using BrisaTec.Util;
+using Caldavo;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static XDebug;
+using static BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

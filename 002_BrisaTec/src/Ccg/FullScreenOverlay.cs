@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -3,6 +3,7 @@ using UnityEngine;
 using System;
 using System.Collections;
 using System.Linq;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

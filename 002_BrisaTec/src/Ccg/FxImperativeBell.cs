@@ -1,7 +1,5 @@
-using Collections.Tracked;
-using BrisaTec.Ccg.Abs.ScriptableObjects;
 using BrisaTec.Util;
-using XDebug = BrisaTec.ExDebug.ExDebuggingClass;
+using XDebug = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

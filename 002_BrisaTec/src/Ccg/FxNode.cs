@@ -1,7 +1,7 @@
 using System;
 using BrisaTec.Util;
 using UnityEngine;
-using XDebug = BrisaTec.ExDebug.ExDebuggingClass;
+using XDebug = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

@@ -1,4 +1,4 @@
-using XDebug = BrisaTec.ExDebug.ExDebuggingClass;
+using XDebug = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using BrisaTec;
-using BrisaTec.Platform;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

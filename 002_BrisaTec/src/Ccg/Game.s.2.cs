@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 
 namespace BrisaTec.Ccg
 {
@@ -90,11 +90,11 @@ namespace BrisaTec.Ccg
 
         public bool IsFourPlayer => GameSetup.IsFourPlayer;
 
-        public bool IsGameStarted => GamePhase != GamePhaseT.Inactive;
+        public bool IsGameStarted => GamePhase != GamePhaseT.None;
 
         public bool IsGameOver => GamePhase == GamePhaseT.GameOver;
 
-        public bool IsGameOn => GamePhase != GamePhaseT.Inactive && !IsGameOver;
+        public bool IsGameOn => GamePhase != GamePhaseT.None && !IsGameOver;
 
         public bool IsNormalPlayGamePhase => GamePhase == GamePhaseT.Play || GamePhase == GamePhaseT.GameOver;
 
@@ -307,7 +307,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        public SGame Clone(bool simulation, bool limitedInformation = false, int povPlayer = -1, bool cloneLookupEntities = false)
+        public SGame Clone(bool simulation = true, bool limitedInformation = false, int povPlayer = -1, bool cloneLookupEntities = false)
         {
             // A clone stays a simulation if the source already is one, even when simulation is
             // false.
@@ -518,6 +518,11 @@ namespace BrisaTec.Ccg
         public void RemoveEntity(IID iid)
         {
             XDebug.Verify(entityLookup.Remove(iid), "Failed to remove entity: {0}", iid);
+        }
+
+        public ISEntity GetEntity(IID iid)
+        {
+            return entityLookup.TryGetValue(iid, out var entity) ? entity.ISEntity : null;
         }
 
         public T GetEntity<T>(IID iid) where T : SEntity
@@ -1180,7 +1185,7 @@ namespace BrisaTec.Ccg
         /// <summary>
         /// The order of fields here must match Print, which recomputes this value and checks it.
         /// </summary>
-        public uint Checksum(uint cur, ChecksumFlags checksumFlags = 0)
+        public uint Checksum(uint cur = 0, ChecksumFlags checksumFlags = 0)
         {
             uint checksum = cur;
 
@@ -1217,7 +1222,7 @@ namespace BrisaTec.Ccg
             XDebug.Log(strb.ToString());
         }
 
-        public uint Print(System.Text.StringBuilder strb, uint cur, ChecksumFlags checksumFlags = 0)
+        public uint Print(System.Text.StringBuilder strb, uint cur = 0, ChecksumFlags checksumFlags = 0)
         {
             uint checksum = cur;
             strb.AppendFormat("GamePhase: {0} [{1:x}]\n", GamePhase, checksum = CRC32.Add((uint)GamePhase, checksum));

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
-using XDebug = XLibrary.XDebug;
+using XDebug = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {
@@ -184,7 +184,7 @@ namespace BrisaTec.Ccg
 
             // A new SCardAbility is rebuilt from the captured snapshot, with a null cost table and
             // an invalid second IID, rather than reusing the original ability object.
-            var ability = new SCardAbility(Data, CardGuid, costTable : null, Flags, Values, Source, IID.Invalid,
+            var ability = new SCardAbility(Data, CardGuid, cost : null, Flags, Values, Source, IID.Invalid,
                 RevealedStealth);
             context.Ability = ability;
             bool markedForRemoval;
@@ -196,7 +196,7 @@ namespace BrisaTec.Ccg
             // and leaves the ability in place.
             if (markedForRemoval)
             {
-                error = GameSimulator.RemoveAbility(ref context, Data, abilitySource: ability.Source);
+                error = GameSimulator.RemoveAbility(ref context, Data, sourceIid: ability.Source);
                 if (error != null)
                     return error;
             }

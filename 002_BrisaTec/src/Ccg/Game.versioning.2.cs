@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using BrisaTec.Util.Versioner;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

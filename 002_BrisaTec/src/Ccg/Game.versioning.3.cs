@@ -10,9 +10,7 @@ using UnityEngine;
 
 using Version = BrisaTec.Util.XVersion;
 using Conversion = BrisaTec.Util.XVersion.ConversionFunction;
-using TypeInfo = BrisaTec.Util.XVersion.TypeInfo;
 using ConversionList = System.Collections.Generic.List<BrisaTec.Util.XVersion.ConversionFunction>;
-using ConversionDictionary = System.Collections.Generic.Dictionary<BrisaTec.Util.XVersion.TypeInfo, System.Collections.Generic.List<BrisaTec.Util.XVersion.ConversionFunction>>;
 
 //link #VersioningFunctions
 namespace BrisaTec.Ccg {

@@ -595,7 +595,7 @@ namespace BrisaTec.Ccg
             return new GameAction(Type.CastSpell, ActionTarget.BuildCard(scard), targets);
         }
 
-        public static GameAction BuildCastSpellOutOfTurn(SCard scard, ActionTarget[] targets)
+        public static GameAction BuildCastSpellOutOfTurn(SCard scard, ActionTarget[] targets = null)
         {
             return new GameAction(Type.CastSpellOutOfTurn, ActionTarget.BuildCard(scard), targets);
         }

@@ -9,7 +9,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using BrisaTec.App;
 using TMPro;
 
 namespace BrisaTec.Ccg
@@ -2411,7 +2410,7 @@ namespace BrisaTec.Ccg
 
       // stop combat ambience
       Caldavo.MSound ambient = GlobalSingleton<AudioData>.Instance.GameplayCombatSceneAmbient;
-      ambient?.Stop(Caldavo.MUtil.StopMode.EaseOut, GlobalSingleton<AudioData>.Instance.MusicFadeOutTime);
+      ambient?.Stop(Caldavo.MUtil.StopMode.all, GlobalSingleton<AudioData>.Instance.MusicFadeOutTime);
 
       GlobalSingleton<ClientController>.Instance.EndCombat();
       ExitGame();  // When the quit is confirmed, return to the last lobby scene that was loaded

@@ -274,31 +274,31 @@ namespace BrisaTec.Ccg
       /// ManaType, so their inspector order must follow the enum.
       /// </summary>
       [Tooltip("Colors for burn circle")]
-        public Color[] BurnCircleColor = new Color[(int)ManaType.NumTypes];
+        public Color[] BurnCircleColor = new Color[(int)ManaType.Count];
       [Tooltip("Burn circles when burnable")]
-        public Sprite[] BurnCircleBurnable = new Sprite[(int)ManaType.NumTypes];
+        public Sprite[] BurnCircleBurnable = new Sprite[(int)ManaType.Count];
       [Tooltip("Sprites for card stripe")]
-        public Sprite[] CardStripes = new Sprite[(int)ManaType.NumTypes];
+        public Sprite[] CardStripes = new Sprite[(int)ManaType.Count];
       [Tooltip("Sprites for burnt card stripe")]
-        public Sprite[] CardStripesBurnt = new Sprite[(int)ManaType.NumTypes];
+        public Sprite[] CardStripesBurnt = new Sprite[(int)ManaType.Count];
       [Tooltip("Materials for the card blank, in ManaType order")]
-        public Material[] CardBlankMaterials = new Material[(int)ManaType.NumTypes];
+        public Material[] CardBlankMaterials = new Material[(int)ManaType.Count];
       [Tooltip("Materials for the core set wild common blanks, in ManaType order")]
-        public Material[] WildBlankCoreCommon = new Material[(int)ManaType.NumTypes];
+        public Material[] WildBlankCoreCommon = new Material[(int)ManaType.Count];
       [Tooltip("Materials for the core set wild uncommon blanks, in ManaType order")]
-        public Material[] WildBlankCoreUncommon = new Material[(int)ManaType.NumTypes];
+        public Material[] WildBlankCoreUncommon = new Material[(int)ManaType.Count];
       [Tooltip("Materials for the core set wild rare blanks, in ManaType order")]
-        public Material[] WildBlankCoreRare = new Material[(int)ManaType.NumTypes];
+        public Material[] WildBlankCoreRare = new Material[(int)ManaType.Count];
       [Tooltip("Materials for the core set wild mythic blanks, in ManaType order")]
-        public Material[] WildBlankCoreMythic = new Material[(int)ManaType.NumTypes];
+        public Material[] WildBlankCoreMythic = new Material[(int)ManaType.Count];
       [Tooltip("Mana symbols")]
-        public Sprite[] manaSymbols = new Sprite[(int)ManaType.NumTypes];
+        public Sprite[] manaSymbols = new Sprite[(int)ManaType.Count];
       [Tooltip("Burned gems")]
-        public Sprite[] burnedGems = new Sprite[(int)ManaType.NumTypes];
+        public Sprite[] burnedGems = new Sprite[(int)ManaType.Count];
       [Tooltip("Rarity symbols")]
-        public Sprite[] raritySymbols = new Sprite[(int) CardRarity.NumTypes];
+        public Sprite[] raritySymbols = new Sprite[(int) CardRarity.Count];
       [Tooltip("Card emblems")]
-        public Sprite[] CardEmblems = new Sprite[(int) CardEmblem.NumTypes];
+        public Sprite[] CardEmblems = new Sprite[(int) CardType.NumCardTypes];
       [Tooltip("Z offset when dragging a card")]
         public float DragCardOffset = -0.1f;
       [Tooltip("Card art inverse aspect ratio (height/width)")]
@@ -320,7 +320,7 @@ namespace BrisaTec.Ccg
       public float DanglyGravity = -9.8f;
       public float DanglyDampening = 1f;
       [Tooltip("Material for cards as they get burned.")]
-        public Material[] CardBurnMaterial = new Material[(int)ManaType.NumTypes - 1];
+        public Material[] CardBurnMaterial = new Material[(int)ManaType.Count - 1];
       [Tooltip("Tint for card name.")]
         public Color DefaultCardNameColor = Color.white;
       [Tooltip("Tint for burned card name.")]
@@ -366,9 +366,9 @@ namespace BrisaTec.Ccg
       [Tooltip("Path slug art inverse aspect ratio (height/width)")]
         public float PathSlugArtInverseAspectRatio = 9.75f;
       [Tooltip("Sprites for rarity bar")]
-        public Sprite[] SlugRarityBar = new Sprite[(int)CardRarity.NumTypes];
+        public Sprite[] SlugRarityBar = new Sprite[(int)CardRarity.Count];
       [Tooltip("Materials for the card slug background, in ManaType order")]
-        public Material[] CardSlugBackgroundMaterials = new Material[(int)ManaType.NumTypes];
+        public Material[] CardSlugBackgroundMaterials = new Material[(int)ManaType.Count];
       [Tooltip("Default name color")]
         public Color SlugNameColor = Color.white;
       [Tooltip("Phantom name color")]
@@ -502,7 +502,7 @@ namespace BrisaTec.Ccg
       /// Indexed by CardRarity in GetWildCardIcon for every set and colour.
       /// </summary>
       [Tooltip("Sprites for core set wild cards, in rarity order")]
-        public Sprite[] WildCoreSprites = new Sprite[(int)CardRarity.NumTypes];
+        public Sprite[] WildCoreSprites = new Sprite[(int)CardRarity.Count];
       [Tooltip("Time to animate brainwashing")]
         public float CreatureBrainWashingTime;
 
@@ -702,7 +702,7 @@ namespace BrisaTec.Ccg
       [Tooltip("Mana Gem Glow Min Alpha")]
         public float ManaGlowMinAlpha = 0.33f;
       [Tooltip("Mana Gem Glow Colors")]
-        public Color32[] ManaGlowColors = new Color32[(int)ManaType.NumTypes];
+        public Color32[] ManaGlowColors = new Color32[(int)ManaType.Count];
       [Tooltip("Unspent mana color")]
         public Color32 UnspentManaGemColor;
       [Tooltip("Temp mana color")]
@@ -713,7 +713,7 @@ namespace BrisaTec.Ccg
       /// Holds ManaType values, not indices. Its length matches the number of mana types.
       /// </summary>
       [Tooltip("Display order")]
-        public ManaType[] ManaDisplayOrder = new ManaType[(int)ManaType.NumTypes];
+        public ManaType[] ManaDisplayOrder = new ManaType[(int)ManaType.Count];
 
       [Header("Player")]
       [Tooltip("Delay between emote and sacrificing life on concede")]
@@ -801,15 +801,15 @@ namespace BrisaTec.Ccg
         [Tooltip("Autoscroll max velocity (Deck Editor)")]
         public float DeckEditorAutoscrollMaxVelocity = 0.5f;
       [Tooltip("Count plates for each rarity")]
-        public Sprite[] rarityCountPlates = new Sprite[(int)CardRarity.NumTypes];
+        public Sprite[] rarityCountPlates = new Sprite[(int)CardRarity.Count];
       [Tooltip("Count plates for each rarity that are small")]
-        public Sprite[] rarityCountPlatesSmall = new Sprite[(int)CardRarity.NumTypes];
+        public Sprite[] rarityCountPlatesSmall = new Sprite[(int)CardRarity.Count];
       [Tooltip("Count full pips for each rarity")]
-        public Sprite[] rarityCountFullPip = new Sprite[(int)CardRarity.NumTypes];
+        public Sprite[] rarityCountFullPip = new Sprite[(int)CardRarity.Count];
       [Tooltip("Count empty pips for each rarity")]
-        public Sprite[] rarityCountEmptyPip = new Sprite[(int)CardRarity.NumTypes];
+        public Sprite[] rarityCountEmptyPip = new Sprite[(int)CardRarity.Count];
       [Tooltip("Lock plates for each rarity")]
-        public Sprite[] rarityLockPlates = new Sprite[(int)CardRarity.NumTypes];
+        public Sprite[] rarityLockPlates = new Sprite[(int)CardRarity.Count];
         public float EditorDanglyScaler = 3f;
       [Tooltip("Gallery artist name scale when in editor scenes.")]
       public Vector3 GalleryEditorSceneArtistNameScale = new Vector3(0.15f, 0.15f, 1.0f);
@@ -819,7 +819,7 @@ namespace BrisaTec.Ccg
       [Tooltip("Aspect ratio for deck art")]
         public float DeckArtAspectRatio = (1f);
       [Tooltip("Card type icons")]
-        public Sprite[] CardTypeIcons = new Sprite[(int)CardType.NumTypes];
+        public Sprite[] CardTypeIcons = new Sprite[(int)CardType.NumCardTypes];
 
       [Header("Controls")]
         [Tooltip("Direction pad sensitivity on X")]

@@ -67,13 +67,13 @@ namespace BrisaTec.Ccg
 		{
 			if( !XDebug.Verify( gameSetup != null ) )
 				return null;
-			SGame sg = new SGame( gameSetup, is_valid: true );
+			SGame sg = new SGame( gameSetup, simulation: true );
 			if( !XDebug.Verify( sg != null && sg.GameSetup != null ) )
 				return null;
 
 			// Setup and begin must run before the first action so the starting checksum matches
 			// the recorded PreChecksum.
-			GameSimulator.SetupGame( sg, localController, setupNonControllingPlayers: false );
+			GameSimulator.SetupGame( sg, localController, resume: false );
 			GameSimulator.BeginGame( sg );
 
 			UInt32 checksum = 0;
@@ -166,7 +166,7 @@ namespace BrisaTec.Ccg
 		/// 30 seconds; caps the gap between consecutive action times when times are repaired on
 		/// deserialize.
 		/// </summary>
-		static int MaxTimeDifference = 30 * XTime.c_millisecondsPerSecond;
+		static int MaxTimeDifference = (int)(30 * XTime.MillisecondsPerSecond);
 
 		public enum NodeType
 		{
@@ -260,7 +260,7 @@ namespace BrisaTec.Ccg
 				PostChecksum = postChecksum;
 				// The snapshot is cloned so later changes to the live game do not alter the
 				// recorded state.
-				SGame = ( sgame != null ) ? sgame.Clone( cloneIncStats: true ) : null;
+				SGame = ( sgame != null ) ? sgame.Clone( cloneLookupEntities: true ) : null;
 				MovesConsidered = movesConsidered;
 				Time = time;
 			}
@@ -346,7 +346,7 @@ namespace BrisaTec.Ccg
 			return null;
 		}
 
-		public void Add( ulong token, DBID accountId, GameAction action, uint preChecksum, uint postChecksum, SGame sgame, int movesConsidered = 0 )
+		public void Add( ulong token, DBID accountId, GameAction action, uint preChecksum, uint postChecksum, SGame sgame = null, int movesConsidered = 0 )
 		{
 			var prior = lastGameActionNode();
 			// Each action must start from the previous action's post checksum; a mismatch is only

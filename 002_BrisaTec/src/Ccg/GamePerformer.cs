@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using BrisaTec.Rpc;
 using BrisaTec.Util;
 using UnityEngine;
 
@@ -103,7 +102,7 @@ namespace BrisaTec.Ccg {
 		/// GameLocal.UI has an inline copy of this code and has to kept in sync!
 		/// </summary>
 		public string Perform(Player player, GameAction gameAction,
-			bool isLocalAction, bool isLocalUIAction,
+			bool isLocalAction = true, bool isLocalUIAction = true,
 			uint expectedPreChecksum = 0, uint expectedPostChecksum = 0, bool isReplay = false, int movesConsidered = 0) {
 			if(!XDebug.Verify(player != null)) return "Argument null: player";
 			SGame preSGame = SceneSingleton<GameController>.Instance.SynchedSGame;
@@ -540,13 +539,13 @@ namespace BrisaTec.Ccg {
 						// The last emote index is excluded so the same line is not repeated. A
 						// negative result means no choice was available, and the timer is left
 						// alone so the check is retried.
-						int idleEmoteIndex = Localization.GetWeightedIndexExcludingIndexes("EmoteText_Thinking", idleEmoteIndexLast);
+						int idleEmoteIndex = Localization.GetWeightedIndexExcludingIndexes("EmoteText_Thinking", new[] { idleEmoteIndexLast });
 						if(XDebug.Verify(idleEmoteIndex >= 0)) {
 							idleTimestampBegin = DateTime.UtcNow;
 							idleEmoteIndexLast = idleEmoteIndex;
 							// This is sent as a local event, so in a live game it also goes to the
 							// server.
-							Perform(new EmoteEvent(localPlayerIndex, Emote.Tx, idleEmoteIndex), true);
+							Perform(new EmoteEvent(localPlayerIndex, (int)EmoteClass.Thinking, idleEmoteIndex), true);
 						}
 					}
 				}
@@ -589,7 +588,7 @@ namespace BrisaTec.Ccg {
 				// Entities pending destruction don't matter because they are causing additional irrelevant
 				// presentation activity which players don't care about.
 				if(!SceneSingleton<GameController>.Instance.PendingDestruction.Contains(e.Iid)) {
-					ISEntity se = sgame.GetEntity<SEntity>(e.Iid);
+					ISEntity se = sgame.GetEntity(e.Iid);
 					if(!XDebug.Verify(se != null && se.Iid == e.Iid && se.ActionTargetType == e.ActionTargetType,
 						"SEntity lookup mismatch (Presentation:{0}  SGame:{1}",
 						e.Desc, se == null ? "null" : se.Desc)) {
@@ -602,7 +601,7 @@ namespace BrisaTec.Ccg {
 				// presentation activity which players don't care about.
 				ISEntity se = (ISEntity) iidToSEntity.Value;
 				if(!SceneSingleton<GameController>.Instance.PendingDestruction.Contains(se.Iid)) {
-					IEntity e = SceneSingleton<GameController>.Instance.TryGetObject<Entity>(iidToSEntity.Key);
+					IEntity e = SceneSingleton<GameController>.Instance.TryGetObject<Entity>(iidToSEntity.Key)?.IEntity;
 					if(!XDebug.Verify(e != null && se.Iid == e.Iid && se.ActionTargetType == e.ActionTargetType,
 						"Entity lookup mismatch (IID:{0}  SGame:{1}  Presentation:{2}",
 						iidToSEntity.Key, se.Desc, e == null ? "null" : e.Desc)) {

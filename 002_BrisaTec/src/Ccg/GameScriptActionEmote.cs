@@ -1,5 +1,6 @@
 using UnityEngine;
 using BrisaTec.Ccg;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -1,3 +1,4 @@
+using BrisaTec.Util;
 namespace BrisaTec.Ccg
 {
   public class GameScriptActionSetUnityPlayerPref : IGameScriptAction

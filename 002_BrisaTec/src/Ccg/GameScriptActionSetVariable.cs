@@ -1,3 +1,4 @@
+using BrisaTec.Util;
 namespace BrisaTec.Ccg
 {
   // Set a variable to some value.

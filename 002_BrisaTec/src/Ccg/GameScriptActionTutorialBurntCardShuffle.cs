@@ -1,4 +1,5 @@
 using System.Linq;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -1,3 +1,4 @@
+using BrisaTec.Util;
 namespace BrisaTec.Ccg
 {
   // Initialize and evaluate the subcondition, return the boolean negation of the subcondition evaluation.

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Runtime.CompilerServices;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 using UnityEngine;
 using BrisaTec.Util;
-using DeckFlags = BrisaTec.Ccg.IDatabase.DeckFlags;
+using DeckFlags = BrisaTec.Ccg.DeckFlags;
 
 namespace BrisaTec.Ccg
 {

@@ -1,18 +1,19 @@
 using System;
 using System.Linq;
 using System.Text;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {
 	/// <summary>
 	/// Static rules driver for one game state; all work is done through the SGame passed in, so it
 	/// keeps no state of its own between calls.
 	/// </summary>
-	public class GameSimulator {
+	public partial class GameSimulator {
 		/// <summary>
 		/// Process the trigger queue until it is empty.
 		/// </summary>
 		/// <param name="sgame">Sgame.</param>
-		public static string ProcessTriggerQueue(SGame sgame, bool activatePendingPhaseStates) {
+		public static string ProcessTriggerQueue(SGame sgame, bool activatePendingPhaseStates = false) {
 			// Counts dequeued nodes across every pass of the outer loop and is never reset, so the
 			// limit covers the whole call and not one queue depth.
 			int guard = 0;

@@ -1,4 +1,3 @@
-using BrisaTec.Logging;
 using BrisaTec.Util;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,3 @@
-using BrisaTec.Ccg.KeyWords;
-using BrisaTec.Ccg.StaticEffects;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

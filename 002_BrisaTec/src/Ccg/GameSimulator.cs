@@ -99,7 +99,7 @@ namespace BrisaTec.Ccg
 				{
 					SCard card = splayerModifier.SCard;
 					if (card != null)
-						GameController.TrackCard(card.owner, card.owner, card.iid, card.cardguid, card.BurnState, card.Flags, sgame.AllPlayersRevealedFlags, destroyCard ? CardTracker.TrackedZone.Removed : CardTracker.TrackedZone.Graveyard);
+						GameController.TrackCard(card.owner, card.owner, card.iid, card.cardguid, card.BurnState, card.Flags, sgame.AllPlayersRevealedFlags, destroyCard ? CardTracker.TrackedZone.Banished : CardTracker.TrackedZone.Graveyard);
 				}
 				if (destroyCard)
 				{
@@ -187,7 +187,7 @@ namespace BrisaTec.Ccg
 			{
 				SCard card = sartifact.SCard;
 				if (card != null)
-					GameController.TrackCard(card.owner, card.owner, card.iid, card.cardguid, card.BurnState, card.Flags, sgame.AllPlayersRevealedFlags, (banish || sartifact.IsEphemeral) ? CardTracker.TrackedZone.Removed : CardTracker.TrackedZone.Graveyard);
+					GameController.TrackCard(card.owner, card.owner, card.iid, card.cardguid, card.BurnState, card.Flags, sgame.AllPlayersRevealedFlags, (banish || sartifact.IsEphemeral) ? CardTracker.TrackedZone.Banished : CardTracker.TrackedZone.Graveyard);
 			}
 			err = SAbilities.TriggerAbilities(new SActivationContext(sgame, sartifact, triggerSet, sartifact));
 			if( err != null ) 
@@ -272,7 +272,7 @@ namespace BrisaTec.Ccg
 							{
 								card.SetActive(true);
 								card.BeginAnimating();
-								card.SetContainer(null);
+								card.SetContainer(null, 0);
 								Transform banishTarget = card.Owner != null ? card.Owner.BanishTarget : null;
 								if (!XDebug.Verify(banishTarget != null))
 								{
@@ -347,7 +347,7 @@ namespace BrisaTec.Ccg
 							{
 								card.SetActive(true);
 								card.BeginAnimating();
-								card.SetContainer(null);
+								card.SetContainer(null, 0);
 								card.AddAbilities(abilities);
 								Transform banishTarget = card.Owner != null ? card.Owner.BanishLibraryCardTarget : null;
 								if (!XDebug.Verify(banishTarget != null))

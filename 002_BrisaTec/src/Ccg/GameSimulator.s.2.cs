@@ -1,13 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Linq;
-using BrisaTec.GameEvent;
-using BrisaTec.UI.ClientServer;
-using BrisaTec.UI.Xml;
-using BrisaTec.UnityXmlHelper;
-using BrisaTec.UnityXmlHelper.TagArgument;
 using BrisaTec.Util;
 using UnityEngine;
-using XmlWrapper;
 
 namespace BrisaTec.Ccg {
 	public partial class GameSimulator {

@@ -1,5 +1,4 @@
 using BrisaTec;
-using BrisaTec.Client;
 using BrisaTec.Util;
 using System;
 using System.Collections.Generic;
@@ -28,7 +27,7 @@ namespace BrisaTec.Ccg
 			// abilities is the creature's current list, built from its card data, so action.value0
 			// indexes that list rather than the card's printed abilities.
 			SCardAbility[] abilities = screature.Abilities.GetAbilities(screature.CardData);
-			if (action.value0 >= abilities.Length)
+			if (action.value0 >= (ulong)abilities.Length)
 			{
 				return "invalid ActivateAbility action: invalid ability index";
 			}

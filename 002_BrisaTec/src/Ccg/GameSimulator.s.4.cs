@@ -50,7 +50,7 @@ namespace BrisaTec.Ccg
                 var maxStealthLength = 0f;
                 foreach (var revealedCreature in revealedCreatures)
                 {
-                    maxStealthLength = Max(maxStealthLength, Creature.PresentStealthCreatureReveal(sgame, revealedCreature, presentation));
+                    maxStealthLength = XMath.Max(maxStealthLength, Creature.PresentStealthCreatureReveal(sgame, revealedCreature, presentation));
 
                 }
                 
@@ -75,8 +75,8 @@ namespace BrisaTec.Ccg
                 var attackerMoveActions = attacker.MoveActions;
                 var beginAttackLength = Combat.GetAttackPlayerTime(animationAttackPower);
 
-                presentation.Sequence(attackerIid, PresentationChannel.All, startTime: 0, 
-                    length: beginAttackLength, animation: () =>
+                presentation.Sequence(attackerIid, PresentationChannel.All, begin: 0, 
+                    length: beginAttackLength, action: () =>
                 {
                     var defendingPlayer = GameController.GetPlayer(defendingPlayerIndex);
                     var attackerCreature = SceneSingleton<GameController>.Instance.GetObject<Creature>(attackerIid);
@@ -215,9 +215,9 @@ namespace BrisaTec.Ccg
 
                 // Both lane entities are locked on the Property channel for the whole move plus
                 // settle time, so no other lane update can overlap the slide.
-                presentation.Block(srcLaneIid, PresentationChannel.Property, startTime: 0, length: totalLength);
-                presentation.Block(dstLaneIid, PresentationChannel.Property, startTime: 0, length: totalLength);
-                presentation.Sequence(creatureIid, PresentationChannel.Position, startTime: 0, length: totalLength, animation: () =>
+                presentation.Block(srcLaneIid, PresentationChannel.Property, begin: 0, length: totalLength);
+                presentation.Block(dstLaneIid, PresentationChannel.Property, begin: 0, length: totalLength);
+                presentation.Sequence(creatureIid, PresentationChannel.Position, begin: 0, length: totalLength, action: () =>
                 {
                     var player = GameController.GetPlayer(playerIndex);
                     var scr = SceneSingleton<GameController>.Instance.GetObject<Creature>(creatureIid);
@@ -380,12 +380,12 @@ namespace BrisaTec.Ccg
                 var animLength = GameDatabase.UiData.CreatureMoveSeconds;
                 var totalLength = animLength + GameDatabase.UiData.CreatureSettleAfterMoveSeconds;
 
-                presentation.Block(srcLaneIid, PresentationChannel.Property, startTime: 0, length: totalLength);
-                presentation.Block(dstLaneIid, PresentationChannel.Property, startTime: 0, length: totalLength);
+                presentation.Block(srcLaneIid, PresentationChannel.Property, begin: 0, length: totalLength);
+                presentation.Block(dstLaneIid, PresentationChannel.Property, begin: 0, length: totalLength);
                 // The target creature's Position is blocked because the sequence below is keyed
                 // only to the source creature, yet it animates both.
-                presentation.Block(tgtCreatureIid, PresentationChannel.Position, startTime: 0, length: totalLength);
-                presentation.Sequence(srcCreatureIid, PresentationChannel.Position, startTime: 0, length: totalLength, animation: () =>
+                presentation.Block(tgtCreatureIid, PresentationChannel.Position, begin: 0, length: totalLength);
+                presentation.Sequence(srcCreatureIid, PresentationChannel.Position, begin: 0, length: totalLength, action: () =>
                 {
                     var player = GameController.GetPlayer(playerIndex);
                     var srcScr = SceneSingleton<GameController>.Instance.GetObject<Creature>(srcCreatureIid);
@@ -578,7 +578,7 @@ namespace BrisaTec.Ccg
                     var uiData = GlobalSingleton<GameDatabase>.Instance.uiData;
                     var animLength = uiData.GraveyardAddTimeSec;
 
-                    presentation.Sequence(splayer.Iid, startTime: 0, length: animLength, animation: () =>
+                    presentation.Sequence(splayer.Iid, begin: 0, length: animLength, action: () =>
                     {
                         var player = GameController.GetPlayer(playerIndex);
                         if (XDebug.Verify(player is not null))
@@ -682,7 +682,7 @@ namespace BrisaTec.Ccg
                 if (presentation.IsActive)
                 {
                     var turn = sgame.Turn;
-                    presentation.Sequence(IID.Invalid, startTime: 0, animation: () =>
+                    presentation.Sequence(IID.Invalid, begin: 0, action: () =>
                     {
                         SceneSingleton<GameController>.Instance.EndTurnAll(turn);
                     });
@@ -704,7 +704,7 @@ namespace BrisaTec.Ccg
             {
                 if (presentation.IsActive)
                 {
-                    presentation.Sequence(IID.Invalid, startTime: 0, animation: () =>
+                    presentation.Sequence(IID.Invalid, begin: 0, action: () =>
                     {
                         SceneSingleton<GameController>.Instance.EndTurnAll(currentTurn);
                     });                    
@@ -763,7 +763,7 @@ namespace BrisaTec.Ccg
                 {
                     if (p.IsActive)
                     {
-                        p.Sequence(Globals.GameIid, PresentationChannel.All, startTime: 0.0f, length: 0.0f, animation: () =>
+                        p.Sequence(Globals.GameIid, PresentationChannel.All, begin: 0.0f, length: 0.0f, action: () =>
                         {
                             SceneSingleton<GameController>.Instance.OnTurnEndedPresentation();
                         });
@@ -821,7 +821,7 @@ namespace BrisaTec.Ccg
                 var group = sgame.MatchType == MatchType.Puzzle ? "PuzzleConcede" : "ConcedeEmote";
                 var emote = Localization.GetWeighted(group, (int)action.value0);
                 var emoteLength = Player.CalculateEmoteDisplaySec(emote);
-                presentation.Sequence(splayer.Iid, PresentationChannel.Emote, startTime: 0, length: emoteLength, animation: () =>
+                presentation.Sequence(splayer.Iid, PresentationChannel.Emote, begin: 0, length: emoteLength, action: () =>
                 {
                     GlobalSingleton<AudioData>.Instance.GameplayConcede?.Play2D();
                     var player = GameController.GetPlayer(playerIndex);
@@ -863,7 +863,7 @@ namespace BrisaTec.Ccg
                 var group = "PuzzleConcede";
                 var emote = Localization.GetWeighted(group, (int)action.value0);
                 var emoteLength = Player.CalculateEmoteDisplaySec(emote);
-                presentation.Sequence(splayer.Iid, PresentationChannel.Emote, startTime: 0, length: emoteLength, animation: () =>
+                presentation.Sequence(splayer.Iid, PresentationChannel.Emote, begin: 0, length: emoteLength, action: () =>
                 {
                     var player = GameController.GetPlayer(playerIndex);
                     if (XDebug.Verify(player is not null))

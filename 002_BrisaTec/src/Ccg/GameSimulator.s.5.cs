@@ -3,9 +3,6 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-using BrisaTec.Common;
-using BrisaTec.Ccg.Serialization;
-using BrisaTec.Collections;
 using BrisaTec.Util;
 
 using UnityDebug = UnityEngine.Debug;

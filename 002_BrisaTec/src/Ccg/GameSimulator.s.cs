@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {
@@ -129,7 +130,7 @@ namespace BrisaTec.Ccg
 				{
 					foreach (GUID g in ps.DailyMissionCollection)
 					{
-						DailyMissionSpec spec = MTSingleton<DailyMissionDatabase>.Instance.Get(g);
+						DailyMissionData spec = MTSingleton<DailyMissionDatabase>.Instance.Get(g);
 						XDebug.Verify(spec != null);
 
 						// A script is created only when a mission spec actually resolves, and it
@@ -170,7 +171,7 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		public static void SetupGame(SGame sgame, DBID localController, bool resume)
+		public static void SetupGame(SGame sgame, DBID localController, bool resume = false)
 		{
 			// Teams, players, initiative and the scenario copy are built only for a new game; a
 			// resumed game keeps them, but session triggers are always rebuilt.
@@ -219,7 +220,7 @@ namespace BrisaTec.Ccg
 				ProcessTriggerQueue(sgame, false);
 				foreach (var splayer in sgame.players)
 				{
-					splayer.DrawCardsFromLibrary(sgame, splayer.StartingHandSize, null, IID.Invalid, 0.5f, newGame:true);
+					splayer.DrawCardsFromLibrary(sgame, splayer.StartingHandSize, null, IID.Invalid, 0.5f, isInitialDraw:true);
 				}
 				presentation.MergeChildren();
 
@@ -333,7 +334,7 @@ namespace BrisaTec.Ccg
 				case GameAction.Type.Discard:
 				// Discard and end turn are allowed in every phase except before the start and
 				// after game over.
-				case GameAction.Type.EndTurn: return !(gamePhase == GamePhaseT.GameOver || gamePhase == GamePhaseT.WaitingToStart);
+				case GameAction.Type.EndTurn: return !(gamePhase == GamePhaseT.GameOver || gamePhase == GamePhaseT.None);
 				case GameAction.Type.DivinationChoice: return gamePhase == GamePhaseT.Divination || gamePhase == GamePhaseT.DivinationAndDraw;
 				case GameAction.Type.ShuffleHandCardsIntoLibrary: return gamePhase == GamePhaseT.DrawCardAndShuffle;
 				case GameAction.Type.ActivateTriggeredAbility: return gamePhase == GamePhaseT.ActivateTargetedAbility;
@@ -357,11 +358,11 @@ namespace BrisaTec.Ccg
 			return false;
 		}
 
-		public static string ApplyAction(SGame sgame, int player, GameAction action, bool isLocalUIAction, ISEntity actor = null)
+		public static string ApplyAction(SGame sgame, int player, GameAction action, bool isLocalUIAction = false, ISEntity actor = null)
 		{
 			// An untyped source is only accepted as the actor of a triggered ability; any other
 			// action needs a typed actor.
-			if(action.actor.type == ActionTarget.Type.Invalid)
+			if(action.actor.type == ActionTarget.Type.None)
 			{
 				return string.Format("ApplyAction - invalid actor");
 			}
@@ -561,7 +562,7 @@ namespace BrisaTec.Ccg
 
 				// A new turn may begin only from waiting-to-start, play or end-turn; the
 				// presentation above is already queued when this check fails.
-				if ((sgame.GamePhase != GamePhaseT.WaitingToStart) && (sgame.GamePhase != GamePhaseT.Play && sgame.GamePhase != GamePhaseT.EndTurn))
+				if ((sgame.GamePhase != GamePhaseT.None) && (sgame.GamePhase != GamePhaseT.Play && sgame.GamePhase != GamePhaseT.EndTurn))
 				{
 					return "Unexpected game phase";
 				}
@@ -718,7 +719,7 @@ namespace BrisaTec.Ccg
 			}
 
 			// A card can be burnt only once; any state other than unburnt is refused.
-			if (scard.BurnState != BurnState.Unburnt)
+			if (scard.BurnState != BurnState.Available)
 			{
 				return string.Format("invalid Burn action: missing burn gem");
 			}

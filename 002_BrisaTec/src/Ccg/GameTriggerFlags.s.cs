@@ -138,7 +138,7 @@ namespace BrisaTec.Ccg
             value = 0;
         }
 
-        public static TriggerSet None = new TriggerSet(0);
+        public static TriggerSet None = new TriggerSet(0UL);
         public static TriggerSet Global = new TriggerSet(Trigger.OwnerGlobal, Trigger.AllyGlobal, Trigger.OpponentGlobal, Trigger.OpponentAllyGlobal);
         public static TriggerSet FriendlyGlobal = new TriggerSet(Trigger.OwnerGlobal, Trigger.AllyGlobal);
         public static TriggerSet EnemyGlobal = new TriggerSet(Trigger.OpponentGlobal, Trigger.OpponentAllyGlobal);

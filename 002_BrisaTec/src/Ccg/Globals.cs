@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using BrisaTec;
-using Ex;
 using BrisaTec.Util;
 using UnityEngine;
 
@@ -447,12 +446,12 @@ namespace BrisaTec.Ccg {
         /// Hostile and friendly are not complements. Any Relation other than these four makes both
         /// methods return false.
         /// </summary>
-        public static bool IsRelationHostile(Relation relation)
+        public static bool IsRelationHostile(this Relation relation)
         {
             return relation == Relation.Opponent || relation == Relation.OpponentAlly;
         }
 
-        public static bool IsRelationFriendly(Relation relation)
+        public static bool IsRelationFriendly(this Relation relation)
         {
             return relation == Relation.Owner || relation == Relation.Ally;
         }

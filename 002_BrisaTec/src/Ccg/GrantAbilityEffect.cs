@@ -55,8 +55,8 @@ namespace BrisaTec.Ccg
             {
                 secondaryAbilityFlags = secondaryAbilityFlags
                     & ~(SCardAbility.Flags.ExpiresWhenSourceLeaves |
-                        SCardAbility.Flags.ExpiresWhenSourceRemoved |
-                        SCardAbility.Flags.ExpiresWhenSourceForDeath
+                        SCardAbility.Flags.ExpiresWhenSourceOutOfRange |
+                        SCardAbility.Flags.ExpiresWhenSourceUnoccupied
                     );
             }
 
@@ -561,7 +561,7 @@ namespace BrisaTec.Ccg
             if (grantedAbility.IsTriggered(Trigger.EnterPlay) && grantedAbility.Data.targetFlags.HasFlags(TargetFlag.Activator))
             {
                 string error = context.sgame.ExecuteOrScheduleTriggeredActivation(
-                    new SActivationContext(context.sgame, grantee, setupTriggerOverride:Trigger.EnterPlay, targetOverride:grantee),
+                    new SActivationContext(context.sgame, grantee, triggers:Trigger.EnterPlay, starget:grantee),
                     grantedAbility);
 
                 return error;

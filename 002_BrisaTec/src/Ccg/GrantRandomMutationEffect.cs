@@ -118,7 +118,7 @@ namespace BrisaTec.Ccg
             // A creature granting an ability to itself would lose it when it leaves, so the expiry
             // flags are removed in that case.
             if ((flags & SCardAbility.Flags.ExpiresWhenSourceLeaves) != 0 && context.sactor.Iid == context.STarget.Iid)
-                flags &= ~(SCardAbility.Flags.ExpiresThisTurn | SCardAbility.Flags.ExpiresNextTurn | SCardAbility.Flags.ExpiresWhenSourceLeaves);
+                flags &= ~(SCardAbility.Flags.ExpiresAtEndOfTurn | SCardAbility.Flags.ExpiresNextTurn | SCardAbility.Flags.ExpiresWhenSourceLeaves);
 
             uint targetRevealed = 0;
             if (context.STarget != null && context.STarget.HasCard)

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Caldavo;
-using UV;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.Serialization;
 using BrisaTec.Util;
-using Caldavo.World;
 
 namespace BrisaTec.Ccg
 {

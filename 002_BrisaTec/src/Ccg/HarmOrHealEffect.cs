@@ -1,6 +1,7 @@
 namespace BrisaTec.Ccg
 {
     using System.Collections.Generic;
+    using System.Linq;
 
     using BrisaTec.Util;
 
@@ -239,7 +240,7 @@ namespace BrisaTec.Ccg
                                 {
                                     float delaySec = GlobalSingleton<GameDatabase>.Instance.uiData.CreatureDeathRemovalDelaySec;
                                     pres2.IncrementCurrentTime(delaySec);
-                                    var err = GameSimulator.KillCreature(sgame, sctarget, bypassProtection: false);
+                                    var err = GameSimulator.KillCreature(sgame, sctarget, banish: false);
                                     if (err != null) return new ActivationResult(ActivationResultType.Error, err);
                                 }
                             }

@@ -1,7 +1,7 @@
 using System.Text;
 using System.Collections.Generic;
 using BrisaTec;
-using SimpleJSON;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

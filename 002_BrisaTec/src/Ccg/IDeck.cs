@@ -1,3 +1,4 @@
+using BrisaTec.Util;
 namespace BrisaTec.Ccg {
 	/// <summary>
 	/// SetCardMax takes a log to report problems.

@@ -1,5 +1,4 @@
 using BrisaTec;
-using BrisaTec.Serialize;
 
 namespace BrisaTec.Ccg {
 	/// <summary>

@@ -1,4 +1,3 @@
-using NCalc;
 
 namespace BrisaTec.Ccg
 {

@@ -1,4 +1,3 @@
-using BrisaTec.Net;
 using BrisaTec.Util;
 
 using System;
@@ -173,7 +172,7 @@ namespace BrisaTec.Ccg {
 			// SLibCard is written back after changing it, because the indexer returns a copy.
 			for (int ii = library.cards.Count - 1; ii >= 0 && count > 0; ii--, count--) {
 				var scard = library.cards[ii];
-				scard.revealed = SPlayer.Reveal(scard.revealed, playerIndex, value: true);
+				scard.revealed = SPlayer.Reveal(scard.revealed, playerIndex, reveal: true);
 				library.cards[ii] = scard;
 				list.Add(scard);
 			}

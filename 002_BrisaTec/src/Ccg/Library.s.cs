@@ -36,6 +36,7 @@ namespace BrisaTec.Ccg
         [OmitIfDefault] public CardFlags flags;
         
         public GUID Guid { get { return cardguid; } } 
+        public IID Iid { get { return iid; } }
 
         public CardData Data { get; private set; }
 

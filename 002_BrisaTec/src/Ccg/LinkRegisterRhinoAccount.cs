@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using System.Collections.Generic;
-using System.Threading;
+using BrisaTec.Base;
 using System;
 using BrisaTec.Util;
 

@@ -41,7 +41,7 @@ namespace BrisaTec.Ccg
         {
             switch (code)
             {
-            case LoginWithGoogleResultErrorCode.None:
+            case LoginWithGoogleResultErrorCode.Success:
                 return null;
             default:
                 XDebug.LogWarning("Unhandled error code: {0}", code);

@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
-using BrisaTec.Util.Localization;
 using UnityEngine;
-using ParamGuard = XDebug.ParamGuard;
+using ParamGuard = BrisaTec.Util.ParamGuard;
 
 namespace BrisaTec.Ccg {
     /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using Multiplayer;
 
 namespace BrisaTec.Ccg
 {

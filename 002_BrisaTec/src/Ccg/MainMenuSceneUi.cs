@@ -1,5 +1,3 @@
-using BrisaTec.Networking;
-using BrisaTec.Notifications;
 using BrisaTec.Util;
 using System;
 using System.Collections.Generic;

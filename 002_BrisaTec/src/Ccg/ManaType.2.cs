@@ -1,4 +1,3 @@
-using BrisaTec.Json;
 using UnityEngine;
 
 namespace BrisaTec.Ccg

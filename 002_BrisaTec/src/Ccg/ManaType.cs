@@ -1,9 +1,8 @@
 using System;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
-using BrisaTec.Util.Localization;
 using UnityEngine;
-using ParamGuard = XDebug.ParamGuard;
+using ParamGuard = BrisaTec.Util.ParamGuard;
 
 namespace BrisaTec.Ccg {
     /// <summary>

@@ -154,7 +154,7 @@ namespace BrisaTec.Ccg
 						{
 							// Looks up the entity now in the destination lane and blocks its
 							// property channel so its display waits for the move.
-							ISTabletopEntity entity = team.GetLaneEntity(move.LaneDst);
+							SLaneEntity entity = team.GetLaneEntity(move.LaneDst);
 							presentation.Block(entity.Iid, PresentationChannel.Property, 0, 0);
 							
 							presentation.Sequence(move.Iid, PresentationChannel.Position | PresentationChannel.Fx, 0, animLength, ()=>

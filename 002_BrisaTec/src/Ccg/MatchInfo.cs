@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using UnityEngine;
-using XDebug;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -5,7 +5,7 @@ using System;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
-using ParamGuard = XDebug.ParamGuard;
+using ParamGuard = BrisaTec.Util.ParamGuard;
 
 namespace BrisaTec.Ccg {
 

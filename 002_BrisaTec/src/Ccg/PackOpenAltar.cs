@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using XDebugDLL;
 using BrisaTec.Util;
 using BrisaTec.Ccg;
 using Caldavo;

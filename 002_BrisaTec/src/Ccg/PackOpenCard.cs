@@ -5,7 +5,6 @@ namespace BrisaTec.Ccg
 	using UnityEngine.EventSystems;
 	using BrisaTec.Util;
 	using Caldavo;
-	using Caldavo.Presentation;
 	using MSound = Caldavo.MSound;
 	using EasingCurve = Caldavo.MUtil.EasingCurve;
 	using StopMode = Caldavo.MUtil.StopMode;
@@ -194,7 +193,7 @@ namespace BrisaTec.Ccg
 			else
 			{
 				GlobalSingleton<AudioData>.Instance.PackOpeningCardThreatenRevealLoop?
-					.Stop(StopMode.Fade);
+					.Stop(StopMode.all);
 			}
 		}
 

@@ -2,7 +2,7 @@ using System.Linq;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using XDebug = BrisaTec.XDebug;
+using XDebug = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg {
   /// <summary>

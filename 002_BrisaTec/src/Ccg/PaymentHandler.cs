@@ -4,7 +4,7 @@ using UnityEngine;
 
 using BrisaTec.Util;
 
-using static ClientController;
+using static BrisaTec.Ccg.ClientController;
 
 namespace BrisaTec.Ccg
 {
@@ -119,13 +119,13 @@ namespace BrisaTec.Ccg
       // Only the first blocking reason is reported, then the method returns.
       foreach (var paymentEnabledError in GetPaymentEnabledErrors())
       {
-        resultHandler(PurchaseResult.Failed(paymentEnabledError, retryable: false));
+        resultHandler(PurchaseResult.Failed(paymentEnabledError, isLocalized: false));
         return;
       }
 
       if (IsPurchaseInProgress() || !GlobalSingleton<ClientController>.Instance.IsLoggedIn || storeItemGuid == GUID.Invalid)
       {
-        resultHandler(PurchaseResult.Failed(GenericError, retryable: false));
+        resultHandler(PurchaseResult.Failed(GenericError, isLocalized: false));
         return;
       }
 
@@ -140,10 +140,10 @@ namespace BrisaTec.Ccg
         // Canceled maps to Aborted, Succeeded to Success, and anything else to Failed.
         var paymentStep =
           purchaseResult.Resolution == PurchaseResult.ResolutionT.Canceled ?
-            PaymentStep.Aborted :
+            PaymentStep.UserCancel :
           purchaseResult.Resolution == PurchaseResult.ResolutionT.Succeeded ?
-            PaymentStep.Success :
-          PaymentStep.Failed;
+            PaymentStep.ClientSuccess :
+          PaymentStep.ClientError;
         SendPaymentMetricsEvent(storeItemGuid, paymentStep);
         resultHandler(purchaseResult);
         SceneSingleton<TopBar>.Instance.SetInteractable(true);

@@ -36,7 +36,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         protected PhaseState() { }
 
-        public PhaseState(IID iid, GamePhaseT phase, bool pending)
+        public PhaseState(IID iid, GamePhaseT phase, bool pending = true)
         {
             // For state that won't get networked, use IID.Invalid for the iid
             this.iid = iid;
@@ -130,7 +130,7 @@ namespace BrisaTec.Ccg
         /// Appends a readable dump to strb and returns the same CRC that Checksum would produce
         /// from cur, so a mismatch can be located field by field.
         /// </summary>
-        public uint Print(System.Text.StringBuilder strb, uint cur, ChecksumFlags checksumFlags = 0)
+        public uint Print(System.Text.StringBuilder strb, uint cur = 0, ChecksumFlags checksumFlags = 0)
         {
             strb.Append($"PhaseState({GetType()}):{{ ");
             var crc = PrintInternal(strb, cur, checksumFlags);
@@ -381,7 +381,7 @@ namespace BrisaTec.Ccg
                 // decides.
                 if (!string.IsNullOrEmpty(marqueeContent) && (isActingPlayersTurn || relation == Relation.Ally)) // Perform the check here and not above because we always want to ensure PresentationPresentEnd gets called
                 {
-                    MarqueeId = GameController.Instance.Marquee.Display(marqueeContent);
+                    MarqueeId = GameController.Instance.Marquee.Display(marqueeContent, TextAnchor.MiddleCenter, GameDatabase.Instance.uiData.MarqueeHintColor, float.PositiveInfinity);
                 }
             });
         }

@@ -84,7 +84,7 @@ namespace BrisaTec.Ccg
       return null;
     }
 
-    public override void Present(SGame sgame, Presentation presentation, bool isReload) {
+    public override void Present(SGame sgame, Presentation presentation, bool isReload = false) {
       base.Present(sgame, presentation, isReload);
 
       PillageEffect.PresentReplacementChoices(sgame, presentation, this);

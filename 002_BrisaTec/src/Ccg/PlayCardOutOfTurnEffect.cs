@@ -52,7 +52,7 @@ namespace BrisaTec.Ccg
                     var actingPlayer = context.ActingPlayer;
                     if (actingPlayer == null)
                     {
-                        return new ActivationResult(ActivationResultType.Error, $"simulate {nameof(PlayCardGamePhaseEffect)}: invalid acting splayer");
+                        return new ActivationResult(ActivationResultType.Error, $"simulate {nameof(PlayCardOutOfTurnEffect)}: invalid acting splayer");
                     }
                         
                     if (!perform)
@@ -72,7 +72,7 @@ namespace BrisaTec.Ccg
                 }
                 else
                 {
-                    return new ActivationResult(ActivationResultType.Error, $"simulate {nameof(PlayCardGamePhaseEffect)}: invalid target splayer");
+                    return new ActivationResult(ActivationResultType.Error, $"simulate {nameof(PlayCardOutOfTurnEffect)}: invalid target splayer");
                 }
             }
 

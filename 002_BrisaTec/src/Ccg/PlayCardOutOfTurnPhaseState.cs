@@ -68,9 +68,7 @@ namespace BrisaTec.Ccg
       // Performed as a local UI action, allowing repeated requests in case the click is sent more
       // than once.
       GamePerformer.Instance.Perform(player, gameAction,
-        allowRepeatedRequests: true, isLocalUIAction: true, 
-        originalLockCount: 0, sourceLockCount: 0, 
-        cancelTargetingIfActorChanges: false, firstLockIndex: 0);
+        isLocalUIAction: true);
     }
 
     public override CastError CanPlayCard(SGame sgame, SCard scard) {
@@ -122,13 +120,13 @@ namespace BrisaTec.Ccg
         }
         // Shown with infinite persist time, so it stays until removed through MarqueeId.
         MarqueeId = SceneSingleton<GameController>.Instance.Marquee.Display(text,
-          anchor: UnityEngine.TextAnchor.MiddleCenter,
+          alignment: UnityEngine.TextAnchor.MiddleCenter,
           color: UnityEngine.Color.white, 
-          persistTime: float.PositiveInfinity, 
-          isOpponent: false,
-          thickness: -1f, 
-          entryBehavior: Marquee.EntryBehavior.FadeIn, 
-          exitBehavior: Marquee.ExitBehavior.FadeOut);
+          duration: float.PositiveInfinity, 
+          aboveOverlay: false,
+          position: -1f, 
+          entry: Marquee.EntryBehavior.FadeIn, 
+          exit: Marquee.ExitBehavior.FadeOut);
       });
     }
   }

@@ -1,4 +1,3 @@
-using BrisaTec.Persistence.Serialization;
 using BrisaTec.Util;
 
 using System.Collections.Generic;

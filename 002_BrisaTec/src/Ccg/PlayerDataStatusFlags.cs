@@ -9,6 +9,7 @@ namespace BrisaTec.Ccg
     /// </summary>
     [Flags]
     public enum PlayerDataStatusFlags {
+        None = 0,
         GauntletInProgress = 1 << 0,
         HasNewCards = 1 << 1,
         IsGuestAccount = 1 << 2,

@@ -1,18 +1,11 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using BrisaTec.Js;
 using BrisaTec.Util;
-using FxData;
 using Caldavo;
-using Caldavo.Audio;
-using ProjectScripts.Utility;
-using Properties;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using BrisaTec.Capi.Ccg.Controller.Api;
-using BrisaTec.Ccg.MetaFlow;
 
 namespace BrisaTec.Ccg
 {

@@ -1,5 +1,5 @@
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -723,7 +723,7 @@ namespace BrisaTec.Ccg
 			SAbilities.TryScheduleOnAbilitiesChanged(ref context, this);
 		}
 
-		public bool DurabilityModify(SGame sgame, ref int delta, bool perform)
+		public bool DurabilityModify(SGame sgame, ref int delta, bool perform = true)
 		{
 			// Modifiers with no durability are never changed, and the result is false. When
 			// perform is false, the call only checks and clamps the delta.
@@ -928,7 +928,7 @@ namespace BrisaTec.Ccg
 					else
 					{
 						// destroy the player modifier
-						PlayerModifier.SequenceDestroyPlayerModifier(sgame, playerIndex, playerModifiersToDestroy, informedOfDestruction, presentation, deferToEndOfAction: false);
+						PlayerModifier.SequenceDestroyPlayerModifier(sgame, playerIndex, playerModifiersToDestroy, informedOfDestruction, presentation);
 					}
 
 					#endregion

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using BrisaTec.Base;
 
 namespace BrisaTec.Ccg
 {

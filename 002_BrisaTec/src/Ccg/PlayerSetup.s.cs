@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using BrisaTec.Ccg;
-using BrisaTec.Ccg.Ai;
-using BrisaTec.Ccg.Match;
 
 namespace BrisaTec.Ccg
 {
@@ -49,7 +47,7 @@ namespace BrisaTec.Ccg
 
         public DBID deckId;
         public string deckName;
-        public IDatabase.DeckFlags deckFlags;
+        public DeckFlags deckFlags;
         public DeckCardback cardback;
 
         public DBID LeagueId;
@@ -130,7 +128,7 @@ namespace BrisaTec.Ccg
         /// Copies the deck's identity and card counts into a fresh list, replacing any earlier
         /// deck. It also clears phantom, so no previous ownership shortfall carries over.
         /// </summary>
-        public void ConfigureDeck(IDatabase.Deck deck)
+        public void ConfigureDeck(Deck deck)
         {
             deckId = deck.Dbid;
             deckName = deck.Name;
@@ -162,7 +160,7 @@ namespace BrisaTec.Ccg
         /// missing count, and each modifier not found in unlockedRelics, with a count of 1. Phantom
         /// stays null when nothing is missing or both inputs are null.
         /// </summary>
-        public void ConfigureDeck(IDatabase.Deck deck, CardList collection, HashSet<GUID> unlockedRelics)
+        public void ConfigureDeck(Deck deck, CardList collection, HashSet<GUID> unlockedRelics)
         {
             ConfigureDeck(deck);
             phantom = null;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using BrisaTec.Util;
-using BrisaTec.Util.Collections;
-using NetworkCode;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -3,6 +3,7 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using BrisaTec;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

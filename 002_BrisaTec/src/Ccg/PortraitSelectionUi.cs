@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.UI;
 using BrisaTec.Util;
+using Caldavo;
 
 namespace BrisaTec.Ccg
 {

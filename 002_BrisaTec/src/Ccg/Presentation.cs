@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {
@@ -184,7 +185,7 @@ namespace BrisaTec.Ccg
 			return null;
 		}
 
-		public PresentationNode Block(IID iid, PresentationChannel channel, float begin, float length)
+		public PresentationNode Block(IID iid, PresentationChannel channel = PresentationChannel.All, float begin = 0f, float length = 0f)
 		{
 			return this.sequence(iid, channel, begin, length, null);
 		}

@@ -5,10 +5,8 @@ using System.Collections.Generic;
 namespace BrisaTec.Ccg
 {
 	using BrisaTec;
-	using BrisaTec.Json;
-	using BrisaTec.Xml;
 	using BrisaTec.Util;
-	using BrisaTec.Util.Json;
+	using static BrisaTec.Util.Json;
 
 	using UnityEngine;
 
@@ -77,7 +75,7 @@ namespace BrisaTec.Ccg
 			// The season index must fit the 12-bit field of league DBIDs, and every tier must fit
 			// the 4-bit tier field, or generated league ids would collide.
 			XDebug.Verify(Index < 1 << LEAGUE_DBID_SEASON_BITS);
-			XDebug.Verify(1 << LEAGUE_DBID_TIER_BITS >= (int)RankTier.Max - 1);
+			XDebug.Verify(1 << LEAGUE_DBID_TIER_BITS >= (int)RankTier.Last - 1);
 			PostLoadFixup();
 		}
 		/// <summary>
@@ -94,7 +92,7 @@ namespace BrisaTec.Ccg
 				Tiers = new Dictionary<RankTier, TierInfo>();
 				hasChanges = true;
 			}
-			for(var i = RankTier.Bronze; i < RankTier.Max; ++i)
+			for(var i = RankTier.Bronze; i < RankTier.Last; ++i)
 			{
 				TierInfo trInfo;
 				if(!Tiers.ContainsKey(i))
@@ -639,7 +637,7 @@ namespace BrisaTec.Ccg
 		{
 			// Every 10000 RP moves up one tier, starting from tier 1. Example: 25000 RP gives tier
 			// 3. Negative RP clamps to tier 1, and very high RP clamps to Max-1.
-			return (RankTier)(XMath.Clamp((rp / 10000) + 1, 1, (int)RankTier.Max - 1));
+			return (RankTier)(XMath.Clamp((rp / 10000) + 1, 1, (int)RankTier.Last - 1));
 		}
 		public static Int32 GetRankLevelFromRP(int rp)
 		{

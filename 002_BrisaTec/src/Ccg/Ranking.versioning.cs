@@ -57,7 +57,7 @@ namespace BrisaTec.Ccg
 								continue;
 							}
 							var tier = SeasonInfo.GetTierFromLeagueDbid(LeagueId);
-							if (tier < RankTier.Rookie || tier >= RankTier.Legend)
+							if (tier < RankTier.Start || tier >= RankTier.Last)
 							{
 								Data.RemoveAt(i);
 								continue;

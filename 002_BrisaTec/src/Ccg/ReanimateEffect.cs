@@ -274,7 +274,7 @@ namespace BrisaTec.Ccg
                 // Finishing the entry is scheduled rather than done now, so it runs after the
                 // queued EnterPlay triggers.
                 context.sgame.Schedule(TriggerQueueNode.Type.FinalizeEnterPlay,
-                    new SActivationContext(context.sgame, screature, Trigger.None, NullSEntity.Instance));
+                    new SActivationContext(context.sgame, screature, TriggerSet.None, NullSEntity.Instance));
             }
 
             result.Success = true;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Caldavo;
 using UnityEngine;
-using BrisaTec.Api;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
 using UnityEngine.Networking;

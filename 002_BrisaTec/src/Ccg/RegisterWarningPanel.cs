@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
 using BrisaTec.Util;
-using BrisaTec.Util.OAuth;
 
 namespace BrisaTec.Ccg {
 

@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -4,6 +4,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 
 using BrisaTec.Util;
+using Caldavo;
 
 namespace BrisaTec.Ccg
 {

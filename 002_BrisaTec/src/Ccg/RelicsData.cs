@@ -76,6 +76,13 @@ namespace BrisaTec.Ccg {
       return result;
     }
 
+    public static void CheckDefaultEquippedPlayerModifiers(ref List<GUID> playerModifiers) {
+      if (playerModifiers == null) { playerModifiers = new List<GUID>(); }
+      var relics = CardDatabase.Instance.Relics;
+      if (relics.DefaultPath != null && Deck.FindFirstPlayerModifierOfType(playerModifiers, CardType.Path) == GUID.Invalid) { playerModifiers.Add(relics.DefaultPath.guid); }
+      if (relics.DefaultPower != null && Deck.FindFirstPlayerModifierOfType(playerModifiers, CardType.Power) == GUID.Invalid) { playerModifiers.Add(relics.DefaultPower.guid); }
+    }
+
     public RelicData GetRelicData(GUID cardGuid) {
       RelicData ret;
       // Unknown GUIDs return null instead of throwing.

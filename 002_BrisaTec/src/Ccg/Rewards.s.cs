@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Linq;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 
 namespace BrisaTec.Ccg
 {
@@ -1021,7 +1021,7 @@ namespace BrisaTec.Ccg
 		/// <summary>
 		/// A utility for paranoid clients who don't trust their server 100%.
 		/// </summary>
-		public bool AddLootTableResults( IEnumerable< Item > items, bool sanityCheck )
+		public bool AddLootTableResults( IEnumerable< Item > items, bool sanityCheck = false )
 		{
 			uint ct = 0;
 

@@ -4,7 +4,6 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using BrisaTec.Util;
-using BrisaTec.Util.Pooling;
 using JetBrains.Annotations;
 using Caldavo;
 

@@ -1,5 +1,6 @@
 using TMPro;
 using UnityEngine;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

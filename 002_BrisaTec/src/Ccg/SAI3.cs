@@ -414,7 +414,7 @@ namespace BrisaTec.Ccg
                 if (pl.EndTurnReady)
                     return 0;
 
-                if (action.type == GameAction.Type.None)
+                if (action.type == GameAction.Type.Invalid)
                     return DefaultEvalWeight;
 
                 scoremod = -0.05f;
@@ -577,7 +577,7 @@ namespace BrisaTec.Ccg
 
                     // A None action would add a child that changes nothing, so the whole pass is
                     // abandoned instead.
-                    if (actn.type == GameAction.Type.None)
+                    if (actn.type == GameAction.Type.Invalid)
                     {
                         // If there are no other player moves left, this is a bug.
                         XDebug.Verify(false);

@@ -1,5 +1,4 @@
 using System;
-using NCalc;
 using BrisaTec.Util;
 using UnityEngine;
 

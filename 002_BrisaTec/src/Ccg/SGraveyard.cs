@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using BrisaTec;
 using BrisaTec.Util;
-using SimpleJSON;
 
 namespace BrisaTec.Ccg
 {

@@ -624,7 +624,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         public bool CanPayAbilityCost(SCardAbility ability)
         {
-            AbilityCost cost = ability.Cost;
+            SCardAbilityCost cost = ability.Cost;
 
             return true;
         }
@@ -704,7 +704,7 @@ namespace BrisaTec.Ccg
                     // enchantment is out of play.
                     SAbilities postReturnAbilities = Abilities.Clone();
 
-                    presentation.Sequence(iid, 0, 0, delegate {
+                    presentation.Sequence(iid, 0f, 0, delegate {
                         LaneEnchantment laneEnchantment = GameController.Instance.GetObject<LaneEnchantment>(laneEnchantmentIid);
                         if (XDebug.Verify(laneEnchantment != null, default(ParamGuard)))
                         {

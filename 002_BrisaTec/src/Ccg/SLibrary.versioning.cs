@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util.Versioner;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

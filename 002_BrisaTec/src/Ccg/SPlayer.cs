@@ -1,6 +1,5 @@
-using BrisaTec.Ccg.ScnDef;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using Caldavo;
 using System;
 using System.Collections.Generic;
@@ -1598,7 +1597,7 @@ namespace BrisaTec.Ccg
                 {
                     // Graveyard-triggered cards get a trigger for the owner's turn or the
                     // opponent's turn depending on isActiveTurn.
-                    TriggerSet triggerSet = isActiveTurn ? (TriggerSet)Trigger.BeginOwnersTurnTriggerTargetInOwnersGraveyard : (TriggerSet)Trigger.BeginOpponentsTurnTriggerTargetInOwnersGraveyard;
+                    TriggerSet triggerSet = isActiveTurn ? (TriggerSet)Trigger.BeginPlayPhase : (TriggerSet)Trigger.BeginOpponentPlayPhase;
                     foreach (SCard card in this.Graveyard.CardsTriggeredFromGraveyard)
                     {
                         SAbilities.TriggerAbilities(new SActivationContext(sgame, card, triggerSet, card));
@@ -1683,7 +1682,7 @@ namespace BrisaTec.Ccg
             {
                 if (this.Graveyard.CardsTriggeredFromGraveyard != null)
                 {
-                    var triggerSet = isActiveTurn ? (TriggerSet)Trigger.EndOfOwnersTurnTriggerTargetInOwnersGraveyard : (TriggerSet)Trigger.EndOfOpponentsTurnTriggerTargetInOwnersGraveyard;
+                    var triggerSet = isActiveTurn ? (TriggerSet)Trigger.EndPlayPhase : (TriggerSet)Trigger.EndOpponentPlayPhase;
                     foreach (SCard card in this.Graveyard.CardsTriggeredFromGraveyard)
                     {
                         SAbilities.TriggerAbilities(new SActivationContext(sgame, card, triggerSet, card));
@@ -2141,7 +2140,7 @@ namespace BrisaTec.Ccg
         /// Card state is copied at call time, because the closure runs later in the presentation
         /// timeline.
         /// </summary>
-        public void CreateCardPresent(SGame sgame, SCard scard, Presentation presentation, CreateCardFunc createCard, string fx, IID fxSourceIid, float time, MultiDrawContext multiDrawContext = null)
+        public void CreateCardPresent(SGame sgame, SCard scard, Presentation presentation, CreateCardFunc createCard, string fx, IID fxSourceIid, float time = 0f, MultiDrawContext multiDrawContext = null)
         {
             if (sgame.IsPresentation)
             {
@@ -2200,7 +2199,7 @@ namespace BrisaTec.Ccg
         /// Schedules the animation of a drawn card into the hand. The card wheel, back-player,
         /// initial-draw and normal front-player paths each return early in that order.
         /// </summary>
-        public void DrawCardPresent(SGame sgame, SCard scard, Presentation presentation, int cardsDrawn, float time, MultiDrawContext multiDrawContext = null)
+        public void DrawCardPresent(SGame sgame, SCard scard, Presentation presentation, int cardsDrawn = 0, float time = 0f, MultiDrawContext multiDrawContext = null)
         {
             // During reload, the card is tracked directly because no animation will run.
             if (!sgame.IsPresentation && sgame.IsPopulateOnReload)
@@ -2361,7 +2360,7 @@ namespace BrisaTec.Ccg
                         {
                             // Automatic hand arrangement is held off while the batch lands and
                             // resumes after the last card finishes.
-                            player.Hand.AutoArrangeHandOverride = true;
+                            ((Hand)player.Hand).AutoArrangeHandOverride = true;
                             foreach (var foundCard in multiDrawContext.Cards)
                             {
                                 foundCard.CreatePlaceholder(player.Hand, 0);
@@ -2380,7 +2379,7 @@ namespace BrisaTec.Ccg
                                     // batch is in place.
                                     if (--cardsToDrop == 0)
                                     {
-                                        player.Hand.AutoArrangeHandOverride = false;
+                                        ((Hand)player.Hand).AutoArrangeHandOverride = false;
                                     }
                                 });
                             }
@@ -2535,7 +2534,7 @@ namespace BrisaTec.Ccg
                                 player.Library.SetCount(libraryCount);
                                 // The card is tracked in the library only when the burn style
                                 // actually put it there.
-                                GameController.TrackCard(currentPlayer, currentPlayer, cardIid, cardData.guid, BurnState.Burned, cardFlags, 0, addedToLibrary ? CardTracker.TrackedZone.Library : CardTracker.TrackedZone.NullCards);
+                                GameController.TrackCard(currentPlayer, currentPlayer, cardIid, cardData.guid, BurnState.Burned, cardFlags, 0, addedToLibrary ? CardTracker.TrackedZone.Library : CardTracker.TrackedZone.NoChange);
                             }
                         }
                     }
@@ -2544,7 +2543,7 @@ namespace BrisaTec.Ccg
             }
             else if (sgame.IsPopulateOnReload)
             {
-                GameController.TrackCard(Index, Index, scard.Iid, scard.CardGuid, BurnState.Burned, scard.Flags, scard.revealedStealth, addedToLibrary ? CardTracker.TrackedZone.Library : CardTracker.TrackedZone.NullCards);
+                GameController.TrackCard(Index, Index, scard.Iid, scard.CardGuid, BurnState.Burned, scard.Flags, scard.revealedStealth, addedToLibrary ? CardTracker.TrackedZone.Library : CardTracker.TrackedZone.NoChange);
             }
 
             //Trigger burn
@@ -2786,7 +2785,7 @@ namespace BrisaTec.Ccg
         /// Converts a target health into a delta. Example: health 10 set to 4 gives delta -6,
         /// before any reduction below.
         /// </summary>
-        public int SetHealth(SGame sgame, ISEntity sactor, int value, bool isDamage)
+        public int SetHealth(SGame sgame, ISEntity sactor, int value, bool isDamage = false)
         {
             int delta = value - CurHealth;
             SCard defyDeath = null;

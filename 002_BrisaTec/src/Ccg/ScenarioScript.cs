@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using XDebug = BrisaTec.XDebug;
+using XDebug = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {

@@ -1,5 +1,5 @@
 using System;
-using XDebug = BrisaTec.XDebug;
+using XDebug = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {
@@ -40,7 +40,7 @@ namespace BrisaTec.Ccg
 		protected override bool Think()
 		{
 			this.ScriptedAction = Think(sgame);
-			if (this.ScriptedAction.type != GameActionType.None)
+			if (this.ScriptedAction.type != GameAction.Type.Invalid)
 			{
 				if (NextScriptedThinkTime <= DateTime.UtcNow)
 				{
@@ -63,7 +63,7 @@ namespace BrisaTec.Ccg
 		/// </summary>
 		protected override bool ChooseAction()
 		{
-			if (ScriptedAction.type != GameActionType.None)
+			if (ScriptedAction.type != GameAction.Type.Invalid)
 			{
 				this.bestAction = this.ScriptedAction;
 				return true;

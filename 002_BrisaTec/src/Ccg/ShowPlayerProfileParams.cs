@@ -1,11 +1,8 @@
 using BrisaTec.Util;
-using BrisaTec.Util.Collections;
-using BrisaTec.Network.Http;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using NetworkCode;
 
 namespace BrisaTec.Ccg
 {

@@ -73,7 +73,7 @@ namespace BrisaTec.Ccg
 	{
 		public struct ChallengeSlot
 		{
-			public Ccg.NameIdPair Other;
+			public NameIdPair Other;
 			public bool Accepted;
 			public bool IsAlly;
 		}

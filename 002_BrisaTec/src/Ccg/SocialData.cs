@@ -1,14 +1,6 @@
 using System;
 using System.Xml.Serialization;
-using BrisaTec.ConvertUtils;
 using BrisaTec.Ccg;
-using BrisaTec.Logger;
-using BrisaTec.Resources;
-using BrisaTec.Storage.Xml;
-using BrisaTec.Time;
-using BrisaTec.UIDialog;
-using BrisaTec.UIToolKit;
-using TorsaRia.Compress;
 using UnityEngine;
 
 ////////////////////////////////////////////////////////////////////////////////

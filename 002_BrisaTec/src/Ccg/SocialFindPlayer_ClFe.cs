@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Multiplayer;
 
 namespace BrisaTec.Ccg
 {

@@ -6,7 +6,7 @@ namespace BrisaTec.Ccg
     /// Offline settings handle; the settings object is built once in the constructor and Init
     /// returns the same instance.
     /// </summary>
-    public class StandaloneSettingsHandle : MTSingleton<StandaloneSettingsHandle>, IServerSettingsHandle
+    public class StandaloneSettingsHandle : MTSingleton<StandaloneSettingsHandle>, IServerSettingsHandle, ISingleton
     {
         public StandaloneSettingsHandle()
         {

@@ -7,7 +7,7 @@ using UnityEngine;
 
 using BrisaTec.Util;
 
-using static ClientController;
+using static BrisaTec.Ccg.ClientController;
 
 namespace BrisaTec.Ccg
 {
@@ -80,19 +80,19 @@ namespace BrisaTec.Ccg
     {
       if (IsPurchaseInProgress() || !GlobalSingleton<ClientController>.Instance.IsLoggedIn || storeItemGuid == GUID.Invalid)
       {
-        resultHandler(PurchaseResult.Failed(PaymentHandler.GenericError, retryable: false));
+        resultHandler(PurchaseResult.Failed(PaymentHandler.GenericError, isLocalized: false));
         return;
       }
       if (!SteamManager.Initialized)
       {
         XDebug.LogError("SteamManager is not initialized");
-        resultHandler(PurchaseResult.Failed(PaymentHandler.GenericError, retryable: false));
+        resultHandler(PurchaseResult.Failed(PaymentHandler.GenericError, isLocalized: false));
         return;
       }
       if (!SteamUser.BLoggedOn())
       {
         XDebug.LogError("Steam user is not logged on");
-        resultHandler(PurchaseResult.Failed(PaymentHandler.GenericError, retryable: false));
+        resultHandler(PurchaseResult.Failed(PaymentHandler.GenericError, isLocalized: false));
         return;
       }
 
@@ -119,7 +119,7 @@ namespace BrisaTec.Ccg
       if (IsPurchaseInProgress())
       {
         ClientController.LogToServer(LogLevel.Error, "SteamPaymentHandler.AbortPurchase: {0}", reason);
-        endPurchase(PurchaseResult.Failed(PaymentHandler.GenericError, retryable: false));
+        endPurchase(PurchaseResult.Failed(PaymentHandler.GenericError, isLocalized: false));
       }
     }
 
@@ -160,13 +160,13 @@ namespace BrisaTec.Ccg
       var response = untypedResponse as BuyStoreItemWithSteamResponse_FeCl;
       if (XDebug.Verify(response != null) == false)
       {
-        endPurchase(PurchaseResult.Failed(PaymentHandler.GenericError, retryable: false));
+        endPurchase(PurchaseResult.Failed(PaymentHandler.GenericError, isLocalized: false));
         return;
       }
 
       if (!string.IsNullOrEmpty(response.Error))
       {
-        endPurchase(PurchaseResult.Failed(response.Error, retryable: true));
+        endPurchase(PurchaseResult.Failed(response.Error, isLocalized: true));
         return;
       }
       // No result is reported yet; the flow waits for the overlay authorization callback carrying
@@ -217,7 +217,7 @@ namespace BrisaTec.Ccg
       if (IsPurchaseInProgress())
       {
         ClientController.LogToServer(LogLevel.Error, "Steam purchase timedout during FinalizeTxn phase. {0}", OrderId);
-        endPurchase(PurchaseResult.Failed(PaymentHandler.GenericError, retryable: false));
+        endPurchase(PurchaseResult.Failed(PaymentHandler.GenericError, isLocalized: false));
       }
     }
 
@@ -232,13 +232,13 @@ namespace BrisaTec.Ccg
       var response = untypedResponse as SteamFinalizePurchaseResponse_FeCl;
       if (XDebug.Verify(response != null) == false)
       {
-        endPurchase(PurchaseResult.Failed(PaymentHandler.GenericError, retryable: false));
+        endPurchase(PurchaseResult.Failed(PaymentHandler.GenericError, isLocalized: false));
         return;
       }
 
       if (!string.IsNullOrEmpty(response.Error))
       {
-        endPurchase(PurchaseResult.Failed(response.Error, retryable: true));
+        endPurchase(PurchaseResult.Failed(response.Error, isLocalized: true));
         return;
       }
     }

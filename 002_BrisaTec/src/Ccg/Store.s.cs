@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;
-using XDebug = BrisaTec.XDebug;
+using XDebug = BrisaTec.Util.XDebug;
 
 namespace BrisaTec.Ccg
 {
@@ -383,8 +383,8 @@ namespace BrisaTec.Ccg
 			for (int i = 0; i < count; ++i)
 			{
 				// Calculate separate unique seed for each item
-				var rng = new Rng((uint)((playerData.AccountId.value ^ storeData.Guid.value) ^ ((long)currentItemCount + i)));
-				if (lootTable.GenerateItems(allGeneratedItems, serverSettings, playerData, rng, uniqueItemDefs) != PurchaseResult.ResolutionT.Succeeded)
+				var rng = new Rng((uint)((playerData.AccountId.value ^ storeData.Guid.value) ^ (ulong)((long)currentItemCount + i)));
+				if (lootTable.GenerateItems(allGeneratedItems, serverSettings, playerData, rng, uniqueItemDefs) != LootTableResult.Success)
 				{
 					XDebug.LogError($"Failed to generate items on loot table guid: {lootTableGuid}.");
 					return PurchaseResult.Failed("InternalError");

@@ -363,7 +363,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         public void OnPurchaseComplete(IStoreTile storeTile, PurchaseResult purchaseResult)
         {
-            if (purchaseResult.Resolution == PurchaseResolution.Success)
+            if (purchaseResult.Resolution == PurchaseResult.ResolutionT.Succeeded)
             {
                 var displayData = storeTile.StoreDisplayData;
                 var itemLink = MTSingleton<StoreSkuDatabase>.Instance.Get(displayData.ItemLinkGuid, "StorePanel.OnPurchaseComplete");

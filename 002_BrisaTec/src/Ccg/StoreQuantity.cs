@@ -2,7 +2,6 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 using BrisaTec.Util;
-using XT;
 
 namespace BrisaTec.Ccg
 {

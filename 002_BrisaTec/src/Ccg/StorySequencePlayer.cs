@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using BrisaTec.Util;
+using Caldavo;
 using BrisaTec.Ccg;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;

@@ -12,5 +12,8 @@ namespace BrisaTec.Ccg
         DragSingle = 2,   // an addition to Single (grab index 0 vs index 1)
         Toggle = 3,  // not yet implemented
         Serial = 4,   // Used for playing cards that have target relationships between first and second targets
+        SingleTarget = Single,
+        Mult = Toggle,
+        Multitarget = Toggle,
     }
 }

@@ -13,5 +13,7 @@ public enum TargetingStyle {
     StandardAction,
     ActivateTargetedAbility,
     ActivateTargetedAbilityCancellable,
+    TRIGGERED = ActivateTargetedAbility,
+    TRIGGEREDCAN = ActivateTargetedAbilityCancellable,
 }
 }

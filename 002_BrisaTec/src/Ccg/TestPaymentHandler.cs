@@ -83,7 +83,7 @@ namespace BrisaTec.Ccg
       if (IsPurchaseInProgress())
       {
         ClientController.LogToServer(LogLevel.Error, "TestPaymentHandler.AbortPurchase: {0}", reason);
-        endPurchase(PurchaseResult.Failed(PaymentHandler.GenericError, retryable: false));
+        endPurchase(PurchaseResult.Failed(PaymentHandler.GenericError, isLocalized: false));
       }
     }
 
@@ -179,7 +179,7 @@ namespace BrisaTec.Ccg
       {
         // This text is localized here, unlike the other paths, which pass the raw key
         // PaymentGenericError.
-        endPurchase(PurchaseResult.Failed(Localization.Get("PaymentGenericError"), retryable: true));
+        endPurchase(PurchaseResult.Failed(Localization.Get("PaymentGenericError"), isLocalized: true));
       }
     }
 

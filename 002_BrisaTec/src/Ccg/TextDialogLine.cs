@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using CcgLib.Util;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

@@ -1,5 +1,3 @@
-using FullInspector;
-using BrisaTec.Json;
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -30,4 +30,11 @@ namespace BrisaTec.Ccg
         }
 
     }
+
+    /// <summary>
+    /// Which tournaments a schedule request asks for; no filter is defined yet.
+    /// </summary>
+    public enum TournamentFilter
+    {
+    }
 }

@@ -407,7 +407,7 @@ namespace BrisaTec.Ccg
 					var screature = sactor as SCreature;
 					if( screature != null && screature.CurHealth <= 0 )
 					{
-						GameSimulator.KillCreature( sgame, screature, destroy: false );
+						GameSimulator.KillCreature( sgame, screature, banish: false );
 					}
 				}
 
@@ -998,8 +998,8 @@ namespace BrisaTec.Ccg
 					TextAnchor.MiddleCenter,
 					GlobalSingleton<GameDatabase>.Instance.uiData.MarqueeHintColor,
 					float.PositiveInfinity,
-					immediate: true,
-					extendAnnoucementTime: -1.0f, // Always immediately on demand
+					aboveOverlay: true,
+					position: -1.0f, // Always immediately on demand
 					Marquee.EntryBehavior.FadeIn,
 					Marquee.ExitBehavior.FadeOut
 				);
@@ -1082,7 +1082,7 @@ namespace BrisaTec.Ccg
 				var creature = actor as Creature;
 				if( creature != null )
 				{
-					creature.CancelActivateAbilityTargeting( restoreCastable: false );
+					creature.CancelActivateAbilityTargeting( endHover: false );
 				}
 				else
 				{
@@ -1454,7 +1454,7 @@ namespace BrisaTec.Ccg
 						sLibCard.BurnState,
 						sLibCardRevealFlags, sLibCardRevealFlags,
 						sLibCard.Flags,
-						borrowing: false
+						addToGame: false
 					);
 					candidatesCards.Add( candidateCard );
 
@@ -1568,7 +1568,7 @@ namespace BrisaTec.Ccg
 				// Manually selected to end targeting without targeting
 				cardsBeingReturned.AddRange( cardWheel.Cards );
 				actingPlayer.CancelDecisionTimer();
-				cardWheel.RemoveAll( returnState, soft: true, eject: true );
+				cardWheel.RemoveAll( returnState, returnSelected: true, returnRest: true );
 			}
 			else
 			{
@@ -1593,7 +1593,7 @@ namespace BrisaTec.Ccg
 				// soft must stay false here; a soft removal leaves cards returned to the hand at
 				// full-screen size. The hard-close path above removes softly because nothing is
 				// being activated.
-				cardWheel.RemoveAll( returnState, soft: false, eject: true ); // soft must be false, otherwise cards in hand return to full screen size
+				cardWheel.RemoveAll( returnState, returnSelected: false, returnRest: true ); // soft must be false, otherwise cards in hand return to full screen size
 
 				// The action is sent even when cardsAffected is empty, which is how NONE reaches
 				// ApplyAction as a forfeit.

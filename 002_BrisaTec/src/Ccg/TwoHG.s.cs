@@ -9,7 +9,7 @@ namespace BrisaTec.Ccg
         {
             // Standard rewards under the "2v2" label, scaled by TwoHGRewardsMultiplier. Among the
             // named options only directPlayerExp is off.
-            return BaseGameMode.GetStandardRewards(rng, gameSetup, serverSettings, playerData, gameResult, "2v2", serverSettings.GameSettings.TwoHGRewardsMultiplier, strictlyDecay: true, sendAccoladeMessages: true, showDailyXpPopup: true, promotionBonus: true, directPlayerExp: false, sendDiscoveryMessages: true, trySendAmuletMedallionBonusXpMsg: true);
+            return BaseGameMode.GetStandardRewards(rng, gameSetup, serverSettings, playerData, gameResult, "2v2", serverSettings.GameSettings.TwoHGRewardsMultiplier, true, true, true, true, false, true, true);
         }
 
         public static void GetRewardsPreview(IServerSettings serverSettings, IPlayerData playerData, bool humanOpponent, out int Coin, out bool BonusCoin, out int Xp, out int EmblemChance, out int SingleCardReward)

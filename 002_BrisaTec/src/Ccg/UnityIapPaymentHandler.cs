@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using BrisaTec.Util;
-using XDebug = XBsdk.Logging.Debug;
-using ParamGuard = XBsdk.Logging.Debug.ParamGuard;
+using XDebug = BrisaTec.Util.XDebug;
+using ParamGuard = BrisaTec.Util.ParamGuard;
+using Log = BrisaTec.Util;
 
 namespace BrisaTec.Ccg
 {

@@ -272,8 +272,8 @@ namespace BrisaTec.Ccg
 
 		public Creature.PresentationFlag GetPresentationFlags (SGame sgame)
 		{
-			return (JustCameUnderControlThisTurn ? Creature.PresentationFlag.JustCame : 0)
-				| (HasAttackRestriction (sgame) ? Creature.PresentationFlag.AttackRestricted : 0);
+			return (JustCameUnderControlThisTurn ? Creature.PresentationFlag.JustCameUnderControlThisTurn : 0)
+				| (HasAttackRestriction (sgame) ? Creature.PresentationFlag.AttackRestriction : 0);
 		}
 
 		public void Present(SGame sgame, Presentation presentation)
@@ -846,7 +846,7 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		public bool CanActivateAbility(SGame sgame, SPlayer activatingPlayer, SCardAbility ability, int abilityIndex, bool requireTarget)
+		public bool CanActivateAbility(SGame sgame, SPlayer activatingPlayer, SCardAbility ability, int abilityIndex, bool requireTarget = false)
 		{
 			if (!XDebug.Verify(null != activatingPlayer))
 				return false;

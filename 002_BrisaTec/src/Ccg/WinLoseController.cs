@@ -909,7 +909,7 @@ namespace BrisaTec.Ccg
         private void fadeOut(float delay, System.Action action)
 		{
             AudioData.Instance.MusicController.Stop(AudioData.Instance.MusicFadeOutTime);
-            AudioData.Instance.GameplayCombatSceneAmbient?.Stop(Caldavo.MUtil.StopMode.Ease, AudioData.Instance.MusicFadeOutTime);
+            AudioData.Instance.GameplayCombatSceneAmbient?.Stop(Caldavo.MUtil.StopMode.all, AudioData.Instance.MusicFadeOutTime);
 
 			// The blackout modal is set before the delayed action so that input is blocked while
 			// the fade runs.

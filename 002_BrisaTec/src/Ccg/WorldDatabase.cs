@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using BrisaTec.Util;
-using BrisaTec.IO;
-using BrisaTec.UI.Layout;
 
 namespace BrisaTec.Ccg
 {
@@ -562,7 +560,7 @@ namespace BrisaTec.Ccg
 						}
 						avalues[n] = new AbilityValue(param);
 					}
-					Abilities[i] = new SCardAbility(data, GUID.Invalid, SCardAbility.Flags.None, avalues);
+					Abilities[i] = new SCardAbility(data, GUID.Invalid, SCardAbility.Flags.None, avalues, 0);
 				}
 			}
 		}

@@ -1,4 +1,5 @@
 using UnityEngine;
+using BrisaTec.Base;
 
 namespace BrisaTec.Ccg {
     /// <summary>

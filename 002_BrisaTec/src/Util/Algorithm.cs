@@ -75,7 +75,7 @@ namespace BrisaTec.Util
 		/// Calculates a new hash by combining the new value with the previous hash.
 		/// Used when generating the hash of a key that has several components.
 		/// </summary>
-		public static int HashCombine(Int32 seed, int value)
+		public static int HashCombine(this Int32 seed, int value)
 		{
 			unchecked
 			{
@@ -225,7 +225,7 @@ namespace BrisaTec.Util
 		/// <param name="rng">Generic source random number provider.</param>
 		/// <param name="start">Start index.</param>
 		/// <param name="end">End index.  If negative, count - 1 is used.</param>
-		public static void Shuffle<T>(IList<T> list, IRng rng, int start = 0, int end = -1)
+		public static void Shuffle<T>(this IList<T> list, IRng rng, int start = 0, int end = -1)
 		{
 			// end is an index, not a count, so the default covers the list from start to the last
 			// item.

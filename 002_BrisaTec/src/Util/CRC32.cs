@@ -148,7 +148,7 @@ namespace BrisaTec.Util
 			return ~result;
 		}
 
-		public static uint AddObject(object obj, uint cur, string name = null, Reflection.ExFieldInfo fieldInfo = null)
+		public static uint AddObject(object obj, uint cur = 0, string name = null, Reflection.ExFieldInfo fieldInfo = null)
 		{
 			// A null object, or a field marked OmitFromChecksum, returns cur unchanged.
 			uint result = cur;

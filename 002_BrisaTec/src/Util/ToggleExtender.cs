@@ -1,6 +1,7 @@
 namespace BrisaTec.Util
 {
 	using UnityEngine;
+	using Caldavo;
 	using UnityEngine.EventSystems;
 	using UnityEngine.UI;
 	using BrisaTec.Ccg;

@@ -27,7 +27,7 @@ namespace BrisaTec.Util
 			return false;
 		}
 
-		public static string GetName<TEnum>(TEnum value) where TEnum : struct, IConvertible
+		public static string GetName<TEnum>(this TEnum value) where TEnum : struct, IConvertible
 		{
 			return Enum.GetName(typeof(TEnum), value);
 		}

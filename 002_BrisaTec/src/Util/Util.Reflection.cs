@@ -216,7 +216,7 @@ namespace BrisaTec.Util
 		/// <summary>
 		/// The starting type counts as an ancestor. The constructed generic type is returned.
 		/// </summary>
-		public static Type FindAncestorGenericType(Type type, Type genericType) {
+		public static Type FindAncestorGenericType(this Type type, Type genericType) {
 			// Recurse till done or found
 			while (type != null)
 			{

@@ -23,7 +23,7 @@ namespace BrisaTec.Util
 		/// Assumes min &lt;= max. The lower bound is checked first, so if min &gt; max, values
 		/// below min come back as min.
 		/// </summary>
-		public static T Clamp<T>(T value, T min, T max) where T : struct, IComparable<T>
+		public static T Clamp<T>(this T value, T min, T max) where T : struct, IComparable<T>
 		{
 			if (value.CompareTo(min) < 0)
 				return min;
@@ -32,7 +32,7 @@ namespace BrisaTec.Util
 			return value;
 		}
 
-		public static T Max<T>(T a, T b) where T : struct, IComparable<T>
+		public static T Max<T>(this T a, T b) where T : struct, IComparable<T>
 		{
 			// On a tie the first argument is returned.
 			if (a.CompareTo(b) < 0)
@@ -265,12 +265,12 @@ namespace BrisaTec.Util
 		/// epsilonF is the smallest positive single, so the epsilon check passes only for
 		/// near-identical values. The ULP check does the real work.
 		/// </summary>
-		public static Boolean Approximately ( Single a, Single b )
+		public static Boolean Approximately ( this Single a, Single b )
 		{
 			return Approximately ( a, b, epsilonF );
 		}
 
-		public static Boolean Approximately(Single a, Single b, Single epsilon)
+		public static Boolean Approximately(this Single a, Single b, Single epsilon)
 		{
 			if (Single.IsNaN(a) || Single.IsNaN(b))
 				return false;
@@ -297,12 +297,12 @@ namespace BrisaTec.Util
 			return ulp <= MaxUlpsF;
 		}
 
-		public static Boolean Approximately(Double a, Double b)
+		public static Boolean Approximately(this Double a, Double b)
 		{
 			return Approximately(a, b, epsilonD);
 		}
 
-		public static Boolean Approximately(Double a, Double b, Double epsilon)
+		public static Boolean Approximately(this Double a, Double b, Double epsilon)
 		{
 			if (Double.IsNaN(a) || Double.IsNaN(b))
 				return false;

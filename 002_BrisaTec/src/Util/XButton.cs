@@ -1,4 +1,5 @@
 using BrisaTec.Ccg;
+using Caldavo;
 using static BrisaTec.Ccg.InputController;
 using System.Collections;
 using UnityEngine;

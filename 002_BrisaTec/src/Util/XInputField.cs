@@ -1,4 +1,5 @@
 using UnityEngine;
+using Caldavo;
 using UnityEngine.UI;
 using System;
 using UnityEngine.EventSystems;

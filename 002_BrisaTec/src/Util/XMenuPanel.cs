@@ -1,4 +1,5 @@
 using System;
+using Caldavo;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using XUI;
 using UnityEngine.UI;
 
 namespace BrisaTec.Util

@@ -1,5 +1,4 @@
 using UnityEngine;
-using XUI;
 using UnityEngine.EventSystems;
 
 namespace BrisaTec.Util

@@ -1,5 +1,5 @@
 using UnityEngine;
-using XUI;
+using Caldavo;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;

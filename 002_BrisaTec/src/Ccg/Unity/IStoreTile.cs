@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace BrisaTec.Ccg.Unity
+namespace BrisaTec.Ccg
 {
     /// <summary>
     /// Lifecycle order is opening, opened, closing, closed; Initialize binds the tile to its panel

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-namespace BrisaTec.Ccg.Unity
+namespace BrisaTec.Ccg
 {
     /// <summary>
     /// OnFade reports fade completion with a bool for the fade direction.

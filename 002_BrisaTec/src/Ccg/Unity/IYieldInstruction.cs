@@ -1,4 +1,4 @@
-namespace BrisaTec.Ccg.Unity
+namespace BrisaTec.Ccg
 {
     /// <summary>
     /// Interface for easy C#-7 style coroutines that need to execute after some unbounded amount of time.

@@ -1,7 +1,7 @@
 using UnityEngine;
 using BrisaTec.Ccg;
 
-namespace BrisaTec.Ccg.Unity {
+namespace BrisaTec.Ccg {
 /// <summary>
 /// Values are explicit so a state keeps its number if members are reordered; add new states at the
 /// end.

@@ -1,4 +1,4 @@
-namespace BrisaTec.Ccg.Unity
+namespace BrisaTec.Ccg
 {
     /// <summary>
     /// Mouse events come first, then drag events; the values are implicit.

@@ -1,7 +1,7 @@
 using System;
 using BrisaTec.Ccg;
 
-namespace BrisaTec.Ccg.Unity {
+namespace BrisaTec.Ccg {
 /// <summary>
 /// Toggle has no implementation yet.
 /// </summary>

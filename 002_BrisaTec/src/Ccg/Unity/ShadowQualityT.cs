@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.Rendering;
 
-namespace BrisaTec.Ccg.Unity
+namespace BrisaTec.Ccg
 {
     /// <summary>
     /// Ordered from Disabled to High.

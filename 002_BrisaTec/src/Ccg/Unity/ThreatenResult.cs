@@ -1,7 +1,6 @@
-using NCalc;
 using UnityEngine;
 
-namespace BrisaTec.Ccg.Unity {
+namespace BrisaTec.Ccg {
 /// <summary>
 /// used to signal the result of a call to Threaten function(creature attack a lane) 
 /// values below CanAttack are Can't Attack

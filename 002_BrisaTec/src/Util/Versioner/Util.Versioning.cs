@@ -140,7 +140,7 @@ namespace BrisaTec.Util.Versioner
 		/// <summary>
 		/// Attempts to safely obtain subobject of a particular type from the sub-Dictionary with provided name.
 		/// </summary>
-		public static bool TryGetSubobject<T>(Dictionary<string, object> data, string key, out T subobject)
+		public static bool TryGetSubobject<T>(this Dictionary<string, object> data, string key, out T subobject)
 		{
 			subobject = default(T);
 

@@ -1,0 +1,17 @@
+using UnityEngine;
+
+namespace BrisaTec.Ccg {
+
+    /// <summary>
+    /// Fades a card through its face imposter, which is what shows while a card lerps.
+    /// </summary>
+    public class LerpToggleCard : LerpToggleTransformBase {
+
+        public BaseCard Card;
+
+        protected override Color Color {
+            get { return Card != null && Card.Imposter != null ? Card.Imposter.material.color : Color.white; }
+            set { if (Card != null && Card.Imposter != null) Card.Imposter.material.color = value; }
+        }
+    }
+}

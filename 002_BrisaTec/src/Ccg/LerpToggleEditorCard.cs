@@ -1,0 +1,22 @@
+using UnityEngine;
+
+namespace BrisaTec.Ccg {
+
+    /// <summary>
+    /// Fades an editor card through its Alpha.
+    /// </summary>
+    public class LerpToggleEditorCard : LerpToggleTransformBase {
+
+        public BaseEditorCard EditorCard;
+
+        protected override float Alpha {
+            get { return EditorCard != null ? EditorCard.Alpha : 0f; }
+            set { if (EditorCard != null) EditorCard.Alpha = value; }
+        }
+
+        protected override Color Color {
+            get { return new Color(1f, 1f, 1f, Alpha); }
+            set { Alpha = value.a; }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace BrisaTec {
+	public interface IPersistenceData {
+	}
+}

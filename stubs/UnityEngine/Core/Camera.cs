@@ -1,0 +1,63 @@
+// Stand-in for the Unity engine (module Core): Camera, Screen and Gizmos (drawing is a no-op), written from the project's callers.
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Camera : Behaviour
+    {
+        public static Camera main => EngineLoop.s_Objects.ToArray().OfType<Camera>().FirstOrDefault(c => !c.m_Destroyed && c.isActiveAndEnabled && c.CompareTag("MainCamera"));
+        public static Camera current => main;
+        public static Camera[] allCameras => EngineLoop.s_Objects.ToArray().OfType<Camera>().Where(c => !c.m_Destroyed && c.isActiveAndEnabled).ToArray();
+        public static int allCamerasCount => allCameras.Length;
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float depth { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        public int pixelWidth => (int)(Screen.width * rect.width);
+        public int pixelHeight => (int)(Screen.height * rect.height);
+        public float aspect { get => m_Aspect ?? (pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight); set => m_Aspect = value; }
+        float? m_Aspect;
+
+        Vector2 HalfExtent(float z) { float h = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * z; return new Vector2(h * aspect, h); }
+        public Vector3 ViewportToWorldPoint(Vector3 p)
+        {
+            Vector2 e = HalfExtent(p.z);
+            return transform.position + transform.rotation * new Vector3((p.x * 2f - 1f) * e.x, (p.y * 2f - 1f) * e.y, p.z);
+        }
+        public Vector3 WorldToViewportPoint(Vector3 w)
+        {
+            Vector3 c = Quaternion.Inverse(transform.rotation) * (w - transform.position);
+            Vector2 e = HalfExtent(c.z);
+            return new Vector3(e.x == 0 ? 0.5f : c.x / e.x * 0.5f + 0.5f, e.y == 0 ? 0.5f : c.y / e.y * 0.5f + 0.5f, c.z);
+        }
+        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
+        public Vector3 ViewportToScreenPoint(Vector3 p) => new Vector3(p.x * pixelWidth, p.y * pixelHeight, p.z);
+        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(ScreenToViewportPoint(p));
+        public Vector3 WorldToScreenPoint(Vector3 w) => ViewportToScreenPoint(WorldToViewportPoint(w));
+        public Ray ViewportPointToRay(Vector3 p)
+        {
+            if (orthographic) return new Ray(ViewportToWorldPoint(new Vector3(p.x, p.y, nearClipPlane)), transform.forward);
+            return new Ray(transform.position, ViewportToWorldPoint(new Vector3(p.x, p.y, 1f)) - transform.position);
+        }
+        public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(ScreenToViewportPoint(p));
+    }
+
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawRay(Vector3 from, Vector3 direction) { }
+        public static void DrawRay(Ray r) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+        public static void DrawCube(Vector3 center, Vector3 size) { }
+        public static void DrawWireCube(Vector3 center, Vector3 size) { }
+        public static void DrawIcon(Vector3 center, string name, bool allowScaling = true) { }
+    }
+}

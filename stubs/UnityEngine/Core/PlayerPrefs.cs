@@ -1,0 +1,8 @@
+// Stand-in for the Unity engine (module Core), written from the project's callers.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class PlayerPrefs { }
+}

@@ -1,0 +1,316 @@
+// Stands in for the Unity engine's UI selectables: Selectable (states, transitions, navigation), Button, Toggle, ToggleGroup, Slider.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    [Serializable]
+    public struct ColorBlock
+    {
+        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public float colorMultiplier, fadeDuration;
+        public static ColorBlock defaultColorBlock => new ColorBlock
+        {
+            normalColor = new Color32(255, 255, 255, 255), highlightedColor = new Color32(245, 245, 245, 255), pressedColor = new Color32(200, 200, 200, 255),
+            selectedColor = new Color32(245, 245, 245, 255), disabledColor = new Color32(200, 200, 200, 128), colorMultiplier = 1f, fadeDuration = 0.1f,
+        };
+    }
+
+    [Serializable]
+    public struct SpriteState { public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite; }
+
+    [Serializable]
+    public class AnimationTriggers
+    {
+        public string normalTrigger = "Normal", highlightedTrigger = "Highlighted", pressedTrigger = "Pressed", selectedTrigger = "Selected", disabledTrigger = "Disabled";
+    }
+
+    [Serializable]
+    public struct Navigation
+    {
+        [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public Mode mode { get; set; }
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+        public Selectable selectOnLeft { get; set; }
+        public Selectable selectOnRight { get; set; }
+        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
+    }
+
+    /// <summary>Tracks pointer-inside, pressed and selected, shows the matching state through its transition, and finds neighbours for navigation.</summary>
+    public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
+
+        static readonly List<Selectable> s_Selectables = new List<Selectable>();
+        public static List<Selectable> allSelectables => s_Selectables;
+
+        [SerializeField] Navigation m_Navigation = Navigation.defaultNavigation;
+        [SerializeField] Transition m_Transition = Transition.ColorTint;
+        [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        [SerializeField] SpriteState m_SpriteState;
+        [SerializeField] AnimationTriggers m_AnimationTriggers = new AnimationTriggers();
+        [SerializeField] bool m_Interactable = true;
+        [SerializeField] Graphic m_TargetGraphic;
+        bool m_GroupsAllowInteraction = true;
+
+        public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
+        public Transition transition { get => m_Transition; set { m_Transition = value; OnSetProperty(); } }
+        public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
+        public SpriteState spriteState { get => m_SpriteState; set { m_SpriteState = value; OnSetProperty(); } }
+        public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set { m_AnimationTriggers = value; OnSetProperty(); } }
+        public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
+        public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
+        public Animator animator => GetComponent<Animator>();
+        public bool interactable
+        {
+            get => m_Interactable;
+            set
+            {
+                if (m_Interactable == value) return;
+                m_Interactable = value;
+                if (!m_Interactable && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject) EventSystem.current.SetSelectedGameObject(null);
+                OnSetProperty();
+            }
+        }
+
+        protected bool isPointerInside { get; set; }
+        protected bool isPointerDown { get; set; }
+        protected bool hasSelection { get; set; }
+
+        protected SelectionState currentSelectionState =>
+            !IsInteractable() ? SelectionState.Disabled : isPointerDown ? SelectionState.Pressed : hasSelection ? SelectionState.Selected : isPointerInside ? SelectionState.Highlighted : SelectionState.Normal;
+
+        /// <summary>Interactable when its own flag is set and no CanvasGroup above forbids interaction.</summary>
+        public virtual bool IsInteractable()
+        {
+            if (!m_Interactable) return false;
+            for (Transform t = transform; t != null; t = t.parent)
+                foreach (var g in t.GetComponents<CanvasGroup>())
+                {
+                    if (!g.enabled) continue;
+                    if (!g.interactable) return false;
+                    if (g.ignoreParentGroups) return m_GroupsAllowInteraction;
+                }
+            return m_GroupsAllowInteraction;
+        }
+
+        protected override void Awake() { if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>(); }
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            s_Selectables.Add(this);
+            hasSelection = EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject;
+            DoStateTransition(currentSelectionState, true);
+        }
+        protected override void OnDisable() { s_Selectables.Remove(this); InstantClearState(); base.OnDisable(); }
+
+        void OnSetProperty() { if (isActiveAndEnabled) DoStateTransition(currentSelectionState, false); }
+
+        protected virtual void InstantClearState()
+        {
+            isPointerInside = isPointerDown = hasSelection = false;
+            DoStateTransition(SelectionState.Normal, true);
+        }
+
+        /// <summary>Shows the state: tints the target graphic, swaps the image's sprite, or fires the animator trigger.</summary>
+        protected virtual void DoStateTransition(SelectionState state, bool instant)
+        {
+            if (!isActiveAndEnabled) return;
+            switch (m_Transition)
+            {
+                case Transition.ColorTint:
+                    Color c = state == SelectionState.Highlighted ? m_Colors.highlightedColor : state == SelectionState.Pressed ? m_Colors.pressedColor
+                        : state == SelectionState.Selected ? m_Colors.selectedColor : state == SelectionState.Disabled ? m_Colors.disabledColor : m_Colors.normalColor;
+                    m_TargetGraphic?.CrossFadeColor(c * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
+                    break;
+                case Transition.SpriteSwap:
+                    if (image != null)
+                        image.overrideSprite = state == SelectionState.Highlighted ? m_SpriteState.highlightedSprite : state == SelectionState.Pressed ? m_SpriteState.pressedSprite
+                            : state == SelectionState.Selected ? m_SpriteState.selectedSprite : state == SelectionState.Disabled ? m_SpriteState.disabledSprite : null;
+                    break;
+                case Transition.Animation:
+                    var a = animator;
+                    if (a == null || !a.isActiveAndEnabled) break;
+                    string trigger = state == SelectionState.Highlighted ? m_AnimationTriggers.highlightedTrigger : state == SelectionState.Pressed ? m_AnimationTriggers.pressedTrigger
+                        : state == SelectionState.Selected ? m_AnimationTriggers.selectedTrigger : state == SelectionState.Disabled ? m_AnimationTriggers.disabledTrigger : m_AnimationTriggers.normalTrigger;
+                    if (!string.IsNullOrEmpty(trigger)) a.SetTrigger(trigger);
+                    break;
+            }
+        }
+
+        /// <summary>The nearest active, interactable selectable whose position lies in the direction (local to this transform).</summary>
+        public Selectable FindSelectable(Vector3 dir)
+        {
+            dir = dir.normalized;
+            Vector3 from = transform.position, worldDir = transform.rotation * dir;
+            Selectable best = null;
+            float bestScore = float.NegativeInfinity;
+            foreach (var s in s_Selectables)
+            {
+                if (s == this || s == null || !s.IsInteractable() || s.navigation.mode == Navigation.Mode.None) continue;
+                Vector3 d = s.transform.position - from;
+                float dot = Vector3.Dot(worldDir, d);
+                if (dot <= 0) continue;
+                float score = dot / d.sqrMagnitude;
+                if (score > bestScore) { bestScore = score; best = s; }
+            }
+            return best;
+        }
+
+        Selectable Find(Navigation.Mode axis, Selectable explicitTarget, Vector3 dir) =>
+            m_Navigation.mode == Navigation.Mode.Explicit ? explicitTarget : (m_Navigation.mode & axis) != 0 ? FindSelectable(dir) : null;
+        public virtual Selectable FindSelectableOnLeft() => Find(Navigation.Mode.Horizontal, m_Navigation.selectOnLeft, Vector3.left);
+        public virtual Selectable FindSelectableOnRight() => Find(Navigation.Mode.Horizontal, m_Navigation.selectOnRight, Vector3.right);
+        public virtual Selectable FindSelectableOnUp() => Find(Navigation.Mode.Vertical, m_Navigation.selectOnUp, Vector3.up);
+        public virtual Selectable FindSelectableOnDown() => Find(Navigation.Mode.Vertical, m_Navigation.selectOnDown, Vector3.down);
+
+        public virtual void OnMove(AxisEventData eventData)
+        {
+            Selectable next = eventData.moveDir == MoveDirection.Left ? FindSelectableOnLeft() : eventData.moveDir == MoveDirection.Right ? FindSelectableOnRight()
+                : eventData.moveDir == MoveDirection.Up ? FindSelectableOnUp() : eventData.moveDir == MoveDirection.Down ? FindSelectableOnDown() : null;
+            if (next != null && next.IsActive()) { eventData.selectedObject = next.gameObject; eventData.Use(); }
+        }
+
+        public virtual void OnPointerDown(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            if (IsInteractable() && m_Navigation.mode != Navigation.Mode.None && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject, eventData);
+            isPointerDown = true;
+            DoStateTransition(currentSelectionState, false);
+        }
+        public virtual void OnPointerUp(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            isPointerDown = false;
+            DoStateTransition(currentSelectionState, false);
+        }
+        public virtual void OnPointerEnter(PointerEventData eventData) { isPointerInside = true; DoStateTransition(currentSelectionState, false); }
+        public virtual void OnPointerExit(PointerEventData eventData) { isPointerInside = false; DoStateTransition(currentSelectionState, false); }
+        public virtual void OnSelect(BaseEventData eventData) { hasSelection = true; DoStateTransition(currentSelectionState, false); }
+        public virtual void OnDeselect(BaseEventData eventData) { hasSelection = false; DoStateTransition(currentSelectionState, false); }
+        public virtual void Select()
+        {
+            if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
+            EventSystem.current.SetSelectedGameObject(gameObject);
+        }
+    }
+
+    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        [Serializable] public class ButtonClickedEvent : UnityEvent { }
+        [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
+
+        void Press() { if (IsActive() && IsInteractable()) m_OnClick.Invoke(); }
+        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
+        public virtual void OnSubmit(BaseEventData eventData) { Press(); if (IsActive() && IsInteractable()) DoStateTransition(SelectionState.Pressed, false); }
+    }
+
+    /// <summary>An on/off switch; a group keeps at most one of its toggles on.</summary>
+    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler, ICanvasElement
+    {
+        public enum ToggleTransition { None, Fade }
+        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
+
+        public ToggleTransition toggleTransition = ToggleTransition.Fade;
+        public Graphic graphic;
+        public ToggleEvent onValueChanged = new ToggleEvent();
+        [SerializeField] ToggleGroup m_Group;
+        [SerializeField] bool m_IsOn;
+
+        public ToggleGroup group { get => m_Group; set { SetToggleGroup(value, true); PlayEffect(true); } }
+        public bool isOn { get => m_IsOn; set => Set(value, true); }
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        void SetToggleGroup(ToggleGroup newGroup, bool setMemberValue)
+        {
+            if (m_Group != null) m_Group.UnregisterToggle(this);
+            if (setMemberValue) m_Group = newGroup;
+            if (newGroup != null && IsActive()) newGroup.RegisterToggle(this);
+            if (newGroup != null && m_IsOn && IsActive()) newGroup.NotifyToggleOn(this);
+        }
+
+        void Set(bool value, bool sendCallback)
+        {
+            if (m_IsOn == value) return;
+            m_IsOn = value;
+            if (m_Group != null && m_Group.isActiveAndEnabled && IsActive())
+            {
+                if (m_IsOn || (!m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff)) { m_IsOn = true; m_Group.NotifyToggleOn(this, sendCallback); }
+            }
+            PlayEffect(toggleTransition == ToggleTransition.None);
+            if (sendCallback) onValueChanged.Invoke(m_IsOn);
+        }
+
+        void PlayEffect(bool instant) { if (graphic != null) graphic.CrossFadeAlpha(m_IsOn ? 1f : 0f, instant ? 0f : 0.1f, true); }
+
+        protected override void OnEnable() { base.OnEnable(); SetToggleGroup(m_Group, false); PlayEffect(true); }
+        protected override void OnDisable() { SetToggleGroup(null, false); base.OnDisable(); }
+        protected override void Start() { PlayEffect(true); }
+
+        void InternalToggle() { if (IsActive() && IsInteractable()) isOn = !isOn; }
+        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) InternalToggle(); }
+        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
+        public virtual void Rebuild(CanvasUpdate executing) { }
+        public virtual void LayoutComplete() { }
+        public virtual void GraphicUpdateComplete() { }
+    }
+
+    public class ToggleGroup : UIBehaviour
+    {
+        [SerializeField] bool m_AllowSwitchOff;
+        readonly List<Toggle> m_Toggles = new List<Toggle>();
+        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
+
+        /// <summary>Turns every other toggle of the group off.</summary>
+        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
+        {
+            foreach (var t in m_Toggles.ToArray())
+                if (t != toggle) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
+        }
+        public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
+        public void RegisterToggle(Toggle toggle) { if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle); }
+        public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
+        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
+        public void SetAllTogglesOff(bool sendCallback = true)
+        {
+            bool old = m_AllowSwitchOff;
+            m_AllowSwitchOff = true;
+            foreach (var t in m_Toggles.ToArray()) if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
+            m_AllowSwitchOff = old;
+        }
+    }
+
+    public class Slider : Selectable
+    {
+        [Serializable] public class SliderEvent : UnityEvent<float> { }
+        [SerializeField] float m_MinValue, m_MaxValue = 1f, m_Value;
+        [SerializeField] bool m_WholeNumbers;
+        [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
+        public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
+        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
+        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
+        public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
+        public float normalizedValue
+        {
+            get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value);
+            set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
+        }
+        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+
+        float Clamp(float v) { v = Mathf.Clamp(v, Mathf.Min(m_MinValue, m_MaxValue), Mathf.Max(m_MinValue, m_MaxValue)); return m_WholeNumbers ? Mathf.Round(v) : v; }
+        protected virtual void Set(float input, bool sendCallback)
+        {
+            float v = Clamp(input);
+            if (m_Value == v) return;
+            m_Value = v;
+            if (sendCallback) m_OnValueChanged.Invoke(v);
+        }
+    }
+}

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BrisaTec.Ccg;
+using BrisaTec.Util;
+using Xunit;
+
+namespace BrisaTec.Tests
+{
+    // Jobs 2, 3, 5 and 6 of issue 5: game modes, rewards and ranking; Eval; decks and drafts; missions.
+    public class ModesTests
+    {
+        // Guids of the shipped game data (Resources/GameData/DailyMissionDb.json, AchievementDb.json).
+        static readonly GUID WinMission = new GUID(9001), PlayMission = new GUID(9002), SummonAchievement = new GUID(9101);
+
+        static void Boot()
+        {
+            if (GameDatabase.IsInstantiated) return;
+            GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
+        }
+
+        static PlayerSetup Player(int id, int rp = -1, int mmr = 0) =>
+            new PlayerSetup { id = DBID.Generate(DBID.Class.Player, id), name = "P" + id, Level = 1, health = 20, RP = rp, MMR = mmr, MatchType = MatchType.Ranked };
+
+        static SPlayer[] Game(MatchType matchType, params PlayerSetup[] players)
+        {
+            var setup = new GameSetup(DBID.Generate(DBID.Class.Game), 0, matchType, GameMode.FreeForAll);
+            setup.players.AddRange(players);
+            players[1].health = 0; // player 0 wins
+            var sgame = new SGame(setup, false);
+            for (int i = 0; i < sgame.teams.Length; ++i) sgame.teams[i] = new STeam(sgame, i);
+            for (int i = 0; i < players.Length; ++i) sgame.AddPlayer(new SPlayer(sgame, i, players[i]));
+            return sgame.players.ToArray();
+        }
+
+        [Fact]
+        public void EvalParsesEvaluatesAndReportsMalformed()
+        {
+            var ctx = default(SActivationContext);
+            Assert.True(EvalParser.TryParse(":= 1 + 2 * 3", out IEval<long> sum, out string error));
+            Assert.Equal(7, sum.Evaluate(ref ctx));
+            Assert.True(EvalParser.TryParse(":= If 2 > 1 Then Max(4, 9) Else 0", out IEval<long> cond, out error));
+            Assert.Equal(9, cond.Evaluate(ref ctx));
+            Assert.False(EvalParser.TryParse(":= 1 +", out IEval<long> bad, out error));
+            Assert.Null(bad);
+            Assert.False(string.IsNullOrEmpty(error));
+            Assert.False(EvalParser.TryParse("hello", out bad, out error));
+            Assert.Contains("hello", error);
+        }
+
+        [Fact]
+        public void ModeSetupsAndRewardsPerMatchType()
+        {
+            Boot();
+            var rng = new Rng(7);
+            var deck = MobSelector.Entries[0].Deck;
+            PlayerSetup Human() { var p = Player(1); p.ConfigureDeck(deck); return p; }
+            var practice = Practice.BuildGameSetup(rng, new GameSettings(), Human(), Human(), "en");
+            Assert.True(practice.players[1].isAi);
+            Assert.Equal(MatchType.Practice, practice.MatchType);
+            var brawl = Brawl.BuildGameSetup(rng, new GameSettings(), Human(), 0, "en");
+            Assert.NotEqual(GUID.Invalid, brawl.players[1].mobGuid);
+            var trials = Trials.BuildGameSetup(rng, new GameSettings(), Human(), "en");
+            Assert.Equal(MatchType.Trials, trials.players[1].MatchType);
+            var mission = WorldDatabase.Instance.Missions.First(m => !m.Hide);
+            var story = MissionController.BuildGameSetup(rng, new GameSettings(), DBID.Generate(DBID.Class.Player, 1), 1, GameDifficulty.Easy, mission, "en");
+            Assert.Equal(mission.Guid, story.MissionGuid);
+
+            var settings = new StandaloneServerSettings();
+            var playerData = new PlayerData { AccountId = brawl.players[0].id, Name = "P1", Level = 1 };
+            var result = new GameResult(brawl.id, MatchType.Brawl, 8);
+            result.Add(new GameResultPlayer(playerData.AccountId, 0, MatchType.Brawl, "P1", GUID.Invalid, GUID.Invalid, DBID.Invalid, -1, 1, true, false, false, null));
+            Assert.NotNull(BaseGameMode.GetRewards(rng, brawl, settings, DateTime.UtcNow, result, playerData));
+            foreach (var setup in new[] { practice, trials })
+                Assert.Null(BaseGameMode.GetRewards(rng, setup, settings, DateTime.UtcNow, result, playerData));
+        }
+
+        [Fact]
+        public void RankedRpAndMmr()
+        {
+            var settings = new StandaloneServerSettings();
+            var vsAi = Game(MatchType.Ranked, Player(1, rp: 1500), Player(2, rp: 0));
+            vsAi[1].SetupData.mobGuid = new GUID(1);
+            var rp = Ranked.GetRpReward(settings, vsAi[0].SGame, vsAi[0]).rewards.Single(r => r.type == Rewards.Type.RP);
+            Assert.True(rp.value.iValue > 0);
+            Assert.Equal(1500 + rp.value.iValue, rp.value.jValue);
+            Assert.Equal(RankTier.Bronze, Ranking.GetRankTierFromRP(1500));
+            Assert.Equal(RankTier.Mythril, Ranking.GetRankTierFromRP(99999));
+
+            var humans = Game(MatchType.Ranked, Player(1, mmr: 1000), Player(2, mmr: 1000));
+            Assert.Equal(1100, Ranked.GetMmrReward(settings, humans[0].SGame, humans[0]).rewards[0].value.jValue);
+            Assert.Equal(900, Ranked.GetMmrReward(settings, humans[1].SGame, humans[1]).rewards[0].value.jValue);
+        }
+
+        [Fact]
+        public void LeagueInfoUpdatesLadderFromMatchResult()
+        {
+            var a = DBID.Generate(DBID.Class.Player, 1); var b = DBID.Generate(DBID.Class.Player, 2);
+            var league = new LeagueInfo(RankTier.Bronze, 0, DBID.Generate(DBID.Class.Player, 9));
+            league.Add(new LeagueInfo.LadderEntry(a, GUID.Invalid, "A", 1000));
+            league.Add(new LeagueInfo.LadderEntry(b, GUID.Invalid, "B", 1200));
+            var game = DBID.Generate(DBID.Class.Game);
+            league.AddMatch(XDebug.LogInstance, new RnkMatchEntry(game) { Players = new[] {
+                new BaseMatchEntry.Player(MatchType.Ranked, a, GUID.Invalid, GUID.Invalid, "A", 1000, 1),
+                new BaseMatchEntry.Player(MatchType.Ranked, b, GUID.Invalid, GUID.Invalid, "B", 1200, 1) } }, DateTime.UtcNow);
+            var won = new Rewards(); won.AddRp(300, 1300);
+            var result = new GameResult(game, MatchType.Versus, 10);
+            result.Add(new GameResultPlayer(a, 0, MatchType.Ranked, "A", GUID.Invalid, GUID.Invalid, DBID.Invalid, 1000, 1, true, false, true, won));
+            result.Add(new GameResultPlayer(b, 0, MatchType.Ranked, "B", GUID.Invalid, GUID.Invalid, DBID.Invalid, 1200, 1, false, true, true, null));
+            Assert.True(league.UpdateMatch(XDebug.LogInstance, result, DateTime.UtcNow));
+            Assert.Equal(a, league.Ladder[0].Id);
+            Assert.Equal((1300, 1, 1), (league.Ladder[0].RP, league.Ladder[0].W, league.Ladder[1].L));
+            Assert.False(league.UpdateMatch(XDebug.LogInstance, result, DateTime.UtcNow)); // no longer live
+        }
+
+        [Fact]
+        public void DeckRarityLimitsValidateAndDraftPicks()
+        {
+            Boot();
+            var common = CardDatabase.Instance.byguid.Values.First(c => c.rarity == CardRarity.Common && c.type == CardType.Creature && !c.Hide);
+            var max = GameDatabase.GetMaxCountInDeckByRarity(CardRarity.Common);
+            var deck = new Deck();
+            Assert.Equal(max, deck.AddCard(common.guid, max + 5));
+            Assert.Equal(0u, deck.AddCard(common.guid, 1));
+            var owned = new CardList(); owned.AddCard(common.guid, 1);
+            deck.Validate(owned, null, false, new GameSettings());
+            Assert.True((deck.Flags & DeckFlags.Phantom) != 0);
+
+            var draft = new SDraft(new Rng(3), new SDraftParameters(), new HashSet<GUID>(), new CardList(), new HashSet<ManaType>(), 0);
+            draft.HandlePickResponse(new DraftResponse { PickedCard = common.guid });
+            Assert.Equal(1u, draft.Collection.GetCardCount(common.guid));
+            draft.CurrentPicks = 0b101;
+            Assert.Equal(2, draft.PickedCount);
+        }
+
+        [Fact]
+        public void DailyMissionsAndAchievementsCountEventsClaimAndReroll()
+        {
+            Boot();
+            var state = new SDailyMissionStateCollection { RollSeed = 5 };
+            var dispatcher = new SGameEventDispatcher();
+            var missions = new SDailyMissionCollection(XDebug.LogInstance, dispatcher, state);
+            var achievements = new SAchievementCollection(new List<AchievementState> { new AchievementState(SummonAchievement) });
+            dispatcher.InitializeRefereneces(achievements, missions);
+            missions.AddMission(WinMission);
+            missions.AddMission(PlayMission);
+
+            List<NetMessage> messages = null;
+            dispatcher.Fire(ref messages, GameScriptEvent.Summon, MatchType.Brawl, null, 2);
+            dispatcher.Fire(ref messages, GameScriptEvent.WinMatch, MatchType.Brawl, null);
+            Assert.Equal(2, achievements.Get(SummonAchievement).Progress);
+            Assert.True(missions.Get(WinMission).IsComplete);
+            Assert.False(missions.Get(PlayMission).IsComplete);
+
+            var playerData = new PlayerData { AccountId = DBID.Generate(DBID.Class.Player, 1), Name = "P1", Level = 1 };
+            var rewards = new SRewardsController(XDebug.LogInstance, playerData, StandaloneSettingsHandle.Instance, dispatcher);
+            var changed = PersistenceTableAsFlags.None;
+            Assert.False(missions.TryClaim(1, PlayMission, playerData, rewards, ref changed).Success);
+            Assert.True(missions.TryClaim(2, WinMission, playerData, rewards, ref changed).Success);
+            Assert.Equal(MTSingleton<DailyMissionDatabase>.Instance.Get(WinMission).RewardGold, playerData.Gold);
+
+            var rerolled = missions.Reroll(new GameSettings(), playerData, PlayMission);
+            Assert.True(rerolled.Success);
+            Assert.Null(missions.Get(PlayMission));
+            Assert.False(missions.Reroll(new GameSettings(), playerData, rerolled.Result.Guid).Success); // once per refresh
+        }
+    }
+}
