@@ -74,7 +74,9 @@ namespace Caldavo
         {
               var now   = MTimer.Timestamp;
               var stamp = inst.TimeStamp = now + time;
-              while (stamp >= MTimer.Timestamp) yield return MYielders.Get(time);
+              yield return MYielders.Get(time);
+              // MTimer only moves in the manager's LateUpdate, so the rest is waited frame by frame.
+              while (stamp >= MTimer.Timestamp) yield return MYielders.EndOfFrame;
               inst.Delay = 0;
               inst.PlayInternal(-1, -1);
         }

@@ -414,10 +414,7 @@ namespace Caldavo
             TimeStamp = -1f;
             Priority = 128;
             ParentObject = null;
-            if (InstanceUnsubscription != null)
-            {
-                InstanceUnsubscription(this);
-            }
+            VoiceUnsubscription unsubscription = InstanceUnsubscription;
             InstanceUnsubscription = null;
             IsLeadinVoice = false;
             if (Group != null)
@@ -428,6 +425,12 @@ namespace Caldavo
             SetSourceProperty(default);
             ParentInstance = null;
             Position = MUtil.VectorZero;
+            // Called last: the instance may stop and start a follow action, which can take this
+            // voice from the pool again.
+            if (unsubscription != null)
+            {
+                unsubscription(this);
+            }
         }
 
         /// <summary>

@@ -10,23 +10,6 @@ namespace BrisaTec {
 
 
 public class Emote: MonoBehaviour {
- /// <summary>
- /// Count must stay last; Perform returns it to signal that nothing was shown.
- /// </summary>
- public enum EmoteClass {
-  Greeting
-  ,Praise
-  ,Diss
-  ,Thanks
-  ,Oops
-  ,Threaten
-  ,Boast
-  // Last 3 are reported to the player, but are not needed for the UI
-  ,GoodGame
-  ,PlayAgain
-  ,Thinking
-  ,Count
- }
 
  [System.Serializable]
  public class EmoteInfo {

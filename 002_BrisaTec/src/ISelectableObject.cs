@@ -1,4 +1,5 @@
 using UnityEngine;
+using BrisaTec.Ccg;
 
 /// <summary>
 /// Selectable objects are also zoomable, so selection and zoom share one object.

@@ -1,4 +1,5 @@
 using UnityEngine.EventSystems;
+using BrisaTec.Ccg;
 
 /// <summary>
 /// Can provide containers of ISlug

@@ -43,7 +43,7 @@ public class ImposterRenderer : SceneSingleton<ImposterRenderer>
   /// <param name="minTextureSize">min size of rendered texture in pixels (power of 4 ideal, maximum of 4096)</param>
   /// <returns>a camera-facing texture of the rendered object</returns>
   public Texture2D Render(GameObject objectToRender, Vector3 viewForward, Vector3 viewUp, 
-    Vector3 viewSize, int textureSizeX, int textureSizeY, int minTextureSize)
+    Vector3 viewSize, int textureSizeX, int textureSizeY, int minTextureSize = 0)
   {
     if (!XDebug.VerifyWarn(textureSizeX > 0 && textureSizeX <= 4096 && textureSizeY > 0 && textureSizeY <= 4096, 
       $"ImposterRenderer suspect texture size x={textureSizeX} y={textureSizeY}"))

@@ -11,7 +11,7 @@ namespace BrisaTec.Tests
     public class ModesTests
     {
         // Guids of the shipped game data (Resources/GameData/DailyMissionDb.json, AchievementDb.json).
-        static readonly GUID WinMission = new GUID(9001), PlayMission = new GUID(9002), SummonAchievement = new GUID(9101);
+        static readonly GUID WinMission = new GUID(9001), SummonMission = new GUID(9002), SummonAchievement = new GUID(9101);
 
         static void Boot()
         {
@@ -39,7 +39,7 @@ namespace BrisaTec.Tests
             var ctx = default(SActivationContext);
             Assert.True(EvalParser.TryParse(":= 1 + 2 * 3", out IEval<long> sum, out string error));
             Assert.Equal(7, sum.Evaluate(ref ctx));
-            Assert.True(EvalParser.TryParse(":= If 2 > 1 Then Max(4, 9) Else 0", out IEval<long> cond, out error));
+            Assert.True(EvalParser.TryParse(":= If 2 > 1 Then Max(4 | 9) Else 0", out IEval<long> cond, out error));
             Assert.Equal(9, cond.Evaluate(ref ctx));
             Assert.False(EvalParser.TryParse(":= 1 +", out IEval<long> bad, out error));
             Assert.Null(bad);
@@ -66,11 +66,14 @@ namespace BrisaTec.Tests
             var story = MissionController.BuildGameSetup(rng, new GameSettings(), DBID.Generate(DBID.Class.Player, 1), 1, GameDifficulty.Easy, mission, "en");
             Assert.Equal(mission.Guid, story.MissionGuid);
 
+            // Loot rolls read ClientController's server time, so the portrait roll is off and the day's wins are used up.
             var settings = new StandaloneServerSettings();
-            var playerData = new PlayerData { AccountId = brawl.players[0].id, Name = "P1", Level = 1 };
+            ((IServerSettings)settings).GameSettings.VsAiPortraitProbability = 0;
+            var playerData = new PlayerData { AccountId = brawl.players[0].id, Name = "P1", Level = 1, DailyWins = 3, LastBonusRefreshTime = DateTime.UtcNow };
             var result = new GameResult(brawl.id, MatchType.Brawl, 8);
             result.Add(new GameResultPlayer(playerData.AccountId, 0, MatchType.Brawl, "P1", GUID.Invalid, GUID.Invalid, DBID.Invalid, -1, 1, true, false, false, null));
-            Assert.NotNull(BaseGameMode.GetRewards(rng, brawl, settings, DateTime.UtcNow, result, playerData));
+            var brawlRewards = BaseGameMode.GetRewards(rng, brawl, settings, DateTime.UtcNow, result, playerData);
+            Assert.Contains(brawlRewards.rewards, r => r.type == Rewards.Type.Experience && r.value.iValue > 0);
             foreach (var setup in new[] { practice, trials })
                 Assert.Null(BaseGameMode.GetRewards(rng, setup, settings, DateTime.UtcNow, result, playerData));
         }
@@ -126,7 +129,7 @@ namespace BrisaTec.Tests
             deck.Validate(owned, null, false, new GameSettings());
             Assert.True((deck.Flags & DeckFlags.Phantom) != 0);
 
-            var draft = new SDraft(new Rng(3), new SDraftParameters(), new HashSet<GUID>(), new CardList(), new HashSet<ManaType>(), 0);
+            var draft = new SDraft(new Rng(3), SDraftParameters.GetOrLoadFromResource("DraftParameters"), new HashSet<GUID>(), new CardList(), new HashSet<ManaType>(), 0);
             draft.HandlePickResponse(new DraftResponse { PickedCard = common.guid });
             Assert.Equal(1u, draft.Collection.GetCardCount(common.guid));
             draft.CurrentPicks = 0b101;
@@ -143,25 +146,25 @@ namespace BrisaTec.Tests
             var achievements = new SAchievementCollection(new List<AchievementState> { new AchievementState(SummonAchievement) });
             dispatcher.InitializeRefereneces(achievements, missions);
             missions.AddMission(WinMission);
-            missions.AddMission(PlayMission);
+            missions.AddMission(SummonMission);
 
             List<NetMessage> messages = null;
             dispatcher.Fire(ref messages, GameScriptEvent.Summon, MatchType.Brawl, null, 2);
             dispatcher.Fire(ref messages, GameScriptEvent.WinMatch, MatchType.Brawl, null);
             Assert.Equal(2, achievements.Get(SummonAchievement).Progress);
             Assert.True(missions.Get(WinMission).IsComplete);
-            Assert.False(missions.Get(PlayMission).IsComplete);
+            Assert.False(missions.Get(SummonMission).IsComplete);
 
             var playerData = new PlayerData { AccountId = DBID.Generate(DBID.Class.Player, 1), Name = "P1", Level = 1 };
             var rewards = new SRewardsController(XDebug.LogInstance, playerData, StandaloneSettingsHandle.Instance, dispatcher);
             var changed = PersistenceTableAsFlags.None;
-            Assert.False(missions.TryClaim(1, PlayMission, playerData, rewards, ref changed).Success);
+            Assert.False(missions.TryClaim(1, SummonMission, playerData, rewards, ref changed).Success);
             Assert.True(missions.TryClaim(2, WinMission, playerData, rewards, ref changed).Success);
             Assert.Equal(MTSingleton<DailyMissionDatabase>.Instance.Get(WinMission).RewardGold, playerData.Gold);
 
-            var rerolled = missions.Reroll(new GameSettings(), playerData, PlayMission);
+            var rerolled = missions.Reroll(new GameSettings(), playerData, SummonMission);
             Assert.True(rerolled.Success);
-            Assert.Null(missions.Get(PlayMission));
+            Assert.Null(missions.Get(SummonMission));
             Assert.False(missions.Reroll(new GameSettings(), playerData, rerolled.Result.Guid).Success); // once per refresh
         }
     }

@@ -174,7 +174,7 @@ namespace Caldavo.Tests
             Assert.NotNull(hd);
             Seconds(0.2f);
             Assert.False(hd.IsPlaying());
-            Seconds(0.8f);
+            Seconds(0.2f);
             Assert.True(hd.IsPlaying());
         }
 

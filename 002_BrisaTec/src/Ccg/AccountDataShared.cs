@@ -19,5 +19,13 @@ namespace BrisaTec.Ccg
             if (string.IsNullOrEmpty(password))
                 yield return "MainMenu_InvalidPassword";
         }
+
+        public static IEnumerable<string> ValidatePlayerName(ChatFilter chatFilter, string playerName)
+        {
+            if (string.IsNullOrWhiteSpace(playerName))
+                yield return "MainMenu_InvalidPlayerName";
+            else if (chatFilter != null && chatFilter.ContainsFilterable(playerName))
+                yield return "MainMenu_PlayerNameFiltered";
+        }
     }
 }

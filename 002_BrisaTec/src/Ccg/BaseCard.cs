@@ -840,7 +840,7 @@ namespace BrisaTec.Ccg
         }
 
         //-----------------------------------------------------------------------------------
-        public void SetContainer( ICardContainer container, int index )
+        public void SetContainer( ICardContainer container, int index = 0 )
         {
             // Both links are cleared first, so the remove calls run even when the new container
             // equals the old one, and the card is re-added at the given index.
@@ -856,7 +856,7 @@ namespace BrisaTec.Ccg
         /// with the zoom until unzoom restores it. It returns true when the visual move was
         /// deferred.
         /// </summary>
-        public bool SetContainerZoomAware( ICardContainer container, int index )
+        public bool SetContainerZoomAware( ICardContainer container, int index = 0 )
         {
             if ( ZoomLocked )
             {
@@ -887,7 +887,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        public void SetVisualContainer( ICardContainer container, int index )
+        public void SetVisualContainer( ICardContainer container, int index = 0 )
         {
             // A call with the same container and the same index is a no-op. Setting null twice is
             // also a no-op.
@@ -1258,7 +1258,7 @@ namespace BrisaTec.Ccg
             updateType();
         }
 
-        public virtual void ShowCard( float alpha, bool lerp )
+        public virtual void ShowCard( float alpha, bool lerp = true )
         {
             if ( !XDebug.Verify( gameObject != null ) )
                 return;
@@ -1539,7 +1539,7 @@ namespace BrisaTec.Ccg
         }
 
         //-----------------------------------------------------------------------------------
-        public Placeholder CreatePlaceholder( ICardContainer container, int position )
+        public Placeholder CreatePlaceholder( ICardContainer container, int position = 0 )
         {
             // An existing placeholder is reused and only repositioned.
             if ( Placeholder == null )

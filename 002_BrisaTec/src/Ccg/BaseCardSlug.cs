@@ -69,7 +69,7 @@ namespace BrisaTec.Ccg
             BaseEditorCard card = InstantiateCard();
             bool showGallery = ClientController.IsInstantiated && ClientController.Instance.AllowGallery(data.guid);
             card.info = new EditorCardInfo(data.guid, 1, true, showGallery, phantom);
-            card.Setup(showValidBorder: false, isInCardSlug: true);
+            card.Setup(false, true);
 
             Init(card);
         }

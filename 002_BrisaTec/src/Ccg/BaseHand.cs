@@ -5,6 +5,7 @@ using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Caldavo;
 
 namespace BrisaTec.Ccg {
 
@@ -245,7 +246,7 @@ namespace BrisaTec.Ccg {
         }
 
         protected bool trySelect( SelectionController controller, Card card ) {
-            GamePerformer.Instance.Perform( new HandCardSelect( controller.Player, card, select: true ) );
+            GamePerformer.Instance.Perform( new HandCardSelect( controller.Player, card, true ) );
             // Selection goes through the game performer, so success is read back from the
             // controller and not assumed.
             return controller.IsSelected( card );
@@ -270,7 +271,7 @@ namespace BrisaTec.Ccg {
         }
 
         protected void unselect( SelectionController controller, Card card ) {
-            GamePerformer.Instance.Perform( new HandCardSelect( controller.Player, card, select: false ) );
+            GamePerformer.Instance.Perform( new HandCardSelect( controller.Player, card, false ) );
         }
 
         // Get the card in the given logical index.
@@ -450,7 +451,7 @@ namespace BrisaTec.Ccg {
         public void Unzoom( BaseCard baseCard ) {
             Card card = baseCard as Card;
             if ( XDebug.Verify( card != null ) )
-                card.Unzoom( CardState.IdleInHand, Layers.Default, instant: false, onFinish: ()=>{
+                card.Unzoom( CardState.IdleInHand, Layers.Default, false, ()=>{
                     if ( card.IsInHand )
                         card.UpdateCastableHighlight();
                 } );
@@ -598,10 +599,10 @@ namespace BrisaTec.Ccg {
                     // its slot while the card flies toward it.
                     card.SetLogicalContainer( player.Hand );
 
-                    card.SetReveal( revealed, revealedStealth, revealToAll: true, null );
+                    card.SetReveal( revealed, revealedStealth, true, null );
                     card.BeginDraw();
 
-                    GameController.TrackCard( player.Index, player.Index, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, revealFlags: card.RevealedAndRevealedStealthFlags, zone: CardTracker.TrackedZone.Hand );
+                    GameController.TrackCard( player.Index, player.Index, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, revealed: card.RevealedAndRevealedStealthFlags, zone: CardTracker.TrackedZone.Hand );
 
                     var placeholder = card.CreatePlaceholder( player.Hand );
 
@@ -665,7 +666,7 @@ namespace BrisaTec.Ccg {
                 return;
             }
 
-            card.ShowCard( alpha: 1.0f, selected: false );
+            card.ShowCard( 1.0f, false );
 
             // When this hand's card wheel is open, the card goes into the wheel instead of the
             // fan, so no hand position or draw animation is applied.
@@ -693,7 +694,7 @@ namespace BrisaTec.Ccg {
 
             // Tracking uses the card's owner and this hand's player as two separate indices, since
             // the hand may belong to someone other than the owner.
-            GameController.TrackCard( card.Owner.Index, Player.Index, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, revealFlags: card.RevealedAndRevealedStealthFlags, zone: CardTracker.TrackedZone.Hand );
+            GameController.TrackCard( card.Owner.Index, Player.Index, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, revealed: card.RevealedAndRevealedStealthFlags, zone: CardTracker.TrackedZone.Hand );
         }
 
         public bool MoveCard( Card card, int insertionIndex ) {

@@ -136,21 +136,21 @@ namespace BrisaTec.Ccg
             {
                 switch( r.type )
                 {
-                case Rewards.Type.Gold:
+                case Ccg.Rewards.Type.Gold:
                     if( r.value.iValue > 0 )
                     {
                         if( XDebug.Verify( Rewards[j] != null && Rewards[j].SetReward( this, j, panel.RewardCoin, r.value.iValue, rewardSocketColor, claimed ) ) )
                             j++;
                     }
                     break;
-                case Rewards.Type.Essence:
+                case Ccg.Rewards.Type.Essence:
                     if( r.value.iValue > 0 )
                     {
                         if( XDebug.Verify( Rewards[j] != null && Rewards[j].SetReward( this, j, panel.RewardEssence, r.value.iValue, rewardSocketColor, claimed ) ) )
                             j++;
                     }
                     break;
-                case Rewards.Type.Item:
+                case Ccg.Rewards.Type.Item:
                     var itemId = new GUID( r.value.ulValue );
                     var itemSprite = GlobalSingleton<GameDatabase>.Instance.GetSpriteFromItemGuid( itemId );
 
@@ -161,7 +161,7 @@ namespace BrisaTec.Ccg
                     }
                     break;
 
-                case Rewards.Type.PlayerModifier:
+                case Ccg.Rewards.Type.PlayerModifier:
                     var pmId = new GUID( r.value.ulValue );
                     if( XDebug.Verify( pmId != GUID.Invalid && Rewards[j] != null ) )
                     {
@@ -174,7 +174,7 @@ namespace BrisaTec.Ccg
                     }
                     break;
 
-                case Rewards.Type.Portrait:
+                case Ccg.Rewards.Type.Portrait:
                     var portraitId = new GUID( r.value.ulValue );
                     if( XDebug.Verify( portraitId != GUID.Invalid && Rewards[j] != null ) )
                     {
@@ -184,7 +184,7 @@ namespace BrisaTec.Ccg
                     }
                     break;
 
-                case Rewards.Type.Cardback:
+                case Ccg.Rewards.Type.Cardback:
                     var cbId = new GUID( r.value.ulValue );
                     if( XDebug.Verify( cbId != GUID.Invalid && Rewards[j] != null ) )
                     {
@@ -194,9 +194,9 @@ namespace BrisaTec.Ccg
                     }
                     break;
 
-                case Rewards.Type.ScheduledWildCard:
+                case Ccg.Rewards.Type.ScheduledWildCard:
                     var wcCount = r.value.iValue;
-                    if( XDebug.Verify( Rewards.UnpackScheduledWildCard( r, out var cardSet, out var rarity, out var wcIndex ) ) )
+                    if( XDebug.Verify( Ccg.Rewards.UnpackScheduledWildCard( r, out var cardSet, out var rarity, out var wcIndex ) ) )
                     {
                         var wcSprite = GlobalSingleton<GameDatabase>.Instance.GetWildCardIcon( cardSet, rarity, ManaType.Clear );
                         if( r.value.iValue > 0 )
@@ -208,10 +208,10 @@ namespace BrisaTec.Ccg
                     break;
 
                 // These types have no socket here and are skipped without using one.
-                case Rewards.Type.MaxTrickleGoldPerDayReached:
-                case Rewards.Type.Premium:
-                case Rewards.Type.Emblem:
-                case Rewards.Type.Cards:
+                case Ccg.Rewards.Type.MaxTrickleGoldPerDayReached:
+                case Ccg.Rewards.Type.Premium:
+                case Ccg.Rewards.Type.Emblem:
+                case Ccg.Rewards.Type.Cards:
                     break;
                 }
             }

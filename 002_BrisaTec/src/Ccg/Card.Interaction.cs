@@ -1143,7 +1143,7 @@ namespace BrisaTec.Ccg
             beginTargetingController(false);
         }
 
-        public override void ShowCard(float alpha, bool lerp)
+        public override void ShowCard(float alpha, bool lerp = true)
         {
             // Spectators do not see fades of cards hidden from them; alpha snaps to 0 or 1 at 0.5.
             if (GameRecorder.IsSpectator && (lerp || (alpha > 0f && alpha < 1f)) && !IsVisible)

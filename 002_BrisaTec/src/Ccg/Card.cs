@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using TMPro;
 using BrisaTec.Util;
+using Caldavo;
 
 namespace BrisaTec.Ccg
 {

@@ -553,7 +553,7 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		public void UpdateCardCount(CardFilterResult results)
+		public void UpdateCardCount(CardFilterResult results = null)
 		{
 			if (cardCount != null)
 			{

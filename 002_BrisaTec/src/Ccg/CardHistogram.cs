@@ -258,7 +258,7 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		public void Add(CardData cardData, CardCount count)
+		public void Add(CardData cardData, uint count)
 		{
 			if (!XDebug.Verify(cardData != null && count != 0u))
 				return;
@@ -293,7 +293,7 @@ namespace BrisaTec.Ccg
 			cardList.AddCard(cardData.guid, (uint)count, 0);
 		}
 
-		public void Remove(CardData cardData, CardCount count)
+		public void Remove(CardData cardData, uint count)
 		{
 			if (!XDebug.Verify(cardData != null && count != 0u))
 				return;

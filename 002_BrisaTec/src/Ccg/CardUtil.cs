@@ -198,7 +198,7 @@ namespace BrisaTec.Ccg
         /// <summary>
         /// Setup the visual effect of whether card is burnable, burnt, or burned
         /// </summary>
-        public static void SetupBurnColor(CardData carddata, SpriteRenderer cardStripe, SpriteRenderer burnButton, SpriteRenderer burnRing, MeshRenderer blank, TextMeshPro nameText, TextMeshPro clearManaText, bool isBurnable, BurnState burnState, bool isFullArt, bool isPhantom, bool hasStealthAndIdentityHidden)
+        public static void SetupBurnColor(CardData carddata, SpriteRenderer cardStripe, SpriteRenderer burnButton, SpriteRenderer burnRing, MeshRenderer blank, TextMeshPro nameText, TextMeshPro clearManaText, bool isBurnable, BurnState burnState, bool isFullArt, bool isPhantom = false, bool hasStealthAndIdentityHidden = false)
         {
             if (!XDebug.Verify(blank != null))
             {

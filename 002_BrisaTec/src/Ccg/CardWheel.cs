@@ -512,7 +512,7 @@ namespace BrisaTec.Ccg
             Log(string.Format("{0}x{1}", x, num));
             return true;
         }
-        public void SetLeftRightLabels(string leftLabel, string rightLabel)
+        public void SetLeftRightLabels(string leftLabel, string rightLabel = null)
         {
             if (Verify(this.LeftLabel != null))
             {

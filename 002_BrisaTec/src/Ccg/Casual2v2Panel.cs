@@ -102,7 +102,7 @@ namespace BrisaTec.Ccg
         public override void Hide(bool immediate = false)
         {
             base.Hide(immediate);
-            BrisaTec.Ccg.ModalStates.Instance.Clear(type: BrisaTec.Ccg.ModalState.FindPlayerDialog, param: null);
+            BrisaTec.Ccg.ModalStates.Instance.Clear(BrisaTec.Ccg.ModalState.FindPlayerDialog, null);
             // During shutdown the singletons may already be gone, so detaching is guarded to avoid
             // creating or touching a destroyed instance.
             if (GlobalSingleton<ClientController>.IsInstantiated)

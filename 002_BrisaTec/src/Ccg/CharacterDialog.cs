@@ -78,7 +78,7 @@ namespace BrisaTec.Ccg {
 			}
 		}
 
-		public void ShowAdvanceIndicator(bool clickable) {
+		public void ShowAdvanceIndicator(bool clickable = true) {
 			if (XDebug.Verify(AdvanceIndicatorLerp != null)) {
 				// Dropping the old completion callback keeps a hide still fading from deactivating
 				// the indicator after it is shown again.
@@ -118,7 +118,7 @@ namespace BrisaTec.Ccg {
 			Show(text, duration);
 		}
 
-		public void Show(string text, float duration) {
+		public void Show(string text, float duration = 0f) {
 			// A show while a hide callback is pending is flagged; that callback is then dropped
 			// and never runs.
 			XDebug.Verify(onHideComplete == null);

@@ -11,7 +11,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using UnityEngine.Purchasing;
-using UtilityResult = XPlatform.Result;
 
 #if StandAlone
 #endif

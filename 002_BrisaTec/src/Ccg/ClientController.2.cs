@@ -11,7 +11,6 @@ using BrisaTec.Ccg;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using AppController = BrisaTec.Ccg.AppController;
 
 namespace BrisaTec.Ccg
 {

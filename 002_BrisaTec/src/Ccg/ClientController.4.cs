@@ -4,7 +4,6 @@ using System.Linq;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
 using UnityEngine;
-using AccountFlags = BrisaTec.Ccg.TempClientData.AccountFlags;
 using DBID = BrisaTec.DBID;
 
 namespace BrisaTec.Ccg

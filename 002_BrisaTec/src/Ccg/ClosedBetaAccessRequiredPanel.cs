@@ -2,6 +2,7 @@ namespace BrisaTec.Ccg
 {
     using BrisaTec.Util;
     using UnityEngine;
+    using Caldavo;
     using UnityEngine.Events;
 
     /// <summary>

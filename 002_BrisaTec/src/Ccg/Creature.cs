@@ -728,7 +728,7 @@ public class Creature
 
         // The card may arrive scaled from another container.
         card.transform.localScale = Vector3.one;
-        CardTooltipController.Hide(this, lerpOverride: true);
+        CardTooltipController.Hide(this, true);
     }
 
     public Transform CardTooltipTarget { get { return transform; } }
@@ -1254,7 +1254,7 @@ public class Creature
     #region On Destroy
         
     public void OnDestroy() {
-        CardTooltipController.Hide(this, lerpOverride:true);
+        CardTooltipController.Hide(this, true);
         // Each instance may own a copied material from SetupArt, so it is destroyed explicitly to
         // avoid leaking it.
         DestroyImmediate(art.material);
@@ -2210,7 +2210,7 @@ public class Creature
     void ShowCardTooltip(bool show, bool lerp = true) {
         if (show) {
             PositionTooltipCard();
-            CardTooltipController.ShowDelayed(this, CardTooltipTarget, card, showall: false, predicate: () => !Zoomed);
+            CardTooltipController.ShowDelayed(this, CardTooltipTarget, card, false, () => !Zoomed);
         }
         else
             CardTooltipController.Hide(this, lerp);
@@ -3023,7 +3023,7 @@ public class Creature
 
 
         sgame.ActingPlayer = screature.GetPlayerIdx(sgame);
-        GameActionPreview preview = new GameActionPreview(sgame, sgame.ActingPlayer, entity.Lane, skipArtifactCasts: true);
+        GameActionPreview preview = new GameActionPreview(sgame, sgame.ActingPlayer, entity.Lane, true);
         preview.SpecificOnly = false;
         GameAction action = GameAction.BuildActivateAbility(screature, entity.BuildActionTarget(), abilityIndex);
 
@@ -3137,7 +3137,7 @@ public class Creature
         
         
         if(!card.ZoomLocked) {
-            card.ShowCard(1f, blurArt: false); //Fix for card showing blurry for first frame
+            card.ShowCard(1f, false); //Fix for card showing blurry for first frame
             card.SetPosition(transform.position);
             card.transform.localRotation = GetReadingOrientation();
         }
@@ -3205,7 +3205,7 @@ public class Creature
             if(XDebug.Verify(card.gameObject != null) && !card.ZoomLocked) {
                 card.SetPosition(transform.position);
                 card.transform.localRotation = GetReadingOrientation();
-                card.ShowCard(1f, blurArt: false);
+                card.ShowCard(1f, false);
             }
         }
     }

@@ -122,8 +122,8 @@ namespace BrisaTec.Ccg
 
                 var highlightAnimationNodes = new AnimPath.Node[]
                 {
-                    new AnimPath.Node(position: highlightStartingVector, rotation: Highlight.transform.rotation, scale: new Vector3(Highlight.transform.localScale.x, 1, 0), seconds: 0),
-                    new AnimPath.Node(position: highlightMiddleVector, rotation: Highlight.transform.rotation, scale: new Vector3(Highlight.transform.localScale.x, 1, distance), seconds: distance)
+                    new AnimPath.Node(highlightStartingVector, Highlight.transform.rotation, new Vector3(Highlight.transform.localScale.x, 1, 0), 0),
+                    new AnimPath.Node(highlightMiddleVector, Highlight.transform.rotation, new Vector3(Highlight.transform.localScale.x, 1, distance), distance)
                 };
 
                 AnimPath.Animate(Highlight.gameObject, highlightAnimationNodes);
@@ -132,8 +132,8 @@ namespace BrisaTec.Ccg
                 var head = Instantiate(BrisaTec.Util.GlobalSingleton<GameDatabase>.Instance.prefabs.CrucibleNodeConnectorHead, transform);
                 var headAnimationNodes = new AnimPath.Node[]
                 {
-                    new AnimPath.Node(position: referenceNode.transform.position, seconds: 0),
-                    new AnimPath.Node(position: target.transform.position, seconds: distance)
+                    new AnimPath.Node(referenceNode.transform.position, 0),
+                    new AnimPath.Node(target.transform.position, distance)
                 };
 
                 AnimPath.Animate(head.gameObject, headAnimationNodes, () =>

@@ -170,7 +170,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        public void UpdateDisplay(bool animateUpdate)
+        public void UpdateDisplay(bool animateUpdate = false)
         {
             if (gameObject.activeInHierarchy)
             {

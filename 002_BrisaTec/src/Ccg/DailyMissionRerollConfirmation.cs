@@ -30,7 +30,7 @@ namespace BrisaTec.Ccg {
 			// This handler is removed only when the overlay is clicked, so a dialog closed another
 			// way leaves it subscribed.
 			FullScreenOverlay.Instance.OnPointerClickEvent += OnFullScreenOverlayClick;
-			ModalStates.Instance.Set(ModalState.DailyMissionRerollConfirmation, onEscapeKey:OnCancel);
+			ModalStates.Instance.Set(ModalState.DailyMissionRerollConfirmation, endfn: OnCancel);
 
 			LerpToggle.IsOn = true;
 		}

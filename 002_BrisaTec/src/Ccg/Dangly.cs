@@ -17,7 +17,7 @@ namespace BrisaTec.Ccg {
 		private float lengthScaler;
 
 		// up is up
-		public void Init(Transform anchor, float lenscaler)
+		public void Init(Transform anchor, float lenscaler = 1f)
 		{
 			Init(anchor, lenscaler, transform.up);
 		}

@@ -321,7 +321,7 @@ namespace BrisaTec.Ccg
                 RemoveInteractableHighlight(card);
                 // The pick position is the card's index in currentOptions, the same index used by
                 // the picked bit mask.
-                Draft.AnimatePick(BeginPick(card), pickedPosition: currentOptions.FindIndex(ii => ii == card));
+                Draft.AnimatePick(BeginPick(card), currentOptions.FindIndex(ii => ii == card));
                 // The lock plate goes on the original card left in the row; the animation uses the
                 // clone from BeginPick.
                 card.ShowLockPlate(true);
@@ -348,7 +348,7 @@ namespace BrisaTec.Ccg
             // card is what is handed to Draft.Pick.
             RemoveInteractableHighlight(card);
             card.ShowLockPlate(true);
-            Draft.Pick(card, pickedPosition: currentOptions.FindIndex(ii => ii == card));
+            Draft.Pick(card, currentOptions.FindIndex(ii => ii == card));
         }
 
         #region IEditorCardContainer

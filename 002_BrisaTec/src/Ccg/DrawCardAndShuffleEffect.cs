@@ -105,7 +105,7 @@ namespace BrisaTec.Ccg
 						cardWheel.OverlayClickCancels = false;
 						// Single targeting only when exactly one card must be picked; any other
 						// minimum uses N.
-						cardWheel.TargetingMode = minCount == 1 ? TargetingMode.Single : TargetingMode.N;
+						cardWheel.TargetingMode = minCount == 1 ? TargetingMode.Single : TargetingMode.Multitarget;
 						cardWheel.ControllingPlayer = actingPlayer;
 						string instructions = "PickShuffleIntoDeck";
 						if( phaseState.abilityGuid != GUID.Invalid )

@@ -290,7 +290,7 @@ namespace BrisaTec.Ccg
             StopFx(false);
         }
 
-        public void StopFx(bool hardStop)
+        public void StopFx(bool hardStop = false)
         {
             if (IsRunning)
             {

@@ -319,19 +319,19 @@ namespace BrisaTec.Ccg
                 new List<AnimPath.Node>
                 {
                     new AnimPath.Node(
-                        position: origParent.position,
-                        rotation: origParent.rotation,
-                        scale: origParent.lossyScale,
-                        materialOffset: mat.mainTextureOffset,
-                        materialScale: mat.mainTextureScale,
-                        transitionSec: 0),
+                        origParent.position,
+                        origParent.rotation,
+                        origParent.lossyScale,
+                        mat.mainTextureOffset,
+                        mat.mainTextureScale,
+                        0),
                     new AnimPath.Node(
-                        position: localDestination,
-                        rotation: overlayCamera.transform.rotation,
-                        scale: targetScale,
-                        materialOffset: targetMaterialOffset,
-                        materialScale: targetMaterialScale,
-                        transitionSec: animImmediate ? 0 : uiData.GalleryZoomSec)
+                        localDestination,
+                        overlayCamera.transform.rotation,
+                        targetScale,
+                        targetMaterialOffset,
+                        targetMaterialScale,
+                        animImmediate ? 0 : uiData.GalleryZoomSec)
                 },
                 () =>
                 {
@@ -355,10 +355,10 @@ namespace BrisaTec.Ccg
                 new List<AnimPath.Node>
                 {
                     new AnimPath.Node(
-                        position: frameDestination,
-                        rotation: overlayCamera.transform.rotation,
-                        scale: frameScale,
-                        transitionSec: animImmediate ? 0 : uiData.GalleryZoomSec
+                        frameDestination,
+                        overlayCamera.transform.rotation,
+                        frameScale,
+                        animImmediate ? 0 : uiData.GalleryZoomSec
                         )
                 });
             if (OnEnabledCallback != null)
@@ -921,12 +921,12 @@ namespace BrisaTec.Ccg
                 new List<AnimPath.Node>
                 {
                     new AnimPath.Node(
-                        position: artpos,
-                        rotation: artrot,
-                        scale: artsca,
-                        materialOffset: materialOffset, 
-                        materialScale: materialScale,
-                        transitionSec: transitionSec)
+                        artpos,
+                        artrot,
+                        artsca,
+                        materialOffset, 
+                        materialScale,
+                        transitionSec)
                 },
                 () =>
                 {
@@ -982,10 +982,10 @@ namespace BrisaTec.Ccg
                 new List<AnimPath.Node>
                 {
                     new AnimPath.Node(
-                        position: galleryDestinationPosition,
-                        rotation: destinationRotation,
-                        scale: GalleryScaleUsingParentScale,
-                        transitionSec: transitionSec)
+                        galleryDestinationPosition,
+                        destinationRotation,
+                        GalleryScaleUsingParentScale,
+                        transitionSec)
                 });
         }
 

@@ -1007,7 +1007,7 @@ namespace BrisaTec.Ccg
     /// in rarity order. A null array or an out-of-range rarity is reported through XDebug.Verify
     /// and returns null instead of throwing.
     /// </summary>
-    public Sprite GetWildCardIcon(CardSet set, CardRarity rarity, ManaType color)
+    public Sprite GetWildCardIcon(CardSet set, CardRarity rarity, ManaType color = default)
     {
       int rarityIndex = (int)rarity;
       var icons = UiData.WildCoreSprites;

@@ -72,7 +72,7 @@ namespace BrisaTec.Ccg
             {
                 // The granted card is generated for the slot owner, cannot burn and is revealed to
                 // everyone.
-                var scard = new SCard(context.sgame, playerModifierGuid, splayer.Index, CardFlags.Generated, isSpell: false, isPlayerModifier: true);
+                var scard = new SCard(context.sgame, playerModifierGuid, splayer.Index, CardFlags.Generated, allowInvalidCardGUID: false, addToGame: true);
                 scard.BurnState = BurnState.Unburnable;
                 scard.RevealAll(context.sgame);
                 SPlayerModifier newPlayerModifier = null;
@@ -139,7 +139,7 @@ namespace BrisaTec.Ccg
                         if (existingPlayerModifier != null && !replaceExistingIfSameCardAndAllowed)
                         {
                             // destroy existing (in current slot) at same time as creating new (in new slot)
-                            PlayerModifier.SequenceDestroyPlayerModifier(context.sgame, playerIndex, playerModsToDestroy, isFree, pres, sequence: false);
+                            PlayerModifier.SequenceDestroyPlayerModifier(context.sgame, playerIndex, playerModsToDestroy, isFree, pres);
                         }
 
                         float delay = 0.1f;

@@ -247,10 +247,10 @@ public class Graveyard : Entity,
 		
 		var reveal = GameController.Instance.SGame.AllPlayersRevealedFlags;
 		card.SetReveal(
-			revealedForEnemy: reveal, 
-			revealedForFriendly: reveal, 
-			revealStealthChanges: false,
-			refreshStealth: null);
+			reveal, 
+			reveal, 
+			false,
+			null);
 		if (!card.IsEphemeral) {
 			card.SetVisualContainer(this, CardCount);
 		}
@@ -597,7 +597,7 @@ public class Graveyard : Entity,
 			cardWheel.SetLeftRightLabels(Localization.Get("GraveyardTop"), null);
 			// The wheel receives the cards in reverse order so the newest card comes first, under
 			// the "GraveyardTop" label.
-			cardWheel.Show(CardWheelType.GraveyardZoom, this, cards.Reverse<Card>(), null, show_close_button: true);
+			cardWheel.Show(CardWheelType.GraveyardZoom, this, cards.Reverse<Card>(), null);
 		}
 	}
 
@@ -744,7 +744,7 @@ public class Graveyard : Entity,
 			var c = getTopCard();
 			card = c;
 			if (c != null) {
-				CardTooltipController.ShowDelayed(this, CardTooltipTarget, card, stealth_aware: true, show_func: () => {
+				CardTooltipController.ShowDelayed(this, CardTooltipTarget, card, stillShow: () => {
 					// The tooltip appears after a delay and only if the pointer is still inside,
 					// the pile is not zoomed and it still holds cards.
 					return pointerInside && !Zoomed && CardCount > 0;

@@ -120,7 +120,7 @@ namespace BrisaTec.Ccg
                 // The card has no count shown and no input, so it works purely as a display
                 // sample.
                 CardGuideCardA.info = new EditorCardInfo(new GUID(71156249580506694ul), 1u, true, false, false);
-                CardGuideCardA.Setup(showAA: false, disableInput: true);
+                CardGuideCardA.Setup(false, true);
                 CardGuideCardA.HideCount();
                 CardGuideCardA.FlushLoadArtQualityLevel();
             }

@@ -41,7 +41,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        public void EnableFlags(HighlightStyleFlags styleFlags, bool enableOrDisable)
+        public void EnableFlags(HighlightStyleFlags styleFlags, bool enableOrDisable = true)
         {
             if (enableOrDisable)
             {

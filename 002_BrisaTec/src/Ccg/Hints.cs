@@ -453,7 +453,7 @@ public class Hints : MonoBehaviour
                         var threatenResult = ccreature.ThreatensLane(sGame, lane.TeamIndex, lane.Index);
                         // Counts only results from AttackableCreature1 up to, but not including,
                         // DefenderLane, which relies on the enum ordering.
-                        if(threatenResult >= ThreatenResult.AttackableCreature1 && threatenResult < ThreatenResult.DefenderLane)
+                        if(threatenResult >= ThreatenResult.CanAttack && threatenResult < ThreatenResult.CanAttackPlayer)
                             return true;
                     }
                 }

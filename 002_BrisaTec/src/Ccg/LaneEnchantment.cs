@@ -401,7 +401,7 @@ public class LaneEnchantment :
   private void ShowCardTooltip(bool show)
   {
     if (show)
-      CardTooltipController.ShowDelayed(this, CardTooltipTarget, Card, isControllerFriendly: false, canBeDisplayedFn: () => !Zoomed);
+      CardTooltipController.ShowDelayed(this, CardTooltipTarget, Card, false, () => !Zoomed);
     else
       CardTooltipController.Hide(this);
   }

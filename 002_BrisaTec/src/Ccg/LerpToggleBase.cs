@@ -65,6 +65,9 @@ namespace BrisaTec.Ccg {
             }
         }
 
+        /// <summary>Runs the enable setup again, e.g. after the object was activated by hand.</summary>
+        public void Initialize() { OnEnable(); }
+
         protected virtual void OnEnable() { UpdateAffected(); }
 
         protected virtual void Update() {

@@ -6,11 +6,11 @@ namespace BrisaTec.Ccg {
     /// <summary>
     /// Blends the colour of the UI graphic on the same object.
     /// </summary>
-    public class LerpToggleGraphic<T> : LerpToggleTransformBase where T : Graphic {
+    public class LerpToggleGraphic<T> : LerpToggleTransformBase where T : UnityEngine.UI.Graphic {
 
         private T graphic;
 
-        protected T TargetGraphic {
+        public T Graphic {
             get {
                 if (graphic == null) graphic = GetComponent<T>();
                 return graphic;
@@ -18,8 +18,8 @@ namespace BrisaTec.Ccg {
         }
 
         protected override Color Color {
-            get { return TargetGraphic.color; }
-            set { TargetGraphic.color = value; }
+            get { return Graphic.color; }
+            set { Graphic.color = value; }
         }
     }
 }

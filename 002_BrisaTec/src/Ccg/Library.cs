@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BrisaTec.Util;
 using UnityEngine.EventSystems;
+using Caldavo;
 
 
 namespace BrisaTec.Ccg {

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using BrisaTec.Base;
 using System;
 using BrisaTec.Util;
+using Caldavo;
 
 namespace BrisaTec.Ccg {
 

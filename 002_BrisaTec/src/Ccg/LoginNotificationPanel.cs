@@ -1,5 +1,6 @@
 using UnityEngine;
 using BrisaTec.Util;
+using Caldavo;
 
 namespace BrisaTec.Ccg {
 

@@ -2,7 +2,6 @@ using System.ComponentModel.Design.Serialization;
 using System.Diagnostics;
 using BrisaTec.Util;
 using UnityEngine;
-using Stopwatch = Fry.Stopwatch;
 
 namespace BrisaTec.Ccg
 {

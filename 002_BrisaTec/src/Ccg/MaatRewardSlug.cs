@@ -169,7 +169,7 @@ namespace BrisaTec.Ccg
         
             // The rewards display is created before the rewards are applied and shown afterwards.
             RewardsController.Instantiate(null, typedMessage.Rewards, onShownRewards);
-            GlobalSingleton<ClientController>.Instance.ApplyRewards(typedMessage.Rewards, MatchType.None, applyMaat: true);
+            GlobalSingleton<ClientController>.Instance.ApplyRewards(typedMessage.Rewards, MatchType.None, true);
             SceneSingleton<RewardsController>.Instance.Show();
         }
     }

@@ -50,7 +50,7 @@ namespace BrisaTec.Ccg
 		{
 			base.Awake();
 			ProxyButton.VerifySetButtonClickHandler(ApplyButton, applySettings);
-			ProxyButton.VerifySetButtonInteractable(ApplyButton, buttonInteractable: false);
+			ProxyButton.VerifySetButtonInteractable(ApplyButton, false);
 		}
 
 		public override void Show(bool immediate = false)
@@ -131,7 +131,7 @@ namespace BrisaTec.Ccg
 					}
 					else if (GlobalSingleton<ClientController>.Instance.IsStandAlone)
 					{
-						SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.Login, pop: false, goBack: false);
+						SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.Login, false, false);
 					}
 				}
 			}

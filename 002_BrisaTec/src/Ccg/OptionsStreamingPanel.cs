@@ -44,7 +44,7 @@ namespace BrisaTec.Ccg
 			base.Awake();
 			ProxyButton.VerifySetOpenUrl(LinkAccountButton, getLinkAccountUrl);
 			// Disabled until a link code arrives.
-			ProxyButton.VerifySetButtonInteractable(LinkAccountButton, buttonInteractable: false);
+			ProxyButton.VerifySetButtonInteractable(LinkAccountButton, false);
 			ProxyToggle.VerifySetValueChangedAction(EnableStreaming, onEnableStreamingValueChanged);
 		}
 

@@ -277,7 +277,7 @@ namespace BrisaTec.Ccg
 			if(XDebug.Verify(this.StoreContainer != null))
 			{
 				if(XDebug.Verify(this.PacksGutterPanel != null))
-					this.PacksGutterPanel.MoveTo(this.PacksGutterMoveTarget.anchoredPosition, Vector2.zero, duration:0.5f);
+					this.PacksGutterPanel.MoveTo(this.PacksGutterMoveTarget.anchoredPosition, Vector2.zero, 0.5f);
 				if(XDebug.Verify(this.StoreBackground != null))
 					this.StoreBackground.gameObject.SetActive(true);
 				StorePanel.InstantiateAndShow(this.StoreContainer, true);
@@ -318,7 +318,7 @@ namespace BrisaTec.Ccg
 			if(XDebug.Verify(this.StoreBackground != null))
 				this.StoreBackground.gameObject.SetActive(false);
 			if(XDebug.Verify(this.PacksGutterPanel != null))
-				this.PacksGutterPanel.MoveTo(Vector2.zero, this.PacksGutterMoveTarget.anchoredPosition, duration:0.5f);
+				this.PacksGutterPanel.MoveTo(Vector2.zero, this.PacksGutterMoveTarget.anchoredPosition, 0.5f);
 		}
 		#endregion
 	}

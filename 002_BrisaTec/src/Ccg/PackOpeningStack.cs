@@ -2,6 +2,7 @@ using System;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;
+using Caldavo;
 
 namespace BrisaTec.Ccg{
 	/// <summary>

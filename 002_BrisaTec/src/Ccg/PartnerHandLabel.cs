@@ -28,11 +28,11 @@ namespace BrisaTec.Ccg
 		{
 			if (minimized)
 			{
-				Hide(animate: false);
+				Hide(true);
 			}
 			else
 			{
-				Show(animate: false);
+				Show(true);
 			}
 		}
 	}

@@ -101,7 +101,7 @@ namespace BrisaTec.Ccg
 			CardTooltipController.Hide(this, true);
 		}
 
-		public static Sprite LoadIcon(GUID cardGuid, string suffix)
+		public static Sprite LoadIcon(GUID cardGuid, string suffix = null)
 		{
 			RelicData relicData = CardDatabase.Instance.Relics.GetRelicData(cardGuid);
 			if (!XDebug.Verify(relicData != null)) { return null; }

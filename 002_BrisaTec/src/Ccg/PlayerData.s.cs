@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using BrisaTec.Util;
 using static BrisaTec.Util.Json;
-using static XHashSet;
+using static BrisaTec.XHashSet;
 
 namespace BrisaTec.Ccg
 {

@@ -10,6 +10,7 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using BrisaTec.Base;
+using Caldavo;
 
 namespace BrisaTec.Ccg
 {

@@ -7,6 +7,7 @@ using BrisaTec.Ccg;
 using BrisaTec.Util;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
+using Caldavo;
 
 namespace BrisaTec.Ccg
 {

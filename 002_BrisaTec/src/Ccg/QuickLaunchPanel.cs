@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using BrisaTec.Util;
+using Caldavo;
 
 namespace BrisaTec.Ccg
 {

@@ -587,7 +587,7 @@ namespace BrisaTec.Ccg
 
                     // Only a remembered tier strictly between Placement and Master is reselected.
                     // Otherwise the first tier in sorted order becomes current.
-                    if (currentTier > RankTier.Placement && currentTier < RankTier.Master)
+                    if (currentTier > RankTier.None && currentTier < RankTier.Last)
                     {
                         // If the remembered tier is not among this season's tiers, FindIndex
                         // returns -1.
@@ -719,7 +719,7 @@ namespace BrisaTec.Ccg
 
             // Placement and Master are excluded and have no ladder shown here. Only tiers strictly
             // between them, together with a known league, produce rows.
-            if (currentTier <= RankTier.Placement || currentTier >= RankTier.Master || currentLeague == DBID.Invalid)
+            if (currentTier <= RankTier.None || currentTier >= RankTier.Last || currentLeague == DBID.Invalid)
                 return;
 
             LeagueInfo league = ClientController.Instance.GetLeagueData(currentLeague);
@@ -781,7 +781,7 @@ namespace BrisaTec.Ccg
             if (currentTab != LaddersPanel)
                 return;
 
-            if (currentTier <= RankTier.Placement || currentTier >= RankTier.Master || currentLeague == DBID.Invalid)
+            if (currentTier <= RankTier.None || currentTier >= RankTier.Last || currentLeague == DBID.Invalid)
                 return;
 
             LeagueInfo league = ClientController.Instance.GetLeagueData(currentLeague);
@@ -841,7 +841,7 @@ namespace BrisaTec.Ccg
             if (currentTab != ActionPanel)
                 return;
 
-            if (currentTier <= RankTier.Placement || currentTier >= RankTier.Master || currentLeague == DBID.Invalid)
+            if (currentTier <= RankTier.None || currentTier >= RankTier.Last || currentLeague == DBID.Invalid)
                 return;
 
             LeagueInfo league = ClientController.Instance.GetLeagueData(currentLeague);
@@ -902,7 +902,7 @@ namespace BrisaTec.Ccg
             if (currentTab != ActionPanel)
                 return;
 
-            if (currentTier <= RankTier.Placement || currentTier >= RankTier.Master || currentLeague == DBID.Invalid)
+            if (currentTier <= RankTier.None || currentTier >= RankTier.Last || currentLeague == DBID.Invalid)
                 return;
 
             LeagueInfo league = ClientController.Instance.GetLeagueData(currentLeague);
@@ -974,7 +974,7 @@ namespace BrisaTec.Ccg
             TierOption tierOption = getCurrentOption<TierOption>(tierDropdown.Instance);
             // Tier colours apply only to tiers strictly between Placement and Master. Outside that
             // range, currentTier and the caption colours stay as they were.
-            if (tierOption != null && tierOption.Tier > RankTier.Placement && tierOption.Tier < RankTier.Master)
+            if (tierOption != null && tierOption.Tier > RankTier.None && tierOption.Tier < RankTier.Last)
             {
                 currentTier = tierOption.Tier;
                 tierDropdown.Instance.captionText.color = Ranking.GetRankColor(currentTier);
@@ -1050,7 +1050,7 @@ namespace BrisaTec.Ccg
             bool hasRanking = Ranking.HasRanking(ranking, season);
             // Without a ranking for the season, the tier is treated as Placement, so the rank
             // colours below are not applied.
-            RankTier rankTier = hasRanking ? ranking.GetRankTier(season) : RankTier.Placement;
+            RankTier rankTier = hasRanking ? ranking.GetRankTier(season) : RankTier.None;
             
             if (XDebug.Verify(LeagueName != null))
             {
@@ -1059,7 +1059,7 @@ namespace BrisaTec.Ccg
                 {
                     leagueName = ranking.GetLeagueName(ClientController.Instance.SeasonInfo, season);
 
-                    if (rankTier > RankTier.Placement && rankTier < RankTier.Master)
+                    if (rankTier > RankTier.None && rankTier < RankTier.Last)
                         LeagueName.color = Ranking.GetRankColor(rankTier);
                 }
                 LeagueName.text = leagueName;
@@ -1068,21 +1068,21 @@ namespace BrisaTec.Ccg
             if (XDebug.Verify(Rank != null))
             {
                 Rank.text = hasRanking ? ranking.GetRankCode(season) : Localization.Get("unranked");
-                if (rankTier > RankTier.Placement && rankTier < RankTier.Master)
+                if (rankTier > RankTier.None && rankTier < RankTier.Last)
                     Rank.color = Ranking.GetRankColor(rankTier);
             }
 
             if (XDebug.Verify(RankPoints != null))
             {
                 RankPoints.text = Ranking.GetRankPointsShort(ranking, season);
-                if (rankTier > RankTier.Placement && rankTier < RankTier.Master)
+                if (rankTier > RankTier.None && rankTier < RankTier.Last)
                     RankPoints.color = Ranking.GetRankColor(rankTier);
             }
             
             if (XDebug.Verify(Record != null))
             {
                 Record.text = Ranking.GetRecordText(ranking, season);
-                if (rankTier > RankTier.Placement && rankTier < RankTier.Master)
+                if (rankTier > RankTier.None && rankTier < RankTier.Last)
                     Record.color = Ranking.GetRankColor(rankTier);
             }
             
@@ -1501,7 +1501,7 @@ namespace BrisaTec.Ccg
             updateAction();
         }
 
-        internal static String getAgeString(DateTime last, String current)
+        internal static String getAgeString(DateTime last, String current = null)
         {
             // With no timestamp, the given localization key is used, or null if there is none.
             if (last == DateTime.MinValue)

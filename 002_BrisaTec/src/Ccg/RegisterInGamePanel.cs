@@ -143,7 +143,7 @@ namespace BrisaTec.Ccg
         Coroutine DoRegisterCoroutine;
         IEnumerator DoRegister()
         {
-            SceneSingleton<MainMenu2>.Instance.ShowCancelModalPanel(Localization.Get("MainMenu_Registering"), canCancel: true);
+            SceneSingleton<MainMenu2>.Instance.ShowCancelModalPanel(Localization.Get("MainMenu_Registering"), true);
             YieldInstructionBasic cancelYieldInstruction = new YieldInstructionBasic(true);
             EventHandler<CancelModalPanelClosedEventArgs> onClosed = null;
             // Unsubscribes itself on the first close, so a later close of the same panel does not

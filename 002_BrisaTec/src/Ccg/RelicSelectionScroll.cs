@@ -3,6 +3,7 @@ namespace BrisaTec.Ccg {
 	using System;
 	using System.Collections.Generic;
 	using UnityEngine;
+	using Caldavo;
 	using UnityEngine.EventSystems;
 	using UnityEngine.UI;
 

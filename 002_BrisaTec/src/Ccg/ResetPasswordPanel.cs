@@ -7,6 +7,7 @@ using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
+using Caldavo;
 
 namespace BrisaTec.Ccg
 {
@@ -56,7 +57,7 @@ namespace BrisaTec.Ccg
 		{
 			if (SiteConfig.ServerInstance == null)
 			{
-				GameDialog.ShowOk(Localization.Get("MainMenu_ConnectFailed"), action: null);
+				GameDialog.ShowOk(Localization.Get("MainMenu_ConnectFailed"), null);
 				return null;
 			}
 
@@ -82,7 +83,7 @@ namespace BrisaTec.Ccg
 			// gaining a connection), in which case no state needs to be saved for later.
 			ClientController.SetModalStateForPanel(EPanel.ResetPasswordPanel,
 				ModalState.ResetPasswordPanel, instance,
-				pushed, onHideOnPop: delegate { HideIfVisible(true); });
+				pushed, closeAction: delegate { HideIfVisible(true); });
 		}
 
 		public void HideIfVisible(bool popped)

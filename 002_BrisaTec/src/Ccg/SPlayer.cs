@@ -2140,7 +2140,7 @@ namespace BrisaTec.Ccg
         /// Card state is copied at call time, because the closure runs later in the presentation
         /// timeline.
         /// </summary>
-        public void CreateCardPresent(SGame sgame, SCard scard, Presentation presentation, CreateCardFunc createCard, string fx, IID fxSourceIid, float time = 0f, MultiDrawContext multiDrawContext = null)
+        public void CreateCardPresent(SGame sgame, SCard scard, Presentation presentation, CreateCardFunc createCard, string fx = null, IID fxSourceIid = default(IID), float time = 0f, MultiDrawContext multiDrawContext = null)
         {
             if (sgame.IsPresentation)
             {

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using Caldavo;
 
 namespace BrisaTec.Ccg
 {
@@ -525,7 +526,7 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		public void Select(int index, bool immediate)
+		public void Select(int index, bool immediate = false)
 		{
 			if( XDebug.Verify(index < slugs.Count))
 			{

@@ -108,7 +108,7 @@ namespace BrisaTec.Ccg
         /// Reuses a live instance. Otherwise it instantiates the prefab under parent and
         /// initializes it, and Show then runs once the tiles are built.
         /// </summary>
-        public static void InstantiateAndShow(Transform parent, bool pushed, object param)
+        public static void InstantiateAndShow(Transform parent, bool pushed, object param = null)
         {
             if (instance != null)
             {

@@ -1,4 +1,3 @@
-using static BrisaTec.Util.TimeHelper;
 using System;
 using BrisaTec.Util;
 

@@ -24,6 +24,7 @@ namespace BrisaTec.Ccg
         public StorePanel StorePanel { get; private set; }
         public StoreDisplayData StoreDisplayData { get; private set; }
         public MonoBehaviour MonoBehaviour { get { return this; } }
+        public Boolean IsActiveSelf { get { return gameObject.activeSelf; } }
         public Boolean IsZoomable { get { return true; } }
         public RectTransform AnimRoot { get { return animRoot; } }
         public Vector2 ZoomOffset { get { return Vector2.zero; } }
@@ -48,12 +49,12 @@ namespace BrisaTec.Ccg
         {
             StorePanel = storePanel;
             StoreDisplayData = storeDisplayData;
-            Title.VerifySetText(GetProductName(storeDisplayData));
+            UITextUtility.VerifySetText(Title, GetProductName(storeDisplayData));
             var sku = storeDisplayData.ItemLink;
             if (sku != null)
             {
-                GoldPriceText.VerifySetText(sku.PriceGold.ToString());
-                MythrilPriceText.VerifySetText(sku.PriceMythril.ToString());
+                UITextUtility.VerifySetText(GoldPriceText, sku.PriceGold.ToString());
+                UITextUtility.VerifySetText(MythrilPriceText, sku.PriceMythril.ToString());
             }
             ProxyButton.VerifySetButtonClickHandler(ProductButton, () => StorePanel.OnPointerClick(this, new PointerEventData(EventSystem.current)));
             ProxyButton.VerifySetButtonClickHandler(BuyGoldButton, () => buy(Currency.Gold));

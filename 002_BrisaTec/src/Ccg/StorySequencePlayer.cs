@@ -108,7 +108,7 @@ namespace BrisaTec.Ccg {
         /// unloaded before any state is overwritten. If there is no sequence, or the containers are
         /// unassigned, the callback still fires at once so callers never wait forever.
         /// </summary>
-        public void Show(GUID missionGuid, StoryTriggerEvent storyTriggerEvent, Action action, bool autoStopOnComplete = true) {
+        public void Show(GUID missionGuid, StoryTriggerEvent storyTriggerEvent, Action action = null, bool autoStopOnComplete = true) {
             Stop();
 
             StorySequence = MTSingleton<WorldDatabase>.Instance.storydb.GetStorySequence(missionGuid, storyTriggerEvent);

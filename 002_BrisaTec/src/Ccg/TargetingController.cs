@@ -208,7 +208,7 @@ namespace BrisaTec.Ccg
             {
                 if (sLibCard.iid == IID.Invalid || !ability.Data.targetFlags.CanTargetType(sLibCard.Data.ActionTargetType)) continue;
                 uint reveal = SPlayer.Reveal(sLibCard.revealed, playerIndex, true);
-                var card = targetPlayer.Library.DrawCard(sLibCard.iid, sLibCard.Guid, sLibCard.BurnState, reveal, reveal, sLibCard.Flags, borrowing: false);
+                var card = targetPlayer.Library.DrawCard(sLibCard.iid, sLibCard.Guid, sLibCard.BurnState, reveal, reveal, sLibCard.Flags);
                 map.Add(card, ActionTarget.BuildLibraryCard(sLibCard.iid, targetPlayer.Index, sLibCard.Guid));
             }
             return beginWheel(playerIndex, source, ability, targetPlayer, CardWheelType.LibraryTargeting, targetPlayer.Library, map.Keys.ToList(), map,

@@ -595,7 +595,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        public static void OnCastSpell(Player player, Card spellCard, IEnumerable<ISEntity> targets)
+        public static void OnCastSpell(Player player, Card spellCard, IEnumerable<ISEntity> targets = null)
         {
             if (IsInstantiated && Instance.isActiveAndEnabled)
             {
@@ -2621,7 +2621,7 @@ namespace BrisaTec.Ccg
                 var threaten = sCreature.ThreatensLane(sGame, firstEnemyCreature.TeamIndex, firstEnemyCreature.Lane);
                 // A summon that at least flanks the first enemy creature counts as correct;
                 // anything weaker gets the wrong-lane line first.
-                if (threaten >= ThreatenResult.ThreatenFlank)
+                if (threaten >= ThreatenResult.CanAttack)
                 {
                     TutorialGameTwo_TurnOne_PreEnd(creature);
                 }
@@ -2807,7 +2807,7 @@ namespace BrisaTec.Ccg
                         }
                         arrows.Add(new TutorialHelperAttackArrows.TargetDesc(attackTarget.lane, Color.red));
                     }
-                    else if (threaten >= ThreatenResult.ThreatenFlank)
+                    else if (threaten >= ThreatenResult.CanAttack)
                     {
                         arrows.Add(new TutorialHelperAttackArrows.TargetDesc(attackTarget.lane, GameDatabase.Instance.uiData.StandardActionTargetingArrowColor));
                     }
@@ -3086,7 +3086,7 @@ namespace BrisaTec.Ccg
             Creature woundedCreature = TutorialPlayer.Creatures.FirstOrDefault((creature) => creature.CardGuid == ValkyrieToughCardGuid);
             Creature enemyCreature = woundedCreature != null ? OpponentPlayer.Creatures.FirstOrDefault((creature) => creature.Lane == woundedCreature.Lane) : null;
 
-            if (abilityCreature != null && woundedCreature != null && enemyCreature != null && abilityCreature.CanActivateAnyAbilities(ignoreCostValidityChecks: true, ignoreTargetValidityChecks: true))
+            if (abilityCreature != null && woundedCreature != null && enemyCreature != null && abilityCreature.CanActivateAnyAbilities(true, true))
             {
                 Lockouts.LockAll();
 
@@ -3385,7 +3385,7 @@ namespace BrisaTec.Ccg
         {
             setTutorialEventAction(TutorialEvent.Zoom, (TutorialEventParams args) => Tutorial_Contextual_CastingCost_B(args.card));
             setTutorialEventAction(TutorialEvent.Unzoom, (TutorialEventParams args) => EndCurrentTutorial());
-            card.Zoom(true, toStack: false);
+            card.Zoom(true, false);
             SetFullscreenClickToAdvance(EndCurrentTutorial);
         }
 
@@ -3420,7 +3420,7 @@ namespace BrisaTec.Ccg
         {
             setTutorialEventAction(TutorialEvent.Zoom, (TutorialEventParams args) => Tutorial_Contextual_Demise_B(args.card));
             setTutorialEventAction(TutorialEvent.Unzoom, (TutorialEventParams args) => EndCurrentTutorial());
-            creature.Zoom(true, toStack: false);
+            creature.Zoom(true, false);
             SetFullscreenClickToAdvance(EndCurrentTutorial);
         }
 

@@ -67,7 +67,7 @@ namespace BrisaTec.Ccg
       return true;
     }
 
-    public void SetPreferredSize(float? width, float? height)
+    public void SetPreferredSize(float? width, float? height = null)
     {
       if (XDebug.Verify(TextLayoutElement != null))
       {

@@ -1,4 +1,5 @@
 using UnityEngine;
+using BrisaTec.Util;
 
 
 namespace BrisaTec.Ccg

@@ -2,6 +2,7 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.Events;
 using BrisaTec.Util;
+using Caldavo;
 
 namespace BrisaTec.Ccg
 {

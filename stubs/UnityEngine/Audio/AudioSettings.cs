@@ -22,7 +22,6 @@ namespace UnityEngine
 
         public static double dspTime => s_Dsp;
         public static int outputSampleRate => s_Config.sampleRate;
-        public static AudioSpeakerMode speakerMode => s_Config.speakerMode;
         public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Stereo;
         public static AudioConfiguration GetConfiguration() => s_Config;
         public static bool Reset(AudioConfiguration config)

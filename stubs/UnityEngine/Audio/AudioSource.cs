@@ -15,7 +15,6 @@ namespace UnityEngine
         AudioClip m_Clip;
         double m_Pos, m_Start = -1, m_End = -1;
         bool m_Playing, m_Paused;
-        readonly List<double> m_OneShotEnds = new List<double>();
         readonly Dictionary<AudioSourceCurveType, AnimationCurve> m_Curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
 
         public AudioClip clip { get => m_Clip; set { if (m_Clip == value) return; if (m_Playing) Stop(); m_Clip = value; m_Pos = 0; } }
@@ -37,7 +36,6 @@ namespace UnityEngine
         public float reverbZoneMix { get; set; } = 1f;
         public bool bypassEffects { get; set; }
         public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
         public bool ignoreListenerPause { get; set; }
         public bool ignoreListenerVolume { get; set; }
         public float minDistance { get; set; } = 1f;
@@ -46,9 +44,8 @@ namespace UnityEngine
         public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => m_Curves[type] = curve;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => m_Curves.TryGetValue(type, out AnimationCurve c) ? c : null;
 
-        public bool isPlaying => (m_Playing && !m_Paused) || m_OneShotEnds.Count > 0;
+        public bool isPlaying => m_Playing && !m_Paused;
         public float time
         {
             get => m_Clip == null ? 0f : (float)(m_Pos / m_Clip.frequency);
@@ -58,23 +55,12 @@ namespace UnityEngine
 
         public void Play() { if (m_Playing) m_Pos = 0; m_Playing = true; m_Paused = false; m_Start = m_End = -1; }
         public void Play(ulong delay) => PlayScheduled(AudioSettings.dspTime + delay / 44100.0);
-        public void PlayDelayed(float delay) => PlayScheduled(AudioSettings.dspTime + delay);
         public void PlayScheduled(double time) { if (m_Playing) m_Pos = 0; m_Playing = true; m_Paused = false; m_Start = time; m_End = -1; }
         public void SetScheduledStartTime(double time) => m_Start = time;
         public void SetScheduledEndTime(double time) => m_End = time;
-        public void Stop() { m_Playing = m_Paused = false; m_Pos = 0; m_Start = m_End = -1; m_OneShotEnds.Clear(); }
+        public void Stop() { m_Playing = m_Paused = false; m_Pos = 0; m_Start = m_End = -1; }
         public void Pause() => m_Paused = true;
         public void UnPause() => m_Paused = false;
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-        public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) m_OneShotEnds.Add(AudioSettings.dspTime + clip.length / Math.Max(Math.Abs(pitch), 1e-3)); }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
-        {
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var s = go.AddComponent<AudioSource>();
-            s.clip = clip; s.spatialBlend = 1f; s.volume = volume; s.Play();
-            Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
-        }
 
         internal override void EngineOnEnable() { if (playOnAwake && m_Clip != null) Play(); }
         internal override void EngineOnDisable() => Stop();
@@ -82,7 +68,6 @@ namespace UnityEngine
 
         internal void Advance(double from, double to)
         {
-            m_OneShotEnds.RemoveAll(e => e <= to);
             if (!m_Playing || m_Paused || m_Clip == null || !isActiveAndEnabled || (AudioListener.pause && !ignoreListenerPause)) return;
             if (m_Start > from) { if (m_Start >= to) return; from = m_Start; }
             bool ending = m_End >= 0 && m_End <= to;

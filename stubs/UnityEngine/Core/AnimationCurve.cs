@@ -4,22 +4,18 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
-
     [Serializable]
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent, inWeight, outWeight;
+        public float time, value, inTangent, outTangent;
         public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
-        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; inWeight = outWeight = 1f / 3f; }
+        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
     [Serializable]
     public class AnimationCurve
     {
         List<Keyframe> m_Keys = new List<Keyframe>();
-        public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
-        public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public Keyframe[] keys { get => m_Keys.ToArray(); set { m_Keys = new List<Keyframe>(value ?? new Keyframe[0]); m_Keys.Sort((a, b) => a.time.CompareTo(b.time)); } }
@@ -34,24 +30,13 @@ namespace UnityEngine
             m_Keys.Insert(i, key);
             return i;
         }
-        public int MoveKey(int index, Keyframe key) { m_Keys.RemoveAt(index); return AddKey(key); }
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-        public void SmoothTangents(int index, float weight)
-        {
-            if (index <= 0 || index >= m_Keys.Count - 1) return;
-            Keyframe a = m_Keys[index - 1], k = m_Keys[index], b = m_Keys[index + 1];
-            k.inTangent = k.outTangent = (b.value - a.value) / (b.time - a.time);
-            m_Keys[index] = k;
-        }
 
         public float Evaluate(float time)
         {
             int n = m_Keys.Count;
             if (n == 0) return 0f;
             if (n == 1) return m_Keys[0].value;
-            float t0 = m_Keys[0].time, t1 = m_Keys[n - 1].time, len = t1 - t0;
-            if (time < t0) time = Wrap(time, t0, len, preWrapMode);
-            else if (time > t1) time = Wrap(time, t0, len, postWrapMode);
+            float t0 = m_Keys[0].time, t1 = m_Keys[n - 1].time;
             if (time <= t0) return m_Keys[0].value;
             if (time >= t1) return m_Keys[n - 1].value;
             int i = 1;
@@ -62,13 +47,6 @@ namespace UnityEngine
             if (float.IsInfinity(k0.outTangent) || float.IsInfinity(k1.inTangent)) return k0.value;
             float t = (time - k0.time) / dt, t2 = t * t, t3 = t2 * t;
             return (2f * t3 - 3f * t2 + 1f) * k0.value + (t3 - 2f * t2 + t) * k0.outTangent * dt + (-2f * t3 + 3f * t2) * k1.value + (t3 - t2) * k1.inTangent * dt;
-        }
-        static float Wrap(float time, float start, float len, WrapMode mode)
-        {
-            if (len <= 0f) return start;
-            if (mode == WrapMode.Loop) return start + Mathf.Repeat(time - start, len);
-            if (mode == WrapMode.PingPong) return start + Mathf.PingPong(time - start, len);
-            return time;
         }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)

@@ -16,6 +16,22 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public DepthTextureMode depthTextureMode { get; set; }
+        public RenderTexture targetTexture { get; set; }
+        public static int GetAllCameras(Camera[] cameras) { Camera[] all = allCameras; int n = System.Math.Min(all.Length, cameras.Length); System.Array.Copy(all, cameras, n); return n; }
+        public void Render() { if (targetTexture != null) targetTexture.m_Clear = backgroundColor; }
+        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
+        public Matrix4x4 projectionMatrix
+        {
+            get
+            {
+                Matrix4x4 m = Matrix4x4.zero; float n = nearClipPlane, f = farClipPlane;
+                if (orthographic) { m[0, 0] = 1f / (orthographicSize * aspect); m[1, 1] = 1f / orthographicSize; m[2, 2] = -2f / (f - n); m[2, 3] = -(f + n) / (f - n); m[3, 3] = 1f; }
+                else { float c = 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad); m[0, 0] = c / aspect; m[1, 1] = c; m[2, 2] = -(f + n) / (f - n); m[2, 3] = -2f * f * n / (f - n); m[3, 2] = -1f; }
+                return m;
+            }
+        }
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public int pixelWidth => (int)(Screen.width * rect.width);

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (module Core): coroutines and yield instructions, written from the project's callers.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -68,5 +69,9 @@ namespace UnityEngine
         public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed { add { if (m_Done) value(this); else m_Completed += value; } remove { m_Completed -= value; } }
         internal void Complete() { if (m_Done) return; m_Done = true; m_Completed?.Invoke(this); }
+        static readonly List<AsyncOperation> s_Pending = new List<AsyncOperation>();
+        internal void Track(Func<bool> ready) { m_Ready = ready; s_Pending.Add(this); }
+        internal static void Poll() { foreach (AsyncOperation op in s_Pending.ToArray()) if (op.isDone) s_Pending.Remove(op); }
+        internal static void Clear() => s_Pending.Clear();
     }
 }

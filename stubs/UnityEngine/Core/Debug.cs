@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (module Core): Debug and Application, written from the project's callers.
+// Stand-in for the Unity engine (module Core): Debug, written from the project's callers.
 using System;
 
 namespace UnityEngine

@@ -37,6 +37,7 @@ namespace UnityEngine
                 RunRoutines(Phase.Fixed);
             }
             Time.s_InFixed = false;
+            AsyncOperation.Poll();
             Call("Update");
             RunRoutines(Phase.Update);
             foreach (Invocation i in s_Invokes.ToArray())
@@ -58,11 +59,12 @@ namespace UnityEngine
         {
             foreach (GameObject g in s_Objects.ToArray().OfType<GameObject>()) if (!g.m_Destroyed && ReferenceEquals(g.m_Transform.m_Parent, null)) DestroyNow(g);
             foreach (Object o in s_Objects.ToArray()) if (!o.m_Destroyed) DestroyNow(o);
-            s_Objects.Clear(); s_Routines.Clear(); s_Invokes.Clear(); s_Doomed.Clear();
+            s_Objects.Clear(); s_Routines.Clear(); s_Invokes.Clear(); s_Doomed.Clear(); AsyncOperation.Clear();
             s_FixedAccum = 0;
             SceneManager.ResetScenes();
             Time.ResetTime();
             AudioSettings.ResetClock();
+            Application.ResetQuit();
         }
 
         static IEnumerable<MonoBehaviour> Behaviours() => s_Objects.ToArray().OfType<MonoBehaviour>();
@@ -292,6 +294,30 @@ namespace UnityEngine
             if (dst is Object o && !(dst is MonoBehaviour)) o.EngineCloned((Object)src);
         }
 
+        /// <summary>As the engine's serializer does: null serialized strings, arrays, lists and [Serializable] class fields are filled before Awake.</summary>
+        internal static void InitSerialized(object o, int depth = 0)
+        {
+            if (depth > 7) return;
+            for (Type t = o.GetType(); t != null && t != typeof(object) && !IsEngine(t); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(Fields))
+                {
+                    if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false))) continue;
+                    Type ft = f.FieldType;
+                    object v = f.GetValue(o);
+                    if (v == null)
+                    {
+                        if (ft == typeof(string)) v = "";
+                        else if (ft.IsArray && ft.GetArrayRank() == 1) v = Array.CreateInstance(ft.GetElementType(), 0);
+                        else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) v = Activator.CreateInstance(ft);
+                        else if (ft.IsClass && !ft.IsAbstract && !typeof(Object).IsAssignableFrom(ft) && ft.IsDefined(typeof(SerializableAttribute), false) && ft.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+                            v = Activator.CreateInstance(ft, true);
+                        if (v == null) continue;
+                        f.SetValue(o, v);
+                    }
+                    if (ft.IsClass && !(v is string) && !(v is Object) && ft.IsDefined(typeof(SerializableAttribute), false)) InitSerialized(v, depth + 1);
+                }
+        }
+
         static object CopyValue(object v, object fresh, Dictionary<Object, Object> map, int depth, bool engine)
         {
             switch (v)
@@ -299,14 +325,18 @@ namespace UnityEngine
                 case null: return null;
                 case Object o: return map.TryGetValue(o, out Object m) ? m : o;
                 case string _: return v;
-                case Array a when !engine:
+                case Array a:
                     var arr = (Array)a.Clone();
                     for (int i = 0; i < arr.Length; i++) arr.SetValue(CopyValue(a.GetValue(i), null, map, depth + 1, engine), i);
                     return arr;
-                case IList l when !engine && v.GetType().IsGenericType:
+                case IList l when v.GetType().IsGenericType:
                     var list = (IList)Activator.CreateInstance(v.GetType());
                     foreach (object e in l) list.Add(CopyValue(e, null, map, depth + 1, engine));
                     return list;
+                case IEnumerable _ when engine && v.GetType().Namespace == "System.Collections.Generic":
+                    return Activator.CreateInstance(v.GetType(), v);
+                case Events.UnityEventBase _:
+                    return fresh ?? Activator.CreateInstance(v.GetType(), true);
             }
             Type t = v.GetType();
             if (engine || t.IsValueType || depth > 7 || !t.IsDefined(typeof(SerializableAttribute), false) || IsEngine(t)) return engine || t.IsValueType || t.IsDefined(typeof(SerializableAttribute), false) ? v : fresh;

@@ -57,6 +57,7 @@ namespace UnityEngine
             }
             if (type.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(type) != null) return null;
             var c = (Component)Activator.CreateInstance(type, true);
+            EngineLoop.InitSerialized(c);
             Attach(c);
             if (activeInHierarchy) EngineLoop.Activate(c);
             return c;

@@ -1,16 +1,86 @@
-// Stand-in for the Unity engine (module Core), written from the project's callers.
+// Stand-in for the Unity engine (module Core): Plane, Bounds, Hash128, Resolution, ColorUtility, SystemInfo and other small types, written from the project's callers.
 using System;
-using System.Collections.Generic;
+using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Plane { }
-    public struct Hash128 { }
-    public struct Resolution { }
-    public static class ColorUtility { }
-    public static class StackTraceUtility { }
-    public static class SleepTimeout { }
-    public static class SystemInfo { }
-    public class WWW { }
     public enum TouchScreenKeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress }
+
+    public struct Plane
+    {
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
+        public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
+        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normal, point) + distance;
+        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
+        public Vector3 ClosestPointOnPlane(Vector3 point) => point - normal * GetDistanceToPoint(point);
+        public bool Raycast(Ray ray, out float enter)
+        {
+            float vdot = Vector3.Dot(ray.direction, normal), ndot = -Vector3.Dot(ray.origin, normal) - distance;
+            if (Mathf.Approximately(vdot, 0f)) { enter = 0f; return false; }
+            enter = ndot / vdot;
+            return enter > 0f;
+        }
+    }
+
+    public struct Bounds
+    {
+        public Vector3 center { get; set; }
+        public Vector3 extents { get; set; }
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
+        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
+        public Vector3 min => center - extents;
+        public Vector3 max => center + extents;
+        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        public void Encapsulate(Vector3 p) { Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p); center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f; }
+        public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
+    }
+
+    public struct Hash128 : IEquatable<Hash128>
+    {
+        readonly ulong m_A, m_B;
+        public Hash128(ulong a, ulong b) { m_A = a; m_B = b; }
+        public bool isValid => m_A != 0 || m_B != 0;
+        public static Hash128 Parse(string hashString) { string h = (hashString ?? "").PadLeft(32, '0'); return new Hash128(ulong.Parse(h.Substring(0, 16), NumberStyles.HexNumber), ulong.Parse(h.Substring(16, 16), NumberStyles.HexNumber)); }
+        public override string ToString() => m_A.ToString("x16") + m_B.ToString("x16");
+        public bool Equals(Hash128 o) => m_A == o.m_A && m_B == o.m_B;
+        public override bool Equals(object o) => o is Hash128 h && Equals(h);
+        public override int GetHashCode() => m_A.GetHashCode() ^ m_B.GetHashCode();
+        public static bool operator ==(Hash128 a, Hash128 b) => a.Equals(b);
+        public static bool operator !=(Hash128 a, Hash128 b) => !a.Equals(b);
+    }
+
+    public struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public int refreshRate { get; set; }
+        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
+    }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGB(Color color) { Color32 c = color; return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2"); }
+        public static string ToHtmlStringRGBA(Color color) { Color32 c = color; return ToHtmlStringRGB(color) + c.a.ToString("X2"); }
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = default;
+            string h = htmlString?.TrimStart('#') ?? "";
+            if ((h.Length != 6 && h.Length != 8) || !uint.TryParse(h, NumberStyles.HexNumber, null, out uint v)) return false;
+            if (h.Length == 6) v = (v << 8) | 0xFF;
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+    }
+
+    public static class StackTraceUtility { public static string ExtractStackTrace() => Environment.StackTrace; }
+    public static class SleepTimeout { public const int NeverSleep = -1, SystemSetting = -2; }
+    public static class SystemInfo
+    {
+        public static string graphicsDeviceName => "Stand-in graphics device";
+        public static string deviceUniqueIdentifier => Environment.MachineName;
+        public static string operatingSystem => Environment.OSVersion.ToString();
+        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes >> 20);
+    }
 }

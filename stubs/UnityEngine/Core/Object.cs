@@ -153,6 +153,7 @@ namespace UnityEngine
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
             so.m_Name = "";
+            EngineLoop.InitSerialized(so);
             EngineLoop.Send(so, "Awake");
             if (!so.m_Destroyed) EngineLoop.Send(so, "OnEnable");
             return so;

@@ -18,5 +18,7 @@ namespace UnityEngine.Profiling
 
 namespace UnityEngine.Analytics
 {
-    public static class Analytics { }
+    public enum AnalyticsResult { Ok, NotInitialized, AnalyticsDisabled, TooManyItems, SizeLimitReached, TooManyRequests, InvalidData, UnsupportedPlatform }
+    /// <summary>No analytics service is attached: every event is refused as disabled.</summary>
+    public static class Analytics { public static AnalyticsResult CustomEvent(string customEventName, System.Collections.Generic.IDictionary<string, object> eventData) => AnalyticsResult.AnalyticsDisabled; }
 }

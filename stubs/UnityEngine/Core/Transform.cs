@@ -13,7 +13,8 @@ namespace UnityEngine
         Vector3 m_LocalPosition, m_LocalScale = Vector3.one;
         Quaternion m_LocalRotation = Quaternion.identity;
 
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; Changed(); } }
+        public Vector3 localPosition { get => LP; set { LP = value; Changed(); } }
+        internal virtual Vector3 LP { get => m_LocalPosition; set => m_LocalPosition = value; }
         public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value; Changed(); } }
         public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; Changed(); } }
         public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
@@ -22,7 +23,7 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => ReferenceEquals(m_Parent, null) ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition);
+            get => ReferenceEquals(m_Parent, null) ? LP : m_Parent.TransformPoint(LP);
             set => localPosition = ReferenceEquals(m_Parent, null) ? value : m_Parent.InverseTransformPoint(value);
         }
         public Quaternion rotation
@@ -38,14 +39,14 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            Vector3 v = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
+            Vector3 v = LP + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
             return ReferenceEquals(m_Parent, null) ? v : m_Parent.TransformPoint(v);
         }
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 v = ReferenceEquals(m_Parent, null) ? p : m_Parent.InverseTransformPoint(p);
-            return Div(Quaternion.Inverse(m_LocalRotation) * (v - m_LocalPosition), m_LocalScale);
+            return Div(Quaternion.Inverse(m_LocalRotation) * (v - LP), m_LocalScale);
         }
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
@@ -54,7 +55,7 @@ namespace UnityEngine
         public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
         public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
         static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(b.x == 0 ? 0 : a.x / b.x, b.y == 0 ? 0 : a.y / b.y, b.z == 0 ? 0 : a.z / b.z);
-        public Matrix4x4 localToWorldMatrix => ReferenceEquals(m_Parent, null) ? Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale) : m_Parent.localToWorldMatrix * Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+        public Matrix4x4 localToWorldMatrix => ReferenceEquals(m_Parent, null) ? Matrix4x4.TRS(LP, m_LocalRotation, m_LocalScale) : m_Parent.localToWorldMatrix * Matrix4x4.TRS(LP, m_LocalRotation, m_LocalScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
@@ -135,8 +136,9 @@ namespace UnityEngine
 
         internal Transform ReplaceWith(Transform t)
         {
-            t.m_LocalPosition = m_LocalPosition; t.m_LocalRotation = m_LocalRotation; t.m_LocalScale = m_LocalScale;
+            t.m_LocalRotation = m_LocalRotation; t.m_LocalScale = m_LocalScale;
             t.m_Parent = m_Parent;
+            t.LP = LP;
             if (!ReferenceEquals(m_Parent, null)) m_Parent.m_Children[m_Parent.m_Children.IndexOf(this)] = t;
             t.m_Children.AddRange(m_Children);
             foreach (Transform c in m_Children) c.m_Parent = t;
@@ -147,6 +149,6 @@ namespace UnityEngine
             EngineLoop.s_Objects.Remove(this);
             return t;
         }
-        internal virtual void CopyFrom(Transform src) { m_LocalPosition = src.m_LocalPosition; m_LocalRotation = src.m_LocalRotation; m_LocalScale = src.m_LocalScale; }
+        internal virtual void CopyFrom(Transform src) { m_LocalPosition = src.m_LocalPosition; hasChanged = true; m_LocalRotation = src.m_LocalRotation; m_LocalScale = src.m_LocalScale; }
     }
 }

@@ -82,6 +82,27 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        public Bounds bounds
+        {
+            get
+            {
+                Transform t = transform; Vector3 c = t.TransformPoint(Vector3.zero); var b = new Bounds(c, Vector3.zero);
+                Vector3 e = this is BoxCollider bc ? bc.size * 0.5f : this is SphereCollider sc ? Vector3.one * sc.radius : Vector3.zero, o = this is BoxCollider b2 ? b2.center : this is SphereCollider s2 ? s2.center : Vector3.zero;
+                for (int i = 0; i < 8; i++) b.Encapsulate(t.TransformPoint(o + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                return b;
+            }
+        }
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            Transform t = transform; Vector3 o = t.InverseTransformPoint(ray.origin), d = t.InverseTransformPoint(ray.origin + ray.direction) - o;
+            if (!enabled || !LocalHit(o, d, out float s, out Vector3 n)) return false;
+            Vector3 p = t.TransformPoint(o + d * s);
+            float dist = (p - ray.origin).magnitude;
+            if (dist > maxDistance) return false;
+            hitInfo = new RaycastHit { point = p, normal = t.TransformDirection(n).normalized, distance = dist, collider = this };
+            return true;
+        }
         internal virtual bool LocalHit(Vector3 o, Vector3 d, out float s, out Vector3 n) { s = 0f; n = default; return false; }
         internal override bool EngineEnabled => enabled;
     }

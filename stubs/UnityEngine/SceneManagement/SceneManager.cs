@@ -24,6 +24,7 @@ namespace UnityEngine.SceneManagement
             SceneData d = m_Data;
             return EngineLoop.s_Objects.OfType<GameObject>().Where(g => !g.m_Destroyed && ReferenceEquals(g.m_Transform.m_Parent, null) && g.m_Scene == d).ToArray();
         }
+        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
         public static bool operator ==(Scene a, Scene b) => a.m_Data == b.m_Data;
         public static bool operator !=(Scene a, Scene b) => a.m_Data != b.m_Data;
         public override bool Equals(object o) => o is Scene s && s == this;

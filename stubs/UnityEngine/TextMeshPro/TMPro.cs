@@ -10,9 +10,9 @@ namespace TMPro
     {
         [SerializeField] protected string m_text = string.Empty;
         readonly TextGenerator m_Generator = new TextGenerator();
-        public virtual string text { get => m_text; set { value ??= ""; if (m_text == value) return; m_text = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public FontStyles fontStyle { get; set; }
-        public float fontSize { get; set; } = 36f;
+        public virtual string text { get => m_text; set { value ??= ""; if (m_text == value) return; m_text = value; SetVerticesDirty(); } }
+        [field: SerializeField] public FontStyles fontStyle { get; set; }
+        [field: SerializeField] public float fontSize { get; set; } = 36f;
         public Material fontSharedMaterial { get => material; set => material = value; }
         public float alpha { get => color.a; set { Color c = color; c.a = value; color = c; } }
 

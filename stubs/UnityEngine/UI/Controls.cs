@@ -10,21 +10,16 @@ namespace UnityEngine.UI
     /// <summary>Moves its content inside the viewport by drag and scroll; the normalized position (0..1 per axis) is measured from the content's bottom-left.</summary>
     public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         [SerializeField] RectTransform m_Content, m_Viewport;
         public RectTransform content { get => m_Content; set => m_Content = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
-        public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
-        public float scrollSensitivity { get; set; } = 1f;
-        public Vector2 velocity { get; set; }
-        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
+        [field: SerializeField] public bool horizontal { get; set; } = true;
+        [field: SerializeField] public bool vertical { get; set; } = true;
+        [field: SerializeField] public float scrollSensitivity { get; set; } = 1f;
+        [field: SerializeField] public Vector2 velocity { get; set; }
+        [field: SerializeField] public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
         protected RectTransform viewRect => m_Viewport != null ? m_Viewport : (RectTransform)transform;
         bool m_Dragging;
         Vector2 m_PointerStart, m_ContentStart;
@@ -52,15 +47,13 @@ namespace UnityEngine.UI
         public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
         public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
 
-        /// <summary>Moves the content so it stays within the viewport when Clamped, then reports the new position.</summary>
+        /// <summary>Moves the content on the enabled axes and reports the new position.</summary>
         protected virtual void SetContentAnchoredPosition(Vector2 position)
         {
             if (!horizontal) position.x = m_Content.anchoredPosition.x;
             if (!vertical) position.y = m_Content.anchoredPosition.y;
             if (position == m_Content.anchoredPosition) return;
             m_Content.anchoredPosition = position;
-            if (movementType == MovementType.Clamped)
-                for (int axis = 0; axis < 2; axis++) { float n = GetNormalized(axis); if (n < 0f || n > 1f) SetNormalized(Mathf.Clamp01(n), axis); }
             onValueChanged.Invoke(normalizedPosition);
         }
 
@@ -98,29 +91,24 @@ namespace UnityEngine.UI
     {
         [Serializable] public class OptionData
         {
-            public string text { get; set; }
-            public Sprite image { get; set; }
+            [field: SerializeField] public string text { get; set; }
+            [field: SerializeField] public Sprite image { get; set; }
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
-            public OptionData(Sprite image) { this.image = image; }
             public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
         }
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
 
         [SerializeField] RectTransform m_Template;
-        [SerializeField] Text m_CaptionText, m_ItemText;
-        [SerializeField] Image m_CaptionImage;
+        [SerializeField] Text m_CaptionText;
         [SerializeField] int m_Value;
         [SerializeField] List<OptionData> m_Options = new List<OptionData>();
         GameObject m_Dropdown;
         public RectTransform template { get => m_Template; set => m_Template = value; }
         public Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
-        public Text itemText { get => m_ItemText; set => m_ItemText = value; }
         public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
-        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        [field: SerializeField] public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public int value { get => m_Value; set => Set(value, true); }
-        public void SetValueWithoutNotify(int input) => Set(input, false);
 
         void Set(int v, bool sendCallback)
         {
@@ -134,12 +122,9 @@ namespace UnityEngine.UI
         {
             OptionData data = m_Options.Count > 0 ? m_Options[Mathf.Clamp(m_Value, 0, m_Options.Count - 1)] : null;
             if (m_CaptionText != null) m_CaptionText.text = data?.text ?? "";
-            if (m_CaptionImage != null) { m_CaptionImage.sprite = data?.image; m_CaptionImage.enabled = m_CaptionImage.sprite != null; }
         }
 
         public void AddOptions(List<OptionData> options) { m_Options.AddRange(options); RefreshShownValue(); }
-        public void AddOptions(List<string> options) { m_Options.AddRange(options.Select(t => new OptionData(t))); RefreshShownValue(); }
-        public void AddOptions(List<Sprite> options) { m_Options.AddRange(options.Select(s => new OptionData(s))); RefreshShownValue(); }
         public void ClearOptions() { m_Options.Clear(); m_Value = 0; RefreshShownValue(); }
 
         /// <summary>Opens the list: a copy of the template under this dropdown.</summary>
@@ -166,9 +151,7 @@ namespace UnityEngine.UI
     public class InputField : Selectable, IPointerClickHandler, ISubmitHandler
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum InputType { Standard, AutoCorrect, Password }
         public enum CharacterValidation { None, Integer, Decimal, Alphanumeric, Name, EmailAddress }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
@@ -179,24 +162,18 @@ namespace UnityEngine.UI
         bool m_Focused;
         public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        public int characterLimit { get; set; }
-        public ContentType contentType { get; set; }
-        public InputType inputType { get; set; }
-        public LineType lineType { get; set; }
-        public CharacterValidation characterValidation { get; set; }
-        public TouchScreenKeyboardType keyboardType { get; set; }
-        public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
-        public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
-        public bool readOnly { get; set; }
-        public OnValidateInput onValidateInput { get; set; }
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        [field: SerializeField] public int characterLimit { get; set; }
+        [field: SerializeField] public ContentType contentType { get; set; }
+        [field: SerializeField] public CharacterValidation characterValidation { get; set; }
+        [field: SerializeField] public TouchScreenKeyboardType keyboardType { get; set; }
+        [field: SerializeField] public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
+        [field: SerializeField] public OnValidateInput onValidateInput { get; set; }
+        [field: SerializeField] public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        [field: SerializeField] public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public bool isFocused => m_Focused;
         public bool wasCanceled { get; private set; }
-        public int caretPosition { get; set; }
 
         public string text { get => m_Text; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
 
         void SetText(string value, bool sendCallback)
         {
@@ -210,7 +187,6 @@ namespace UnityEngine.UI
                 s = sb.ToString();
             }
             m_Text = characterLimit > 0 && s.Length > characterLimit ? s.Substring(0, characterLimit) : s;
-            caretPosition = Mathf.Min(caretPosition, m_Text.Length);
             UpdateLabel();
             if (sendCallback) onValueChanged.Invoke(m_Text);
         }
@@ -227,14 +203,12 @@ namespace UnityEngine.UI
 
         void UpdateLabel()
         {
-            if (m_TextComponent != null) m_TextComponent.text = contentType == ContentType.Password || inputType == InputType.Password ? new string('*', m_Text.Length) : m_Text;
+            if (m_TextComponent != null) m_TextComponent.text = contentType == ContentType.Password ? new string('*', m_Text.Length) : m_Text;
             if (m_Placeholder != null) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
         }
 
-        public void ActivateInputField() { if (IsActive() && IsInteractable() && !readOnly) { m_Focused = true; wasCanceled = false; } }
+        public void ActivateInputField() { if (IsActive() && IsInteractable()) { m_Focused = true; wasCanceled = false; } }
         public void DeactivateInputField() { if (!m_Focused) return; m_Focused = false; onEndEdit.Invoke(m_Text); }
-        public void MoveTextEnd(bool shift) => caretPosition = m_Text.Length;
-        public void MoveTextStart(bool shift) => caretPosition = 0;
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField(); }

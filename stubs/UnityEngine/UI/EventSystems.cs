@@ -32,7 +32,6 @@ namespace UnityEngine.EventSystems
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
         public bool used { get; private set; }
         public void Use() { used = true; }
-        public void Reset() { used = false; }
         public BaseInputModule currentInputModule => m_EventSystem?.currentInputModule;
         public GameObject selectedObject { get => m_EventSystem?.currentSelectedGameObject; set => m_EventSystem?.SetSelectedGameObject(value, this); }
     }
@@ -50,23 +49,17 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
-        public List<GameObject> hovered = new List<GameObject>();
-        public bool eligibleForClick { get; set; }
         public int pointerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
-        public float clickTime { get; set; }
         public int clickCount { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public bool useDragThreshold { get; set; }
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public Camera enterEventCamera => pointerCurrentRaycast.module?.eventCamera;
         public Camera pressEventCamera => pointerPressRaycast.module?.eventCamera;
     }
 
@@ -77,13 +70,9 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
         public Vector3 worldPosition;
-        public Vector3 worldNormal;
-        public Vector2 screenPosition;
         public bool isValid => module != null && gameObject != null;
-        public void Clear() { this = default; }
     }
 
     /// <summary>Base of the UI components: lifecycle methods the engine calls, overridable.</summary>
@@ -106,8 +95,6 @@ namespace UnityEngine.EventSystems
     {
         internal static readonly List<BaseRaycaster> s_Raycasters = new List<BaseRaycaster>();
         public abstract Camera eventCamera { get; }
-        public virtual int sortOrderPriority => int.MinValue;
-        public virtual int renderOrderPriority => int.MinValue;
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
         protected override void OnEnable() { base.OnEnable(); s_Raycasters.Add(this); }
         protected override void OnDisable() { s_Raycasters.Remove(this); base.OnDisable(); }
@@ -122,7 +109,7 @@ namespace UnityEngine.EventSystems
     /// <summary>Keeps the last pointer data per pointer id; Input reports no presses here, so processing only tracks the hover.</summary>
     public abstract class PointerInputModule : BaseInputModule
     {
-        public const int kMouseLeftId = -1, kMouseRightId = -2, kMouseMiddleId = -3, kFakeTouchesId = -4;
+        public const int kMouseLeftId = -1;
         protected Dictionary<int, PointerEventData> m_PointerData = new Dictionary<int, PointerEventData>();
 
         protected bool GetPointerData(int id, out PointerEventData data, bool create)
@@ -151,8 +138,6 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    public class StandaloneInputModule : PointerInputModule { }
-
     public class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> s_Systems = new List<EventSystem>();
@@ -160,8 +145,6 @@ namespace UnityEngine.EventSystems
 
         GameObject m_Selected;
         public int pixelDragThreshold = 10;
-        public GameObject firstSelectedGameObject;
-        public bool sendNavigationEvents = true;
         public GameObject currentSelectedGameObject => m_Selected;
         public bool alreadySelecting { get; private set; }
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
@@ -187,15 +170,6 @@ namespace UnityEngine.EventSystems
             raycastResults.AddRange(sorted);
         }
 
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(PointerInputModule.kMouseLeftId);
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            var data = new PointerEventData(this) { position = Input.mousePosition };
-            var results = new List<RaycastResult>();
-            RaycastAll(data, results);
-            return results.Count > 0;
-        }
-
         protected override void OnEnable() { base.OnEnable(); current = this; }
         protected override void OnDisable() { s_Systems.Remove(this); base.OnDisable(); }
         protected virtual void Update() { if (current == this) currentInputModule?.Process(); }
@@ -208,12 +182,8 @@ namespace UnityEngine.EventSystems
 
         public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
         public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IPointerDownHandler> pointerDownHandler = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
         public static readonly EventFunction<ISelectHandler> selectHandler = (h, d) => h.OnSelect(d);
         public static readonly EventFunction<IDeselectHandler> deselectHandler = (h, d) => h.OnDeselect(d);
-        public static readonly EventFunction<ISubmitHandler> submitHandler = (h, d) => h.OnSubmit(d);
 
         /// <summary>Calls the handler on every enabled component of the object that implements T; true if any did.</summary>
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler

@@ -46,14 +46,14 @@ namespace UnityEngine.UI
 
     public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
     {
-        public virtual bool ignoreLayout { get; set; }
-        public virtual float minWidth { get; set; } = -1;
-        public virtual float minHeight { get; set; } = -1;
-        public virtual float preferredWidth { get; set; } = -1;
-        public virtual float preferredHeight { get; set; } = -1;
-        public virtual float flexibleWidth { get; set; } = -1;
-        public virtual float flexibleHeight { get; set; } = -1;
-        public virtual int layoutPriority { get; set; } = 1;
+        [field: SerializeField] public virtual bool ignoreLayout { get; set; }
+        [field: SerializeField] public virtual float minWidth { get; set; } = -1;
+        [field: SerializeField] public virtual float minHeight { get; set; } = -1;
+        [field: SerializeField] public virtual float preferredWidth { get; set; } = -1;
+        [field: SerializeField] public virtual float preferredHeight { get; set; } = -1;
+        [field: SerializeField] public virtual float flexibleWidth { get; set; } = -1;
+        [field: SerializeField] public virtual float flexibleHeight { get; set; } = -1;
+        [field: SerializeField] public virtual int layoutPriority { get; set; } = 1;
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
     }
@@ -120,14 +120,11 @@ namespace UnityEngine.UI
     /// <summary>Lays children out in a row or a column with spacing, sizing them when it controls their size.</summary>
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
-        public float spacing { get; set; }
-        public bool childForceExpandWidth { get; set; } = true;
-        public bool childForceExpandHeight { get; set; } = true;
-        public bool childControlWidth { get; set; } = true;
-        public bool childControlHeight { get; set; } = true;
-        public bool childScaleWidth { get; set; }
-        public bool childScaleHeight { get; set; }
-        public bool reverseArrangement { get; set; }
+        [field: SerializeField] public float spacing { get; set; }
+        [field: SerializeField] public bool childForceExpandWidth { get; set; } = true;
+        [field: SerializeField] public bool childForceExpandHeight { get; set; } = true;
+        [field: SerializeField] public bool childControlWidth { get; set; } = true;
+        [field: SerializeField] public bool childControlHeight { get; set; } = true;
 
         void GetChildSizes(RectTransform child, int axis, bool control, bool expand, out float min, out float pref, out float flex)
         {
@@ -154,11 +151,11 @@ namespace UnityEngine.UI
 
         protected void SetChildrenAlongAxis(int axis, bool isVertical)
         {
+            CalcAlongAxis(axis, isVertical);
             float size = rectTransform.rect.size[axis];
             bool control = axis == 0 ? childControlWidth : childControlHeight, expand = axis == 0 ? childForceExpandWidth : childForceExpandHeight;
             float inner = size - (axis == 0 ? padding.left + padding.right : padding.top + padding.bottom);
             var children = rectChildren;
-            if (reverseArrangement) children.Reverse();
             if (isVertical != (axis == 1))
             {
                 foreach (var c in children)
@@ -204,8 +201,8 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : UIBehaviour, ILayoutController
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
-        public FitMode verticalFit { get; set; }
+        [field: SerializeField] public FitMode horizontalFit { get; set; }
+        [field: SerializeField] public FitMode verticalFit { get; set; }
 
         void Fit(int axis)
         {

@@ -1,4 +1,4 @@
-// Stands in for the Unity engine's UI selectables: Selectable (states, transitions, navigation), Button, Toggle, ToggleGroup, Slider.
+// Stands in for the Unity engine's UI selectables: Selectable (states, colour tint, navigation), Button, Toggle, ToggleGroup, Slider.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,51 +20,25 @@ namespace UnityEngine.UI
     }
 
     [Serializable]
-    public struct SpriteState { public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite; }
-
-    [Serializable]
-    public class AnimationTriggers
-    {
-        public string normalTrigger = "Normal", highlightedTrigger = "Highlighted", pressedTrigger = "Pressed", selectedTrigger = "Selected", disabledTrigger = "Disabled";
-    }
-
-    [Serializable]
-    public struct Navigation
-    {
-        [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
-        public Mode mode { get; set; }
-        public Selectable selectOnUp { get; set; }
-        public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
-    }
+    public class AnimationTriggers { public string normalTrigger = "Normal", highlightedTrigger = "Highlighted", pressedTrigger = "Pressed", disabledTrigger = "Disabled"; }
 
     /// <summary>Tracks pointer-inside, pressed and selected, shows the matching state through its transition, and finds neighbours for navigation.</summary>
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
         static readonly List<Selectable> s_Selectables = new List<Selectable>();
-        public static List<Selectable> allSelectables => s_Selectables;
 
-        [SerializeField] Navigation m_Navigation = Navigation.defaultNavigation;
-        [SerializeField] Transition m_Transition = Transition.ColorTint;
         [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
-        [SerializeField] SpriteState m_SpriteState;
         [SerializeField] AnimationTriggers m_AnimationTriggers = new AnimationTriggers();
         [SerializeField] bool m_Interactable = true;
         [SerializeField] Graphic m_TargetGraphic;
         bool m_GroupsAllowInteraction = true;
 
-        public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
-        public Transition transition { get => m_Transition; set { m_Transition = value; OnSetProperty(); } }
         public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
-        public SpriteState spriteState { get => m_SpriteState; set { m_SpriteState = value; OnSetProperty(); } }
-        public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set { m_AnimationTriggers = value; OnSetProperty(); } }
         public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
         public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
+        public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set => m_AnimationTriggers = value; }
         public Animator animator => GetComponent<Animator>();
         public bool interactable
         {
@@ -117,34 +91,17 @@ namespace UnityEngine.UI
             DoStateTransition(SelectionState.Normal, true);
         }
 
-        /// <summary>Shows the state: tints the target graphic, swaps the image's sprite, or fires the animator trigger.</summary>
+        /// <summary>Shows the state by tinting the target graphic with the state's colour.</summary>
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
-            if (!isActiveAndEnabled) return;
-            switch (m_Transition)
-            {
-                case Transition.ColorTint:
-                    Color c = state == SelectionState.Highlighted ? m_Colors.highlightedColor : state == SelectionState.Pressed ? m_Colors.pressedColor
-                        : state == SelectionState.Selected ? m_Colors.selectedColor : state == SelectionState.Disabled ? m_Colors.disabledColor : m_Colors.normalColor;
-                    m_TargetGraphic?.CrossFadeColor(c * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
-                    break;
-                case Transition.SpriteSwap:
-                    if (image != null)
-                        image.overrideSprite = state == SelectionState.Highlighted ? m_SpriteState.highlightedSprite : state == SelectionState.Pressed ? m_SpriteState.pressedSprite
-                            : state == SelectionState.Selected ? m_SpriteState.selectedSprite : state == SelectionState.Disabled ? m_SpriteState.disabledSprite : null;
-                    break;
-                case Transition.Animation:
-                    var a = animator;
-                    if (a == null || !a.isActiveAndEnabled) break;
-                    string trigger = state == SelectionState.Highlighted ? m_AnimationTriggers.highlightedTrigger : state == SelectionState.Pressed ? m_AnimationTriggers.pressedTrigger
-                        : state == SelectionState.Selected ? m_AnimationTriggers.selectedTrigger : state == SelectionState.Disabled ? m_AnimationTriggers.disabledTrigger : m_AnimationTriggers.normalTrigger;
-                    if (!string.IsNullOrEmpty(trigger)) a.SetTrigger(trigger);
-                    break;
-            }
+            if (!isActiveAndEnabled || m_TargetGraphic == null) return;
+            Color c = state == SelectionState.Highlighted ? m_Colors.highlightedColor : state == SelectionState.Pressed ? m_Colors.pressedColor
+                : state == SelectionState.Selected ? m_Colors.selectedColor : state == SelectionState.Disabled ? m_Colors.disabledColor : m_Colors.normalColor;
+            m_TargetGraphic.CrossFadeColor(c * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
         }
 
         /// <summary>The nearest active, interactable selectable whose position lies in the direction (local to this transform).</summary>
-        public Selectable FindSelectable(Vector3 dir)
+        Selectable FindSelectable(Vector3 dir)
         {
             dir = dir.normalized;
             Vector3 from = transform.position, worldDir = transform.rotation * dir;
@@ -152,7 +109,7 @@ namespace UnityEngine.UI
             float bestScore = float.NegativeInfinity;
             foreach (var s in s_Selectables)
             {
-                if (s == this || s == null || !s.IsInteractable() || s.navigation.mode == Navigation.Mode.None) continue;
+                if (s == this || s == null || !s.IsInteractable()) continue;
                 Vector3 d = s.transform.position - from;
                 float dot = Vector3.Dot(worldDir, d);
                 if (dot <= 0) continue;
@@ -162,12 +119,10 @@ namespace UnityEngine.UI
             return best;
         }
 
-        Selectable Find(Navigation.Mode axis, Selectable explicitTarget, Vector3 dir) =>
-            m_Navigation.mode == Navigation.Mode.Explicit ? explicitTarget : (m_Navigation.mode & axis) != 0 ? FindSelectable(dir) : null;
-        public virtual Selectable FindSelectableOnLeft() => Find(Navigation.Mode.Horizontal, m_Navigation.selectOnLeft, Vector3.left);
-        public virtual Selectable FindSelectableOnRight() => Find(Navigation.Mode.Horizontal, m_Navigation.selectOnRight, Vector3.right);
-        public virtual Selectable FindSelectableOnUp() => Find(Navigation.Mode.Vertical, m_Navigation.selectOnUp, Vector3.up);
-        public virtual Selectable FindSelectableOnDown() => Find(Navigation.Mode.Vertical, m_Navigation.selectOnDown, Vector3.down);
+        public virtual Selectable FindSelectableOnLeft() => FindSelectable(Vector3.left);
+        public virtual Selectable FindSelectableOnRight() => FindSelectable(Vector3.right);
+        public virtual Selectable FindSelectableOnUp() => FindSelectable(Vector3.up);
+        public virtual Selectable FindSelectableOnDown() => FindSelectable(Vector3.down);
 
         public virtual void OnMove(AxisEventData eventData)
         {
@@ -179,7 +134,7 @@ namespace UnityEngine.UI
         public virtual void OnPointerDown(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
-            if (IsInteractable() && m_Navigation.mode != Navigation.Mode.None && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject, eventData);
+            if (IsInteractable() && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject, eventData);
             isPointerDown = true;
             DoStateTransition(currentSelectionState, false);
         }
@@ -276,38 +231,22 @@ namespace UnityEngine.UI
         public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
         public void RegisterToggle(Toggle toggle) { if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle); }
         public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            foreach (var t in m_Toggles.ToArray()) if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
-            m_AllowSwitchOff = old;
-        }
     }
 
     public class Slider : Selectable
     {
         [Serializable] public class SliderEvent : UnityEvent<float> { }
         [SerializeField] float m_MinValue, m_MaxValue = 1f, m_Value;
-        [SerializeField] bool m_WholeNumbers;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
-        public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value);
-            set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
-        }
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+        public virtual float value { get => m_Value; set => Set(value, true); }
 
-        float Clamp(float v) { v = Mathf.Clamp(v, Mathf.Min(m_MinValue, m_MaxValue), Mathf.Max(m_MinValue, m_MaxValue)); return m_WholeNumbers ? Mathf.Round(v) : v; }
+        /// <summary>Keeps the value between minValue and maxValue and reports a change.</summary>
         protected virtual void Set(float input, bool sendCallback)
         {
-            float v = Clamp(input);
+            float v = Mathf.Clamp(input, Mathf.Min(m_MinValue, m_MaxValue), Mathf.Max(m_MinValue, m_MaxValue));
             if (m_Value == v) return;
             m_Value = v;
             if (sendCallback) m_OnValueChanged.Invoke(v);

@@ -11,7 +11,6 @@ namespace UnityEngine
         public Color color;
         public int fontSize;
         public float lineSpacing;
-        public bool richText;
         public float scaleFactor;
         public FontStyle fontStyle;
         public TextAnchor textAnchor;
@@ -27,8 +26,6 @@ namespace UnityEngine
     {
         readonly List<UIVertex> m_Verts = new List<UIVertex>();
         public IList<UIVertex> verts => m_Verts;
-        public int lineCount { get; private set; }
-        public int vertexCount => m_Verts.Count;
 
         static float Advance(TextGenerationSettings s) => Mathf.Max(1, s.fontSize) * 0.5f;
 
@@ -67,11 +64,10 @@ namespace UnityEngine
         {
             m_Verts.Clear();
             var lines = Lines(str, settings);
-            lineCount = lines.Count;
             float adv = Advance(settings), lh = Mathf.Max(1, settings.fontSize) * (settings.lineSpacing > 0 ? settings.lineSpacing : 1f);
             Vector2 ext = settings.generationExtents;
             int a = (int)settings.textAnchor;
-            float top = ext.y * (1 - settings.pivot.y) - (a / 3 == 0 ? 0 : a / 3 == 1 ? (ext.y - lineCount * lh) / 2 : ext.y - lineCount * lh);
+            float top = ext.y * (1 - settings.pivot.y) - (a / 3 == 0 ? 0 : a / 3 == 1 ? (ext.y - lines.Count * lh) / 2 : ext.y - lines.Count * lh);
             for (int li = 0; li < lines.Count; li++)
             {
                 string line = lines[li];
@@ -101,20 +97,19 @@ namespace UnityEngine.UI
     public class Text : MaskableGraphic, ILayoutElement
     {
         [SerializeField] protected string m_Text = string.Empty;
-        TextGenerator m_Generator, m_LayoutGenerator;
-        public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
-        public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
-        public float lineSpacing { get; set; } = 1f;
-        public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
+        TextGenerator m_Generator;
+        readonly TextGenerator m_LayoutGenerator = new TextGenerator();
+        [field: SerializeField] public Font font { get; set; }
+        [field: SerializeField] public int fontSize { get; set; } = 14;
+        [field: SerializeField] public FontStyle fontStyle { get; set; }
+        [field: SerializeField] public TextAnchor alignment { get; set; }
+        [field: SerializeField] public bool resizeTextForBestFit { get; set; }
+        [field: SerializeField] public int resizeTextMinSize { get; set; } = 10;
+        [field: SerializeField] public int resizeTextMaxSize { get; set; } = 40;
+        [field: SerializeField] public HorizontalWrapMode horizontalOverflow { get; set; }
+        [field: SerializeField] public VerticalWrapMode verticalOverflow { get; set; }
         public float pixelsPerUnit => canvas != null && canvas.scaleFactor > 0 ? canvas.scaleFactor : 1f;
-        public virtual string text { get => m_Text; set { value ??= ""; if (m_Text == value) return; m_Text = value; SetVerticesDirty(); SetLayoutDirty(); } }
+        public virtual string text { get => m_Text; set { value ??= ""; if (m_Text == value) return; m_Text = value; SetVerticesDirty(); } }
 
         public TextGenerator cachedTextGenerator
         {
@@ -124,20 +119,18 @@ namespace UnityEngine.UI
                 return m_Generator;
             }
         }
-        public TextGenerator cachedTextGeneratorForLayout => m_LayoutGenerator ??= new TextGenerator();
 
         public override void SetVerticesDirty() { base.SetVerticesDirty(); m_Generator = null; }
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings
         {
-            generationExtents = extents, font = font, fontSize = fontSize, fontStyle = fontStyle, textAnchor = alignment, color = color, lineSpacing = lineSpacing,
-            richText = supportRichText, scaleFactor = pixelsPerUnit, resizeTextForBestFit = resizeTextForBestFit, resizeTextMinSize = resizeTextMinSize,
+            generationExtents = extents, font = font, fontSize = fontSize, fontStyle = fontStyle, textAnchor = alignment, color = color, lineSpacing = 1f, scaleFactor = pixelsPerUnit, resizeTextForBestFit = resizeTextForBestFit, resizeTextMinSize = resizeTextMinSize,
             resizeTextMaxSize = resizeTextMaxSize, horizontalOverflow = horizontalOverflow, verticalOverflow = verticalOverflow,
             pivot = rectTransform != null ? rectTransform.pivot : new Vector2(0.5f, 0.5f),
         };
 
-        public virtual float preferredWidth => cachedTextGeneratorForLayout.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero)) / pixelsPerUnit;
-        public virtual float preferredHeight => cachedTextGeneratorForLayout.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(rectTransform != null ? rectTransform.rect.width : 0f, 0f))) / pixelsPerUnit;
+        public virtual float preferredWidth => m_LayoutGenerator.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero)) / pixelsPerUnit;
+        public virtual float preferredHeight => m_LayoutGenerator.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(rectTransform != null ? rectTransform.rect.width : 0f, 0f))) / pixelsPerUnit;
 
         public virtual float minWidth => 0;
         public virtual float flexibleWidth => -1;

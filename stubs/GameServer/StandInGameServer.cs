@@ -1,0 +1,601 @@
+// Stand-in for the game's server: listens on 127.0.0.1 and answers the client's messages, computing
+// the answers with the project's shared classes (PlayerData, SStore, SRewardsController, the game
+// modes' BuildGameSetup and GetRewards, GameHistory). Accounts live in memory. Real-money payments
+// are not available.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using BrisaTec;
+using BrisaTec.Ccg;
+using BrisaTec.Util;
+using MatchType = BrisaTec.Ccg.MatchType;
+
+namespace GameServer
+{
+    public class Account
+    {
+        public DBID Id;
+        public string Email;
+        public byte[] Password;
+        public string GuestPassword;
+        public string Token;
+        public ulong ReconnectToken;
+        public long LastPing;
+        public PlayerData Data;
+        public ClientSocial Social;
+        public NetMessageReliableBuffer Buffer = new NetMessageReliableBuffer();
+        public StandInConnection Connection;
+        public HashSet<string> RedeemedCodes = new HashSet<string>();
+    }
+
+    public class Game
+    {
+        public GameSetup Setup;
+        public GameHistory History = new GameHistory();
+        public List<Account> Humans = new List<Account>();
+        public HashSet<DBID> Ready = new HashSet<DBID>();
+        public bool Started, Over;
+    }
+
+    public class StandInGameServer : IDisposable
+    {
+        class QueueEntry { public Account Account; public DBID SessionId; public ulong Token; public EnterMatchmakingQueue_ClFe Request; }
+
+        readonly TcpListener listener;
+        readonly object sync = new object();
+        readonly List<StandInConnection> connections = new List<StandInConnection>();
+        readonly Dictionary<DBID, Account> accounts = new Dictionary<DBID, Account>();
+        readonly Dictionary<DBID, Game> games = new Dictionary<DBID, Game>();
+        readonly List<QueueEntry> queue = new List<QueueEntry>();
+        readonly Rng rng = new Rng(Rng.GetClockSeed());
+        volatile bool stopped;
+
+        /// <summary>Codes that RedeemCode accepts, with the rewards each grants once per account.</summary>
+        public readonly Dictionary<string, Rewards> Codes = new Dictionary<string, Rewards>();
+
+        public int Port { get; }
+        public string Address => "mythgard://127.0.0.1:" + Port;
+        /// <summary>A site config pointing at this server, for ClientSettings.SiteConfigUrl.</summary>
+        public string SiteConfigUrl { get; }
+
+        static IServerSettings Settings => StandaloneSettingsHandle.Instance.ServerSettings;
+
+        public StandInGameServer(int port = 0)
+        {
+            listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var path = Path.Combine(Path.GetTempPath(), "StandInSiteConfig" + Port + ".json");
+            File.WriteAllText(path, Json.Write(new SiteConfig { FrontendServerAddress = Address }, ClientServerConnection.DefaultSerializationFlags));
+            SiteConfigUrl = new Uri(path).AbsoluteUri;
+            new Thread(accept) { IsBackground = true, Name = "StandInGameServer" }.Start();
+        }
+
+        void accept()
+        {
+            while (!stopped)
+            {
+                try
+                {
+                    var connection = new StandInConnection(this, listener.AcceptTcpClient());
+                    lock (sync) connections.Add(connection);
+                }
+                catch (Exception) { }
+            }
+        }
+
+        public void Dispose()
+        {
+            stopped = true;
+            listener.Stop();
+            DropConnections();
+        }
+
+        /// <summary>Closes every client link, as a network drop would.</summary>
+        public void DropConnections()
+        {
+            lock (sync)
+            {
+                foreach (var connection in connections.ToList())
+                    connection.Close();
+            }
+        }
+
+        /// <summary>Adds a registered account that logs in with email and password.</summary>
+        public Account AddAccount(string email, byte[] password, string name)
+        {
+            lock (sync)
+            {
+                var account = newAccount(name);
+                account.Email = email;
+                account.Password = password;
+                return account;
+            }
+        }
+
+        public Account GetAccount(DBID id)
+        {
+            lock (sync) return accounts.TryGetValue(id, out var account) ? account : null;
+        }
+
+        Account newAccount(string name)
+        {
+            var save = PlayerSaveData.LoadDefaultPlayer();
+            var data = new PlayerData();
+            data.InitFromPlayerSave(save, Settings);
+            var account = new Account { Id = DBID.Generate(DBID.Class.Player), Data = data };
+            data.AccountId = account.Id;
+            data.Name = name;
+            data.Level = Math.Max(1, data.Level);
+            account.Social = new ClientSocial(account.Id);
+            accounts[account.Id] = account;
+            return account;
+        }
+
+        internal void Closed(StandInConnection connection)
+        {
+            lock (sync)
+            {
+                connections.Remove(connection);
+                if (connection.Account != null && connection.Account.Connection == connection)
+                    connection.Account.Connection = null;
+            }
+        }
+
+        /// <summary>Sends in the account's reliable sequence; kept for resending until acknowledged.</summary>
+        void reliable(Account account, NetMessage message)
+        {
+            var json = Json.Write(message, ClientServerConnection.DefaultSerializationFlags);
+            account.Buffer.EnqueueReliableMessage(message.EMessage, json, null, out ulong seq);
+            account.Connection?.SendPreserialized(new NetMessageNode(message.EMessage, json, null, seq));
+        }
+
+        void reliable(Account account, List<NetMessage> messages)
+        {
+            if (messages != null)
+                foreach (var message in messages)
+                    reliable(account, message);
+        }
+
+        internal void Receive(StandInConnection connection, NetMessage message, ulong seq)
+        {
+            lock (sync)
+            {
+                var account = connection.Account;
+                if (account != null && !account.Buffer.ProcessReceivedMessageSeq(connection, seq))
+                    return;
+                try
+                {
+                    if (account == null)
+                        receiveLoggedOut(connection, message);
+                    else
+                        receiveLoggedIn(account, message);
+                }
+                catch (Exception e)
+                {
+                    XDebug.LogWarning("Stand-in server failed on {0}: {1}", message.EMessage, e);
+                    if (account != null && message.Token != 0)
+                        reliable(account, new ErrorMessage(message.Token, "InternalError"));
+                }
+            }
+        }
+
+        void receiveLoggedOut(StandInConnection connection, NetMessage message)
+        {
+            switch (message)
+            {
+                case ClientHelloMessage hello:
+                    connection.SendUnreliable(new GreetingsMessage(hello.Token, "StandInGameServer", hello.ClientVersion, null, default(TitleTextPair), DateTime.UtcNow));
+                    break;
+                case CreateGuestAccountMessage_ClFe create:
+                    {
+                        var account = newAccount("Guest" + accounts.Count);
+                        account.GuestPassword = Guid.NewGuid().ToString("N");
+                        account.Data.SetFlag(PlayerDataStatusFlags.IsGuestAccount);
+                        connection.SendUnreliable(new CreateGuestAccountResponseMessage_FeCl(create.Token, account.Id, account.GuestPassword));
+                        break;
+                    }
+                case LoginAsGuestMessage_ClFe guest:
+                    login(connection, message, accounts.Values.FirstOrDefault(a => a.Id == guest.AccountId && a.GuestPassword != null && a.GuestPassword == guest.Password));
+                    break;
+                case LoginWithPasswordMessage password:
+                    login(connection, message, accounts.Values.FirstOrDefault(a => a.Email == password.Email && a.Password != null && password.Password != null && a.Password.SequenceEqual(password.Password)));
+                    break;
+                case LoginWithTokenMessage token:
+                    {
+                        var account = accounts.Values.FirstOrDefault(a => a.Id == token.AccountId && a.Token != null && a.Token == token.LoginToken);
+                        if (account == null)
+                            connection.SendUnreliable(new LoginResponseMessage(token.Token, "Login InvalidToken"));
+                        else
+                            login(connection, message, account);
+                        break;
+                    }
+                case LoginWithReconnectTokenMessage reconnect:
+                    {
+                        if (!accounts.TryGetValue(reconnect.Id, out var account) || account.ReconnectToken == 0 || account.ReconnectToken != reconnect.ReconnectToken
+                            || !account.Buffer.RemoveAcknowledgedReliableMessages(reconnect.AckSeq))
+                        {
+                            connection.SendUnreliable(new ReconnectResponseMessage("Reconnect Failed"));
+                            break;
+                        }
+                        attach(connection, account);
+                        connection.SendUnreliable(new ReconnectResponseMessage("Reconnect OK", account.ReconnectToken, account.Buffer.LastRecvSeq, 0, null, default(GameAuxInfo), default(PlayerGameAuxInfo)));
+                        account.Buffer.ResendUnacknowledgedMessages(connection);
+                        break;
+                    }
+                case PingMessage_ClFe ping:
+                    connection.SendUnreliable(new PingMessage_FeCl(ping.Time, XTime.Milliseconds, accounts.Count, games.Count));
+                    break;
+                default:
+                    connection.SendUnreliable(new ErrorMessage(message.Token, "NotLoggedIn"));
+                    break;
+            }
+        }
+
+        void attach(StandInConnection connection, Account account)
+        {
+            if (account.Connection != null && account.Connection != connection)
+                account.Connection.Close();
+            account.Connection = connection;
+            connection.Account = account;
+            account.ReconnectToken = (ulong)rng.GenerateUint(uint.MaxValue) + 1;
+        }
+
+        void login(StandInConnection connection, NetMessage request, Account account)
+        {
+            if (account == null)
+            {
+                connection.SendUnreliable(new ErrorMessage(request.Token, "InvalidCredentials"));
+                return;
+            }
+            account.Buffer = new NetMessageReliableBuffer();
+            attach(connection, account);
+            account.Token = account.Token ?? Guid.NewGuid().ToString("N");
+            reliable(account, new LoginResponseMessage(request.Token, "Login OK", account.Token, account.Id, account.Data.Name, account.Data.Portrait, account.ReconnectToken, 0));
+            reliable(account, new ClientSocial_FeCl(account.Id, account.Social));
+        }
+
+        SRewardsController rewardsController(Account account)
+        {
+            var data = account.Data;
+            var dispatcher = new SGameEventDispatcher();
+            dispatcher.InitializeRefereneces(new SAchievementCollection(data.AchievementStateCollection ?? new List<AchievementState>()),
+                new SDailyMissionCollection(XDebug.LogInstance, dispatcher, data.DailyMissionStateCollection ?? new SDailyMissionStateCollection()));
+            return new SRewardsController(XDebug.LogInstance, data, StandaloneSettingsHandle.Instance, dispatcher);
+        }
+
+        void receiveLoggedIn(Account account, NetMessage message)
+        {
+            var data = account.Data;
+            var connection = account.Connection;
+            switch (message)
+            {
+                case PingMessage_ClFe ping:
+                    account.LastPing = ping.Time;
+                    connection?.SendUnreliable(new PingMessage_FeCl(ping.Time, XTime.Milliseconds, accounts.Count, games.Count));
+                    break;
+                case SeqAckMessage ack:
+                    account.Buffer.Receive(ack);
+                    break;
+                case LogoutMessage _:
+                    account.ReconnectToken = 0;
+                    leaveQueue(account);
+                    break;
+                case GetPlayerDataMessage get:
+                    reliable(account, new PlayerDataMessage(get.Token, data));
+                    break;
+                case InventoryGet_ClFe get:
+                    reliable(account, new InventoryGetResponse_FeCl(get.Token, data.Inventory ?? new Inventory()));
+                    break;
+                case GetCollectionMessage get:
+                    reliable(account, new CollectionDataMessage(get.Token, data.Collection));
+                    break;
+                case GetDeckListMessage get:
+                    reliable(account, new DeckListDataMessage(get.Token, data.DeckList));
+                    break;
+                case GetDeckMessage get:
+                    {
+                        var deck = data.GetDeck(get.Dbid);
+                        reliable(account, deck != null ? new DeckDataMessage(deck) { Token = get.Token } : (NetMessage)new ErrorMessage(get.Token, "DeckNotFound"));
+                        break;
+                    }
+                case GetPaymentConfig_ClFe payment:
+                    reliable(account, new PaymentConfig_FeCl(payment.Token, payment.PaymentProvider, false, null));
+                    break;
+                case BuyStoreItemWithGold_ClFe buy:
+                    purchase(account, buy.Token, SStore.ProcessPurchaseWithGold, buy.StoreSkuGuid, buy.Count);
+                    break;
+                case BuyStoreItemWithMythril_ClFe buy:
+                    purchase(account, buy.Token, SStore.ProcessPurchaseWithMythril, buy.StoreSkuGuid, buy.Count);
+                    break;
+                case OpenPack_ClFe open:
+                    openPack(account, open);
+                    break;
+                case RedeemCodeMessage_ClFe redeem:
+                    {
+                        if (!Codes.TryGetValue(redeem.Code ?? "", out var rewards))
+                            reliable(account, new RedeemCodeResponseMessage_FeCl(redeem.Token, "RedemptionCodeInvalid"));
+                        else if (!account.RedeemedCodes.Add(redeem.Code))
+                            reliable(account, new RedeemCodeResponseMessage_FeCl(redeem.Token, "RedemptionCodeAlreadyRedeemed"));
+                        else
+                        {
+                            var granted = rewards.Clone();
+                            List<NetMessage> updates = null;
+                            rewardsController(account).Apply(granted, ref updates, MatchType.None, "RedeemCode");
+                            reliable(account, new RedeemCodeResponseMessage_FeCl(redeem.Token, granted));
+                        }
+                        break;
+                    }
+                case SocialAction_ClFe social:
+                    socialAction(account, social);
+                    break;
+                case EnterMatchmakingQueue_ClFe enter:
+                    enterQueue(account, enter);
+                    break;
+                case CancelMatchmakingQueue_ClFe _:
+                    leaveQueue(account);
+                    break;
+                case MatchOnDeck_ClFe onDeck:
+                    matchOnDeck(account, onDeck);
+                    break;
+                case StartSinglePlayerGameMessage_ClFe start:
+                    startSinglePlayer(account, start);
+                    break;
+                case GameActionMessage action:
+                    gameAction(account, action);
+                    break;
+                case ExitGameMessage_ClFe exit:
+                    exitGame(account, exit);
+                    break;
+                case EnterGameMessage _:
+                case LogMessage _:
+                case PaymentMetricsEvent_ClFe _:
+                    break;
+                default:
+                    if (message.Token != 0)
+                        reliable(account, new ErrorMessage(message.Token, "NotAvailable"));
+                    break;
+            }
+        }
+
+        void purchase(Account account, ulong token, SStore.ProcessPurchaseDelegate process, GUID sku, int count)
+        {
+            List<NetMessage> updates = null;
+            var result = process(Settings, account.Data, sku, count, false, rewardsController(account), ref updates);
+            reliable(account, updates);
+            reliable(account, new BuyStoreItemPurchaseResponse_FeCl(token, result));
+        }
+
+        void openPack(Account account, OpenPack_ClFe open)
+        {
+            var inventory = account.Data.Inventory;
+            int index = inventory != null ? inventory.IndexOfTypeGuid(open.PackType) : -1;
+            if (index < 0)
+            {
+                reliable(account, new OpenPackResponse_FeCl(open.Token, null, "Store_ItemNotFound"));
+                return;
+            }
+            var item = inventory.Items[index];
+            var cards = LootTableDatabase.OpenPack(Settings, account.Data, item.DbId, item.ItemTypeGuid, out _, account.Data.Karma, rng);
+            if (cards == null)
+            {
+                reliable(account, new OpenPackResponse_FeCl(open.Token, null, "InternalError"));
+                return;
+            }
+            if (--item.Quantity <= 0)
+                inventory.Items.RemoveAt(index);
+            foreach (var card in cards)
+                account.Data.Collection.AddCard(card, 1, XTime.Milliseconds);
+            reliable(account, new OpenPackResponse_FeCl(open.Token, cards, null));
+        }
+
+        void socialAction(Account account, SocialAction_ClFe social)
+        {
+            if (!accounts.TryGetValue(social.AccountId, out var other))
+            {
+                reliable(account, new SocialAction_FeCl(social.Token, social.Action, null, "PlayerNotFound"));
+                return;
+            }
+            var friend = new NameIdPair(other.Id, other.Data.Name).ToClientSocialFriend();
+            var self = new NameIdPair(account.Id, account.Data.Name).ToClientSocialFriend();
+            switch (social.Action)
+            {
+                case SocialAction.Follow:
+                    account.Social.AddFollowing(friend);
+                    other.Social.AddFollower(self);
+                    reliable(account, new SocialAction_FeCl(social.Token, SocialAction.Follow, friend));
+                    reliable(other, new SocialAction_FeCl(0, SocialAction.FollowedBy, self));
+                    break;
+                case SocialAction.Unfollow:
+                    account.Social.RemoveFollowing(friend);
+                    reliable(account, new SocialAction_FeCl(social.Token, SocialAction.Unfollow, friend));
+                    break;
+                case SocialAction.Block:
+                    account.Social.AddBlocking(friend);
+                    reliable(account, new SocialAction_FeCl(social.Token, SocialAction.Block, friend));
+                    reliable(other, new SocialAction_FeCl(0, SocialAction.BlockedBy, self));
+                    break;
+                case SocialAction.Unblock:
+                    account.Social.RemoveBlocking(friend);
+                    reliable(account, new SocialAction_FeCl(social.Token, SocialAction.Unblock, friend));
+                    break;
+                default:
+                    reliable(account, new SocialAction_FeCl(social.Token, social.Action, friend, "NotAvailable"));
+                    break;
+            }
+        }
+
+        void enterQueue(Account account, EnterMatchmakingQueue_ClFe enter)
+        {
+            leaveQueue(account);
+            var entry = new QueueEntry { Account = account, SessionId = DBID.Generate(DBID.Class.Other), Token = enter.Token, Request = enter };
+            reliable(account, new EnterMatchmakingQueue_FeCl(enter.Token, entry.SessionId, enter.MatchType, 0, enter.DeckId));
+            var opponent = queue.FirstOrDefault(e => e.Request.MatchType == enter.MatchType && !e.Account.Social.IsBlocking(account.Id) && !account.Social.IsBlocking(e.Account.Id));
+            if (opponent == null)
+            {
+                queue.Add(entry);
+                return;
+            }
+            queue.Remove(opponent);
+            var game = new Game();
+            var setup = new GameSetup(DBID.Generate(DBID.Class.Game), rng.GenerateUint(uint.MaxValue), enter.MatchType, GameMode.FreeForAll);
+            foreach (var e in new[] { opponent, entry })
+            {
+                game.Humans.Add(e.Account);
+                setup.players.Add(playerSetup(e.Account, e.Request.DeckId, enter.MatchType));
+            }
+            game.Setup = setup;
+            games[setup.id] = game;
+            foreach (var e in new[] { opponent, entry })
+                reliable(e.Account, new MatchOnDeck_FeCl(e.Token, e.SessionId, setup.id, enter.MatchType, 2, 30000, false));
+        }
+
+        void leaveQueue(Account account)
+        {
+            queue.RemoveAll(e => e.Account == account);
+        }
+
+        void matchOnDeck(Account account, MatchOnDeck_ClFe onDeck)
+        {
+            if (!games.TryGetValue(onDeck.GameId, out var game) || game.Started)
+                return;
+            if (!onDeck.Ready)
+            {
+                games.Remove(onDeck.GameId);
+                foreach (var human in game.Humans)
+                    reliable(human, new MatchOnDeckUpdate_FeCl(0, onDeck.GameId, game.Setup.MatchType, 0, game.Humans.Count, human != account));
+                return;
+            }
+            game.Ready.Add(account.Id);
+            foreach (var human in game.Humans)
+                reliable(human, new MatchOnDeckUpdate_FeCl(0, onDeck.GameId, game.Setup.MatchType, game.Ready.Count, game.Humans.Count, false));
+            if (game.Ready.Count == game.Humans.Count)
+            {
+                game.Started = true;
+                foreach (var human in game.Humans)
+                    reliable(human, new StartMultiplayerGame_FeCl(game.Setup, human.Id));
+            }
+        }
+
+        /// <summary>
+        /// The account's deck as a player seat, prepared as every game mode prepares a human player.
+        /// </summary>
+        PlayerSetup playerSetup(Account account, DBID deckId, MatchType matchType)
+        {
+            var data = account.Data;
+            var deck = data.GetDeck(deckId) ?? data.GetDeck(data.EquippedDeckId);
+            var player = new PlayerSetup { id = account.Id, name = data.Name, portrait = data.Portrait, Level = data.Level, MatchType = matchType };
+            if (deck != null)
+                player.ConfigureDeck(deck, data.Collection, data.PlayerModifiers);
+            Modes.InitializePlayer(Settings.GameSettings, player);
+            return player;
+        }
+
+        class Modes : BaseGameMode
+        {
+            public static bool InitializePlayer(GameSettings gameSettings, PlayerSetup player) => initializePlayer(gameSettings, player);
+        }
+
+        void startSinglePlayer(Account account, StartSinglePlayerGameMessage_ClFe start)
+        {
+            var data = account.Data;
+            var gameSettings = Settings.GameSettings;
+            var player = playerSetup(account, start.DeckId, start.MatchType);
+            GameSetup setup = null;
+            SGame sgame = null;
+            switch (start.MatchType)
+            {
+                case MatchType.Practice:
+                    {
+                        var opponent = playerSetup(account, start.DeckId2.IsValid ? start.DeckId2 : start.DeckId, MatchType.Practice);
+                        setup = Practice.BuildGameSetup(rng, gameSettings, player, opponent, "en");
+                        break;
+                    }
+                case MatchType.Brawl:
+                    setup = Brawl.BuildGameSetup(rng, gameSettings, player, 0, "en");
+                    break;
+                case MatchType.Trials:
+                    setup = Trials.BuildGameSetup(rng, gameSettings, player, "en");
+                    break;
+                case MatchType.Story:
+                    setup = MissionController.BuildGameSetup(rng, gameSettings, account.Id, data.Level, data.Difficulty, WorldDatabase.Instance.GetMission(start.MissionGuid), "en");
+                    break;
+                case MatchType.Puzzle:
+                    if (WorldDatabase.PuzzleDatabase.byguid.TryGetValue(start.MissionGuid, out var puzzle))
+                        sgame = Puzzle.BuildGame(rng, puzzle, account.Id, "en");
+                    setup = sgame?.GameSetup;
+                    break;
+            }
+            if (setup == null)
+            {
+                reliable(account, new ErrorMessage(start.Token, "GameNotStarted"));
+                return;
+            }
+            var game = new Game { Setup = setup, Started = true };
+            game.Humans.Add(account);
+            games[setup.id] = game;
+            reliable(account, new StartSinglePlayerGameMessage_FeCl(account.Id, sgame == null ? setup : null, sgame));
+        }
+
+        void gameAction(Account account, GameActionMessage action)
+        {
+            if (!games.TryGetValue(action.GameId, out var game) || game.Over)
+            {
+                reliable(account, new ErrorMessage(action.Token, "GameNotFound"));
+                return;
+            }
+            game.History.Add(action.Token, account.Id, action.Action, action.PreChecksum, action.PostChecksum, null, action.MovesConsidered);
+            foreach (var human in game.Humans.Where(h => h != account))
+                reliable(human, new GameActionMessage_FeCl(action.GameId, action.Index, action.Player, action.Action, action.PreChecksum, action.PostChecksum));
+            var sgame = GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true);
+            if (sgame != null && sgame.IsGameOver)
+                endGame(game, sgame.turn, i => sgame.players[i].IsWinner);
+        }
+
+        void exitGame(Account account, ExitGameMessage_ClFe exit)
+        {
+            if (!games.TryGetValue(exit.GameId, out var game))
+            {
+                reliable(account, new ExitGameMessage_FeCl(exit.Token, account.Id));
+                return;
+            }
+            foreach (var human in game.Humans)
+                reliable(human, new ExitGameMessage_FeCl(human == account ? exit.Token : 0, account.Id));
+            if (!game.Over && game.Humans.Count > 1)
+                endGame(game, 0, i => game.Setup.players[i].id != account.Id);
+            game.Humans.Remove(account);
+            if (game.Humans.Count == 0)
+                games.Remove(exit.GameId);
+        }
+
+        /// <summary>
+        /// Builds the result, computes each human's rewards with the game modes, applies them to the
+        /// server's player data and sends the result.
+        /// </summary>
+        void endGame(Game game, int turns, Func<int, bool> isWinner)
+        {
+            game.Over = true;
+            var setup = game.Setup;
+            var result = new GameResult(setup.id, setup.MatchType, turns);
+            bool hadHumans = game.Humans.Count > 1;
+            for (int i = 0; i < setup.players.Count; i++)
+            {
+                var ps = setup.players[i];
+                result.Add(new GameResultPlayer(ps.id, ps.flags, ps.MatchType, ps.name, ps.portrait, ps.mobGuid, ps.deckId, ps.RP, ps.Level, isWinner(i), !isWinner(i), hadHumans, null));
+            }
+            foreach (var human in game.Humans)
+            {
+                var entry = result.GetPlayerResult(human.Id);
+                entry.Rewards = BaseGameMode.GetRewards(rng, setup, Settings, DateTime.UtcNow, result, human.Data);
+                List<NetMessage> updates = null;
+                rewardsController(human).Apply(entry.Rewards, ref updates, setup.MatchType, "GameResult");
+            }
+            foreach (var human in game.Humans)
+                reliable(human, new GameResultMessage_FeCl(result));
+        }
+    }
+}
