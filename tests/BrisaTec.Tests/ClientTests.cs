@@ -17,6 +17,8 @@ namespace BrisaTec.Tests
         public readonly StandInGameServer Server = new StandInGameServer();
         public ClientFixture()
         {
+            GlobalSingleton<AssetBundleLoader>.GetOrCreateInstance();   // as InitialLoadController starts
+            GlobalSingleton<AudioData>.GetOrCreateInstance();
             PlayerPrefs.SetString("ServerAddress", Server.Address);
             MTSingleton<ClientSettings>.Instance.SiteConfigUrl = Server.SiteConfigUrl;
             ClientController.ApplicationInitialize();
@@ -219,10 +221,13 @@ namespace BrisaTec.Tests
             Cc.IsHintsEnabled = false;
             Cc.SetLoginOnDisk(true);
             Cc.SaveLoginInfo();
-            MTSingleton<ClientSettings>.Instance.ConnectTimeoutMs = 7000;
+            SettingsController.Instance.SetVolume(SettingsController.EAudio.Music, 0.25f);
             PlayerPrefs.Save();
             Cc.Disconnect();
             UnityEngine.Object.DestroyImmediate(Cc.gameObject);
+            UnityEngine.Object.DestroyImmediate(SettingsController.Instance.gameObject);
+            SettingsController.GetOrCreateInstance().Init();
+            Assert.Equal(0.25f, SettingsController.Instance.GetVolume(SettingsController.EAudio.Music, false));
             var restarted = ClientController.GetOrCreateInstance();
             restarted.Init(false);
             Assert.Equal(account.Id, restarted.LoginInfo.AccountId);

@@ -6,15 +6,6 @@ namespace BrisaTec.Util
 	using UnityEngine.UI;
 	using UnityEngine.Serialization;
 
-	public struct Margin
-	{
-		// representing margins in canvas coordinates
-		public float Left;
-		public float Right;
-		public float Top;
-		public float Bottom;
-	}
-
 	/// <summary>
 	/// Anchors SafeRect to the device safe area as screen fractions, less Margin, and grows
 	/// ExpandRect to cover the inset on one edge.

@@ -15,20 +15,20 @@ namespace BrisaTec.Util {
 	public static class TypogenicExt {
 
 	    /// <summary>Helper for ComputeTypogenicTextHeight().</summary>
-	    public static float ComputeTypogenicTextHeight(TypogenicText text) {
+	    public static float ComputeTypogenicTextHeight(this TypogenicText text) {
 		    float height;
 		    ComputeTypogenicTextHeight(text, out height);
 		    return height;
 	    }
 
 		/// <summary>Computes how tall this text will be when rendered with the current settings.</summary>
-		public static void ComputeTypogenicTextHeight(TypogenicText text, out float height) {
+		public static void ComputeTypogenicTextHeight(this TypogenicText text, out float height) {
 			float width;
 			ComputeTypogenicTextSize(text, out height, out width);
 		}
 		
 		/// <summary>Computes how tall and wide this text will be when rendered with the current settings.</summary>
-		public static void ComputeTypogenicTextSize(TypogenicText text, out float height, out float width) {
+		public static void ComputeTypogenicTextSize(this TypogenicText text, out float height, out float width) {
 			// Both outputs stay 0 when there is no font or the text is null or empty, so callers
 			// get a zero size rather than an exception.
 			height = 0f;
@@ -132,7 +132,7 @@ namespace BrisaTec.Util {
 		/// Returns the largest size that fits through a binary search approach.
 		/// Returned number is the number of lines that fit in total, from the first, rather than last inserted.
 		/// </summary>
-		public static int ComputeTypogenicTextSizeBestFit(TypogenicText text, List<string> lines, float fontSizeMin, float fontSizeMax, float textAreaHeight, out float height, out float width) {
+		public static int ComputeTypogenicTextSizeBestFit(this TypogenicText text, List<string> lines, float fontSizeMin, float fontSizeMax, float textAreaHeight, out float height, out float width) {
 			// OPTIMIZATION: preallocate string builder once
 			StringBuilder strb = new StringBuilder();
 

@@ -9,7 +9,7 @@ namespace BrisaTec.Util
     /// Sets text on either the Typogenic or the UI Text component; an object with both gets both
     /// updated.
     /// </summary>
-    class UITextUtility
+    static class UITextUtility
     {
         public static void SetTextColor(GameObject textObject, Color color)
         {
@@ -31,7 +31,7 @@ namespace BrisaTec.Util
             }
         }
 
-        public static void VerifySetText(TextMeshProUGUI textObject, string text)
+        public static void VerifySetText(this TextMeshProUGUI textObject, string text)
         {
             if(XDebug.Verify(textObject != null))
             {
@@ -39,7 +39,7 @@ namespace BrisaTec.Util
             }
         }
 
-        public static void VerifySetText(Text textObject, string text)
+        public static void VerifySetText(this Text textObject, string text)
         {
             if (XDebug.Verify(textObject != null))
             {

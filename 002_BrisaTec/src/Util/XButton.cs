@@ -425,13 +425,13 @@ namespace BrisaTec.Util
 			}
 		}
 
-		private void addUniqueEventListener(BaseEventDataEvent onevent, UnityEngine.Events.UnityAction<BaseEventData> action)
+		private void addUniqueEventListener(UnityEngine.Events.UnityEvent<BaseEventData> onevent, UnityEngine.Events.UnityAction<BaseEventData> action)
 		{
 			// Removing first means adding the same action twice leaves a single listener.
 			onevent.RemoveListener(action);
 			onevent.AddListener(action);
 		}
-		private void addUniqueEventListener(PointerEventDataEvent onevent, UnityEngine.Events.UnityAction<PointerEventData> action)
+		private void addUniqueEventListener(UnityEngine.Events.UnityEvent<PointerEventData> onevent, UnityEngine.Events.UnityAction<PointerEventData> action)
 		{
 			onevent.RemoveListener(action);
 			onevent.AddListener(action);
@@ -619,7 +619,7 @@ namespace BrisaTec.Util
 				if (!isTooltipShowing)
 				{
 					isTooltipShowing = true;
-					TooltipManager<UITooltip>.ShowTooltip(gameObject, TooltipBias, tooltip => tooltip.SetValues(Localization.Get(Tooltip)));
+					TooltipManager<UITooltip>.ShowTooltip(gameObject, TooltipBias, tooltip => tooltip.SetValues(Localization.Get(Tooltip), TextAnchor.MiddleCenter));
 				}
 			}
 			else

@@ -5,7 +5,7 @@ namespace BrisaTec.Util
 
 	/// Extension of Text to get back to the string key used to set the label text. We only
 	/// use unity's text component in the HU.
-	public class XTextLabel : XPanel, BrisaTec.Ccg.IRefreshText
+	public class XTextLabel : XPanel, IRefreshText
 	{
 		/// Key of the key-emoji pair used to resolve the string in the label text. Unlike with the
 		/// `CcgTextLabel`, we don't provide an Emoji field for the `XTextLabel`. To customize emojis

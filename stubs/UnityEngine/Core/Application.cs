@@ -11,8 +11,7 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
-        internal static void Raise(string text, string trace, LogType type) { logMessageReceived?.Invoke(text, trace, type); logMessageReceivedThreaded?.Invoke(text, trace, type); }
+        internal static void Raise(string text, string trace, LogType type) { logMessageReceived?.Invoke(text, trace, type); }
 
         static string Dir(string name)
         {
@@ -23,19 +22,15 @@ namespace UnityEngine
             return dir;
         }
         public static string persistentDataPath => Dir("persistent");
-        public static string temporaryCachePath => Dir("cache");
         public static string streamingAssetsPath => Dir("StreamingAssets");
         public static string dataPath => Dir("Data");
-        public static string productName => "BrisaTec";
-        public static string companyName => "BrisaTec";
-        public static string identifier => "com." + companyName.ToLowerInvariant() + "." + productName.ToLowerInvariant();
+        const string productName = "BrisaTec";
+        public static string identifier => "com.brisatec." + productName.ToLowerInvariant();
         public static string version => "1.0";
-        public static string unityVersion => "2019.4.0f1";
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static bool isFocused { get; internal set; } = true;
-        public static bool isQuitting { get; private set; }
-        public static string lastOpenedURL { get; private set; }
+        static bool isQuitting;
+        internal static string lastOpenedURL;
         public static event Action quitting;
         public static void OpenURL(string url) => lastOpenedURL = url;
         public static void Quit() => Quit(0);

@@ -77,8 +77,16 @@ namespace UnityEngine
         internal static MethodInfo FindMethod(Type type, string name, int args = -1)
         {
             for (Type t = type; t != null && !IsEngine(t); t = t.BaseType)
+            {
+                MethodInfo best = null;
                 foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (m.Name == name && (args < 0 ? m.GetParameters().Length <= 1 : m.GetParameters().Length == args) && !m.IsGenericMethodDefinition) return m;
+                {
+                    int n = m.GetParameters().Length;
+                    if (m.Name != name || m.IsGenericMethodDefinition || (args < 0 ? n > 1 : n != args)) continue;
+                    if (best == null || n < best.GetParameters().Length) best = m;
+                }
+                if (best != null) return best;
+            }
             return null;
         }
 
@@ -258,7 +266,7 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(src.m_Name) { layer = src.layer, tag = src.tag, m_Active = src.m_Active, hideFlags = src.hideFlags };
+            var g = new GameObject(src.m_Name) { layer = src.layer, tag = src.tag, m_Active = src.m_Active };
             map[src] = g;
             if (src.m_Transform.GetType() != typeof(Transform)) g.m_Transform.ReplaceWith((Transform)Activator.CreateInstance(src.m_Transform.GetType(), true));
             g.m_Transform.CopyFrom(src.m_Transform);

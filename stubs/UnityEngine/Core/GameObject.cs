@@ -31,7 +31,6 @@ namespace UnityEngine
         public bool CompareTag(string tag) => m_Tag == tag;
         public bool activeSelf => m_Active;
         public bool activeInHierarchy => m_Active && !m_Destroyed && (ReferenceEquals(m_Transform.m_Parent, null) || m_Transform.m_Parent.m_GO.activeInHierarchy);
-        public bool isStatic { get; set; }
         public Scene scene => new Scene(m_Transform.root.m_GO.m_Scene);
 
         public void SetActive(bool value)
@@ -92,16 +91,12 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => Ancestry().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.Live).OfType<T>().FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => Ancestry().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.Live).OfType<T>().ToArray();
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
+        public void SendMessage(string methodName) => SendMessage(methodName, null);
+        public void SendMessage(string methodName, object value)
         {
             bool any = false;
             foreach (Component c in Live.ToArray()) any |= EngineLoop.Send(c, methodName, value);
-            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (GameObject g in Tree(false).ToArray()) g.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
+            if (!any) Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
 
         public static GameObject Find(string name)
@@ -111,8 +106,5 @@ namespace UnityEngine
             return null;
         }
         static string PathOf(GameObject g) => string.Join("/", g.Ancestry().Reverse().Select(a => a.m_Name));
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject[] FindGameObjectsWithTag(string tag) => EngineLoop.s_Objects.ToArray().OfType<GameObject>().Where(g => !g.m_Destroyed && g.activeInHierarchy && g.m_Tag == tag).ToArray();
     }
 }

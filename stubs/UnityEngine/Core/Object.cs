@@ -7,8 +7,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Object
     {
@@ -25,8 +23,6 @@ namespace UnityEngine
             get => this is Component c && !ReferenceEquals(c.m_GO, null) ? c.m_GO.m_Name : m_Name;
             set { if (this is Component c && !ReferenceEquals(c.m_GO, null)) c.m_GO.m_Name = value; else m_Name = value; }
         }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_Id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override int GetHashCode() => m_Id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && m_Destroyed;
@@ -95,8 +91,7 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>() => m_GO.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_GO.GetComponentsInParent<T>(includeInactive);
         public void SendMessage(string methodName) => m_GO.SendMessage(methodName);
-        public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GO.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GO.BroadcastMessage(methodName, parameter, options);
+        public void SendMessage(string methodName, object value) => m_GO.SendMessage(methodName, value);
         internal virtual bool EngineEnabled => true;
         internal virtual void EngineOnEnable() { }
         internal virtual void EngineOnDisable() { }
@@ -121,7 +116,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
         public static void print(object message) => Debug.Log(message);
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartRoutine(this, routine);
@@ -140,11 +134,8 @@ namespace UnityEngine
         public void StopAllCoroutines() => EngineLoop.StopRoutines(this, c => true);
 
         public void Invoke(string methodName, float time) => EngineLoop.s_Invokes.Add(new EngineLoop.Invocation { owner = this, method = methodName, at = Time.time + time, repeat = -1f });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.s_Invokes.Add(new EngineLoop.Invocation { owner = this, method = methodName, at = Time.time + time, repeat = repeatRate });
         public void CancelInvoke() => EngineLoop.s_Invokes.RemoveAll(i => i.owner == this);
         public void CancelInvoke(string methodName) => EngineLoop.s_Invokes.RemoveAll(i => i.owner == this && i.method == methodName);
-        public bool IsInvoking() => EngineLoop.s_Invokes.Exists(i => i.owner == this);
-        public bool IsInvoking(string methodName) => EngineLoop.s_Invokes.Exists(i => i.owner == this && i.method == methodName);
     }
 
     public class ScriptableObject : Object

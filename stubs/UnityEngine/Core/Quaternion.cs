@@ -32,13 +32,6 @@ namespace UnityEngine
             float h = angle * Mathf.Deg2Rad * 0.5f, s = Mathf.Sin(h);
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, Mathf.Cos(h));
         }
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = Normalize(this);
-            angle = 2f * Mathf.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-            float s = Mathf.Sqrt(1f - q.w * q.w);
-            axis = s < 1E-06f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
-        }
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
         public Vector3 eulerAngles
@@ -48,7 +41,7 @@ namespace UnityEngine
                 float sx = 2f * (w * x - y * z), ex, ey, ez;
                 if (Mathf.Abs(sx) < 0.99999f)
                 {
-                    ex = Mathf.Asin(sx);
+                    ex = (float)Math.Asin(sx);
                     ey = Mathf.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y));
                     ez = Mathf.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
                 }
@@ -132,9 +125,7 @@ namespace UnityEngine
             Vector3 r = q * Vector3.right * s.x, u = q * Vector3.up * s.y, f = q * Vector3.forward * s.z;
             return new Matrix4x4(new[] { r.x, u.x, f.x, pos.x, r.y, u.y, f.y, pos.y, r.z, u.z, f.z, pos.z, 0, 0, 0, 1f });
         }
-        public static Matrix4x4 Translate(Vector3 v) => TRS(v, Quaternion.identity, Vector3.one);
         public static Matrix4x4 Scale(Vector3 v) => TRS(Vector3.zero, Quaternion.identity, v);
-        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var r = new float[16]; float[] x = a.M, y = b.M;
@@ -146,8 +137,6 @@ namespace UnityEngine
             float[] a = M; float w = a[12] * p.x + a[13] * p.y + a[14] * p.z + a[15];
             return new Vector3(a[0] * p.x + a[1] * p.y + a[2] * p.z + a[3], a[4] * p.x + a[5] * p.y + a[6] * p.z + a[7], a[8] * p.x + a[9] * p.y + a[10] * p.z + a[11]) / (w == 0f ? 1f : w);
         }
-        public Vector3 MultiplyPoint3x4(Vector3 p) { float[] a = M; return new Vector3(a[0] * p.x + a[1] * p.y + a[2] * p.z + a[3], a[4] * p.x + a[5] * p.y + a[6] * p.z + a[7], a[8] * p.x + a[9] * p.y + a[10] * p.z + a[11]); }
-        public Vector3 MultiplyVector(Vector3 p) { float[] a = M; return new Vector3(a[0] * p.x + a[1] * p.y + a[2] * p.z, a[4] * p.x + a[5] * p.y + a[6] * p.z, a[8] * p.x + a[9] * p.y + a[10] * p.z); }
         public Matrix4x4 inverse
         {
             get

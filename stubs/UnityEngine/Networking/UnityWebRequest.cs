@@ -47,10 +47,7 @@ namespace UnityEngine.Networking
         public bool isHttpError => responseCode >= 400;
         public bool isDone => m_Done;
         public float downloadProgress => m_Done ? 1f : m_Task == null ? -1f : 0f;
-        public float uploadProgress => m_Done ? 1f : 0f;
-        public ulong downloadedBytes => (ulong)(downloadHandler?.data?.Length ?? 0);
         public void SetRequestHeader(string name, string value) => m_RequestHeaders[name] = value;
-        public string GetRequestHeader(string name) => m_RequestHeaders.TryGetValue(name, out string v) ? v : null;
         public string GetResponseHeader(string name) => m_ResponseHeaders == null ? null : m_ResponseHeaders.FirstOrDefault(h => string.Equals(h.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
         public Dictionary<string, string> GetResponseHeaders() => m_ResponseHeaders == null ? null : new Dictionary<string, string>(m_ResponseHeaders);
 

@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
 
     [Serializable]
 
@@ -15,10 +14,7 @@ namespace UnityEngine
         [Serializable]
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode { get; set; }
             public float constant { get; set; }
-            public float constantMin { get; set; }
-            public float constantMax { get; set; }
             public float curveMultiplier { get => constant; set => constant = value; }
             public MinMaxCurve(float constant) : this() { this.constant = constant; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
@@ -104,7 +100,6 @@ namespace UnityEngine
             readonly Data d; internal SubEmittersModule(Data d) { this.d = d; }
             public int subEmittersCount => d.subEmitters.Count;
             public ParticleSystem GetSubEmitterSystem(int index) => d.subEmitters[index];
-            public void AddSubEmitter(ParticleSystem subEmitter) => d.subEmitters.Add(subEmitter);
         }
         public MainModule main => new MainModule(m_Data);
         public EmissionModule emission => new EmissionModule(m_Data);
@@ -114,7 +109,6 @@ namespace UnityEngine
 
         public bool isPlaying => m_Playing;
         public bool isEmitting => m_Emitting;
-        public bool isStopped => !m_Playing && m_Particles.Count == 0;
         public int particleCount => m_Particles.Count;
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this };
         public void Play() => Play(true);

@@ -38,10 +38,7 @@ namespace UnityEngine
         public bool HasProperty(string name) => m_Props.m_Values.ContainsKey(Shader.PropertyToID(name));
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Props.Set(nameID, value);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => m_Props.Get<float>(nameID);
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Props.Set(nameID, value);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
@@ -63,20 +60,16 @@ namespace UnityEngine
         static int STId(int nameID) => Shader.PropertyToID(Shader.IDToName(nameID) + "_ST");
         Vector4 ST(int nameID) => m_Props.Get(STId(nameID), new Vector4(1f, 1f, 0f, 0f));
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.m_Props.m_Values) m_Props.Set(kv.Key, kv.Value); }
+        internal void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.m_Props.m_Values) m_Props.Set(kv.Key, kv.Value); }
         internal override void EngineCloned(Object source) { m_Props = new PropertyBag(); CopyPropertiesFromMaterial((Material)source); }
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal PropertyBag m_Props = new PropertyBag();
-        public bool isEmpty => m_Props.m_Values.Count == 0;
         public void Clear() => m_Props.m_Values.Clear();
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Props.Set(nameID, value);
-        public float GetFloat(int nameID) => m_Props.Get<float>(nameID);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Props.Set(nameID, value);
         public Color GetColor(int nameID) => m_Props.Get(nameID, Color.white);
@@ -107,9 +100,6 @@ namespace UnityEngine
             return s;
         }
         public static void EnableKeyword(string keyword) => s_Keywords.Add(keyword);
-        public static void DisableKeyword(string keyword) => s_Keywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => s_Keywords.Contains(keyword);
-        public bool isSupported => true;
     }
 
     public class Texture : Object
@@ -130,13 +120,10 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { m_Width = width; m_Height = height; format = textureFormat; m_Pixels = new Color[Math.Max(0, width * height)]; }
         static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); for (int i = 0; i < t.m_Pixels.Length; i++) t.m_Pixels[i] = c; return t; }
-        static Texture2D s_Black, s_White;
+        static Texture2D s_Black;
         public static Texture2D blackTexture => s_Black != null ? s_Black : s_Black = Filled(new Color(0, 0, 0, 0));
-        public static Texture2D whiteTexture => s_White != null ? s_White : s_White = Filled(Color.white);
         public Color GetPixel(int x, int y) => m_Pixels.Length == 0 ? default : m_Pixels[Mathf.Clamp(y, 0, m_Height - 1) * m_Width + Mathf.Clamp(x, 0, m_Width - 1)];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color; }
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
-        public void SetPixels(Color[] colors) => Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length));
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         public void ReadPixels(Rect source, int destX, int destY)
@@ -188,15 +175,13 @@ namespace UnityEngine
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
         public int subMeshCount { get; set; } = 1;
         public Bounds bounds { get; set; }
-        public int vertexCount => vertices.Length;
         public int[] triangles { get => GetTriangles(0); set { m_Sub.Clear(); m_Sub[0] = value; } }
         public int[] GetTriangles(int submesh) => m_Sub.TryGetValue(submesh, out int[] t) ? t : new int[0];
         public void SetTriangles(int[] triangles, int submesh) => m_Sub[submesh] = triangles;
         public void MarkDynamic() { }
-        public void Clear() { vertices = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; normals = new Vector3[0]; m_Sub.Clear(); }
+        public void Clear() { vertices = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; m_Sub.Clear(); }
         public void RecalculateBounds()
         {
             if (vertices.Length == 0) { bounds = default; return; }
@@ -204,7 +189,6 @@ namespace UnityEngine
             foreach (Vector3 v in vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() { }
     }
 
     public sealed class MeshFilter : Component
@@ -223,7 +207,6 @@ namespace UnityEngine
         internal override bool EngineEnabled => enabled;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }

@@ -14,11 +14,8 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneData data) { m_Data = data; }
         public string name => m_Data?.name;
         public string path => m_Data == null ? null : "Assets/Scenes/" + m_Data.name + ".unity";
-        public int buildIndex => m_Data?.buildIndex ?? -1;
         public int handle => m_Data?.handle ?? 0;
-        public bool isLoaded => m_Data != null && m_Data.loaded;
         public bool IsValid() => m_Data != null;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
             SceneData d = m_Data;
@@ -43,21 +40,7 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => s_Loaded.Count;
-        public static int sceneCountInBuildSettings => 0;
         public static Scene GetActiveScene() => new Scene(s_Active);
-        public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index]);
-        public static Scene GetSceneByName(string name) => new Scene(s_Loaded.FirstOrDefault(s => s.name == name));
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(s_Loaded.FirstOrDefault(s => s.buildIndex == buildIndex));
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneData d = s_Loaded.FirstOrDefault(s => new Scene(s) == scene);
-            if (d == null) return false;
-            Scene old = GetActiveScene();
-            s_Active = d;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => s_Pending.Add((sceneName, -1, mode, null));
@@ -66,17 +49,6 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Queue(null, sceneBuildIndex, mode);
         static AsyncOperation Queue(string name, int index, LoadSceneMode mode) { var op = new AsyncOperation { m_Progress = 0.9f }; s_Pending.Add((name, index, mode, op)); return op; }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => Unload(s_Loaded.FirstOrDefault(s => s.name == sceneName));
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => Unload(s_Loaded.FirstOrDefault(s => new Scene(s) == scene));
-        static AsyncOperation Unload(SceneData d)
-        {
-            if (d == null || s_Loaded.Count < 2) return null;
-            foreach (GameObject g in new Scene(d).GetRootGameObjects()) Object.DestroyImmediate(g);
-            s_Loaded.Remove(d); d.loaded = false;
-            if (s_Active == d) SetActiveScene(new Scene(s_Loaded[0]));
-            sceneUnloaded?.Invoke(new Scene(d));
-            var op = new AsyncOperation(); op.Complete(); return op;
-        }
 
         internal static void ProcessLoads()
         {

@@ -147,7 +147,7 @@ namespace UnityEngine.UI
         protected override void OnDisable() { Hide(); base.OnDisable(); }
     }
 
-    /// <summary>Holds editable text: setting it enforces the character limit and validation and reports the change; ending the edit reports onEndEdit.</summary>
+    /// <summary>Holds editable text: setting it enforces the character validation and limit and reports the change; ending the edit reports onEndEdit.</summary>
     public class InputField : Selectable, IPointerClickHandler, ISubmitHandler
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
@@ -180,10 +180,10 @@ namespace UnityEngine.UI
             value ??= "";
             if (m_Text == value) return;
             string s = value;
-            if (onValidateInput != null || characterValidation != CharacterValidation.None)
+            if (characterValidation != CharacterValidation.None)
             {
                 var sb = new System.Text.StringBuilder();
-                foreach (char ch in value) { char c = onValidateInput != null ? onValidateInput(sb.ToString(), sb.Length, ch) : Validate(sb.ToString(), ch); if (c != 0) sb.Append(c); }
+                foreach (char ch in value) { char c = Validate(sb.ToString(), ch); if (c != 0) sb.Append(c); }
                 s = sb.ToString();
             }
             m_Text = characterLimit > 0 && s.Length > characterLimit ? s.Substring(0, characterLimit) : s;

@@ -22,7 +22,7 @@ namespace UnityEngine.UI
     [Serializable]
     public class AnimationTriggers { public string normalTrigger = "Normal", highlightedTrigger = "Highlighted", pressedTrigger = "Pressed", disabledTrigger = "Disabled"; }
 
-    /// <summary>Tracks pointer-inside, pressed and selected, shows the matching state through its transition, and finds neighbours for navigation.</summary>
+    /// <summary>Tracks pointer-inside, pressed and selected, tints its target graphic to match, and finds neighbours for navigation.</summary>
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
@@ -33,7 +33,6 @@ namespace UnityEngine.UI
         [SerializeField] AnimationTriggers m_AnimationTriggers = new AnimationTriggers();
         [SerializeField] bool m_Interactable = true;
         [SerializeField] Graphic m_TargetGraphic;
-        bool m_GroupsAllowInteraction = true;
 
         public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
         public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
@@ -68,9 +67,9 @@ namespace UnityEngine.UI
                 {
                     if (!g.enabled) continue;
                     if (!g.interactable) return false;
-                    if (g.ignoreParentGroups) return m_GroupsAllowInteraction;
+                    if (g.ignoreParentGroups) return true;
                 }
-            return m_GroupsAllowInteraction;
+            return true;
         }
 
         protected override void Awake() { if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>(); }

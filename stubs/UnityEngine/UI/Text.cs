@@ -1,4 +1,4 @@
-// Stands in for the Unity engine's UI Text and its text generator: fixed-advance glyphs (half the font size wide, one font size high per line), wrapping and alignment.
+// Stands in for the Unity engine's UI Text and its text generator: fixed-advance glyphs (half the font size wide, one font size high per line, in pixels: times scaleFactor), wrapping and alignment.
 using System;
 using System.Collections.Generic;
 using UnityEngine.UI;
@@ -21,13 +21,15 @@ namespace UnityEngine
         public Vector2 generationExtents, pivot;
     }
 
-    /// <summary>Lays text out as quads, four vertices a character, each advance half the font size.</summary>
+    /// <summary>Lays text out in pixels as quads, four vertices a character, each advance half the font size.</summary>
     public class TextGenerator
     {
         readonly List<UIVertex> m_Verts = new List<UIVertex>();
         public IList<UIVertex> verts => m_Verts;
 
-        static float Advance(TextGenerationSettings s) => Mathf.Max(1, s.fontSize) * 0.5f;
+        static float Scale(TextGenerationSettings s) => s.scaleFactor > 0 ? s.scaleFactor : 1f;
+        static float Advance(TextGenerationSettings s) => Mathf.Max(1, s.fontSize) * 0.5f * Scale(s);
+        static float LineHeight(TextGenerationSettings s) => Mathf.Max(1, s.fontSize) * (s.lineSpacing > 0 ? s.lineSpacing : 1f) * Scale(s);
 
         static List<string> Lines(string text, TextGenerationSettings s)
         {
@@ -52,19 +54,18 @@ namespace UnityEngine
         public float GetPreferredWidth(string str, TextGenerationSettings settings)
         {
             int longest = 0;
-            foreach (string l in Lines(str, new TextGenerationSettings { fontSize = settings.fontSize, horizontalOverflow = HorizontalWrapMode.Overflow })) longest = Math.Max(longest, l.Length);
-            return longest * Advance(settings) / Math.Max(settings.scaleFactor, 1e-6f);
+            foreach (string l in Lines(str, new TextGenerationSettings { fontSize = settings.fontSize, scaleFactor = settings.scaleFactor, horizontalOverflow = HorizontalWrapMode.Overflow })) longest = Math.Max(longest, l.Length);
+            return longest * Advance(settings);
         }
 
-        public float GetPreferredHeight(string str, TextGenerationSettings settings) =>
-            Lines(str, settings).Count * Mathf.Max(1, settings.fontSize) * (settings.lineSpacing > 0 ? settings.lineSpacing : 1f) / Math.Max(settings.scaleFactor, 1e-6f);
+        public float GetPreferredHeight(string str, TextGenerationSettings settings) => Lines(str, settings).Count * LineHeight(settings);
 
         /// <summary>Builds the quads inside generationExtents around its pivot, aligned by textAnchor.</summary>
         public bool Populate(string str, TextGenerationSettings settings)
         {
             m_Verts.Clear();
             var lines = Lines(str, settings);
-            float adv = Advance(settings), lh = Mathf.Max(1, settings.fontSize) * (settings.lineSpacing > 0 ? settings.lineSpacing : 1f);
+            float adv = Advance(settings), lh = LineHeight(settings);
             Vector2 ext = settings.generationExtents;
             int a = (int)settings.textAnchor;
             float top = ext.y * (1 - settings.pivot.y) - (a / 3 == 0 ? 0 : a / 3 == 1 ? (ext.y - lines.Count * lh) / 2 : ext.y - lines.Count * lh);
@@ -80,7 +81,7 @@ namespace UnityEngine
                     foreach (var p in new[] { new Vector3(x0, y1), new Vector3(x1, y1), new Vector3(x1, yb), new Vector3(x0, yb) })
                     {
                         var v = UIVertex.simpleVert;
-                        v.position = p * (settings.scaleFactor > 0 ? settings.scaleFactor : 1f);
+                        v.position = p;
                         v.color = settings.color;
                         m_Verts.Add(v);
                     }
@@ -115,7 +116,7 @@ namespace UnityEngine.UI
         {
             get
             {
-                if (m_Generator == null) { m_Generator = new TextGenerator(); var r = rectTransform != null ? rectTransform.rect.size : Vector2.zero; m_Generator.Populate(m_Text, GetGenerationSettings(r)); }
+                if (m_Generator == null) { m_Generator = new TextGenerator(); var r = rectTransform != null ? rectTransform.rect.size : Vector2.zero; m_Generator.Populate(m_Text, GetGenerationSettings(r * pixelsPerUnit)); }
                 return m_Generator;
             }
         }
@@ -130,7 +131,7 @@ namespace UnityEngine.UI
         };
 
         public virtual float preferredWidth => m_LayoutGenerator.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero)) / pixelsPerUnit;
-        public virtual float preferredHeight => m_LayoutGenerator.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(rectTransform != null ? rectTransform.rect.width : 0f, 0f))) / pixelsPerUnit;
+        public virtual float preferredHeight => m_LayoutGenerator.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(rectTransform != null ? rectTransform.rect.width * pixelsPerUnit : 0f, 0f))) / pixelsPerUnit;
 
         public virtual float minWidth => 0;
         public virtual float flexibleWidth => -1;

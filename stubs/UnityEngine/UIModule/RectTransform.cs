@@ -41,7 +41,6 @@ namespace UnityEngine
         public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Resized(); } }
         public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Resized(); } }
         public Vector2 anchoredPosition { get => m_Anchored; set { m_Anchored = value; Changed(); } }
-        public Vector3 anchoredPosition3D { get => new Vector3(m_Anchored.x, m_Anchored.y, m_Z); set { m_Anchored = value; m_Z = value.z; Changed(); } }
         public Vector2 offsetMin
         {
             get => m_Anchored - Vector2.Scale(m_SizeDelta, m_Pivot);
