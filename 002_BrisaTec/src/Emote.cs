@@ -156,7 +156,7 @@ public class Emote: MonoBehaviour {
   var emoteIndex = Localization.GetWeightedIndex(emoteKey);
   if (!XDebug.Verify(emoteIndex >= 0)) return;
 
-  GamePerformer.Instance.Perform(new EmoteEvent(Player.Index, (int)emoteClass, emoteIndex));
+  GamePerformer.Instance.Perform(new EmoteEvent(Player.Index, (int)emoteClass, emoteIndex), true);
  }
 
  public EmoteClass Perform (int emoteClass, int emoteIndex) {
@@ -164,7 +164,7 @@ public class Emote: MonoBehaviour {
   if (XDebug.Verify(Player != null) && !Muted) {
    var emoteKey = getKeyFromClass((EmoteClass)emoteClass);
    if (XDebug.Verify(emoteKey != null)) {
-    Player.Emote(Localization.GetWeighted(emoteKey, emoteIndex), DisplayTime, FadeTime, FontSize);
+    Player.Emote(Localization.GetWeighted(emoteKey, emoteIndex), DisplayTime, FadeTime, FontSize, new Color32(255, 255, 255, 255));
     return (EmoteClass)emoteClass;
    }
   }

@@ -1,6 +1,4 @@
 // Stands in for Steamworks: no Steam client runs here, so nothing is initialized, nobody is logged on and no purchase is ever authorised.
-using System;
-
 public static class SteamManager
 {
     public static uint SteamAppId;
@@ -10,8 +8,8 @@ public static class SteamManager
 namespace Steamworks
 {
     public struct CSteamID { public ulong m_SteamID; public CSteamID(ulong id) { m_SteamID = id; } }
-    public struct MicroTxnAuthorizationResponse_t { public uint m_unAppID; public ulong m_ulOrderID; public byte m_bAuthorized; }
-    public struct GameOverlayActivated_t { public byte m_bActive; }
+    public struct MicroTxnAuthorizationResponse_t { public ulong m_ulOrderID; public byte m_bAuthorized; }
+    public struct GameOverlayActivated_t { }
 
     public static class SteamUser
     {

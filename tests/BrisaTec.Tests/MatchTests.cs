@@ -28,9 +28,10 @@ namespace BrisaTec.Tests
         // SAI2 applied with ApplyAction; a rejected move or a long turn ends in a hard end-turn.
         static (SGame, GameHistory) PlayMatch()
         {
+            DBID.Init(0);
             if (!GameDatabase.IsInstantiated)
                 GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
-            var setup = Practice.BuildGameSetup(new Rng(3), new GameSettings(), Player(1, Blue), Player(2, Red), "en");
+            var setup = Practice.BuildGameSetup(new Rng(3), new GameSettings(), Player(7, Blue), Player(2, Red), "en");
             setup.rngSeed = 11;
             var sgame = new SGame(setup, true);
             var history = new GameHistory();
@@ -39,7 +40,10 @@ namespace BrisaTec.Tests
             for (int move = 0, turnMoves = 0, turn = 0; !sgame.IsGameOver && move < 3000; move++)
             {
                 int p = Enumerable.Range(0, sgame.players.Count).First(i => sgame.CanPerformAnyAction(i));
-                var sai = new SAI2(setup.players[1].AIData, sgame.Clone(true, true, p), p, (ulong)move + 1, new SAILongTermMemory());
+                var view = sgame.Clone(true, true, p);
+                view.IsPreview = false;
+                view.IsNonOmniscient = true;
+                var sai = new SAI2(setup.players[1].AIData, view, p, (ulong)move + 1, new SAILongTermMemory());
                 sai.Think(20, 10, CancellationToken.None);
                 var action = sai.BestAction;
                 turnMoves = sgame.turn == turn ? turnMoves + 1 : 0;

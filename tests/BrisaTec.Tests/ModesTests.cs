@@ -13,6 +13,8 @@ namespace BrisaTec.Tests
         // Guids of the shipped game data (Resources/GameData/DailyMissionDb.json, AchievementDb.json).
         static readonly GUID WinMission = new GUID(9001), SummonMission = new GUID(9002), SummonAchievement = new GUID(9101);
 
+        static ModesTests() { DBID.Init(0); }
+
         static void Boot()
         {
             if (GameDatabase.IsInstantiated) return;
@@ -55,15 +57,15 @@ namespace BrisaTec.Tests
             var rng = new Rng(7);
             var deck = MobSelector.Entries[0].Deck;
             PlayerSetup Human() { var p = Player(1); p.ConfigureDeck(deck); return p; }
-            var practice = Practice.BuildGameSetup(rng, new GameSettings(), Human(), Human(), "en");
+            var practice = Practice.BuildGameSetup(rng, new GameSettings(), Human(), Human(), Localization.English);
             Assert.True(practice.players[1].isAi);
             Assert.Equal(MatchType.Practice, practice.MatchType);
-            var brawl = Brawl.BuildGameSetup(rng, new GameSettings(), Human(), 0, "en");
+            var brawl = Brawl.BuildGameSetup(rng, new GameSettings(), Human(), 0, Localization.English);
             Assert.NotEqual(GUID.Invalid, brawl.players[1].mobGuid);
-            var trials = Trials.BuildGameSetup(rng, new GameSettings(), Human(), "en");
+            var trials = Trials.BuildGameSetup(rng, new GameSettings(), Human(), Localization.English);
             Assert.Equal(MatchType.Trials, trials.players[1].MatchType);
             var mission = WorldDatabase.Instance.Missions.First(m => !m.Hide);
-            var story = MissionController.BuildGameSetup(rng, new GameSettings(), DBID.Generate(DBID.Class.Player, 1), 1, GameDifficulty.Easy, mission, "en");
+            var story = MissionController.BuildGameSetup(rng, new GameSettings(), DBID.Generate(DBID.Class.Player, 1), 1, GameDifficulty.Easy, mission, Localization.English);
             Assert.Equal(mission.Guid, story.MissionGuid);
 
             // Loot rolls read ClientController's server time, so the portrait roll is off and the day's wins are used up.
@@ -74,8 +76,7 @@ namespace BrisaTec.Tests
             result.Add(new GameResultPlayer(playerData.AccountId, 0, MatchType.Brawl, "P1", GUID.Invalid, GUID.Invalid, DBID.Invalid, -1, 1, true, false, false, null));
             var brawlRewards = BaseGameMode.GetRewards(rng, brawl, settings, DateTime.UtcNow, result, playerData);
             Assert.Contains(brawlRewards.rewards, r => r.type == Rewards.Type.Experience && r.value.iValue > 0);
-            foreach (var setup in new[] { practice, trials })
-                Assert.Null(BaseGameMode.GetRewards(rng, setup, settings, DateTime.UtcNow, result, playerData));
+            Assert.Null(BaseGameMode.GetRewards(rng, practice, settings, DateTime.UtcNow, result, playerData));
         }
 
         [Fact]

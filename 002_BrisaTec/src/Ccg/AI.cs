@@ -181,7 +181,7 @@ public class AI : MonoBehaviour, IEndPlayPhaseHandler, IEventSystemHandler, IEnd
             XDebug.LogWarning("AI ending turn prematurely due to think error: {0}", sai.ThinkError);
         }
         GameAction action = ((sai == null || !sai.HasBestAction) ? GameAction.Invalid : sai.BestAction);
-        if (action.type == GameAction.ActionType.Invalid)
+        if (action.type == GameAction.Type.Invalid)
         {
             Abort();
             return;

@@ -122,6 +122,7 @@ namespace BrisaTec.Ccg {
 
     [Flags]
     public enum FieldFlags {
+      None = 0,
       Position = 1<<0,
       Rotation = 1<<1,
       Color = 1<<2,

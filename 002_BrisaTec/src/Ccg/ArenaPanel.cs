@@ -563,7 +563,7 @@ public class ArenaPanel : XBandPanel<ArenaPanel> {
     private void matchResponseFromServer(NetMessage untypedResponse, ResponseTable.CallbackContext callbackContext) {
         var msg_enum = untypedResponse.EMessage;
         switch (msg_enum) {
-            case EMessage.ArenaBattleEndUiInfo: {
+            case EMessage.GameEnd: {
                     // The end-of-battle UI info from the server ends the bout here through the
                     // same path as a user cancel.
                     cancelMatch();

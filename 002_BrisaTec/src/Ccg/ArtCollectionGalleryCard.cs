@@ -36,7 +36,7 @@ namespace BrisaTec.Ccg {
 			// Gallery display forces a reload at high texture quality, and hiding it drops back to
 			// low quality.
 			if (Card != null)
-				Card.SetupArt(true, show ? ArtTextureQuality.High : ArtTextureQuality.Low);
+				Card.SetupArt(true, show ? ArtTextureQuality.Default : ArtTextureQuality.Low);
 		}
 
 		public void ShowCard(float alpha, bool lerp)

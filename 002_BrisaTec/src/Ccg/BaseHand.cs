@@ -246,7 +246,7 @@ namespace BrisaTec.Ccg {
         }
 
         protected bool trySelect( SelectionController controller, Card card ) {
-            GamePerformer.Instance.Perform( new HandCardSelect( controller.Player, card, true ) );
+            GamePerformer.Instance.Perform( new HandCardSelect( controller.Player, card, true ), true );
             // Selection goes through the game performer, so success is read back from the
             // controller and not assumed.
             return controller.IsSelected( card );
@@ -271,7 +271,7 @@ namespace BrisaTec.Ccg {
         }
 
         protected void unselect( SelectionController controller, Card card ) {
-            GamePerformer.Instance.Perform( new HandCardSelect( controller.Player, card, false ) );
+            GamePerformer.Instance.Perform( new HandCardSelect( controller.Player, card, false ), true );
         }
 
         // Get the card in the given logical index.

@@ -887,7 +887,7 @@ namespace BrisaTec.Ccg
             }
 
             sGame.ActingPlayer = sCard.owner;
-            ISEntity sEntity = ((target != null && (target.ActionTargetType != ActionTarget.Type.NONE)) ? sGame.GetEntity(target.Iid) : NullSEntity.Instance);
+            ISEntity sEntity = ((target != null && (target.ActionTargetType != ActionTarget.Type.None)) ? sGame.GetEntity(target.Iid) : NullSEntity.Instance);
             if (sEntity == null)
             {
                 return;
@@ -980,7 +980,7 @@ namespace BrisaTec.Ccg
         private void onEndTargetingController(IEntity target)
         {
             hideCastingPreview(target);
-            if (target == null || (target.ActionTargetType == ActionTarget.Type.NONE))
+            if (target == null || (target.ActionTargetType == ActionTarget.Type.None))
             {
                 cancelCasting();
                 return;
@@ -1067,7 +1067,7 @@ namespace BrisaTec.Ccg
 
         private void selectChoice(SCardAbility ability, ActionTarget[] targets, CastingChoice option)
         {
-            if (option == CastingChoice.Cancel)
+            if (option == CastingChoice.None)
             {
                 // Goes to Targeting first so that cancelCasting snaps the card back to the hand.
                 SetState(CardState.Targeting);

@@ -30,7 +30,7 @@ namespace BrisaTec.Ccg
                     {
                         if (e != null && e.ActionTargetType == ActionTarget.Type.Player)
                         {
-                            int relation = SceneSingleton<GameController>.Instance.GetRelation(OwnerIndex, e.PlayerIdx);
+                            var relation = SceneSingleton<GameController>.Instance.GetRelation(OwnerIndex, e.PlayerIdx);
                             if (targetFlags.CanTargetRelation(relation))
                             {
                                 SPlayer sPlayer = sgame.GetEntity<SPlayer>(e.Iid);

@@ -2304,7 +2304,7 @@ namespace BrisaTec.Ccg
         {
             if (!EnumUtil.TryParse(tag, out CardEffect.InternalTags _))
             {
-                displayTags.AddIfNotContains(tag);
+                XList.AddIfNotContains(displayTags, tag);
             }
         }
 

@@ -493,7 +493,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         public static bool UseSingleTargetTargetingController(SGame sgame, ISEntity sentity, TriggerSet triggers)
         {
-            SCardAbility[] abilities = sentity.Abilities.GetAbilitiesForTrigger(sentity.CardData, triggers).ToArray();
+            SCardAbility[] abilities = sentity.Abilities.GetAbilitiesForTrigger(sentity.CardData, triggers);
 
             for (int i = 0; i < abilities.Length; ++i)
             {
@@ -520,7 +520,7 @@ namespace BrisaTec.Ccg
             targetsMin = 1;
             targetsMax = 1;
 
-            SCardAbility[] abilities = sentity.Abilities.GetAbilitiesForTrigger(sentity.CardData, triggers).ToArray();
+            SCardAbility[] abilities = sentity.Abilities.GetAbilitiesForTrigger(sentity.CardData, triggers);
             for (int i = 0; i < abilities.Length; ++i)
             {
                 SCardAbility ability = abilities[i];

@@ -416,14 +416,16 @@ namespace BrisaTec.Ccg
                 : data.AllowClobberTags;
         }
 
-        public IEnumerable<SCardAbility> GetAbilitiesForTrigger(CardData data, TriggerSet triggers)
+        public SCardAbility[] GetAbilitiesForTrigger(CardData data, TriggerSet triggers)
         {
             var abilities = GetAbilities(data);
+            var result = new List<SCardAbility>();
             foreach (var ability in abilities)
             {
                 if (ability.IsAlive && ability.Data.IsTriggered(triggers))
-                    yield return ability;
+                    result.Add(ability);
             }
+            return result.ToArray();
         }
 
         public TargetFlagSet GetTargetFlagsForTrigger(CardData data, Trigger trigger)

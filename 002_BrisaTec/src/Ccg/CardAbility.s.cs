@@ -2236,7 +2236,7 @@ namespace BrisaTec.Ccg {
 			}
 		}
 
-		public static FxRoot PrepareFx(ISEntity actor, ISEntity target, FxRoot fxRoot, int intensity) {
+		public static FxRoot PrepareFx(ISEntity actor, ISEntity target, FxRoot fxRoot, int intensity = 0) {
 			if (fxRoot == null) {
 				XDebug.LogWarning("fxRoot is null");
 				return null;

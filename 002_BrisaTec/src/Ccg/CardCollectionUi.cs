@@ -403,7 +403,7 @@ namespace BrisaTec.Ccg
 
 		private void handleJoystickInput()
 		{
-			UIData uiData = GlobalSingleton<GameDatabase>.Instance.uiData;
+			GameDatabase.UIData uiData = GlobalSingleton<GameDatabase>.Instance.uiData;
 			handleJoystickDirection("DpadX", false, Input.GetAxis("DpadX"), ref controllerDpadX, 0f, uiData.DPadSensitivityX);
 			// The Y axis is negated so that pushing the d-pad up gives a negative delta and
 			// selects the previous row.

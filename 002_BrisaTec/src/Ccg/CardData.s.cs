@@ -185,11 +185,6 @@ namespace BrisaTec.Ccg
 	    public int[] cost = new int[7];
 
 		/// <summary>
-		/// Shared default instance; changing its fields changes it for every place that holds it.
-		/// </summary>
-		public static CardData Invalid = new CardData();
-
-		/// <summary>
 		/// These defaults are shared by every instance that has no tags, abilities or tag cache of
 		/// its own. Replace them rather than adding to them, or the change shows on every such
 		/// card.
@@ -197,6 +192,11 @@ namespace BrisaTec.Ccg
 		private static string[] tagsInitializer = new string[0];
         private static SCardAbility[] abilitiesInitializer = new SCardAbility[0];
         private static HashSet<string> tagCacheInitializer = new HashSet<string>();
+
+		/// <summary>
+		/// Shared default instance; changing its fields changes it for every place that holds it.
+		/// </summary>
+		public static CardData Invalid = new CardData();
 		
 		/// <summary>
 		/// Reassigns the same values the field initializers give; keep the two in step.

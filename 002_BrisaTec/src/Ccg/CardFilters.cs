@@ -809,7 +809,7 @@ public class CardFilters : MonoBehaviour{
                 pass = false;
             }
         }
-        if (data.type == CardType.Unit && (filter.FilterFlags & EditorFilterFlags.ShowCreatures) == 0) {
+        if (data.type == CardType.Creature && (filter.FilterFlags & EditorFilterFlags.ShowCreatures) == 0) {
             pass = false;
         }
 

@@ -174,7 +174,7 @@ namespace BrisaTec.Ccg
       mana1 = ManaType.Clear;
       mana2 = ManaType.Clear;
       gems  = 0;
-      for (int i = 0; i < (int)ManaType.MaxProductionTypes; i++)
+      for (int i = 0; i < (int)ManaType.Count; i++)
       {
         if (key.GemCounts[i] > 0)
         {
@@ -205,13 +205,13 @@ namespace BrisaTec.Ccg
     public static void GetWedgeColors(WedgeData wedge, out Color color1, out Color color2)
     {
       // Reads ColorLookup without a null check, so InitEntries must have run first.
-      if ((int)wedge.mana1 >= (int)ManaType.MaxProductionTypes)  // Greater than # mana types means multi-color type.
+      if ((int)wedge.mana1 >= (int)ManaType.Count)  // Greater than # mana types means multi-color type.
       {
         color1 = ColorLookup[6][0];
         color2 = ColorLookup[6][0];
         return;
       }
-      if ((int)wedge.mana2 >= (int)ManaType.MaxProductionTypes)  // Greater than # mana types means the 2nd and 3rd variations of the main color.
+      if ((int)wedge.mana2 >= (int)ManaType.Count)  // Greater than # mana types means the 2nd and 3rd variations of the main color.
       {
         color1 = ColorLookup[(int)wedge.mana1][XMath.Clamp(wedge.colorIndex, 0, 2)];
         color2 = Color.clear;

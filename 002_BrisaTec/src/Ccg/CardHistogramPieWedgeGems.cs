@@ -72,9 +72,9 @@ namespace BrisaTec.Ccg
         {
           // Clear also acts as "no icon", so mana type Clear can never be shown as a gem.
           ManaType mana = ManaType.Clear;
-          if ((int)wedgeData.mana1 < (int)ManaType.MaxProductionTypes)
+          if ((int)wedgeData.mana1 < (int)ManaType.Count)
           {
-            if ((int)wedgeData.mana2 >= (int)ManaType.MaxProductionTypes)
+            if ((int)wedgeData.mana2 >= (int)ManaType.Count)
             {
               if (i < wedgeData.gems)
               {

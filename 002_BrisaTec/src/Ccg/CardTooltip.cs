@@ -157,7 +157,7 @@ namespace BrisaTec.Ccg
 				// Passes the same all-bits value for both reveal arguments.
 				var noReveal = (uint)0xffff;
 				card.SetReveal (noReveal, noReveal, false);
-				card.BurnState = carddata.IsBurnable ? BurnState.AvailableBurnable : BurnState.AvailableUnburnable;
+				card.BurnState = carddata.IsBurnable ? BurnState.Available : BurnState.Unburnable;
 			}
 			baseCard.CardFlags = CardFlags.None;
 			baseCard.Setup (null);
@@ -166,7 +166,7 @@ namespace BrisaTec.Ccg
 			baseCard.UpdateFaceActive ();
 
 			if (card != null) {
-				if (card.CardType == CardType.Unit) {
+				if (card.CardType == CardType.Creature) {
 					// Variable stats show as an asterisk instead of the base number.
 					card.SetAttackText (carddata.VariableAttack ? "*" : carddata.attack.ToString ());
 					card.SetHealthText (carddata.VariableHealth ? "*" : carddata.health.ToString ());

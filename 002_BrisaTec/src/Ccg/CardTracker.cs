@@ -139,7 +139,7 @@ namespace BrisaTec.Ccg
       CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(cardGuid, "");
       // Card types from Room onward rely on enum order and are not tracked. A GUID the database
       // does not know is skipped as well.
-      if (cardData == (CardData) null || cardData.type >= CardType.Room)
+      if (cardData == (CardData) null || cardData.type > CardType.Artifact)
         return false;
       if (zone == CardTracker.TrackedZone.Library)
         revealed |= (uint) (1 << controllerIndex);

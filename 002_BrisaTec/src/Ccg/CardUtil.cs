@@ -297,7 +297,7 @@ namespace BrisaTec.Ccg
                     burnRing.color  = Color.white;
                 }
             }
-            else if (burnState == BurnState.Burnable)
+            else if (burnState == BurnState.Available)
             {
                 if (burnButton != null)
                 {

@@ -10,6 +10,7 @@ namespace BrisaTec.Ccg {
 		LibraryTargeting,
 		Divination,
 		DrawCardAndShuffle,
-		EndOfTurnDiscard
+		EndOfTurnDiscard,
+		Unknown = -1,
 	}
 }

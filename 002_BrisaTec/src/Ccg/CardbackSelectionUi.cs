@@ -247,7 +247,7 @@ namespace BrisaTec.Ccg
         public static List<GUID> GetVisibleUnlockedCardbacks(CardbackType type)
         {
             List<GUID> unlockedList = new List<GUID>();
-            IList<CardbackData> cardbacks = MTSingleton<WorldDatabase>.Instance.GetCardbacks();
+            IList<CardbackData> cardbacks = MTSingleton<WorldDatabase>.Instance.GetCardbacks().Data;
             foreach (CardbackData card in cardbacks)
             {
                 if (card.Type == type && ClientController.Instance.PlayerData.UnlockedCardbacks.Contains(card.Guid))
@@ -262,7 +262,7 @@ namespace BrisaTec.Ccg
         public static List<GUID> GetVisibleLockedCardbacks(CardbackType type)
         {
             List<GUID> lockedList = new List<GUID>();
-            IList<CardbackData> cardbacks = MTSingleton<WorldDatabase>.Instance.GetCardbacks();
+            IList<CardbackData> cardbacks = MTSingleton<WorldDatabase>.Instance.GetCardbacks().Data;
             foreach (CardbackData card in cardbacks)
             {
                 if (card.Type == type && card.Hidden == false && ClientController.Instance.PlayerData.UnlockedCardbacks.Contains(card.Guid) == false)

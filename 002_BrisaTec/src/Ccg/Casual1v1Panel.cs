@@ -224,7 +224,7 @@ namespace BrisaTec.Ccg
             switch (messagetype)
             {
                 // Non-hard error, signal that the player cancelled from the queue
-                case EMessage.MatchQueueCancelMessage:
+                case EMessage.CancelMatchmakingQueue:
                     cancelMatch();
                     break;
 

@@ -497,7 +497,7 @@ namespace BrisaTec.Ccg
                     }
                     break;
                 }
-                case EMessage.Ready:
+                case EMessage.MatchOnDeck:
                 {
                     cancelMatch();
                     // Returns instead of breaking, so the handler is not re-registered after a

@@ -142,7 +142,7 @@ namespace BrisaTec.Ccg
 
         public void Initialize(CDailyMission state)
         {
-            uint checksum = state.Checksum();
+            uint checksum = state.Checksum(0);
             // A zero last checksum means this is the first Initialize, which never animates; later
             // calls animate only when the contents changed.
             bool animateUpdate = lastChecksum != 0 && checksum != lastChecksum;

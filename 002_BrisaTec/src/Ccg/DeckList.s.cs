@@ -33,8 +33,8 @@ namespace BrisaTec.Ccg
         // parameterless constructor for json serialization
         public Deck() { }
 
-        public Deck(DBID dbid, string name, GUID art, DeckCardback cardback, long lastUsed, long lastModified, uint digestCount, 
-            DeckFlags deckFlags, GUID digestPathCard, GUID digestPowerCard, uint digestCardColorFlags, Dictionary<CompactGameMode,WinLossTie> record = null) 
+        public Deck(DBID dbid, string name, GUID art, DeckCardback cardback = default, long lastUsed = 0, long lastModified = 0, uint digestCount = 0, 
+            DeckFlags deckFlags = DeckFlags.None, GUID digestPathCard = default, GUID digestPowerCard = default, uint digestCardColorFlags = 0, Dictionary<CompactGameMode,WinLossTie> record = null) 
         {
             Dbid = dbid;
             Name = name;

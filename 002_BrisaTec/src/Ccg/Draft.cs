@@ -120,7 +120,7 @@ namespace BrisaTec.Ccg
 			if (s_draftState == null)
 			{
 				Collections.HashSet<ManaType> colors = new Collections.HashSet<ManaType>();
-				for (ManaType mana = ManaType.Blue; mana <= ManaType.Generic; ++mana)
+				for (ManaType mana = ManaType.Blue; mana <= ManaType.Clear; ++mana)
 					colors.Add(mana);
 
 				s_draftState = new SDraft(ClientController.Instance.CreateRng(), draftParameters, new Collections.HashSet<GUID>(), new CardList(), colors, 0);

@@ -821,7 +821,7 @@ namespace BrisaTec.Ccg
         {
             // Passes the card component found on the dangly object as the dragged card; OnEndDrag
             // does nothing unless it matches sourceDraggingCard.
-            OnEndDrag(null, dangly.gameObject.GetComponent<BaseEditorCard>());
+            OnEndDrag((GameObject)null, dangly.gameObject.GetComponent<BaseEditorCard>());
         }
 
         public void OnInitializePotentialDrag(PointerEventData eventData, BaseEditorCard card)

@@ -189,7 +189,7 @@ namespace BrisaTec.Ccg
             if (!player.IsCurrentTurn || !player.IsUiEnabled)
                 return false;
 
-            if (player.EndTurnStage != Player.EndTurnStageType.None)
+            if (player.EndTurnStage != EndTurnStage.None)
                 return false;
 
             return true;

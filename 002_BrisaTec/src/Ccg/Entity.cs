@@ -181,11 +181,11 @@ namespace BrisaTec.Ccg
                 // skipped.
                 switch (target.ActionTargetType)
                 {
-                    case ActionTarget.Type.Entity:
-                    case ActionTarget.Type.Agent:
+                    case ActionTarget.Type.Creature:
+                    case ActionTarget.Type.Player:
                     case ActionTarget.Type.Brand:
-                    case ActionTarget.Type.BrandWithPortal:
-                    case ActionTarget.Type.Portal:
+                    case ActionTarget.Type.LaneEnchantment:
+                    case ActionTarget.Type.PlayerModifier:
                         {
                             // find game object with GUID and create line to/from it
                             Entity entity = GameController.Instance.TryGetObject<Entity>(target.Iid);

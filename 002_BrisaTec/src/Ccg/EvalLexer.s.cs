@@ -404,7 +404,7 @@ namespace BrisaTec.Ccg
 
                     default:
                         valid = false;
-                        break;
+                        continue;
                 }
 
                 Position += 1;

@@ -454,7 +454,7 @@ namespace BrisaTec.Ccg
               ulong ticket = ClientController.Instance.RegisterMessageHandler(this, (untypedResponse, _) => onFindPlayerResponse(untypedResponse));
               // Asks for at most maxResults players; the reply comes through the handler
               // registered under this ticket.
-              ClientController.Instance.Send(new SocialFindPlayer_ClFe(ticket, filterText, maxResults, onlyFriends: false));
+              ClientController.Instance.Send(new SocialFindPlayer_ClFe(ticket, filterText, maxResults, false));
             }
             else
             {
@@ -469,7 +469,7 @@ namespace BrisaTec.Ccg
             {
               setStatusText(Localization.Get("FindPlayerStatusPending"));
                 ulong ticket = ClientController.Instance.RegisterMessageHandler(this, (untypedResponse, _) => onFindPlayerResponse(untypedResponse));
-              ClientController.Instance.Send(new SocialFindPlayer_ClFe(ticket, filterText, maxResults, onlyFriends: true));
+              ClientController.Instance.Send(new SocialFindPlayer_ClFe(ticket, filterText, maxResults, true));
             }
             else
             {

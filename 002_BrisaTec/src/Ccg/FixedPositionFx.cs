@@ -23,7 +23,7 @@ namespace BrisaTec.Ccg
             }
             // Children are collected only when the end is tied to FxEnd, since only then does
             // stopping wait for them.
-            if (EndTimePoint.TimePointType == TimePoint.Type.FxEnd)
+            if (EndTimePoint.TimePointType == EndTimePointT.Type.Infinite)
             {
                 gameObject.GetComponentsInChildrenOnly(true, fxChildren);
             }
@@ -37,7 +37,7 @@ namespace BrisaTec.Ccg
 
         protected override bool OnStopFx(bool hardStop)
         {
-            if (EndTimePoint.TimePointType != TimePoint.Type.FxEnd)
+            if (EndTimePoint.TimePointType != EndTimePointT.Type.Infinite)
             {
                 return true;
             }

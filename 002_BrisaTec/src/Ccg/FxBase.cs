@@ -244,7 +244,7 @@ namespace BrisaTec.Ccg
             {
                 // Missing target or entity counts as Invalid, which then has to be in the list to
                 // pass.
-                ActionTarget.Type targetEntityType = (fxParams.Target?.Entity?.IEntity?.ActionTargetType) ?? ActionTarget.Type.Invalid;
+                ActionTarget.Type targetEntityType = (fxParams.Target?.Entity?.IEntity?.ActionTargetType) ?? ActionTarget.Type.None;
                 if (!entityTypeConstraints.Contains(targetEntityType))
                 {
                     return false;

@@ -104,7 +104,7 @@ namespace BrisaTec.Ccg
             ActionTarget.Type[] entityTypeConstraints = PersistentConstraints.TargetEntityTypeConstraints;
             if (entityTypeConstraints != null && entityTypeConstraints.Length > 0)
             {
-                ActionTarget.Type targetEntityType = (fxParams.Target?.Entity?.IEntity?.ActionTargetType) ?? ActionTarget.Type.Invalid;
+                ActionTarget.Type targetEntityType = (fxParams.Target?.Entity?.IEntity?.ActionTargetType) ?? ActionTarget.Type.None;
                 if (!entityTypeConstraints.Contains(targetEntityType))
                 {
                     return false;

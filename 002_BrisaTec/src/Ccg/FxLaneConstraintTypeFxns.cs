@@ -29,8 +29,8 @@ namespace BrisaTec.Ccg
 
 			// Inner lane 0 maps to the opposite side's outer constraint, while the last lane maps
 			// to the same side's; every other lane is Inner.
-			return (( isMyPlayer && isInnerLane ) ? FxLaneConstraintType.OpponentOuter : ( !isMyPlayer && isInnerLane ) ? FxLaneConstraintType.MyOuter :
-					( isMyPlayer && isOuterLane ) ? FxLaneConstraintType.MyOuter : ( !isMyPlayer && isOuterLane ) ? FxLaneConstraintType.OpponentOuter : FxLaneConstraintType.Inner );
+			return (( isMyPlayer && isInnerLane ) ? FxLaneConstraintType.Left : ( !isMyPlayer && isInnerLane ) ? FxLaneConstraintType.Right :
+					( isMyPlayer && isOuterLane ) ? FxLaneConstraintType.Right : ( !isMyPlayer && isOuterLane ) ? FxLaneConstraintType.Left : FxLaneConstraintType.Middle );
 		}
 	}
 }

@@ -935,8 +935,8 @@ namespace BrisaTec.Ccg
     void updateMusicMode(bool endGamePresentation)
     {
       MusicController.BattleModeT mode = endGamePresentation ? (
-        SGame.IsPlayerAlive(FrontPlayerIdx) ? MusicController.BattleModeT.BatteWin : MusicController.BattleModeT.BattleLose) : (
-        IsPlayersTurn(FrontPlayerIdx) ? MusicController.BattleModeT.BattleMy : MusicController.BattleModeT.BattleOpp);
+        SGame.IsPlayerAlive(FrontPlayerIdx) ? MusicController.BattleModeT.Win : MusicController.BattleModeT.Lose) : (
+        IsPlayersTurn(FrontPlayerIdx) ? MusicController.BattleModeT.Friendly : MusicController.BattleModeT.Enemy);
       GlobalSingleton<AudioData>.Instance.MusicController.PlayBattle(mode);
     }
 

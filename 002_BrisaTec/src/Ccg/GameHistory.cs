@@ -131,7 +131,7 @@ namespace BrisaTec.Ccg
 
 					// The post checksum of this step becomes the next step's expected pre checksum
 					// through sum.
-					checksum = copy.Checksum();
+					checksum = sum = copy.Checksum();
 					if( node.PostChecksum != 0 && checksum != node.PostChecksum )
 					{
 						if( ignoreChecksums )

@@ -209,7 +209,7 @@ namespace BrisaTec.Ccg {
 		/// Performing game event performs logic which works directly on game state.
 		/// It can be local or remote.
 		/// </summary>
-		public void Perform(IGameEvent gameEvent, bool isLocalEvent) {
+		public void Perform(IGameEvent gameEvent, bool isLocalEvent = true) {
 			// When the game is invalid, a null event returns early. When the game is valid,
 			// gameEvent is not checked for null before use.
 			if(!XDebug.Verify(GameController.IsGameValid)) {

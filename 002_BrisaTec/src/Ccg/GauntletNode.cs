@@ -66,7 +66,7 @@ namespace BrisaTec.Ccg
         public void SetImage(GUID guid) {
             if (XDebug.Verify(this.Image != null && guid != GUID.Invalid))
             {
-                var texture = CardUtil.LoadTexture(guid, global::ArtTextureQuality.Default);
+                var texture = CardUtil.LoadTexture(guid, ArtTextureQuality.Default);
                 if (XDebug.Verify(texture != null))
                 {
                     this.Image.texture = texture;
@@ -181,6 +181,7 @@ namespace BrisaTec.Ccg
             Done,
             Won,
             Lose,
+            EditDeck,
         }
     }
 }

@@ -11,6 +11,7 @@ using BrisaTec.Util;
 namespace BrisaTec.Ccg
 {
 public class Graveyard : Entity, 
+	IEntity,
 	IPointerEnterHandler, 
 	IPointerExitHandler, 
 	IPointerClickHandler,

@@ -729,7 +729,7 @@ public class Hand : BaseHand, IPointerEnterHandler, IPointerExitHandler, IPointe
         // A reorder command is issued only when a slot was chosen and it differs from the card's
         // current place.
         if (oldInsertionIdx >= 0 && handIndex != oldInsertionIdx) {
-          GamePerformer.Instance.Perform(new HandCardMove(card, oldInsertionIdx));
+          GamePerformer.Instance.Perform(new HandCardMove(card, oldInsertionIdx), true);
         }
       }
       card.OnEndDrag();

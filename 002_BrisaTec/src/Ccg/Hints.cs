@@ -218,7 +218,7 @@ public class Hints : MonoBehaviour
             var result = card.Owner.CanPayCastingCostSpecific(card);
             // Comparing against Yes works as a zero test here: true when the result includes a
             // mana or gem shortfall.
-            if (result != Player.ECanPayCastingCost.Yes && ((result & (Player.ECanPayCastingCost.NotEnoughMana | Player.ECanPayCastingCost.NotEnoughGems)) != Player.ECanPayCastingCost.Yes) && this.OnInsuffientMana(card))
+            if (result != Player.ECanPayCastingCost.CanCast && ((result & (Player.ECanPayCastingCost.NotEnoughMana | Player.ECanPayCastingCost.NotEnoughGems)) != Player.ECanPayCastingCost.CanCast) && this.OnInsuffientMana(card))
                 return true;
         }
         return false;
@@ -398,7 +398,7 @@ public class Hints : MonoBehaviour
             return false;
         foreach (Card card in player.Hand)
         {
-            if (card.CanBeCast() && card.CardType == ECardType.Minion)
+            if (card.CanBeCast() && card.CardType == CardType.Creature)
                 return true;
         }
         return false;

@@ -38,9 +38,11 @@ namespace BrisaTec.Ccg
             if (dropdown != null && dropdown.template != null) Normalize(dropdown.template.GetComponent<ScrollRect>());
         }
 
-        public static bool IsAltMouseButtonClicked(PointerEventData eventData)
+        /// <summary>A right click; with includeLongPress, a left press held for LongPressSeconds counts too.</summary>
+        public static bool IsAltMouseButtonClicked(PointerEventData eventData, bool includeLongPress = false)
         {
-            return eventData.button == PointerEventData.InputButton.Right;
+            return eventData.button == PointerEventData.InputButton.Right
+                || (includeLongPress && eventData.button == PointerEventData.InputButton.Left && Time.unscaledTime - eventData.clickTime >= LongPressSeconds);
         }
 
         public static bool IsContextButtonClicked(PointerEventData eventData)

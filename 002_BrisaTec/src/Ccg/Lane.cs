@@ -503,7 +503,7 @@ namespace BrisaTec.Ccg
 			GameAction action = buildAttack(preview.AfterSGame, attacker);
 			// A None action means the attack could not be built, for example when the attacker is
 			// missing from the simulation. In that case no preview is shown.
-			if (action.type == GameAction.Type.None)
+			if (action.type == GameAction.Type.Invalid)
 				return;
 
 			string error = preview.ApplyAction(attacker.PlayerIdx, action);
@@ -582,7 +582,7 @@ namespace BrisaTec.Ccg
 			bool fullPreview = ClientController.Instance.ExtendedCombatPreview;
 			GameActionPreview preview = new GameActionPreview(sgame, playerIdx, Index, fullPreview);
 			GameAction action = buildMoveOrSwap(preview.AfterSGame, creature);
-			if (action.type == GameAction.Type.None)
+			if (action.type == GameAction.Type.Invalid)
 				return;
 			string err = preview.ApplyAction(playerIdx, action);
 			if (XDebug.VerifyWarn(err == null, "Failed to preview move: {0}", err))
@@ -607,7 +607,7 @@ namespace BrisaTec.Ccg
 			bool fullPreview = ClientController.Instance.ExtendedCombatPreview;
 			GameActionPreview preview = new GameActionPreview(sgame, playerIdx, Index, fullPreview);
 			GameAction action = GameAction.BuildSummonOrSummonOutOfTurn(card, this);
-			if (action.type == GameAction.Type.None)
+			if (action.type == GameAction.Type.Invalid)
 				return;
 			string error = preview.ApplyAction(card.PlayerIdx, action);
 			if (error != null)
@@ -627,7 +627,7 @@ namespace BrisaTec.Ccg
 			bool fullPreview = ClientController.Instance.ExtendedCombatPreview;
 			GameActionPreview preview = new GameActionPreview(sgame, playerIdx, Index, fullPreview);
 			GameAction action = GameAction.BuildEnchantLaneOrEnchantLaneOutOfTurn(card, this);
-			if (action.type == GameAction.Type.None)
+			if (action.type == GameAction.Type.Invalid)
 				return;
 			string error = preview.ApplyAction(card.PlayerIdx, action);
 			if (XDebug.VerifyWarn(error == null, "Failed to preview summon: {0}", error))
@@ -970,7 +970,7 @@ namespace BrisaTec.Ccg
 				SGame sgame = GameController.Instance.SGame;
 				sgame.ActingPlayer = creature.Controller.Index;
 				var sCreature = sgame.GetEntity<SCreature>(creature.Iid);
-				if (sCreature != null && sCreature.ThreatensLane(sgame, TeamIndex, Index) >= ThreatType.Live)
+				if (sCreature != null && sCreature.ThreatensLane(sgame, TeamIndex, Index) >= ThreatenResult.CanAttack)
 				{
 					ShowAttackRange = true;
 					return 1;
@@ -998,7 +998,7 @@ namespace BrisaTec.Ccg
 		private void buildAndPerformAttack(SGame sgame, int actingPlayerIdx, Creature attacker)
 		{
 			GameAction action = buildAttack(sgame, attacker);
-			if (XDebug.Verify(action.type != GameAction.Type.None))
+			if (XDebug.Verify(action.type != GameAction.Type.Invalid))
 			{
 				// A null result from Perform means the action was accepted, and the attacker is
 				// then marked as waiting on its attack.

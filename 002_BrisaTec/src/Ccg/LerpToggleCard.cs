@@ -7,6 +7,9 @@ namespace BrisaTec.Ccg {
     /// </summary>
     public class LerpToggleCard : LerpToggleTransformBase {
 
+        /// <summary>Fading is what this toggle is for, so alpha is on by default.</summary>
+        public LerpToggleCard() { AlphaAffected = true; }
+
         public BaseCard Card;
 
         protected override Color Color {

@@ -7,6 +7,9 @@ namespace BrisaTec.Ccg {
     /// </summary>
     public class LerpToggleEditorCard : LerpToggleTransformBase {
 
+        /// <summary>Fading is what this toggle is for, so alpha is on by default.</summary>
+        public LerpToggleEditorCard() { AlphaAffected = true; }
+
         public BaseEditorCard EditorCard;
 
         protected override float Alpha {

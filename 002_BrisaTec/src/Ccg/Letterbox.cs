@@ -30,7 +30,7 @@ public class Letterbox : MonoBehaviour
 		// Find all cameras:
 		// We assume that any child cameras can be assigned a viewport and that the ordering of 
 		// the Cameras in a hierarchy goes from furthest to closest (to the main 2d view).
-		Camera[] foundCameras = MonoBehaviourUtil.FindObjectsOfType<Camera>(true);
+		Camera[] foundCameras = MonoBehaviourUtil.FindObjectsOfType<Camera>(true).ToArray();
 		foreach(Camera camera in foundCameras)
 		{
 			// Only cameras that render to the screen take part. Cameras found later are never

@@ -53,7 +53,7 @@ namespace BrisaTec.Ccg
 
             // The picker needs an activation context built from a game and the player's data, so a
             // throwaway game from a dummy setup is created just to evaluate which tips apply.
-            var sGame = new SGame(GameSetup.CreateDummy(), isRealEntity:true);
+            var sGame = new SGame(GameSetup.CreateDummy());
             var activationContext = new SActivationContext(sGame,
                 (ISEntity) new PlayerDataSEntityAdapter(GlobalSingleton<ClientController>.Instance.PlayerData),
                 null);

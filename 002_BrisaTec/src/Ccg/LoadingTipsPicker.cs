@@ -18,7 +18,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        IRng Rng = new Rng(Rng.GetClockSeed());
+        IRng Rng = new Rng(BrisaTec.Util.Rng.GetClockSeed());
         Picker<LoadingTipData> Picker = new Picker<LoadingTipData>(GetWeight);
         List<LoadingTipData> LastPicks = new List<LoadingTipData>();
         int RetryMax = 100;

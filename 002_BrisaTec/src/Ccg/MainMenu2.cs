@@ -1814,7 +1814,7 @@ public class QuickLaunchInfo {
             return !(panelBehavior.Companions.Contains(pp)
                      || panelBehavior.Cohabitable.Contains(pp));
           });
-    if (bottommostPanel != EPanel.Invalid) {
+    if (bottommostPanel != EPanel.None) {
       ClientController.Instance.PanelStack.InsertBefore(bottommostPanel, panel, param);
       return;
     }
@@ -1835,7 +1835,7 @@ public class QuickLaunchInfo {
     // Walks every panel id between TopBar and Max, so each id in that range needs a registered
     // behavior or the Verify fails. Companions are pushed if absent, cohabitable panels already on
     // the stack are re-shown with their stored param, and every other panel is hidden.
-    for (EPanel panelKey = EPanel.TopBar; panelKey < EPanel.Max; ++panelKey) {
+    for (EPanel panelKey = EPanel.TopBar; panelKey < EPanel.Last; ++panelKey) {
       if (panelKey != panel) {
         PanelBehavior hidePanelBehavior;
         if (XDebug.Verify(panelBehaviors.TryGetValue(panelKey, out hidePanelBehavior))) {
@@ -1884,7 +1884,7 @@ public class QuickLaunchInfo {
     while (safety-- > 0) {
       EPanel panel
         = ClientController.Instance.PanelStack.GetTopmost(ii => BandPanels.Contains(ii));
-      if (panel == EPanel.Invalid) {
+      if (panel == EPanel.None) {
         break;
       }
       PopPanel(panel, false);

@@ -108,7 +108,7 @@ namespace BrisaTec.Ccg
 		{
 			// Effects play only on a real change and never for the Init refresh. A rise plays the
 			// up effect, a fall the down effect.
-			if (curmana != current && refreshCause != ManaBarBase.RefreshCause.Init)
+			if (curmana != current && refreshCause != ManaBarBase.RefreshCause.Refresh)
 			{
 				playManaChangeFx(curmana > current);
 			}

@@ -60,7 +60,7 @@ namespace BrisaTec.Ccg
 			if (XDebug.Verify(Border != null))
 				Border.gameObject.SetActive(showBorder);
 
-			var isTwoHG				= (data.MatchType == MatchType.TwoHG);
+			var isTwoHG				= (data.MatchType == Ccg.MatchType.TwoHG);
 			if (XDebug.Verify(OnePanel != null))
 				OnePanel.SetActive(!isTwoHG);
 			if (XDebug.Verify(TwoPanel != null))
@@ -75,8 +75,8 @@ namespace BrisaTec.Ccg
 			var matchType			= data.MatchType;
 			// A Versus match is labelled Ranked when the viewer had RP above zero.
 			// PlayerEntryContext uses RP >= 0 for the same switch.
-			if ((matchType == MatchType.Versus) && (data.Players[myIndex].RP > 0))
-				matchType				= MatchType.Ranked;
+			if ((matchType == Ccg.MatchType.Versus) && (data.Players[myIndex].RP > 0))
+				matchType				= Ccg.MatchType.Ranked;
 
 			if (XDebug.Verify(this.MatchType != null))
 				this.MatchType.text	= getMatchTypeText(matchType);
@@ -315,18 +315,18 @@ namespace BrisaTec.Ccg
 		{
 			switch (matchType)
 			{
-			case MatchType.Demo:	return "D";
-			case MatchType.Story:	return "S";
-			case MatchType.Practice:return "PR";
-			case MatchType.Brawl:	return "BR";
-			case MatchType.Gauntlet:return "G";
-			case MatchType.Versus:	return "Vs";
-			case MatchType.Ranked:	return "RK";
-			case MatchType.Arena:	return "A";
-			case MatchType.TwoHG:	return "2v2";
-			case MatchType.Puzzle:	return "PZ";
-			case MatchType.Trials:	return "TR";
-			case MatchType.Tourney:	return "T";
+			case Ccg.MatchType.Demo:	return "D";
+			case Ccg.MatchType.Story:	return "S";
+			case Ccg.MatchType.Practice:return "PR";
+			case Ccg.MatchType.Brawl:	return "BR";
+			case Ccg.MatchType.Gauntlet:return "G";
+			case Ccg.MatchType.Versus:	return "Vs";
+			case Ccg.MatchType.Ranked:	return "RK";
+			case Ccg.MatchType.Arena:	return "A";
+			case Ccg.MatchType.TwoHG:	return "2v2";
+			case Ccg.MatchType.Puzzle:	return "PZ";
+			case Ccg.MatchType.Trials:	return "TR";
+			case Ccg.MatchType.Tourney:	return "T";
 			}
 			return "?";
 		}

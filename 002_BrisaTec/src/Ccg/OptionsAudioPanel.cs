@@ -60,7 +60,7 @@ namespace BrisaTec.Ccg
 					t.text = Localization.Get(SettingsController.GetAudioSliderName(setting.AudioEnum));
 				}
 
-				setting.Slider.value = SettingsController.Instance.GetVolume(setting.AudioEnum);
+				setting.Slider.value = SettingsController.Instance.GetVolume(setting.AudioEnum, false);
 				setting.Slider.interactable = !SettingsController.Instance.GetMute(setting.AudioEnum);
 				// Each lambda captures its own setting, since setting is declared inside the loop
 				// body.
@@ -91,7 +91,7 @@ namespace BrisaTec.Ccg
 			for (int i = Settings.Count - 1; i >= 0; i--)
 			{
 				var setting = Settings[i];
-				setting.Slider.value = SettingsController.Instance.GetVolume(setting.AudioEnum);
+				setting.Slider.value = SettingsController.Instance.GetVolume(setting.AudioEnum, false);
 				setting.Slider.interactable = !SettingsController.Instance.GetMute(setting.AudioEnum);
 				setting.Toggle.isOn = SettingsController.Instance.GetMute(setting.AudioEnum);
 			}

@@ -113,7 +113,7 @@ namespace BrisaTec.Ccg
       {
         // The toggle's current state is read rather than the callback argument; on means Hard, off
         // means Normal.
-        GlobalSingleton<ClientController>.Instance.SetDifficulty(DifficultyToggle.isOn ? GameDifficulty.Hard : GameDifficulty.Normal);
+        GlobalSingleton<ClientController>.Instance.SetDifficulty(DifficultyToggle.isOn ? GameDifficulty.Hard : GameDifficulty.Easy);
       }
     }
 

@@ -367,7 +367,7 @@ namespace BrisaTec.Ccg
 
     private void onGraphicsAnisotropicChanged(bool value)
     {
-      GlobalSingleton<QualitySettingsManager>.Instance.AnisoLevel = value ? AnisoLevelT.ForceOn : AnisoLevelT.Auto;
+      GlobalSingleton<QualitySettingsManager>.Instance.AnisoLevel = value ? AnisoLevelT.ForceOn : AnisoLevelT.PerTexture;
     }
 
     private void onGraphicsShadowEnabledChanged(bool value)
@@ -409,8 +409,15 @@ namespace BrisaTec.Ccg
     {
       if (XDebug.Verify(HighDefinitionToggle != null))
       {
-        GlobalSingleton<QualitySettingsManager>.Instance.DpiLevel = HighDefinitionToggle.isOn ? DpiLevelT.High : DpiLevelT.Default;
+        GlobalSingleton<QualitySettingsManager>.Instance.DpiLevel = HighDefinitionToggle.isOn ? DpiLevelT.High : DpiLevelT.Standard;
       }
+    }
+
+    /// <summary>Size of the window frame around the client area; the engine here draws no frame, so both are 0.</summary>
+    private static void GetWindowBorders(out int borderWidth, out int borderHeight)
+    {
+      borderWidth = 0;
+      borderHeight = 0;
     }
 
     private void onGraphicsShowFPSChanged(bool value)

@@ -148,7 +148,7 @@ namespace BrisaTec.Ccg
 				// Because the Finish flags include destroy, disable and cancel,
 				// AnimatePackToCenterFinished still runs if the pack is destroyed or interrupted.
 				// That keeps the race with the server reply from stalling.
-				pack.gameObject.Animate (new[] {path}, delegate { AnimatePackToCenterFinished(pack); }, AnimPath.PathFlags.CallFinishOnDestroy | AnimPath.PathFlags.CallFinishOnDisable | AnimPath.PathFlags.CallFinishOnCancel | AnimPath.PathFlags.CallFinishOnAppend | AnimPath.PathFlags.DisallowAppend | AnimPath.PathFlags.DestroyOnDisable | AnimPath.PathFlags.EaseIn);	
+				AnimPath.Animate (pack.gameObject, new[] {path}, delegate { AnimatePackToCenterFinished(pack); }, AnimPath.PathFlags.CallFinishOnDestroy | AnimPath.PathFlags.CallFinishOnDisable | AnimPath.PathFlags.CallFinishOnCancel | AnimPath.PathFlags.CallFinishOnAppend | AnimPath.PathFlags.DisallowAppend | AnimPath.PathFlags.DestroyOnDisable | AnimPath.PathFlags.EaseIn);	
 			}
 		}
 		
@@ -301,7 +301,7 @@ namespace BrisaTec.Ccg
 						new AnimPath.Node(Vector3.zero, rot, flySca, dealDelay + animToCenterTime, AnimPath.FieldFlags.None)
 					};
 
-					packOpenCard.CardRootMotion.gameObject.Animate( animPath, packOpenCard.OnAnimatedOutOfPack, AnimPath.PathFlags.CallFinishOnDestroy | AnimPath.PathFlags.CallFinishOnDisable | AnimPath.PathFlags.CallFinishOnCancel | AnimPath.PathFlags.CallFinishOnAppend | AnimPath.PathFlags.DisallowAppend | AnimPath.PathFlags.DestroyOnDisable | AnimPath.PathFlags.PositionLocal | AnimPath.PathFlags.EaseIn);	
+					AnimPath.Animate( packOpenCard.CardRootMotion.gameObject, animPath, packOpenCard.OnAnimatedOutOfPack, AnimPath.PathFlags.CallFinishOnDestroy | AnimPath.PathFlags.CallFinishOnDisable | AnimPath.PathFlags.CallFinishOnCancel | AnimPath.PathFlags.CallFinishOnAppend | AnimPath.PathFlags.DisallowAppend | AnimPath.PathFlags.DestroyOnDisable | AnimPath.PathFlags.PositionLocal | AnimPath.PathFlags.EaseIn);	
 
 					// The deal sound is timed to the moment the card leaves the pack, plus a
 					// tunable offset.
@@ -563,7 +563,7 @@ namespace BrisaTec.Ccg
 			{
 				// Cards below Gold are revealed just by hovering. Gold and higher only show the
 				// threaten effect on hover and need a press to reveal.
-				if (packOpenCard.EditorCard.Rarity < Rarity.Gold)
+				if (packOpenCard.EditorCard.Rarity < CardRarity.Rare)
 				{
 					var left = true;
 					// The reveal direction depends on which side of the card's centre the pointer

@@ -47,7 +47,7 @@ namespace BrisaTec.Ccg
 			if (!base.Awake()) { return false; }
 
 			// Reports a peak after 200 MB of growth, with 10 MB of hysteresis between reports.
-			MemoryChecker.Initialize(highwaterReportInterval: 200 * 1024 * 1024, highwaterReportHysteresis: 10 * 1024 * 1024);
+			MemoryChecker.Initialize(200 * 1024 * 1024, 10 * 1024 * 1024);
 			MemoryChecker.OnNewUsedMemoryHighwaterMark += Instance.onNewUsedMemoryHighwaterMark;
 
 			long seconds = Math.Max(60L, 1L);

@@ -297,7 +297,7 @@ namespace BrisaTec.Ccg
                   if (!XDebug.Verify(tip != null))
                     return false;
                   Texture2D texture = CardUtil.LoadTexture(cardbackData.File);
-                  string formatId = (cardbackData.Type == CardbackType.Material) ? "reward_tooltip_material" : "reward_tooltip_trim";
+                  string formatId = (cardbackData.Type == CardbackType.Background) ? "reward_tooltip_material" : "reward_tooltip_trim";
                   return tip.SetValues(texture, Localization.GetFormatted(formatId, Localization.Get(cardbackData.Name)));
                 });
           }

@@ -10,7 +10,7 @@ namespace BrisaTec.Ccg
   /// Table slot for one player's ongoing effect. It has no card or lane of its own, and it passes
   /// pointer and drag events on to the PlayerModifier it holds, if there is one.
   /// </summary>
-  public class PlayerModifierSlot : Entity, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerClickHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
+  public class PlayerModifierSlot : Entity, IEntity, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerClickHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
   {
     // Inspector properties
 

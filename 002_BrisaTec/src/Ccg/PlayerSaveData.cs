@@ -289,7 +289,7 @@ namespace BrisaTec.Ccg
 
 			// Default portraits and cardbacks are added on every load. Defaults added to the
 			// databases later therefore also reach existing saves.
-			List<PlayerPortraitData> portraits = WorldDatabase.Instance.GetPlayerPortraits();
+			var portraits = WorldDatabase.Instance.GetPlayerPortraits();
 			foreach (var portraitData in portraits)
 			{
 				if (portraitData.DefaultUnlocked)
@@ -298,7 +298,7 @@ namespace BrisaTec.Ccg
 				}
 			}
 
-			CardbackData[] cardbacks = WorldDatabase.Instance.GetCardbacks();
+			var cardbacks = WorldDatabase.Instance.GetCardbacks();
 			foreach (var cardback in cardbacks)
 			{
 				if (cardback.DefaultUnlocked)

@@ -418,7 +418,7 @@ namespace BrisaTec.Ccg
 			}
 			// Targets with no action target type are previewed against NullSEntity instead of
 			// being looked up.
-			ISEntity starget = target.ActionTargetType == ActionTargetType.None ? NullSEntity.Instance : game.GetEntity(target.Iid);
+			ISEntity starget = target.ActionTargetType == ActionTarget.Type.None ? NullSEntity.Instance : game.GetEntity(target.Iid);
 			if (starget == null)
 			{
 				return;

@@ -24,6 +24,12 @@ namespace BrisaTec.Ccg
 
     public static class PropertyChangedUtil
     {
+        /// <summary>Assigns and raises when the value differs by default equality.</summary>
+        public static bool RaiseIf<T>(object sender, EventHandler<PropertyChangedArgs> handler, ref T field, T value, string propertyName)
+        {
+            return RaiseIf(sender, handler, ref field, value, System.Collections.Generic.EqualityComparer<T>.Default.Equals, propertyName);
+        }
+
         /// <summary>
         /// Assigns and raises only when the comparer says the values differ; returns whether a
         /// change happened.

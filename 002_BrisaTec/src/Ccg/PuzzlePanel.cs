@@ -255,7 +255,7 @@ namespace BrisaTec.Ccg
 			{
 				// The slug losing the highlight falls back to Selected or Default depending on
 				// whether it is still the selection.
-				Highlighted.State = Highlighted == Selected ? SlugState.Selected : SlugState.Default;
+				Highlighted.State = Highlighted == Selected ? SlugState.Selected : SlugState.Normal;
 			}
 
 			Highlighted = slug;
@@ -296,7 +296,7 @@ namespace BrisaTec.Ccg
 
 			if (Selected != null)
 			{
-				Selected.State = Highlighted == Selected ? SlugState.Highlighted : SlugState.Default;
+				Selected.State = Highlighted == Selected ? SlugState.Highlighted : SlugState.Normal;
 			}
 
 			Selected = slug;

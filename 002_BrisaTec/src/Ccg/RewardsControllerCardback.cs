@@ -23,7 +23,7 @@ namespace BrisaTec.Ccg
 			if (XDebug.Verify(data != null))
 			{
 				// trim or cardback?
-				if (data.Type == CardbackType.Cardback)
+				if (data.Type == CardbackType.Background)
 				{
 					cardback.CardbackBackground = data.Guid;
 

@@ -14,7 +14,7 @@ namespace BrisaTec.Ccg
         public float ScrollPos;
         public PlayerProfileData Profile;
 
-        public ShowPlayerProfileParams(DBID accountId, bool clearHistory, string page, float scrollPos, PlayerProfileData profileData)
+        public ShowPlayerProfileParams(DBID accountId, bool clearHistory, string page, float scrollPos = 0f, PlayerProfileData profileData = null)
         {
             AccountId = accountId;
             ClearHistory = clearHistory;

@@ -15,5 +15,8 @@ public enum TargetingStyle {
     ActivateTargetedAbilityCancellable,
     TRIGGERED = ActivateTargetedAbility,
     TRIGGEREDCAN = ActivateTargetedAbilityCancellable,
+    Card = Summon,
+    TwoStageCard = SummonSecondPhase,
+    TwoStageSpellAbility = SpellAbilitySecondPhase,
 }
 }

@@ -307,8 +307,8 @@ namespace BrisaTec.Ccg
         this.navButtonType = navButtonType;
 
         // reset the click event first in case it was set some other way
-        SettingsButton.SetClickAction(null);
-        BackButton.SetClickAction(null);
+        SettingsButton.SetClickAction((UnityEngine.Events.UnityAction)null);
+        BackButton.SetClickAction((UnityEngine.Events.UnityAction)null);
 
         // display the appropriate button
         BackButton.gameObject.SetActive(navButtonType == NavButtonType.Back);

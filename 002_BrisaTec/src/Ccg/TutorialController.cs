@@ -3186,9 +3186,9 @@ namespace BrisaTec.Ccg
             int multiColorGemsCount = 0;
             // Black gems are not counted; more than one other color with gems counts as
             // multicolor.
-            for (int i = 0; i < (int)ManaColor.MAX; ++i)
+            for (int i = 0; i < (int)ManaType.Count; ++i)
             {
-                if (i != (int)ManaColor.Black && player.ManaGems[i] > 0)
+                if (i != (int)ManaType.Clear && player.ManaGems[i] > 0)
                 {
                     ++multiColorGemsCount;
                 }

@@ -60,6 +60,7 @@ namespace BrisaTec.Ccg
 			UsedFrenzyAction = 1 << 12,
 
 			PresentMask = ~(MovedThisTurn | Destroyed | ChangedControllerThisTurn | EnteringPlay),
+			__CachedFlags = ~PresentMask,
 		}
 
 		public override ISEntity ISEntity { get { return this; } }

@@ -307,7 +307,7 @@ namespace BrisaTec.Ccg
             
             SCardAbility[] abilities = sactor.Abilities.GetAbilities(sactor.CardData);
             // value0 indexes the actor's ability list and must lie within it.
-            if (!XDebug.Verify(abilities != null && this.Action.value0 < abilities.Length))
+            if (!XDebug.Verify(abilities != null && this.Action.value0 < (ulong)abilities.Length))
             {
                 return null;
             }
@@ -641,7 +641,7 @@ namespace BrisaTec.Ccg
                     HistoryFormat history = HistoryFormat.none;
                     // An out of range ability index leaves the format as none, which logs a
                     // warning and falls back to Activate_AV.
-                    if (action.value0 < abilities.Length)
+                    if (action.value0 < (ulong)abilities.Length)
                     {
                         CardAbilityData cardAbilityData = abilities[action.value0].Data;
                         bool b3 = cardAbilityData != null;
@@ -787,7 +787,8 @@ namespace BrisaTec.Ccg
                     }
 
                     // The first value of the depletion ability is shown as the reduction amount.
-                    int reduction = sability.Values[0];
+                    var context = new SActivationContext(SceneSingleton<GameController>.Instance.SGame, null);
+                    int reduction = sability.Values[0].EvaluateInteger(ref context);
 
                     text = Localization.GetFormatted("Depletion_AD", new object[]
                     {

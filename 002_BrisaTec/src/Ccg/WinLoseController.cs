@@ -590,7 +590,7 @@ namespace BrisaTec.Ccg
 			MissionData missionData = getCurrentMissionData();
 			StorySequence storySequence = null;
 			// A tie looks up the MissionLose outro.
-			StoryTriggerEvent storyTriggerEvent = type == Type.Win ? StoryTriggerEvent.MissionWin : StoryTriggerEvent.MissionLose;
+			StoryTriggerEvent storyTriggerEvent = type == Type.Win ? StoryTriggerEvent.OutroWin : StoryTriggerEvent.OutroLose;
 			if (missionData != null && missionData.Guid != GUID.Invalid)
 			{
 				storySequence = MTSingleton<WorldDatabase>.Instance.storydb.GetStorySequence(missionData.Guid, storyTriggerEvent);

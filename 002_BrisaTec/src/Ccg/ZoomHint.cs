@@ -240,8 +240,8 @@ namespace BrisaTec.Ccg
                 // ClearGroup look up by index.
                 sessionLocalTracker.Add(stages.FindIndex(ii => ii == stage));
 
-                // Adds the hint to the persistent set only once, and never for Hint.Invalid.
-                if (stage.SetHint != Hint.Invalid
+                // Adds the hint to the persistent set only once, and never for Hint.None.
+                if (stage.SetHint != Hint.None
                     && !SceneSingleton<GameController>.Instance.Hints.IsSet(stage.SetHint))
                 {
                     SceneSingleton<GameController>.Instance.Hints.Add(stage.SetHint);

@@ -310,7 +310,7 @@ namespace BrisaTec.Util
 		/// <param name="compare">Compares the key with an element in the collection.</param>
 		/// 
 		/// <returns>Index after the last element that is not greater than the key.</returns>
-		public static int Pick<T, U>(IList<T> sortedCollection, U key, Func<U, T, int> compare)
+		public static int Pick<T, U>(this IList<T> sortedCollection, U key, Func<U, T, int> compare)
 		{
 			// Equal elements move lowerBound past them, so the result is the upper bound. For
 			// {1,3,3,5} and key 3 it returns 3.

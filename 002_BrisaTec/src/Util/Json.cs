@@ -146,7 +146,7 @@ namespace BrisaTec.Util {
 			if (u != null) { if (IsNull(c)) return true; t = u; }
 			if (typeof(IJsonCustomSerialize).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract) {
 				if (!t.IsValueType && IsNull(c)) return true;
-				var custom = (IJsonCustomSerialize)Reflection.CreateInstance(t);
+				var custom = (IJsonCustomSerialize)New(t);
 				if (custom == null || !custom.Parse(c)) return Fail(c, "Failed to parse " + t);
 				v = custom;
 				return true;
@@ -257,19 +257,30 @@ namespace BrisaTec.Util {
 			return true;
 		}
 
+		/// <summary>True when the object at pos starts with "$type" (after an optional "$version").</summary>
 		static bool PeekTypeKey(ReadContext c) {
 			int p = c.pos, l = c.line, ls = c.lineStart;
+			string err = c.error;
 			c.pos++;
 			string key = JsonUtil.GetString(c);
-			c.pos = p; c.line = l; c.lineStart = ls;
+			if (key == VersionKey && JsonUtil.GetChar(c, ':') && SkipValue(c) && JsonUtil.GetChar(c, ',')) key = JsonUtil.GetString(c);
+			c.pos = p; c.line = l; c.lineStart = ls; c.error = err;
 			return key == TypeKey;
+		}
+
+		static bool SkipValue(ReadContext c) {
+			bool raw = c.raw;
+			c.raw = true;
+			bool ok = ParseValue(c, typeof(object), out object _);
+			c.raw = raw;
+			return ok;
 		}
 
 		static bool ParseDictionary(ReadContext c, Type t, out object v) {
 			v = null;
 			Type[] kv = DictionaryTypes(t) ?? new[] { typeof(string), typeof(object) };
 			Type make = t.IsInterface || t.IsAbstract ? typeof(Dictionary<,>).MakeGenericType(kv) : t;
-			var dict = Reflection.CreateInstance(make);
+			var dict = New(make);
 			MethodInfo add = make.GetMethod("Add", kv);
 			if (dict == null || add == null) return Fail(c, "Cannot create " + t);
 			if (!JsonUtil.ExpectChar(c, '{')) return Fail(c, "Expected '{'");
@@ -309,7 +320,7 @@ namespace BrisaTec.Util {
 			v = null;
 			Type e = ElementType(t) ?? typeof(object);
 			Type make = t.IsInterface || t.IsAbstract ? typeof(List<>).MakeGenericType(e) : t;
-			var list = Reflection.CreateInstance(make);
+			var list = New(make);
 			MethodInfo add = make.GetMethod("Add", new[] { e });
 			if (list == null || add == null) return Fail(c, "Cannot create " + t);
 			if (!JsonUtil.ExpectChar(c, '[')) return false;
@@ -329,18 +340,21 @@ namespace BrisaTec.Util {
 			v = null;
 			if (!JsonUtil.ExpectChar(c, '{')) return false;
 			Type actual = t;
-			if (PeekChar(c, '"') || PeekChar(c, '\'')) {
+			while (PeekChar(c, '"') || PeekChar(c, '\'')) {
 				int p = c.pos, l = c.line, ls = c.lineStart;
-				if (JsonUtil.GetString(c) == TypeKey && JsonUtil.ExpectChar(c, ':')) {
+				string key = JsonUtil.GetString(c);
+				if (key != TypeKey && key != VersionKey) { c.pos = p; c.line = l; c.lineStart = ls; break; }
+				if (!JsonUtil.ExpectChar(c, ':')) return false;
+				if (key == VersionKey) { if (!SkipValue(c)) return false; }
+				else {
 					string name = JsonUtil.GetString(c);
 					actual = FindType(name);
 					if (actual == null || !t.IsAssignableFrom(actual)) return Fail(c, "Unknown or unfitting " + TypeKey + " '" + name + "' for " + t);
-					JsonUtil.GetChar(c, ',');
 				}
-				else { c.pos = p; c.line = l; c.lineStart = ls; }
+				JsonUtil.GetChar(c, ',');
 			}
 			if (actual.IsAbstract || actual.IsInterface || actual == typeof(object)) return Fail(c, "Missing " + TypeKey + " for " + t);
-			object obj = Reflection.CreateInstance(actual);
+			object obj = New(actual);
 			if (obj == null) return Fail(c, "Cannot create " + actual);
 			var fields = Reflection.GetFieldInfo(actual);
 			if (!JsonUtil.GetChar(c, '}')) {
@@ -352,19 +366,19 @@ namespace BrisaTec.Util {
 						if (!ParseValue(c, fi.Field.FieldType, out object fv)) { c.error += " (field " + actual.Name + "." + key + ")"; return false; }
 						fi.Field.SetValue(obj, fv);
 					}
-					else {
-						bool raw = c.raw;
-						c.raw = true;
-						bool ok = ParseValue(c, typeof(object), out object _);
-						c.raw = raw;
-						if (!ok) return false;
-					}
+					else if (!SkipValue(c)) return false;
 				} while (JsonUtil.GetChar(c, ','));
 				if (!JsonUtil.ExpectChar(c, '}')) return false;
 			}
 			(obj as IJsonSerializeReceiver)?.OnAfterJsonDeserialize(c.options.flags);
 			v = obj;
 			return true;
+		}
+
+		/// <summary>The parameterless constructor (non-public too); a class without one is made blank, as the engine's serializer does.</summary>
+		static object New(Type t) {
+			try { return Activator.CreateInstance(t, true); }
+			catch (MissingMethodException) { return t.IsAbstract || t.IsInterface ? null : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t); }
 		}
 
 		static bool PeekChar(ReadContext c, char ch) { JsonUtil.SkipWhitespace(c); return c.pos < c.jsonStr.Length && c.jsonStr[c.pos] == ch; }

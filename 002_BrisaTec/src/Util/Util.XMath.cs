@@ -59,7 +59,7 @@ namespace BrisaTec.Util
 			}
 		}
 
-		public static T Min<T>(T a, T b) where T : struct, IComparable<T>
+		public static T Min<T>(this T a, T b) where T : struct, IComparable<T>
 		{
 			if (a.CompareTo(b) > 0)
 				return b;
@@ -169,23 +169,23 @@ namespace BrisaTec.Util
 		#region General Match
 
 		#region Absolute Value
-		public static Single Abs ( Single v )
+		public static Single Abs ( this Single v )
 		{
 			return v < 0 ? -v : v;
 		}
-		public static Double Abs ( Double v )
+		public static Double Abs ( this Double v )
 		{
 			return v < 0 ? -v : v;
 		}
-		public static Int16 Abs ( Int16 v )
+		public static Int16 Abs ( this Int16 v )
 		{
 			return (Int16)(v < 0 ? -v : v);
 		}
-		public static Int32 Abs ( Int32 v )
+		public static Int32 Abs ( this Int32 v )
 		{
 			return v < 0 ? -v : v;
 		}
-		public static Int64 Abs ( Int64 v )
+		public static Int64 Abs ( this Int64 v )
 		{
 			return v < 0 ? -v : v;
 		}
@@ -215,19 +215,19 @@ namespace BrisaTec.Util
 		#endregion
 
 		#region Square
-		public static Single Square ( Single v )
+		public static Single Square ( this Single v )
 		{
 			return v * v;
 		}
-		public static Double Square ( Double v )
+		public static Double Square ( this Double v )
 		{
 			return v * v;
 		}
-		public static Int32 Square ( Int32 v )
+		public static Int32 Square ( this Int32 v )
 		{
 			return v * v;
 		}
-		public static Int64 Square ( Int64 v )
+		public static Int64 Square ( this Int64 v )
 		{
 			return v * v;
 		}

@@ -137,7 +137,7 @@ namespace BrisaTec.Util
         /// A negative fadeTime falls back to the component's FadeTime; alphaBegin is only used to
         /// scale the duration to the current alpha.
         /// </summary>
-        public void Fade(float alphaBegin, float alphaEnd, Action endAction, float fadeTime = -1.0f)
+        public void Fade(float alphaBegin, float alphaEnd, Action endAction = null, float fadeTime = -1.0f)
         {
             XPanelFade fade = GetComponent<XPanelFade>();
             if(fade != null)

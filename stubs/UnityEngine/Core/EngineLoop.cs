@@ -23,7 +23,7 @@ namespace UnityEngine
         public static void Step(float deltaTime = 0.02f)
         {
             SceneManager.ProcessLoads();
-            s_Objects.RemoveAll(o => o.m_Destroyed);
+            lock (s_Objects) s_Objects.RemoveAll(o => o.m_Destroyed);
             Time.Advance(deltaTime);
             AudioSettings.Advance(deltaTime);
             foreach (MonoBehaviour b in Behaviours())

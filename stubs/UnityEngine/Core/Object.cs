@@ -16,7 +16,7 @@ namespace UnityEngine
         internal int m_Id = ++s_NextId;
         internal static int NextId() => ++s_NextId;
 
-        public Object() { EngineLoop.s_Objects.Add(this); }
+        public Object() { lock (EngineLoop.s_Objects) EngineLoop.s_Objects.Add(this); }
 
         public string name
         {

@@ -53,9 +53,11 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => m_Props.Get<Texture>(nameID);
         public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
         public void SetTextureOffset(int nameID, Vector2 value) { Vector4 st = ST(nameID); m_Props.Set(STId(nameID), new Vector4(st.x, st.y, value.x, value.y)); }
+        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
         public Vector2 GetTextureOffset(int nameID) { Vector4 st = ST(nameID); return new Vector2(st.z, st.w); }
         public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
         public void SetTextureScale(int nameID, Vector2 value) { Vector4 st = ST(nameID); m_Props.Set(STId(nameID), new Vector4(value.x, value.y, st.z, st.w)); }
+        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
         public Vector2 GetTextureScale(int nameID) { Vector4 st = ST(nameID); return new Vector2(st.x, st.y); }
         static int STId(int nameID) => Shader.PropertyToID(Shader.IDToName(nameID) + "_ST");
         Vector4 ST(int nameID) => m_Props.Get(STId(nameID), new Vector4(1f, 1f, 0f, 0f));
@@ -202,7 +204,7 @@ namespace UnityEngine
     {
         Material[] m_Shared = new Material[0];
         bool m_Owned;
-        PropertyBag m_Block;
+        readonly Dictionary<int, PropertyBag> m_Blocks = new Dictionary<int, PropertyBag>();
         public bool enabled { get; set; } = true;
         internal override bool EngineEnabled => enabled;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
@@ -222,8 +224,10 @@ namespace UnityEngine
             if (m_Shared.Length == 0) m_Shared = new[] { new Material(Shader.Find("Standard")) };
             for (int i = 0; i < m_Shared.Length; i++) if (m_Shared[i] != null) { m_Shared[i] = new Material(m_Shared[i]); m_Shared[i].m_Name += " (Instance)"; }
         }
-        public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.Clear(); if (m_Block != null) foreach (var kv in m_Block.m_Values) properties.m_Props.Set(kv.Key, kv.Value); }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) { m_Block = new PropertyBag(); if (properties != null) foreach (var kv in properties.m_Props.m_Values) m_Block.Set(kv.Key, kv.Value); }
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
+        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { properties.Clear(); if (m_Blocks.TryGetValue(materialIndex, out PropertyBag b)) foreach (var kv in b.m_Values) properties.m_Props.Set(kv.Key, kv.Value); }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { var b = m_Blocks[materialIndex] = new PropertyBag(); if (properties != null) foreach (var kv in properties.m_Props.m_Values) b.Set(kv.Key, kv.Value); }
         internal override void EngineCloned(Object source) { m_Shared = (Material[])m_Shared.Clone(); }
     }
     public class MeshRenderer : Renderer { }

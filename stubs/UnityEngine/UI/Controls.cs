@@ -1,7 +1,6 @@
 // Stands in for the Unity engine's UI ScrollRect, Dropdown and InputField: they hold their values, move their content and fire their events.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -18,7 +17,7 @@ namespace UnityEngine.UI
         [field: SerializeField] public bool horizontal { get; set; } = true;
         [field: SerializeField] public bool vertical { get; set; } = true;
         [field: SerializeField] public float scrollSensitivity { get; set; } = 1f;
-        [field: SerializeField] public Vector2 velocity { get; set; }
+        public Vector2 velocity { get; set; }
         [field: SerializeField] public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
         protected RectTransform viewRect => m_Viewport != null ? m_Viewport : (RectTransform)transform;
         bool m_Dragging;
@@ -81,7 +80,7 @@ namespace UnityEngine.UI
             d.y = -d.y;
             if (vertical && !horizontal) { d = new Vector2(0f, Mathf.Abs(d.x) > Mathf.Abs(d.y) ? d.x : d.y); }
             if (horizontal && !vertical) { d = new Vector2(Mathf.Abs(d.y) > Mathf.Abs(d.x) ? d.y : d.x, 0f); }
-            SetContentAnchoredPosition(m_Content.anchoredPosition - d * scrollSensitivity);
+            SetContentAnchoredPosition(m_Content.anchoredPosition + d * scrollSensitivity);
         }
         protected override void OnDisable() { m_Dragging = false; velocity = Vector2.zero; base.OnDisable(); }
     }
@@ -112,8 +111,9 @@ namespace UnityEngine.UI
 
         void Set(int v, bool sendCallback)
         {
-            if (m_Options.Count == 0 || m_Value == v) return;
-            m_Value = Mathf.Clamp(v, 0, m_Options.Count - 1);
+            v = Mathf.Clamp(v, 0, Mathf.Max(0, m_Options.Count - 1));
+            if (m_Value == v) return;
+            m_Value = v;
             RefreshShownValue();
             if (sendCallback) onValueChanged.Invoke(m_Value);
         }
@@ -167,7 +167,7 @@ namespace UnityEngine.UI
         [field: SerializeField] public CharacterValidation characterValidation { get; set; }
         [field: SerializeField] public TouchScreenKeyboardType keyboardType { get; set; }
         [field: SerializeField] public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
-        [field: SerializeField] public OnValidateInput onValidateInput { get; set; }
+        public OnValidateInput onValidateInput { get; set; }
         [field: SerializeField] public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         [field: SerializeField] public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public bool isFocused => m_Focused;

@@ -32,14 +32,12 @@ namespace UnityEngine.EventSystems
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
         public bool used { get; private set; }
         public void Use() { used = true; }
-        public BaseInputModule currentInputModule => m_EventSystem?.currentInputModule;
         public GameObject selectedObject { get => m_EventSystem?.currentSelectedGameObject; set => m_EventSystem?.SetSelectedGameObject(value, this); }
     }
 
     public class AxisEventData : BaseEventData
     {
         public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 moveVector { get; set; }
         public MoveDirection moveDir { get; set; }
     }
 
@@ -57,6 +55,7 @@ namespace UnityEngine.EventSystems
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
         public int clickCount { get; set; }
+        public float clickTime { get; set; }
         public Vector2 scrollDelta { get; set; }
         public bool dragging { get; set; }
         public InputButton button { get; set; }
@@ -85,10 +84,7 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDestroy() { }
         public virtual bool IsActive() => isActiveAndEnabled;
         protected virtual void OnRectTransformDimensionsChange() { }
-        protected virtual void OnBeforeTransformParentChanged() { }
         protected virtual void OnTransformParentChanged() { }
-        protected virtual void OnCanvasHierarchyChanged() { }
-        public bool IsDestroyed() => this == null;
     }
 
     public abstract class BaseRaycaster : UIBehaviour
@@ -100,48 +96,21 @@ namespace UnityEngine.EventSystems
         protected override void OnDisable() { s_Raycasters.Remove(this); base.OnDisable(); }
     }
 
-    public abstract class BaseInputModule : UIBehaviour
-    {
-        protected EventSystem eventSystem => GetComponent<EventSystem>();
-        public abstract void Process();
-    }
+    public abstract class BaseInputModule : UIBehaviour { }
 
-    /// <summary>Keeps the last pointer data per pointer id; Input reports no presses here, so processing only tracks the hover.</summary>
+    /// <summary>Keeps the last pointer data per pointer id (none here, as no pointer device exists).</summary>
     public abstract class PointerInputModule : BaseInputModule
     {
         public const int kMouseLeftId = -1;
         protected Dictionary<int, PointerEventData> m_PointerData = new Dictionary<int, PointerEventData>();
-
-        protected bool GetPointerData(int id, out PointerEventData data, bool create)
-        {
-            if (m_PointerData.TryGetValue(id, out data) || !create) return data != null;
-            m_PointerData[id] = data = new PointerEventData(eventSystem) { pointerId = id };
-            return true;
-        }
-
-        protected PointerEventData GetLastPointerEventData(int id) { GetPointerData(id, out var data, false); return data; }
-
-        public override void Process()
-        {
-            GetPointerData(kMouseLeftId, out var data, true);
-            Vector2 pos = Input.mousePosition;
-            data.delta = pos - data.position;
-            data.position = pos;
-            var results = new List<RaycastResult>();
-            eventSystem.RaycastAll(data, results);
-            data.pointerCurrentRaycast = results.Count > 0 ? results[0] : default;
-            GameObject enter = data.pointerCurrentRaycast.gameObject;
-            if (data.pointerEnter == enter) return;
-            if (data.pointerEnter != null) ExecuteEvents.ExecuteHierarchy<IPointerExitHandler>(data.pointerEnter, data, ExecuteEvents.pointerExitHandler);
-            data.pointerEnter = enter;
-            if (enter != null) ExecuteEvents.ExecuteHierarchy<IPointerEnterHandler>(enter, data, ExecuteEvents.pointerEnterHandler);
-        }
+        protected PointerEventData GetLastPointerEventData(int id) { m_PointerData.TryGetValue(id, out var data); return data; }
     }
 
     public class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> s_Systems = new List<EventSystem>();
-        public static EventSystem current { get => s_Systems.Count > 0 ? s_Systems[s_Systems.Count - 1] : null; set { if (value != null) { s_Systems.Remove(value); s_Systems.Add(value); } } }
+        /// <summary>The event system enabled last.</summary>
+        public static EventSystem current => s_Systems.Count > 0 ? s_Systems[s_Systems.Count - 1] : null;
 
         GameObject m_Selected;
         public int pixelDragThreshold = 10;
@@ -170,18 +139,14 @@ namespace UnityEngine.EventSystems
             raycastResults.AddRange(sorted);
         }
 
-        protected override void OnEnable() { base.OnEnable(); current = this; }
+        protected override void OnEnable() { base.OnEnable(); s_Systems.Remove(this); s_Systems.Add(this); }
         protected override void OnDisable() { s_Systems.Remove(this); base.OnDisable(); }
-        protected virtual void Update() { if (current == this) currentInputModule?.Process(); }
     }
 
     public static class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
-        public static T ValidateEventData<T>(BaseEventData data) where T : class => data as T ?? throw new ArgumentException("Invalid type: " + data?.GetType() + " passed to event expecting " + typeof(T));
 
-        public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
-        public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
         public static readonly EventFunction<ISelectHandler> selectHandler = (h, d) => h.OnSelect(d);
         public static readonly EventFunction<IDeselectHandler> deselectHandler = (h, d) => h.OnDeselect(d);
 
@@ -193,25 +158,17 @@ namespace UnityEngine.EventSystems
             foreach (var h in handlers) functor(h, eventData);
             return handlers.Count > 0;
         }
-
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            for (Transform t = root != null ? root.transform : null; t != null; t = t.parent)
-                if (Execute(t.gameObject, eventData, callbackFunction)) return t.gameObject;
-            return null;
-        }
     }
 
-    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, Drop, Scroll, UpdateSelected, Select, Deselect, Move, InitializePotentialDrag, BeginDrag, EndDrag, Submit, Cancel }
+    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Select, Deselect }
 
     /// <summary>Forwards each received event to the callbacks of the entries registered for its type.</summary>
-    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler,
-        IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDropHandler, IScrollHandler, ISelectHandler, IDeselectHandler, IMoveHandler, ISubmitHandler, ICancelHandler
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler, ISelectHandler, IDeselectHandler
     {
         [Serializable] public class TriggerEvent : UnityEvent<BaseEventData> { }
         [Serializable] public class Entry { public EventTriggerType eventID = EventTriggerType.PointerClick; public TriggerEvent callback = new TriggerEvent(); }
 
-        List<Entry> m_Delegates;
+        [SerializeField] List<Entry> m_Delegates;
         public List<Entry> triggers { get => m_Delegates ??= new List<Entry>(); set => m_Delegates = value; }
 
         void Execute(EventTriggerType id, BaseEventData eventData) { foreach (var e in triggers.ToArray()) if (e.eventID == id) e.callback?.Invoke(eventData); }
@@ -221,16 +178,7 @@ namespace UnityEngine.EventSystems
         public virtual void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
         public virtual void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
         public virtual void OnPointerClick(PointerEventData eventData) => Execute(EventTriggerType.PointerClick, eventData);
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => Execute(EventTriggerType.InitializePotentialDrag, eventData);
-        public virtual void OnBeginDrag(PointerEventData eventData) => Execute(EventTriggerType.BeginDrag, eventData);
-        public virtual void OnDrag(PointerEventData eventData) => Execute(EventTriggerType.Drag, eventData);
-        public virtual void OnEndDrag(PointerEventData eventData) => Execute(EventTriggerType.EndDrag, eventData);
-        public virtual void OnDrop(PointerEventData eventData) => Execute(EventTriggerType.Drop, eventData);
-        public virtual void OnScroll(PointerEventData eventData) => Execute(EventTriggerType.Scroll, eventData);
         public virtual void OnSelect(BaseEventData eventData) => Execute(EventTriggerType.Select, eventData);
         public virtual void OnDeselect(BaseEventData eventData) => Execute(EventTriggerType.Deselect, eventData);
-        public virtual void OnMove(AxisEventData eventData) => Execute(EventTriggerType.Move, eventData);
-        public virtual void OnSubmit(BaseEventData eventData) => Execute(EventTriggerType.Submit, eventData);
-        public virtual void OnCancel(BaseEventData eventData) => Execute(EventTriggerType.Cancel, eventData);
     }
 }

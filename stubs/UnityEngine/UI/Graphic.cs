@@ -107,14 +107,8 @@ namespace UnityEngine.UI
             return true;
         }
 
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
-        {
-            Color c = crossFadeColor;
-            if (useRGB) { c.r = targetColor.r; c.g = targetColor.g; c.b = targetColor.b; }
-            if (useAlpha) c.a = targetColor.a;
-            crossFadeColor = c;
-        }
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) =>
+            crossFadeColor = new Color(targetColor.r, targetColor.g, targetColor.b, useAlpha ? targetColor.a : crossFadeColor.a);
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { Color c = crossFadeColor; c.a = alpha; crossFadeColor = c; }
 
         protected override void OnEnable() { base.OnEnable(); SetVerticesDirty(); }

@@ -21,7 +21,7 @@ namespace UnityEngine.UI
     public interface ILayoutIgnorer { bool ignoreLayout { get; } }
 
     /// <summary>Reads a RectTransform's layout sizes: of each value, the one given by the enabled ILayoutElement of highest priority.</summary>
-    public static class LayoutUtility
+    internal static class LayoutUtility
     {
         public static float GetLayoutProperty(RectTransform rect, System.Func<ILayoutElement, float> property, float defaultValue)
         {
@@ -114,7 +114,6 @@ namespace UnityEngine.UI
             rect.anchoredPosition = ap;
         }
         protected void SetChildAlongAxis(RectTransform rect, int axis, float pos) => SetChildAlongAxis(rect, axis, pos, rect.rect.size[axis]);
-
     }
 
     /// <summary>Lays children out in a row or a column with spacing, sizing them when it controls their size.</summary>
@@ -128,7 +127,7 @@ namespace UnityEngine.UI
 
         void GetChildSizes(RectTransform child, int axis, bool control, bool expand, out float min, out float pref, out float flex)
         {
-            if (!control) { min = pref = child.sizeDelta[axis]; flex = 0; }
+            if (!control) { min = pref = child.rect.size[axis]; flex = 0; }
             else { min = LayoutUtility.GetMinSize(child, axis); pref = LayoutUtility.GetPreferredSize(child, axis); flex = LayoutUtility.GetFlexibleSize(child, axis); }
             if (expand) flex = Mathf.Max(flex, 1);
         }
@@ -161,8 +160,8 @@ namespace UnityEngine.UI
                 foreach (var c in children)
                 {
                     GetChildSizes(c, axis, control, expand, out float min, out float pref, out float flex);
-                    float s = Mathf.Clamp(inner, min, flex > 0 ? size : pref);
-                    SetChildAlongAxis(c, axis, GetStartOffset(axis, s), s);
+                    float s = control ? Mathf.Clamp(inner, min, flex > 0 ? inner : pref) : c.rect.size[axis];
+                    if (control) SetChildAlongAxis(c, axis, GetStartOffset(axis, s), s); else SetChildAlongAxis(c, axis, GetStartOffset(axis, s));
                 }
                 return;
             }

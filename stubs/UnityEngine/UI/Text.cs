@@ -7,16 +7,11 @@ namespace UnityEngine
 {
     public struct TextGenerationSettings
     {
-        public Font font;
         public Color color;
         public int fontSize;
         public float lineSpacing;
         public float scaleFactor;
-        public FontStyle fontStyle;
         public TextAnchor textAnchor;
-        public bool resizeTextForBestFit;
-        public int resizeTextMinSize, resizeTextMaxSize;
-        public VerticalWrapMode verticalOverflow;
         public HorizontalWrapMode horizontalOverflow;
         public Vector2 generationExtents, pivot;
     }
@@ -98,8 +93,7 @@ namespace UnityEngine.UI
     public class Text : MaskableGraphic, ILayoutElement
     {
         [SerializeField] protected string m_Text = string.Empty;
-        TextGenerator m_Generator;
-        readonly TextGenerator m_LayoutGenerator = new TextGenerator();
+        readonly TextGenerator m_Generator = new TextGenerator(), m_LayoutGenerator = new TextGenerator();
         [field: SerializeField] public Font font { get; set; }
         [field: SerializeField] public int fontSize { get; set; } = 14;
         [field: SerializeField] public FontStyle fontStyle { get; set; }
@@ -112,21 +106,15 @@ namespace UnityEngine.UI
         public float pixelsPerUnit => canvas != null && canvas.scaleFactor > 0 ? canvas.scaleFactor : 1f;
         public virtual string text { get => m_Text; set { value ??= ""; if (m_Text == value) return; m_Text = value; SetVerticesDirty(); } }
 
+        /// <summary>The generator holding the current text laid out in the rect (in pixels).</summary>
         public TextGenerator cachedTextGenerator
         {
-            get
-            {
-                if (m_Generator == null) { m_Generator = new TextGenerator(); var r = rectTransform != null ? rectTransform.rect.size : Vector2.zero; m_Generator.Populate(m_Text, GetGenerationSettings(r * pixelsPerUnit)); }
-                return m_Generator;
-            }
+            get { m_Generator.Populate(m_Text, GetGenerationSettings((rectTransform != null ? rectTransform.rect.size : Vector2.zero) * pixelsPerUnit)); return m_Generator; }
         }
-
-        public override void SetVerticesDirty() { base.SetVerticesDirty(); m_Generator = null; }
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings
         {
-            generationExtents = extents, font = font, fontSize = fontSize, fontStyle = fontStyle, textAnchor = alignment, color = color, lineSpacing = 1f, scaleFactor = pixelsPerUnit, resizeTextForBestFit = resizeTextForBestFit, resizeTextMinSize = resizeTextMinSize,
-            resizeTextMaxSize = resizeTextMaxSize, horizontalOverflow = horizontalOverflow, verticalOverflow = verticalOverflow,
+            generationExtents = extents, fontSize = fontSize, textAnchor = alignment, color = color, lineSpacing = 1f, scaleFactor = pixelsPerUnit, horizontalOverflow = horizontalOverflow,
             pivot = rectTransform != null ? rectTransform.pivot : new Vector2(0.5f, 0.5f),
         };
 

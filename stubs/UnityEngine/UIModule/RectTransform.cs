@@ -36,10 +36,10 @@ namespace UnityEngine
             return Vector2.Scale(ParentRect.size, m_AnchorMax - m_AnchorMin) + m_SizeDelta;
         }
         public Rect rect { get { Vector2 s = Size(); return new Rect(-m_Pivot.x * s.x, -m_Pivot.y * s.y, s.x, s.y); } }
-        public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Resized(); } }
-        public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Resized(); } }
-        public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Resized(); } }
-        public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Resized(); } }
+        public Vector2 anchorMin { get => m_AnchorMin; set { if (m_AnchorMin.Equals(value)) return; m_AnchorMin = value; Resized(); } }
+        public Vector2 anchorMax { get => m_AnchorMax; set { if (m_AnchorMax.Equals(value)) return; m_AnchorMax = value; Resized(); } }
+        public Vector2 pivot { get => m_Pivot; set { if (m_Pivot.Equals(value)) return; m_Pivot = value; Resized(); } }
+        public Vector2 sizeDelta { get => m_SizeDelta; set { if (m_SizeDelta.Equals(value)) return; m_SizeDelta = value; Resized(); } }
         public Vector2 anchoredPosition { get => m_Anchored; set { m_Anchored = value; Changed(); } }
         public Vector2 offsetMin
         {
