@@ -9,6 +9,7 @@ using System.Linq;
 using System.Threading;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
+using Caldavo;
 using GameServer;
 using UnityEngine;
 
@@ -25,7 +26,19 @@ public static class Program
         File.WriteAllText(Path.Combine(Application.dataPath, "ClientSettings.txt"), Json.Write(new ClientSettings { SiteConfigUrl = server.SiteConfigUrl }));
         PlayerPrefs.SetString("ServerAddress", server.Address);
 
+        // The first scenes' content: camera, asset loader, game database with its data, crash reporter, and the
+        // AudioData prefab (its MusicController with the library's mixer groups, its audio configuration).
+        new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         GlobalSingleton<AssetBundleLoader>.GetOrCreateInstance();
+        GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
+        GlobalSingleton<ClientCrashReporter>.GetOrCreateInstance();
+        var audio = new GameObject("AudioData");
+        audio.SetActive(false);
+        var music = audio.AddComponent<MusicController>();
+        foreach (var f in typeof(MusicController).GetFields().Where(f => f.FieldType == typeof(MMixerGroup)))
+            f.SetValue(music, ScriptableObject.CreateInstance<MMixerGroup>());
+        audio.AddComponent<AudioData>().CaldavoAudioConfiguration = ScriptableObject.CreateInstance<MConfig>();
+        audio.SetActive(true);
         GlobalSingleton<AudioData>.GetOrCreateInstance();
         ClientController.ApplicationInitialize();
         var cc = ClientController.Instance;

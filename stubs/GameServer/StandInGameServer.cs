@@ -66,6 +66,7 @@ namespace GameServer
 
         public StandInGameServer(int port = 0)
         {
+            DBID.Init(1);
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -125,6 +126,7 @@ namespace GameServer
         Account newAccount(string name)
         {
             var save = PlayerSaveData.LoadDefaultPlayer();
+            save.fixDeckDbids();
             var data = new PlayerData();
             data.InitFromPlayerSave(save, Settings);
             var account = new Account { Id = DBID.Generate(DBID.Class.Player), Data = data };

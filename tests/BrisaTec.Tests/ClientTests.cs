@@ -9,6 +9,9 @@ using UnityEngine;
 using Xunit;
 using LP = BrisaTec.Ccg.ClientController.LoginParameters;
 
+// One engine loop and one ClientController per process: test classes must not step frames at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BrisaTec.Tests
 {
     // Issue 6, jobs 1-9: the client's own classes against the stand-in game server on 127.0.0.1.
@@ -17,8 +20,27 @@ namespace BrisaTec.Tests
         public readonly StandInGameServer Server = new StandInGameServer();
         public ClientFixture()
         {
-            GlobalSingleton<AssetBundleLoader>.GetOrCreateInstance();   // as InitialLoadController starts
-            GlobalSingleton<AudioData>.GetOrCreateInstance();
+            // The first scenes' content, as the start (examples/BrisaTecStart) makes it; a bare AudioData or
+            // GameDatabase that other tests' code auto-created earlier is replaced or completed.
+            if (Camera.main == null) new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            GlobalSingleton<AssetBundleLoader>.GetOrCreateInstance();
+            GlobalSingleton<ClientCrashReporter>.GetOrCreateInstance();
+            var db = GameDatabase.GetOrCreateInstance();
+            db.gameData ??= Json.FromJsonResouceFile<GameData>("GameData");
+            db.uiData ??= new GameDatabase.UIData();
+            db.prefabs ??= new GameDatabase.Prefabs();
+            if (GlobalSingleton<AudioData>.IsInstantiated && GlobalSingleton<AudioData>.Instance.MusicController == null)
+                UnityEngine.Object.DestroyImmediate(GlobalSingleton<AudioData>.Instance.gameObject);
+            if (!GlobalSingleton<AudioData>.IsInstantiated)
+            {
+                var audio = new GameObject("AudioData");
+                audio.SetActive(false);
+                var music = audio.AddComponent<global::MusicController>();
+                foreach (var f in typeof(global::MusicController).GetFields().Where(f => f.FieldType == typeof(Caldavo.MMixerGroup)))
+                    f.SetValue(music, ScriptableObject.CreateInstance<Caldavo.MMixerGroup>());
+                audio.AddComponent<AudioData>().CaldavoAudioConfiguration = ScriptableObject.CreateInstance<Caldavo.MConfig>();
+                audio.SetActive(true);
+            }
             PlayerPrefs.SetString("ServerAddress", Server.Address);
             MTSingleton<ClientSettings>.Instance.SiteConfigUrl = Server.SiteConfigUrl;
             ClientController.ApplicationInitialize();
@@ -26,7 +48,7 @@ namespace BrisaTec.Tests
         public void Dispose() => Server.Dispose();
     }
 
-    public class ClientTests : IClassFixture<ClientFixture>
+    [Collection("Client")] public class ClientTests
     {
         readonly StandInGameServer server;
         static ClientController Cc => ClientController.Instance;
@@ -36,7 +58,13 @@ namespace BrisaTec.Tests
 
         static bool Until(Func<bool> done, int frames = 1500)
         {
-            for (int i = 0; i < frames && !done(); i++) { EngineLoop.Step(0.02f); Thread.Sleep(2); }
+            for (int i = 0; i < frames; i++)
+            {
+                if (done()) return true;
+                // Scenes are engine content from asset bundles, not shipped: a requested load gets an empty scene.
+                if (ClientController.IsInstantiated && Cc.IsSceneChanging) UnityEngine.SceneManagement.SceneManager.LoadScene("Empty");
+                EngineLoop.Step(0.02f); Thread.Sleep(2);
+            }
             return done();
         }
 

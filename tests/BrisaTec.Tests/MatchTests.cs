@@ -44,7 +44,7 @@ namespace BrisaTec.Tests
                 view.IsPreview = false;
                 view.IsNonOmniscient = true;
                 var sai = new SAI2(setup.players[1].AIData, view, p, (ulong)move + 1, new SAILongTermMemory());
-                sai.Think(20, 10, CancellationToken.None);
+                sai.Think(0, 30, CancellationToken.None);
                 var action = sai.BestAction;
                 turnMoves = sgame.turn == turn ? turnMoves + 1 : 0;
                 turn = sgame.turn;

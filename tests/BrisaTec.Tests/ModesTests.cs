@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
 using Xunit;
@@ -17,12 +18,14 @@ namespace BrisaTec.Tests
 
         static void Boot()
         {
-            if (GameDatabase.IsInstantiated) return;
-            GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
+            var db = GameDatabase.GetOrCreateInstance();
+            if (!(db.gameData?.MaxCountInDeckByRarity?[0] > 0)) db.gameData = Json.FromJsonResouceFile<GameData>("GameData");
         }
 
         static PlayerSetup Player(int id, int rp = -1, int mmr = 0) =>
             new PlayerSetup { id = DBID.Generate(DBID.Class.Player, id), name = "P" + id, Level = 1, health = 20, RP = rp, MMR = mmr, MatchType = MatchType.Ranked };
+
+        static PlayerSetup Human(int id) { var p = Player(id); p.ConfigureDeck(MobSelector.Entries[0].Deck); return p; }
 
         static SPlayer[] Game(MatchType matchType, params PlayerSetup[] players)
         {
@@ -55,14 +58,12 @@ namespace BrisaTec.Tests
         {
             Boot();
             var rng = new Rng(7);
-            var deck = MobSelector.Entries[0].Deck;
-            PlayerSetup Human() { var p = Player(1); p.ConfigureDeck(deck); return p; }
-            var practice = Practice.BuildGameSetup(rng, new GameSettings(), Human(), Human(), Localization.English);
+            var practice = Practice.BuildGameSetup(rng, new GameSettings(), Human(1), Human(1), Localization.English);
             Assert.True(practice.players[1].isAi);
             Assert.Equal(MatchType.Practice, practice.MatchType);
-            var brawl = Brawl.BuildGameSetup(rng, new GameSettings(), Human(), 0, Localization.English);
+            var brawl = Brawl.BuildGameSetup(rng, new GameSettings(), Human(1), 0, Localization.English);
             Assert.NotEqual(GUID.Invalid, brawl.players[1].mobGuid);
-            var trials = Trials.BuildGameSetup(rng, new GameSettings(), Human(), Localization.English);
+            var trials = Trials.BuildGameSetup(rng, new GameSettings(), Human(1), Localization.English);
             Assert.Equal(MatchType.Trials, trials.players[1].MatchType);
             var mission = WorldDatabase.Instance.Missions.First(m => !m.Hide);
             var story = MissionController.BuildGameSetup(rng, new GameSettings(), DBID.Generate(DBID.Class.Player, 1), 1, GameDifficulty.Easy, mission, Localization.English);
@@ -77,6 +78,23 @@ namespace BrisaTec.Tests
             var brawlRewards = BaseGameMode.GetRewards(rng, brawl, settings, DateTime.UtcNow, result, playerData);
             Assert.Contains(brawlRewards.rewards, r => r.type == Rewards.Type.Experience && r.value.iValue > 0);
             Assert.Null(BaseGameMode.GetRewards(rng, practice, settings, DateTime.UtcNow, result, playerData));
+        }
+
+        [Fact]
+        public void Sai3AndScriptedAisChooseLegalActions()
+        {
+            Boot();
+            var setup = Practice.BuildGameSetup(new Rng(3), new GameSettings(), Human(1), Human(2), Localization.English);
+            var sgame = new SGame(setup, true);
+            GameSimulator.SetupGame(sgame, setup.players[0].id);
+            GameSimulator.BeginGame(sgame);
+            int p = sgame.curPlayerIdx;
+            foreach (var sai in new SAIBase[] { new SAI3(AIData.Default, sgame.Clone(true, true, p), p, 1, new SAILongTermMemory()),
+                new AITutorial01(AIData.Default, sgame.Clone(true, true, p), p, 1), new AIStoryTutorial02(AIData.Default, sgame.Clone(true, true, p), p, 1) })
+            {
+                sai.Think(20, 10, CancellationToken.None);
+                Assert.Null(GameSimulator.ApplyAction(sgame.Clone(), p, sai.BestAction));
+            }
         }
 
         [Fact]

@@ -567,7 +567,7 @@ namespace BrisaTec.Ccg
             }
             set
             {
-                PlayerPrefs.SetInt("NoHints", value ? 1 : 0);
+                PlayerPrefs.SetInt("NoHints", value ? 0 : 1);
             }
         }
 
