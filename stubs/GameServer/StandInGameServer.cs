@@ -67,6 +67,7 @@ namespace GameServer
         public StandInGameServer(int port = 0)
         {
             DBID.Init(1);
+            StoreActionHandlerCollection.StaticInitialize();
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
