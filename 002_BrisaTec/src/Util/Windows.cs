@@ -48,6 +48,7 @@ namespace BrisaTec.Util
 
         public static bool IsMinimized()
         {
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return false; // user32 exists only on Windows
             IntPtr handle = GetMainWindowHandle();
             // Reports not minimized while no handle has been cached yet.
             return (handle != IntPtr.Zero) && IsIconic(handle);

@@ -102,7 +102,7 @@ namespace UnityEngine
         public static GameObject Find(string name)
         {
             foreach (Object o in EngineLoop.s_Objects.ToArray())
-                if (o is GameObject g && !g.m_Destroyed && g.activeInHierarchy && (name.Contains('/') ? PathOf(g).EndsWith(name.TrimStart('/')) && (!name.StartsWith("/") || PathOf(g) == name.Substring(1)) : g.m_Name == name)) return g;
+                if (o is GameObject g && !g.m_Destroyed && g.activeInHierarchy && (name.StartsWith("/") ? PathOf(g) == name.Substring(1) : ("/" + PathOf(g)).EndsWith("/" + name))) return g;
             return null;
         }
         static string PathOf(GameObject g) => string.Join("/", g.Ancestry().Reverse().Select(a => a.m_Name));
