@@ -1,7 +1,7 @@
 // Stand-in for the game's server: listens on 127.0.0.1 and answers the client's messages, computing
 // the answers with the project's shared classes (PlayerData, SStore, SRewardsController, the game
-// modes' BuildGameSetup and GetRewards, GameHistory). Accounts live in memory. Real-money payments
-// are not available.
+// modes' BuildGameSetup and GetRewards, GauntletState/ArenaState.Begin, SCrucible, GameHistory).
+// Accounts live in memory. Real-money payments are not available.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -351,6 +351,68 @@ namespace GameServer
                 case GameActionMessage action:
                     gameAction(account, action);
                     break;
+                case GetGauntletState_ClFe get:
+                    reliable(account, new GetGauntletState_FeCl(get.Token, data.GauntletState));
+                    break;
+                case GauntletActionSendDeck_ClFe send:
+                    reliable(account, new GauntletAction_FeCl(send.Token, GauntletState.EAction.Deck, data.GauntletState != null
+                        && data.GauntletState.SetDeck(send.Deck, send.PlayerModifiers, send.Name, send.Art, send.Cardback, data.UnlockedCardbacks) == null ? 1 : 0));
+                    break;
+                case GauntletAction_ClFe start when start.Action == GauntletState.EAction.Start:
+                    (data.GauntletState ??= new GauntletState()).Begin(rng);
+                    reliable(account, new GetGauntletState_FeCl(start.Token, data.GauntletState));
+                    break;
+                case GetArenaState_ClFe get:
+                    reliable(account, new GetArenaState_FeCl(get.Token, data.ArenaState));
+                    break;
+                case ArenaActionSendDeck_ClFe send:
+                    reliable(account, new ArenaAction_FeCl(send.Token, ArenaState.EAction.Deck, data.ArenaState != null
+                        && data.ArenaState.SetDeck(send.Deck, send.PlayerModifiers, send.Name, send.Art, send.CardBack, data.UnlockedCardbacks) == null ? 1 : 0));
+                    break;
+                case ArenaAction_ClFe start when start.Action == ArenaState.EAction.Start:
+                    // The entry fee in gold (Value 0); PlayerData holds no mythril balance.
+                    if (start.Value != 0 || data.Gold < Settings.GameSettings.ArenaEntryFeeGold)
+                    {
+                        reliable(account, new ErrorMessage(start.Token, "InsufficientFunds"));
+                        break;
+                    }
+                    data.Gold -= Settings.GameSettings.ArenaEntryFeeGold;
+                    (data.ArenaState ??= new ArenaState()).Begin(rng);
+                    reliable(account, new GetArenaState_FeCl(start.Token, data.ArenaState));
+                    break;
+                case CrucibleGetState_ClFe get:
+                    {
+                        var expired = SCrucible.IsExpired(data.CrucibleState);
+                        reliable(account, new CrucibleGetStateResponse_FeCl(get.Token, expired ? null : data.CrucibleState,
+                            expired ? data.DeckList.Decks.Select(d => STuple.Create(d.Dbid, d.Name)).ToList() : null));
+                        break;
+                    }
+                case CrucibleStart_ClFe start:
+                    {
+                        var deck = data.GetDeck(start.DeckId);
+                        if (deck != null)
+                            data.CrucibleState = new SCrucible(rng, new CrucibleContext(this, account), deck).State;
+                        reliable(account, new CrucibleStartResponse_FeCl(start.Token, deck != null ? data.CrucibleState : null, deck != null ? null : "Crucible_FailedToFindDeck"));
+                        break;
+                    }
+                case CrucibleStartMatch_ClFe match:
+                    {
+                        if (SCrucible.IsExpired(data.CrucibleState) || data.CrucibleState.Id != match.CrucibleId)
+                        {
+                            reliable(account, new ErrorMessage(match.Token, "NotAvailable"));
+                            break;
+                        }
+                        var response = new SCrucible(new CrucibleContext(this, account), data.CrucibleState).StartMatch(match.Token, match.NodeId);
+                        // StartMatch leaves the human seat unnamed; the standalone client names it (ClientController.8.cs:599).
+                        if (response.GameSetup != null)
+                        {
+                            var human = response.GameSetup.players[0];
+                            human.id = human.controller = account.Id;
+                            human.name = data.Name;
+                        }
+                        reliable(account, response);
+                        break;
+                    }
                 case ExitGameMessage_ClFe exit:
                     exitGame(account, exit);
                     break;
@@ -496,6 +558,19 @@ namespace GameServer
                 player.ConfigureDeck(deck, data.Collection, data.PlayerModifiers);
             Modes.InitializePlayer(Settings.GameSettings, player);
             return player;
+        }
+
+        class CrucibleContext : ISCrucibleContext
+        {
+            readonly StandInGameServer server;
+            readonly Account account;
+            public CrucibleContext(StandInGameServer server, Account account) { this.server = server; this.account = account; }
+            public int Gold { get => account.Data.Gold; set => account.Data.Gold = value; }
+            public int Level => account.Data.Level;
+            public Inventory Inventory => account.Data.Inventory;
+            public void SendMessage(NetMessage message) => server.reliable(account, message);
+            public IServerSettings IServerSettings => Settings;
+            public IPlayerData IPlayerData => account.Data;
         }
 
         class Modes : BaseGameMode

@@ -206,6 +206,36 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
+        public void Job6_GauntletArenaTrialsCrucibleStart()
+        {
+            LoginGuest();
+            Cc.RetrievePlayerData(true);
+            Assert.True(Until(() => Cc.HasPlayerData && Cc.HasDecklist));
+            bool? gauntlet = null, arena = null;
+            Cc.StartGauntlet(true, ok => gauntlet = ok);
+            Assert.True(Until(() => gauntlet == true) && Cc.GauntletState.State == GauntletState.EState.Drafting && Cc.GauntletInProgress);
+            Cc.StartArena(true, ok => arena = ok);   // entry fee refused: a guest has no gold
+            Assert.True(Until(() => arena == false));
+            server.GetAccount(Cc.AccountId).Data.Gold = Cc.GameSettings.ArenaEntryFeeGold;
+            Cc.StartArena(true, ok => arena = ok);
+            Assert.True(Until(() => arena == true) && Cc.ArenaState.DraftState != null && server.GetAccount(Cc.AccountId).Data.Gold == 0);
+
+            // The Trials panel is the BrawlPanel (BeginSinglePlayerBrawl); the server's Trials setup is a brawl against a Trials mob.
+            Cc.Send(new StartSinglePlayerGameMessage_ClFe(MatchType.Trials, GUID.Invalid, Cc.DeckList.Equipped));
+            Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup()?.players[1].MatchType == MatchType.Trials));
+            Cc.EndCombat();
+
+            CrucibleState crucible = null, loaded = null; GameSetup setup = null;
+            Cc.StartCrucible(Cc.DeckList.Equipped, (s, e) => crucible = s);
+            Assert.True(Until(() => crucible != null));
+            Cc.GetCrucibleState((s, d) => loaded = s);
+            Assert.True(Until(() => loaded?.Id == crucible.Id));
+            Cc.StartCrucibleMatch(crucible.Id, 1, (g, e) => setup = g);
+            Assert.True(Until(() => setup != null));
+            Assert.True(setup.players[0].id == Cc.AccountId && setup.players[1].isAi && setup.MatchType == MatchType.Gauntlet);
+        }
+
+        [Fact]
         public void Job7_StoreGoldPackCode_RealMoneyRefused()
         {
             var account = LoginRegistered("sam@example.com");
