@@ -26,19 +26,7 @@ public static class Program
         File.WriteAllText(Path.Combine(Application.dataPath, "ClientSettings.txt"), Json.Write(new ClientSettings { SiteConfigUrl = server.SiteConfigUrl }));
         PlayerPrefs.SetString("ServerAddress", server.Address);
 
-        // The first scenes' content: camera, asset loader, game database with its data, crash reporter, and the
-        // AudioData prefab (its MusicController with the library's mixer groups, its audio configuration).
-        new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-        GlobalSingleton<AssetBundleLoader>.GetOrCreateInstance();
-        GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
-        GlobalSingleton<ClientCrashReporter>.GetOrCreateInstance();
-        var audio = new GameObject("AudioData");
-        audio.SetActive(false);
-        var music = audio.AddComponent<MusicController>();
-        foreach (var f in typeof(MusicController).GetFields().Where(f => f.FieldType == typeof(MMixerGroup)))
-            f.SetValue(music, ScriptableObject.CreateInstance<MMixerGroup>());
-        audio.AddComponent<AudioData>().CaldavoAudioConfiguration = ScriptableObject.CreateInstance<MConfig>();
-        audio.SetActive(true);
+        MakeFirstScenesContent();
         GlobalSingleton<AudioData>.GetOrCreateInstance();
         ClientController.ApplicationInitialize();
         var cc = ClientController.Instance;
@@ -61,6 +49,32 @@ public static class Program
         var decks = cc.DeckList?.Decks ?? new System.Collections.Generic.List<Deck>();
         Console.WriteLine($"Decks: {decks.Count}" + string.Concat(decks.Select(d => $"\n  {d.Name} ({d.Count} cards)")));
         return 0;
+    }
+
+    /// <summary>
+    /// The first scenes' content: camera, asset loader, game database with its data, crash reporter, and the
+    /// AudioData prefab (its MusicController with the library's mixer groups, its audio configuration). A bare
+    /// AudioData that code made before (with no MusicController) is replaced.
+    /// </summary>
+    public static void MakeFirstScenesContent()
+    {
+        if (Camera.main == null) new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        GlobalSingleton<AssetBundleLoader>.GetOrCreateInstance();
+        var db = GameDatabase.GetOrCreateInstance();
+        db.gameData ??= Json.FromJsonResouceFile<GameData>("GameData");
+        db.uiData ??= new GameDatabase.UIData();
+        db.prefabs ??= new GameDatabase.Prefabs();
+        GlobalSingleton<ClientCrashReporter>.GetOrCreateInstance();
+        if (GlobalSingleton<AudioData>.IsInstantiated && GlobalSingleton<AudioData>.Instance.MusicController == null)
+            UnityEngine.Object.DestroyImmediate(GlobalSingleton<AudioData>.Instance.gameObject);
+        if (GlobalSingleton<AudioData>.IsInstantiated) return;
+        var audio = new GameObject("AudioData");
+        audio.SetActive(false);
+        var music = audio.AddComponent<MusicController>();
+        foreach (var f in typeof(MusicController).GetFields().Where(f => f.FieldType == typeof(MMixerGroup)))
+            f.SetValue(music, ScriptableObject.CreateInstance<MMixerGroup>());
+        audio.AddComponent<AudioData>().CaldavoAudioConfiguration = ScriptableObject.CreateInstance<MConfig>();
+        audio.SetActive(true);
     }
 
     // Steps frames (20 ms each) until done, giving up after 30 s.

@@ -20,27 +20,7 @@ namespace BrisaTec.Tests
         public readonly StandInGameServer Server = new StandInGameServer();
         public ClientFixture()
         {
-            // The first scenes' content, as the start (examples/BrisaTecStart) makes it; a bare AudioData or
-            // GameDatabase that other tests' code auto-created earlier is replaced or completed.
-            if (Camera.main == null) new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-            GlobalSingleton<AssetBundleLoader>.GetOrCreateInstance();
-            GlobalSingleton<ClientCrashReporter>.GetOrCreateInstance();
-            var db = GameDatabase.GetOrCreateInstance();
-            db.gameData ??= Json.FromJsonResouceFile<GameData>("GameData");
-            db.uiData ??= new GameDatabase.UIData();
-            db.prefabs ??= new GameDatabase.Prefabs();
-            if (GlobalSingleton<AudioData>.IsInstantiated && GlobalSingleton<AudioData>.Instance.MusicController == null)
-                UnityEngine.Object.DestroyImmediate(GlobalSingleton<AudioData>.Instance.gameObject);
-            if (!GlobalSingleton<AudioData>.IsInstantiated)
-            {
-                var audio = new GameObject("AudioData");
-                audio.SetActive(false);
-                var music = audio.AddComponent<global::MusicController>();
-                foreach (var f in typeof(global::MusicController).GetFields().Where(f => f.FieldType == typeof(Caldavo.MMixerGroup)))
-                    f.SetValue(music, ScriptableObject.CreateInstance<Caldavo.MMixerGroup>());
-                audio.AddComponent<AudioData>().CaldavoAudioConfiguration = ScriptableObject.CreateInstance<Caldavo.MConfig>();
-                audio.SetActive(true);
-            }
+            BrisaTecStart.Program.MakeFirstScenesContent();   // the first scenes' content, as the start makes it
             PlayerPrefs.SetString("ServerAddress", Server.Address);
             MTSingleton<ClientSettings>.Instance.SiteConfigUrl = Server.SiteConfigUrl;
             ClientController.ApplicationInitialize();
