@@ -60,10 +60,7 @@ public static class Program
     {
         if (Camera.main == null) new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         GlobalSingleton<AssetBundleLoader>.GetOrCreateInstance();
-        var db = GameDatabase.GetOrCreateInstance();
-        db.gameData ??= Json.FromJsonResouceFile<GameData>("GameData");
-        db.uiData ??= new GameDatabase.UIData();
-        db.prefabs ??= new GameDatabase.Prefabs();
+        GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
         GlobalSingleton<ClientCrashReporter>.GetOrCreateInstance();
         if (GlobalSingleton<AudioData>.IsInstantiated && GlobalSingleton<AudioData>.Instance.MusicController == null)
             UnityEngine.Object.DestroyImmediate(GlobalSingleton<AudioData>.Instance.gameObject);

@@ -1,6 +1,7 @@
 // Stand-in for the game's server: listens on 127.0.0.1 and answers the client's messages, computing
 // the answers with the project's shared classes (PlayerData, SStore, SRewardsController, the game
-// modes' BuildGameSetup and GetRewards, GauntletState/ArenaState.Begin, SCrucible, GameHistory).
+// modes' BuildGameSetup and GetRewards, GauntletState/ArenaState.Begin, SDraft and SDraftParameters'
+// card pools for drafts, SCrucible, GameHistory).
 // Accounts live in memory. Real-money payments are not available.
 using System;
 using System.Collections.Generic;
@@ -359,8 +360,15 @@ namespace GameServer
                         && data.GauntletState.SetDeck(send.Deck, send.PlayerModifiers, send.Name, send.Art, send.Cardback, data.UnlockedCardbacks) == null ? 1 : 0));
                     break;
                 case GauntletAction_ClFe start when start.Action == GauntletState.EAction.Start:
-                    (data.GauntletState ??= new GauntletState()).Begin(rng);
+                    if ((data.GauntletState ??= new GauntletState()).Begin(rng))
+                        deal(data.GauntletState.DraftState);
                     reliable(account, new GetGauntletState_FeCl(start.Token, data.GauntletState));
+                    break;
+                case GauntletAction_ClFe next when next.Action == GauntletState.EAction.Next:
+                    gauntletBout(account, next);
+                    break;
+                case DraftPick_ClFe pick:
+                    draftPick(account, pick);
                     break;
                 case GetArenaState_ClFe get:
                     reliable(account, new GetArenaState_FeCl(get.Token, data.ArenaState));
@@ -377,7 +385,8 @@ namespace GameServer
                         break;
                     }
                     data.Gold -= Settings.GameSettings.ArenaEntryFeeGold;
-                    (data.ArenaState ??= new ArenaState()).Begin(rng);
+                    if ((data.ArenaState ??= new ArenaState()).Begin(rng))
+                        deal(data.ArenaState.DraftState);
                     reliable(account, new GetArenaState_FeCl(start.Token, data.ArenaState));
                     break;
                 case CrucibleGetState_ClFe get:
@@ -553,9 +562,16 @@ namespace GameServer
         {
             var data = account.Data;
             var deck = data.GetDeck(deckId) ?? data.GetDeck(data.EquippedDeckId);
+            var collection = data.Collection;
+            var relics = data.PlayerModifiers;
+            // A gauntlet or arena bout plays the run's deck, drafted cards and relics.
+            if (matchType == MatchType.Gauntlet)
+                (deck, collection, relics) = (data.GauntletState.Deck, data.GauntletState.Collection, data.GauntletState.Relics);
+            else if (matchType == MatchType.Arena && data.ArenaState?.Deck != null)
+                (deck, collection, relics) = (data.ArenaState.Deck, data.ArenaState.Collection, data.ArenaState.Relics);
             var player = new PlayerSetup { id = account.Id, name = data.Name, portrait = data.Portrait, Level = data.Level, MatchType = matchType };
             if (deck != null)
-                player.ConfigureDeck(deck, data.Collection, data.PlayerModifiers);
+                player.ConfigureDeck(deck, collection, relics);
             Modes.InitializePlayer(Settings.GameSettings, player);
             return player;
         }
@@ -613,10 +629,109 @@ namespace GameServer
                 reliable(account, new ErrorMessage(start.Token, "GameNotStarted"));
                 return;
             }
+            track(account, setup);
+            reliable(account, new StartSinglePlayerGameMessage_FeCl(account.Id, sgame == null ? setup : null, sgame));
+        }
+
+        void track(Account account, GameSetup setup)
+        {
             var game = new Game { Setup = setup, Started = true };
             game.Humans.Add(account);
             games[setup.id] = game;
-            reliable(account, new StartSinglePlayerGameMessage_FeCl(account.Id, sgame == null ? setup : null, sgame));
+        }
+
+        /// <summary>
+        /// Deals the draft's next options from the round's pool (DraftParameters.CardPools taken in turn),
+        /// under the colour cull in force for the round.
+        /// </summary>
+        static void deal(SDraft draft)
+        {
+            var parameters = draft.parameters;
+            draft.AdvanceColorCullIndex();
+            var cull = parameters.CullParameters != null && parameters.CullParameters.IsValidIdx(draft.ColorCullIndex) ? parameters.CullParameters[draft.ColorCullIndex] : null;
+            var pool = parameters.cardPools[parameters.CardPools[draft.Round % parameters.CardPools.Count]];
+            var options = pool.GenerateOptions(draft.rng, pool.IsPathOrPower ? parameters.ConcurrentRelicOptions : parameters.ConcurrentOptions, draft.Collection, draft.cardCountByManaType, cull);
+            draft.CurrentOptions = options?.Select(c => c.guid).ToList() ?? new List<GUID>();
+            draft.CurrentPicks = 0;
+        }
+
+        /// <summary>
+        /// Takes option index; once the round's picks are made, the next round is dealt.
+        /// </summary>
+        static DraftResponse pick(SDraft draft, int index)
+        {
+            draft.CurrentPicks |= 1u << index;
+            var response = new DraftResponse { PickedCard = draft.CurrentOptions[index] };
+            draft.HandlePickResponse(response);
+            if (response.PickRoundDone = draft.PickedCount >= draft.ConcurrentPicks)
+            {
+                draft.Round++;
+                if (response.DraftDone = draft.Done)
+                    (draft.CurrentOptions, draft.CurrentPicks) = (new List<GUID>(), 0);
+                else
+                    deal(draft);
+            }
+            return response;
+        }
+
+        /// <summary>
+        /// The pick names its round and option, which tells the drafting run (gauntlet or arena) it belongs to.
+        /// </summary>
+        void draftPick(Account account, DraftPick_ClFe message)
+        {
+            var drafts = new[] { account.Data.GauntletState?.DraftState, account.Data.ArenaState?.DraftState }.Where(d => d != null);
+            var draft = drafts.FirstOrDefault(d => !d.Done && d.Round == message.Round && d.CurrentOptions.IsValidIdx(message.Index)
+                && d.CurrentOptions[message.Index] == message.CardGuid && (d.CurrentPicks & (1u << message.Index)) == 0);
+            var response = draft != null ? pick(draft, message.Index) : new DraftResponse { Error = "InvalidPick" };
+            draft ??= drafts.FirstOrDefault();
+            response.TargetRounds = draft?.TargetRounds ?? 0;
+            response.Round = draft?.Round ?? 0;
+            response.CurrentOptions = draft?.CurrentOptions ?? new List<GUID>();
+            response.CurrentPicks = draft?.CurrentPicks ?? 0;
+            response.ConcurrentPicks = response.CurrentOptions.Count > 0 ? draft.ConcurrentPicks : 0;
+            reliable(account, new DraftResponse_FeCl(message.Token, response));
+        }
+
+        /// <summary>
+        /// The current gauntlet stage against an AI of a gauntlet mob: the stage's health and initiative, a deck
+        /// drafted with the AI draft parameters from options culled to the mob's colours.
+        /// </summary>
+        void gauntletBout(Account account, GauntletAction_ClFe next)
+        {
+            var state = account.Data.GauntletState;
+            var stageData = state != null && state.State == GauntletState.EState.OnDeck && state.IsDeckValid ? WorldDatabase.Instance.GetGauntletData(state.Level, state.Stage) : null;
+            var mobs = WorldDatabase.Instance.gauntletmobdb.Data;
+            if (stageData == null || mobs.Count == 0)
+            {
+                reliable(account, new ErrorMessage(next.Token, "NotAvailable"));
+                return;
+            }
+            var mob = mobs[rng.GenerateInt(mobs.Count)];
+            var stage = new GauntletState.GauntletStage(state.Level, state.Stage, DBID.Generate(DBID.Class.Game, state.Stage))
+                { Name = mob.NameStyle, Art = mob.Portrait, State = GauntletState.GauntletStage.EState.InProgress };
+            var player = playerSetup(account, DBID.Invalid, MatchType.Gauntlet);
+            player.TurnTime = 0;
+            var mobData = new MobData { name = stage.Name, portrait = mob.Portrait, Level = state.Level, HitPoints = stageData.Health, Initiative = stageData.Initiative };
+            var ai = BaseGameMode.GetMobPlayerSetup(account.Id, 1, GameDifficulty.Hard, mobData, aiDeck(mob), stage.Name);
+            ai.MatchType = MatchType.Gauntlet;
+            ai.cardback = mob.Cardback;
+            var setup = new GameSetup(stage.Id, 0ul, MatchType.Gauntlet, GameMode.FreeForAll) { players = { player, ai } };
+            state.HandleNextBout(stage);
+            track(account, setup);
+            reliable(account, new GauntletActionNextBout_FeCl(next.Token, stage, setup));
+        }
+
+        /// <summary>The AI takes the first options dealt each round; ConstructDeck builds its deck.</summary>
+        Deck aiDeck(GauntletMobData mob)
+        {
+            var colors = Enumerable.Range(0, mob.Mana.Length).Where(i => mob.Mana[i]).Select(i => (ManaType)i).ToList();
+            var parameters = SDraftParameters.GetOrLoadFromResource("DraftParameters").Clone();
+            parameters.CullParameters = new List<SDraftColorCullParameters> { new SDraftColorCullParameters { SlotParameters =
+                Enumerable.Repeat(new SDraftColorCullSlotParameters { AvailableColors = colors }, parameters.ConcurrentOptions).ToList() } };
+            var draft = new SDraft(rng, parameters, new HashSet<GUID>(), new CardList(), new HashSet<ManaType>(colors), 0);
+            for (deal(draft); !draft.Done;)
+                pick(draft, System.Numerics.BitOperations.TrailingZeroCount(~draft.CurrentPicks));
+            return draft.ConstructDeck();
         }
 
         void gameAction(Account account, GameActionMessage action)

@@ -14,7 +14,7 @@ namespace BrisaTec.Ccg
     public class SDraft
     {
         [NonSerialized]
-        SDraftParameters parameters;
+        public SDraftParameters parameters;
 
         [NonSerialized]
         Action onPickAction;
@@ -86,7 +86,7 @@ namespace BrisaTec.Ccg
         }
 
         [NonSerialized]
-        int[] cardCountByManaType;
+        public int[] cardCountByManaType;
 
         SDraft()
         {
@@ -184,13 +184,13 @@ namespace BrisaTec.Ccg
         }
 
         [NonSerialized]
-        int ColorCullIndex;
+        public int ColorCullIndex;
 
         /// <summary>
         /// Moves forward to the last cull entry whose Round is below the current Round; it never
         /// moves backwards, so Round must not decrease between calls.
         /// </summary>
-        void AdvanceColorCullIndex()
+        public void AdvanceColorCullIndex()
         {
             while (parameters.CullParameters != null &&
                 parameters.CullParameters.IsValidIdx(ColorCullIndex + 1) &&

@@ -40,7 +40,7 @@ namespace BrisaTec.Ccg
         /// Built from the card database after deserializing and not loaded from JSON; Clone shares
         /// this dictionary rather than rebuilding it.
         /// </summary>
-        Dictionary<DraftPool, CardPool> cardPools = new Dictionary<DraftPool, CardPool>();
+        public Dictionary<DraftPool, CardPool> cardPools = new Dictionary<DraftPool, CardPool>();
 
         public List<SDraftColorCullParameters> CullParameters;
 
@@ -211,7 +211,7 @@ namespace BrisaTec.Ccg
         /// Cards split into a weighted picker per burn colour; path/power pools always draw from
         /// the Clear picker.
         /// </summary>
-        class CardPool
+        public class CardPool
         {
             public bool IsPathOrPower;
 
