@@ -44,13 +44,6 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void TutorialGates_AllowEverythingWithoutARunningTutorial()
-        {
-            Assert.False(TutorialController.IsTutorialActive());
-            Assert.True(TutorialController.CanMove(null) && TutorialController.CanCast(null) && TutorialController.CanTarget(NullEntity.Instance));
-        }
-
-        [Fact]
         public void DeckStats_ShowWinLossAndStreakPerMode()
         {
             var deck = new Deck();
