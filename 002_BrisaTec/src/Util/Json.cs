@@ -216,11 +216,8 @@ namespace BrisaTec.Util {
 			return c.pos == start ? null : c.jsonStr.Substring(start, c.pos - start);
 		}
 
-		static long ParseLong(string s) => s.StartsWith("-0x") || s.StartsWith("-0X") ? -(long)ParseULong(s.Substring(1)) : long.Parse(s, NumberStyles.Integer, CultureInfo.InvariantCulture);
-		static ulong ParseULong(string s) {
-			if (s.StartsWith("0x") || s.StartsWith("0X")) return ulong.Parse(s.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-			return ulong.Parse(s, NumberStyles.Integer, CultureInfo.InvariantCulture);
-		}
+		static long ParseLong(string s) => s.StartsWith("-0x") ? -(long)ParseULong(s.Substring(1)) : long.Parse(s, NumberStyles.Integer, CultureInfo.InvariantCulture);
+		static ulong ParseULong(string s) => XString.TryParse(s, CultureInfo.InvariantCulture, out ulong u) ? u : throw new FormatException("Expected an unsigned number: " + s);
 
 		/// <summary>Generic numbers: int when it fits, else long or ulong; with a fraction or exponent, float.</summary>
 		static bool ParseNumber(ReadContext c, string tok, out object v) {
