@@ -42,7 +42,7 @@ namespace GameServer
         public bool Started, Over;
     }
 
-    public class StandInGameServer : IDisposable
+    public partial class StandInGameServer : IDisposable
     {
         class QueueEntry { public Account Account; public DBID SessionId; public ulong Token; public EnterMatchmakingQueue_ClFe Request; }
 
@@ -334,6 +334,9 @@ namespace GameServer
                         }
                         break;
                     }
+                case SocialAction_ClFe social when social.Action >= SocialAction.Challenge1v1 && social.Action <= SocialAction.DeclineChallenge:
+                    challenge(account, social);
+                    break;
                 case SocialAction_ClFe social:
                     socialAction(account, social);
                     break;
@@ -424,6 +427,63 @@ namespace GameServer
                     }
                 case ExitGameMessage_ClFe exit:
                     exitGame(account, exit);
+                    break;
+                case LinkRegisterRhinoAccount_ClFe link:
+                    linkRegister(account, link);
+                    break;
+                case ChangePlayerNameMessage change:
+                    changeName(account, change);
+                    break;
+                case SaveDeckMessage_ClFe save:
+                    saveDeck(account, save);
+                    break;
+                case DeleteDeckMessage delete:
+                    deleteDeck(account, delete);
+                    break;
+                case SetEquippedDeckMessage equip:
+                    equipDeck(account, equip);
+                    break;
+                case MakeCard_ClFe make:
+                    makeCard(account, make);
+                    break;
+                case UnmakeCard_ClFe unmake:
+                    unmakeCard(account, unmake);
+                    break;
+                case AutoUnmake_ClFe auto:
+                    autoUnmake(account, auto);
+                    break;
+                case QueueChallengeGame_ClFe queue:
+                    queueChallenge(account, queue);
+                    break;
+                case DailyMissionClaim_ClFe claim:
+                    claimMission(account, claim);
+                    break;
+                case DailyMissionReroll_ClFe reroll:
+                    rerollMission(account, reroll);
+                    break;
+                case DailyMissionGenerateNext_ClFe _:
+                    nextMissions(account);
+                    break;
+                case GetRankedInfo_ClFe get:
+                    rankedInfo(account, get);
+                    break;
+                case JoinLeague_ClFe join:
+                    joinLeague(account, join);
+                    break;
+                case LevelUpRewardClaim_ClFe claim:
+                    claimLevelUp(account, claim);
+                    break;
+                case WeeklyChestOpen_ClFe open:
+                    openWeeklyChest(account, open);
+                    break;
+                case GetPlayerProfile_ClFe get:
+                    playerProfile(account, get);
+                    break;
+                case GetMatchHistoryMessage_ClFe get:
+                    reliable(account, new GetMatchHistoryMessage_FeCl(get.Account, GetAccount(get.Account)?.Data.MatchHistory ?? new MatchHistory(get.Account)));
+                    break;
+                case SocialFindPlayer_ClFe find:
+                    findPlayer(account, find);
                     break;
                 case EnterGameMessage _:
                 case LogMessage _:

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using BrisaTec.Ccg;
+using GameServer;
+using UnityEngine;
+using Xunit;
+using LP = BrisaTec.Ccg.ClientController.LoginParameters;
+
+namespace BrisaTec.Tests
+{
+    // Issue 11, jobs 1-6: the account's requests through the client's own calls against the stand-in server.
+    [Collection("Client")] public class ServerRequestsTests
+    {
+        readonly StandInGameServer server;
+        static ClientController Cc => ClientController.Instance;
+        public ServerRequestsTests(ClientFixture fixture) { server = fixture.Server; }
+
+        static bool Until(Func<bool> done)
+        {
+            for (int i = 0; i < 1500 && !done(); i++)
+            {
+                if (Cc.IsSceneChanging) UnityEngine.SceneManagement.SceneManager.LoadScene("Empty");
+                EngineLoop.Step(0.02f); Thread.Sleep(2);
+            }
+            return done();
+        }
+
+        static string Login(LP p)
+        {
+            string error = null; bool ok = false;
+            p.OnSuccess = () => ok = true; p.OnFail = (lp, e) => error = e ?? "failed";
+            if (Cc.IsConnected) Cc.Disconnect();
+            Cc.ConnectAndLogin(p);
+            Assert.True(Until(() => ok || error != null));
+            return error;
+        }
+
+        Account LoginGuest()
+        {
+            Assert.Null(Login(LP.CreateGuestAccount(null, null, null)));
+            Cc.RetrievePlayerData(true);
+            Cc.RetrieveCollection();
+            Assert.True(Until(() => Cc.HasPlayerData && Cc.HasCollection && Cc.HasDecklist && Cc.Social != null));
+            return server.GetAccount(Cc.AccountId);
+        }
+
+        // Sends a request as the screens do (a handler under the request's token) and waits for the answer.
+        static NetMessage Request(Func<ulong, NetMessage> request)
+        {
+            NetMessage reply = null;
+            Cc.Send(request(Cc.RegisterMessageHandler(null, (m, c) => reply = m)));
+            Assert.True(Until(() => reply != null));
+            return reply;
+        }
+
+        static string Error(NetMessage m) => (m as ErrorMessage)?.Error;
+
+        [Fact]
+        public void Job1_GuestRegisters_LogsInWithPasswordAfterRestart_EmailInUseRefused()
+        {
+            LoginGuest();
+            var id = Cc.AccountId;
+            string error = "pending";
+            Cc.LinkRegisterRhinoAccount("gil@example.com", "pw1", BrisaTec.Base.CancellationToken.None, e => error = e);
+            Assert.True(Until(() => error != "pending") && error == null);
+            Assert.True(Until(() => !Cc.PlayerData.GetFlag(PlayerDataStatusFlags.IsGuestAccount)));
+            LoginGuest();
+            Cc.LinkRegisterRhinoAccount("gil@example.com", "pw2", BrisaTec.Base.CancellationToken.None, e => error = e);
+            Assert.True(Until(() => error != null) && error == "EmailInUse");
+
+            Cc.Disconnect();
+            UnityEngine.Object.DestroyImmediate(Cc.gameObject);
+            ClientController.GetOrCreateInstance().Init(false);
+            Assert.Null(Login(LP.LoginWithPassword("gil@example.com", Encoding.UTF8.GetBytes("pw1"), null, null, null, null)));
+            Assert.Equal(id, Cc.AccountId);
+        }
+
+        [Fact]
+        public void Job2_SaveEquipDelete_ServerDeckListFollows()
+        {
+            var data = LoginGuest().Data;
+            var starter = Cc.DeckList.Equipped;
+            var deck = Cc.CreateDeck("Second");
+            deck.Cards = new CardList();
+            deck.Cards.AddCard(new GUID(200001), 4);
+            bool saved = false;
+            Cc.SaveDeck(deck, () => saved = true);
+            Assert.True(Until(() => saved) && Cc.LastEditedDeck.IsValid);
+            var id = Cc.LastEditedDeck;
+            Assert.True(Until(() => Cc.DeckList.HasDeck(id)) && data.GetDeck(id).Count == 4);
+            Cc.SetEquippedDeck(id);
+            Cc.DeleteDeck(starter);
+            Assert.True(Until(() => data.DeckList.Equipped == id && !data.DeckList.HasDeck(starter)));
+            Assert.Equal(data.DeckList.Decks.Select(d => d.Dbid), Cc.DeckList.Decks.Select(d => d.Dbid));
+        }
+
+        [Fact]
+        public void Job3_MakeUnmakeAutoUnmake_EssenceAndCount_UnpaidAndMissingRefused()
+        {
+            var data = LoginGuest().Data;
+            GUID sprite = new GUID(200001), smite = new GUID(200006);   // common (make 40, unmake 10), rare
+            data.Essence = 40;
+            string error = "pending";
+            Cc.MakeCard(sprite, false, e => error = e);
+            Assert.True(Until(() => error != "pending") && error == null);
+            Assert.True(data.Essence == 0 && data.Collection.GetCardCount(sprite) == 5);
+            Assert.True(Until(() => Cc.Essence == 0 && Cc.Collection.GetCardCount(sprite) == 5));
+            Cc.MakeCard(sprite, false, e => error = e);
+            Assert.True(Until(() => error != null) && error == "NotEnoughEssence");
+
+            var preview = (AutoUnmake_FeCl)Request(t => new AutoUnmake_ClFe(t, true));
+            Assert.True(preview.Count == 1 && preview.Essence == 10 && data.Collection.GetCardCount(sprite) == 5);
+            Request(t => new AutoUnmake_ClFe(t, false));
+            Assert.True(data.Essence == 10 && data.Collection.GetCardCount(sprite) == 4);
+
+            error = "pending";
+            Cc.UnmakeCard(sprite, e => error = e);
+            Assert.True(Until(() => error != "pending") && error == null && data.Essence == 20 && data.Collection.GetCardCount(sprite) == 3);
+            Assert.True(Until(() => Cc.Essence == 20 && Cc.Collection.GetCardCount(sprite) == 3));
+            data.Collection.SetCardCount(smite, 0);   // the client still shows a copy; the server has none
+            Cc.UnmakeCard(smite, e => error = e);
+            Assert.True(Until(() => error != null) && error == "NoCardToUnmake" && data.Essence == 20);
+        }
+
+        [Fact]
+        public void Job4_ChallengeFollowedPlayer_AcceptStartsGameForBoth()
+        {
+            var bob = new RawPlayer(server);
+            LoginGuest();
+            ClientSocialManager.Instance.Follow("Bob", bob.Id, GUID.Invalid, DateTime.UtcNow, MatchType.None, DBID.Invalid);
+            Assert.True(Until(() => Cc.Social.IsFollowing(bob.Id)));
+            ClientSocialManager.Instance.Challenge(SocialAction.Challenge1v1, "Bob", bob.Id, GUID.Invalid);
+            SocialAction_FeCl challenged = null;
+            Assert.True(Until(() => (challenged = bob.Get<SocialAction_FeCl>(m => m.Action == SocialAction.Challenge1v1By)) != null));
+            Assert.True(Until(() => Cc.Social.CurrentChallenge?.MatchGroupId == challenged.GameId));
+            bob.Send(new SocialAction_ClFe(0, Cc.AccountId, SocialAction.AcceptChallenge, challenged.GameId));
+            MatchOnDeck_FeCl onDeck = null;
+            Assert.True(Until(() => Cc.IsMatchOnDeck && (onDeck = bob.Get<MatchOnDeck_FeCl>(m => true)) != null));
+            Assert.True(bob.Get<QueueChallengeGame_FeCl>(m => m.MatchGroupId == challenged.GameId) != null && Cc.MatchQueueMatchType == MatchType.Versus);
+            Cc.MatchReady();
+            bob.Send(new MatchOnDeck_ClFe(onDeck.GameId, true));
+            Assert.True(Until(() => Cc.IsInGame && bob.Get<StartMultiplayerGame_FeCl>(m => true) != null));
+            Assert.Contains(Cc.GetGameSetup().players, p => p.id == bob.Id);
+            Cc.EndCombat();
+        }
+
+        [Fact]
+        public void Job5_DailyMissions_ClaimCompleteOnce_IncompleteRefused_RerollOncePerRefresh()
+        {
+            var data = LoginGuest().Data;
+            data.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
+            SDailyMissionCollection.RefreshDailyMissions();
+            Assert.True(Until(() => data.DailyMissionStateCollection?.DailyMissions?.Count == 3));
+            Cc.RetrievePlayerData(true);
+            Assert.True(Until(() => Cc.HasDailyMissionCollection && Cc.DailyMissionCollection.DailyAndBreadcrumbMissions.Count() == 3));
+            var missions = data.DailyMissionStateCollection.DailyMissions.ToList();
+            missions[0].IsComplete = true;
+            int gold = data.Gold;
+            NetMessage Claim(GUID guid) { NetMessage r = null; Cc.ClaimDailyMissionReward(guid, Cc, (m, c) => r = m); Assert.True(Until(() => r != null)); return r; }
+            Assert.Equal("DailyMissionIncomplete", Error(Claim(missions[1].Guid)));
+            Assert.IsType<DailyMissionClaimResponse_FeCl>(Claim(missions[0].Guid));
+            Assert.True(data.Gold == gold + DailyMissionDatabase.Instance.Get(missions[0].Guid).RewardGold && Cc.DailyMissionCollection.Get(missions[0].Guid) == null);
+            Assert.Equal("DailyMissionNotFound", Error(Claim(missions[0].Guid)));
+
+            NetMessage reroll = null;
+            Cc.DailyMissionReroll(missions[1].Guid, (m, c) => reroll = m);
+            Assert.True(Until(() => reroll != null));
+            var rerolled = ((DailyMissionRerollResponse_FeCl)reroll).Mission.Guid;
+            Assert.True(Cc.DailyMissionCollection.Get(rerolled) != null && Cc.DailyMissionCollection.Get(missions[1].Guid) == null);
+            reroll = null;
+            Cc.DailyMissionReroll(missions[2].Guid, (m, c) => reroll = m);
+            Assert.True(Until(() => reroll != null) && Error(reroll) == "DailyMissionsRerollUnavailable");
+        }
+
+        [Fact]
+        public void Job6_RankedSeasonLeagueAndLadder()
+        {
+            var account = LoginGuest();
+            Cc.Send(new GetRankedInfo_ClFe(0, Cc.SeasonInfoSequenceId, DBID.Invalid));
+            Assert.True(Until(() => Cc.SeasonInfoSequenceId == 1) && Cc.CurrentSeason == 0);
+            var joined = (JoinLeague_FeCl)Request(t => new JoinLeague_ClFe(t));
+            Assert.True(joined.League.IsValid && joined.RP == 0);
+            Assert.Equal(RankTier.Bronze, Ranking.GetLeagueTier(Cc.Ranking, Cc.CurrentSeason));
+            Assert.Equal(joined.League, account.Data.Ranking.GetLeague(0));
+            Cc.Send(new GetRankedInfo_ClFe(0, Cc.SeasonInfoSequenceId, 0, RankTier.Bronze, joined.League));
+            Assert.True(Until(() => Cc.GetLeagueSequenceId(joined.League) != 0));
+        }
+
+        [Fact]
+        public void Job6_LevelUpRewardAndWeeklyChest_PaidOnce()
+        {
+            var data = LoginGuest().Data;
+            (data.Level, data.Emblems) = (2, Cc.GameSettings.WeeklyChestEmblemCost);
+            int gold = data.Gold;
+            var claimed = (LevelUpRewardClaim_FeCl)Request(t => new LevelUpRewardClaim_ClFe(t, 2));
+            Assert.True(claimed.Rewards.Count == 1 && data.Gold == gold + 100 && data.ClaimedLevelRewards.Get(2));
+            Assert.Equal("LevelRewardNotAvailable", Error(Request(t => new LevelUpRewardClaim_ClFe(t, 2))));
+
+            string error = "pending"; Rewards rewards = null;
+            Cc.OpenWeeklyChest((r, e) => (rewards, error) = (r, e));
+            Assert.True(Until(() => error != "pending") && error == null && rewards.Count == 1);
+            Assert.True(data.Emblems == 0 && data.Gold == gold + 200);
+            error = "pending";
+            Cc.OpenWeeklyChest((r, e) => error = e);
+            Assert.True(Until(() => error != "pending") && error == "WeeklyChestOnCooldown");
+        }
+
+        [Fact]
+        public void Job6_NameProfileHistoryFindPlayer_UnknownNameFindsNone()
+        {
+            var account = LoginGuest();
+            var other = server.AddAccount("quin@example.com", new byte[] { 1 }, "Quincy");
+            NetMessage reply = null;
+            Cc.ChangePlayerName("Zed" + Cc.AccountId.GetIncrementor(), m => reply = m);
+            Assert.True(Until(() => reply != null) && reply is SuccessMessage && account.Data.Name == Cc.PlayerName);
+            reply = null;
+            Cc.ChangePlayerName("Quincy", m => reply = m);
+            Assert.True(Until(() => reply != null) && Error(reply) == "ErrorPlayerNameInUse");
+
+            var profile = ((GetPlayerProfile_FeCl)Request(t => new GetPlayerProfile_ClFe(t, other.Id))).Data;
+            Assert.True(profile.Name == "Quincy" && profile.Level == other.Data.Level && !profile.Online);
+            var setup = new GameSetup(DBID.Generate(DBID.Class.Game), 1, MatchType.Versus, GameMode.FreeForAll) { players = { new PlayerSetup { id = account.Id, MatchType = MatchType.Versus } } };
+            (account.Data.MatchHistory = new MatchHistory(account.Id)).EnterGame(setup, account.Id);
+            Cc.Send(new GetMatchHistoryMessage_ClFe(Cc.AccountId));
+            Assert.True(Until(() => Cc.PlayerData.MatchHistory?.Count == 1));
+
+            var found = (SocialFindPlayerResults_FeCl)Request(t => new SocialFindPlayer_ClFe(t, "quin", 10, false));
+            Assert.Contains(found.Results, r => r.AccountId == other.Id);
+            Assert.Empty(((SocialFindPlayerResults_FeCl)Request(t => new SocialFindPlayer_ClFe(t, "nobody-by-this-name", 10, false))).Results);
+        }
+
+        // A second player on the raw link: guest login, then unreliable sends (sequence 0).
+        class RawPlayer
+        {
+            readonly ClientServerConnection link = new ClientServerConnection();
+            readonly List<NetMessage> received = new List<NetMessage>();
+            public DBID Id;
+            public RawPlayer(StandInGameServer server)
+            {
+                link.ConnectTimeout = TimeSpan.FromSeconds(5);
+                link.Connect(server.Address);
+                Assert.True(Until(() => link.IsConnected));
+                Send(new CreateGuestAccountMessage_ClFe(1));
+                CreateGuestAccountResponseMessage_FeCl created = null;
+                Assert.True(Until(() => (created = Get<CreateGuestAccountResponseMessage_FeCl>(m => true)) != null));
+                Send(new LoginAsGuestMessage_ClFe(0, Id = created.AccountId, created.Password, "Test"));
+                Assert.True(Until(() => Get<LoginResponseMessage>(m => true) != null));
+            }
+            public void Send(NetMessage message) => link.SendUnreliable(message);
+            public T Get<T>(Func<T, bool> match) where T : NetMessage
+            {
+                for (NetMessage m; link.IsConnected && (m = link.ReceiveMessage().Message) != null;) received.Add(m);
+                return received.OfType<T>().FirstOrDefault(match);
+            }
+        }
+    }
+}
