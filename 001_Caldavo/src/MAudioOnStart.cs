@@ -54,8 +54,7 @@ namespace Caldavo {
             if (AudioEvent != null)
             {
                 float dist = this.ApplyDistance ? MListener.GetDistance(this.transform.position) : -1f;
-                // The volume is passed negated.
-                MInstanceParameters ip = new MInstanceParameters(-MUtil.DecibelToLinear(VolumeAttenuation), dist);
+                MInstanceParameters ip = new MInstanceParameters(-1f, dist) { Volume = MUtil.DecibelToLinear(VolumeAttenuation) };
 
                 if(SynchronizePlayback && AudioEvent is MPlayable)
                 {

@@ -89,9 +89,9 @@ namespace Caldavo
         public float DistanceFactor = 1f;
 
         /// <summary>
-        /// Two keys with slope 1 make this curve map -1 to -1 and 0 to 0 in a straight line.
+        /// Maps the pan's magnitude (0 to 1); two keys with slope 1 make it a straight line.
         /// </summary>
-        public AnimationCurve FlatPanningDebth = new AnimationCurve(new Keyframe[] { new Keyframe(-1f, -1f, 1f, 1f), new Keyframe(0f, 0f, 1f, 1f) });
+        public AnimationCurve FlatPanningDebth = new AnimationCurve(new Keyframe[] { new Keyframe(0f, 0f, 1f, 1f), new Keyframe(1f, 1f, 1f, 1f) });
 
         public AudioMixer Mixer;
 

@@ -564,9 +564,8 @@ namespace Caldavo
             switch (pItem.Type)
             {
                 case MPlayableType.MObject:
-                    // For MObject items the item volume ends up applied twice: once folded into
-                    // volumeFactor and once more here.
-                    return RunLogic(pItem.Content as MObject, pitVol * volumeFactor, pitchFactor);
+                    // volumeFactor already holds the item volume.
+                    return RunLogic(pItem.Content as MObject, volumeFactor, pitchFactor);
                 case MPlayableType.AudioClip:
                     AudioClip clip = pItem.Content as AudioClip;
                     if (clip == null)

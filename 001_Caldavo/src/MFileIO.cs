@@ -63,9 +63,14 @@ namespace Caldavo
                 }
             }
         }
+        /// <summary>
+        /// Creates the folder of path, joined with folder if given, and returns that folder.
+        /// </summary>
         public static string EnsurePath(string path, string folder = "")
         {
-            return string.Empty;
+            string directory = Path.Combine(Path.GetDirectoryName(path), folder);
+            Directory.CreateDirectory(directory);
+            return directory;
         }
     }
 }

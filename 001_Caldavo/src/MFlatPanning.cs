@@ -6,10 +6,9 @@ namespace Caldavo {
     /// </summary>
     public static class MFlatPanning {
         /// <summary>
-        /// Read once when the class is first used. MManager.Config must exist by then or this stays
-        /// null.
+        /// The running manager's config, read on each use so a restart's config applies.
         /// </summary>
-        private static MConfig _config = MManager.Config;
+        private static MConfig _config => MManager.Config;
         internal static Camera Cam;
         /// <summary>
         /// Allow sounds to pan / attenuate relative to their position in a "2.5D" manner, i.e. for top-down games where we want 
@@ -78,7 +77,7 @@ namespace Caldavo {
             // inside that area end up negative.
             Vector2 deltaViewportPos = new Vector2(Mathf.Abs(viewportPos.x * 2.0f - 1.0f), Mathf.Abs(viewportPos.y * 2.0f - 1.0f)) - new Vector2(1.0f - innerPos, 1.0f - innerPos);
             float distVecY = innerPos + outerMaxMargin;
-            if (deltaViewportPos.x < distVecY && deltaViewportPos.y < distVecY) {
+            if (deltaViewportPos.x > 0 && deltaViewportPos.y > 0) {
                 //if in the corner, use magnitude as the distance, otherwise it would be measured from the bottom or left edge, which is wrong.
                 distVecY = new Vector2(innerPos + outerMaxMargin, innerPos + outerMaxMargin).magnitude;
             }

@@ -242,7 +242,7 @@ namespace Caldavo {
 		}
 
 		void FixedUpdate() {
-			if(Pool == null) {
+			if(Pool == null || Instance != this) {
 				return;
 			}
 
@@ -261,9 +261,8 @@ namespace Caldavo {
 		private void OnApplicationFocus(bool focus) {
 			AppFocused = focus;
 			if(Config != null && Config.MuteGameOnFocusLost && Mixer != null) {
-				// Mute receives the focus flag itself, so it is true while focused and false when
-				// focus is lost.
-				Mixer.Mute = AppFocused;
+				// Muted while focus is lost.
+				Mixer.Mute = !AppFocused;
 			}
 		}
 

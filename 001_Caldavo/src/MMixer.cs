@@ -8,7 +8,26 @@ namespace Caldavo
     /// </summary>
     public class MMixer
     {
-        public bool Mute = false;
+        /// <summary>
+        /// Mutes every group; the groups' volume is recomputed on change.
+        /// </summary>
+        public bool Mute
+        {
+            get
+            {
+                return _mute;
+            }
+            set
+            {
+                _mute = value;
+                for (int i = 0; i < _groups.Count; i++)
+                {
+                    _groups[i].UpdateVolume();
+                }
+            }
+        }
+
+        private bool _mute = false;
 
         internal void Quit()
         {

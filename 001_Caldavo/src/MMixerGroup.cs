@@ -50,7 +50,7 @@ namespace Caldavo
             get
             {
                 // Muted if either the global mixer or this group is muted (&& binds tighter than
-                // ||). Changing MMixer.Mute does not recompute the factor here.
+                // ||). MMixer.Mute recomputes the factor of every group.
                 return MManager.Mixer != null && MManager.Mixer.Mute || _mute;
             }
             set
@@ -159,13 +159,6 @@ namespace Caldavo
         {
             // Refreshes the count, including all child groups.
             _voiceCount = GetVoiceCount();
-
-            if (!HasReachedVoiceLimit(null))
-            {
-                return;
-            }
-
-            Debug.LogWarning("TODO: implement group voice limiting");
         }
 
         /// <summary>

@@ -152,11 +152,11 @@ namespace Caldavo {
             }
             else if (_volumeFactor == 1)
             {
-                Vol = Mathf.Lerp(Vol, _avg, _lerpSpeed * Time.smoothDeltaTime);
+                Vol = Mathf.Lerp(Vol, 1.0f - _avg, _lerpSpeed * Time.smoothDeltaTime);
             }
             else
             {
-                Vol = 1.0f - ((1.0f - Mathf.Lerp(Vol, _avg, _lerpSpeed * Time.smoothDeltaTime)) * _volumeFactor);
+                Vol = Mathf.Lerp(Vol, 1.0f - _avg * _volumeFactor, _lerpSpeed * Time.smoothDeltaTime);
             }
 
             // calculate filter coefs

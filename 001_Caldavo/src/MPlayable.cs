@@ -269,10 +269,9 @@ namespace Caldavo
 
                     if (AudioProp.ParentOverride && AudioProp.RandomizeVolume && AudioProp.RandomVolumeRange != 0)
                     {
-                        // The random term is drawn from Volume to Volume + range and added on top
-                        // of Volume, so Volume counts twice, e.g. Volume -6 and range 3 give -12
-                        // to -9 dB.
-                        db += UnityEngine.Random.Range(AudioProp.Volume, AudioProp.Volume + AudioProp.RandomVolumeRange);
+                        // Drawn from Volume to Volume + range, e.g. Volume -6 and range 3 give -6
+                        // to -3 dB.
+                        db = UnityEngine.Random.Range(AudioProp.Volume, AudioProp.Volume + AudioProp.RandomVolumeRange);
                     }
                 }
                 return MUtil.DecibelToLinear(db);

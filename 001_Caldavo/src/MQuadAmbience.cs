@@ -15,13 +15,13 @@ namespace Caldavo
         /// </summary>
         public static float         OffsetFactor = 10f;
         /// <summary>
-        /// The x and z signs give the four corner directions.
+        /// The x and z signs give the four corners: front left, front right, rear left, rear right.
         /// </summary>
         public static Vector3[]     offsets = { 
-                new Vector3(1f, 0f, -1f),
-                new Vector3(-1f, 0f, -1f),
+                new Vector3(-1f, 0f, 1f),
                 new Vector3(1f, 0f, 1f),
-                new Vector3(-1f, 0f, 1f)};
+                new Vector3(-1f, 0f, -1f),
+                new Vector3(1f, 0f, -1f)};
         public MPlayableItem        FL, FR, RL, RR;
     }
 }
