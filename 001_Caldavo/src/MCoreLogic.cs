@@ -555,9 +555,7 @@ namespace Caldavo
             volumeFactor = pitVol * volumeFactor;
             if (MConfig.VerboseLogging)
             {
-                // Logging only; this multiplies by the item volume a second time and does not
-                // change playback.
-                if (volumeFactor * pitVol < MManager.Config.CullingVolumeLinear)
+                if (volumeFactor < MManager.Config.CullingVolumeLinear)
                     Debug.Log($"MPlayableItem \"{pItem.Content.name}\" playing below culling threshold volume! (ignore for blending)");
             }
 
@@ -833,20 +831,16 @@ namespace Caldavo
                         if (!sData.BypassEarPause) sData.BypassEarPause = advProp.IgnoreListenerPause;
                         if (!sData.BypassEarVolume) sData.BypassEarVolume = advProp.IgnoreListenerVolume;
 
-                        if (advProp.FadeInTime > 0f)
+                        // The fade time and its curve come from the innermost level that sets one.
+                        if (advProp.FadeInTime > 0f && sData.FadeInTime <= 0f)
                         {
-                            if (sData.FadeInTime <= 0f)
-                                sData.FadeInTime = advProp.FadeInTime;
-                            // The fade time comes from the innermost level that sets one, but the
-                            // fade curve comes from the outermost such level, because later levels
-                            // overwrite it.
+                            sData.FadeInTime = advProp.FadeInTime;
                             sData.FadeInCurve = advProp.FadeInCurve;
                         }
 
-                        if (advProp.FadeOutTime > 0f)
+                        if (advProp.FadeOutTime > 0f && sData.FadeOutTime <= 0f)
                         {
-                            if (sData.FadeOutTime <= 0f)
-                                sData.FadeOutTime = advProp.FadeOutTime;
+                            sData.FadeOutTime = advProp.FadeOutTime;
                             sData.FadeOutCurve = advProp.FadeOutCurve;
                         }
 
