@@ -77,14 +77,11 @@ namespace Caldavo {
             // inside that area end up negative.
             Vector2 deltaViewportPos = new Vector2(Mathf.Abs(viewportPos.x * 2.0f - 1.0f), Mathf.Abs(viewportPos.y * 2.0f - 1.0f)) - new Vector2(1.0f - innerPos, 1.0f - innerPos);
             float distVecY = innerPos + outerMaxMargin;
-            if (deltaViewportPos.x > 0 && deltaViewportPos.y > 0) {
-                //if in the corner, use magnitude as the distance, otherwise it would be measured from the bottom or left edge, which is wrong.
-                distVecY = new Vector2(innerPos + outerMaxMargin, innerPos + outerMaxMargin).magnitude;
-            }
             // Negative offsets clamp to 0, so sounds inside the inner area sit at distance 0.
             float clampedX = Mathf.Lerp(0, _config.FlatMaxDistance, Mathf.Clamp(deltaViewportPos.x / distVecY, 0, 1f));
             float clampedY = Mathf.Lerp(0, _config.FlatMaxDistance, Mathf.Clamp(deltaViewportPos.y / distVecY, 0, 1f));
-            return Mathf.Sqrt(clampedX * clampedX + clampedY * clampedY);
+            // In a corner both axes count, as a magnitude capped at the maximum distance.
+            return Mathf.Min(Mathf.Sqrt(clampedX * clampedX + clampedY * clampedY), _config.FlatMaxDistance);
         }
     }
 }

@@ -52,13 +52,26 @@ namespace Caldavo.Tests
             Assert.Same(MRtpcManager.Instance, MManager.RtpcManager);
             Assert.NotNull(MManager.Mixer);
             Assert.Equal(cfg.MaxVoiceCount, MManager.Pool.Sources.Available);
-            Assert.Equal(MUtil.DecibelToLinear(cfg.CullingVolume), cfg.CullingVolumeLinear);
+            var quiet = Sound(Clip(1));
+            quiet.AudioProp.Volume = cfg.CullingVolume - 1;
+            Assert.Null(quiet.Play2D()); // under the culling volume
             Assert.False(MSetup.Initialize(cfg));
+            Assert.Equal(cfg.FlatMaxDistance, MFlatPanning.ViewportToDistance(new Vector2(3, 0.5f)));
             MManager.Quit();
             Assert.True(MManager.Instance == null);
             Assert.Null(MRtpcManager.Instance);
             Assert.Null(Sound(Clip(1)).Play2D());
-            Assert.True(MSetup.Initialize(cfg, new GameObject("Ear2")));
+
+            // a restart in the same engine session: the old manager steps nothing, the new config counts
+            var cfg2 = ScriptableObject.CreateInstance<MConfig>();
+            cfg2.FlatMaxDistance = 60;
+            Assert.True(MSetup.Initialize(cfg2, new GameObject("Ear2")));
+            Assert.Equal(60f, MFlatPanning.ViewportToDistance(new Vector2(3, 0.5f)));
+            var s = Sound(Clip(2));
+            Adv(s).FadeInTime = 0.5f;
+            var v = V(s.Play2D());
+            EngineLoop.Run(10);
+            Assert.Equal(0.4f, Vol(v), 3);
         }
 
         [Fact]
@@ -95,6 +108,13 @@ namespace Caldavo.Tests
             h3.Stop();
             Assert.False(h3.IsPlaying());
             Assert.Equal(0, MManager.Pool.Sources.Active);
+
+            var starter = new GameObject("Starter").AddComponent<MAudioOnStart>();
+            starter.AudioEvent = s;
+            starter.Play2D = true;
+            starter.VolumeAttenuation = -6;
+            EngineLoop.Step();
+            Assert.Equal(MUtil.DecibelToLinear(-6), Vol(V(starter.Handle)), 3);
         }
 
         [Fact]
@@ -122,7 +142,17 @@ namespace Caldavo.Tests
 
             var nested = Playable<MContainer>(Sound(a), b);
             nested.Playmode = MPlayMode.Blending;
-            Assert.Equal("ab", string.Concat(nested.Play2D().GetInstance().Voices.Elements.Select(v => v.Clip.name).OrderBy(n => n)));
+            nested.PItems.ForEach(i => i.Volume = -6);
+            var blended = nested.Play2D().GetInstance().Voices.Elements;
+            EngineLoop.Step();
+            Assert.Equal("ab", string.Concat(blended.Select(v => v.Clip.name).OrderBy(n => n)));
+            Assert.All(blended, v => Assert.Equal(MUtil.DecibelToLinear(-6), Vol(v), 3));
+
+            var randomVolume = Sound(a);
+            randomVolume.AudioProp.Volume = -6;
+            randomVolume.AudioProp.ParentOverride = randomVolume.AudioProp.RandomizeVolume = true;
+            randomVolume.AudioProp.RandomVolumeRange = 3;
+            Assert.InRange(Vol(V(randomVolume.Play2D())), MUtil.DecibelToLinear(-6), MUtil.DecibelToLinear(-3));
 
             var never = Sound(a);
             never.Probability = 0;
@@ -139,12 +169,15 @@ namespace Caldavo.Tests
         [Fact]
         public void FadesActionsAndDelays()
         {
-            var s = Sound(Clip(2f));
-            Adv(s).FadeInTime = 0.5f;
+            var inner = Sound(Clip(2f));
+            Adv(inner).FadeInTime = 0.5f;
+            Adv(inner).FadeInCurve = MUtil.EasingCurve.easeInQuad;
+            var s = Playable<MContainer>(inner);
+            Adv(s).FadeInTime = 1f; // the inner level sets both time and curve
             var v = V(s.Play2D());
             Assert.Equal(0f, Vol(v));
             Seconds(0.2f);
-            Assert.InRange(Vol(v), 0.2f, 0.6f);
+            Assert.Equal(0.16f, Vol(v), 3); // easeInQuad 0.4^2, linear would give 0.4
             Seconds(0.4f);
             Assert.Equal(1f, Vol(v));
             var src = v.Source;
@@ -212,12 +245,20 @@ namespace Caldavo.Tests
             EngineLoop.Step();
             Assert.Equal(EntityState.Mute, vs.State);
             master.Mute = false;
+            cfg.MuteGameOnFocusLost = true;
+            MManager.Instance.SendMessage("OnApplicationFocus", false);
+            EngineLoop.Step();
+            Assert.Equal(EntityState.Mute, vs.State);
+            MManager.Instance.SendMessage("OnApplicationFocus", true);
             Seconds(0.1f);
             Assert.Equal(EntityState.Playing, vs.State);
             Assert.Equal(0.25f, Vol(vs), 3);
 
             // the master's voice limit with voices in a child group
             master.MaxVoices = 1;
+            int warnings = 0;
+            Application.LogCallback onLog = (text, trace, type) => warnings += type == LogType.Warning ? 1 : 0;
+            Application.logMessageReceived += onLog;
             var inMaster = Loop();
             inMaster.OutputGroup = master;
             Adv(inMaster).VirtualizationBehaviour = MUtil.VirtualizationBehaviour.Virtualize;
@@ -229,6 +270,8 @@ namespace Caldavo.Tests
             Assert.Equal(EntityState.Limited, va.State);
             Assert.Equal(EntityState.Playing, vb.State);
             Assert.Equal(EntityState.Playing, vs.State);
+            Application.logMessageReceived -= onLog;
+            Assert.Equal(0, warnings);
             hb.Stop();
             EngineLoop.Step();
             Assert.Equal(EntityState.Playing, va.State);
@@ -348,7 +391,9 @@ namespace Caldavo.Tests
             cfg.FlatMaxDistance = 40;
             Assert.Equal(0f, MFlatPanning.ViewportToDistance(new Vector2(0.5f, 0.5f)));
             Assert.Equal(cfg.FlatMaxDistance, MFlatPanning.ViewportToDistance(new Vector2(1.5f, 0.5f)), 3);
-            Assert.Equal(0f, MFlatPanning.ViewportToPan(0.5f));
+            Assert.Equal(40f * 0.58f / 0.6f, MFlatPanning.ViewportToDistance(new Vector2(1.19f, 0.5f)), 3); // past the inner margin, not a corner
+            Assert.Equal(cfg.FlatMaxDistance, MFlatPanning.ViewportToDistance(new Vector2(1.5f, 1.5f)), 3);
+            Assert.Equal(0.5f, MFlatPanning.ViewportToPan(0.75f), 3);
             var camGo = new GameObject("Cam") { tag = "MainCamera" };
             camGo.AddComponent<Camera>();
             var target = new GameObject("Target").transform;
@@ -359,10 +404,11 @@ namespace Caldavo.Tests
             target.position = new Vector3(100, 0, 10);
             EngineLoop.Step();
             Assert.Equal(cfg.FlatMaxDistance, V(hf).Distance, 3);
+            Assert.Equal(1f, V(hf).Source.Pan, 3);
 
             var quad = ScriptableObject.CreateInstance<MQuadAmbience>();
-            quad.FL = new MPlayableItem(Clip(2)); quad.FR = new MPlayableItem(Clip(2));
-            quad.RL = new MPlayableItem(Clip(2)); quad.RR = new MPlayableItem(Clip(2));
+            quad.FL = new MPlayableItem(Clip(2, "FL")); quad.FR = new MPlayableItem(Clip(2, "FR"));
+            quad.RL = new MPlayableItem(Clip(2, "RL")); quad.RR = new MPlayableItem(Clip(2, "RR"));
             MManager.Listener.transform.position = new Vector3(3, 0, 0);
             var hq = quad.Play(Vector3.zero);
             Seconds(0.1f);
@@ -371,7 +417,8 @@ namespace Caldavo.Tests
             foreach (var v in voices)
             {
                 Assert.Equal(0.5f, v.FadeInTime);
-                Assert.Equal(MListener.Position + MQuadAmbience.offsets[(int)v.Offset - 1] * MQuadAmbience.OffsetFactor, v.Source.transform.localPosition);
+                var corner = new Vector3(v.Clip.name[1] == 'L' ? -10 : 10, 0, v.Clip.name[0] == 'F' ? 10 : -10); // x right, z forward
+                Assert.Equal(new Vector3(3, 0, 0) + corner, v.Source.transform.position);
             }
         }
 
@@ -383,14 +430,20 @@ namespace Caldavo.Tests
             var wall = new GameObject("Wall").AddComponent<BoxCollider>();
             wall.size = new Vector3(20, 20, 1);
             wall.transform.position = new Vector3(0, 0, 5);
-            var s = Sound(Clip(3));
-            Adv(s).Occlusion = true;
-            Adv(s).AffectVolume = 1f;
-            var v = V(s.Play(new Vector3(0, 0, 10)));
-            var occ = v.Source.GetComponent<MOcclusion>();
-            Assert.NotNull(occ);
+            Func<float, float, object> occluded = (z, affect) =>
+            {
+                var s = Sound(Clip(3));
+                Adv(s).Occlusion = true;
+                Adv(s).AffectVolume = affect;
+                return V(s.Play(new Vector3(0, 0, z))).Source.GetComponent<MOcclusion>();
+            };
+            object full = occluded(10, 1f), half = occluded(10, 0.5f), open = occluded(-10, 1f);
             Seconds(1f);
-            Assert.True((float)Internal(occ, "OccLvl") > 0.1f);
+            Func<object, string, float> read = (o, name) => (float)Internal(o, name);
+            Assert.True(read(full, "OccLvl") > 0.5f);
+            Assert.Equal(1f - read(full, "OccLvl"), read(full, "Vol"), 3);
+            Assert.Equal(1f - 0.5f * read(half, "OccLvl"), read(half, "Vol"), 3);
+            Assert.True(read(open, "OccLvl") < 0.1f && read(open, "Vol") > 0.9f);
 
             var reverb = MManager.Listener.GetComponent<AudioReverbFilter>();
             Assert.False(reverb.enabled);
@@ -425,15 +478,14 @@ namespace Caldavo.Tests
         public void CsvExportAndIndex()
         {
             var dir = Path.Combine(Path.GetTempPath(), "caldavo-" + Guid.NewGuid().ToString("N")) + "/";
-            Directory.CreateDirectory(dir);
             var csv = new MCsvData();
             csv.WriteLine(new[] { "sep=;" });
             csv.WriteLine(new[] { "GUID", "Name", "Volume" });
             csv.WriteLine(new[] { "1", "Boom", "-3" });
             Assert.Equal(3, csv.LineCount);
             csv.Export("voices");
-            Assert.Empty(Directory.GetFiles(dir));
-            csv.Export("voices", dir);
+            Assert.False(Directory.Exists(dir));
+            csv.Export("voices", dir); // makes the folder
             var file = Directory.GetFiles(dir, "voices_*.csv").Single();
             var index = new CsvIndex(MFileIO.ImportStringData(file));
             Assert.Equal(new[] { "GUID", "Name", "Volume" }, index.Header);
