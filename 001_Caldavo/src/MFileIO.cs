@@ -69,7 +69,10 @@ namespace Caldavo
         public static string EnsurePath(string path, string folder = "")
         {
             string directory = Path.Combine(Path.GetDirectoryName(path), folder);
-            Directory.CreateDirectory(directory);
+            if (directory.Length > 0)
+            {
+                Directory.CreateDirectory(directory);
+            }
             return directory;
         }
     }
