@@ -430,16 +430,16 @@ namespace Caldavo.Tests
             var wall = new GameObject("Wall").AddComponent<BoxCollider>();
             wall.size = new Vector3(20, 20, 1);
             wall.transform.position = new Vector3(0, 0, 5);
-            Func<float, float, object> occluded = (z, affect) =>
+            Func<float, float, MOcclusion> occluded = (z, affect) =>
             {
                 var s = Sound(Clip(3));
                 Adv(s).Occlusion = true;
                 Adv(s).AffectVolume = affect;
                 return V(s.Play(new Vector3(0, 0, z))).Source.GetComponent<MOcclusion>();
             };
-            object full = occluded(10, 1f), half = occluded(10, 0.5f), open = occluded(-10, 1f);
+            MOcclusion full = occluded(10, 1f), half = occluded(10, 0.5f), open = occluded(-10, 1f);
             Seconds(1f);
-            Func<object, string, float> read = (o, name) => (float)Internal(o, name);
+            Func<MOcclusion, string, float> read = (o, name) => (float)Internal(o, name);
             Assert.True(read(full, "OccLvl") > 0.5f);
             Assert.Equal(1f - read(full, "OccLvl"), read(full, "Vol"), 3);
             Assert.Equal(1f - 0.5f * read(half, "OccLvl"), read(half, "Vol"), 3);
