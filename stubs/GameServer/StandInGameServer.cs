@@ -59,7 +59,7 @@ namespace GameServer
         public readonly Dictionary<string, Rewards> Codes = new Dictionary<string, Rewards>();
 
         public int Port { get; }
-        public string Address => "mythgard://127.0.0.1:" + Port;
+        public string Address => "ws://127.0.0.1:" + Port;
         /// <summary>A site config pointing at this server, for ClientSettings.SiteConfigUrl.</summary>
         public string SiteConfigUrl { get; }
 
@@ -330,6 +330,7 @@ namespace GameServer
                             var granted = rewards.Clone();
                             List<NetMessage> updates = null;
                             rewardsController(account).Apply(granted, ref updates, MatchType.None, "RedeemCode");
+                            reliable(account, updates);
                             reliable(account, new RedeemCodeResponseMessage_FeCl(redeem.Token, granted));
                         }
                         break;
@@ -418,6 +419,7 @@ namespace GameServer
                             var human = response.GameSetup.players[0];
                             human.id = human.controller = account.Id;
                             human.name = data.Name;
+                            track(account, response.GameSetup);
                         }
                         reliable(account, response);
                         break;
@@ -441,6 +443,11 @@ namespace GameServer
             List<NetMessage> updates = null;
             var result = process(Settings, account.Data, sku, count, false, rewardsController(account), ref updates);
             reliable(account, updates);
+            if (result.Resolution == PurchaseResult.ResolutionT.Succeeded)
+            {
+                reliable(account, new PropertyChange_FeCl<int>(Property.Gold, account.Data.Gold));
+                reliable(account, new PropertyChange_FeCl<int>(Property.Mythril, account.Data.Premium));
+            }
             reliable(account, new BuyStoreItemPurchaseResponse_FeCl(token, result));
         }
 
@@ -635,6 +642,9 @@ namespace GameServer
 
         void track(Account account, GameSetup setup)
         {
+            // The game plays from the server's seed (a mode leaves 0 for the client to pick), so that its record replays here.
+            if (setup.rngSeed == 0)
+                setup.rngSeed = rng.GenerateUint(uint.MaxValue) + 1ul;
             var game = new Game { Setup = setup, Started = true };
             game.Humans.Add(account);
             games[setup.id] = game;
@@ -741,7 +751,10 @@ namespace GameServer
                 reliable(account, new ErrorMessage(action.Token, "GameNotFound"));
                 return;
             }
-            game.History.Add(action.Token, account.Id, action.Action, action.PreChecksum, action.PostChecksum, null, action.MovesConsidered);
+            // A move is recorded for the seat it names when the sender is that seat's account or its controller (an AI seat).
+            var seat = game.Setup.players.IsValidIdx(action.Player) ? game.Setup.players[action.Player] : null;
+            var actor = seat != null && (seat.id == account.Id || seat.controller == account.Id) ? seat.id : account.Id;
+            game.History.Add(action.Token, actor, action.Action, action.PreChecksum, action.PostChecksum, null, action.MovesConsidered);
             foreach (var human in game.Humans.Where(h => h != account))
                 reliable(human, new GameActionMessage_FeCl(action.GameId, action.Index, action.Player, action.Action, action.PreChecksum, action.PostChecksum));
             var sgame = GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true);
@@ -786,6 +799,7 @@ namespace GameServer
                 entry.Rewards = BaseGameMode.GetRewards(rng, setup, Settings, DateTime.UtcNow, result, human.Data);
                 List<NetMessage> updates = null;
                 rewardsController(human).Apply(entry.Rewards, ref updates, setup.MatchType, "GameResult");
+                reliable(human, updates);
             }
             foreach (var human in game.Humans)
                 reliable(human, new GameResultMessage_FeCl(result));
