@@ -227,7 +227,11 @@ namespace GameServer
                             break;
                         }
                         attach(connection, account);
-                        connection.SendUnreliable(new ReconnectResponseMessage("Reconnect OK", account.ReconnectToken, account.Buffer.LastRecvSeq, 0, null, default(GameAuxInfo), default(PlayerGameAuxInfo)));
+                        // The game the account is in, replayed from its record: its turn, record and the grace period (the server keeps no turn-time bank).
+                        var game = games.Values.FirstOrDefault(g => g.Started && !g.Over && g.Humans.Contains(account));
+                        var sgame = game != null ? GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true) : null;
+                        connection.SendUnreliable(new ReconnectResponseMessage("Reconnect OK", account.ReconnectToken, account.Buffer.LastRecvSeq, sgame?.turn ?? 0, sgame != null ? new GameRecord(sgame, game.History) : null,
+                            new GameAuxInfo(sgame?.turn ?? 0, TimeSpan.Zero, TimeSpan.Zero), new PlayerGameAuxInfo(sgame != null ? Settings.GameSettings.DisconnectedGracePeriod : TimeSpan.Zero, TimeSpan.Zero)));
                         account.Buffer.ResendUnacknowledgedMessages(connection);
                         break;
                     }
@@ -772,7 +776,7 @@ namespace GameServer
             foreach (var human in game.Humans)
                 reliable(human, new ExitGameMessage_FeCl(human == account ? exit.Token : 0, account.Id));
             if (!game.Over && game.Humans.Count > 1)
-                endGame(game, 0, i => game.Setup.players[i].id != account.Id);
+                endGame(game, GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true)?.turn ?? 0, i => game.Setup.players[i].id != account.Id);
             game.Humans.Remove(account);
             if (game.Humans.Count == 0)
                 games.Remove(exit.GameId);
@@ -800,6 +804,15 @@ namespace GameServer
                 List<NetMessage> updates = null;
                 rewardsController(human).Apply(entry.Rewards, ref updates, setup.MatchType, "GameResult");
                 reliable(human, updates);
+                var arena = human.Data.ArenaState;
+                if (setup.MatchType == MatchType.Arena && arena != null)
+                {
+                    // The bout's result moves the run on as ArenaState.HandleBoutResult says, here and on the client.
+                    var stage = new ArenaState.ArenaStage(arena.Stage, setup.id) { State = entry.IsWinner ? ArenaState.ArenaStage.EState.Won : ArenaState.ArenaStage.EState.Lost };
+                    var bout = new ArenaActionBoutResult_FeCl(0, stage, arena.State, arena.Wins + (entry.IsWinner ? 1 : 0), arena.Losses + (entry.IsWinner ? 0 : 1));
+                    arena.HandleBoutResult(bout);
+                    reliable(human, bout);
+                }
             }
             foreach (var human in game.Humans)
                 reliable(human, new GameResultMessage_FeCl(result));

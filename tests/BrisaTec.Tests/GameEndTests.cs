@@ -46,14 +46,16 @@ namespace BrisaTec.Tests
             return at?.GetAccount(Cc.AccountId);
         }
 
-        // Plays the game the client is in, both seats choosing with SAI2 as MatchTests does, each move sent with
-        // SendGameAction as GamePerformer sends it; stops after `moves` moves or at the game's end.
-        static SGame Play(int moves = 3000)
+        // Plays the game the client is in, both seats choosing with SAI2 as MatchTests does (seat `passing` only ends
+        // its turns), each move sent with SendGameAction as GamePerformer sends it, or by `other` for its own seat;
+        // stops after `moves` moves or at the game's end.
+        static SGame Play(int moves = 3000, int passing = -1, Raw other = null)
         {
             var setup = Cc.GetGameSetup();
             var sgame = new SGame(setup, true);
             GameSimulator.SetupGame(sgame, Cc.AccountId);
             GameSimulator.BeginGame(sgame);
+            Raw last = null;
             for (int move = 0, turnMoves = 0, turn = 0; !sgame.IsGameOver && move < moves; move++)
             {
                 int p = Enumerable.Range(0, sgame.players.Count).First(i => sgame.CanPerformAnyAction(i));
@@ -67,14 +69,21 @@ namespace BrisaTec.Tests
                 turn = sgame.turn;
                 uint pre = sgame.Checksum();
                 var next = sgame.Clone();
-                if (turnMoves > 20 || GameSimulator.ApplyAction(next, p, action) != null)
+                if (turnMoves > 20 || p == passing || GameSimulator.ApplyAction(next, p, action) != null)
                 {
                     action = GameAction.BuildEndTurn(sgame.players[p], EndTurnStage.Hard);
                     next = sgame.Clone();
                     Assert.Null(GameSimulator.ApplyAction(next, p, action));
                 }
                 sgame = next;
-                Cc.SendGameAction(move, p, action, pre, sgame.Checksum(), 0);
+                var sender = other != null && setup.players[p].id == other.Id ? other : null;
+                if (other != null && sender != last)
+                    Sync(last);   // the other link's moves arrive first
+                last = sender;
+                if (sender != null)
+                    sender.Send(new GameActionMessage(0, Cc.GameId, move, p, action, pre, sgame.Checksum(), 0, 0, 0));
+                else
+                    Cc.SendGameAction(move, p, action, pre, sgame.Checksum(), 0);
             }
             return sgame;
         }
@@ -94,10 +103,177 @@ namespace BrisaTec.Tests
             int xp = Cc.Experience;
             Cc.BeginSinglePlayerBrawl();
             Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Brawl));
-            Play();
+            Play(passing: 1);
             Assert.True(Until(() => result != null && Cc.Experience != xp));
             Assert.True(Until(() => Cc.Gold == account.Data.Gold && Cc.Experience == account.Data.Experience));
             Cc.EndCombat();
+        }
+
+        // A round trip on the client's link (or the raw one): what was sent before has arrived.
+        static void Sync(Raw raw)
+        {
+            bool synced = false;
+            if (raw != null)
+                raw.Send(new PingMessage_ClFe(1));
+            else
+                Cc.RetrieveArenaState(() => synced = true);
+            Assert.True(Until(() => synced |= raw != null && raw.Link.ReceiveMessage().Message is PingMessage_FeCl));
+        }
+
+        // Each draft to its end, picking as the Draft screen does (as ClientTests.Job6).
+        static void DraftAll(SDraft draft)
+        {
+            while (!draft.Done)
+            {
+                DraftResponse r = null;
+                ulong token = Cc.RegisterMessageHandler(null, (m, c) => r = ((DraftResponse_FeCl)m).Response);
+                Cc.Send(new DraftPick_ClFe(token, draft.Round, draft.CurrentOptions[0], 0));
+                Assert.True(Until(() => r != null) && r.Error == null);
+                (draft.Round, draft.CurrentOptions, draft.CurrentPicks) = (r.Round, r.CurrentOptions, r.CurrentPicks);
+                draft.HandlePickResponse(r);
+            }
+        }
+
+        [Fact]
+        public void Job2_GauntletAndArenaBoutsToTheEnd_RunMovesOnBothSides()
+        {
+            var account = Login(server);
+            bool? ok = null;
+            Cc.StartGauntlet(true, r => ok = r);
+            Assert.True(Until(() => ok == true));
+            DraftAll(Cc.GauntletState.DraftState);
+            Cc.GauntletState.Deck = Cc.GauntletState.DraftState.ConstructDeck();
+            ok = null;
+            GauntletPanel.SendDeck(r => ok = r);
+            Assert.True(Until(() => ok == true));
+            ok = null;
+            Cc.BeginGauntletBout(r => ok = r);
+            Assert.True(Until(() => ok == true));
+            Cc.LoadCombatScene("Gauntlet", null, null, null);
+            Assert.True(Until(() => Cc.IsInGame));
+            Play(passing: 1);
+            Assert.True(Until(() => result != null) && result.IsWinner(Cc.AccountId));
+            Cc.EndCombat();
+            ok = false;
+            Cc.RetrieveGauntletState(() => ok = true);
+            Assert.True(Until(() => ok == true));
+            Assert.Equal((GauntletState.EState.OnDeck, 1), (account.Data.GauntletState.State, account.Data.GauntletState.Stage));
+            Assert.Equal((GauntletState.EState.OnDeck, 1), (Cc.GauntletState.State, Cc.GauntletState.Stage));
+
+            // An arena bout against a second player, who leaves after some moves: the client wins, the turns are counted.
+            account.Data.Gold = Cc.GameSettings.ArenaEntryFeeGold;
+            ok = null;
+            Cc.StartArena(true, r => ok = r);
+            Assert.True(Until(() => ok == true));
+            DraftAll(Cc.ArenaState.DraftState);
+            Cc.ArenaState.Deck = Cc.ArenaState.DraftState.ConstructDeck();
+            ok = null;
+            ArenaPanel.SendDeck(r => ok = r);
+            Assert.True(Until(() => ok == true));
+            var opponent = new Raw(server);
+            result = null;
+            Cc.BeginArenaBout(0);
+            opponent.Send(new EnterMatchmakingQueue_ClFe(0, MatchType.Arena, DBID.Invalid, 0));
+            Assert.True(Until(() => Cc.IsMatchOnDeck));
+            Cc.MatchReady();
+            opponent.Send(new MatchOnDeck_ClFe(Cc.MatchOnDeckGameId, true));
+            Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Arena));
+            var sgame = Play(60, other: opponent);
+            opponent.Send(new ExitGameMessage_ClFe(0, Cc.GameId));
+            Assert.True(Until(() => result != null && Cc.ArenaState.Wins == 1));
+            Assert.True(sgame.turn > 0 && result.Turns == sgame.turn);
+            Assert.Equal((1, 0, 1, ArenaState.EState.OnDeck), (account.Data.ArenaState.Wins, account.Data.ArenaState.Losses, account.Data.ArenaState.Stage, account.Data.ArenaState.State));
+            Assert.Equal((1, 0, 1, ArenaState.EState.OnDeck), (Cc.ArenaState.Wins, Cc.ArenaState.Losses, Cc.ArenaState.Stage, Cc.ArenaState.State));
+            Cc.EndCombat();
+        }
+
+        [Fact]
+        public void Job3_PurchasesAndCode_ClientGoldMatchesServer()
+        {
+            var account = Login(server);
+            account.Data.Gold = 1000;
+            var sku = StoreSkuDatabase.Instance.ByGuid.Values.First(s => s.PriceGold > 0 && s.Action == StoreAction.GrantPack);
+            for (int i = 0; i < 3; i++)
+            {
+                PurchaseResult? bought = null;
+                Cc.BuyStoreItem(Currency.Gold, sku.Guid, 1, r => bought = r);
+                Assert.True(Until(() => bought != null) && bought.Value.Resolution == PurchaseResult.ResolutionT.Succeeded);
+            }
+            var gold = new Rewards();
+            gold.AddGold(50);
+            server.Codes["GOLD50"] = gold;
+            string error = "pending";
+            Cc.RedeemCode("GOLD50", (e, r) => error = e);
+            Assert.True(Until(() => error == null));
+            Assert.True(Until(() => Cc.Gold == 1000 - 3 * sku.PriceGold + 50) && account.Data.Gold == Cc.Gold);
+        }
+
+        [Fact]
+        public void Job4_LinkDroppedMidGame_ReconnectBringsTurnAndRecord()
+        {
+            Login(server);
+            Cc.BeginSinglePlayerPractice(Cc.DeckList.Equipped);
+            Assert.True(Until(() => Cc.IsInGame));
+            var sgame = Play(40);
+            ReconnectResponseMessage back = null;
+            Cc.OnReconnectSuccess = m => back = m;
+            Sync(null);
+            Cc.DropConnection();
+            Assert.True(Until(() => back != null));
+            Cc.OnReconnectSuccess = null;
+            Assert.True(sgame.turn > 0 && back.Turn == sgame.turn && back.GameAuxInfo.Turn == sgame.turn);
+            Assert.Equal(40, back.GameRecord.History.GameActionCount);
+            Assert.True(back.PlayerGameAuxInfo.DisconnectedGracePeriodRemaining > TimeSpan.Zero);
+            Cc.EndCombat();
+        }
+
+        [Fact]
+        public void Job5_ServerRunAlone_PaysABrawlWin()
+        {
+            var alone = new Process { StartInfo = new ProcessStartInfo("dotnet", "GameServer.dll 0")
+                { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true, RedirectStandardOutput = true } };
+            string address = null;
+            alone.OutputDataReceived += (o, e) => address ??= e.Data != null && e.Data.StartsWith("ws://") ? e.Data : null;   // its address, among its log
+            alone.Start();
+            alone.BeginOutputReadLine();
+            try
+            {
+                Assert.True(Until(() => address != null));
+                Cc.SetServerAddress(address);
+                Login(null);
+                int xp = Cc.Experience;
+                Cc.BeginSinglePlayerBrawl();
+                Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Brawl));
+                Play(passing: 1);
+                Assert.True(Until(() => result != null) && result.IsWinner(Cc.AccountId));
+                Assert.NotEmpty(result.GetPlayerResult(Cc.AccountId).Rewards.rewards);
+                Assert.True(Until(() => Cc.Experience > xp));
+                Cc.EndCombat();
+            }
+            finally
+            {
+                Cc.Disconnect();
+                Cc.SetServerAddress(server.Address);
+                alone.StandardInput.Close();
+                if (!alone.WaitForExit(5000)) alone.Kill();
+            }
+        }
+
+        // A second player on the raw link: guest login, then unreliable sends.
+        public class Raw
+        {
+            public readonly ClientServerConnection Link = new ClientServerConnection { ConnectTimeout = TimeSpan.FromSeconds(5) };
+            public DBID Id;
+            public Raw(StandInGameServer server)
+            {
+                Link.Connect(server.Address);
+                Assert.True(Until(() => Link.IsConnected));
+                Send(new CreateGuestAccountMessage_ClFe(1));
+                CreateGuestAccountResponseMessage_FeCl created = null;
+                Assert.True(Until(() => (created ??= Link.ReceiveMessage().Message as CreateGuestAccountResponseMessage_FeCl) != null));
+                Send(new LoginAsGuestMessage_ClFe(0, Id = created.AccountId, created.Password, "Test"));
+            }
+            public void Send(NetMessage message) => Link.SendUnreliable(message);
         }
     }
 }
