@@ -59,7 +59,7 @@ namespace GameServer
         public readonly Dictionary<string, Rewards> Codes = new Dictionary<string, Rewards>();
 
         public int Port { get; }
-        public string Address => "mythgard://127.0.0.1:" + Port;
+        public string Address => "ws://127.0.0.1:" + Port;
         /// <summary>A site config pointing at this server, for ClientSettings.SiteConfigUrl.</summary>
         public string SiteConfigUrl { get; }
 
@@ -227,7 +227,11 @@ namespace GameServer
                             break;
                         }
                         attach(connection, account);
-                        connection.SendUnreliable(new ReconnectResponseMessage("Reconnect OK", account.ReconnectToken, account.Buffer.LastRecvSeq, 0, null, default(GameAuxInfo), default(PlayerGameAuxInfo)));
+                        // The game the account is in, replayed from its record: its turn, record and the grace period (the server keeps no turn-time bank).
+                        var game = games.Values.FirstOrDefault(g => g.Started && !g.Over && g.Humans.Contains(account));
+                        var sgame = game != null ? GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true) : null;
+                        connection.SendUnreliable(new ReconnectResponseMessage("Reconnect OK", account.ReconnectToken, account.Buffer.LastRecvSeq, sgame?.turn ?? 0, sgame != null ? new GameRecord(sgame, game.History) : null,
+                            new GameAuxInfo(sgame?.turn ?? 0, TimeSpan.Zero, TimeSpan.Zero), new PlayerGameAuxInfo(sgame != null ? Settings.GameSettings.DisconnectedGracePeriod : TimeSpan.Zero, TimeSpan.Zero)));
                         account.Buffer.ResendUnacknowledgedMessages(connection);
                         break;
                     }
@@ -330,6 +334,7 @@ namespace GameServer
                             var granted = rewards.Clone();
                             List<NetMessage> updates = null;
                             rewardsController(account).Apply(granted, ref updates, MatchType.None, "RedeemCode");
+                            reliable(account, updates);
                             reliable(account, new RedeemCodeResponseMessage_FeCl(redeem.Token, granted));
                         }
                         break;
@@ -421,6 +426,7 @@ namespace GameServer
                             var human = response.GameSetup.players[0];
                             human.id = human.controller = account.Id;
                             human.name = data.Name;
+                            track(account, response.GameSetup);
                         }
                         reliable(account, response);
                         break;
@@ -501,6 +507,11 @@ namespace GameServer
             List<NetMessage> updates = null;
             var result = process(Settings, account.Data, sku, count, false, rewardsController(account), ref updates);
             reliable(account, updates);
+            if (result.Resolution == PurchaseResult.ResolutionT.Succeeded)
+            {
+                reliable(account, new PropertyChange_FeCl<int>(Property.Gold, account.Data.Gold));
+                reliable(account, new PropertyChange_FeCl<int>(Property.Mythril, account.Data.Premium));
+            }
             reliable(account, new BuyStoreItemPurchaseResponse_FeCl(token, result));
         }
 
@@ -695,6 +706,9 @@ namespace GameServer
 
         void track(Account account, GameSetup setup)
         {
+            // The game plays from the server's seed (a mode leaves 0 for the client to pick), so that its record replays here.
+            if (setup.rngSeed == 0)
+                setup.rngSeed = rng.GenerateUint(uint.MaxValue) + 1ul;
             var game = new Game { Setup = setup, Started = true };
             game.Humans.Add(account);
             games[setup.id] = game;
@@ -801,7 +815,10 @@ namespace GameServer
                 reliable(account, new ErrorMessage(action.Token, "GameNotFound"));
                 return;
             }
-            game.History.Add(action.Token, account.Id, action.Action, action.PreChecksum, action.PostChecksum, null, action.MovesConsidered);
+            // A move is recorded for the seat it names when the sender is that seat's account or its controller (an AI seat).
+            var seat = game.Setup.players.IsValidIdx(action.Player) ? game.Setup.players[action.Player] : null;
+            var actor = seat != null && (seat.id == account.Id || seat.controller == account.Id) ? seat.id : account.Id;
+            game.History.Add(action.Token, actor, action.Action, action.PreChecksum, action.PostChecksum, null, action.MovesConsidered);
             foreach (var human in game.Humans.Where(h => h != account))
                 reliable(human, new GameActionMessage_FeCl(action.GameId, action.Index, action.Player, action.Action, action.PreChecksum, action.PostChecksum));
             var sgame = GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true);
@@ -819,7 +836,7 @@ namespace GameServer
             foreach (var human in game.Humans)
                 reliable(human, new ExitGameMessage_FeCl(human == account ? exit.Token : 0, account.Id));
             if (!game.Over && game.Humans.Count > 1)
-                endGame(game, 0, i => game.Setup.players[i].id != account.Id);
+                endGame(game, GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true)?.turn ?? 0, i => game.Setup.players[i].id != account.Id);
             game.Humans.Remove(account);
             if (game.Humans.Count == 0)
                 games.Remove(exit.GameId);
@@ -846,6 +863,16 @@ namespace GameServer
                 entry.Rewards = BaseGameMode.GetRewards(rng, setup, Settings, DateTime.UtcNow, result, human.Data);
                 List<NetMessage> updates = null;
                 rewardsController(human).Apply(entry.Rewards, ref updates, setup.MatchType, "GameResult");
+                reliable(human, updates);
+                var arena = human.Data.ArenaState;
+                if (setup.MatchType == MatchType.Arena && arena != null)
+                {
+                    // The bout's result moves the run on as ArenaState.HandleBoutResult says, here and on the client.
+                    var stage = new ArenaState.ArenaStage(arena.Stage, setup.id) { State = entry.IsWinner ? ArenaState.ArenaStage.EState.Won : ArenaState.ArenaStage.EState.Lost };
+                    var bout = new ArenaActionBoutResult_FeCl(0, stage, arena.State, arena.Wins + (entry.IsWinner ? 1 : 0), arena.Losses + (entry.IsWinner ? 0 : 1));
+                    arena.HandleBoutResult(bout);
+                    reliable(human, bout);
+                }
             }
             foreach (var human in game.Humans)
                 reliable(human, new GameResultMessage_FeCl(result));
