@@ -501,7 +501,7 @@ namespace BrisaTec.Ccg
                 {
                     cancelMatch();
                     // Returns instead of breaking, so the handler is not re-registered after a
-                    // Ready message.
+                    // MatchOnDeck message.
                     return;
                 }
             }

@@ -137,7 +137,7 @@ namespace BrisaTec.Ccg
       // the TopBar after the caller has seen the result.
       var resultHandlerWithMetrics = new System.Action<PurchaseResult>((purchaseResult) =>
       {
-        // Canceled maps to Aborted, Succeeded to Success, and anything else to Failed.
+        // Canceled maps to UserCancel, Succeeded to ClientSuccess, and anything else to ClientError.
         var paymentStep =
           purchaseResult.Resolution == PurchaseResult.ResolutionT.Canceled ?
             PaymentStep.UserCancel :

@@ -10,7 +10,6 @@ namespace BrisaTec.Ccg
     public class ZoomTarget : MonoBehaviour, IPointerClickHandler
     {
         public Transform MainTarget;
-        public Transform AltTarget;
         public GameObject ClickArea;
 
         public BaseCard Main { get; private set; }
