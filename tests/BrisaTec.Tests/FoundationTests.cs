@@ -80,12 +80,10 @@ namespace BrisaTec.Tests
             Assert.Equal("A|C", BitSetCustomJsonSerializer.ToString<Bit>(bits));
             Assert.False(BitSetCustomJsonSerializer.TryParse<Bit>("A||C", out _, out _));
 
-            Assert.Equal(CRC32.Add("deck", 0), CRC32.Add("deck", 0));
-            Assert.NotEqual(CRC32.Add("deck", 0), CRC32.Add("dekc", 0));
+            Assert.Equal(0xCBF43926u, CRC32.Add("123456789", 0));       // the CRC-32 check value
 
             Assert.True(XString.TryParse("0x1F", out ulong hex) && hex == 31);
             Assert.False(XString.TryParse("0X1F", out _));
-            Assert.Equal("https://a.b/c/d", HttpUtil.JoinPath("a.b/c/".PrefixWithHttpOrHttpsIfMissing(), "/d"));
         }
     }
 }

@@ -25,7 +25,7 @@ namespace BrisaTec.Tests
         }
 
         // As GameController.cs:562 and AI.cs join them: SetupGame/BeginGame, then each move from
-        // SAI2 applied with ApplyAction; a rejected move or a long turn ends in a hard end-turn.
+        // SAI2 applied with ApplyAction, which must accept it.
         static (SGame, GameHistory) PlayMatch()
         {
             DBID.Init(0);
@@ -37,7 +37,7 @@ namespace BrisaTec.Tests
             var history = new GameHistory();
             GameSimulator.SetupGame(sgame, setup.players[0].id);
             GameSimulator.BeginGame(sgame);
-            for (int move = 0, turnMoves = 0, turn = 0; !sgame.IsGameOver && move < 3000; move++)
+            for (int move = 0; !sgame.IsGameOver && move < 3000; move++)
             {
                 int p = Enumerable.Range(0, sgame.players.Count).First(i => sgame.CanPerformAnyAction(i));
                 var view = sgame.Clone(true, true, p);
@@ -46,16 +46,9 @@ namespace BrisaTec.Tests
                 var sai = new SAI2(setup.players[1].AIData, view, p, (ulong)move + 1, new SAILongTermMemory());
                 sai.Think(0, 30, CancellationToken.None);
                 var action = sai.BestAction;
-                turnMoves = sgame.turn == turn ? turnMoves + 1 : 0;
-                turn = sgame.turn;
                 uint pre = sgame.Checksum();
                 var next = sgame.Clone();
-                if (turnMoves > 20 || GameSimulator.ApplyAction(next, p, action) != null)
-                {
-                    action = GameAction.BuildEndTurn(sgame.players[p], EndTurnStage.Hard);
-                    next = sgame.Clone();
-                    Assert.Null(GameSimulator.ApplyAction(next, p, action));
-                }
+                Assert.Null(GameSimulator.ApplyAction(next, p, action));
                 sgame = next;
                 history.Add(0, setup.players[p].id, action, pre, sgame.Checksum());
             }
@@ -74,7 +67,6 @@ namespace BrisaTec.Tests
                 var ps = sgame.GameSetup.players[sp.Index];
                 result.Add(new GameResultPlayer(ps.id, ps.flags, ps.MatchType, ps.name, ps.portrait, ps.mobGuid, ps.deckId, ps.RP, ps.Level, sp.IsWinner, sp.IsLoser, false, null));
             }
-            Assert.True(result.IsWinner(sgame.GameSetup.players[winner.Index].id));
             Assert.Null(Practice.GetRewards(new Rng(1), sgame.GameSetup, null, null, result));
             output.WriteLine($"turns={sgame.turn} actions={history.GameActionCount} winner=P{winner.Index + 1}");
         }

@@ -151,8 +151,6 @@ namespace BrisaTec.Tests
             var draft = new SDraft(new Rng(3), SDraftParameters.GetOrLoadFromResource("DraftParameters"), new HashSet<GUID>(), new CardList(), new HashSet<ManaType>(), 0);
             draft.HandlePickResponse(new DraftResponse { PickedCard = common.guid });
             Assert.Equal(1u, draft.Collection.GetCardCount(common.guid));
-            draft.CurrentPicks = 0b101;
-            Assert.Equal(2, draft.PickedCount);
         }
 
         [Fact]

@@ -91,7 +91,7 @@ namespace BrisaTec.Tests
             Assert.Equal(MusicController.MusicModeT.Menu, mc.MusicMode);
             Assert.Same(mc.menu, sched.Playing);
             Assert.Equal("menu-intro", sched.Handles[0].GetLongestVoice().Clip.name);
-            for (int i = 0; i < 200 && sched.Handles[0].GetLongestVoice()?.Clip.name != "menu-loop"; i++) { EngineLoop.Step(); sched.Update(); }
+            for (int i = 0; i < 200 && sched.Handles[0].GetLongestVoice()?.Clip.name != "menu-loop"; i++) EngineLoop.Step();
             Assert.Equal("menu-loop", sched.Handles[0].GetLongestVoice().Clip.name);
             Assert.Equal(MusicIndex.Loop, mc.menu.NextIndex);                        // past the end it wraps to the loop again
             mc.Stop(0f);
