@@ -52,9 +52,10 @@ public static class Program
     }
 
     /// <summary>
-    /// The first scenes' content: camera, asset loader, game database with its data, crash reporter, and the
-    /// AudioData prefab (its MusicController with the library's mixer groups, its audio configuration). A bare
-    /// AudioData that code made before (with no MusicController) is replaced.
+    /// The first scenes' content: camera, asset loader, game database with its data, crash reporter, the
+    /// ClientController prefab (its PaymentHandler child, with the Steam handler it makes once the server sends
+    /// the payment config), and the AudioData prefab (its MusicController with the library's mixer groups, its
+    /// audio configuration). A bare AudioData that code made before (with no MusicController) is replaced.
     /// </summary>
     public static void MakeFirstScenesContent()
     {
@@ -62,6 +63,19 @@ public static class Program
         GlobalSingleton<AssetBundleLoader>.GetOrCreateInstance();
         GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
         GlobalSingleton<ClientCrashReporter>.GetOrCreateInstance();
+        if (!ClientController.IsInstantiated)
+        {
+            var controller = new GameObject("ClientController");
+            controller.SetActive(false);
+            var payment = new GameObject("PaymentHandler");
+            payment.transform.SetParent(controller.transform, false);
+            var steam = new GameObject("SteamPaymentHandler");   // the prefab it instantiates: kept inactive
+            steam.SetActive(false);
+            steam.transform.SetParent(payment.transform, false);
+            payment.AddComponent<PaymentHandler>().SteamPaymentHandlerPrefab = steam.AddComponent<SteamPaymentHandler>();
+            controller.AddComponent<ClientController>();
+            controller.SetActive(true);
+        }
         if (GlobalSingleton<AudioData>.IsInstantiated && GlobalSingleton<AudioData>.Instance.MusicController == null)
             UnityEngine.Object.DestroyImmediate(GlobalSingleton<AudioData>.Instance.gameObject);
         if (GlobalSingleton<AudioData>.IsInstantiated) return;

@@ -24,6 +24,8 @@ namespace BrisaTec.Tests
             PlayerPrefs.SetString("ServerAddress", Server.Address);
             MTSingleton<ClientSettings>.Instance.SiteConfigUrl = Server.SiteConfigUrl;
             ClientController.ApplicationInitialize();
+            // Every scene of the game has a camera: the empty scene the tests load on a scene change gets one.
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) => new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         }
         public void Dispose() => Server.Dispose();
     }
@@ -281,10 +283,9 @@ namespace BrisaTec.Tests
             Cc.RedeemCode("GIFT", (e, r) => error = e);
             Assert.True(Until(() => error == "RedemptionCodeAlreadyRedeemed"));
 
-            var payments = new GameObject().AddComponent<PaymentHandler>();
             PurchaseResult? refused = null;
-            payments.PurchaseStoreItem(sku.Guid, r => refused = r);
-            Assert.Equal(PurchaseResult.ResolutionT.Failed, refused.Value.Resolution);
+            Cc.BuyStoreItem(Currency.RealMoney, sku.Guid, 1, r => refused = r);   // through the start's PaymentHandler
+            Assert.Equal(PurchaseResult.Failed(PaymentHandler.DisabledError), refused.Value);
             var steam = new GameObject().AddComponent<SteamPaymentHandler>();
             refused = null;
             steam.PurchaseStoreItem(sku.Guid, r => refused = r);
