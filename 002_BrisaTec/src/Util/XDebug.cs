@@ -194,7 +194,7 @@ namespace BrisaTec.Util
 
 	public static class XDebugExt
 	{
-		public static bool Verify(this bool condition, [CallerFilePath] string file = null, [CallerLineNumber] int line = 0) => XDebug.Verify(condition, default(ParamGuard), file, line);
+		public static bool Verify(this bool condition, ParamGuard guard = default, [CallerFilePath] string file = null, [CallerLineNumber] int line = 0) => XDebug.Verify(condition, guard, file, line);
 
 		public static bool Verify(this bool condition, string format, params object[] args) => XDebug.Verify(condition, format, args);
 	}
