@@ -306,7 +306,8 @@ namespace BrisaTec.Tests
             UnityEngine.Object.DestroyImmediate(SettingsController.Instance.gameObject);
             SettingsController.GetOrCreateInstance().Init();
             Assert.Equal(0.25f, SettingsController.Instance.GetVolume(SettingsController.EAudio.Music, false));
-            var restarted = ClientController.GetOrCreateInstance();
+            BrisaTecStart.Program.MakeFirstScenesContent();   // the restarted program's first scenes
+            var restarted = ClientController.Instance;
             restarted.Init(false);
             Assert.Equal(account.Id, restarted.LoginInfo.AccountId);
             Assert.True(restarted.RememberMe && restarted.CanLoginWithToken);

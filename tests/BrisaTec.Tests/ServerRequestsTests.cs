@@ -73,7 +73,8 @@ namespace BrisaTec.Tests
 
             Cc.Disconnect();
             UnityEngine.Object.DestroyImmediate(Cc.gameObject);
-            ClientController.GetOrCreateInstance().Init(false);
+            BrisaTecStart.Program.MakeFirstScenesContent();   // the restarted program's first scenes
+            Cc.Init(false);
             Assert.Null(Login(LP.LoginWithPassword("gil@example.com", Encoding.UTF8.GetBytes("pw1"), null, null, null, null)));
             Assert.Equal(id, Cc.AccountId);
         }
