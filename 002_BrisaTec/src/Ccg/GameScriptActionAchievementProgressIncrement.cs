@@ -17,8 +17,9 @@ namespace BrisaTec.Ccg
 		{
 			// Copied to a local because Evaluate takes it by ref.
 			SActivationContext sActivationContext = context.SActivationContext;
-			// No progress is recorded after game over or without a server-side player.
-			if (PlayerSetup != null && PlayerSetup.ServerPlayer != null && !context.SGame.IsGameOver)
+			// No progress is recorded after game over, without a server-side player, or on a clone
+			// that only validates an action.
+			if (PlayerSetup != null && PlayerSetup.ServerPlayer != null && !context.SGame.IsGameOver && !context.SGame.IsValidateAction)
 			{
 				PlayerSetup.ServerPlayer.AchievementProgressIncrement(AchievementGuid, ValueEval.Evaluate(ref sActivationContext));
 			}

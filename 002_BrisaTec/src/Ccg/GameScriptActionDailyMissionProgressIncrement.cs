@@ -20,8 +20,9 @@ namespace BrisaTec.Ccg
     {
       SActivationContext activationContext = context.SActivationContext;
 
-      // No progress is recorded once the game is over or when there is no server player.
-      if (PlayerSetup != null && PlayerSetup.ServerPlayer != null && context.SGame.IsGameOver == false)
+      // No progress is recorded once the game is over, when there is no server player, or on a
+      // clone that only validates an action (the action is applied again to the kept copy).
+      if (PlayerSetup != null && PlayerSetup.ServerPlayer != null && context.SGame.IsGameOver == false && context.SGame.IsValidateAction == false)
       {
         // ValueEval is evaluated against the activation context rather than the script context.
         PlayerSetup.ServerPlayer.DailyMissionProgressIncrement(DailyMissionGuid,
