@@ -863,6 +863,7 @@ namespace GameServer
                 entry.Rewards = BaseGameMode.GetRewards(rng, setup, Settings, DateTime.UtcNow, result, human.Data);
                 List<NetMessage> updates = null;
                 rewardsController(human).Apply(entry.Rewards, ref updates, setup.MatchType, "GameResult");
+                (human.Data.MatchHistory ??= new MatchHistory(human.Id)).RecordResult(result, entry);
                 reliable(human, updates);
                 var arena = human.Data.ArenaState;
                 if (setup.MatchType == MatchType.Arena && arena != null)

@@ -97,6 +97,7 @@ namespace BrisaTec.Tests
             var sgame = Play();
             Assert.True(Until(() => result != null) && result.Turns == sgame.turn);
             Assert.Equal(sgame.players[0].IsWinner, result.IsWinner(Cc.AccountId));
+            Assert.Equal(result.GameId, account.Data.MatchHistory[0].GameId);
             Cc.EndCombat();
 
             result = null;
