@@ -19,7 +19,6 @@ namespace UnityEngine
     {
         internal int m_Hash; internal float m_Time, m_Length;
         public float normalizedTime => m_Length > 0f ? m_Time / m_Length : 0f;
-        public float length => m_Length;
         public bool IsName(string name) => Animator.StringToHash(name) == m_Hash || Animator.StringToHash("Base Layer." + name) == m_Hash;
     }
 
@@ -47,11 +46,9 @@ namespace UnityEngine
 
         T Get<T>(int id) => m_Params.TryGetValue(id, out var p) && p.value is T t ? t : default;
         void Set(string name, int id, AnimatorControllerParameterType type, object value) => m_Params[id] = (name ?? (m_Params.TryGetValue(id, out var p) ? p.name : id.ToString()), type, value);
-        public bool GetBool(string name) => Get<bool>(StringToHash(name));
         public bool GetBool(int id) => Get<bool>(id);
         public void SetBool(string name, bool value) => Set(name, StringToHash(name), AnimatorControllerParameterType.Bool, value);
         public void SetBool(int id, bool value) => Set(null, id, AnimatorControllerParameterType.Bool, value);
-        public void SetFloat(string name, float value) => Set(name, StringToHash(name), AnimatorControllerParameterType.Float, value);
         public void SetFloat(int id, float value) => Set(null, id, AnimatorControllerParameterType.Float, value);
         public void SetInteger(string name, int value) => Set(name, StringToHash(name), AnimatorControllerParameterType.Int, value);
         public void SetInteger(int id, int value) => Set(null, id, AnimatorControllerParameterType.Int, value);
@@ -84,7 +81,6 @@ namespace UnityEngine
     public sealed class AnimationClip : Object
     {
         public float length { get; set; }
-        public bool legacy { get; set; }
     }
 
     /// <summary>One clip inside an Animation; while enabled its time runs with Time.time times speed.</summary>
@@ -108,15 +104,12 @@ namespace UnityEngine
     public sealed class Animation : Behaviour, IEnumerable
     {
         readonly List<AnimationState> m_States = new List<AnimationState>();
-        public AnimationClip clip { get; set; }
         public AnimationState this[string name] => m_States.FirstOrDefault(s => s.name == name);
-        public bool isPlaying => m_States.Any(s => s.Running);
         public void AddClip(AnimationClip clip, string newName) { RemoveClip(newName); m_States.Add(new AnimationState(clip, newName)); }
         public void RemoveClip(string clipName) => m_States.RemoveAll(s => s.name == clipName);
         public void RemoveClip(AnimationClip clip) => m_States.RemoveAll(s => s.clip == clip);
         public AnimationClip GetClip(string name) => this[name]?.clip;
         public bool IsPlaying(string name) => this[name]?.Running ?? false;
-        public bool Play() => clip != null && Play(clip.name);
         public bool Play(string animation)
         {
             AnimationState st = this[animation];
@@ -133,7 +126,6 @@ namespace UnityEngine
             if (!st.enabled) { st.time = 0f; st.enabled = true; }
             st.weight = targetWeight;
         }
-        public void Stop() { foreach (AnimationState s in m_States) { s.enabled = false; s.time = 0f; } }
         public void Stop(string name) { AnimationState s = this[name]; if (s != null) { s.enabled = false; s.time = 0f; } }
         public IEnumerator GetEnumerator() => m_States.ToList().GetEnumerator();
     }

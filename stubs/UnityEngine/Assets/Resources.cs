@@ -13,7 +13,6 @@ namespace UnityEngine
         public TextAsset(string text) { m_Bytes = Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes, string name) { m_Bytes = bytes; m_Name = name; }
         public string text => Encoding.UTF8.GetString(m_Bytes);
-        public byte[] bytes => (byte[])m_Bytes.Clone();
         public override string ToString() => text;
     }
 
@@ -24,7 +23,6 @@ namespace UnityEngine
         static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
         static TextAsset Read(string file) => new TextAsset(File.ReadAllBytes(file), Path.GetFileNameWithoutExtension(file));
         public static Object Load(string path) => Load(path, typeof(Object));
-        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
         public static Object Load(string path, Type systemTypeInstance)
         {
             if (!systemTypeInstance.IsAssignableFrom(typeof(TextAsset)) || string.IsNullOrEmpty(path)) return null;
@@ -32,14 +30,6 @@ namespace UnityEngine
             if (!Directory.Exists(dir)) return null;
             string file = Directory.GetFiles(dir).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name && s_Text.Contains(Path.GetExtension(f).ToLowerInvariant()));
             return file == null ? null : Read(file);
-        }
-        public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
-        {
-            string dir = Path.Combine(Root, path ?? "");
-            if (!systemTypeInstance.IsAssignableFrom(typeof(TextAsset)) || !Directory.Exists(dir)) return new Object[0];
-            return Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Where(f => s_Text.Contains(Path.GetExtension(f).ToLowerInvariant())).OrderBy(f => f, StringComparer.Ordinal).Select(f => (Object)Read(f)).ToArray();
         }
     }
 
@@ -50,7 +40,6 @@ namespace UnityEngine
         public bool isStreamedSceneAssetBundle => false;
         public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? FromData(Path.GetFileName(path), null) : null;
         public static AssetBundleCreateRequest LoadFromFileAsync(string path) { var r = new AssetBundleCreateRequest { assetBundle = LoadFromFile(path) }; r.Complete(); return r; }
-        public Object LoadAsset(string name) => null;
         public T LoadAsset<T>(string name) where T : Object => null;
         public Object[] LoadAssetWithSubAssets(string name) => new Object[0];
         public string[] GetAllAssetNames() => new string[0];

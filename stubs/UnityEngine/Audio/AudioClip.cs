@@ -18,11 +18,5 @@ namespace UnityEngine
             c.m_Name = name;
             return c;
         }
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null) return false;
-            for (int i = 0; i < data.Length && offsetSamples * channels + i < m_Data.Length; i++) m_Data[offsetSamples * channels + i] = data[i];
-            return true;
-        }
     }
 }

@@ -29,8 +29,6 @@ namespace UnityEngine
     }
     public sealed class AudioReverbZone : Behaviour
     {
-        public float minDistance { get; set; } = 10f;
-        public float maxDistance { get; set; } = 15f;
         public int room { get; set; } = -1000;
         public int roomHF { get; set; } = -100;
         public int roomLF { get; set; }

@@ -22,7 +22,6 @@ namespace UnityEngine
         float m_Volume = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public int priority { get; set; } = 128;
         public float panStereo { get => m_Pan; set => m_Pan = Mathf.Clamp(value, -1f, 1f); }
@@ -38,8 +37,6 @@ namespace UnityEngine
         public bool bypassListenerEffects { get; set; }
         public bool ignoreListenerPause { get; set; }
         public bool ignoreListenerVolume { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
@@ -54,13 +51,8 @@ namespace UnityEngine
         public int timeSamples { get => (int)m_Pos; set => m_Pos = m_Clip == null ? 0 : Math.Max(0, Math.Min(value, m_Clip.samples)); }
 
         public void Play() { if (m_Playing) m_Pos = 0; m_Playing = true; m_Paused = false; m_Start = m_End = -1; }
-        public void Play(ulong delay) => PlayScheduled(AudioSettings.dspTime + delay / 44100.0);
         public void PlayScheduled(double time) { if (m_Playing) m_Pos = 0; m_Playing = true; m_Paused = false; m_Start = time; m_End = -1; }
-        public void SetScheduledStartTime(double time) => m_Start = time;
-        public void SetScheduledEndTime(double time) => m_End = time;
         public void Stop() { m_Playing = m_Paused = false; m_Pos = 0; m_Start = m_End = -1; }
-        public void Pause() => m_Paused = true;
-        public void UnPause() => m_Paused = false;
 
         internal override void EngineOnEnable() { if (playOnAwake && m_Clip != null) Play(); }
         internal override void EngineOnDisable() => Stop();

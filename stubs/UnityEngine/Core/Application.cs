@@ -26,7 +26,6 @@ namespace UnityEngine
         public static string dataPath => Dir("Data");
         const string productName = "BrisaTec";
         public static string identifier => "com.brisatec." + productName.ToLowerInvariant();
-        public static string version => "1.0";
         public static int targetFrameRate { get; set; } = -1;
         public static bool isFocused { get; internal set; } = true;
         static bool isQuitting;

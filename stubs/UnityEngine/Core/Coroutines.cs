@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour m_Owner;
         internal IEnumerator m_Routine;
-        internal string m_MethodName;
         internal bool m_Done;
         internal object m_Wait;
         internal int m_Frame;
@@ -50,12 +49,6 @@ namespace UnityEngine
         public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
         public override bool keepWaiting => !m_Predicate();
     }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
 
     public class AsyncOperation : YieldInstruction
     {
@@ -65,9 +58,7 @@ namespace UnityEngine
         Action<AsyncOperation> m_Completed;
         public bool isDone { get { if (!m_Done && m_Ready != null && m_Ready()) Complete(); return m_Done; } }
         public float progress => m_Done ? 1f : m_Progress;
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed { add { if (m_Done) value(this); else m_Completed += value; } remove { m_Completed -= value; } }
         internal void Complete() { if (m_Done) return; m_Done = true; m_Completed?.Invoke(this); }
         static readonly List<AsyncOperation> s_Pending = new List<AsyncOperation>();
         internal void Track(Func<bool> ready) { m_Ready = ready; s_Pending.Add(this); }

@@ -65,10 +65,7 @@ namespace UnityEngine
         IEnumerable<Component> Live => m_Components.Where(c => !c.m_Destroyed);
         public T GetComponent<T>() { foreach (Component c in m_Components) if (c is T t && !c.m_Destroyed) return t; return default; }
         public Component GetComponent(Type type) => Live.FirstOrDefault(type.IsInstanceOfType);
-        public Component GetComponent(string type) => Live.FirstOrDefault(c => c.GetType().Name == type);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => Live.Where(type.IsInstanceOfType).ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Live.OfType<T>()); }
 
         internal IEnumerable<GameObject> Tree(bool includeInactive)
@@ -80,18 +77,12 @@ namespace UnityEngine
         internal IEnumerable<GameObject> Ancestry() { for (Transform t = m_Transform; !ReferenceEquals(t, null); t = t.m_Parent) yield return t.m_GO; }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.Live).OfType<T>().FirstOrDefault();
-        public Component GetComponentInChildren(Type type) => Tree(false).SelectMany(g => g.Live).FirstOrDefault(type.IsInstanceOfType);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => Tree(includeInactive).SelectMany(g => g.Live).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.Live).OfType<T>().ToArray();
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Tree(includeInactive).SelectMany(g => g.Live).Where(type.IsInstanceOfType).ToArray();
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T GetComponentInParent<T>() => Ancestry().Where(g => g.activeInHierarchy).SelectMany(g => g.Live).OfType<T>().FirstOrDefault();
-        public T GetComponentInParent<T>(bool includeInactive) => Ancestry().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.Live).OfType<T>().FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => Ancestry().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.Live).OfType<T>().ToArray();
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null);
         public void SendMessage(string methodName, object value)
         {
             bool any = false;

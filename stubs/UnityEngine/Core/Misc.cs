@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (module Core): Plane, Bounds, Hash128, Resolution, ColorUtility, SystemInfo and other small types, written from the project's callers.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -37,9 +36,6 @@ namespace UnityEngine
     public struct Hash128 : IEquatable<Hash128>
     {
         readonly ulong m_A, m_B;
-        public Hash128(ulong a, ulong b) { m_A = a; m_B = b; }
-        public bool isValid => m_A != 0 || m_B != 0;
-        public static Hash128 Parse(string hashString) { string h = (hashString ?? "").PadLeft(32, '0'); return new Hash128(ulong.Parse(h.Substring(0, 16), NumberStyles.HexNumber), ulong.Parse(h.Substring(16, 16), NumberStyles.HexNumber)); }
         public override string ToString() => m_A.ToString("x16") + m_B.ToString("x16");
         public bool Equals(Hash128 o) => m_A == o.m_A && m_B == o.m_B;
         public override bool Equals(object o) => o is Hash128 h && Equals(h);

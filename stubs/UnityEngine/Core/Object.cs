@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -43,24 +42,16 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Find(typeof(T), includeInactive).FirstOrDefault();
         public static Object FindObjectOfType(Type type) => Find(type, false).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Find(typeof(T), false).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => Find(type, false).ToArray();
         static IEnumerable<Object> Find(Type type, bool inactive) => EngineLoop.s_Objects.ToArray().Where(o => !o.m_Destroyed && type.IsInstanceOfType(o)
             && (inactive || (o is Component c ? !ReferenceEquals(c.m_GO, null) && c.m_GO.activeInHierarchy : !(o is GameObject g) || g.activeInHierarchy)));
 
-        public static Object Instantiate(Object original) => EngineLoop.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => EngineLoop.Clone(original, parent, false, null, null);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => EngineLoop.Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => EngineLoop.Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => EngineLoop.Clone(original, parent, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)EngineLoop.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)EngineLoop.Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)EngineLoop.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)EngineLoop.Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)EngineLoop.Clone(original, parent, true, position, rotation);
 
         internal virtual void EngineCloned(Object source) { }
     }
@@ -71,26 +62,16 @@ namespace UnityEngine
         internal bool m_Awoken, m_EnableCalled, m_Started;
         public GameObject gameObject => m_GO;
         public Transform transform => m_GO?.m_Transform;
-        public string tag { get => m_GO.tag; set => m_GO.tag = value; }
         public bool CompareTag(string tag) => m_GO.CompareTag(tag);
         public T GetComponent<T>() => m_GO.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GO.GetComponent(type);
-        public Component GetComponent(string type) => m_GO.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GO.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GO.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => m_GO.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_GO.GetComponents(type);
         public T GetComponentInChildren<T>() => m_GO.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_GO.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => m_GO.GetComponentInChildren(type);
         public T[] GetComponentsInChildren<T>() => m_GO.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GO.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GO.GetComponentsInChildren(results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GO.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => m_GO.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>() => m_GO.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_GO.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => m_GO.SendMessage(methodName);
         public void SendMessage(string methodName, object value) => m_GO.SendMessage(methodName, value);
         internal virtual bool EngineEnabled => true;
         internal virtual void EngineOnEnable() { }
@@ -116,25 +97,12 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public static void print(object message) => Debug.Log(message);
-
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartRoutine(this, routine);
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo m = EngineLoop.FindMethod(GetType(), methodName, value == null ? 0 : 1);
-            if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
-            Coroutine c = StartCoroutine((IEnumerator)m.Invoke(this, value == null ? null : new[] { value }));
-            if (c != null) c.m_MethodName = methodName;
-            return c;
-        }
         public void StopCoroutine(Coroutine routine) => EngineLoop.StopRoutines(this, c => ReferenceEquals(c, routine));
         public void StopCoroutine(IEnumerator routine) => EngineLoop.StopRoutines(this, c => ReferenceEquals(c.m_Routine, routine));
-        public void StopCoroutine(string methodName) => EngineLoop.StopRoutines(this, c => c.m_MethodName == methodName);
         public void StopAllCoroutines() => EngineLoop.StopRoutines(this, c => true);
 
         public void Invoke(string methodName, float time) => EngineLoop.s_Invokes.Add(new EngineLoop.Invocation { owner = this, method = methodName, at = Time.time + time, repeat = -1f });
-        public void CancelInvoke() => EngineLoop.s_Invokes.RemoveAll(i => i.owner == this);
         public void CancelInvoke(string methodName) => EngineLoop.s_Invokes.RemoveAll(i => i.owner == this && i.method == methodName);
     }
 
@@ -149,8 +117,6 @@ namespace UnityEngine
             if (!so.m_Destroyed) EngineLoop.Send(so, "OnEnable");
             return so;
         }
-        public static ScriptableObject CreateInstance(string className) =>
-            CreateInstance(AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } }).First(t => t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)));
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (module Core): Random, a seedable xorshift128 generator, written from the project's callers.
+// Stand-in for the Unity engine (module Core): Random, an xorshift128 generator seeded from the clock, written from the project's callers.
 using System;
 
 namespace UnityEngine
@@ -15,8 +15,6 @@ namespace UnityEngine
             st.s1 = st.s0 * 1812433253u + 1u; st.s2 = st.s1 * 1812433253u + 1u; st.s3 = st.s2 * 1812433253u + 1u;
             return st;
         }
-        public static void InitState(int seed) => s = Seed(seed);
-        public static State state { get => s; set => s = value; }
         static uint Next()
         {
             uint t = s.s0 ^ (s.s0 << 11);
@@ -34,6 +32,5 @@ namespace UnityEngine
         }
         static Vector3 onUnitSphere { get { float z = Range(-1f, 1f), t = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(1f - z * z); return new Vector3(r * Mathf.Cos(t), r * Mathf.Sin(t), z); } }
         public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

@@ -35,7 +35,6 @@ namespace UnityEngine
         public static Event current { get; set; }
         public EventType type { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 mousePosition { get; set; }
     }
 
     public static class GUIUtility { public static string systemCopyBuffer { get; set; } = ""; }

@@ -17,7 +17,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE";
+        public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD", kHttpVerbPOST = "POST";
         static readonly HttpClient s_Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true });
         readonly Dictionary<string, string> m_RequestHeaders = new Dictionary<string, string>();
         Dictionary<string, string> m_ResponseHeaders;
@@ -27,13 +27,10 @@ namespace UnityEngine.Networking
 
         public UnityWebRequest() : this(null, kHttpVerbGET) { }
         public UnityWebRequest(string url) : this(url, kHttpVerbGET) { }
-        public UnityWebRequest(Uri uri) : this(uri.AbsoluteUri, kHttpVerbGET) { }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) : this(url, method) { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
         public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-        public static UnityWebRequest Post(string uri, string postData) =>
-            new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = "application/x-www-form-urlencoded" });
 
         public string url { get; set; }
         public string method { get; set; }
@@ -120,7 +117,6 @@ namespace UnityEngine.Networking
         public DownloadHandlerTexture() : this(true) { }
         public DownloadHandlerTexture(bool readable) { m_Readable = readable; }
         public Texture2D texture { get { if (m_Texture == null && data != null) { m_Texture = new Texture2D(2, 2); if (!m_Texture.LoadImage(data)) m_Texture = null; } return m_Texture; } }
-        public static Texture2D GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerTexture)?.texture;
     }
     public sealed class DownloadHandlerAssetBundle : DownloadHandler
     {
@@ -140,7 +136,6 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestAssetBundle
     {
         public static UnityWebRequest GetAssetBundle(string uri) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAssetBundle { m_Url = uri }, null);
-        public static UnityWebRequest GetAssetBundle(string uri, uint crc) => GetAssetBundle(uri);
         public static UnityWebRequest GetAssetBundle(string uri, Hash128 hash, uint crc = 0) => GetAssetBundle(uri);
     }
     public static class UnityWebRequestTexture
@@ -158,11 +153,7 @@ namespace UnityEngine
         readonly Networking.UnityWebRequest m_Request;
         public WWW(string url) { m_Request = new Networking.UnityWebRequest(url, "GET", new Networking.DownloadHandlerBuffer(), null); m_Request.SendWebRequest(); }
         public override bool keepWaiting => !m_Request.isDone;
-        public bool isDone => m_Request.isDone;
-        public string url => m_Request.url;
-        public string error => m_Request.error;
         public byte[] bytes => m_Request.downloadHandler.data;
-        public string text => m_Request.downloadHandler.text;
         public Texture2D texture { get { var t = new Texture2D(2, 2); return bytes != null && t.LoadImage(bytes) ? t : null; } }
         public Texture2D textureNonReadable => texture;
         public void Dispose() => m_Request.Dispose();

@@ -107,7 +107,6 @@ namespace UnityEngine
         public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(m_Data);
         public SubEmittersModule subEmitters => new SubEmittersModule(m_Data);
 
-        public bool isPlaying => m_Playing;
         public bool isEmitting => m_Emitting;
         public int particleCount => m_Particles.Count;
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this };
@@ -118,7 +117,6 @@ namespace UnityEngine
         {
             foreach (ParticleSystem p in Systems(withChildren)) { p.m_Emitting = false; p.m_Playing = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.m_Particles.Clear(); }
         }
-        public void Clear(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p.m_Particles.Clear(); }
         public bool IsAlive(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) if (p.m_Playing || p.m_Particles.Count > 0) return true; return false; }
         public void Emit(int count)
         {

@@ -25,7 +25,6 @@ namespace UnityEngine
     public class Material : Object
     {
         internal PropertyBag m_Props = new PropertyBag();
-        readonly HashSet<string> m_Keywords = new HashSet<string>();
         static readonly int s_MainTex = Shader.PropertyToID("_MainTex"), s_Color = Shader.PropertyToID("_Color");
         public Material(Shader shader) { this.shader = shader; m_Name = shader?.name ?? ""; }
         public Material(Material source) { shader = source.shader; renderQueue = source.renderQueue; m_Name = source.m_Name; CopyPropertiesFromMaterial(source); }
@@ -38,18 +37,12 @@ namespace UnityEngine
         public bool HasProperty(string name) => m_Props.m_Values.ContainsKey(Shader.PropertyToID(name));
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Props.Set(nameID, value);
-        public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Props.Set(nameID, value);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => m_Props.Get(nameID, Color.white);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => m_Props.Set(nameID, value);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => m_Props.Get<Vector4>(nameID);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Props.Set(nameID, value);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => m_Props.Get<Texture>(nameID);
         public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
         public void SetTextureOffset(int nameID, Vector2 value) { Vector4 st = ST(nameID); m_Props.Set(STId(nameID), new Vector4(st.x, st.y, value.x, value.y)); }
@@ -61,7 +54,6 @@ namespace UnityEngine
         public Vector2 GetTextureScale(int nameID) { Vector4 st = ST(nameID); return new Vector2(st.x, st.y); }
         static int STId(int nameID) => Shader.PropertyToID(Shader.IDToName(nameID) + "_ST");
         Vector4 ST(int nameID) => m_Props.Get(STId(nameID), new Vector4(1f, 1f, 0f, 0f));
-        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         internal void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.m_Props.m_Values) m_Props.Set(kv.Key, kv.Value); }
         internal override void EngineCloned(Object source) { m_Props = new PropertyBag(); CopyPropertiesFromMaterial((Material)source); }
     }
@@ -74,14 +66,11 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => m_Props.Set(nameID, value);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Props.Set(nameID, value);
-        public Color GetColor(int nameID) => m_Props.Get(nameID, Color.white);
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => m_Props.Set(nameID, value);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => m_Props.Get<Vector4>(nameID);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Props.Set(nameID, value);
-        public Texture GetTexture(int nameID) => m_Props.Get<Texture>(nameID);
     }
 
     public sealed class Shader : Object
@@ -127,7 +116,6 @@ namespace UnityEngine
         public Color GetPixel(int x, int y) => m_Pixels.Length == 0 ? default : m_Pixels[Mathf.Clamp(y, 0, m_Height - 1) * m_Width + Mathf.Clamp(x, 0, m_Width - 1)];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color; }
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         public void ReadPixels(Rect source, int destX, int destY)
         {
             RenderTexture rt = RenderTexture.active;
@@ -167,8 +155,6 @@ namespace UnityEngine
         public int depth { get; set; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) => DestroyImmediate(temp);
-        public bool Create() => true;
-        public void Release() { }
     }
 
     public sealed class Mesh : Object
@@ -207,12 +193,10 @@ namespace UnityEngine
         readonly Dictionary<int, PropertyBag> m_Blocks = new Dictionary<int, PropertyBag>();
         public bool enabled { get; set; } = true;
         internal override bool EngineEnabled => enabled;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Material sharedMaterial { get => m_Shared.Length > 0 ? m_Shared[0] : null; set { m_Shared = new[] { value }; m_Owned = false; } }
         public Material[] sharedMaterials { get => (Material[])m_Shared.Clone(); set { m_Shared = (Material[])value.Clone(); m_Owned = false; } }
         public Material material { get { Own(); return sharedMaterial; } set => sharedMaterial = value; }
@@ -235,14 +219,10 @@ namespace UnityEngine
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
     }
 
     public sealed class Light : Behaviour
     {
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public int cullingMask { get; set; } = -1;
     }
@@ -269,9 +249,6 @@ namespace UnityEngine
     public struct SortingLayer
     {
         static readonly List<string> s_Layers = new List<string> { "Default" };
-        public int id { get; private set; }
-        public string name => IDToName(id);
-        public int value => id;
         public static int NameToID(string name) { int i = s_Layers.IndexOf(name ?? ""); if (i < 0) { s_Layers.Add(name); i = s_Layers.Count - 1; } return i; }
         public static string IDToName(int id) => id >= 0 && id < s_Layers.Count ? s_Layers[id] : "<unknown layer>";
         public static int GetLayerValueFromName(string name) => NameToID(name);
@@ -279,7 +256,6 @@ namespace UnityEngine
 
     public sealed class TextMesh : Component
     {
-        public string text { get; set; }
         public Color color { get; set; } = Color.white;
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine.SceneManagement
         readonly SceneData m_Data;
         internal Scene(SceneData data) { m_Data = data; }
         public string name => m_Data?.name;
-        public string path => m_Data == null ? null : "Assets/Scenes/" + m_Data.name + ".unity";
         public int handle => m_Data?.handle ?? 0;
         public bool IsValid() => m_Data != null;
         public GameObject[] GetRootGameObjects()
@@ -44,9 +43,7 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => s_Pending.Add((sceneName, -1, mode, null));
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => s_Pending.Add((null, sceneBuildIndex, mode, null));
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Queue(sceneName, -1, mode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Queue(null, sceneBuildIndex, mode);
         static AsyncOperation Queue(string name, int index, LoadSceneMode mode) { var op = new AsyncOperation { m_Progress = 0.9f }; s_Pending.Add((name, index, mode, op)); return op; }
 
 

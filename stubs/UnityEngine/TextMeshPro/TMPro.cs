@@ -22,7 +22,6 @@ namespace TMPro
             horizontalOverflow = width > 0 && width < float.MaxValue ? HorizontalWrapMode.Wrap : HorizontalWrapMode.Overflow,
         };
         public float preferredWidth => m_Generator.GetPreferredWidth(m_text, Settings(0f));
-        public float preferredHeight => m_Generator.GetPreferredHeight(m_text, Settings(rectTransform != null ? rectTransform.rect.width : 0f));
         /// <summary>The width and height the text needs when wrapped at width.</summary>
         public Vector2 GetPreferredValues(float width, float height) =>
             new Vector2(Mathf.Min(width, m_Generator.GetPreferredWidth(m_text, Settings(0f))), m_Generator.GetPreferredHeight(m_text, Settings(width)));

@@ -93,7 +93,6 @@ namespace UnityEngine.UI
             [field: SerializeField] public string text { get; set; }
             [field: SerializeField] public Sprite image { get; set; }
             public OptionData() { }
-            public OptionData(string text) { this.text = text; }
             public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
         }
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
@@ -143,7 +142,6 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
         public virtual void OnSubmit(BaseEventData eventData) => Show();
-        public virtual void OnCancel(BaseEventData eventData) => Hide();
         protected override void OnDisable() { Hide(); base.OnDisable(); }
     }
 

@@ -132,8 +132,6 @@ namespace UnityEngine.UI
         public virtual float minHeight => 0;
         public virtual float flexibleHeight => -1;
         public virtual int layoutPriority => 0;
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
 
         protected override void OnPopulateMesh(VertexHelper vh)
         {

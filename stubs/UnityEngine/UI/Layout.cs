@@ -7,8 +7,6 @@ namespace UnityEngine.UI
 {
     public interface ILayoutElement
     {
-        void CalculateLayoutInputHorizontal();
-        void CalculateLayoutInputVertical();
         float minWidth { get; }
         float preferredWidth { get; }
         float flexibleWidth { get; }
@@ -54,8 +52,6 @@ namespace UnityEngine.UI
         [field: SerializeField] public virtual float flexibleWidth { get; set; } = -1;
         [field: SerializeField] public virtual float flexibleHeight { get; set; } = -1;
         [field: SerializeField] public virtual int layoutPriority { get; set; } = 1;
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
     }
 
     public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutController

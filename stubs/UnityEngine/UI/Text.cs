@@ -96,7 +96,6 @@ namespace UnityEngine.UI
         readonly TextGenerator m_Generator = new TextGenerator(), m_LayoutGenerator = new TextGenerator();
         [field: SerializeField] public Font font { get; set; }
         [field: SerializeField] public int fontSize { get; set; } = 14;
-        [field: SerializeField] public FontStyle fontStyle { get; set; }
         [field: SerializeField] public TextAnchor alignment { get; set; }
         [field: SerializeField] public bool resizeTextForBestFit { get; set; }
         [field: SerializeField] public int resizeTextMinSize { get; set; } = 10;
@@ -126,8 +125,6 @@ namespace UnityEngine.UI
         public virtual float minHeight => 0;
         public virtual float flexibleHeight => -1;
         public virtual int layoutPriority => 0;
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
 
         protected override void OnPopulateMesh(VertexHelper toFill)
         {
