@@ -55,11 +55,10 @@ namespace UnityEngine
         internal Func<bool> m_Ready;
         internal float m_Progress;
         bool m_Done;
-        Action<AsyncOperation> m_Completed;
         public bool isDone { get { if (!m_Done && m_Ready != null && m_Ready()) Complete(); return m_Done; } }
         public float progress => m_Done ? 1f : m_Progress;
         public bool allowSceneActivation { get; set; } = true;
-        internal void Complete() { if (m_Done) return; m_Done = true; m_Completed?.Invoke(this); }
+        internal void Complete() { if (m_Done) return; m_Done = true; }
         static readonly List<AsyncOperation> s_Pending = new List<AsyncOperation>();
         internal void Track(Func<bool> ready) { m_Ready = ready; s_Pending.Add(this); }
         internal static void Poll() { foreach (AsyncOperation op in s_Pending.ToArray()) if (op.isDone) s_Pending.Remove(op); }
