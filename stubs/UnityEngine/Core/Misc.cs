@@ -40,8 +40,6 @@ namespace UnityEngine
         public bool Equals(Hash128 o) => m_A == o.m_A && m_B == o.m_B;
         public override bool Equals(object o) => o is Hash128 h && Equals(h);
         public override int GetHashCode() => m_A.GetHashCode() ^ m_B.GetHashCode();
-        public static bool operator ==(Hash128 a, Hash128 b) => a.Equals(b);
-        public static bool operator !=(Hash128 a, Hash128 b) => !a.Equals(b);
     }
 
     public struct Resolution
