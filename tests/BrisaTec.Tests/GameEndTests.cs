@@ -179,7 +179,9 @@ namespace BrisaTec.Tests
             Cc.MatchReady();
             opponent.Send(new MatchOnDeck_ClFe(Cc.MatchOnDeckGameId, true));
             Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Arena));
-            var sgame = Play(60, other: opponent);
+            // The opponent only ends its turns, so the game can't end by itself; the client's last moves arrive before it leaves.
+            var sgame = Play(60, Cc.GetGameSetup().players.FindIndex(p => p.id == opponent.Id), opponent);
+            Sync(null);
             opponent.Send(new ExitGameMessage_ClFe(0, Cc.GameId));
             Assert.True(Until(() => result != null && Cc.ArenaState.Wins == 1));
             Assert.True(sgame.turn > 0 && result.Turns == sgame.turn);
