@@ -1,13 +1,16 @@
-using System;
-using System.Linq;
+global using System;
+global using System.Collections.Generic;
+global using System.Linq;
+global using System.Threading;
+global using BrisaTec.Ccg;
+global using BrisaTec.Util;
+global using GameServer;
+global using UnityEngine;
+global using Xunit;
+global using static BrisaTec.Tests.TestHelpers;
+global using LP = BrisaTec.Ccg.ClientController.LoginParameters;
+global using Object = UnityEngine.Object;
 using System.Text;
-using System.Threading;
-using BrisaTec.Ccg;
-using BrisaTec.Util;
-using GameServer;
-using UnityEngine;
-using Xunit;
-using LP = BrisaTec.Ccg.ClientController.LoginParameters;
 
 // One engine loop and one ClientController per process: test classes must not step frames at once.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,35 +36,9 @@ namespace BrisaTec.Tests
     [Collection("Client")] public class ClientTests
     {
         readonly StandInGameServer server;
-        static ClientController Cc => ClientController.Instance;
         static readonly byte[] Pw = Encoding.UTF8.GetBytes("secret");
 
         public ClientTests(ClientFixture fixture) { server = fixture.Server; }
-
-        static bool Until(Func<bool> done, int frames = 1500)
-        {
-            for (int i = 0; i < frames; i++)
-            {
-                if (done()) return true;
-                // Scenes are engine content from asset bundles, not shipped: a requested load gets an empty scene.
-                if (ClientController.IsInstantiated && Cc.IsSceneChanging) UnityEngine.SceneManagement.SceneManager.LoadScene("Empty");
-                EngineLoop.Step(0.02f); Thread.Sleep(2);
-            }
-            return done();
-        }
-
-        // Runs a login through ConnectAndLogin; returns null on success or the failure text.
-        static string Login(LP p)
-        {
-            string error = null; bool ok = false;
-            p.OnSuccess = () => ok = true; p.OnFail = (lp, e) => error = e ?? "failed";
-            if (Cc.IsConnected) Cc.Disconnect();
-            Cc.ConnectAndLogin(p);
-            Assert.True(Until(() => ok || error != null));
-            return error;
-        }
-
-        static void LoginGuest() => Assert.Null(Login(LP.CreateGuestAccount(null, null, null)));
 
         Account LoginRegistered(string email)
         {
@@ -156,9 +133,9 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => Cc.IsMatchOnDeck));
             Cc.MatchReady();
             opponent.Send(new MatchOnDeck_ClFe(Cc.MatchOnDeckGameId, true));
-            Assert.True(Until(() => Cc.IsInGame && opponent.Has<StartMultiplayerGame_FeCl>()));
+            Assert.True(Until(() => Cc.IsInGame && opponent.Get<StartMultiplayerGame_FeCl>(m => true) != null));
             Cc.SendGameAction(0, 0, GameAction.Invalid, 0, 0, 0);
-            Assert.True(Until(() => opponent.Has<GameActionMessage_FeCl>()));
+            Assert.True(Until(() => opponent.Get<GameActionMessage_FeCl>(m => true) != null));
             opponent.Send(new ExitGameMessage_ClFe(0, Cc.GameId));
             Assert.True(Until(() => result != null));
             Assert.True(result.IsWinner(Cc.AccountId));
@@ -169,9 +146,7 @@ namespace BrisaTec.Tests
         [Fact]
         public void Job6_SinglePlayerModesStartThroughBegin()
         {
-            LoginGuest();
-            Cc.RetrievePlayerData(true);
-            Assert.True(Until(() => Cc.HasPlayerData && Cc.HasDecklist));
+            LoginGuest(true);
             void Started(Action begin, MatchType type)
             {
                 begin();
@@ -190,9 +165,7 @@ namespace BrisaTec.Tests
         [Fact]
         public void Job6_GauntletArenaTrialsCrucibleStart()
         {
-            LoginGuest();
-            Cc.RetrievePlayerData(true);
-            Assert.True(Until(() => Cc.HasPlayerData && Cc.HasDecklist));
+            LoginGuest(true);
             bool? gauntlet = null, arena = null;
             Cc.StartGauntlet(true, ok => gauntlet = ok);
             Assert.True(Until(() => gauntlet == true) && Cc.GauntletState.State == GauntletState.EState.Drafting && Cc.GauntletInProgress);
@@ -216,19 +189,6 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => setup != null));
             Assert.True(setup.players[0].id == Cc.AccountId && setup.players[1].isAi && setup.MatchType == MatchType.Gauntlet);
 
-            // Each draft to its end, picking as the Draft screen does (Draft.SendPick, handleDraftResponse; its slugs are engine content).
-            void DraftAll(SDraft draft)
-            {
-                while (!draft.Done)
-                {
-                    DraftResponse r = null;
-                    ulong token = Cc.RegisterMessageHandler(null, (m, c) => r = ((DraftResponse_FeCl)m).Response);
-                    Cc.Send(new DraftPick_ClFe(token, draft.Round, draft.CurrentOptions[0], 0));
-                    Assert.True(Until(() => r != null) && r.Error == null);
-                    (draft.Round, draft.CurrentOptions, draft.CurrentPicks) = (r.Round, r.CurrentOptions, r.CurrentPicks);
-                    draft.HandlePickResponse(r);
-                }
-            }
             bool? sent = null, bout = null;
             DraftAll(Cc.GauntletState.DraftState);
             Cc.GauntletState.Deck = Cc.GauntletState.DraftState.ConstructDeck();
@@ -271,7 +231,7 @@ namespace BrisaTec.Tests
             Assert.Equal(100000 - sku.PriceGold, account.Data.Gold);
 
             var pack = account.Data.Inventory.Items.First(i => Item.IsBooster(i.ItemTypeGuid)).ItemTypeGuid;
-            System.Collections.Generic.List<GUID> cards = null;
+            List<GUID> cards = null;
             Cc.OpenPack(pack, (c, e) => cards = c, 0);
             Assert.True(Until(() => cards != null) && cards.Count > 0);
 
@@ -302,8 +262,8 @@ namespace BrisaTec.Tests
             SettingsController.Instance.SetVolume(SettingsController.EAudio.Music, 0.25f);
             PlayerPrefs.Save();
             Cc.Disconnect();
-            UnityEngine.Object.DestroyImmediate(Cc.gameObject);
-            UnityEngine.Object.DestroyImmediate(SettingsController.Instance.gameObject);
+            Object.DestroyImmediate(Cc.gameObject);
+            Object.DestroyImmediate(SettingsController.Instance.gameObject);
             SettingsController.GetOrCreateInstance().Init();
             Assert.Equal(0.25f, SettingsController.Instance.GetVolume(SettingsController.EAudio.Music, false));
             BrisaTecStart.Program.MakeFirstScenesContent();   // the restarted program's first scenes
@@ -331,28 +291,129 @@ namespace BrisaTec.Tests
             ClientSocialManager.Instance.Block("Bob", bob.Id, GUID.Invalid, DateTime.UtcNow);
             Assert.True(Until(() => Cc.Social.IsBlocking(bob.Id)));
         }
+    }
+
+    // Steps the client's test classes share; MatchTests and GameDataTests share the AI play.
+    static class TestHelpers
+    {
+        internal static ClientController Cc => ClientController.Instance;
+
+        internal static bool Until(Func<bool> done, int frames = 1500)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                if (done()) return true;
+                // Scenes are engine content from asset bundles, not shipped: a requested load gets an empty scene.
+                if (ClientController.IsInstantiated && Cc.IsSceneChanging) UnityEngine.SceneManagement.SceneManager.LoadScene("Empty");
+                EngineLoop.Step(0.02f); Thread.Sleep(2);
+            }
+            return done();
+        }
+
+        // Runs a login through ConnectAndLogin; returns null on success or the failure text.
+        internal static string Login(LP p)
+        {
+            string error = null; bool ok = false;
+            p.OnSuccess = () => ok = true; p.OnFail = (lp, e) => error = e ?? "failed";
+            if (Cc.IsConnected) Cc.Disconnect();
+            Cc.ConnectAndLogin(p);
+            Assert.True(Until(() => ok || error != null));
+            return error;
+        }
+
+        // A new guest's login; with playerData, its player data and deck list arrive too.
+        internal static void LoginGuest(bool playerData = false)
+        {
+            Assert.Null(Login(LP.CreateGuestAccount(null, null, null)));
+            if (!playerData) return;
+            Cc.RetrievePlayerData(true);
+            Assert.True(Until(() => Cc.HasPlayerData && Cc.HasDecklist));
+        }
+
+        // Each draft to its end, picking as the Draft screen does (Draft.SendPick, handleDraftResponse; its slugs are engine content);
+        // returns how many rounds offered an option twice.
+        internal static int DraftAll(SDraft draft)
+        {
+            int repeated = 0;
+            while (!draft.Done)
+            {
+                repeated += draft.CurrentOptions.Distinct().Count() < draft.CurrentOptions.Count ? 1 : 0;
+                DraftResponse r = null;
+                ulong token = Cc.RegisterMessageHandler(null, (m, c) => r = ((DraftResponse_FeCl)m).Response);
+                Cc.Send(new DraftPick_ClFe(token, draft.Round, draft.CurrentOptions[0], 0));
+                Assert.True(Until(() => r != null) && r.Error == null);
+                (draft.Round, draft.CurrentOptions, draft.CurrentPicks) = (r.Round, r.CurrentOptions, r.CurrentPicks);
+                draft.HandlePickResponse(r);
+            }
+            return repeated;
+        }
+
+        internal static PlayerSetup Player(int id, params ulong[] cards)
+        {
+            var p = new PlayerSetup { id = DBID.Generate(DBID.Class.Player, id), name = "P" + id, Level = 1 };
+            foreach (var g in cards) p.deck.Add(new CardCount(new GUID(g), 4));
+            return p;
+        }
+
+        // Plays the setup's game as GameController.cs:562 and AI.cs join them: SetupGame/BeginGame for `viewer`, then each move
+        // chosen by SAI2 (with `ai`, else the setup's AI) and applied with ApplyAction, each move played going into `history`.
+        // seen(sgame, seat) comes before each move, applied(seat, action played, error) after it: a refused move, a move past
+        // 20 in a turn or any move of seat `passing` ends the turn instead. Stops at the game's end or after `moves` moves.
+        internal static SGame Play(GameSetup setup, DBID viewer, GameHistory history, int moves = 3000, int passing = -1, AIData ai = null,
+            Action<SGame, int> seen = null, Action<int, GameAction, string> applied = null)
+        {
+            var sgame = new SGame(setup, true);
+            GameSimulator.SetupGame(sgame, viewer);
+            GameSimulator.BeginGame(sgame);
+            for (int move = 0, turnMoves = 0, turn = 0; !sgame.IsGameOver && move < moves; move++)
+            {
+                int p = Enumerable.Range(0, sgame.players.Count).First(i => sgame.CanPerformAnyAction(i));
+                seen?.Invoke(sgame, p);
+                var view = sgame.Clone(true, true, p);
+                view.IsPreview = false;
+                view.IsNonOmniscient = true;
+                var sai = new SAI2(ai ?? setup.players[1].AIData ?? AIData.Default, view, p, (ulong)move + 1, new SAILongTermMemory());
+                sai.Think(0, 30, CancellationToken.None);
+                var action = sai.BestAction;
+                turnMoves = sgame.turn == turn ? turnMoves + 1 : 0;
+                turn = sgame.turn;
+                uint pre = sgame.Checksum();
+                var next = sgame.Clone();
+                var error = p == passing ? "passing" : turnMoves > 20 ? "long turn" : GameSimulator.ApplyAction(next, p, action);
+                if (error != null)
+                {
+                    action = GameAction.BuildEndTurn(sgame.players[p], EndTurnStage.Hard);
+                    next = sgame.Clone();
+                    Assert.Null(GameSimulator.ApplyAction(next, p, action));
+                }
+                sgame = next;
+                history.Add(0, setup.players[p].id, action, pre, sgame.Checksum());
+                applied?.Invoke(p, action, error);
+            }
+            return sgame;
+        }
 
         // A second player on the raw link: guest login, then unreliable sends (sequence 0).
-        class RawPlayer
+        internal class RawPlayer
         {
-            readonly ClientServerConnection link = new ClientServerConnection();
-            readonly System.Collections.Generic.List<NetMessage> received = new System.Collections.Generic.List<NetMessage>();
+            readonly ClientServerConnection link = new ClientServerConnection { ConnectTimeout = TimeSpan.FromSeconds(5) };
+            readonly List<NetMessage> received = new List<NetMessage>();
+            public DBID Id;
             public RawPlayer(StandInGameServer server)
             {
-                link.ConnectTimeout = TimeSpan.FromSeconds(5);
                 link.Connect(server.Address);
                 Assert.True(Until(() => link.IsConnected));
                 Send(new CreateGuestAccountMessage_ClFe(1));
-                Assert.True(Until(() => Has<CreateGuestAccountResponseMessage_FeCl>()));
-                var created = received.OfType<CreateGuestAccountResponseMessage_FeCl>().First();
-                Send(new LoginAsGuestMessage_ClFe(0, created.AccountId, created.Password, "Test"));
-                Assert.True(Until(() => Has<LoginResponseMessage>()));
+                CreateGuestAccountResponseMessage_FeCl created = null;
+                Assert.True(Until(() => (created = Get<CreateGuestAccountResponseMessage_FeCl>(m => true)) != null));
+                Send(new LoginAsGuestMessage_ClFe(0, Id = created.AccountId, created.Password, "Test"));
+                Assert.True(Until(() => Get<LoginResponseMessage>(m => true) != null));
             }
             public void Send(NetMessage message) => link.SendUnreliable(message);
-            public bool Has<T>()
+            public T Get<T>(Func<T, bool> match) where T : NetMessage
             {
                 for (NetMessage m; link.IsConnected && (m = link.ReceiveMessage().Message) != null;) received.Add(m);
-                return received.OfType<T>().Any();
+                return received.OfType<T>().FirstOrDefault(match);
             }
         }
     }

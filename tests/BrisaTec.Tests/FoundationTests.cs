@@ -1,9 +1,3 @@
-using System.Collections.Generic;
-using BrisaTec.Ccg;
-using BrisaTec.Util;
-using UnityEngine;
-using Xunit;
-
 namespace BrisaTec.Tests
 {
     // Issue 3: the project's Json, XDebug and the Util collections/algorithms the jobs rest on.

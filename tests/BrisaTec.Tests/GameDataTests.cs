@@ -1,11 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using BrisaTec.Ccg;
-using BrisaTec.Util;
-using UnityEngine;
-using Xunit;
 using Xunit.Abstractions;
 
 namespace BrisaTec.Tests
@@ -16,50 +8,14 @@ namespace BrisaTec.Tests
     {
         readonly ITestOutputHelper output;
         public GameDataTests(ClientFixture fixture, ITestOutputHelper output) { this.output = output; }
-        static ClientController Cc => ClientController.Instance;
         static readonly GUID Smite = new GUID(200006), SummonTen = new GUID(9002), BurnFive = new GUID(9003), Summoner = new GUID(9101);
-
-        static PlayerSetup Player(int id, params ulong[] cards)
-        {
-            var p = new PlayerSetup { id = DBID.Generate(DBID.Class.Player, id), name = "P" + id, Level = 1 };
-            foreach (var g in cards) p.deck.Add(new CardCount(new GUID(g), 4));
-            return p;
-        }
 
         // Two SAI2 players play the setup as MatchTests does; seen(sgame, player) before each move, applied(player, action, error) after.
         static GameHistory Play(GameSetup setup, Action<SGame, int> seen, Action<int, GameAction, string> applied)
         {
             setup.rngSeed = 11;
-            var sgame = new SGame(setup, true);
             var history = new GameHistory();
-            GameSimulator.SetupGame(sgame, setup.players[0].id);
-            GameSimulator.BeginGame(sgame);
-            for (int move = 0, turnMoves = 0, turn = 0; !sgame.IsGameOver && move < 3000; move++)
-            {
-                int p = Enumerable.Range(0, sgame.players.Count).First(i => sgame.CanPerformAnyAction(i));
-                seen(sgame, p);
-                var view = sgame.Clone(true, true, p);
-                view.IsPreview = false;
-                view.IsNonOmniscient = true;
-                var sai = new SAI2(AIData.Default, view, p, (ulong)move + 1, new SAILongTermMemory());
-                sai.Think(0, 30, CancellationToken.None);
-                var action = sai.BestAction;
-                turnMoves = sgame.turn == turn ? turnMoves + 1 : 0;
-                turn = sgame.turn;
-                uint pre = sgame.Checksum();
-                var next = sgame.Clone();
-                var error = turnMoves > 20 ? "long turn" : GameSimulator.ApplyAction(next, p, action);
-                applied(p, action, error);
-                if (error != null)
-                {
-                    action = GameAction.BuildEndTurn(sgame.players[p], EndTurnStage.Hard);
-                    next = sgame.Clone();
-                    Assert.Null(GameSimulator.ApplyAction(next, p, action));
-                }
-                sgame = next;
-                history.Add(0, setup.players[p].id, action, pre, sgame.Checksum());
-            }
-            Assert.True(sgame.IsGameOver);
+            Assert.True(TestHelpers.Play(setup, setup.players[0].id, history, ai: AIData.Default, seen: seen, applied: applied).IsGameOver);
             return history;
         }
 
@@ -109,21 +65,11 @@ namespace BrisaTec.Tests
             Assert.Equal((summons, burns, summons), (counts.Get(SummonTen), counts.Get(BurnFive), counts.Get(Summoner)));
         }
 
-        static bool Until(Func<bool> done)
-        {
-            for (int i = 0; i < 1500 && !done(); i++) { EngineLoop.Step(0.02f); Thread.Sleep(2); }
-            return done();
-        }
-
         [Fact]
         public void Job2_StarterDeckLegalAndEquips_OverRarityOrShortRefused_DraftRoundsDistinct()
         {
-            bool ok = false, got = false;
-            if (Cc.IsConnected) Cc.Disconnect();
-            Cc.ConnectAndLogin(ClientController.LoginParameters.CreateGuestAccount(null, () => ok = true, null));
-            Assert.True(Until(() => ok));
-            Cc.RetrievePlayerData(true);
-            Assert.True(Until(() => Cc.HasPlayerData && Cc.HasDecklist));
+            bool got = false;
+            LoginGuest(true);
             Cc.RetrieveDeck(Cc.DeckList.Equipped, r => got = r);
             Assert.True(Until(() => got));
             output.WriteLine($"starter: {Cc.DeckList.EquippedDeck.Count} cards, usable={Cc.IsEquippedDeckUsable}");
@@ -141,17 +87,7 @@ namespace BrisaTec.Tests
             Cc.StartGauntlet(true, r => started = r);
             Assert.True(Until(() => started == true));
             var draft = Cc.GauntletState.DraftState;
-            int repeated = 0;
-            while (!draft.Done)
-            {
-                repeated += draft.CurrentOptions.Distinct().Count() < draft.CurrentOptions.Count ? 1 : 0;
-                DraftResponse r = null;
-                ulong token = Cc.RegisterMessageHandler(null, (m, c) => r = ((DraftResponse_FeCl)m).Response);
-                Cc.Send(new DraftPick_ClFe(token, draft.Round, draft.CurrentOptions[0], 0));
-                Assert.True(Until(() => r != null) && r.Error == null);
-                (draft.Round, draft.CurrentOptions, draft.CurrentPicks) = (r.Round, r.CurrentOptions, r.CurrentPicks);
-                draft.HandlePickResponse(r);
-            }
+            int repeated = DraftAll(draft);
             output.WriteLine($"draft rounds={draft.TargetRounds} repeated={repeated}");
             Assert.Equal(0, repeated);
         }

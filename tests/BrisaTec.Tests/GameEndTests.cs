@@ -1,13 +1,4 @@
-using System;
 using System.Diagnostics;
-using System.Linq;
-using System.Threading;
-using BrisaTec.Ccg;
-using BrisaTec.Util;
-using GameServer;
-using UnityEngine;
-using Xunit;
-using LP = BrisaTec.Ccg.ClientController.LoginParameters;
 
 namespace BrisaTec.Tests
 {
@@ -16,31 +7,17 @@ namespace BrisaTec.Tests
     public class GameEndTests
     {
         readonly StandInGameServer server;
-        static ClientController Cc => ClientController.Instance;
         static GameResult result;
 
         public GameEndTests(ClientFixture fixture) { server = fixture.Server; }
 
-        static bool Until(Func<bool> done, int frames = 3000)
-        {
-            for (int i = 0; i < frames && !done(); i++)
-            {
-                if (Cc.IsSceneChanging) UnityEngine.SceneManagement.SceneManager.LoadScene("Empty");
-                EngineLoop.Step(0.02f); Thread.Sleep(2);
-            }
-            return done();
-        }
+        static bool Until(Func<bool> done) => TestHelpers.Until(done, 3000);
 
         static void OnResult(NetMessage m) => result = ((GameResultMessage_FeCl)m).GameResult;
 
         static Account Login(StandInGameServer at)
         {
-            bool ok = false;
-            if (Cc.IsConnected) Cc.Disconnect();
-            Cc.ConnectAndLogin(LP.CreateGuestAccount(null, () => ok = true, null));
-            Assert.True(Until(() => ok));
-            Cc.RetrievePlayerData(true);
-            Assert.True(Until(() => Cc.HasPlayerData && Cc.HasDecklist));
+            LoginGuest(true);
             Cc.MessageHandler.Register(EMessage.GameResult, OnResult);
             result = null;
             return at?.GetAccount(Cc.AccountId);
@@ -49,43 +26,24 @@ namespace BrisaTec.Tests
         // Plays the game the client is in, both seats choosing with SAI2 as MatchTests does (seat `passing` only ends
         // its turns), each move sent with SendGameAction as GamePerformer sends it, or by `other` for its own seat;
         // stops after `moves` moves or at the game's end.
-        static SGame Play(int moves = 3000, int passing = -1, Raw other = null)
+        static SGame Play(int moves = 3000, int passing = -1, RawPlayer other = null)
         {
             var setup = Cc.GetGameSetup();
-            var sgame = new SGame(setup, true);
-            GameSimulator.SetupGame(sgame, Cc.AccountId);
-            GameSimulator.BeginGame(sgame);
-            Raw last = null;
-            for (int move = 0, turnMoves = 0, turn = 0; !sgame.IsGameOver && move < moves; move++)
+            var history = new GameHistory();
+            RawPlayer last = null;
+            return TestHelpers.Play(setup, Cc.AccountId, history, moves, passing, applied: (p, action, error) =>
             {
-                int p = Enumerable.Range(0, sgame.players.Count).First(i => sgame.CanPerformAnyAction(i));
-                var view = sgame.Clone(true, true, p);
-                view.IsPreview = false;
-                view.IsNonOmniscient = true;
-                var sai = new SAI2(setup.players[1].AIData ?? AIData.Default, view, p, (ulong)move + 1, new SAILongTermMemory());
-                sai.Think(0, 30, CancellationToken.None);
-                var action = sai.BestAction;
-                turnMoves = sgame.turn == turn ? turnMoves + 1 : 0;
-                turn = sgame.turn;
-                uint pre = sgame.Checksum();
-                var next = sgame.Clone();
-                if (turnMoves > 20 || p == passing || GameSimulator.ApplyAction(next, p, action) != null)
-                {
-                    action = GameAction.BuildEndTurn(sgame.players[p], EndTurnStage.Hard);
-                    next = sgame.Clone();
-                    Assert.Null(GameSimulator.ApplyAction(next, p, action));
-                }
-                sgame = next;
+                int move = history.GameActionCount - 1;
+                var played = history.GameAction(move);
                 var sender = other != null && setup.players[p].id == other.Id ? other : null;
                 if (other != null && sender != last)
                     Sync(last);   // the other link's moves arrive first
                 last = sender;
                 if (sender != null)
-                    sender.Send(new GameActionMessage(0, Cc.GameId, move, p, action, pre, sgame.Checksum(), 0, 0, 0));
+                    sender.Send(new GameActionMessage(0, Cc.GameId, move, p, action, played.PreChecksum, played.PostChecksum, 0, 0, 0));
                 else
-                    Cc.SendGameAction(move, p, action, pre, sgame.Checksum(), 0);
-            }
-            return sgame;
+                    Cc.SendGameAction(move, p, action, played.PreChecksum, played.PostChecksum, 0);
+            });
         }
 
         [Fact]
@@ -111,28 +69,15 @@ namespace BrisaTec.Tests
         }
 
         // A round trip on the client's link (or the raw one): what was sent before has arrived.
-        static void Sync(Raw raw)
+        static void Sync(RawPlayer raw)
         {
             bool synced = false;
+            var ping = new PingMessage_ClFe(DateTime.UtcNow.Ticks);
             if (raw != null)
-                raw.Send(new PingMessage_ClFe(1));
+                raw.Send(ping);
             else
                 Cc.RetrieveArenaState(() => synced = true);
-            Assert.True(Until(() => synced |= raw != null && raw.Link.ReceiveMessage().Message is PingMessage_FeCl));
-        }
-
-        // Each draft to its end, picking as the Draft screen does (as ClientTests.Job6).
-        static void DraftAll(SDraft draft)
-        {
-            while (!draft.Done)
-            {
-                DraftResponse r = null;
-                ulong token = Cc.RegisterMessageHandler(null, (m, c) => r = ((DraftResponse_FeCl)m).Response);
-                Cc.Send(new DraftPick_ClFe(token, draft.Round, draft.CurrentOptions[0], 0));
-                Assert.True(Until(() => r != null) && r.Error == null);
-                (draft.Round, draft.CurrentOptions, draft.CurrentPicks) = (r.Round, r.CurrentOptions, r.CurrentPicks);
-                draft.HandlePickResponse(r);
-            }
+            Assert.True(Until(() => synced |= raw != null && raw.Get<PingMessage_FeCl>(m => m.Time == ping.Time) != null));
         }
 
         [Fact]
@@ -171,7 +116,7 @@ namespace BrisaTec.Tests
             ok = null;
             ArenaPanel.SendDeck(r => ok = r);
             Assert.True(Until(() => ok == true));
-            var opponent = new Raw(server);
+            var opponent = new RawPlayer(server);
             result = null;
             Cc.BeginArenaBout(0);
             opponent.Send(new EnterMatchmakingQueue_ClFe(0, MatchType.Arena, DBID.Invalid, 0));
@@ -260,23 +205,6 @@ namespace BrisaTec.Tests
                 alone.StandardInput.Close();
                 if (!alone.WaitForExit(5000)) alone.Kill();
             }
-        }
-
-        // A second player on the raw link: guest login, then unreliable sends.
-        public class Raw
-        {
-            public readonly ClientServerConnection Link = new ClientServerConnection { ConnectTimeout = TimeSpan.FromSeconds(5) };
-            public DBID Id;
-            public Raw(StandInGameServer server)
-            {
-                Link.Connect(server.Address);
-                Assert.True(Until(() => Link.IsConnected));
-                Send(new CreateGuestAccountMessage_ClFe(1));
-                CreateGuestAccountResponseMessage_FeCl created = null;
-                Assert.True(Until(() => (created ??= Link.ReceiveMessage().Message as CreateGuestAccountResponseMessage_FeCl) != null));
-                Send(new LoginAsGuestMessage_ClFe(0, Id = created.AccountId, created.Password, "Test"));
-            }
-            public void Send(NetMessage message) => Link.SendUnreliable(message);
         }
     }
 }

@@ -1,9 +1,3 @@
-using System;
-using System.Linq;
-using System.Threading;
-using BrisaTec.Ccg;
-using BrisaTec.Util;
-using Xunit;
 using Xunit.Abstractions;
 
 namespace BrisaTec.Tests
@@ -17,13 +11,6 @@ namespace BrisaTec.Tests
         // Card guids of Resources/GameData/CardDb.json: a blue and a red deck.
         static readonly ulong[] Blue = { 200001, 200002, 200003 }, Red = { 200004, 200005, 200006 };
 
-        static PlayerSetup Player(int id, ulong[] cards)
-        {
-            var p = new PlayerSetup { id = DBID.Generate(DBID.Class.Player, id), name = "P" + id, Level = 1 };
-            foreach (var g in cards) p.deck.Add(new CardCount(new GUID(g), 4));
-            return p;
-        }
-
         // As GameController.cs:562 and AI.cs join them: SetupGame/BeginGame, then each move from
         // SAI2 applied with ApplyAction, which must accept it.
         static (SGame, GameHistory) PlayMatch()
@@ -33,26 +20,8 @@ namespace BrisaTec.Tests
                 GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
             var setup = Practice.BuildGameSetup(new Rng(3), new GameSettings(), Player(7, Blue), Player(2, Red), "en");
             setup.rngSeed = 11;
-            var sgame = new SGame(setup, true);
             var history = new GameHistory();
-            GameSimulator.SetupGame(sgame, setup.players[0].id);
-            GameSimulator.BeginGame(sgame);
-            for (int move = 0; !sgame.IsGameOver && move < 3000; move++)
-            {
-                int p = Enumerable.Range(0, sgame.players.Count).First(i => sgame.CanPerformAnyAction(i));
-                var view = sgame.Clone(true, true, p);
-                view.IsPreview = false;
-                view.IsNonOmniscient = true;
-                var sai = new SAI2(setup.players[1].AIData, view, p, (ulong)move + 1, new SAILongTermMemory());
-                sai.Think(0, 30, CancellationToken.None);
-                var action = sai.BestAction;
-                uint pre = sgame.Checksum();
-                var next = sgame.Clone();
-                Assert.Null(GameSimulator.ApplyAction(next, p, action));
-                sgame = next;
-                history.Add(0, setup.players[p].id, action, pre, sgame.Checksum());
-            }
-            return (sgame, history);
+            return (Play(setup, setup.players[0].id, history, applied: (p, action, error) => Assert.Null(error)), history);
         }
 
         [Fact]

@@ -1,11 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using BrisaTec.Ccg;
-using BrisaTec.Util;
-using Xunit;
-
 namespace BrisaTec.Tests
 {
     // Jobs 2, 3, 5 and 6 of issue 5: game modes, rewards and ranking; Eval; decks and drafts; missions.

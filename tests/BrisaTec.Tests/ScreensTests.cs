@@ -1,11 +1,6 @@
-using System.Linq;
-using BrisaTec.Ccg;
-using BrisaTec.Util;
 using Caldavo;
 using Caldavo.Extended;
-using UnityEngine;
 using UnityEngine.UI;
-using Xunit;
 
 namespace BrisaTec.Tests
 {

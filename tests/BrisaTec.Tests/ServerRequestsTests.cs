@@ -1,13 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text;
-using System.Threading;
-using BrisaTec.Ccg;
-using GameServer;
-using UnityEngine;
-using Xunit;
-using LP = BrisaTec.Ccg.ClientController.LoginParameters;
 
 namespace BrisaTec.Tests
 {
@@ -15,35 +6,13 @@ namespace BrisaTec.Tests
     [Collection("Client")] public class ServerRequestsTests
     {
         readonly StandInGameServer server;
-        static ClientController Cc => ClientController.Instance;
         public ServerRequestsTests(ClientFixture fixture) { server = fixture.Server; }
-
-        static bool Until(Func<bool> done)
-        {
-            for (int i = 0; i < 1500 && !done(); i++)
-            {
-                if (Cc.IsSceneChanging) UnityEngine.SceneManagement.SceneManager.LoadScene("Empty");
-                EngineLoop.Step(0.02f); Thread.Sleep(2);
-            }
-            return done();
-        }
-
-        static string Login(LP p)
-        {
-            string error = null; bool ok = false;
-            p.OnSuccess = () => ok = true; p.OnFail = (lp, e) => error = e ?? "failed";
-            if (Cc.IsConnected) Cc.Disconnect();
-            Cc.ConnectAndLogin(p);
-            Assert.True(Until(() => ok || error != null));
-            return error;
-        }
 
         Account LoginGuest()
         {
-            Assert.Null(Login(LP.CreateGuestAccount(null, null, null)));
-            Cc.RetrievePlayerData(true);
+            TestHelpers.LoginGuest(true);
             Cc.RetrieveCollection();
-            Assert.True(Until(() => Cc.HasPlayerData && Cc.HasCollection && Cc.HasDecklist && Cc.Social != null));
+            Assert.True(Until(() => Cc.HasCollection && Cc.Social != null));
             return server.GetAccount(Cc.AccountId);
         }
 
@@ -72,7 +41,7 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => error != null) && error == "EmailInUse");
 
             Cc.Disconnect();
-            UnityEngine.Object.DestroyImmediate(Cc.gameObject);
+            Object.DestroyImmediate(Cc.gameObject);
             BrisaTecStart.Program.MakeFirstScenesContent();   // the restarted program's first scenes
             Cc.Init(false);
             Assert.Null(Login(LP.LoginWithPassword("gil@example.com", Encoding.UTF8.GetBytes("pw1"), null, null, null, null)));
@@ -231,31 +200,6 @@ namespace BrisaTec.Tests
             var found = (SocialFindPlayerResults_FeCl)Request(t => new SocialFindPlayer_ClFe(t, "quin", 10, false));
             Assert.Contains(found.Results, r => r.AccountId == other.Id);
             Assert.Empty(((SocialFindPlayerResults_FeCl)Request(t => new SocialFindPlayer_ClFe(t, "nobody-by-this-name", 10, false))).Results);
-        }
-
-        // A second player on the raw link: guest login, then unreliable sends (sequence 0).
-        class RawPlayer
-        {
-            readonly ClientServerConnection link = new ClientServerConnection();
-            readonly List<NetMessage> received = new List<NetMessage>();
-            public DBID Id;
-            public RawPlayer(StandInGameServer server)
-            {
-                link.ConnectTimeout = TimeSpan.FromSeconds(5);
-                link.Connect(server.Address);
-                Assert.True(Until(() => link.IsConnected));
-                Send(new CreateGuestAccountMessage_ClFe(1));
-                CreateGuestAccountResponseMessage_FeCl created = null;
-                Assert.True(Until(() => (created = Get<CreateGuestAccountResponseMessage_FeCl>(m => true)) != null));
-                Send(new LoginAsGuestMessage_ClFe(0, Id = created.AccountId, created.Password, "Test"));
-                Assert.True(Until(() => Get<LoginResponseMessage>(m => true) != null));
-            }
-            public void Send(NetMessage message) => link.SendUnreliable(message);
-            public T Get<T>(Func<T, bool> match) where T : NetMessage
-            {
-                for (NetMessage m; link.IsConnected && (m = link.ReceiveMessage().Message) != null;) received.Add(m);
-                return received.OfType<T>().FirstOrDefault(match);
-            }
         }
     }
 }

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
-using System.Threading;
-using BrisaTec.Ccg;
-using BrisaTec.Util;
 using Caldavo;
-using UnityEngine;
-using Xunit;
-using Object = UnityEngine.Object;
 
 namespace BrisaTec.Tests
 {
