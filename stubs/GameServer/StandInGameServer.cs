@@ -40,6 +40,7 @@ namespace GameServer
         public List<Account> Humans = new List<Account>();
         public HashSet<DBID> Ready = new HashSet<DBID>();
         public bool Started, Over;
+        public SGame State;   // the game as its record has been applied so far
     }
 
     public partial class StandInGameServer : IDisposable
@@ -821,9 +822,14 @@ namespace GameServer
             game.History.Add(action.Token, actor, action.Action, action.PreChecksum, action.PostChecksum, null, action.MovesConsidered);
             foreach (var human in game.Humans.Where(h => h != account))
                 reliable(human, new GameActionMessage_FeCl(action.GameId, action.Index, action.Player, action.Action, action.PreChecksum, action.PostChecksum));
-            var sgame = GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true);
-            if (sgame != null && sgame.IsGameOver)
-                endGame(game, sgame.turn, i => sgame.players[i].IsWinner);
+            // The move is applied to the game's state as GameRecord.Validate applies each node, so the record is not replayed at each move.
+            var state = game.State ??= GameRecord.Validate(game.Setup, null, DBID.Invalid);
+            int index = state.GetPlayer(actor);
+            var next = state.CloneForValidation();
+            if (index >= 0 && GameSimulator.ValidateAction(state, index, action.Action, out _, out _) == null && GameSimulator.ApplyAction(next, index, action.Action, false, null) == null)
+                game.State = state = next;
+            if (state.IsGameOver)
+                endGame(game, state.turn, i => state.players[i].IsWinner);
         }
 
         void exitGame(Account account, ExitGameMessage_ClFe exit)
