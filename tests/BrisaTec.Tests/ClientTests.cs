@@ -188,32 +188,6 @@ namespace BrisaTec.Tests
             Cc.StartCrucibleMatch(crucible.Id, 1, (g, e) => setup = g);
             Assert.True(Until(() => setup != null));
             Assert.True(setup.players[0].id == Cc.AccountId && setup.players[1].isAi && setup.MatchType == MatchType.Gauntlet);
-
-            bool? sent = null, bout = null;
-            DraftAll(Cc.GauntletState.DraftState);
-            Cc.GauntletState.Deck = Cc.GauntletState.DraftState.ConstructDeck();
-            GauntletPanel.SendDeck(ok => sent = ok);
-            Assert.True(Until(() => sent != null) && sent == true && Cc.GauntletState.State == GauntletState.EState.OnDeck);
-            Cc.BeginGauntletBout(ok => bout = ok);
-            Assert.True(Until(() => bout != null) && bout == true);
-            Cc.LoadCombatScene("Gauntlet", null, null, null);
-            Assert.True(Until(() => Cc.IsInGame) && Cc.GauntletState.InCombat && Cc.GetGameSetup().players[1].isAi && Cc.GetGameSetup().players[1].deck.Count > 0);
-            Cc.EndCombat();
-
-            DraftAll(Cc.ArenaState.DraftState);
-            Cc.ArenaState.Deck = Cc.ArenaState.DraftState.ConstructDeck();
-            sent = null;
-            ArenaPanel.SendDeck(ok => sent = ok);
-            Assert.True(Until(() => sent != null) && sent == true && Cc.ArenaState.IsReady);
-            var opponent = new RawPlayer(server);
-            Cc.BeginArenaBout(0);
-            opponent.Send(new EnterMatchmakingQueue_ClFe(0, MatchType.Arena, DBID.Invalid, 0));
-            Assert.True(Until(() => Cc.IsMatchOnDeck));
-            Cc.MatchReady();
-            opponent.Send(new MatchOnDeck_ClFe(Cc.MatchOnDeckGameId, true));
-            Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Arena));
-            Assert.Equal(DeckFlags.Arena, Cc.GetGameSetup().players.First(p => p.id == Cc.AccountId).deckFlags & DeckFlags.Arena);
-            Cc.EndCombat();
         }
 
         [Fact]

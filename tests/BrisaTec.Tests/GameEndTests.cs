@@ -91,12 +91,12 @@ namespace BrisaTec.Tests
             Cc.GauntletState.Deck = Cc.GauntletState.DraftState.ConstructDeck();
             ok = null;
             GauntletPanel.SendDeck(r => ok = r);
-            Assert.True(Until(() => ok == true));
+            Assert.True(Until(() => ok == true) && Cc.GauntletState.State == GauntletState.EState.OnDeck);
             ok = null;
             Cc.BeginGauntletBout(r => ok = r);
             Assert.True(Until(() => ok == true));
             Cc.LoadCombatScene("Gauntlet", null, null, null);
-            Assert.True(Until(() => Cc.IsInGame));
+            Assert.True(Until(() => Cc.IsInGame) && Cc.GauntletState.InCombat && Cc.GetGameSetup().players[1].isAi && Cc.GetGameSetup().players[1].deck.Count > 0);
             Play(passing: 1);
             Assert.True(Until(() => result != null) && result.IsWinner(Cc.AccountId));
             Cc.EndCombat();
@@ -115,7 +115,7 @@ namespace BrisaTec.Tests
             Cc.ArenaState.Deck = Cc.ArenaState.DraftState.ConstructDeck();
             ok = null;
             ArenaPanel.SendDeck(r => ok = r);
-            Assert.True(Until(() => ok == true));
+            Assert.True(Until(() => ok == true) && Cc.ArenaState.IsReady);
             var opponent = new RawPlayer(server);
             result = null;
             Cc.BeginArenaBout(0);
@@ -124,6 +124,7 @@ namespace BrisaTec.Tests
             Cc.MatchReady();
             opponent.Send(new MatchOnDeck_ClFe(Cc.MatchOnDeckGameId, true));
             Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Arena));
+            Assert.Equal(DeckFlags.Arena, Cc.GetGameSetup().players.First(p => p.id == Cc.AccountId).deckFlags & DeckFlags.Arena);
             // The opponent only ends its turns, so the game can't end by itself; the client's last moves arrive before it leaves.
             var sgame = Play(60, Cc.GetGameSetup().players.FindIndex(p => p.id == opponent.Id), opponent);
             Sync(null);
