@@ -228,9 +228,9 @@ namespace GameServer
                             break;
                         }
                         attach(connection, account);
-                        // The game the account is in, replayed from its record: its turn, record and the grace period (the server keeps no turn-time bank).
+                        // The game the account is in, as its moves have been applied: its turn, record and the grace period (the server keeps no turn-time bank).
                         var game = games.Values.FirstOrDefault(g => g.Started && !g.Over && g.Humans.Contains(account));
-                        var sgame = game != null ? GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true) : null;
+                        var sgame = game != null ? game.State ?? GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true) : null;
                         connection.SendUnreliable(new ReconnectResponseMessage("Reconnect OK", account.ReconnectToken, account.Buffer.LastRecvSeq, sgame?.turn ?? 0, sgame != null ? new GameRecord(sgame, game.History) : null,
                             new GameAuxInfo(sgame?.turn ?? 0, TimeSpan.Zero, TimeSpan.Zero), new PlayerGameAuxInfo(sgame != null ? Settings.GameSettings.DisconnectedGracePeriod : TimeSpan.Zero, TimeSpan.Zero)));
                         account.Buffer.ResendUnacknowledgedMessages(connection);
@@ -842,7 +842,7 @@ namespace GameServer
             foreach (var human in game.Humans)
                 reliable(human, new ExitGameMessage_FeCl(human == account ? exit.Token : 0, account.Id));
             if (!game.Over && game.Humans.Count > 1)
-                endGame(game, GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true)?.turn ?? 0, i => game.Setup.players[i].id != account.Id);
+                endGame(game, (game.State ?? GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true))?.turn ?? 0, i => game.Setup.players[i].id != account.Id);
             game.Humans.Remove(account);
             if (game.Humans.Count == 0)
                 games.Remove(exit.GameId);
