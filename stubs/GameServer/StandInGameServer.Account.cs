@@ -304,7 +304,7 @@ namespace GameServer
             int rp = Ranking.HasRanking(data.Ranking, info.Index) ? data.Ranking.GetLatestRP : 0;
             var tier = Ranking.GetRankTierFromRP(rp);
             var id = info.GenerateLeagueDbid(tier, 0);
-            var name = SeasonInfo.GetLeagueName("en", tier, 0);
+            var name = SeasonInfo.GetLeagueName(Localization.English, tier, 0);
             if (!league(id).Ladder.Any(e => e.Id == account.Id))
                 league(id).Add(new LeagueInfo.LadderEntry(account.Id, data.Portrait, data.Name, rp));
             (data.Ranking ??= new Ranking()).JoinLeague(info.Index, id, name, rp);

@@ -678,21 +678,21 @@ namespace GameServer
                 case MatchType.Practice:
                     {
                         var opponent = playerSetup(account, start.DeckId2.IsValid ? start.DeckId2 : start.DeckId, MatchType.Practice);
-                        setup = Practice.BuildGameSetup(rng, gameSettings, player, opponent, "en");
+                        setup = Practice.BuildGameSetup(rng, gameSettings, player, opponent, Localization.English);
                         break;
                     }
                 case MatchType.Brawl:
-                    setup = Brawl.BuildGameSetup(rng, gameSettings, player, 0, "en");
+                    setup = Brawl.BuildGameSetup(rng, gameSettings, player, 0, Localization.English);
                     break;
                 case MatchType.Trials:
-                    setup = Trials.BuildGameSetup(rng, gameSettings, player, "en");
+                    setup = Trials.BuildGameSetup(rng, gameSettings, player, Localization.English);
                     break;
                 case MatchType.Story:
-                    setup = MissionController.BuildGameSetup(rng, gameSettings, account.Id, data.Level, data.Difficulty, WorldDatabase.Instance.GetMission(start.MissionGuid), "en");
+                    setup = MissionController.BuildGameSetup(rng, gameSettings, account.Id, data.Level, data.Difficulty, WorldDatabase.Instance.GetMission(start.MissionGuid), Localization.English);
                     break;
                 case MatchType.Puzzle:
                     if (WorldDatabase.PuzzleDatabase.byguid.TryGetValue(start.MissionGuid, out var puzzle))
-                        sgame = Puzzle.BuildGame(rng, puzzle, account.Id, "en");
+                        sgame = Puzzle.BuildGame(rng, puzzle, account.Id, Localization.English);
                     setup = sgame?.GameSetup;
                     break;
             }
