@@ -159,6 +159,22 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => Cc.GetLeagueSequenceId(joined.League) != 0));
         }
 
+        // Issue 18: the brawl's and story's mobs and the joined league are named from the string table.
+        [Fact]
+        public void Issue18_OpponentsAndLeagueNamedFromTheStringTable()
+        {
+            LoginGuest();
+            Cc.BeginSinglePlayerBrawl();
+            Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Brawl));
+            Assert.Equal("Brawler", Cc.GetGameSetup().players[1].name);
+            Cc.EndCombat();
+            Cc.BeginStoryMission(WorldDatabase.Instance.missiondb.inorder.First(m => !m.Hide).Guid, 0);
+            Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Story));
+            Assert.Equal(new[] { "Hero", "Brawler" }, Cc.GetGameSetup().players.Select(p => p.name));
+            Cc.EndCombat();
+            Assert.Equal("Bronze League", ((JoinLeague_FeCl)Request(t => new JoinLeague_ClFe(t))).Name);
+        }
+
         [Fact]
         public void Job6_LevelUpRewardAndWeeklyChest_PaidOnce()
         {
