@@ -62,6 +62,30 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
+        public void PlayerProfilePanel_Refresh_ShowsThePlayersNameLevelAndExperienceBesideTheDefaultPortrait()
+        {
+            LoginGuest(true);
+            var menu = new GameObject("MainMenu").AddComponent<MainMenu2>();      // Awake makes it the instance; no frame runs its Start
+            var go = new GameObject("PlayerProfile");
+            go.SetActive(false);
+            var panel = go.AddComponent<PlayerProfilePanel>();
+            T New<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
+            panel.Name = New<Text>(); panel.Level = New<Text>(); panel.Experience = New<Text>(); panel.PortraitArt = New<RawImage>();
+            var button = New<XButton>(); button.gameObject.SetActive(false);        // the buttons' prefab
+            MainMenuProxyButton Button() { var b = New<MainMenuProxyButton>(); b.Prefab = button; return b; }
+            panel.PortraitButton = Button(); panel.DeckButton = Button(); panel.CollectionButton = Button(); panel.PlayButton = Button();
+            panel.StoreButton = Button(); panel.MissionsButton = Button(); panel.SocialButton = Button();
+            panel.Refresh();
+            Assert.NotEmpty(Cc.PlayerName);
+            Assert.Equal(Cc.PlayerName, panel.Name.text);
+            Assert.Equal(Cc.PlayerLevel.ToString(), panel.Level.text);
+            Assert.Equal(string.Format("{0:n0}", Cc.Experience), panel.Experience.text);
+            Assert.Equal(Globals.DefaultPlayerPortrait, Cc.Portrait);
+            Assert.NotNull(panel.PortraitArt.texture);
+            Object.Destroy(go); Object.Destroy(menu.gameObject);
+        }
+
+        [Fact]
         public void MusicController_PlaysTheMenuIntroThenItsLoopThroughTheLibrary()
         {
             Assert.NotNull(MManager.Instance);                                     // AudioData.Awake started the library
