@@ -1,7 +1,6 @@
 using BrisaTec.Util;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace BrisaTec.Ccg
@@ -343,8 +342,8 @@ namespace BrisaTec.Ccg
         {
             if (XDebug.Verify(string.IsNullOrEmpty(error)))
             {
-                CombatSceneParameters.Instance.GameSetup = gameSetup;
-                SceneManager.LoadScene("combat");
+                ClientController.Instance.SetGameSetup(gameSetup);
+                ClientController.Instance.LoadCombatScene(null);
             }
             else
             {
