@@ -880,6 +880,9 @@ namespace GameServer
                     arena.HandleBoutResult(bout);
                     reliable(human, bout);
                 }
+                // A crucible match (a Gauntlet setup that StartMatch recorded as the run's game) ends on its node as SCrucible.OnSGameEnd says.
+                if (human.Data.CrucibleState?.CurrentSGameId == setup.id)
+                    new SCrucible(new CrucibleContext(this, human), human.Data.CrucibleState).OnSGameEnd(game.State);
             }
             foreach (var human in game.Humans)
                 reliable(human, new GameResultMessage_FeCl(result));
