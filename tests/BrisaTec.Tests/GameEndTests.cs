@@ -207,5 +207,31 @@ namespace BrisaTec.Tests
                 if (!alone.WaitForExit(5000)) alone.Kill();
             }
         }
+
+        [Fact]
+        public void Job6_CrucibleMatchFromItsScreen_LossCountsWinCompletesTheNode()
+        {
+            var account = Login(server);
+            CrucibleState crucible = null;
+            Cc.StartCrucible(Cc.DeckList.Equipped, (s, e) => crucible = s);
+            Assert.True(Until(() => crucible != null));
+            var screen = new GameObject("Crucible");
+            screen.SetActive(false);
+            // The screen's Engage button hands its private OnCrucibleMatchStarted to StartCrucibleMatch.
+            var started = (Action<GameSetup, string>)Delegate.CreateDelegate(typeof(Action<GameSetup, string>), screen.AddComponent<CrucibleController>(), "OnCrucibleMatchStarted");
+            var run = account.Data.CrucibleState;
+            foreach (bool win in new[] { false, true })
+            {
+                result = null;
+                Cc.StartCrucibleMatch(crucible.Id, 1, started);
+                Assert.True(Until(() => Cc.IsInGame && Cc.GameId == run.CurrentSGameId) && run.CurrentNodeId == 1);
+                Play(passing: win ? 1 : 0);
+                Assert.True(Until(() => result != null) && result.IsWinner(Cc.AccountId) == win);
+                Cc.EndCombat();
+                Assert.Equal((1, win, -1, DBID.Invalid), (run.LossCount, run.Nodes[1].IsComplete, run.CurrentNodeId, run.CurrentSGameId));
+            }
+            Assert.Contains(Cc.GetCrucibleMessages(), m => m is CrucibleNodeComplete_FeCl c && c.CrucibleId == crucible.Id && c.NodeId == 1);
+            Object.Destroy(screen);
+        }
     }
 }
