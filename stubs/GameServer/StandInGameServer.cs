@@ -701,16 +701,17 @@ namespace GameServer
                 reliable(account, new ErrorMessage(start.Token, "GameNotStarted"));
                 return;
             }
-            track(account, setup);
+            track(account, setup, sgame);
             reliable(account, new StartSinglePlayerGameMessage_FeCl(account.Id, sgame == null ? setup : null, sgame));
         }
 
-        void track(Account account, GameSetup setup)
+        void track(Account account, GameSetup setup, SGame sent = null)
         {
             // The game plays from the server's seed (a mode leaves 0 for the client to pick), so that its record replays here.
             if (setup.rngSeed == 0)
                 setup.rngSeed = rng.GenerateUint(uint.MaxValue) + 1ul;
-            var game = new Game { Setup = setup, Started = true };
+            // A game sent whole (a puzzle) plays on from a clone of the state sent, not from a game dealt from its setup.
+            var game = new Game { Setup = setup, Started = true, State = sent?.Clone() };
             game.Humans.Add(account);
             games[setup.id] = game;
         }
