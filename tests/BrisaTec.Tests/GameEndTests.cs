@@ -68,6 +68,48 @@ namespace BrisaTec.Tests
             Cc.EndCombat();
         }
 
+        // Issue 18: a puzzle begun from the client, played from the state it was sent as GameController resumes it:
+        // the human (seat 0) acts first; Retry loses it, the haste creature's summon and attack win and complete it.
+        [Fact]
+        public void Job6_PuzzleFromTheClient_WinningLineWinsRetryLoses()
+        {
+            var account = Login(server);
+            var guid = WorldDatabase.PuzzleDatabase.Data[0].guid;
+            SGame Begin()
+            {
+                result = null;
+                Cc.BeginPuzzleGame(guid);
+                Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Puzzle));
+                var sgame = GlobalSingleton<CombatSceneParameters>.Instance.SGame.Clone();
+                GameSimulator.SetupGame(sgame, Cc.AccountId, resume: true);
+                GameSimulator.ResumeGame(sgame);
+                Assert.True(sgame.CanPerformAnyAction(0) && !sgame.CanPerformAnyAction(1));
+                return sgame;
+            }
+            SGame Send(SGame sgame, int move, GameAction action)   // as GamePerformer sends seat 0's move
+            {
+                var next = sgame.Clone();
+                Assert.Null(GameSimulator.ApplyAction(next, 0, action));
+                Cc.SendGameAction(move, 0, action, sgame.Checksum(), next.Checksum(), 0);
+                return next;
+            }
+            // The end-turn button's Retry for the front player (Puzzle.OnClickEndTurn); a blank Player stands for seat 0's.
+            Send(Begin(), 0, GameAction.BuildRetry(new GameObject().AddComponent<Player>(), 0));
+            Assert.True(Until(() => result != null) && !result.IsWinner(Cc.AccountId));
+            Assert.False(Puzzle.IsCompleted(account.Data.PuzzleProgress, guid));
+            Cc.EndCombat();
+
+            var played = Begin();
+            played = Send(played, 0, GameAction.BuildSummon(played.players[0].hand.First(c => c.HasEffectFlag(CardEffectFlag.Haste)), 0, 0));
+            var imp = played.players[0].Lanes.GetCreature(0);
+            Send(played, 1, GameAction.BuildAttack(imp, ActionTarget.BuildPlayer(played.players[1], imp.lane)));
+            Assert.True(Until(() => result != null) && result.IsWinner(Cc.AccountId));
+            Assert.True(Puzzle.IsCompleted(account.Data.PuzzleProgress, guid));
+            Cc.EndCombat();
+            Cc.RetrievePlayerData(true);   // the result's rewards are applied by the combat scene's GameController, engine content here
+            Assert.True(Until(() => Puzzle.IsCompleted(Cc.PuzzleProgress, guid)));
+        }
+
         // A round trip on the client's link (or the raw one): what was sent before has arrived.
         static void Sync(RawPlayer raw)
         {
