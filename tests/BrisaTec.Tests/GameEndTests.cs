@@ -251,7 +251,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job6_CrucibleMatchFromItsScreen_LossCountsWinCompletesTheNode()
+        public void Job7_CrucibleMatchFromItsScreen_LossCountsWinCompletesTheNode()
         {
             var account = Login(server);
             CrucibleState crucible = null;

@@ -153,15 +153,16 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => Cc.SeasonInfoSequenceId == 1) && Cc.CurrentSeason == 0);
             var joined = (JoinLeague_FeCl)Request(t => new JoinLeague_ClFe(t));
             Assert.True(joined.League.IsValid && joined.RP == 0);
+            Assert.Equal("Bronze League", joined.Name);   // named from the string table
             Assert.Equal(RankTier.Bronze, Ranking.GetLeagueTier(Cc.Ranking, Cc.CurrentSeason));
             Assert.Equal(joined.League, account.Data.Ranking.GetLeague(0));
             Cc.Send(new GetRankedInfo_ClFe(0, Cc.SeasonInfoSequenceId, 0, RankTier.Bronze, joined.League));
             Assert.True(Until(() => Cc.GetLeagueSequenceId(joined.League) != 0));
         }
 
-        // Issue 18: the brawl's and story's mobs and the joined league are named from the string table.
+        // Issue 18: the brawl's and story's mobs are named from the string table.
         [Fact]
-        public void Issue18_OpponentsAndLeagueNamedFromTheStringTable()
+        public void Job7_OpponentsNamedFromTheStringTable()
         {
             LoginGuest();
             Cc.BeginSinglePlayerBrawl();
@@ -172,7 +173,6 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Story));
             Assert.Equal(new[] { "Hero", "Brawler" }, Cc.GetGameSetup().players.Select(p => p.name));
             Cc.EndCombat();
-            Assert.Equal("Bronze League", ((JoinLeague_FeCl)Request(t => new JoinLeague_ClFe(t))).Name);
         }
 
         [Fact]
