@@ -286,7 +286,7 @@ namespace GameServer
             if (info == null)
                 reliable(account, new ErrorMessage(get.Token, "NoSeason"));
             else if (!get.Id.IsValid)
-                reliable(account, new GetRankedInfo_FeCl(get.Token, (uint)info.Index + 1, DBID.Invalid, Json.Write(info, ClientServerConnection.DefaultSerializationFlags)));
+                reliable(account, new GetRankedInfo_FeCl(get.Token, (uint)info.Index + 1, DBID.Invalid, Json.Write(info.Clone(Localization.English), ClientServerConnection.DefaultSerializationFlags)));
             else
                 reliable(account, new GetRankedInfo_FeCl(get.Token, (uint)league(get.Id).Ladder.Count + 1, get.Id, Json.Write(league(get.Id), ClientServerConnection.DefaultSerializationFlags)));
         }

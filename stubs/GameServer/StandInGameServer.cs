@@ -784,7 +784,7 @@ namespace GameServer
             }
             var mob = mobs[rng.GenerateInt(mobs.Count)];
             var stage = new GauntletState.GauntletStage(state.Level, state.Stage, DBID.Generate(DBID.Class.Game, state.Stage))
-                { Name = mob.NameStyle, Art = mob.Portrait, State = GauntletState.GauntletStage.EState.InProgress };
+                { Name = NameGenerator.Generate(rng, mob.NameStyle, mob.NameTraits, state.Level), Art = mob.Portrait, State = GauntletState.GauntletStage.EState.InProgress };
             var player = playerSetup(account, DBID.Invalid, MatchType.Gauntlet);
             player.TurnTime = 0;
             var mobData = new MobData { name = stage.Name, portrait = mob.Portrait, Level = state.Level, HitPoints = stageData.Health, Initiative = stageData.Initiative };
@@ -876,7 +876,8 @@ namespace GameServer
                 if (setup.MatchType == MatchType.Arena && arena != null)
                 {
                     // The bout's result moves the run on as ArenaState.HandleBoutResult says, here and on the client.
-                    var stage = new ArenaState.ArenaStage(arena.Stage, setup.id) { State = entry.IsWinner ? ArenaState.ArenaStage.EState.Won : ArenaState.ArenaStage.EState.Lost };
+                    var other = setup.players.First(p => p.id != human.Id);
+                    var stage = new ArenaState.ArenaStage(arena.Stage, setup.id) { Name = other.name, Art = other.portrait, State = entry.IsWinner ? ArenaState.ArenaStage.EState.Won : ArenaState.ArenaStage.EState.Lost };
                     var bout = new ArenaActionBoutResult_FeCl(0, stage, arena.State, arena.Wins + (entry.IsWinner ? 1 : 0), arena.Losses + (entry.IsWinner ? 0 : 1));
                     arena.HandleBoutResult(bout);
                     reliable(human, bout);

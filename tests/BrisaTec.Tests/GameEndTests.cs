@@ -139,8 +139,11 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => ok == true));
             Cc.LoadCombatScene("Gauntlet", null, null, null);
             Assert.True(Until(() => Cc.IsInGame) && Cc.GauntletState.InCombat && Cc.GetGameSetup().players[1].isAi && Cc.GetGameSetup().players[1].deck.Count > 0);
+            var mob = Cc.GetGameSetup().players[1].name;   // NameGenerator's viking style, male traits: a male first name
+            Assert.Contains(mob.Split(' ')[0], new[] { "Hakon", "Ulfar", "Torvald" });
             Play(passing: 1);
             Assert.True(Until(() => result != null) && result.IsWinner(Cc.AccountId));
+            Assert.Equal(mob, result.Players[1].Name);
             Cc.EndCombat();
             ok = false;
             Cc.RetrieveGauntletState(() => ok = true);
@@ -175,6 +178,8 @@ namespace BrisaTec.Tests
             Assert.True(sgame.turn > 0 && result.Turns == sgame.turn);
             Assert.Equal((1, 0, 1, ArenaState.EState.OnDeck), (account.Data.ArenaState.Wins, account.Data.ArenaState.Losses, account.Data.ArenaState.Stage, account.Data.ArenaState.State));
             Assert.Equal((1, 0, 1, ArenaState.EState.OnDeck), (Cc.ArenaState.Wins, Cc.ArenaState.Losses, Cc.ArenaState.Stage, Cc.ArenaState.State));
+            var other = server.GetAccount(opponent.Id).Data;   // the played bout names its opponent for ArenaPanel
+            Assert.Equal((other.Name, other.Portrait), (Cc.ArenaState.Stages[0].Name, Cc.ArenaState.Stages[0].Art));
             Cc.EndCombat();
         }
 

@@ -149,12 +149,17 @@ namespace BrisaTec.Tests
         public void Job6_RankedSeasonLeagueAndLadder()
         {
             var account = LoginGuest();
+            account.Data.Ranking = new Ranking { Data = new List<Ranking.Node> { new Ranking.Node(0, DBID.Invalid, 10500, 10500) } };
             Cc.Send(new GetRankedInfo_ClFe(0, Cc.SeasonInfoSequenceId, DBID.Invalid));
             Assert.True(Until(() => Cc.SeasonInfoSequenceId == 1) && Cc.CurrentSeason == 0);
+            Assert.Equal("Season One", Cc.SeasonInfo.Name);   // the season and its leagues named from the string table
+            Assert.StartsWith("Welcome", Cc.SeasonInfo.Welcome);
+            Assert.All(Cc.SeasonInfo.Tiers.Values.SelectMany(t => t.Leagues.Values), l => Assert.EndsWith(" League", l.Name));
             var joined = (JoinLeague_FeCl)Request(t => new JoinLeague_ClFe(t));
-            Assert.True(joined.League.IsValid && joined.RP == 0);
-            Assert.Equal("Bronze League", joined.Name);   // named from the string table
-            Assert.Equal(RankTier.Bronze, Ranking.GetLeagueTier(Cc.Ranking, Cc.CurrentSeason));
+            Assert.True(joined.League.IsValid && joined.RP == 10500);
+            Assert.Equal("Silver League", joined.Name);
+            Assert.Equal(RankTier.Silver, Ranking.GetLeagueTier(Cc.Ranking, Cc.CurrentSeason));
+            Assert.Equal("Silver League", Cc.Ranking.GetLeagueName(Cc.SeasonInfo, Cc.CurrentSeason));   // the overview's league
             Assert.Equal(joined.League, account.Data.Ranking.GetLeague(0));
             Cc.Send(new GetRankedInfo_ClFe(0, Cc.SeasonInfoSequenceId, 0, RankTier.Bronze, joined.League));
             Assert.True(Until(() => Cc.GetLeagueSequenceId(joined.League) != 0));
