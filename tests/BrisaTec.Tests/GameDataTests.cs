@@ -112,6 +112,20 @@ namespace BrisaTec.Tests
             Assert.All(Find(null, costTwo), c => Assert.Equal(2, c.ConvertedManaCost));
         }
 
+        // Issue 22: each key that the client's code names as a literal stands in the loaded English tables.
+        [Fact]
+        public void EveryKeyTheCodeNamesIsInTheEnglishTables()
+        {
+            var root = new System.IO.DirectoryInfo(AppContext.BaseDirectory);
+            while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "002_BrisaTec", "src")))
+                root = root.Parent;
+            var keys = System.IO.Directory.EnumerateFiles(System.IO.Path.Combine(root.FullName, "002_BrisaTec", "src"), "*.cs", System.IO.SearchOption.AllDirectories)
+                .SelectMany(f => System.Text.RegularExpressions.Regex.Matches(System.IO.File.ReadAllText(f), @"Localization\.(Get|GetFormatted|TryGet)\(\s*""([^""]+)""").Select(m => m.Groups[2].Value))
+                .Distinct().ToList();
+            Assert.True(keys.Count > 300);
+            Assert.Empty(keys.Where(k => !Localization.HasKey(Localization.English, k)));
+        }
+
         class Holder : IServerPlayer
         {
             readonly Dictionary<GUID, long> progress = new Dictionary<GUID, long>();
