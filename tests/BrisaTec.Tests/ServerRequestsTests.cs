@@ -162,7 +162,7 @@ namespace BrisaTec.Tests
             Assert.Equal("Silver League", Cc.Ranking.GetLeagueName(Cc.SeasonInfo, Cc.CurrentSeason));   // the overview's league
             Assert.Equal("S1", Cc.Ranking.GetRankCode(Cc.CurrentSeason));   // the overview's rank code: RankFmt over RankCode2 and the level
             Assert.Equal(joined.League, account.Data.Ranking.GetLeague(0));
-            Cc.Send(new GetRankedInfo_ClFe(0, Cc.SeasonInfoSequenceId, 0, RankTier.Bronze, joined.League));
+            Cc.Send(new GetRankedInfo_ClFe(0, Cc.SeasonInfoSequenceId, 0, RankTier.Silver, joined.League));
             Assert.True(Until(() => Cc.GetLeagueSequenceId(joined.League) != 0));
         }
 
