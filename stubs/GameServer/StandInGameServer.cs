@@ -435,6 +435,15 @@ namespace GameServer
                 case ExitGameMessage_ClFe exit:
                     exitGame(account, exit);
                     break;
+                case Replay_ClFe replay:
+                    this.replay(account, replay);
+                    break;
+                case ResumeGameMessage_ClFe resume:
+                    resumeGame(account, resume);
+                    break;
+                case ResetSaveStateMessage reset:
+                    resetSaveState(account, reset);
+                    break;
                 case LinkRegisterRhinoAccount_ClFe link:
                     linkRegister(account, link);
                     break;
@@ -714,6 +723,7 @@ namespace GameServer
             var game = new Game { Setup = setup, Started = true, State = sent?.Clone() };
             game.Humans.Add(account);
             games[setup.id] = game;
+            started(account.Data, setup);
         }
 
         /// <summary>
@@ -844,6 +854,7 @@ namespace GameServer
                 reliable(human, new ExitGameMessage_FeCl(human == account ? exit.Token : 0, account.Id));
             if (!game.Over && game.Humans.Count > 1)
                 endGame(game, (game.State ?? GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true))?.turn ?? 0, i => game.Setup.players[i].id != account.Id);
+            suspend(account, game);
             game.Humans.Remove(account);
             if (game.Humans.Count == 0)
                 games.Remove(exit.GameId);
@@ -857,6 +868,7 @@ namespace GameServer
         {
             game.Over = true;
             var setup = game.Setup;
+            played[setup.id] = game;
             var result = new GameResult(setup.id, setup.MatchType, turns);
             bool hadHumans = game.Humans.Count > 1;
             for (int i = 0; i < setup.players.Count; i++)
@@ -867,6 +879,7 @@ namespace GameServer
             foreach (var human in game.Humans)
             {
                 var entry = result.GetPlayerResult(human.Id);
+                clearInProgress(human.Data, setup.MatchType);
                 entry.Rewards = BaseGameMode.GetRewards(rng, setup, Settings, DateTime.UtcNow, result, human.Data);
                 List<NetMessage> updates = null;
                 rewardsController(human).Apply(entry.Rewards, ref updates, setup.MatchType, "GameResult");
