@@ -280,5 +280,84 @@ namespace BrisaTec.Tests
             Assert.Contains(Cc.GetCrucibleMessages(), m => m is CrucibleNodeComplete_FeCl c && c.CrucibleId == crucible.Id && c.NodeId == 1);
             Object.Destroy(screen);
         }
+
+        // Issue 27: a brawl played to its end is watched from the match history (PlayerProfileDetailsPanel's Watch);
+        // HandleReplayMessage validates the record with its checksums and loads it as a replay. An unknown id is refused.
+        [Fact]
+        public void Job8_FinishedGameWatchedFromMatchHistory()
+        {
+            var account = Login(server);
+            Cc.BeginSinglePlayerBrawl();
+            Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Brawl));
+            Play(passing: 1);
+            Assert.True(Until(() => result != null));
+            Cc.EndCombat();
+            var id = account.Data.MatchHistory[0].GameId;
+            var screen = new GameObject("Profile");
+            screen.SetActive(false);
+            screen.AddComponent<PlayerProfileDetailsPanel>().OnClickContextWatch(new MatchEntryContext(MatchType.Brawl, id, 1, DateTime.UtcNow), Cc.AccountId);
+            Assert.True(Until(() => Cc.GameId == id && Cc.ReplayType == ReplayType.Replay));
+            Assert.Equal(result.Turns, GlobalSingleton<CombatSceneParameters>.Instance.SGame.turn);
+            Cc.ClearGameId();
+            Object.Destroy(screen);
+
+            NetMessage refused = null;
+            Cc.Send(new Replay_ClFe(Cc.RegisterMessageHandler(null, (m, c) => refused = m), DBID.Generate(DBID.Class.Game)));
+            Assert.True(Until(() => refused != null) && ((ErrorMessage)refused).Error == "GameNotFound");
+        }
+
+        // Issue 27: a story game left through Suspend (the escape menu's ExitGameAfterFade ends combat) shows Continue after the
+        // player data is read again; Continue resumes it at its turn, finishing it clears the flag. Reset Games clears a suspended one.
+        [Fact]
+        public void Job9_StorySuspendedContinuedAndReset()
+        {
+            Login(server);
+            var mission = WorldDatabase.Instance.missiondb.inorder.First(m => !m.Hide);
+            SGame Suspend()
+            {
+                Cc.BeginStoryMission(mission.Guid, 0);
+                Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Story));
+                var sgame = Play(12);
+                Cc.EndCombat();
+                Cc.RetrievePlayerData(true);
+                Sync(null);
+                Assert.Equal(mission, Cc.GetStoryGameInProgress());
+                return sgame;
+            }
+            bool answered = false;
+            void Continue()
+            {
+                answered = false;
+                Cc.ContinueSavedGame(() => answered = true);
+                Assert.True(Until(() => answered));
+            }
+            var left = Suspend();
+            Continue();
+            var resumed = GlobalSingleton<CombatSceneParameters>.Instance.SGame.Clone();
+            Assert.True(Cc.IsInGame && left.turn > 0 && resumed.turn == left.turn && resumed.Checksum() == left.Checksum());
+            // Finished from where it was left, as GameController resumes it: the seat to act concedes.
+            GameSimulator.SetupGame(resumed, Cc.AccountId, resume: true);
+            GameSimulator.ResumeGame(resumed);
+            int seat = Enumerable.Range(0, resumed.players.Count).First(i => resumed.CanPerformAnyAction(i));
+            var concede = GameAction.BuildConcede(resumed.players[seat]);
+            var next = resumed.Clone();
+            Assert.Null(GameSimulator.ApplyAction(next, seat, concede));
+            Cc.SendGameAction(12, seat, concede, resumed.Checksum(), next.Checksum(), 0);
+            Assert.True(Until(() => result != null));
+            Cc.EndCombat();
+            Cc.RetrievePlayerData(true);
+            Sync(null);
+            Assert.False(Cc.StoryGameInProgress);
+
+            Suspend();
+            answered = false;
+            Cc.ResetInProgressGames(null, () => answered = true);
+            Assert.True(Until(() => answered) && !Cc.StoryGameInProgress);
+            Cc.RetrievePlayerData(true);
+            Sync(null);
+            Assert.Null(Cc.GetStoryGameInProgress());
+            Continue();   // forced: refused
+            Assert.False(Cc.IsInGame);
+        }
     }
 }
