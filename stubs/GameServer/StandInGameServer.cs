@@ -492,6 +492,21 @@ namespace GameServer
                 case SocialFindPlayer_ClFe find:
                     findPlayer(account, find);
                     break;
+                case SetPlayerProfileDataMessage set:
+                    setPortrait(account, set);
+                    break;
+                case SetOptionMessage set when set.Option.StartsWith("fav"):
+                    setFavorite(account, set);
+                    break;
+                case SetHintMessage _:
+                case SetDifficultyMessage _:
+                case SetUserSettingsMessage _:
+                case ClearNewCardsMessage _:
+                    keep(data, message);
+                    break;
+                case GetAllDecksMessage get:
+                    allDecks(account, get);
+                    break;
                 case EnterGameMessage _:
                 case LogMessage _:
                 case PaymentMetricsEvent_ClFe _:

@@ -27,6 +27,17 @@ namespace BrisaTec.Tests
 
         static string Error(NetMessage m) => (m as ErrorMessage)?.Error;
 
+        // As each main-menu load does (MainMenu2.onLogin): the server's player data replaces the client's copy.
+        static void Reload()
+        {
+            bool got = false;
+            MessageResponseTable.MessageHandler reloaded = m => got = true;
+            Cc.MessageHandler.Register(EMessage.GetPlayerData, reloaded);
+            Cc.RetrievePlayerData(true);
+            Assert.True(Until(() => got));
+            Cc.MessageHandler.Unregister(EMessage.GetPlayerData, reloaded);
+        }
+
         [Fact]
         public void Job1_GuestRegisters_LogsInWithPasswordAfterRestart_EmailInUseRefused()
         {
@@ -179,6 +190,47 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Story));
             Assert.Equal(new[] { "Hero", "Brawler" }, Cc.GetGameSetup().players.Select(p => p.name));
             Cc.EndCombat();
+        }
+
+        // Issue 26: the player's choices kept by the server; Unmake's deck list.
+        [Fact]
+        public void Job8_ChoicesKeptAcrossPlayerData_LockedPortraitAndUnownedCardbackRefused()
+        {
+            var data = LoginGuest().Data;
+            GUID second = new GUID(500001), background = new GUID(510001), trim = new GUID(510002), card = new GUID(200003);
+            var haste = CardAbilityDatabase.Instance.GetByName("Haste").guid;
+            NetMessage reply = null;
+            Assert.True(Cc.Portrait == Globals.DefaultPlayerPortrait && Cc.ChangePlayerProfile(second, m => reply = m));   // PortraitSelectionUi.ClickOk
+            Assert.True(Until(() => reply != null) && reply is SetPlayerProfileDataMessage && Cc.Portrait == second);
+            // The card back tabs' favourite toggle and CardInfoPanel.onClickFavorite wait for the echo.
+            NetMessage Favorite(string option, GUID guid) => Request(t => new SetOptionMessage(t, option, (long)guid.value));
+            Assert.All(new[] { Favorite("favcardbackmaterial", background), Favorite("favcardbacktrim", trim), Favorite("favcard", card) }, m => Assert.IsType<SetOptionMessage>(m));
+            Cc.SetHint(Hint.Zoom);
+            Cc.SetDifficulty(GameDifficulty.Hard);
+            Cc.SetShowAbilityTooltip(haste, false);
+            Cc.SaveAbilityTooltipSettings();   // GuidePanel
+            (data.Flags, data.Collection.Cards[card].Flags) = (data.Flags | PlayerDataStatusFlags.HasNewCards, CardList.Flags.New);   // a pack's cards
+            Cc.ClearNewCards();   // CardCollectionUi's Back
+            Reload();
+            Assert.True(Cc.Portrait == second && ArtDatabase.Instance.GetFilename(Cc.Portrait) != null);   // shown with its art (CardUtil.LoadTexture)
+            Assert.True(Cc.FavoriteCard == card && Cc.FavoriteCardback.CardbackBackground == background && Cc.FavoriteCardback.CardbackTrim == trim);
+            Assert.True(Cc.SHints.Get(Hint.Zoom) == 1 && Cc.Difficulty == GameDifficulty.Hard && !Cc.GetShowAbilityTooltip(haste));
+            Assert.True(!Cc.HasNewCards() && !Cc.Collection.Cards[card].IsNew);
+
+            data.UnlockedPlayerPortraits.Remove(Globals.DefaultPlayerPortrait);   // the client still lists it as unlocked
+            reply = null;
+            Cc.ChangePlayerProfile(Globals.DefaultPlayerPortrait, m => reply = m);
+            Assert.True(Until(() => reply != null) && Error(reply) == "PortraitLocked" && data.Portrait == second);
+            data.UnlockedCardbacks.Remove(background);
+            Assert.All(new[] { Favorite("favcardbackmaterial", background), Favorite("favcardbacktrim", card), Favorite("favcardbackmaterial", trim) }, m => Assert.Equal("InvalidCardback", Error(m)));
+            Assert.Equal(background, data.FavoriteCardback.CardbackBackground);
+
+            bool saved = false, all = false;   // Unmake (CraftingPanel.ConfirmUnmakeCoroutine) for a player with two decks
+            Cc.SaveDeck(Cc.CreateDeck("Second"), () => saved = true);
+            Assert.True(Until(() => saved));
+            Reload();
+            Cc.RetrieveAllDecks(ok => all = ok);
+            Assert.True(Until(() => all) && Cc.HasAllDecks && Cc.DeckDigests.Count == 2);
         }
 
         [Fact]
