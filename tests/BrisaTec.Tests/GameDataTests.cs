@@ -112,9 +112,11 @@ namespace BrisaTec.Tests
             Assert.All(Find(null, costTwo), c => Assert.Equal(2, c.ConvertedManaCost));
         }
 
-        // Issue 22: each key that the client's code names as a literal stands in the loaded English tables.
+        // Issue 22: each key that the client's code names as a literal stands in the loaded English tables. Issue 28: so does
+        // each name and text that the shipped data names and the Story, Puzzle, Daily Missions, Achievements and Store
+        // screens (and the loading tips) look up.
         [Fact]
-        public void EveryKeyTheCodeNamesIsInTheEnglishTables()
+        public void EveryKeyTheCodeOrTheDataNamesIsInTheEnglishTables()
         {
             var root = new System.IO.DirectoryInfo(AppContext.BaseDirectory);
             while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "002_BrisaTec", "src")))
@@ -123,7 +125,14 @@ namespace BrisaTec.Tests
                 .SelectMany(f => System.Text.RegularExpressions.Regex.Matches(System.IO.File.ReadAllText(f), @"Localization\.(Get|GetFormatted|TryGet)\(\s*""([^""]+)""").Select(m => m.Groups[2].Value))
                 .Distinct().ToList();
             Assert.True(keys.Count > 300);
-            Assert.Empty(keys.Where(k => !Localization.HasKey(Localization.English, k)));
+            var world = WorldDatabase.Instance;
+            var named = world.missiondb.inorder.SelectMany(m => new[] { m.Name, m.Synopsis }).Concat(world.Chapters.Select(c => c.Name))
+                .Concat(WorldDatabase.PuzzleDatabase.Data.SelectMany(p => new[] { p.name, p.name + "desc", p.guide }))
+                .Concat(DailyMissionDatabase.Instance.ByGuid.Values.SelectMany(d => new[] { d.Name, d.Instructions }))
+                .Concat(AchievementDatabase.Instance.ByGuid.Values.SelectMany(a => new[] { a.Name, a.Instructions }))
+                .Concat(StoreDisplayDatabase.Instance.Entries.Select(e => string.IsNullOrEmpty(e.DisplayName) ? e.Name : e.DisplayName))
+                .Concat(LoadingTipsDatabase.Instance.Tips.Select(t => t.StringKey)).ToList();
+            Assert.Empty(keys.Concat(named).Where(k => k == null || !Localization.HasKey(Localization.English, k)));
         }
 
         class Holder : IServerPlayer

@@ -8,6 +8,19 @@ namespace BrisaTec.Tests
     [Collection("Client")]
     public class ScreensTests
     {
+        readonly StandInGameServer server;
+        public ScreensTests(ClientFixture fixture) { server = fixture.Server; }
+
+        static T New<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
+        static ProxyButton Button()   // a proxy button over an inactive XButton prefab, as the screens' buttons are
+        {
+            var b = New<ProxyButton>();
+            b.Prefab = New<XButton>();
+            b.Prefab.gameObject.SetActive(false);
+            return b;
+        }
+        static void Click(ProxyButton b) => b.Instance.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
+
         static CardData Common => CardDatabase.Instance.byguid.Values.First(c => c.rarity == CardRarity.Common && c.type == CardType.Creature && !c.Hide);
 
         [Fact]
@@ -69,7 +82,6 @@ namespace BrisaTec.Tests
             var go = new GameObject("PlayerProfile");
             go.SetActive(false);
             var panel = go.AddComponent<PlayerProfilePanel>();
-            T New<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
             panel.Name = New<Text>(); panel.Level = New<Text>(); panel.Experience = New<Text>(); panel.PortraitArt = New<RawImage>();
             var button = New<XButton>(); button.gameObject.SetActive(false);        // the buttons' prefab
             MainMenuProxyButton Button() { var b = New<MainMenuProxyButton>(); b.Prefab = button; return b; }
@@ -83,6 +95,117 @@ namespace BrisaTec.Tests
             Assert.Equal(Globals.DefaultPlayerPortrait, Cc.Portrait);
             Assert.NotNull(panel.PortraitArt.texture);
             Object.Destroy(go); Object.Destroy(menu.gameObject);
+        }
+
+        // Issue 28: a new guest is paid a won game's experience again and again (each through a code, whose rewards the server
+        // applies as it applies a game's); each mode that the main menu gates on a level is locked below it and unlocked once the
+        // account reaches it (Ranked through RankedModeUnlocked, which the profile and rewards screens ask).
+        [Fact]
+        public void MainMenu2_EachGatedModeUnlocksAtItsLevel_AsWonGamesLiftTheAccount()
+        {
+            LoginGuest(true);
+            bool got = false;
+            Cc.RetrieveDeck(Cc.DeckList.Equipped, r => got = r);   // Casual 2v2 and Trials also ask for a usable deck
+            Assert.True(Until(() => got));
+            var menu = new GameObject("MainMenu").AddComponent<MainMenu2>();
+            menu.enabled = false;   // no frame runs its Start
+            var win = new Rewards();
+            win.AddExperience(Cc.GameSettings.VsAiExperience);
+            var gates = new (int Level, Func<bool> Unlocked)[] { (2, () => menu.MenuValidate(EPanel.Puzzle)), (3, () => menu.MenuValidate(EPanel.Gauntlet)),
+                (4, () => menu.MenuValidate(EPanel.Casual2v2)), (5, () => Cc.RankedModeUnlocked), (6, () => menu.MenuValidate(EPanel.Arena)),
+                (7, () => menu.MenuValidate(EPanel.Trials)), (8, () => menu.MenuValidate(EPanel.TourneySchedule)) };
+            int wins = 0;
+            foreach (var (level, unlocked) in gates)
+            {
+                Assert.False(unlocked());
+                while (Cc.PlayerLevel < level && wins < 40)
+                {
+                    string error = "pending", code = "WIN" + ++wins;
+                    server.Codes[code] = win;
+                    Cc.RedeemCode(code, (e, r) => error = e);
+                    Assert.True(Until(() => error == null));
+                }
+                Assert.Equal(level, Cc.PlayerLevel);
+                Assert.True(unlocked(), $"level {level}");
+            }
+            Object.Destroy(menu.gameObject);
+        }
+
+        // Issue 28: the store screen lists the core pack's tile with its name and gold price; its gold button buys the tile's sku.
+        [Fact]
+        public void StorePanel_ListsTheCorePackWithNameAndPrice_ItsGoldButtonBuysIt()
+        {
+            LoginGuest(true);
+            var data = server.GetAccount(Cc.AccountId).Data;
+            data.Gold = 1000;
+            var go = new GameObject("Store");
+            go.SetActive(false);
+            var store = go.AddComponent<StorePanel>();
+            (store.ScrollRect = New<ScrollRect>()).content = New<RectTransform>();
+            store.ScrollRect.viewport = New<RectTransform>();
+            (store.LerpToggle, store.ScrollLeftButtonLerpToggle, store.ScrollRightButtonLerpToggle) = (New<LerpToggleBase>(), New<LerpToggleBase>(), New<LerpToggleBase>());
+            store.ScrollButtonsGraphicRaycaster = New<GraphicRaycaster>();
+            var tile = New<StoreTile>();   // the tile prefab
+            (tile.Title, tile.GoldPriceText, tile.BuyGoldButton, tile.animRoot) = (New<Text>(), New<Text>(), Button(), tile.gameObject.AddComponent<RectTransform>());
+            tile.gameObject.SetActive(false);
+            (GameDatabase.Instance.prefabs ??= new GameDatabase.Prefabs()).StoreTile = tile;
+            go.SetActive(true);
+            store.Initialize(null);
+            StoreTile listed = null;
+            Assert.True(Until(() => (listed = store.ScrollRect.content.GetComponentInChildren<StoreTile>(true)) != null));
+            Assert.True(listed.gameObject.activeSelf);   // IsQualifiedToShow
+            Assert.Equal(("Core Pack", "100"), (listed.Title.text, listed.GoldPriceText.text));
+            Click(listed.BuyGoldButton);
+            Assert.True(Until(() => data.Gold == 1000 - 100 && data.Inventory.Items.Any(i => Item.IsBooster(i.ItemTypeGuid))));
+            Object.Destroy(go);
+        }
+
+        // Issue 28: the matchmaking panels show loading tips while searching. Casual 1v1's Enter shows the search state with its
+        // Cancel and a tip, and Cancel leaves the queue; the Ranked panel's Enter joins the queue.
+        [Fact]
+        public void MatchmakingPanels_CasualSearchShowsCancelAndATip_CancelLeaves_RankedEnterJoins()
+        {
+            LoginGuest(true);
+            var menu = new GameObject("MainMenu").AddComponent<MainMenu2>();   // the coin-limit warning's parent
+            menu.enabled = false;
+            GameDatabase.Instance.uiData ??= new GameDatabase.UIData();
+            ProxyGameObject Tips()
+            {
+                var tips = New<LoadingTipsController>();
+                (tips.LoadingTipText0, tips.LoadingTipText1, tips.LoadingTipLerpToggle0, tips.LoadingTipLerpToggle1) = (New<Text>(), New<Text>(), New<LerpToggleBase>(), New<LerpToggleBase>());
+                var proxy = New<ProxyGameObject>();
+                proxy.Prefab = tips.gameObject;
+                return proxy;
+            }
+            var go = new GameObject("Casual1v1");
+            go.SetActive(false);
+            var casual = go.AddComponent<Casual1v1Panel>();
+            (casual.MatchMakingText, casual.MatchMakingTime, casual.OkButton, casual.CancelButton, casual.LoadingTipsProxy) = (New<Text>(), New<Text>(), Button(), Button(), Tips());
+            go.SetActive(true);
+            Assert.True(Until(() => casual.MatchMakingText.text == Localization.Get("CasualMenu_Intro1v1")));   // Start shows the intro with its Enter
+            Click(casual.OkButton);
+            Assert.True(Until(() => Cc.InMatchQueue && Cc.MatchQueueMatchType == MatchType.Versus));
+            var tip = casual.LoadingTipsProxy.Instance.GetComponent<LoadingTipsController>();
+            Assert.Equal(Localization.Get("Match_EnteringQueue"), casual.MatchMakingText.text);
+            Assert.True(casual.CancelButton.gameObject.activeSelf && casual.CancelButton.Instance.Interactable && tip.IsShowing);
+            Assert.Contains(new[] { tip.LoadingTipText0.text, tip.LoadingTipText1.text }, t => t == Localization.Get("LoadingTip1") || t == Localization.Get("LoadingTip2"));
+            Click(casual.CancelButton);
+            Assert.True(Until(() => !Cc.InMatchQueue));
+            Object.Destroy(go);
+
+            var ranked = new GameObject("Match");
+            ranked.SetActive(false);
+            var match = ranked.AddComponent<MatchPanel>();
+            (match.Text, match.TimeText, match.Button0, match.Button1, match.DiscordPanel, match.LoadingTipsProxy) = (New<Text>(), New<Text>(), Button(), Button(), new GameObject("Discord"), Tips());
+            ranked.SetActive(true);
+            match.Init(MatchType.Ranked, () => Cc.JoinMatchmakingQueue(MatchType.Ranked, 0), null, Cc.CancelMatchQueue, false, false);   // as RankedPanel joins it
+            match.ShowIntro("RankedMenu_Intro");
+            Assert.True(Until(() => match.Text.text == Localization.Get("RankedMenu_Intro")));   // with its Enter
+            Click(match.Button1);
+            Assert.True(Until(() => Cc.InMatchQueue && Cc.MatchQueueMatchType == MatchType.Ranked));
+            Cc.CancelMatchQueue();
+            Assert.True(Until(() => !Cc.InMatchQueue));
+            Object.Destroy(ranked); Object.Destroy(menu.gameObject);
         }
 
         [Fact]
