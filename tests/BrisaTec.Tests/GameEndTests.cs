@@ -26,7 +26,7 @@ namespace BrisaTec.Tests
         // Plays the game the client is in, both seats choosing with SAI2 as MatchTests does (seat `passing` only ends
         // its turns), each move sent with SendGameAction as GamePerformer sends it, or by `other` for its own seat;
         // stops after `moves` moves or at the game's end.
-        static SGame Play(int moves = 3000, int passing = -1, RawPlayer other = null)
+        internal static SGame Play(int moves = 3000, int passing = -1, RawPlayer other = null)
         {
             var setup = Cc.GetGameSetup();
             var history = new GameHistory();

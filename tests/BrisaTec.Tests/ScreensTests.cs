@@ -97,9 +97,8 @@ namespace BrisaTec.Tests
             Object.Destroy(go); Object.Destroy(menu.gameObject);
         }
 
-        // Issue 28: a new guest is paid a won game's experience again and again (each through a code, whose rewards the server
-        // applies as it applies a game's); each mode that the main menu gates on a level is locked below it and unlocked once the
-        // account reaches it (Ranked through RankedModeUnlocked, which the profile and rewards screens ask).
+        // Issue 28: a new guest wins brawls played to their end; each mode that the main menu gates on a level is locked below it
+        // and unlocked once the account reaches it (Ranked through RankedModeUnlocked, which the profile and rewards screens ask).
         [Fact]
         public void MainMenu2_EachGatedModeUnlocksAtItsLevel_AsWonGamesLiftTheAccount()
         {
@@ -109,21 +108,21 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => got));
             var menu = new GameObject("MainMenu").AddComponent<MainMenu2>();
             menu.enabled = false;   // no frame runs its Start
-            var win = new Rewards();
-            win.AddExperience(Cc.GameSettings.VsAiExperience);
             var gates = new (int Level, Func<bool> Unlocked)[] { (2, () => menu.MenuValidate(EPanel.Puzzle)), (3, () => menu.MenuValidate(EPanel.Gauntlet)),
                 (4, () => menu.MenuValidate(EPanel.Casual2v2)), (5, () => Cc.RankedModeUnlocked), (6, () => menu.MenuValidate(EPanel.Arena)),
                 (7, () => menu.MenuValidate(EPanel.Trials)), (8, () => menu.MenuValidate(EPanel.TourneySchedule)) };
-            int wins = 0;
+            int games = 0;
             foreach (var (level, unlocked) in gates)
             {
                 Assert.False(unlocked());
-                while (Cc.PlayerLevel < level && wins < 40)
+                while (Cc.PlayerLevel < level && ++games < 40)
                 {
-                    string error = "pending", code = "WIN" + ++wins;
-                    server.Codes[code] = win;
-                    Cc.RedeemCode(code, (e, r) => error = e);
-                    Assert.True(Until(() => error == null));
+                    int xp = Cc.Experience;
+                    Cc.BeginSinglePlayerBrawl();
+                    Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Brawl));
+                    GameEndTests.Play(passing: 1);
+                    Assert.True(Until(() => Cc.Experience > xp));
+                    Cc.EndCombat();
                 }
                 Assert.Equal(level, Cc.PlayerLevel);
                 Assert.True(unlocked(), $"level {level}");
