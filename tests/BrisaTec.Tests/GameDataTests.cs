@@ -1,3 +1,5 @@
+using System.IO;
+using System.Text.RegularExpressions;
 using Xunit.Abstractions;
 
 namespace BrisaTec.Tests
@@ -124,6 +126,26 @@ namespace BrisaTec.Tests
                 .Distinct().ToList();
             Assert.True(keys.Count > 300);
             Assert.Empty(keys.Where(k => !Localization.HasKey(Localization.English, k)));
+        }
+
+        // Issue 27: each refusal key that the stand-in server sends, or passes on from the shared classes that it calls, stands in the
+        // loaded English tables (the main menu's onErrorMessage shows the key itself otherwise). In the server's files: the literals
+        // and Globals' keys of each statement that sends an error or an answer; in the shared classes: the keys they refuse with.
+        [Fact]
+        public void EveryRefusalKeyHasEnglishText()
+        {
+            var root = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "GameServer")))
+                root = root.Parent;
+            var statements = Directory.EnumerateFiles(Path.Combine(root.FullName, "stubs", "GameServer"), "*.cs")
+                .SelectMany(f => File.ReadAllText(f).Split(';')).Where(s => Regex.IsMatch(s, @"Error|_FeCl\("));
+            var keys = statements.SelectMany(s => Regex.Matches(s, @"""([A-Z]\w+)""").Select(m => m.Groups[1].Value)
+                .Concat(Regex.Matches(s, @"Globals\.(\w+)").Select(m => (string)typeof(Globals).GetField(m.Groups[1].Value).GetValue(null))));
+            var shared = new[] { "Store.s.cs", "StoreActionGrantPack.cs", "StoreActionGrantMythril.cs", "DailyMission.s.cs", "StoreWeeklyChest.s.cs", "Crucible.s.cs", "AchievementCollection.s.cs", "AccountDataShared.cs", "Social.cs" };
+            keys = keys.Concat(shared.SelectMany(f => Regex.Matches(File.ReadAllText(Path.Combine(root.FullName, "002_BrisaTec", "src", "Ccg", f)),
+                @"(?:Failed\(|FromError\(\s*|(?:error|errorTag|clientErrorKey)\s*=\s*|insufficientBalance:\s*|const string Error\w*\s*=\s*|yield return )""(\w+)""").Select(m => m.Groups[1].Value)));
+            Assert.True(keys.Distinct().Count() > 40);
+            Assert.Empty(keys.Distinct().Where(k => !Localization.HasKey(Localization.English, k)));
         }
 
         class Holder : IServerPlayer
