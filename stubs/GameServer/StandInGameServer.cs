@@ -361,6 +361,12 @@ namespace GameServer
                 case GameActionMessage action:
                     gameAction(account, action);
                     break;
+                case GameEventMessage gameEventMessage:
+                    gameEvent(account, gameEventMessage);
+                    break;
+                case LinkOAuthProviderBrowser_ClFe link:
+                    linkCode(account, link);
+                    break;
                 case GetGauntletState_ClFe get:
                     reliable(account, new GetGauntletState_FeCl(get.Token, data.GauntletState));
                     break;

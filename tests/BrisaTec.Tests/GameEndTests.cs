@@ -280,5 +280,60 @@ namespace BrisaTec.Tests
             Assert.Contains(Cc.GetCrucibleMessages(), m => m is CrucibleNodeComplete_FeCl c && c.CrucibleId == crucible.Id && c.NodeId == 1);
             Object.Destroy(screen);
         }
+
+        // Issue 27: a versus game between the client and a second player. The client's emote and hand move, sent as GamePerformer
+        // sends a local event, reach the other; its selection (not broadcast) and an emote for the other's seat (fails Validate)
+        // reach nobody, with no refusal. The client concedes as the escape menu does, applied on a presentation clone of the game
+        // as GamePerformer applies a move, and sends it; its GG after the end still reaches the other.
+        [Fact]
+        public void Job8_VersusEmotesAndHandMovesRelayed_ConcedeFromTheBoard_GGAfterTheEnd()
+        {
+            Login(server);
+            var opponent = new RawPlayer(server);
+            Cc.JoinMatchmakingQueue(MatchType.Versus, 0);
+            Sync(null);   // queued first: the client takes seat 0
+            opponent.Send(new EnterMatchmakingQueue_ClFe(0, MatchType.Versus, DBID.Invalid, 0));
+            Assert.True(Until(() => Cc.IsMatchOnDeck));
+            Cc.MatchReady();
+            opponent.Send(new MatchOnDeck_ClFe(Cc.MatchOnDeckGameId, true));
+            Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Versus) && Cc.GetGameSetup().players[0].id == Cc.AccountId);
+            NetMessage refusal = null;
+            MessageResponseTable.MessageHandler refused = m => refusal = m;
+            Cc.DefaultMessageHandler.Register(EMessage.Error, refused);
+            var sgame = new SGame(Cc.GetGameSetup(), true);
+            GameSimulator.SetupGame(sgame, Cc.AccountId);
+            GameSimulator.BeginGame(sgame);
+
+            // Each emote's text (the portrait menu's, GG, Play Again, Thinking) and the concede lines, through GetWeighted as the bubble reads them.
+            Assert.All(Emote.EmoteClasses.Select(e => e.Key).Concat(new[] { "GG", "PlayAgain", "Thinking" }).Select(k => "EmoteText_" + k).Concat(new[] { "ConcedeEmote", "PuzzleConcede" }),
+                k => Assert.NotNull(Localization.GetWeighted(k, 0)));
+            IGameEvent Event(string type, string fields) { Assert.True(Json.Parse("{\"$type\":\"BrisaTec.Ccg." + type + "\"," + fields + "}", out IGameEvent e)); return e; }
+            var card = sgame.players[0].hand[0].Iid.value;
+            Cc.SendGameEvent(new EmoteEvent(0, (int)EmoteClass.Greeting, Localization.GetWeightedIndex("EmoteText_Hello")));   // Emote.OnClickItem's event
+            Cc.SendGameEvent(Event("HandCardMove", $"\"PlayerIndex\":0,\"CardIid\":\"{card}\",\"DestinationIndex\":1"));   // Hand's drag; the class is internal
+            Cc.SendGameEvent(Event("HandCardSelect", $"\"SelectingPlayerIndex\":0,\"CardOwnerIndex\":0,\"CardIid\":\"{card}\",\"Selected\":true"));
+            Cc.SendGameEvent(new EmoteEvent(1, (int)EmoteClass.Diss, 0));   // the other's seat
+            Sync(null);
+            Sync(opponent);
+            var relayed = new List<string>();
+            opponent.Get<GameEventMessage>(m => { relayed.Add(m.GameEvent.ToString()); return false; });
+            Assert.Equal(new[] { "EmoteEvent(PlayerIndex:0; EmoteClass:0; Index:0)", "HandCardMove(PlayerIndex: 0, CardIid: " + card + ", DestinationIndex: 1)" }, relayed);
+            Assert.Null(refusal);
+
+            GameDatabase.Instance.uiData ??= new GameDatabase.UIData();   // the combat scene's UI data and presentation queue
+            if (!PresentationQueue.IsInstantiated) new PresentationQueue();
+            var shown = new SGame(Cc.GetGameSetup(), false);   // the board's game as GameController.Start sets it up, before its intro
+            GameSimulator.SetupGame(shown, Cc.AccountId);
+            var board = shown.Clone(false);   // GamePerformer.Perform applies a move on a presentation clone
+            var concede = GameAction.BuildConcede(new GameObject().AddComponent<Player>(), Localization.GetWeightedIndex("ConcedeEmote"));   // for the front player, seat 0
+            Assert.Null(GameSimulator.ApplyAction(board, 0, concede, true));
+            Cc.SendGameAction(0, 0, concede, shown.Checksum(), board.Checksum(), 0);
+            Assert.True(Until(() => result != null) && !result.IsWinner(Cc.AccountId) && result.IsWinner(opponent.Id));
+            Assert.True(Until(() => opponent.Get<GameActionMessage_FeCl>(m => m.Action.type == GameAction.Type.Concede) != null));
+            Cc.SendGameEvent(new EmoteEvent(0, (int)EmoteClass.GoodGame, Localization.GetWeightedIndex("EmoteText_GG")));
+            Assert.True(Until(() => opponent.Get<GameEventMessage>(m => m.GameEvent is EmoteEvent { Class: (int)EmoteClass.GoodGame }) != null));
+            Cc.DefaultMessageHandler.Unregister(EMessage.Error, refused);
+            Cc.EndCombat();
+        }
     }
 }

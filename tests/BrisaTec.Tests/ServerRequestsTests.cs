@@ -32,6 +32,11 @@ namespace BrisaTec.Tests
         {
             LoginGuest();
             var id = Cc.AccountId;
+            // Issue 27: the guest's Register button (RegisterWarningPanel.ShowPanel) finds its notification; the panel's prefab is engine content.
+            var menu = new GameObject("MainMenu").AddComponent<MainMenu2>();
+            RegisterWarningPanel.ShowPanel();
+            Assert.Equal("RegisterWarning", LoginNotificationDatabase.Instance.Get(new GUID(1087711092680551396UL)).Name);
+            Object.Destroy(menu.gameObject);
             string error = "pending";
             Cc.LinkRegisterRhinoAccount("gil@example.com", "pw1", BrisaTec.Base.CancellationToken.None, e => error = e);
             Assert.True(Until(() => error != "pending") && error == null);
@@ -218,6 +223,16 @@ namespace BrisaTec.Tests
             (account.Data.MatchHistory = new MatchHistory(account.Id)).EnterGame(setup, account.Id);
             Cc.Send(new GetMatchHistoryMessage_ClFe(Cc.AccountId));
             Assert.True(Until(() => Cc.PlayerData.MatchHistory?.Count == 1));
+
+            // Issue 27: opening one's own profile asks for a link code (PlayerProfileDetailsPanel.UpdateProfileData); the answer has
+            // no code, and no refusal reaches the default handler, where the main menu's onErrorMessage shows its dialog.
+            NetMessage refusal = null; XResult<string>? link = null;
+            MessageResponseTable.MessageHandler dialog = m => refusal = m;
+            Cc.DefaultMessageHandler.Register(EMessage.Error, dialog);
+            Cc.LinkOAuthBrowser(r => link = r);
+            Assert.True(Until(() => link != null));
+            Cc.DefaultMessageHandler.Unregister(EMessage.Error, dialog);
+            Assert.True(!link.Value.IsFaulted && link.Value.Result == null && refusal == null);
 
             var found = (SocialFindPlayerResults_FeCl)Request(t => new SocialFindPlayer_ClFe(t, "quin", 10, false));
             Assert.Contains(found.Results, r => r.AccountId == other.Id);
