@@ -483,6 +483,15 @@ namespace GameServer
                 case WeeklyChestOpen_ClFe open:
                     openWeeklyChest(account, open);
                     break;
+                case AchievementRewardClaim_ClFl claim:
+                    claimAchievement(account, claim);
+                    break;
+                case ClearDeckRecordMessage clear:
+                    clearDeckRecord(account, clear);
+                    break;
+                case MaatRewardClaim_ClFe claim:
+                    claimMaat(account, claim);
+                    break;
                 case GetPlayerProfile_ClFe get:
                     playerProfile(account, get);
                     break;
@@ -645,6 +654,10 @@ namespace GameServer
             if (deck != null)
                 player.ConfigureDeck(deck, collection, relics);
             Modes.InitializePlayer(Settings.GameSettings, player);
+            // The seat counts the account's active missions and achievements for the match type through its own player.
+            var counter = new ServerPlayer(this, account);
+            (player.ServerPlayer, player.DailyMissionCollection, player.ActiveAchievements) =
+                (counter, counter.Missions.GetActiveDailyAndBreadcrumbMissionGuids(matchType), counter.Achievements.GetActiveAchievements(matchType));
             return player;
         }
 
@@ -868,10 +881,17 @@ namespace GameServer
             {
                 var entry = result.GetPlayerResult(human.Id);
                 entry.Rewards = BaseGameMode.GetRewards(rng, setup, Settings, DateTime.UtcNow, result, human.Data);
+                // A match against a player pays Maat (GetGoodGameReward); the seat's own player, which counted the game, pays the
+                // rewards and keeps its achievement states; the deck records the result.
+                int maat = BaseGameMode.GetGoodGameReward(XDebug.LogInstance, Settings.GameSettings, setup.MatchType, turns);
+                if (maat > 0)
+                    (entry.Rewards ??= new Rewards()).AddMaat(maat);
+                var player = setup.players.Find(p => p.id == human.Id)?.ServerPlayer as ServerPlayer ?? new ServerPlayer(this, human);
                 List<NetMessage> updates = null;
-                rewardsController(human).Apply(entry.Rewards, ref updates, setup.MatchType, "GameResult");
+                player.Rewards.Apply(entry.Rewards, ref updates, setup.MatchType, "GameResult");
                 (human.Data.MatchHistory ??= new MatchHistory(human.Id)).RecordResult(result, entry);
-                reliable(human, updates);
+                human.Data.GetDeck(entry.DeckId)?.ApplyGameResult(entry);
+                player.Keep(updates);
                 var arena = human.Data.ArenaState;
                 if (setup.MatchType == MatchType.Arena && arena != null)
                 {

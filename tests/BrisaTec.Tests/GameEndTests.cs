@@ -26,7 +26,7 @@ namespace BrisaTec.Tests
         // Plays the game the client is in, both seats choosing with SAI2 as MatchTests does (seat `passing` only ends
         // its turns), each move sent with SendGameAction as GamePerformer sends it, or by `other` for its own seat;
         // stops after `moves` moves or at the game's end.
-        static SGame Play(int moves = 3000, int passing = -1, RawPlayer other = null)
+        static SGame Play(int moves = 3000, int passing = -1, RawPlayer other = null, Action<int, GameAction, string> applied = null)
         {
             var setup = Cc.GetGameSetup();
             var history = new GameHistory();
@@ -43,6 +43,7 @@ namespace BrisaTec.Tests
                     sender.Send(new GameActionMessage(0, Cc.GameId, move, p, action, played.PreChecksum, played.PostChecksum, 0, 0, 0));
                 else
                     Cc.SendGameAction(move, p, action, played.PreChecksum, played.PostChecksum, 0);
+                applied?.Invoke(p, action, error);
             });
         }
 
@@ -58,14 +59,41 @@ namespace BrisaTec.Tests
             Assert.Equal(result.GameId, account.Data.MatchHistory[0].GameId);
             Cc.EndCombat();
 
+            // Issue 25: the brawl counts the player's summons on the SummonTen mission and the Summoner achievement, once;
+            // its deck records the game; after a main-menu load the client shows both, claims the achievement and clears the record.
+            account.Data.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
+            SDailyMissionCollection.RefreshDailyMissions();
+            Assert.True(Until(() => account.Data.DailyMissionStateCollection?.DailyMissions?.Count == 3));
             result = null;
-            int xp = Cc.Experience;
+            int xp = Cc.Experience, summons = 0;
             Cc.BeginSinglePlayerBrawl();
             Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Brawl));
-            Play(passing: 1);
+            Play(passing: 1, applied: (p, action, error) => summons += p == 0 && error == null && action.type == GameAction.Type.Summon ? 1 : 0);
             Assert.True(Until(() => result != null && Cc.Experience != xp));
             Assert.True(Until(() => Cc.Gold == account.Data.Gold && Cc.Experience == account.Data.Experience));
             Cc.EndCombat();
+            void Reload() { var before = Cc.AchievementCollection; Cc.RetrievePlayerData(true); Assert.True(Until(() => Cc.AchievementCollection != before)); }
+            Reload();
+            GUID summonTen = new GUID(9002), summoner = new GUID(9101);
+            Assert.Equal((summons, summons), (Cc.DailyMissionCollection.Get(summonTen).CurrentValue, Cc.AchievementCollection.Get(summoner).Progress));
+            var spec = MTSingleton<AchievementDatabase>.Instance.Get(summoner).Levels;   // thresholds 2, 10, 50 paying 20, 100, 500 gold
+            int levels = spec.Count(l => l.Threshold <= summons);
+            Assert.True(levels > 0 && Cc.AchievementCollection.Get(summoner).LevelCompleted == levels);
+            var deck = result.GetPlayerResult(Cc.AccountId).DeckId;
+            var record = Cc.DeckList.Get(deck).Record[CompactGameMode.CAi];   // Decks -> Stats, the brawl's mode
+            Assert.Equal(result.IsWinner(Cc.AccountId) ? (1u, 0u) : (0u, 1u), (record.W, record.L));
+
+            int gold = account.Data.Gold;
+            NetMessage Claim() { NetMessage r = null; Cc.ClaimAchievementReward(summoner, Cc, (m, c) => r = m); Assert.True(Until(() => r != null)); return r; }
+            for (int i = 0; i < levels; i++)
+                Assert.IsType<SuccessMessage>(Claim());
+            Assert.Equal("AchievementRewardClaimed", (Claim() as ErrorMessage)?.Error);   // each completed level pays once
+            Assert.True(Until(() => Cc.Gold == gold + spec.Take(levels).Sum(l => l.RewardAmount) && account.Data.Gold == Cc.Gold && Cc.AchievementCollection.Get(summoner).RewardClaimed == levels));
+            DBID cleared = DBID.Invalid;
+            Cc.ClearDeckRecord(Cc.DeckList.Get(deck), id => cleared = id);
+            Assert.True(Until(() => cleared == deck) && Cc.DeckList.Get(deck).Record == null && account.Data.GetDeck(deck).Record == null);
+            Reload();
+            Assert.True(Cc.AchievementCollection.Get(summoner).RewardClaimed == levels && Cc.DeckList.Get(deck).Record == null);
         }
 
         // Issue 18: a puzzle begun from the client, played from the state it was sent as GameController resumes it:
@@ -279,6 +307,34 @@ namespace BrisaTec.Tests
             }
             Assert.Contains(Cc.GetCrucibleMessages(), m => m is CrucibleNodeComplete_FeCl c && c.CrucibleId == crucible.Id && c.NodeId == 1);
             Object.Destroy(screen);
+        }
+
+        // Issue 25: a versus game played to its end against a second player pays both Maat by its length (GetGoodGameReward);
+        // the Maat level reached is claimed once, as MaatRewardSlug claims it, and the claimed bit comes back with the player data.
+        [Fact]
+        public void Job8_VersusGameToItsEnd_PaysMaat_ReachedLevelClaimedOnce()
+        {
+            var account = Login(server);
+            var opponent = new RawPlayer(server);
+            Cc.JoinMatchmakingQueue(MatchType.Versus, 0);
+            opponent.Send(new EnterMatchmakingQueue_ClFe(0, MatchType.Versus, DBID.Invalid, 0));
+            Assert.True(Until(() => Cc.IsMatchOnDeck));
+            Cc.MatchReady();
+            opponent.Send(new MatchOnDeck_ClFe(Cc.MatchOnDeckGameId, true));
+            Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Versus));
+            Play(passing: Cc.GetGameSetup().players.FindIndex(p => p.id == opponent.Id), other: opponent);
+            Assert.True(Until(() => result != null));
+            Cc.EndCombat();
+            int maat = BaseGameMode.GetGoodGameReward(XDebug.LogInstance, Cc.GameSettings, MatchType.Versus, result.Turns), gold = account.Data.Gold;
+            Assert.True(Until(() => maat > 0 && Cc.Maat == maat && account.Data.Maat == maat && server.GetAccount(opponent.Id).Data.Maat == maat));
+            int index = Cc.MaatIndex;
+            NetMessage Claim() { NetMessage r = null; Cc.Send(new MaatRewardClaim_ClFe(Cc.RegisterMessageHandler(null, (m, c) => r = m), index)); Assert.True(Until(() => r != null)); return r; }
+            var paid = Assert.IsType<MaatRewardClaim_FeCl>(Claim()).Rewards[0];   // the level's gold, as PlayerMaatDb lists it
+            Assert.Equal("MaatRewardNotAvailable", (Claim() as ErrorMessage)?.Error);
+            Assert.True(index > 0 && paid.type == Rewards.Type.Gold && paid.value.iValue == WorldDatabase.Instance.GetPlayerMaatData(index).Rewards[0].value.iValue);
+            Assert.True(Until(() => Cc.Gold == gold + paid.value.iValue && account.Data.Gold == Cc.Gold));
+            Cc.RetrievePlayerData(true);
+            Assert.True(Until(() => Cc.ClaimedMaatRewards?.Get(index) == true));
         }
     }
 }
