@@ -56,6 +56,14 @@ namespace GameServer
             }
         }
 
+        /// <summary>The seat counts the account's active missions and achievements for the match type through its own player.</summary>
+        void count(Account account, PlayerSetup player, MatchType matchType)
+        {
+            var counter = new ServerPlayer(this, account);
+            (player.ServerPlayer, player.DailyMissionCollection, player.ActiveAchievements) =
+                (counter, counter.Missions.GetActiveDailyAndBreadcrumbMissionGuids(matchType), counter.Achievements.GetActiveAchievements(matchType));
+        }
+
         /// <summary>Pays the achievement's next completed level with SAchievementCollection.TryClaimAchievement.</summary>
         void claimAchievement(Account account, AchievementRewardClaim_ClFl claim)
         {

@@ -684,10 +684,7 @@ namespace GameServer
             if (deck != null)
                 player.ConfigureDeck(deck, collection, relics);
             Modes.InitializePlayer(Settings.GameSettings, player);
-            // The seat counts the account's active missions and achievements for the match type through its own player.
-            var counter = new ServerPlayer(this, account);
-            (player.ServerPlayer, player.DailyMissionCollection, player.ActiveAchievements) =
-                (counter, counter.Missions.GetActiveDailyAndBreadcrumbMissionGuids(matchType), counter.Achievements.GetActiveAchievements(matchType));
+            count(account, player, matchType);
             return player;
         }
 
@@ -758,6 +755,9 @@ namespace GameServer
             game.Humans.Add(account);
             games[setup.id] = game;
             started(account.Data, setup);
+            // A seat that a mode built for the account (a story mission, a crucible node) counts its games too.
+            foreach (var seat in setup.players.Where(p => p.id == account.Id && p.ServerPlayer == null))
+                count(account, seat, setup.MatchType);
         }
 
         /// <summary>

@@ -341,11 +341,12 @@ namespace BrisaTec.Tests
         {
             Login(server);
             var mission = WorldDatabase.Instance.missiondb.inorder.First(m => !m.Hide);
+            int summons = 0;
             SGame Suspend()
             {
                 Cc.BeginStoryMission(mission.Guid, 0);
                 Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Story));
-                var sgame = Play(12);
+                var sgame = Play(24, applied: (p, action, error) => summons += p == 0 && error == null && action.type == GameAction.Type.Summon ? 1 : 0);
                 Cc.EndCombat();
                 Cc.RetrievePlayerData(true);
                 Sync(null);
@@ -370,12 +371,13 @@ namespace BrisaTec.Tests
             var concede = GameAction.BuildConcede(resumed.players[seat]);
             var next = resumed.Clone();
             Assert.Null(GameSimulator.ApplyAction(next, seat, concede));
-            Cc.SendGameAction(12, seat, concede, resumed.Checksum(), next.Checksum(), 0);
+            Cc.SendGameAction(24, seat, concede, resumed.Checksum(), next.Checksum(), 0);
             Assert.True(Until(() => result != null));
             Cc.EndCombat();
             Cc.RetrievePlayerData(true);
             Sync(null);
             Assert.False(Cc.StoryGameInProgress);
+            Assert.Equal((true, summons), (summons > 0, Cc.AchievementCollection.Get(new GUID(9101)).Progress));   // Issue 25: the story's summons counted on Summoner
 
             Suspend();
             answered = false;
@@ -456,7 +458,7 @@ namespace BrisaTec.Tests
             Cc.MatchReady();
             opponent.Send(new MatchOnDeck_ClFe(Cc.MatchOnDeckGameId, true));
             Assert.True(Until(() => Cc.IsInGame && Cc.GetGameSetup().MatchType == MatchType.Versus));
-            Play(passing: Cc.GetGameSetup().players.FindIndex(p => p.id == opponent.Id), other: opponent);
+            Play(other: opponent);
             Assert.True(Until(() => result != null));
             Cc.EndCombat();
             int maat = BaseGameMode.GetGoodGameReward(XDebug.LogInstance, Cc.GameSettings, MatchType.Versus, result.Turns), gold = account.Data.Gold;
