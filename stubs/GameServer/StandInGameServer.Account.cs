@@ -322,9 +322,7 @@ namespace GameServer
             }
             (data.ClaimedLevelRewards ??= new BitSet(WorldDatabase.Instance.MaxPlayerLevel + 1)).Set(claim.Level);
             var rewards = level.Rewards.Clone();
-            List<NetMessage> updates = null;
-            rewardsController(account).Apply(rewards, ref updates, MatchType.None, "LevelUpReward");
-            reliable(account, updates);
+            pay(account, rewards, "LevelUpReward");
             reliable(account, new LevelUpRewardClaim_FeCl(claim.Token, claim.Level, rewards));
         }
 
@@ -332,10 +330,8 @@ namespace GameServer
         {
             var response = new SStoreWeeklyChest(new WeeklyChest(account.Data)).OpenChest(Settings, account.Data);
             response.Token = open.Token;
-            List<NetMessage> updates = null;
             if (response.Rewards != null)
-                rewardsController(account).Apply(response.Rewards, ref updates, MatchType.None, "WeeklyChest");
-            reliable(account, updates);
+                pay(account, response.Rewards, "WeeklyChest");
             reliable(account, response);
         }
 

@@ -13,8 +13,8 @@ namespace GameServer
     public partial class StandInGameServer
     {
         /// <summary>
-        /// The account's daily missions and achievements joined by one event dispatcher, as rewardsController joins
-        /// them, with the rewards controller that pays through it. A seat's ServerPlayer: the game's increments count here.
+        /// The account's daily missions and achievements joined by one event dispatcher, with the rewards controller
+        /// that pays through it. A seat's ServerPlayer: the game's increments count here.
         /// </summary>
         class ServerPlayer : IServerPlayer
         {
@@ -95,9 +95,7 @@ namespace GameServer
             }
             (data.ClaimedMaatRewards ??= new BitSet(WorldDatabase.Instance.MaxMaatIndex + 1)).Set(claim.Index);
             var rewards = level.Rewards.Clone();
-            List<NetMessage> updates = null;
-            rewardsController(account).Apply(rewards, ref updates, MatchType.None, "MaatReward");
-            reliable(account, updates);
+            pay(account, rewards, "MaatReward");
             reliable(account, new MaatRewardClaim_FeCl(claim.Token, claim.Index, rewards));
         }
     }

@@ -27,7 +27,7 @@ namespace GameServer
         void replay(Account account, Replay_ClFe replay)
         {
             reliable(account, played.TryGetValue(replay.GameId, out var game)
-                ? new Replay_FeCl(replay.Token, replay.GameId, Json.Write(new GameRecord(game.State ?? GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true), game.History)))
+                ? new Replay_FeCl(replay.Token, replay.GameId, Json.Write(new GameRecord(game.Current, game.History)))
                 : (NetMessage)new ErrorMessage(replay.Token, "GameNotFound"));
         }
 
@@ -63,7 +63,7 @@ namespace GameServer
             var data = account.Data;
             if (game.Over || !inProgress.TryGetValue(game.Setup.MatchType, out var flag) || !data.GetFlag(flag))
                 return;
-            var state = game.State ?? GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true);
+            var state = game.Current;
             if (game.Setup.MatchType == MatchType.Puzzle)
                 data.SavedPuzzleState = state;
             else

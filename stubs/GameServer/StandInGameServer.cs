@@ -41,6 +41,8 @@ namespace GameServer
         public HashSet<DBID> Ready = new HashSet<DBID>();
         public bool Started, Over;
         public SGame State;   // the game as its record has been applied so far
+        /// <summary>The game as its moves stand: the state applied so far, or its record replayed.</summary>
+        public SGame Current => State ?? GameRecord.Validate(Setup, History, DBID.Invalid, -1, true);
     }
 
     public partial class StandInGameServer : IDisposable
@@ -230,7 +232,7 @@ namespace GameServer
                         attach(connection, account);
                         // The game the account is in, as its moves have been applied: its turn, record and the grace period (the server keeps no turn-time bank).
                         var game = games.Values.FirstOrDefault(g => g.Started && !g.Over && g.Humans.Contains(account));
-                        var sgame = game != null ? game.State ?? GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true) : null;
+                        var sgame = game?.Current;
                         connection.SendUnreliable(new ReconnectResponseMessage("Reconnect OK", account.ReconnectToken, account.Buffer.LastRecvSeq, sgame?.turn ?? 0, sgame != null ? new GameRecord(sgame, game.History) : null,
                             new GameAuxInfo(sgame?.turn ?? 0, TimeSpan.Zero, TimeSpan.Zero), new PlayerGameAuxInfo(sgame != null ? Settings.GameSettings.DisconnectedGracePeriod : TimeSpan.Zero, TimeSpan.Zero)));
                         account.Buffer.ResendUnacknowledgedMessages(connection);
@@ -268,13 +270,15 @@ namespace GameServer
             reliable(account, new ClientSocial_FeCl(account.Id, account.Social));
         }
 
-        SRewardsController rewardsController(Account account)
+        /// <summary>The account's rewards controller, over its missions and achievements as a seat's player joins them.</summary>
+        SRewardsController rewardsController(Account account) => new ServerPlayer(this, account).Rewards;
+
+        /// <summary>Pays rewards that no game earned (a claim, a code, a chest) and sends their updates.</summary>
+        void pay(Account account, Rewards rewards, string source)
         {
-            var data = account.Data;
-            var dispatcher = new SGameEventDispatcher();
-            dispatcher.InitializeRefereneces(new SAchievementCollection(data.AchievementStateCollection ?? new List<AchievementState>()),
-                new SDailyMissionCollection(XDebug.LogInstance, dispatcher, data.DailyMissionStateCollection ?? new SDailyMissionStateCollection()));
-            return new SRewardsController(XDebug.LogInstance, data, StandaloneSettingsHandle.Instance, dispatcher);
+            List<NetMessage> updates = null;
+            rewardsController(account).Apply(rewards, ref updates, MatchType.None, source);
+            reliable(account, updates);
         }
 
         void receiveLoggedIn(Account account, NetMessage message)
@@ -333,9 +337,7 @@ namespace GameServer
                         else
                         {
                             var granted = rewards.Clone();
-                            List<NetMessage> updates = null;
-                            rewardsController(account).Apply(granted, ref updates, MatchType.None, "RedeemCode");
-                            reliable(account, updates);
+                            pay(account, granted, "RedeemCode");
                             reliable(account, new RedeemCodeResponseMessage_FeCl(redeem.Token, granted));
                         }
                         break;
@@ -887,7 +889,7 @@ namespace GameServer
             foreach (var human in game.Humans)
                 reliable(human, new ExitGameMessage_FeCl(human == account ? exit.Token : 0, account.Id));
             if (!game.Over && game.Humans.Count > 1)
-                endGame(game, (game.State ?? GameRecord.Validate(game.Setup, game.History, DBID.Invalid, -1, true))?.turn ?? 0, i => game.Setup.players[i].id != account.Id);
+                endGame(game, game.Current?.turn ?? 0, i => game.Setup.players[i].id != account.Id);
             suspend(account, game);
             game.Humans.Remove(account);
             if (game.Humans.Count == 0)
