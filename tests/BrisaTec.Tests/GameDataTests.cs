@@ -121,9 +121,9 @@ namespace BrisaTec.Tests
         public void EveryKeyTheCodeOrTheDataNamesIsInTheEnglishTables()
         {
             var root = new System.IO.DirectoryInfo(AppContext.BaseDirectory);
-            while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "002_BrisaTec", "src")))
+            while (!System.IO.Directory.Exists(System.IO.Path.Combine(root.FullName, "BrisaTec", "src")))
                 root = root.Parent;
-            var keys = System.IO.Directory.EnumerateFiles(System.IO.Path.Combine(root.FullName, "002_BrisaTec", "src"), "*.cs", System.IO.SearchOption.AllDirectories)
+            var keys = System.IO.Directory.EnumerateFiles(System.IO.Path.Combine(root.FullName, "BrisaTec", "src"), "*.cs", System.IO.SearchOption.AllDirectories)
                 .SelectMany(f => System.Text.RegularExpressions.Regex.Matches(System.IO.File.ReadAllText(f), @"Localization\.(Get|GetFormatted|TryGet)\(\s*""([^""]+)""").Select(m => m.Groups[2].Value))
                 .Distinct().ToList();
             Assert.True(keys.Count > 300);
@@ -151,7 +151,7 @@ namespace BrisaTec.Tests
             var keys = statements.SelectMany(s => Regex.Matches(s, @"""([A-Z]\w+)""").Select(m => m.Groups[1].Value)
                 .Concat(Regex.Matches(s, @"Globals\.(\w+)").Select(m => (string)typeof(Globals).GetField(m.Groups[1].Value).GetValue(null))));
             var shared = new[] { "Store.s.cs", "StoreActionGrantPack.cs", "StoreActionGrantMythril.cs", "DailyMission.s.cs", "StoreWeeklyChest.s.cs", "Crucible.s.cs", "AchievementCollection.s.cs", "AccountDataShared.cs", "Social.cs" };
-            keys = keys.Concat(shared.SelectMany(f => Regex.Matches(File.ReadAllText(Path.Combine(root.FullName, "002_BrisaTec", "src", "Ccg", f)),
+            keys = keys.Concat(shared.SelectMany(f => Regex.Matches(File.ReadAllText(Path.Combine(root.FullName, "BrisaTec", "src", "Ccg", f)),
                 @"(?:Failed\(|FromError\(\s*|(?:error|errorTag|clientErrorKey)\s*=\s*|insufficientBalance:\s*|const string Error\w*\s*=\s*|yield return )""(\w+)""").Select(m => m.Groups[1].Value)));
             Assert.True(keys.Distinct().Count() > 40);
             Assert.Empty(keys.Distinct().Where(k => !Localization.HasKey(Localization.English, k)));
