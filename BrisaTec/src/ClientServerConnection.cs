@@ -664,7 +664,7 @@ namespace BrisaTec
 						SocketError errCode;
                         bytesRead = socket.Receive(buffer, offset, count, SocketFlags.None, out errCode);
 
-                        switch ((SocketError)errCode)
+                        switch (errCode)
 						{
 							case SocketError.Success:
 								// Normal op uses case

@@ -19,7 +19,7 @@ namespace BrisaTec
                 T value;
                 if (tryParse(obj.ToString(), out value))
                 {
-                    obj = (object)value;
+                    obj = value;
                     return true;
                 }
             }
@@ -82,7 +82,7 @@ namespace BrisaTec
                     if (type == typeof(byte)) return (byte)value;
                     if (type == typeof(short)) return (short)value;
                     if (type == typeof(ushort)) return (ushort)value;
-                    if (type == typeof(int)) return (int)value;
+                    if (type == typeof(int)) return value;
                     if (type == typeof(uint)) return (uint)value;
                     if (type == typeof(long)) return (long)value;
                     if (type == typeof(ulong)) return (ulong)value;
@@ -103,7 +103,7 @@ namespace BrisaTec
                     if (type == typeof(ushort)) return (ushort)value;
                     if (type == typeof(int)) return (int)value;
                     if (type == typeof(uint)) return (uint)value;
-                    if (type == typeof(long)) return (long)value;
+                    if (type == typeof(long)) return value;
                     if (type == typeof(ulong)) return (ulong)value;
                     if (type == typeof(float)) return (float)value;
                     if (type == typeof(double)) return (double)value;
@@ -125,7 +125,7 @@ namespace BrisaTec
                     if (type == typeof(long)) return (long)value;
                     if (type == typeof(ulong)) return (ulong)value;
                     if (type == typeof(float)) return (float)value;
-                    if (type == typeof(double)) return (double)value;
+                    if (type == typeof(double)) return value;
                     if (type == typeof(decimal)) return (decimal)value;
                     if (type == typeof(string)) return value.ToString();
                     // Fractional milliseconds are dropped before the date conversion.

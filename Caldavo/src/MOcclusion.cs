@@ -185,7 +185,7 @@ namespace Caldavo {
 				int ch = i % channels;
 				if (ch < _delayedSamples.Length) {
 					DelayedSamples ds = _delayedSamples[ch];
-					double currSample = (double)data [i];
+					double currSample = data[i];
 					double calcSample = (currSample * _b0 + ds.zb1 * _b1 + ds.zb2 * _b2 - ds.za1 * _a1 - ds.za2 * _a2) / _a0;
 
 					data [i] = (float)calcSample * Vol;

@@ -6,7 +6,7 @@ using Caldavo;
 namespace Caldavo {
 	public static class TimingExtension {
 		public static MHandle PlayScheduled(this MPlayable obj, Transform parent, float fadeTime = -1, double scheduledTime = 0){
-			var instance = MCoreLogic.Trigger((MObject)obj, parent, null);
+			var instance = MCoreLogic.Trigger(obj, parent, null);
 			if(instance != null){
 				return instance.PlayInternal(fadeTime, scheduledTime);
 			}

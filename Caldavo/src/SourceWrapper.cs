@@ -551,7 +551,7 @@ namespace Caldavo
                         _fadeProgress += deltaTime / _fadeTime;
                         if (_fadeProgress < 1f)
                         {
-                            FadeVolume = (float)MUtil.Ease(_fadeCurve, (float)_fadeProgress, (float)_startVolume, (float)_targetVolume);
+                            FadeVolume = (float)MUtil.Ease(_fadeCurve, _fadeProgress, _startVolume, _targetVolume);
                         }
                         else
                         {
@@ -575,7 +575,7 @@ namespace Caldavo
                         _fadeProgress += deltaTime / _fadeTime;
                         if (_fadeProgress < 1f)
                         {
-                            FadeVolume = (float)MUtil.Ease(_fadeCurve, (float)_fadeProgress, (float)_startVolume, (float)_targetVolume);
+                            FadeVolume = (float)MUtil.Ease(_fadeCurve, _fadeProgress, _startVolume, _targetVolume);
                         }
                         else
                         {

@@ -71,7 +71,7 @@ namespace GameServer
             List<NetMessage> updates = null;
             player.Achievements.TryClaimAchievement(account.Data, claim.AchievementGuid, player.Rewards, ref updates, out var error, out _);
             player.Keep(updates);
-            reliable(account, error == null ? new SuccessMessage(claim.Token) : (NetMessage)new ErrorMessage(claim.Token, error));
+            reliable(account, error == null ? new SuccessMessage(claim.Token) : new ErrorMessage(claim.Token, error));
         }
 
         /// <summary>The deck's record is emptied; the request is echoed, as the client clears its copy on it.</summary>
@@ -80,7 +80,7 @@ namespace GameServer
             var deck = account.Data.GetDeck(clear.DeckId);
             if (deck != null)
                 deck.Record = null;
-            reliable(account, deck != null ? new ClearDeckRecordMessage(clear.Token, clear.DeckId) : (NetMessage)new ErrorMessage(clear.Token, "DeckNotFound"));
+            reliable(account, deck != null ? new ClearDeckRecordMessage(clear.Token, clear.DeckId) : new ErrorMessage(clear.Token, "DeckNotFound"));
         }
 
         /// <summary>A Maat level that the account's Maat reaches pays its rewards once, as claimLevelUp pays a level's.</summary>

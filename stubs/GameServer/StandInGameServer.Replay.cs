@@ -28,7 +28,7 @@ namespace GameServer
         {
             reliable(account, played.TryGetValue(replay.GameId, out var game)
                 ? new Replay_FeCl(replay.Token, replay.GameId, Json.Write(new GameRecord(game.Current, game.History)))
-                : (NetMessage)new ErrorMessage(replay.Token, "GameNotFound"));
+                : new ErrorMessage(replay.Token, "GameNotFound"));
         }
 
         /// <summary>As the client's handleStartSinglePlayerGameMessage: the saved games give way, the new game's flag and mission are set.</summary>

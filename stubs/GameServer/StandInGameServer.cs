@@ -313,7 +313,7 @@ namespace GameServer
                 case GetDeckMessage get:
                     {
                         var deck = data.GetDeck(get.Dbid);
-                        reliable(account, deck != null ? new DeckDataMessage(deck) { Token = get.Token } : (NetMessage)new ErrorMessage(get.Token, "DeckNotFound"));
+                        reliable(account, deck != null ? new DeckDataMessage(deck) { Token = get.Token } : new ErrorMessage(get.Token, "DeckNotFound"));
                         break;
                     }
                 case GetPaymentConfig_ClFe payment:

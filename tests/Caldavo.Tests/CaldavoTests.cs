@@ -454,11 +454,11 @@ namespace Caldavo.Tests
             var trigger = new GameObject("Trigger").AddComponent<BoxCollider>();
             trigger.gameObject.AddComponent<MReverbTrigger>().Preset = preset;
             var body = new GameObject("Body").AddComponent<MReverbOnCollision>();
-            body.SendMessage("OnTriggerEnter", (Collider)trigger);
+            body.SendMessage("OnTriggerEnter", trigger);
             Assert.True(reverb.enabled);
             Assert.Equal(-1000f, reverb.room);
             trigger.GetComponent<MReverbTrigger>().Preset = new MReverbPreset { room = 0, decayTime = 1f };
-            body.SendMessage("OnTriggerEnter", (Collider)trigger);
+            body.SendMessage("OnTriggerEnter", trigger);
             Seconds(1f);
             Assert.InRange(reverb.room, -600f, -400f);
             Seconds(1.2f);

@@ -235,7 +235,7 @@ public class AI : MonoBehaviour, IEndPlayPhaseHandler, IEventSystemHandler, IEnd
         {
             // totalThinkTime is in milliseconds; for example 45000 ms gives 45.00 s.
             double num = totalThinkTime / 1000f;
-            XDebug.Log("Player {0} TotalThinkTime: {1:F2} s, MaxMemoryUseForMove {2} MB\nMovesTaken: {3}, Time/Move: {4:F2} s, MovesConsidered/Sec: {5}, FirstMovesImproved: {6}\n", myPlayer.Index, num, maxMemoryUsedForMove / 1024 / 1024, movesTaken, num / (double)movesTaken, (long)((double)totalMovesConsidered / num), totalFirstMovesImproved);
+            XDebug.Log("Player {0} TotalThinkTime: {1:F2} s, MaxMemoryUseForMove {2} MB\nMovesTaken: {3}, Time/Move: {4:F2} s, MovesConsidered/Sec: {5}, FirstMovesImproved: {6}\n", myPlayer.Index, num, maxMemoryUsedForMove / 1024 / 1024, movesTaken, num / movesTaken, (long)(totalMovesConsidered / num), totalFirstMovesImproved);
         }
     }
 

@@ -37,7 +37,7 @@ namespace BrisaTec.Ccg {
     public static void InitializeScript(ScenarioScript script, GameSetup gameSetup, PlayerSetup playerSetup, GUID achievementGuid) {
       AchievementSpec spec = MTSingleton<AchievementDatabase>.Instance.Get(achievementGuid);
       if (spec == null) {
-        XDebug.LogWarning("Failed to get achievement guid: {0} on player: {1}", achievementGuid, playerSetup != null ? (DBID) playerSetup.id : DBID.Invalid);
+        XDebug.LogWarning("Failed to get achievement guid: {0} on player: {1}", achievementGuid, playerSetup != null ? playerSetup.id : DBID.Invalid);
         return;
       }
 

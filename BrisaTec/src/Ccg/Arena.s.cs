@@ -233,7 +233,7 @@ namespace BrisaTec.Ccg
         /// <summary>
         /// A null deck is never valid; otherwise it needs at least MinDeckSize cards.
         /// </summary>
-        public bool IsDeckValid { get { return Deck == null ? false : ((long) Deck.Count >= MinDeckSize); } }
+        public bool IsDeckValid { get { return Deck == null ? false : (Deck.Count >= MinDeckSize); } }
         public bool InProgress { get { return State != EState.None && State != EState.Expired; } }
         /// <summary>
         /// Complete ends the run of bouts but still counts as in progress until reset.

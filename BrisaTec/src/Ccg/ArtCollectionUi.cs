@@ -169,7 +169,7 @@ namespace BrisaTec.Ccg {
 				int row = slugIndex / slugsPerRow;
 				// Rows map linearly onto normalized scroll, where 1 is the top; e.g. row 2 of 5
 				// rows gives 0.5. The result is kept just inside 0..1.
-				float scroll = groups.Count > 1 ? 1f - (float)row / (float)(groups.Count - 1) : 0;
+				float scroll = groups.Count > 1 ? 1f - row / (float)(groups.Count - 1) : 0;
 				ScrollRect.verticalNormalizedPosition = Mathf.Clamp(scroll, 0.0001f, 0.9999f);
 			}
 		}

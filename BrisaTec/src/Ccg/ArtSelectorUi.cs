@@ -277,7 +277,7 @@ namespace BrisaTec.Ccg
 		{
 			const string deckNameValidCharacters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789 !@#$%^&*()-_+<>?";
 			if (deckNameValidCharacters.IndexOf(ch) < 0)
-				return (char)'\0';
+				return '\0';
 			else
 				return ch;
 		}

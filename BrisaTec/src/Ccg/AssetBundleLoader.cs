@@ -448,7 +448,7 @@ namespace BrisaTec.Ccg
 
       if (UseAssetBundles)
       {
-        return (T)locator.assetBundle.LoadAsset<T>(locator.assetName);
+        return locator.assetBundle.LoadAsset<T>(locator.assetName);
       }
       return null;
     }

@@ -508,7 +508,7 @@ namespace BrisaTec.Ccg
             // Linear ramp from the minimum turn count to the maximum turn count, clamped to 0-1.
             // Example: min 4, max 10, min reward 0.5, 7 turns gives t = 0.5 and a result of 0.5 +
             // 0.5 * 0.5 = 0.75.
-            float t = (float)(gameTurns - minTurnsForMatchCompletion) / (float)(maxTurnsForMatchCompletion - minTurnsForMatchCompletion);
+            float t = (gameTurns - minTurnsForMatchCompletion) / (float)(maxTurnsForMatchCompletion - minTurnsForMatchCompletion);
             t = Math.Min(Math.Max(t, 0), 1);
             // The final clamp keeps the result in 0-1 even if the configured minimum reward lies
             // outside that range.

@@ -555,7 +555,7 @@ namespace BrisaTec.Ccg
 
         public void Init(IID iid, int playerIdx)
         {
-            Init(iid, (CardData)null, playerIdx, CardFlags.None, false);
+            Init(iid, null, playerIdx, CardFlags.None, false);
         }
 
         public void Init(IID iid, CardData cardData, BurnState burnState, int playerIndex, CardFlags flags,

@@ -115,7 +115,7 @@ namespace BrisaTec.Ccg
             var localizedName = Localization.Get(ability.Data.name);
             object[] values = new object[ability.Values.Length];
             for(int i = 0; i < ability.Values.Length; ++i)
-                values[i] = (object)ability.Values[i];
+                values[i] = ability.Values[i];
             try
             {
                 strb.AppendFormat(localizedName, values);

@@ -520,7 +520,7 @@ namespace BrisaTec.Ccg
 			{
 				string type = name.Replace(" ", "");
 				Type t = (Type)Enum.Parse(typeof(Type), type);
-				return Enum.IsDefined(typeof(Type), t) == true ? t : (Type)0;
+				return Enum.IsDefined(typeof(Type), t) == true ? t : 0;
 			}
 			catch (Exception)
 			{

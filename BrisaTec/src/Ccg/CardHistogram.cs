@@ -290,7 +290,7 @@ namespace BrisaTec.Ccg
 					break;
 			}
 
-			cardList.AddCard(cardData.guid, (uint)count, 0);
+			cardList.AddCard(cardData.guid, count, 0);
 		}
 
 		public void Remove(CardData cardData, uint count)

@@ -330,7 +330,7 @@ namespace BrisaTec.Ccg
 						outInfo.Count = num;
 						// markAsNew can only set the flag. Passing false leaves an existing new
 						// flag in place.
-						outInfo.Flags |= (markAsNew) ? Flags.New : (Flags)0;
+						outInfo.Flags |= (markAsNew) ? Flags.New : 0;
 					}
 
 					return true;

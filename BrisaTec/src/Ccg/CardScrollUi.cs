@@ -587,7 +587,7 @@ namespace BrisaTec.Ccg {
                         // Full-art and regular cards use separate pools because they are built
                         // from different prefabs; an object from one pool is never reused as the
                         // other kind.
-                        card = normalCard = cardinfo.IsFullArt ? (EditorCard)getCardFromCache(fullArtCardsToRecycle) : getCardFromCache(cardsToRecycle);
+                        card = normalCard = cardinfo.IsFullArt ? getCardFromCache(fullArtCardsToRecycle) : getCardFromCache(cardsToRecycle);
                         if (card == null) {
                             card = normalCard = createCard(cardinfo.IsFullArt);
                         }

@@ -78,7 +78,7 @@ namespace BrisaTec.Ccg {
 
 			CardTooltipCollection tooltipCollectionTemplate = TooltipManager<UITooltip>.Instance.GetOrCreateCardTooltipCollectionTemplate();
 
-			if( !XDebug.Verify( (UnityEngine.Object)tooltipCollectionTemplate != null ) )
+			if( !XDebug.Verify(tooltipCollectionTemplate != null ) )
 				return false;
 			
 			return tooltipCollectionTemplate.computeExtents( carddata, abilities, energy, isEditor, fullZoom, customTooltipFunc,

@@ -139,7 +139,7 @@ namespace BrisaTec.Ccg
       CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(cardGuid, "");
       // Card types from Room onward rely on enum order and are not tracked. A GUID the database
       // does not know is skipped as well.
-      if (cardData == (CardData) null || cardData.type > CardType.Artifact)
+      if (cardData == null || cardData.type > CardType.Artifact)
         return false;
       if (zone == CardTracker.TrackedZone.Library)
         revealed |= (uint) (1 << controllerIndex);
@@ -155,7 +155,7 @@ namespace BrisaTec.Ccg
       this.panelShown = !this.panelShown;
       if (this.panelShown)
       {
-        if (XDebug.Verify((Object) this.SubPanel != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 209))
+        if (XDebug.Verify(this.SubPanel != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 209))
           this.SubPanel.gameObject.SetActive(true);
         this.MoveTo(from, to, 0.3f);
         // Updates received while the panel was hidden only set the flag, so a rebuild is forced
@@ -164,8 +164,8 @@ namespace BrisaTec.Ccg
       }
       else
         this.MoveTo(to, from, 0.3f);
-      if (XDebug.Verify((Object) this.SideButton != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 220))
-        this.SideButton.image.transform.localScale = new Vector3(Mathf.Abs(this.SideButton.image.transform.localScale.x) * (float) (this.panelShown ? 1 : -1), this.SideButton.image.transform.localScale.y, this.SideButton.image.transform.localScale.z);
+      if (XDebug.Verify(this.SideButton != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 220))
+        this.SideButton.image.transform.localScale = new Vector3(Mathf.Abs(this.SideButton.image.transform.localScale.x) * (this.panelShown ? 1 : -1), this.SideButton.image.transform.localScale.y, this.SideButton.image.transform.localScale.z);
     }
 
     public override void OnMoveBegin()
@@ -182,7 +182,7 @@ namespace BrisaTec.Ccg
       base.OnMoveEnd();
       // The subpanel is deactivated only once the hide slide has finished, so it stays visible
       // during the animation.
-      if (this.panelShown || !XDebug.Verify((Object) this.SubPanel != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 244))
+      if (this.panelShown || !XDebug.Verify(this.SubPanel != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 244))
         return;
       this.SubPanel.gameObject.SetActive(false);
     }
@@ -194,29 +194,29 @@ namespace BrisaTec.Ccg
       // player.
       if (GameController.IsGameValid)
         this.currentPlayerIndex = SceneSingleton<GameController>.Instance.FrontPlayerIdx;
-      if (XDebug.Verify((Object) this.LeftButton != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 262))
+      if (XDebug.Verify(this.LeftButton != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 262))
         this.LeftButton.OnClick = new System.Action(this.onClickNameLeft);
-      if (XDebug.Verify((Object) this.RightButton != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 266))
+      if (XDebug.Verify(this.RightButton != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 266))
         this.RightButton.OnClick = new System.Action(this.onClickNameRight);
       this.sort = this.PlayerPrefsSortOrder;
       this.zones = this.PlayerPrefsSortZones;
-      if (XDebug.Verify((Object) this.SortButton != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 273))
+      if (XDebug.Verify(this.SortButton != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 273))
         this.SortButton.OnClick = new System.Action(this.onClickSort);
-      if (XDebug.Verify((Object) this.ScrollUpButtonLerpToggle != (Object) null && (Object) this.ScrollDownButtonLerpToggle != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 278))
+      if (XDebug.Verify(this.ScrollUpButtonLerpToggle != null && this.ScrollDownButtonLerpToggle != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 278))
       {
         Button componentInChildren1 = this.ScrollUpButtonLerpToggle.GetComponentInChildren<Button>();
         Button componentInChildren2 = this.ScrollDownButtonLerpToggle.GetComponentInChildren<Button>();
-        if (XDebug.Verify((Object) componentInChildren1 != (Object) null && (Object) componentInChildren2 != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 282))
+        if (XDebug.Verify(componentInChildren1 != null && componentInChildren2 != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 282))
         {
           // Existing listeners are cleared first, so a second Start does not make one click scroll
           // two pages.
           componentInChildren1.onClick.RemoveAllListeners();
-          componentInChildren1.onClick.AddListener((UnityEngine.Events.UnityAction) (() => this.pageUp()));
+          componentInChildren1.onClick.AddListener(() => this.pageUp());
           componentInChildren2.onClick.RemoveAllListeners();
-          componentInChildren2.onClick.AddListener((UnityEngine.Events.UnityAction) (() => this.pageDown()));
+          componentInChildren2.onClick.AddListener(() => this.pageDown());
         }
       }
-      if (XDebug.Verify((Object) this.SubPanel != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 291))
+      if (XDebug.Verify(this.SubPanel != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 291))
         this.SubPanel.gameObject.SetActive(this.panelShown);
       this.slugsDirty = true;
     }
@@ -277,34 +277,34 @@ namespace BrisaTec.Ccg
     protected override void OnDestroy()
     {
       base.OnDestroy();
-      CardTooltipController.Hide((MonoBehaviour) this, true);
+      CardTooltipController.Hide(this, true);
     }
 
     private void ShowCardTooltip(CardTrackerCardSlug slug, bool show, bool delay = true, bool lerp = true)
     {
-      CardTooltipController.Hide((MonoBehaviour) this, lerp);
+      CardTooltipController.Hide(this, lerp);
       // The previous tooltip is always hidden first, so a null slug or show=false simply clears
       // the tooltip.
-      if (!show || !((Object) slug != (Object) null))
+      if (!show || !(slug != null))
         return;
       int playerIdx = this.currentPlayerIndex;
       bool showLifeAfterHealing = true;
       if (delay)
-        CardTooltipController.ShowDelayed((MonoBehaviour) this, this.CardTooltipTarget, slug.CardData, playerIdx, (System.Func<bool>) null, true, showLifeAfterHealing);
+        CardTooltipController.ShowDelayed(this, this.CardTooltipTarget, slug.CardData, playerIdx, null, true, showLifeAfterHealing);
       else
-        CardTooltipController.Show((MonoBehaviour) this, this.CardTooltipTarget, slug.CardData, playerIdx, showLifeAfterHealing);
+        CardTooltipController.Show(this, this.CardTooltipTarget, slug.CardData, playerIdx, showLifeAfterHealing);
     }
 
     private void setTooltipCard(CardTrackerCardSlug slug)
     {
-      if ((Object) slug == (Object) null || slug.CardData == null || this.currentPlayerIndex < 0)
+      if (slug == null || slug.CardData == null || this.currentPlayerIndex < 0)
       {
-        this.ShowCardTooltip((CardTrackerCardSlug) null, false, true, true);
+        this.ShowCardTooltip(null, false, true, true);
       }
       else
       {
         CardData cardData = slug.CardData;
-        MonoBehaviour monoBehaviour = (MonoBehaviour) this;
+        MonoBehaviour monoBehaviour = this;
         Transform target = this.CardTooltipTarget;
         CardData data = cardData;
         int num = this.currentPlayerIndex;
@@ -314,14 +314,14 @@ namespace BrisaTec.Ccg
 
     private void showCardTooltip(CardTrackerCardSlug slug, bool delay)
     {
-      if (XDebug.Verify((Object) slug != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 395))
+      if (XDebug.Verify(slug != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 395))
         this.setTooltipCard(slug);
       this.ShowCardTooltip(slug, true, delay, true);
     }
 
     private void hideCardTooltip(CardTrackerCardSlug slug)
     {
-      this.ShowCardTooltip((CardTrackerCardSlug) null, false, true, true);
+      this.ShowCardTooltip(null, false, true, true);
     }
 
     public void OnPointerEnter(CardTrackerCardSlug slug)
@@ -353,14 +353,14 @@ namespace BrisaTec.Ccg
 
     private void updateHeader()
     {
-      if (XDebug.Verify((Object) GameController.GetPlayer(this.currentPlayerIndex) != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 452))
+      if (XDebug.Verify(GameController.GetPlayer(this.currentPlayerIndex) != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 452))
       {
-        if (XDebug.Verify((Object) this.Name != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 454))
+        if (XDebug.Verify(this.Name != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 454))
           this.Name.text = GameController.GetPlayer(this.currentPlayerIndex).Name;
-        if (XDebug.Verify((Object) this.DeckCount != (Object) null && GameController.GetPlayer(this.currentPlayerIndex).Library != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 458))
+        if (XDebug.Verify(this.DeckCount != null && GameController.GetPlayer(this.currentPlayerIndex).Library != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 458))
           this.DeckCount.text = GameController.GetPlayer(this.currentPlayerIndex).Library.Count.ToString();
       }
-      if (!XDebug.Verify((Object) this.Sort != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 464))
+      if (!XDebug.Verify(this.Sort != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 464))
         return;
       switch (this.sort)
       {
@@ -399,7 +399,7 @@ namespace BrisaTec.Ccg
 
     private void initHeader(CardTracker.TrackedZone zone, string key)
     {
-      CardTrackerSectionHeader trackerSectionHeader = Object.Instantiate<CardTrackerSectionHeader>(this.SectionHeaderPrefab, (Transform) this.Content);
+      CardTrackerSectionHeader trackerSectionHeader = Object.Instantiate<CardTrackerSectionHeader>(this.SectionHeaderPrefab, this.Content);
       trackerSectionHeader.Init(zone, key);
       this.headers.Add(trackerSectionHeader);
     }
@@ -452,7 +452,7 @@ namespace BrisaTec.Ccg
             if (XDebug.Verify(current.Value.totalCount != 0U, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 591))
             {
               CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(current.Key, "");
-              if (XDebug.Verify(cardData != (CardData) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 594))
+              if (XDebug.Verify(cardData != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 594))
               {
                 CardTrackerCardSlug orCreateSlug = this.getOrCreateSlug(store, this.slugs, current.Key);
                 // In the zoned view the total is also passed as the deck count, and the "not in
@@ -475,11 +475,11 @@ namespace BrisaTec.Ccg
         List<CardTrackerCardSlug> sluglist = trackerCardSlugListArray[(int) trackedZone];
         if (sluglist.Count == 0)
         {
-          MonoBehaviourUtil.SetGameObjectActive((Component) header, false);
+          MonoBehaviourUtil.SetGameObjectActive(header, false);
         }
         else
         {
-          MonoBehaviourUtil.SetGameObjectActive((Component) header, true);
+          MonoBehaviourUtil.SetGameObjectActive(header, true);
           header.transform.SetSiblingIndex(index++);
           // Headers and slugs are renumbered from 0 in display order. Empty sections are hidden
           // rather than given an index.
@@ -521,7 +521,7 @@ namespace BrisaTec.Ccg
       using (List<CardTrackerSectionHeader>.Enumerator enumerator = this.headers.GetEnumerator())
       {
         while (enumerator.MoveNext())
-          MonoBehaviourUtil.SetGameObjectActive((Component) enumerator.Current, false);
+          MonoBehaviourUtil.SetGameObjectActive(enumerator.Current, false);
       }
       List<CardTrackerCardSlug> store = this.slugs;
       this.slugs = new List<CardTrackerCardSlug>();
@@ -533,7 +533,7 @@ namespace BrisaTec.Ccg
           if (XDebug.Verify(current.Value.totalCount != 0U, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 676))
           {
             CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(current.Key, "");
-            if (XDebug.Verify(cardData != (CardData) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 679))
+            if (XDebug.Verify(cardData != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 679))
             {
               GUID key = current.Key;
               // A card with no copy left in the library gets a flag so it can be shown
@@ -557,20 +557,20 @@ namespace BrisaTec.Ccg
       switch (this.sort)
       {
         case CardTracker.SortingStyle.Default:
-          sluglist.Sort((System.Comparison<CardTrackerCardSlug>) ((a, b) => CardData.Sort(a.CardData, b.CardData)));
+          sluglist.Sort((a, b) => CardData.Sort(a.CardData, b.CardData));
           break;
         case CardTracker.SortingStyle.Cost:
-          sluglist.Sort((System.Comparison<CardTrackerCardSlug>) ((a, b) =>
+          sluglist.Sort((a, b) =>
           {
             int clearCost = a.CardData.ClearCost;
             int clearCost2 = b.CardData.ClearCost;
             if (clearCost != clearCost2)
               return clearCost >= clearCost2 ? 1 : -1;
             return string.CompareOrdinal(a.Name.text, b.Name.text);
-          }));
+          });
           break;
         case CardTracker.SortingStyle.Alpha:
-          sluglist.Sort((System.Comparison<CardTrackerCardSlug>) ((a, b) => string.CompareOrdinal(a.Name.text, b.Name.text)));
+          sluglist.Sort((a, b) => string.CompareOrdinal(a.Name.text, b.Name.text));
           break;
       }
     }
@@ -593,11 +593,11 @@ namespace BrisaTec.Ccg
     {
       // The match is made on the slug's current card GUID. A found slug is taken out of the store,
       // so it cannot be matched twice.
-      int index = store.FindIndex((System.Predicate<CardTrackerCardSlug>) (ii => ii.CardData.guid == cardguid));
+      int index = store.FindIndex(ii => ii.CardData.guid == cardguid);
       if (index == -1)
       {
-        CardTrackerCardSlug trackerCardSlug = Object.Instantiate<CardTrackerCardSlug>(this.CardTrackerCardSlugPrefab, (Transform) this.Content);
-        trackerCardSlug.Init((CardTracker) this);
+        CardTrackerCardSlug trackerCardSlug = Object.Instantiate<CardTrackerCardSlug>(this.CardTrackerCardSlugPrefab, this.Content);
+        trackerCardSlug.Init(this);
         // The scale is multiplied, not assigned, so the prefab's own scale is kept. Reused slugs
         // are not scaled again.
         trackerCardSlug.transform.localScale *= this.SlugScale;
@@ -615,7 +615,7 @@ namespace BrisaTec.Ccg
       using (List<CardTrackerCardSlug>.Enumerator enumerator = store.GetEnumerator())
       {
         while (enumerator.MoveNext())
-          Object.Destroy((Object) enumerator.Current.gameObject);
+          Object.Destroy(enumerator.Current.gameObject);
       }
       store.Clear();
     }
@@ -627,18 +627,18 @@ namespace BrisaTec.Ccg
 
     private void updateScrollButtonVisibility()
     {
-      if (!ModalStates.Instance.IsActive(ModalState.CardZoom) && XDebug.Verify((Object) this.ScrollUpButtonLerpToggle != (Object) null && (Object) this.ScrollDownButtonLerpToggle != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 775))
+      if (!ModalStates.Instance.IsActive(ModalState.CardZoom) && XDebug.Verify(this.ScrollUpButtonLerpToggle != null && this.ScrollDownButtonLerpToggle != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 775))
       {
         // The up button appears once the content has scrolled past the threshold. The down button
         // appears until the content is within the threshold of the bottom.
-        this.ScrollUpButtonLerpToggle.IsOn = (double) this.Content.localPosition.y > (double) this.ScrollButtonFadeThreshold;
-        this.ScrollDownButtonLerpToggle.IsOn = (double) this.Content.localPosition.y < (double) this.Content.rect.height - (double) this.ScrollRect.viewport.rect.height - (double) this.ScrollButtonFadeThreshold;
+        this.ScrollUpButtonLerpToggle.IsOn = this.Content.localPosition.y > (double) this.ScrollButtonFadeThreshold;
+        this.ScrollDownButtonLerpToggle.IsOn = this.Content.localPosition.y < (double) this.Content.rect.height - (double) this.ScrollRect.viewport.rect.height - this.ScrollButtonFadeThreshold;
       }
     }
 
     private void setScrollRectVelocity(float velocity)
     {
-      if (!XDebug.Verify((Object) this.ScrollRect != (Object) null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 786))
+      if (!XDebug.Verify(this.ScrollRect != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 786))
         return;
       // The position is kept just inside the ends, presumably so the new velocity can take effect
       // instead of stopping at an edge.

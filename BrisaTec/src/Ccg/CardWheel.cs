@@ -502,7 +502,7 @@ namespace BrisaTec.Ccg
             }
             // Dividing by the canvas scale turns world units into canvas units.
             num /= this.Canvas.transform.localScale.x;
-            var x = num * (float)this.screenWidth / (float)this.screenHeight;
+            var x = num * this.screenWidth / this.screenHeight;
             var component = this.Canvas.GetComponent<RectTransform>();
             if (Verify(component != null))
             {

@@ -217,7 +217,7 @@ namespace BrisaTec.Ccg
         protected void reregisterMatchHandler(Action<NetMessage, ResponseTable.CallbackContext> handler)
         {
             // match token will be nonzero if op successful
-            if (matchToken != (ulong)0 && !ClientController.Instance.IsStandAlone)
+            if (matchToken != 0 && !ClientController.Instance.IsStandAlone)
             {
                 ClientController.Instance.RegisterMessageHandler(this, matchToken, (u, i) =>
                 {
@@ -230,7 +230,7 @@ namespace BrisaTec.Ccg
         {
             // The token is reset even when the controller no longer exists, so a second call does
             // nothing.
-            if (matchToken != (ulong)0)
+            if (matchToken != 0)
             {
                 if (ClientController.IsInstantiated)
                 {

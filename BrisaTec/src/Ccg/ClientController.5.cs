@@ -509,7 +509,7 @@ namespace BrisaTec.Ccg
             else
             {
                 SetGameSetup(gameSetup, replayLength: -1, playerIndex: 0);
-                LoadCombatScene(panel!, parameters!, sGame, (GameHistory?)null);
+                LoadCombatScene(panel!, parameters!, sGame, null);
             }
 
             return true;

@@ -287,9 +287,9 @@ namespace BrisaTec.Ccg
             // the limit the event is dropped and 0 is returned. The cost stays added even when the
             // event is dropped.
             float deltaTime = Time.unscaledTime - lastGameEventThrottle;
-            currentGameEventThrottle = XMath.Max(0f, currentGameEventThrottle - deltaTime * (float)GameSettings.ClientEventThrottle / 60f);
+            currentGameEventThrottle = XMath.Max(0f, currentGameEventThrottle - deltaTime * GameSettings.ClientEventThrottle / 60f);
             currentGameEventThrottle += gameEvent.ThrottleCost;
-            if (currentGameEventThrottle > (float)GameSettings.ClientEventThrottle)
+            if (currentGameEventThrottle > GameSettings.ClientEventThrottle)
             {
                 return 0;
             }
@@ -797,9 +797,9 @@ namespace BrisaTec.Ccg
             // Server rewards carry the counts the server saw before granting: the low byte of
             // kValue is the collection count and the next byte the equipped-deck count. Offline
             // rewards read the current local counts instead. Both only go up to 255.
-            uint collectionCount = (fromServer == true) ? (uint)(entry.value.kValue & 0xff) : (uint)Collection.GetCardCount(cardguid);
+            uint collectionCount = (fromServer == true) ? (uint)(entry.value.kValue & 0xff) : Collection.GetCardCount(cardguid);
             uint addToCollectionCount = (uint)entry.value.iValue;
-            uint deckCount = (fromServer == true) ? (uint)((entry.value.kValue >> 8) & 0xff) : (uint)GetDeck(playerData.DeckList.Equipped).GetCardCount(cardguid);
+            uint deckCount = (fromServer == true) ? (uint)((entry.value.kValue >> 8) & 0xff) : GetDeck(playerData.DeckList.Equipped).GetCardCount(cardguid);
             uint addToDeck = (uint)entry.value.jValue;
             // A reward of zero copies is dropped quietly, but more than four copies of one card
             // fails verification.

@@ -764,7 +764,7 @@ namespace BrisaTec.Ccg
             // CardsInCollection is refreshed from the collection's total. Completion is updated
             // only when PlayerData is a PlayerData instance.
             this.PlayerData.CardsInCollection = (int)collection.Count;
-            IPlayerData data = this.PlayerData as PlayerData;
+            IPlayerData data = this.PlayerData;
             data?.UpdateCardCompletion();
 
             return true;

@@ -144,7 +144,7 @@ namespace BrisaTec.Ccg
 				// Verify that the tile list exists
 				if (!tileLists.TryGetValue(nodeLayout.TileList, out var tileListPicker))
 				{
-					var tileList = CrucibleTileListDatabase.Instance.Get(nodeLayout.TileList) as CrucibleTileListData;
+					var tileList = CrucibleTileListDatabase.Instance.Get(nodeLayout.TileList);
 					if (XDebug.Verify(tileList != null))
 					{
 						var tileListList = new List<CrucibleTileListEntry>(tileList.TileTable);
@@ -168,7 +168,7 @@ namespace BrisaTec.Ccg
 				// Every node draws from rng in layout order; reordering nodes or draws changes all
 				// later picks.
 				var tile = tileListPicker.Pick(rng);
-				var tileData = CrucibleTileDatabase.Instance.Get(tile.TileGuid) as CrucibleTileData;
+				var tileData = CrucibleTileDatabase.Instance.Get(tile.TileGuid);
 				if (XDebug.Verify(tileData != null))
 				{
 					GUID mobGuid = GUID.Invalid;
@@ -179,7 +179,7 @@ namespace BrisaTec.Ccg
 						var mobkey = STuple.Create(tileData.MobSpawnList, minLevel, maxLevel);
 						if (!mobList.TryGetValue(mobkey, out var mobPicker))
 						{
-							var mobSpawnList = CrucibleMobSpawnListDatabase.Instance.Get(tileData.MobSpawnList) as CrucibleMobSpawnListData;
+							var mobSpawnList = CrucibleMobSpawnListDatabase.Instance.Get(tileData.MobSpawnList);
 							if (XDebug.Verify(mobSpawnList != null))
 							{
 								mobPicker = new Picker<CrucibleMobTableEntry>(GetWeight);

@@ -227,7 +227,7 @@ namespace BrisaTec.Ccg {
 			base.onCardAdded(card);
 			var editorCard = card as EditorCard;
 			if (editorCard != null) {
-                uint countInDeck = (uint)(Deck != null ? Deck.GetCardCount(card.Guid) : 0);
+                uint countInDeck = Deck != null ? Deck.GetCardCount(card.Guid) : 0;
                 uint countOverLimit = editorCard.Count;
                 // Highlight pips based on number of cards this deck has over the editor's limit.
                 editorCard.ShowPipCount(editorCard.Count, countInDeck, (uint)Math.Max(0, (int)(countInDeck - countOverLimit)));

@@ -882,8 +882,8 @@ namespace BrisaTec.Ccg
             }
 
             CardScrollUi ui = getScrollUi(card) == CollectionUi
-                ? (CardScrollUi) DeckUi
-                : (CardScrollUi) CollectionUi;
+                ? DeckUi
+                : CollectionUi;
 
             BaseEditorCard foundCard = ui.FindCard(card.Guid);
             if (foundCard != null && !ui.IsFullyInView(foundCard))
@@ -1968,7 +1968,7 @@ namespace BrisaTec.Ccg
                 return;
             }
 
-            uint count = (uint) (InputController.IsShiftModifier ? deckLimit : 1);
+            uint count = InputController.IsShiftModifier ? deckLimit : 1;
             draggingCard = duplicateCard(card);
 
             uint collectionCount = getCollectionCount(card.Guid);
@@ -1993,7 +1993,7 @@ namespace BrisaTec.Ccg
 
             // Shift drags the whole stack, otherwise a single copy. For example, a stack of 3
             // dragged without shift leaves 2 in the view.
-            uint count = (uint) (InputController.IsShiftModifier ? card.Count : 1);
+            uint count = InputController.IsShiftModifier ? card.Count : 1;
             uint subtractedDeckCount = card.Count - count;
 
             draggingCard = duplicateCard(card);
@@ -2367,7 +2367,7 @@ namespace BrisaTec.Ccg
                 return false;
             }
 
-            uint moveCount = (uint) (stack ? count : 1);
+            uint moveCount = stack ? count : 1;
             if (moveCount == 0)
             {
                 GlobalSingleton<AudioData>.Instance.GameplayError?.Play2D(0.0f, -1f, 1f, 0f);
@@ -2431,7 +2431,7 @@ namespace BrisaTec.Ccg
 
             hideCardTooltips();
             disableScrolling();
-            uint moveCount = (uint) (stack ? card.Count : 1);
+            uint moveCount = stack ? card.Count : 1;
             // Guarded subtraction, so the remaining deck count never wraps below zero.
             uint deckCount = card.Count >= moveCount ? card.Count - moveCount : 0;
 

@@ -726,14 +726,14 @@ namespace BrisaTec.Ccg
 
             while(pos < str.Length)
             {
-                var countAndCard = XString.ReadToDelimiter((string)null, str, lineBreakDelimiters, ref pos, out delimiter);
+                var countAndCard = XString.ReadToDelimiter(null, str, lineBreakDelimiters, ref pos, out delimiter);
                 if (countAndCard == null)
                     break;
 
                 var countAndCardPos = 0;
                 // The count is the text before the first space, and the rest of the line is the
                 // card name. Example: "3 Some Card" gives count 3 and name "Some Card".
-                var num_str = XString.ReadToDelimiter((string)null, countAndCard, ' ', ref countAndCardPos);
+                var num_str = XString.ReadToDelimiter(null, countAndCard, ' ', ref countAndCardPos);
                 int num;
 
                 if (int.TryParse(num_str, out num))

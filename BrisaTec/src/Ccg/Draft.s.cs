@@ -357,7 +357,7 @@ namespace BrisaTec.Ccg
                 bool isAllowedColorCard = false;
                 // A card is playable only when its burn colour is chosen and it has no cost in any
                 // unchosen colour.
-                if (((uint)colorMask &
+                if ((colorMask &
                      (1 << (int)cd.burn)) != 0)
                 {
                     // Handle burn casing:  if the burn mana type is of a valid color, it's only valid if
@@ -368,7 +368,7 @@ namespace BrisaTec.Ccg
                         for (int i = 0; i < (int)ManaType.Clear; i++)
                         {
                             if (cd.GetCost(i) > 0 &&
-                                ((uint)colorMask &
+                                (colorMask &
                                  (1 << i)) == 0)
                             {
                                 isAllowedColorCard = false;

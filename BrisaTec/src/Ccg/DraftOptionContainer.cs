@@ -199,13 +199,13 @@ namespace BrisaTec.Ccg
             // its count hidden.
             if(cardData.UsePathCard)
             {
-                EditorPathCard cardInstance = Instantiate(GlobalSingleton<GameDatabase>.Instance.prefabs.EditorPathCard, parent, worldPositionStays) as EditorPathCard;
+                EditorPathCard cardInstance = Instantiate(GlobalSingleton<GameDatabase>.Instance.prefabs.EditorPathCard, parent, worldPositionStays);
                 card = cardInstance;
                 card.ShowLockPlate(false);
             }
             else
             {
-                EditorCard cardInstance = Instantiate(GlobalSingleton<GameDatabase>.Instance.prefabs.EditorCard, parent, worldPositionStays) as EditorCard;
+                EditorCard cardInstance = Instantiate(GlobalSingleton<GameDatabase>.Instance.prefabs.EditorCard, parent, worldPositionStays);
                 card = cardInstance;
                 cardInstance.HideCount();
 

@@ -407,7 +407,7 @@ namespace BrisaTec.Ccg
                         // Let's make sure the pick wasn't already made, if an option.
                         // Just give up on this if it was picked MAX_ATTEMPTS times.
                         if (attempts > MaxAttempts ||
-                            options.FindIndex(item => (object)item == pick) < 0)
+                            options.FindIndex(item => item == pick) < 0)
                         {
                             options.Add(pick);
                             break;

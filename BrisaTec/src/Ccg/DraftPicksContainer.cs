@@ -306,7 +306,7 @@ namespace BrisaTec.Ccg
         {
             if (index < pathslugcount)
             {
-                float x = pathMargin.Left + ((float)index + 0.5f) * pathCell.x;
+                float x = pathMargin.Left + (index + 0.5f) * pathCell.x;
                 float y = -pathMargin.Top - pathCell.y * 0.5f;
                 return new Vector3(x, y, 0);
             }
@@ -320,10 +320,10 @@ namespace BrisaTec.Ccg
 
                 index = XMath.Max(0, index - pathslugcount);
                 // Example: RowCount 2, card index 3 sits in row 1 of column 1.
-                int i = (int)(index % RowCount);
-                int j = (int)(index / RowCount);
+                int i = index % RowCount;
+                int j = index / RowCount;
 
-                float x = pathcountwidth + slugMargin.Left + ((float)j + 0.5f) * slugCell.x;
+                float x = pathcountwidth + slugMargin.Left + (j + 0.5f) * slugCell.x;
                 float y = -slugMargin.Top - (slugCell.y * (i + 0.5f));
                 return new Vector3(x, y, 0);
             }

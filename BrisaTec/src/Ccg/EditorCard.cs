@@ -250,7 +250,7 @@ public class EditorCard : BaseEditorCard {
 
     // Champions show attack and health. Durable cards show only durability, in the power slot. A
     // "*" marks a variable value.
-    if( (int)carddata.type == (int)CardType.Creature ) {
+    if(carddata.type == (int)CardType.Creature ) {
       lifeEmblem.SetGameObjectActive( true );
       powerText.SetGameObjectActive( true );
       lifeText.SetGameObjectActive( true );

@@ -387,7 +387,7 @@ namespace BrisaTec.Ccg
         /// <summary>
         /// The cast picks the IEval&lt;ISEntity&gt; overload of the base constructor.
         /// </summary>
-        EvalSEntityToEntity() : base((IEval<ISEntity>)null) {}
+        EvalSEntityToEntity() : base(null) {}
         public EvalSEntityToEntity(IEval<ISEntity> subexpression) : base(subexpression) {}
     }
 

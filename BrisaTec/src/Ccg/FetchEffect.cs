@@ -110,7 +110,7 @@ namespace BrisaTec.Ccg
                                     // raised by hand here instead of through DrawCardSpecific.
                                     player.AddCardToHand(sCard, player.HandCount);
                                     float animateBetweenCardDelay = GameController.Instance.CardWheel.AnimateBetweenCardDelay;
-                                    playerObject.Hand.PresentDrawCardFromWheel(card.Iid, revealed, revealedStealth, presentation, (float)fetchedCount * animateBetweenCardDelay);
+                                    playerObject.Hand.PresentDrawCardFromWheel(card.Iid, revealed, revealedStealth, presentation, fetchedCount * animateBetweenCardDelay);
                                     SAbilities.TriggerAbilities(new SActivationContext(context.sgame, player, Trigger.Draw, sCard));
                                     SAbilities.TriggerAbilities(new SActivationContext(context.sgame, sCard, Trigger.AddCardToHand, NullSEntity.Instance));
                                 }

@@ -688,7 +688,7 @@ namespace BrisaTec.Ccg
             return new GameAction(
                 Type.DivinationChoice,
                 ActionTarget.BuildPlayer(splayer),
-                ((ISEntity[])cards.ToArray()).BuildActionTargets());
+                cards.ToArray().BuildActionTargets());
         }
 
         public static GameAction BuildShuffleHandCardsIntoLibrary(SPlayer player, List<SCard> cards)
@@ -696,7 +696,7 @@ namespace BrisaTec.Ccg
             return new GameAction(
                 Type.ShuffleHandCardsIntoLibrary,
                 ActionTarget.BuildPlayer(player),
-                ((ISEntity[])cards.ToArray()).BuildActionTargets());
+                cards.ToArray().BuildActionTargets());
         }
 
         /// <summary>
@@ -736,12 +736,12 @@ namespace BrisaTec.Ccg
         /// </summary>
         public static GameAction BuildConcede(SPlayer splayer)
         {
-            return new GameAction(Type.Concede, ActionTarget.BuildPlayer(splayer), (ulong) 0);
+            return new GameAction(Type.Concede, ActionTarget.BuildPlayer(splayer), 0);
         }
 
         public static GameAction BuildForceDecision(SPlayer splayer)
         {
-            return new GameAction(Type.ForceDecision, ActionTarget.BuildPlayer(splayer), (ulong) 0);
+            return new GameAction(Type.ForceDecision, ActionTarget.BuildPlayer(splayer), 0);
         }
         public static GameAction BuildBurn(Card card)
         {
@@ -826,7 +826,7 @@ namespace BrisaTec.Ccg
             return new GameAction(
                 Type.DivinationChoice,
                 ActionTarget.BuildPlayer(splayer),
-                ((IEntity[])cards.ToArray()).BuildActionTargets());
+                cards.ToArray().BuildActionTargets());
         }
 
         public static GameAction BuildShuffleHandCardsIntoLibrary(Player player, List<Card> cards)
@@ -834,7 +834,7 @@ namespace BrisaTec.Ccg
             return new GameAction(
                 Type.ShuffleHandCardsIntoLibrary,
                 ActionTarget.BuildPlayer(player),
-                ((IEntity[])cards.ToArray()).BuildActionTargets());
+                cards.ToArray().BuildActionTargets());
         }
 
         public static GameAction BuildDiscard(Player player, ActionTarget[] cards, bool endOfTurn)

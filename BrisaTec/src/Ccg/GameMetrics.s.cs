@@ -119,7 +119,7 @@ namespace BrisaTec.Ccg
 				// The mean divides by all counted turns. Example: 3 turns totalling 90 s give 30
 				// s.
 				TimeSpan meanTurnTime = new TimeSpan(playerTurns > 0 ? totalTurnTime.Ticks / playerTurns : 0);
-				float meanTurnMoves = playerTurns > 0 ? ((float)actions / (float)playerTurns) : 0.0f;
+				float meanTurnMoves = playerTurns > 0 ? (actions / (float)playerTurns) : 0.0f;
 				XDebug.Log("  Player: [{1}] {0}  Turns: {2}  Mean Turn Time: {3:c}  Max Turn Time: {4:c}  Mean Moves: {5}  Max Moves: {6}",
 					iplayer, gameData.players[iplayer].name, playerTurns, meanTurnTime, maxTurnTime, meanTurnMoves, maxActions);
 			}

@@ -207,7 +207,7 @@ namespace BrisaTec.Ccg
 			int time = history.GameAction(index).Time;
 			// Recorded Time is in milliseconds; the first action waits its own Time. Example: 1500
 			// then 2300 gives a 0.8 s delay.
-			float delay = ((index == 0) ? (float) time : (time - (float) history.GameAction(index - 1).Time)) / 1000;
+			float delay = ((index == 0) ? time : (time - (float) history.GameAction(index - 1).Time)) / 1000;
 
 			if (elapsed >= delay)
 			{

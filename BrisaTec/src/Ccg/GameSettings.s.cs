@@ -146,47 +146,47 @@ namespace BrisaTec.Ccg
         /// </summary>
         public int VsAiExperience
         {
-            get { return (int)Math.Round((double)VsAiExperienceBase * GlobalExperienceMultiplier); }
+            get { return (int)Math.Round(VsAiExperienceBase * GlobalExperienceMultiplier); }
         }
 
         public int VsPlayerExperience
         {
-            get { return (int)Math.Round((double)VsPlayerExperienceBase * GlobalExperienceMultiplier); }
+            get { return (int)Math.Round(VsPlayerExperienceBase * GlobalExperienceMultiplier); }
         }
 
         public int VsPlayerCasualMaat
         {
-            get { return (int)Math.Round((double)VsPlayerCasualMaatBase * GlobalMaatMultiplier); }
+            get { return (int)Math.Round(VsPlayerCasualMaatBase * GlobalMaatMultiplier); }
         }
 
         public int VsPlayerRankedMaat
         {
-            get { return (int)Math.Round((double)VsPlayerRankedMaatBase * GlobalMaatMultiplier); }
+            get { return (int)Math.Round(VsPlayerRankedMaatBase * GlobalMaatMultiplier); }
         }
 
         public int VsPlayerArenaMaat
         {
-            get { return (int)Math.Round((double)VsPlayerArenaMaatBase * GlobalMaatMultiplier); }
+            get { return (int)Math.Round(VsPlayerArenaMaatBase * GlobalMaatMultiplier); }
         }
 
         public int VsPlayer2v2Maat
         {
-            get { return (int)Math.Round((double)VsPlayer2v2MaatBase * GlobalMaatMultiplier); }
+            get { return (int)Math.Round(VsPlayer2v2MaatBase * GlobalMaatMultiplier); }
         }
 
         public int VsAiWinGold
         {
-            get { return (int)Math.Round((double)VsAiGoldBase * GlobalGoldMultiplier); }
+            get { return (int)Math.Round(VsAiGoldBase * GlobalGoldMultiplier); }
         }
 
         public int VsPlayerWinGold
         {
-            get { return (int)Math.Round((double)VsPlayerGoldBase * GlobalGoldMultiplier); }
+            get { return (int)Math.Round(VsPlayerGoldBase * GlobalGoldMultiplier); }
         }
 
         public int VsPlayerLossGold
         {
-            get { return (int)Math.Round((double)VsPlayerLossGoldBase * GlobalGoldMultiplier); }
+            get { return (int)Math.Round(VsPlayerLossGoldBase * GlobalGoldMultiplier); }
         }
 
 
@@ -199,17 +199,17 @@ namespace BrisaTec.Ccg
 
         public int VsAiWinBonusGold
         {
-            get { return (int)Math.Round((double)VsAiWinBonusGoldBase * GlobalGoldMultiplier); }
+            get { return (int)Math.Round(VsAiWinBonusGoldBase * GlobalGoldMultiplier); }
         }
 
         public int VsPlayerWinBonusGold
         {
-            get { return (int)Math.Round((double)VsPlayerWinBonusGoldBase * GlobalGoldMultiplier); }
+            get { return (int)Math.Round(VsPlayerWinBonusGoldBase * GlobalGoldMultiplier); }
         }
 
         public int VsPlayerLossBonusGold
         {
-            get { return (int)Math.Round((double)VsPlayerLossBonusGoldBase * GlobalGoldMultiplier); }
+            get { return (int)Math.Round(VsPlayerLossBonusGoldBase * GlobalGoldMultiplier); }
         }
 
         [SettingDescription("Probability to get a weekly chest seal vs an AI. [0.0-1.0]")]

@@ -212,7 +212,7 @@ public class Graveyard : Entity,
 		// Spreads the collider depth over the expected maximum pile size. For example, a depth of
 		// 0.25 and 100 cards gives 0.0025 per card; piles larger than the maximum grow past the
 		// collider.
-		perCardOff = scaleFactor / (float)expectedMaxGraveyardCount;
+		perCardOff = scaleFactor / expectedMaxGraveyardCount;
 
 		if (CountLerp != null) {
 			CountLerp.OnLerpComplete += (obj, args) => {

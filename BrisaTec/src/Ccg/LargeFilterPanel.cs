@@ -442,8 +442,8 @@ namespace BrisaTec.Ccg {
       // Cards with no copies owned and none in the deck keep this default zero-count info and
       // still go through the filter.
       var cardInfo = new EditorCardInfo(cardguid, 0, false, false, false);
-      var collectionCount = (uint)(Collection != null ? Collection.GetCardCount(cardguid) : 0);
-      var deckCount = (uint)(Deck != null ? Deck.GetCardCount(cardguid) : 0);
+      var collectionCount = Collection != null ? Collection.GetCardCount(cardguid) : 0;
+      var deckCount = Deck != null ? Deck.GetCardCount(cardguid) : 0;
       if (collectionCount > 0 || deckCount > 0) {
         // The count available to add is collection minus deck, floored at zero before the unsigned
         // subtraction. For example, 3 owned and 2 in the deck gives 1. 2 owned and 4 in the deck

@@ -60,7 +60,7 @@ public class Letterbox : MonoBehaviour
 
     // RectTransform.effectiveInsets can return NaN values, which can deadlock the store loader script,
     // so Screen.width/height is used instead.
-    float effectiveRatio = (float)Screen.width / (float)Screen.height;
+    float effectiveRatio = Screen.width / (float)Screen.height;
 
     // Work is only done when the ratio has changed. The initial screenRatio of 0 forces a first
     // pass.

@@ -55,7 +55,7 @@ namespace BrisaTec.Ccg
             // throwaway game from a dummy setup is created just to evaluate which tips apply.
             var sGame = new SGame(GameSetup.CreateDummy());
             var activationContext = new SActivationContext(sGame,
-                (ISEntity) new PlayerDataSEntityAdapter(GlobalSingleton<ClientController>.Instance.PlayerData),
+                new PlayerDataSEntityAdapter(GlobalSingleton<ClientController>.Instance.PlayerData),
                 null);
 
             LoadingTipsPicker.Instance.Initialize(ref activationContext);

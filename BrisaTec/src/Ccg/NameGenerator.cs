@@ -101,8 +101,8 @@ namespace BrisaTec.Ccg
             char LST = name[name.Length - 1];
             // Padding with spaces lets names of one or two characters pass the suffix tests
             // without going out of range.
-            char PST = name.Length > 1 ? name[name.Length - 2] : (char)' ';
-            char TLFE = (name.Length > 2 ? name[name.Length - 3] : (char)' ');
+            char PST = name.Length > 1 ? name[name.Length - 2] : ' ';
+            char TLFE = (name.Length > 2 ? name[name.Length - 3] : ' ');
             bool isFemale = (traits != null && traits.IndexOf('f') >= 0);
             // A name ending s + o/e + n loses those three letters for a female; otherwise it is
             // returned unchanged. Example: "Karlsen" becomes "Karldóttir".

@@ -64,7 +64,7 @@ namespace BrisaTec.Ccg
       targetPosition = target;
       // Millisecond delay converted to seconds. With 0 the deadline equals now and Update does not
       // move the cursor.
-      targetTime = Time.time + ((float)msecs / 1000.0f);
+      targetTime = Time.time + (msecs / 1000.0f);
     }
   }
 }

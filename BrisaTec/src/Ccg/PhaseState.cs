@@ -461,7 +461,7 @@ namespace BrisaTec.Ccg
             crc = CRC32.Add(abilityGuid.value, crc);
             // count is folded in as a float, and Print must use the same conversion so the two
             // CRCs agree.
-            crc = CRC32.Add((float)count, crc);
+            crc = CRC32.Add(count, crc);
 
             if (null != Candidates)
             {
@@ -484,7 +484,7 @@ namespace BrisaTec.Ccg
             strb.AppendFormat("targetPlayerIndex:{0} [{1:x}]\n", targetPlayerIndex, crc = CRC32.Add((uint)targetPlayerIndex, crc));
             strb.AppendFormat("targetPlayerIID:{0} [{1:x}]\n", targetPlayerIID, crc = CRC32.Add((uint)targetPlayerIID, crc));
             strb.AppendFormat("abilityGuid:{0} [{1:x}]\n", abilityGuid, crc = CRC32.Add(abilityGuid.value, crc));
-            strb.AppendFormat("count:{0} [{1:x}]\n", count, crc = CRC32.Add((float)count, crc));
+            strb.AppendFormat("count:{0} [{1:x}]\n", count, crc = CRC32.Add(count, crc));
 
             // Print the DivinationChoices
             if (null != Candidates)
@@ -662,7 +662,7 @@ namespace BrisaTec.Ccg
             crc = CRC32.Add((uint)targetPlayerIID, crc);
             crc = CRC32.Add(abilityGuid.value, crc);
             // effectIndex goes in as a float, matching Print below.
-            crc = CRC32.Add((float)effectIndex, crc);
+            crc = CRC32.Add(effectIndex, crc);
             crc = CRC32.Add((uint)minCount, crc);
             crc = CRC32.Add((uint)maxCount, crc);
             return crc;
@@ -675,7 +675,7 @@ namespace BrisaTec.Ccg
             strb.AppendFormat("targetPlayerIndex:{0} [{1:x}]\n", targetPlayerIndex, crc = CRC32.Add((uint)targetPlayerIndex, crc));
             strb.AppendFormat("targetPlayerIID:{0} [{1:x}]\n", targetPlayerIID, crc = CRC32.Add((uint)targetPlayerIID, crc));
             strb.AppendFormat("abilityGuid:{0} [{1:x}]\n", abilityGuid, crc = CRC32.Add(abilityGuid.value, crc));
-            strb.AppendFormat("effectIndex:{0} [{1:x}]\n", effectIndex, crc = CRC32.Add((float)effectIndex, crc));
+            strb.AppendFormat("effectIndex:{0} [{1:x}]\n", effectIndex, crc = CRC32.Add(effectIndex, crc));
             strb.AppendFormat("minCount:{0} [{1:x}]\n", minCount, crc = CRC32.Add((uint)minCount, crc));
             strb.AppendFormat("maxCount:{0} [{1:x}]\n", maxCount, crc = CRC32.Add((uint)maxCount, crc));
             return crc;

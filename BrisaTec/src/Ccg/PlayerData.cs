@@ -127,7 +127,7 @@ namespace BrisaTec.Ccg
             if (BrawlT == MaxBrawlS)
             {
                 BrawlT = 0;
-                BrawlS = (int)XMath.Clamp(BrawlS + 1, MinBrawlS, MaxBrawlS);
+                BrawlS = XMath.Clamp(BrawlS + 1, MinBrawlS, MaxBrawlS);
             }
         }
 
@@ -138,7 +138,7 @@ namespace BrisaTec.Ccg
         {
             if (BrawlT > 0)
                 BrawlT = 0;
-            BrawlS = (int)XMath.Clamp(BrawlS - 1, MinBrawlS, MaxBrawlS);
+            BrawlS = XMath.Clamp(BrawlS - 1, MinBrawlS, MaxBrawlS);
         }
 
         public const int MaxBrawlS = 3;
@@ -163,10 +163,10 @@ namespace BrisaTec.Ccg
             {
                 // Counts and keys go in as float, so the checksum depends on this exact
                 // conversion; changing the type changes every stored value.
-                crc = CRC32.Add((float)Tooltips.Count, crc);
+                crc = CRC32.Add(Tooltips.Count, crc);
                 foreach (KeyValuePair<int, ulong> pair in Tooltips)
                 {
-                    crc = CRC32.Add((float)pair.Key, crc);
+                    crc = CRC32.Add(pair.Key, crc);
                     crc = CRC32.Add(pair.Value, crc);
                 }
             }

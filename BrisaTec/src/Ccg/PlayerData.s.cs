@@ -246,7 +246,7 @@ namespace BrisaTec.Ccg
             // the profile changes it. The int hash is cast to uint before ulong so a negative hash
             // becomes a value in 0..4294967295 instead of sign-extending; for example -1 becomes
             // 4294967295, not 18446744073709551615.
-            AccountId   = new DBID((ulong)(uint)playerSave.name.GetHashCode());
+            AccountId   = new DBID((uint)playerSave.name.GetHashCode());
             Name        = playerSave.name;
             Difficulty  = playerSave.Difficulty;
             Portrait    = playerSave.portrait;

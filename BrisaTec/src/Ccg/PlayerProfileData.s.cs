@@ -111,7 +111,7 @@ namespace BrisaTec.Ccg
 						{
 							for (int i = 0; i < 4; ++i)
 							{
-								percents[i] = XMath.Clamp((float)usercount[i] / (float)count[i], 0.0f, 1.0f);
+								percents[i] = XMath.Clamp(usercount[i] / (float)count[i], 0.0f, 1.0f);
 							}
 						}
 					}

@@ -1295,7 +1295,7 @@ namespace BrisaTec.Ccg
 			}
 			// Content height = padding + count * (slug height + spacing), never less than the
 			// viewport, so a short list still fills the view.
-			float num2 = this.PlayerLevelPadding.top + this.PlayerLevelPadding.bottom + (float)this.rewardLevels.Count * (this.getSlugHeight(this.PlayerLevelScroll, this.playerLevelSlugs, this.PlayerLevelSlugPrefab) + this.PlayerLevelSpacing);
+			float num2 = this.PlayerLevelPadding.top + this.PlayerLevelPadding.bottom + this.rewardLevels.Count * (this.getSlugHeight(this.PlayerLevelScroll, this.playerLevelSlugs, this.PlayerLevelSlugPrefab) + this.PlayerLevelSpacing);
 			this.PlayerLevelScroll.ScrollHandler = new UnityAction<Vector2>(this.onPlayerLevelScroll);
 			num2 = XMath.Max<float>(this.PlayerLevelScroll.viewport.rect.height, num2);
 			this.PlayerLevelScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num2);
@@ -1305,7 +1305,7 @@ namespace BrisaTec.Ccg
 				num = XMath.Clamp<int>(num, 0, this.rewardLevels.Count - 1);
 				// Vertical normalized position has 1 at the top. Example: 11 rewards with the
 				// first unclaimed at index 3 gives (11-3)/10 = 0.8.
-				this.targetPlayerLevelScrollPos = (float)(this.rewardLevels.Count - num) / (float)(this.rewardLevels.Count - 1);
+				this.targetPlayerLevelScrollPos = (this.rewardLevels.Count - num) / (float)(this.rewardLevels.Count - 1);
 				MonoBehaviourUtil.SafeStartSingleCoroutine(this, ref this.scrollVertCoroutine, this.doScrollVert(this.PlayerLevelScroll, XMath.Clamp<float>(this.targetPlayerLevelScrollPos, 0f, 1f)));
 			}
 		}
@@ -1445,7 +1445,7 @@ namespace BrisaTec.Ccg
 					}
 					// Items are laid out bottom-up, so index 0 sits at the top. Example: count=10,
 					// j=0, row=60, bottom=5 gives y = 5 + 9.5*60 = 575.
-					PlayerProfileDetailsPanel.setAnchoredPosition(baseRewardSlug.transform, padding.bottom + ((float)num - (float)j - 0.5f) * num3);
+					PlayerProfileDetailsPanel.setAnchoredPosition(baseRewardSlug.transform, padding.bottom + (num - (float)j - 0.5f) * num3);
 					j++;
 					i++;
 				}
@@ -1460,7 +1460,7 @@ namespace BrisaTec.Ccg
 					{
 						setData(baseRewardSlug2, j);
 					}
-					PlayerProfileDetailsPanel.setAnchoredPosition(baseRewardSlug2.transform, padding.bottom + ((float)num - (float)j - 0.5f) * num3);
+					PlayerProfileDetailsPanel.setAnchoredPosition(baseRewardSlug2.transform, padding.bottom + (num - (float)j - 0.5f) * num3);
 					slugs.Add(baseRewardSlug2);
 					j++;
 					i++;
@@ -1499,7 +1499,7 @@ namespace BrisaTec.Ccg
 					this.maatRewards.Add(playerMaatData);
 				}
 			}
-			float num2 = this.MaatRewardPadding.top + this.MaatRewardPadding.bottom + (float)this.maatRewards.Count * (this.getSlugHeight(this.MaatRewardsScroll, this.maatRewardSlugs, this.MaatRewardSlugPrefab) + this.MaatRewardSpacing);
+			float num2 = this.MaatRewardPadding.top + this.MaatRewardPadding.bottom + this.maatRewards.Count * (this.getSlugHeight(this.MaatRewardsScroll, this.maatRewardSlugs, this.MaatRewardSlugPrefab) + this.MaatRewardSpacing);
 			this.MaatRewardsScroll.ScrollHandler = new UnityAction<Vector2>(this.onMaatRewardScroll);
 			num2 = XMath.Max<float>(this.MaatRewardsScroll.viewport.rect.height, num2);
 			this.MaatRewardsScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num2);
@@ -1509,7 +1509,7 @@ namespace BrisaTec.Ccg
 				num = XMath.Clamp<int>(num, 0, this.maatRewards.Count - 1);
 				// num is never set above -1 here, so it clamps to 0 and the result is
 				// count/(count-1), over 1, which the clamp below pins to the top.
-				this.targetMaatRewardScrollPos = (float)(this.maatRewards.Count - num) / (float)(this.maatRewards.Count - 1);
+				this.targetMaatRewardScrollPos = (this.maatRewards.Count - num) / (float)(this.maatRewards.Count - 1);
 				// Shares scrollVertCoroutine with the level panel, so starting this one stops a
 				// pending level-panel scroll started earlier in the same show.
 				MonoBehaviourUtil.SafeStartSingleCoroutine(this, ref this.scrollVertCoroutine, this.doScrollVert(this.MaatRewardsScroll, XMath.Clamp<float>(this.targetMaatRewardScrollPos, 0f, 1f)));
@@ -1565,7 +1565,7 @@ namespace BrisaTec.Ccg
 			{
 				return;
 			}
-			float num = this.MatchHistoryPadding.top + this.MatchHistoryPadding.bottom + (float)matchHistory.Count * (this.getMatchHistorySlugHeight() + this.MatchHistorySpacing);
+			float num = this.MatchHistoryPadding.top + this.MatchHistoryPadding.bottom + matchHistory.Count * (this.getMatchHistorySlugHeight() + this.MatchHistorySpacing);
 			num = XMath.Max<float>(this.MatchHistoryScroll.viewport.rect.height, num);
 			this.MatchHistoryScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num);
 			this.MatchHistoryScroll.ScrollHandler = new UnityAction<Vector2>(this.onMatchHistoryScroll);
@@ -1638,7 +1638,7 @@ namespace BrisaTec.Ccg
 			float num5 = this.MatchHistoryPadding.bottom;
 			rect = this.MatchHistoryScroll.viewport.rect;
 			float height = rect.height;
-			float num6 = this.MatchHistoryPadding.top + this.MatchHistoryPadding.bottom + (float)sortedByTime.Count * (this.getMatchHistorySlugHeight() + this.MatchHistorySpacing);
+			float num6 = this.MatchHistoryPadding.top + this.MatchHistoryPadding.bottom + sortedByTime.Count * (this.getMatchHistorySlugHeight() + this.MatchHistorySpacing);
 			// A short list is pushed down by the spare viewport height so entries start at the top
 			// rather than the bottom.
 			if (num6 < height)
@@ -1659,7 +1659,7 @@ namespace BrisaTec.Ccg
 					{
 						matchHistoryEntry.SetData(this, j, this.profile.Id, sortedByTime[j], condition, false);
 					}
-					PlayerProfileDetailsPanel.setAnchoredPosition(matchHistoryEntry.transform, num5 + ((float)count - (float)j - 0.5f) * num2);
+					PlayerProfileDetailsPanel.setAnchoredPosition(matchHistoryEntry.transform, num5 + (count - (float)j - 0.5f) * num2);
 					j++;
 					i++;
 				}
@@ -1674,7 +1674,7 @@ namespace BrisaTec.Ccg
 					{
 						matchHistoryEntry2.SetData(this, j, this.profile.Id, sortedByTime[j], condition, false);
 					}
-					PlayerProfileDetailsPanel.setAnchoredPosition(matchHistoryEntry2.transform, num5 + ((float)count - (float)j - 0.5f) * num2);
+					PlayerProfileDetailsPanel.setAnchoredPosition(matchHistoryEntry2.transform, num5 + (count - (float)j - 0.5f) * num2);
 					this.matchHistorySlugs.Add(matchHistoryEntry2);
 					j++;
 					i++;

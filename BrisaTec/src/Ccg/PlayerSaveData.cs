@@ -694,7 +694,7 @@ namespace BrisaTec.Ccg
 			{
 				if (decks.Count > 0)
 				{
-					currentDeck = (Int32)XMath.Clamp(currentDeck - 1, 0, decks.Count - 1);
+					currentDeck = XMath.Clamp(currentDeck - 1, 0, decks.Count - 1);
 				}
 				else
 				{

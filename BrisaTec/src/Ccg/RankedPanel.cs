@@ -760,7 +760,7 @@ namespace BrisaTec.Ccg
                 index = 0;
 
             if (XDebug.Verify(LaddersScroll != null))
-                LaddersScroll.verticalNormalizedPosition = 1f - (float)index / (float)league.Ladder.Count;
+                LaddersScroll.verticalNormalizedPosition = 1f - index / (float)league.Ladder.Count;
         }
 
         private static void setAnchoredPosition(Transform transform, float y)
@@ -888,7 +888,7 @@ namespace BrisaTec.Ccg
                 myIndex = 0;
 
             if (XDebug.Verify(ActionScroll != null))
-                ActionScroll.verticalNormalizedPosition = (float)(1.0 - (double)myIndex / (double)league.Matches.Count);
+                ActionScroll.verticalNormalizedPosition = (float)(1.0 - myIndex / (double)league.Matches.Count);
         }
 
         private void onActionScroll(Vector2 value)

@@ -476,7 +476,7 @@ namespace BrisaTec.Ccg {
       num = scard.Checksum(num, checksumFlags);
       num = CRC32.Add((uint)energy,                   num);
       // hasAction is hashed as a float 1 or 0. Print must use the same conversion.
-      num = CRC32.Add((float)(hasAction ? 1 : 0),     num);
+      num = CRC32.Add(hasAction ? 1 : 0,     num);
       return num;
     }
 
@@ -485,7 +485,7 @@ namespace BrisaTec.Ccg {
       if ((checksumFlags & ChecksumFlags.IgnoreIid) == 0) { num = CRC32.Add((uint)Iid, num); }
       num = scard.Print(strb, num, checksumFlags);
       strb.AppendFormat("energy: {0} [{1:x}]\n",    energy,    num = CRC32.Add((uint)energy, num));
-      strb.AppendFormat("hasAction: {0} [{1:x}]\n", hasAction, num = CRC32.Add((float)(hasAction ? 1 : 0), num));
+      strb.AppendFormat("hasAction: {0} [{1:x}]\n", hasAction, num = CRC32.Add(hasAction ? 1 : 0, num));
       return num;
     }
 

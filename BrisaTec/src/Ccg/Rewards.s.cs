@@ -198,7 +198,7 @@ namespace BrisaTec.Ccg
 				return Enumerable.Empty< Reward >().GetEnumerator();
 
 			// make this an explicit cast to help users for type orientedness
-			return (IEnumerator< Reward >)rewards.GetEnumerator();
+			return rewards.GetEnumerator();
 		}
 
 		public Reward this[ int index ]
@@ -729,7 +729,7 @@ namespace BrisaTec.Ccg
 			// Layout: set in bits 16 and up, rarity in bits 8-15, schedule index in bits 0-7.
 			// Example: set 0, rarity 2, index 5 packs to 0x0205 = 517. The checks above keep each
 			// field within its byte.
-			r.value.ulValue = (uint)( ( (int) set << 16 ) | ( (int) rarity << 8 ) | (int) scheduleIndex );
+			r.value.ulValue = (uint)( ( (int) set << 16 ) | ( (int) rarity << 8 ) | scheduleIndex);
 			r.value.iValue = count;
 			rewards.Add( r );
 		}

@@ -57,7 +57,7 @@ namespace BrisaTec.Ccg
         {
             get
             {
-                return string.Format("SLaneEnchantment [{0} (IID:{1})]", Name, (object)Iid);
+                return string.Format("SLaneEnchantment [{0} (IID:{1})]", Name, Iid);
             }
         }
 

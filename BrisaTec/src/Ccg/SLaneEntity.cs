@@ -28,7 +28,7 @@ namespace BrisaTec.Ccg
         {
             get
             {
-                return (ISEntity)this;
+                return this;
             }
         }
 

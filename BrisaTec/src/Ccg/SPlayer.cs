@@ -1900,7 +1900,7 @@ namespace BrisaTec.Ccg
                 SCardAbility ability = new SCardAbility(
                         abilityData,
                         GUID.Invalid,
-                        (SCardAbilityCost)null,
+                        null,
                         SCardAbility.Flags.None,
                         values,
                         IID.Invalid, IID.Invalid,

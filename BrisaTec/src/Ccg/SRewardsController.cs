@@ -724,7 +724,7 @@ namespace BrisaTec.Ccg
                 SMetrics.Instance.BeginWrite(new SMetricsEconEarn(PlayerData.AccountId, NonCurrencyAsset.PlayerModifier, guid, 1, metricsSource));
             // ulValue is set to 0 when the modifier was already owned. Portraits and cardbacks
             // zero iValue instead.
-            entry.value.ulValue = (ulong)(added ? guid.value : 0);
+            entry.value.ulValue = added ? guid.value : 0;
             return added;
         }
 

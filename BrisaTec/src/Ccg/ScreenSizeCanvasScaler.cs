@@ -91,7 +91,7 @@ namespace BrisaTec.Ccg
 			// example, 1280 wide on a 2560 maximum halves it.
 			if (viewportDpi > 0 && Screen.fullScreen && Screen.resolutions != null && Screen.resolutions.Any())
 			{
-				float efectiveScreenWidth = (float)Screen.resolutions.Max(r => r.width);
+				float efectiveScreenWidth = Screen.resolutions.Max(r => r.width);
 				viewportDpi = (Screen.width / efectiveScreenWidth) * viewportDpi;
 			}
 

@@ -266,7 +266,7 @@ namespace BrisaTec.Ccg
 			var offset = XMath.Abs(center - ii);
 			// Integer division: 2 or 3 slugs give 0 (pure Low values), 10 slugs give 4/4 = 1 (pure
 			// normal values).
-			var lerp = XMath.Clamp((float)((slugs.Count - 2) / 2) / (float)lo_threshold, 0f, 1f);
+			var lerp = XMath.Clamp((slugs.Count - 2) / 2 / (float)lo_threshold, 0f, 1f);
 			var i = XMath.Clamp(offset, 0, OffsetsX.Length - 1);
 			dx = slugScale * OffsetsX[i];
 			if (offset < OffsetsZ.Length)
@@ -542,7 +542,7 @@ namespace BrisaTec.Ccg
 				var offset = 0f;
 				if (slugs.Count > 1)
 				{
-					return XMath.Clamp(offset + ((float)index / (float)(slugs.Count - 1)) * width, 0f, 1f);
+					return XMath.Clamp(offset + (index / (float)(slugs.Count - 1)) * width, 0f, 1f);
 				}
 				// A single slug sits mid-range.
 				return 0.5f;

@@ -502,10 +502,10 @@ namespace BrisaTec.Ccg
                 // viewport 800: left shows once x is below -10, right shows while the scroll is
                 // less than 1190.
                 ScrollLeftButtonLerpToggle.IsOn =
-                    ((RectTransform)ScrollRect.content).localPosition.x < -10f;
+                    ScrollRect.content.localPosition.x < -10f;
 
                 ScrollRightButtonLerpToggle.IsOn =
-                    -((RectTransform)ScrollRect.content).localPosition.x <
+                    -ScrollRect.content.localPosition.x <
                     ScrollRect.content.rect.width - ScrollRect.viewport.rect.width - 10f;
             }
             else

@@ -498,7 +498,7 @@ namespace BrisaTec.Ccg
             {
                 // Row 0 sits at bodyStart and the last at bodyEnd; a single row gives 0/0 and a
                 // NaN t, but it then has no body triangles.
-                float t = (float)i / (float)(maxTesselationVerts - 1);
+                float t = i / (float)(maxTesselationVerts - 1);
                 float it = Mathf.Lerp(bodyStart, bodyEnd, t);
                 // With repeat on, V runs over the body length times scale so the texture tiles
                 // instead of stretching.

@@ -782,7 +782,7 @@ namespace BrisaTec.Ccg
 				// temp += a - baseIncreaseMax; a - baseIncreaseMax is the overshoot,
 				// so this adds the overshoot into temp
 				if (temporaryHealthMax > 0) {
-					temporaryHealth = (int)XMath.Clamp (temporaryHealth + value - baseIncreaseMax, 0, temporaryHealthMax);
+					temporaryHealth = XMath.Clamp (temporaryHealth + value - baseIncreaseMax, 0, temporaryHealthMax);
 				}
 				else {
 					temporaryHealth = temporaryHealthMax;
@@ -810,7 +810,7 @@ namespace BrisaTec.Ccg
 			HealthDecrementTemporaryBase (ref this.baseHealth, ref this.temporaryHealth, value);
 			if (value != 0) 
 			{
-				SAbilities.TriggerAbilities(new SActivationContext(sgame, this, Trigger.PropertyChanged, (ISEntity)this));
+				SAbilities.TriggerAbilities(new SActivationContext(sgame, this, Trigger.PropertyChanged, this));
 			}
 		}
 
@@ -1577,7 +1577,7 @@ namespace BrisaTec.Ccg
 			var oldTemporaryHealthMax = this.temporaryHealthMax;
 			var oldHealth = this.CurHealth;
 
-			baseHealthMax = (int)(this.scard.CardData.health + this.scard.GetCachedValue (CardEffect.EffectCache.ModifyHealth));
+			baseHealthMax = this.scard.CardData.health + this.scard.GetCachedValue(CardEffect.EffectCache.ModifyHealth);
 			temporaryHealthMax = this.scard.GetCachedValue (CardEffect.EffectCache.ModifyTemporaryHealth);
 
 			var tempHealthAdded = 0;

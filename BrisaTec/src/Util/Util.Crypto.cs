@@ -285,7 +285,7 @@ namespace BrisaTec.Util
 				}
 				for (int i = salt.Length; i < 8; ++i)
 				{
-					newSalt[i] = (byte)0;
+					newSalt[i] = 0;
 				}
 				salt = newSalt;
 			}

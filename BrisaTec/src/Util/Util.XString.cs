@@ -572,7 +572,7 @@ namespace BrisaTec.Util
 
 		public static Int32 GetHexVal(Char hex)
 		{
-			Int32 val = (Int32)hex;
+			Int32 val = hex;
 			// Digits 48–57 subtract 48, 'A'–'F' subtract 55, and 'a'–'f' subtract 87. Both 'B' and
 			// 'b' give 11. Characters outside these ranges are not validated.
 			return val - (val < 58 ? 48 : (val < 97 ? 55 : 87));

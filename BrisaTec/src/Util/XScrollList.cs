@@ -234,11 +234,11 @@ namespace BrisaTec.Util
 			{
 				// The target is the item's index over the item count, as a 0..1 normalized
 				// position. Example: index 3 of 10 gives 0.3. An item not in the list yields 0.
-				destination.x = index >= 0 ? ((float)index / (float)items.Count) : 0;
+				destination.x = index >= 0 ? (index / (float)items.Count) : 0;
 			}
 			else
 			{
-				destination.y = index >= 0 ? ((float)index / (float)items.Count) : 0;
+				destination.y = index >= 0 ? (index / (float)items.Count) : 0;
 			}
 			return destination;
 		}

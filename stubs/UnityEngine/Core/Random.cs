@@ -28,7 +28,7 @@ namespace UnityEngine
         {
             if (minInclusive == maxExclusive) return minInclusive;
             if (maxExclusive < minInclusive) (minInclusive, maxExclusive) = (maxExclusive + 1, minInclusive + 1);
-            return (int)(minInclusive + (long)(Next() % (uint)((long)maxExclusive - minInclusive)));
+            return (int)(minInclusive + Next() % (uint)((long)maxExclusive - minInclusive));
         }
         static Vector3 onUnitSphere { get { float z = Range(-1f, 1f), t = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(1f - z * z); return new Vector3(r * Mathf.Cos(t), r * Mathf.Sin(t), z); } }
         public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);

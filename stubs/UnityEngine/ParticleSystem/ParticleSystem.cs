@@ -126,7 +126,7 @@ namespace UnityEngine
         public int GetParticles(Particle[] particles) { int n = Math.Min(particles.Length, m_Particles.Count); m_Particles.CopyTo(0, particles, 0, n); return n; }
         public void SetParticles(Particle[] particles, int size) { m_Particles.Clear(); for (int i = 0; i < size && i < particles.Length; i++) if (particles[i].remainingLifetime > 0f) m_Particles.Add(particles[i]); }
         internal override void EngineOnEnable() { if (m_Data.playOnAwake && !m_Playing) Play(false); }
-        internal override void EngineCloned(Object source) { m_Data = (Data)m_Data.Copy(); }
+        internal override void EngineCloned(Object source) { m_Data = m_Data.Copy(); }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
