@@ -1,48 +1,29 @@
-using System;
-using BrisaTec.Ccg;
-using BrisaTec.Util;
 using UnityEngine;
-using ParamGuard = BrisaTec.Util.ParamGuard;
 
-namespace BrisaTec.Ccg {
+namespace BrisaTec.Ccg
+{
     /// <summary>
-    /// Maps each ManaType, by its int value, to the text code used in formatted strings. The array
-    /// size of 7 must cover every ManaType value.
+    /// The 7 colors matter
     /// </summary>
-    public static class ManaTypeExtensions {
-        public static readonly ManaTypeTextMappingEntry[] ManaTypeToTextEntry = new ManaTypeTextMappingEntry[7];
+    public enum ManaType
+    {
+        /// <summary>
+        /// Values double as array indexes, 0 through 6.
+        /// </summary>
+        Blue = 0,
+        Yellow = 1,
+        Red = 2,
+        Green = 3,
+        Orange = 4,
+        Purple = 5,
+        /// <summary>
+        /// Clear is a real color but is never counted in mana costs.
+        /// </summary>
+        Clear = 6, // not included in mana-costs
 
-        private static void AddEntry(ManaType manaType, char charCode, String localizationMatch) {
-            ManaTypeTextMappingEntry entry = new ManaTypeTextMappingEntry(manaType, charCode, localizationMatch);
-            ManaTypeToTextEntry[(int)manaType] = entry;
-        }
-
-        static ManaTypeExtensions() {
-            AddEntry(ManaType.Clear, (Char)1, "%ManaC");
-            AddEntry(ManaType.Blue, (Char)2, "%ManaB");
-            AddEntry(ManaType.Yellow, (Char)3, "%ManaY");
-            AddEntry(ManaType.Red, (Char)4, "%ManaR");
-            AddEntry(ManaType.Green, (Char)5, "%ManaG");
-            AddEntry(ManaType.Orange, (Char)6, "%ManaO");
-            AddEntry(ManaType.Purple, (Char)7, "%ManaP");
-        }
-    }
-
-    public class ManaTypeTextMappingEntry {
-        public readonly ManaType ManaType;
-        public readonly Char CharCode;
-        public readonly String LocalizationMatch;
-
-        public String FormattedCharCode {
-            // Wraps the char code between the \2 and \0 markers, for example "\\2" + (char)2 +
-            // "\\0" for Blue.
-            get { return $"\\2{CharCode}\\0"; }
-        }
-
-        public ManaTypeTextMappingEntry(ManaType manaType, Char charCode, String localizationMatch) {
-            ManaType = manaType;
-            CharCode = charCode;
-            LocalizationMatch = localizationMatch;
-        }
+        /// <summary>
+        /// Count is the number of colors, not a color; keep it last.
+        /// </summary>
+        Count = 7,
     }
 }

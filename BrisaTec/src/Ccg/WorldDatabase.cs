@@ -1,651 +1,467 @@
+using System;
 using System.Collections.Generic;
 using UnityEngine;
-
 using BrisaTec.Util;
 
-namespace BrisaTec.Ccg
-{
+namespace BrisaTec.Ccg {
 	[System.Serializable]
-	public class RarityData
-	{
-		public CardRarity rarity;
-		public string name;
-		public int unmake, make;
-	}
+	public class TagsDatabase {
+		[System.NonSerialized][OmitFromChecksum] const string filename = "TagsDb";
+		[System.NonSerialized][OmitFromChecksum] public uint checksum;
 
-	[System.Serializable]
-	public class RarityDatabase
-	{
-		public List<RarityData> data;
-
-    /// <summary>
-    /// Left out of the checksum, so changing the filename does not change the CRC.
-    /// </summary>
-    [System.NonSerialized] [OmitFromChecksum] const string filename = "RarityDb";
-    [System.NonSerialized] [OmitFromChecksum] public uint checksum = 0;
-		
 		/// <summary>
-		/// Checks the rarity table, then computes its checksum and backs it up.
+		/// The checksum covers only serialized data; fields marked OmitFromChecksum are left out.
 		/// </summary>
-		void PostSerialize()
-		{
-			// verify only 1 of each rarity
-			if ((data != null && data.Count == 4).Verify())
-			{
-				// Entry i must hold rarity i, so Get can index by the enum value; unmake may be at
-				// most half of make, for example make 100 allows unmake up to 50.
-				for (int i = 0; i < 4; i++)
-				{
-					(data[i] != null
-								&& data[i].rarity == (CardRarity)i
-								&& !string.IsNullOrEmpty(data[i].name)
-								&& data[i].make > 0
-								&& data[i].unmake > 0
-								&& !(data[i].unmake * 2 > data[i].make)
-								).Verify();
-				}
-			}
-			// set CRC
-			checksum = BrisaTec.Util.CRC32.AddObject(this);
-			// Runs even after a failed check, so a null data list throws here.
-			XDebug.Log("RarityDb count: {0}   crc: {1:x}", data.Count, checksum);
+		void PostSerialize() {
+			checksum = Util.CRC32.AddObject(this);
+			XDebug.Log("{0} count: {1}   crc: {2:x}",
+				filename, Tags.Count, checksum);
 			WorldDatabase.Backup(filename, this, checksum);
 		}
 
-		public static RarityDatabase LoadFromResource(WorldDatabase wdb)
-		{
-			var RarityDatabase = BrisaTec.Util.Json.FromJsonResouceFile<RarityDatabase>(filename, true, BrisaTec.Util.Json.OptionFlags.PerformVersioning);
-			RarityDatabase.PostSerialize();
-			return RarityDatabase;
+		public static TagsDatabase LoadFromResource(WorldDatabase wdb) {
+			var data = Util.Json.FromJsonResouceFile<TagsDatabase>(filename, true, Util.Json.OptionFlags.PerformVersioning);
+			data.PostSerialize();
+			return data;
 		}
 
-		/// <summary>
-		/// Returns null with a verify failure when the rarity falls outside the table.
-		/// </summary>
-		public RarityData Get(CardRarity rarity)
-		{
-			var rarityIdx = ((int)rarity);
-			if (!(rarityIdx >= 0 && rarityIdx < data.Count).Verify("Invalid rarity: {0}", rarity))
-			{
-				return null;
-			}
-			return data[rarityIdx];
-		}
+		//-----------------------
+		// DATA
+		//-----------------------
+		public Dictionary<string, int> Tags = new Dictionary<string, int>();
 	}
 
 	[System.Serializable]
-	public class AreaData
-	{
-		public GUID guid;
+	public class PuzzleData {
+		public GUID guid;		// The guid we get when using a ctrl-alt-click on a puzzle match in my lobby
+		public int index;		// A unique id that can be manually assigned.
+		public int group;		// Some puzzles should be grouped under the same icon, and for now we simply show the 1st rank puzzle.
+		public int subindex;	// One issue with groups is that the same id may not be specified in the same group twice.  This is the solution.
+		public int cue;			// This is a special id that isn't apparent from the game state.  It is used to point to a different visual presentation tied with the same puzzle.
+		public GUID art;		// The GUID of the Art we will show in for this puzzle effect
 		public string name;
-		public string prefab;
-	}
-
-	[System.Serializable]
-	public class AreaDatabase
-	{
-		public Dictionary<GUID, AreaData> byguid;		// guid => AreaData
-
-    [System.NonSerialized] [OmitFromChecksum] const string filename = "AreaDb";
-    [System.NonSerialized] [OmitFromChecksum] public uint checksum = 0;
-    /// <summary>
-    /// Built on first use by Get(string); a duplicate area name throws from Add.
-    /// </summary>
-    [System.NonSerialized] [OmitFromChecksum] public Dictionary<string, AreaData> byname = null;
-
-		void PostSerialize()
-		{
-			// set CRC
-			checksum = BrisaTec.Util.CRC32.AddObject(this);
-			XDebug.Log("AreaDb areas: {0}   crc: {1:x}", byguid.Count, checksum);
-			WorldDatabase.Backup(filename, this, checksum);
-		}
-		
-		public static AreaDatabase LoadFromResource(WorldDatabase wdb)
-		{
-			var AreaDatabase = BrisaTec.Util.Json.FromJsonResouceFile<AreaDatabase>(filename, true, BrisaTec.Util.Json.OptionFlags.PerformVersioning);
-			AreaDatabase.PostSerialize();
-			return AreaDatabase;
-		}
-
-		public AreaData Get(GUID guid)
-		{
-			AreaData data;
-			if (byguid.TryGetValue(guid, out data))
-			{
-				return data;
-			}
-			return null;
-		}
-
-		/// <summary>
-		/// Name lookup assumes byguid does not change after the index has been built.
-		/// </summary>
-		public AreaData Get(string name)
-		{
-			AreaData data;
-			if (byname == null)
-			{
-				byname = new Dictionary<string, AreaData>();
-				foreach (var kvp in byguid)
-				{
-					byname.Add(kvp.Value.name, kvp.Value);
-				}
-			}
-			if (byname.TryGetValue(name, out data))
-			{
-				return data;
-			}
-			return null;
-		}
-	}
-
-	[System.Serializable]
-	public class NodeData
-	{
-		public GUID guid;
-		public string name;
-		public GUID area;
-		public float x;
-		public float y;
-		public float zoffs;
-		public NodeFunc nodefunc;
-		public string param0;
-
-		public AreaData Area
-		{
-			get
-			{
-				// An invalid area guid gives null without touching WorldDatabase.
-				if (area == GUID.Invalid)
-				{
-					return null;
-				}
-
-				return WorldDatabase.Instance.GetArea(area);
-			}
-		}
-	}
-
-	[System.Serializable]
-	public class NodeDatabase
-	{
-		public Dictionary<GUID, NodeData> byguid;		// guid => NodeData
-
-    [System.NonSerialized] [OmitFromChecksum] const string filename = "NodeDb";
-    [System.NonSerialized] [OmitFromChecksum] public uint checksum = 0;
-    [System.NonSerialized] [OmitFromChecksum] public Dictionary<string, NodeData> nodesByName = null;
-		
-		void PostSerialize()
-		{
-			// set CRC
-			checksum = BrisaTec.Util.CRC32.AddObject(this);
-			XDebug.Log("NodeDb areas: {0}   crc: {1:x}", byguid.Count, checksum);
-
-			// Built after the checksum, so the name index never affects the CRC; duplicate node
-			// names throw.
-			nodesByName = new Dictionary<string, NodeData>();
-			foreach (var kvp in byguid)
-			{
-				nodesByName.Add(kvp.Value.name, kvp.Value);
-			}
-
-			WorldDatabase.Backup(filename, this, checksum);
-		}
-		
-		public static NodeDatabase LoadFromResource(WorldDatabase wdb)
-		{
-			var NodeDatabase = BrisaTec.Util.Json.FromJsonResouceFile<NodeDatabase>(filename, true, BrisaTec.Util.Json.OptionFlags.PerformVersioning);
-			NodeDatabase.PostSerialize();
-			return NodeDatabase;
-		}
-	}
-
-	[System.Serializable]
-	public class ChapterData
-	{
-		public int Chapter;
-		public string Name;
-    [System.NonSerialized] [OmitFromChecksum] public List<MissionData> Episodes;
-    [System.NonSerialized] [OmitFromChecksum] public bool Hide;
-    [System.NonSerialized] [OmitFromChecksum] public bool DevOnly;
-	}
-	
-	/**
-	 * MissionData is for the node graph & progress information.
-	 */
-	[System.Serializable]
-	public class MissionData
-	{
-		public GUID Guid;
-		public GUID Parent;
-		/// <summary>
-		/// Overwritten with the position in inorder when the database loads.
-		/// </summary>
-		public int	Index;		// adjusted based on final inorder manifest due to allow some entries to be ommitted
-		public int	Chapter;
-		public int 	Episode;
-		
-		public bool Hide;
-		public bool DevOnly;
-		public string Name;
-		public string Synopsis;
-		
-		public string State;
-		public GUID QuicklaunchFraming;
-		public GUID StoryPanelFraming;
-
-		public enum MissionType
-		{
-			None,
-			Battle,
-		}
-		public MissionType Type;
-
-		public CardBurnStyle CardBurnStyle;
-
-		// mission evaluation
-		public string OnLoad;
-    public IEval<long> OnLoadEval;
-    
-    // story script and data
-    [System.NonSerialized] public ScenarioScript GameScript;
-
-    // battle data
-		public GUID Player;
-		public GUID Mob;
-		public string OnComplete;
-		public GUID FollowedBy;
+		public string guide;
 		public Rewards Rewards;
-		public string AssetBundle;
-		public string GameScriptFile;
-		
-		public List<GUID> PlayerCardOrder;
-		public List<GUID> MobCardOrder;
-		
-		public string ReminderNotification = null;
-
-		[System.NonSerialized] private List<MissionData> children = new List<MissionData>();
-		public List<MissionData> Children { get { return children; } }
-
-		// Called by each MissionData after they are loaded
-		public void PostProcess()
-		{
-			// load the script
-			if (!string.IsNullOrEmpty(GameScriptFile))
-			{
-        GameScript = BrisaTec.Util.Json.FromJsonResouceFile<ScenarioScript>(GameScriptFile, true, BrisaTec.Util.Json.OptionFlags.PerformVersioning);
-        XDebug.VerifyWarn(GameScript != null, "Invalid game script file for mission='{0}' file='{1}'", Name, GameScriptFile);
-      }
-      // evaluate onload expression
-      if (!string.IsNullOrEmpty(OnLoad) && !EvalParser.TryParse(OnLoad, out OnLoadEval))
-      {
-            XDebug.LogWarning("Error parsing OnLoad for mission='{0}' state={1} [guid={2}]", Name, State, Guid);
-        }
-    }
-
-		public bool IsParent
-		{
-			// Missions with no parent lead their chapter and episode group.
-			get { return Parent == GUID.Invalid; }
-		}
+		[System.NonSerialized] public SGame sgame;
 	}
 
-	public class MissionDatabase
-	{
-		// mission graph data
-		// 2023-10-26 Hardcode these to avoid re-generating the world database
-		public static GUID Story001Guid = new GUID(913967330543814102u);
-		public static GUID Story002Guid = new GUID(219977449237408625u);
-		public static GUID Story003Guid = new GUID(924114967927450839u);
-		public static GUID Story004Guid = new GUID(547112841959225048u);
-		public static GUID Story005Guid = new GUID(15388707396463905u);
-		public static GUID Story006Guid = new GUID(554575473067635457u);
-		public static GUID Story007Guid = new GUID(703980184074308433u);
-		public static GUID Story008Guid = new GUID(900913522762823248u);
-		public static GUID Story009Guid = new GUID(309673492751431320u);
-		public static GUID Story010Guid = new GUID(637278239513064456u);
+	[System.Serializable]
+	public class PuzzleDatabase {
+		public List<PuzzleData> Data;
+		public Dictionary<int, int> Rules;		// A dictionary that maps some puzzle index to a different index.  This one should win (map), if both exist in the same list.
+		[System.NonSerialized][OmitFromChecksum] const string filename = "PuzzleDb";
+		[System.NonSerialized][OmitFromChecksum] public uint checksum;
+		[System.NonSerialized][OmitFromChecksum] public Dictionary<GUID, PuzzleData> byguid;
 
-		public List<MissionData> inorder;
-    public List<ChapterData> chapters;
-
-    [System.NonSerialized] [OmitFromChecksum] public MissionData Story001;
-    [System.NonSerialized] [OmitFromChecksum] public Dictionary<GUID, MissionData> byguid; 
-    [System.NonSerialized] [OmitFromChecksum] public Dictionary<GUID, GUID> relicFixup;
-
-    [System.NonSerialized] [OmitFromChecksum] const string filename = "MissionDb";
-    [System.NonSerialized] [OmitFromChecksum] public uint checksum = 0;
-		
-		/// <summary>
-		/// Builds the guid index, chapter episode lists and parent links, then the checksum.
-		/// </summary>
-		void PostSerialize()
-		{
-			if (inorder == null) inorder = new List<MissionData>();
-			if (byguid == null) byguid = new Dictionary<GUID, MissionData>();
-			if (chapters == null) chapters = new List<ChapterData>();
-
-			// The first mission met for each chapter and episode pair becomes its group's parent,
-			// and the later ones become its children.
-			var firstOfEpisode = new Dictionary<STuple<int, int>, MissionData>();
-			for (int i = 0; i < inorder.Count; i++)
-			{
-				var m = inorder[i];
-				m.Index = i;
-				// A duplicate guid is reported and skipped, although its Index has already been
-				// set.
-				if ((!byguid.ContainsKey(m.Guid)).Verify())
-				{
-					byguid.Add(m.Guid, m);
-				
-					var epkey = new STuple<int, int>(m.Chapter, m.Episode);
-					if (!firstOfEpisode.ContainsKey(epkey))
-					{
-						firstOfEpisode.Add(epkey, m);
-						// The chapter number indexes chapters directly, so chapters must be listed
-						// in order starting at 0.
-						if ((m.Chapter < chapters.Count).Verify())
-						{
-							var ch = chapters[m.Chapter];
-							if(ch.Episodes == null)
-							{
-								ch.Episodes = new List<MissionData>();
-								// A chapter is hidden or dev-only only while every episode parent
-								// in it is; any one visible entry clears the flag.
-								ch.Hide = true;
-								ch.DevOnly = true;
-							}
-							ch.Episodes.Add(m);
-							if (!m.Hide)
-							{
-								ch.Hide = false;
-							}
-							if (!m.DevOnly)
-							{
-								ch.DevOnly = false;
-							}
-						}
-					}
-					else
-					{
-					m.Parent = firstOfEpisode[epkey].Guid;
-
-						firstOfEpisode[epkey].Children.Add(m);
-					}
-				}
+		void PostSerialize() {
+			checksum = Util.CRC32.AddObject(this);
+			XDebug.Log("PuzzleDb entries: {0}   crc: {1:x}",
+				Data.Count, checksum);
+			// Dictionary.Add throws on a duplicate guid, so each puzzle guid must be unique in the
+			// file. The index is rebuilt after the checksum is taken and is excluded from it.
+			byguid = new Dictionary<GUID, PuzzleData>();
+			foreach (var pd in Data) {
+				byguid.Add(pd.guid, pd);
 			}
-			// Story001 stays null, with a verify failure, if that guid is missing.
-			byguid.TryGetValue(Story001Guid, out Story001).Verify();
-			// set CRC
-			checksum = BrisaTec.Util.CRC32.AddObject(this);
-			XDebug.Log("MissionDb missions: {0}   crc: {1:x}", byguid.Count, checksum);
 			WorldDatabase.Backup(filename, this, checksum);
 		}
 
-		public static MissionDatabase LoadFromResource(WorldDatabase wdb)
-		{
-			var MissionDatabase = BrisaTec.Util.Json.FromJsonResouceFile<MissionDatabase>(filename, true, BrisaTec.Util.Json.OptionFlags.PerformVersioning);
-			MissionDatabase.PostSerialize();
-			return MissionDatabase;
-		}
-
-		/// <summary>
-		/// Run separately from loading, after the card ability and script data it depends on are
-		/// available.
-		/// </summary>
-		public void PostProcess()
-		{
-			foreach (var mission in inorder)
-			{
-				mission.PostProcess();
-			}
-		}
-
-		public MissionData Get(GUID guid)
-		{
-			if (!(byguid != null).Verify())
-			{
-				return null;
-			}
-			if (!byguid.ContainsKey(guid).Verify())
-			{
-				return null;
-			}
-			return byguid[guid];
+		public static PuzzleDatabase LoadFromResource(WorldDatabase wdb) {
+			var data = Util.Json.FromJsonResouceFile<PuzzleDatabase>(filename, true, Util.Json.OptionFlags.PerformVersioning);
+			data.PostSerialize();
+			return data;
 		}
 	}
 
-	public class StorySequence
-	{
-		public List<StoryData> Sequence = new List<StoryData>();
+	public class WorldDatabase : Util.MTSingleton<WorldDatabase>, Util.ISingleton {
+		//-----------------------
+		// DATA
+		//-----------------------
+		public PlayerLevelDatabase playerleveldb = null;
+		public PlayerMaatDatabase playermaatdb = null;
+		public MobDatabase mobdb;
+		public GauntletMobDatabase gauntletmobdb;
+		public GauntletDatabase gauntletdb;
+		public ArenaDatabase arenadb;
+		public GauntletLevelDatabase gauntletleveldb = null;
+		public MissionDatabase missiondb;
+		public AreaDatabase areadb;
+		public NodeDatabase nodedb;	
+		public PlayerPortraitDatabase playerportraitdb;
+		public CardbackDatabase cardbackdb;
+		public RarityDatabase raritydb;
+		public StoryDatabase storydb;
+		public SeasonDatabase seasondb;
+		public PreconDecksDatabase precondb;
+		public TagsDatabase tagsdb;
+		public PuzzleDatabase puzzledb ;
+		
+		//-----------------------
+		// Singleton Interface
+		//-----------------------
+		public Util.ISingleton Init() {
+			return loadFromResource();
+		}
+
+		static bool isLoadingFromResource = false;
 
 		/// <summary>
-		/// The length is the latest TimeEnd in the sequence, and 0 when empty; for ends 2.5 and 4.0
-		/// it gives 4.0.
+		/// The flag is set on the first call and never cleared, so only the first call builds a
+		/// database. Later calls fail the check and return null.
 		/// </summary>
-		public float CalcSequenceLength()
-		{
-			float len = 0.0f;
-			if (Sequence != null)
-			{
-				foreach (var storyEntry in Sequence)
-				{
-					len = XMath.Max(len, storyEntry.TimeEnd);
-				}
+		public static WorldDatabase loadFromResource() {
+			WorldDatabase wdb = null;
+			if (XDebug.Verify(!isLoadingFromResource)) {
+				isLoadingFromResource = true;
+				wdb = new WorldDatabase();
+				// Originally, all World Database databases loaded off of resources
+				wdb.playerportraitdb = PlayerPortraitDatabase.LoadFromResource(wdb);
+				wdb.playerleveldb = PlayerLevelDatabase.LoadFromResource(wdb);
+				wdb.playermaatdb = PlayerMaatDatabase.LoadFromResource(wdb);
+				wdb.areadb = AreaDatabase.LoadFromResource(wdb);
+				wdb.nodedb = NodeDatabase.LoadFromResource(wdb);
+				wdb.mobdb = MobDatabase.LoadFromResource(wdb);
+				wdb.gauntletmobdb = GauntletMobDatabase.LoadFromResource(wdb);
+				wdb.gauntletdb = GauntletDatabase.LoadFromResource(wdb);
+				wdb.gauntletleveldb = GauntletLevelDatabase.LoadFromResource(wdb);
+				wdb.arenadb = ArenaDatabase.LoadFromResource(wdb);
+				wdb.cardbackdb = CardbackDatabase.LoadFromResource(wdb);
+				wdb.missiondb = MissionDatabase.LoadFromResource(wdb);
+				wdb.raritydb = RarityDatabase.LoadFromResource(wdb);
+				wdb.storydb = StoryDatabase.LoadFromResource(wdb);
+				wdb.seasondb = SeasonDatabase.LoadFromResource(wdb);
+				wdb.tagsdb = TagsDatabase.LoadFromResource(wdb);
+				wdb.precondb = PreconDecksDatabase.LoadFromResource(wdb);
+				wdb.puzzledb = BrisaTec.Ccg.PuzzleDatabase.LoadFromResource(wdb);
+				// Cross-table linking runs only after every table is loaded, because
+				// gauntletdb.PostProcess receives the whole WorldDatabase.
+				wdb.PostSerialize();
 			}
-    		return len;
+			return wdb;
+		}
+
+		public static void Backup(string filename, object obj, uint checksum) {
+		}
+
+		public void PostSerialize() {
+			if (XDebug.Verify(missiondb != null)) {
+				missiondb.PostProcess();
+			}
+
+			if (XDebug.Verify(gauntletdb != null)) {
+				gauntletdb.PostProcess(this);
+			}
+
+			if (XDebug.Verify(storydb != null)) {
+				storydb.PostProcess();
+			}
+			
+		} //end PostSerialize
+
+		public RarityData GetRarityData(CardRarity rarity) {
+			return raritydb.Get(rarity);
+		}
+
+		public AreaData GetArea(GUID guid) {
+			return areadb.Get(guid);
+		}
+
+		// Used only by the universe map auto-login
+		public AreaData GetArea(string name) {
+			return areadb.Get(name);
+		}
+
+		public List<MissionData> Missions {
+			get {
+				if (!XDebug.Verify(missiondb != null))
+					return null;
+				return missiondb.inorder;
+			}
+		}
+
+		public List<ChapterData> Chapters {
+			get {
+				if (!XDebug.Verify(missiondb != null))
+					return null;
+				return missiondb.chapters;
+			}
+		}
+
+		public MobData GetMob(string name) {
+			return mobdb.Get(name);
+		}
+
+		public MobData GetMob(GUID guid) {
+			return mobdb.Get(guid);
+		}
+
+		public MobData TryGetMob(GUID guid) {
+			return mobdb.TryGet(guid);
+		}
+
+		public GauntletMobDatabase GetGauntletMobs() {
+			return gauntletmobdb;
+		}
+
+		public GauntletData GetGauntletData(int level, int stage) {
+			return gauntletdb.GetStage(level, stage);
+		}
+
+		public GauntletLevelData GetGauntletLevelData(int level) {
+			return gauntletdb.GetLevel(level);
+		}
+
+		public GUID GetArenaRewards(int wins) {
+			return arenadb.GetRewards(wins);
+		}
+
+		public PlayerLevelData GetPlayerLevelData(int level) {
+			if (!XDebug.Verify(playerleveldb != null))
+				return null;
+			return playerleveldb.Get(level);
 		}
 
 		/// <summary>
-		/// Expects PostProcess to have filled Abilities already; entries whose ability data failed
-		/// to load stay null.
+		/// Both outputs start at 0, so any failed lookup yields 0 of 0. Below the top level the
+		/// result is relative to the current level's threshold: with thresholds 100 and 250 and 180
+		/// xp, it gives 80 of 150. At the top level both values are the span from the previous
+		/// level, so the bar always reads full.
 		/// </summary>
-		public StoryAbilityEvent[] GetAbilityEvents()
-		{
-			List<StoryAbilityEvent> events = new List<StoryAbilityEvent>();
-			foreach (var storyEntry in Sequence)
-			{
-				if (storyEntry.Abilities != null)
-				{
-					foreach (var ability in storyEntry.Abilities)
-					{
-						events.Add(new StoryAbilityEvent()
-						{
-							Time = storyEntry.TimeStart,
-							Ability = ability,
-						});
+		public void GetPlayerLevelProgress(int level, int currentXp, out int currentLevelXp, out int maxLevelXp) {
+			currentLevelXp = maxLevelXp = 0;
+			var PlayerLevelForPlayerXP = WorldDatabase.Instance.GetPlayerLevelData(level);
+			if (XDebug.Verify(PlayerLevelForPlayerXP != null)) {
+				if (level < WorldDatabase.Instance.MaxPlayerLevel) {
+					var NextLevelForPlayer = WorldDatabase.Instance.GetPlayerLevelData(level + 1);
+					if (XDebug.Verify(NextLevelForPlayer != null)) {
+						maxLevelXp = NextLevelForPlayer.Experience - PlayerLevelForPlayerXP.Experience;
+						currentLevelXp = currentXp - PlayerLevelForPlayerXP.Experience;
+					}
+				}
+				else {
+					var PrevLevelForPlayer = WorldDatabase.Instance.GetPlayerLevelData(level - 1);
+					if (XDebug.Verify(PrevLevelForPlayer != null)) {
+						maxLevelXp = PlayerLevelForPlayerXP.Experience - PrevLevelForPlayer.Experience;
+						currentLevelXp = PlayerLevelForPlayerXP.Experience - PrevLevelForPlayer.Experience;
 					}
 				}
 			}
-
-			// Sort events by time
-			events.Sort((StoryAbilityEvent a, StoryAbilityEvent b)=>{
-				return a.Time.CompareTo(b.Time);
-			});
-
-			return events.ToArray();
 		}
 
-		public SCardAbility[] GetAbilities()
-		{
-			var events = GetAbilityEvents();
-			List<SCardAbility> abilities = new List<SCardAbility>();
-			foreach(var e in events)
-			{
-				abilities.Add(e.Ability);
+		public PlayerMaatData GetPlayerMaatData(int index) {
+			if (!XDebug.Verify(playermaatdb != null))
+				return null;
+			return playermaatdb.Get(index);
+		}
+
+		public int GetPlayerMaatIndex(int maat) {
+			if (!XDebug.Verify(playermaatdb != null))
+				return 0;
+			return playermaatdb.GetIndex(maat);
+		}
+
+		public PlayerPortraitDatabase GetPlayerPortraits() {
+			return playerportraitdb;
+		}
+
+		public PlayerPortraitData GetPlayerPortrait(GUID guid) {
+			if (!XDebug.Verify(playerportraitdb != null))
+				return null;
+			return playerportraitdb.Get(guid);
+		}
+
+		public CardbackDatabase GetCardbacks() {
+			return cardbackdb;
+		}
+
+		public bool TryGetCardback(GUID guid, out CardbackData cardbackData) {
+			if (!XDebug.Verify(cardbackdb != null)) {
+				cardbackData = null;
+				return false;
 			}
-			return abilities.ToArray();
+			return cardbackdb.ByGuid.TryGetValue(guid, out cardbackData);
 		}
-	}
 
-	// Prototype, animate by time based command sequences
-	[System.Serializable]
-	public class StoryData
-	{
-		public GUID			Mission;
-		public StoryTriggerEvent Trigger;
-	
-		public string		Asset;
-		
-		public float		TimeStart;	// seconds
-		public float		TimeEnd; 	// seconds
-		
-		public enum AnchorType
-		{
-			None = 0,
-			TopLeft = 1,
-			TopCenter = 2,
-			TopRight = 3,
-			MiddleLeft = 4,
-			MiddleCenter = 5,
-			MiddleRight = 6,
-			BottomLeft = 7,
-			BottomCenter = 8,
-			BottomRight = 9,
-			PrevRight = 10,
-			PrevBottom = 11,
-		};
+		/// <summary>
+		/// Returns null when the guid is not a known card back.
+		/// </summary>
+		public CardbackData GetCardback(GUID guid) {
+			CardbackData result;
+			TryGetCardback(guid, out result);
+			return result;
+		}
 
-		public AnchorType	Anchor;
+		public MissionData GetMission(GUID guid) {
+			if (!XDebug.Verify(missiondb != null))
+				return null;
+			return missiondb.Get(guid);
+		}
 
-		public Vector2		PositionStart;
-		public Vector2		PositionEnd;
-		public Vector2		Velocity;
+		/// <summary>
+		/// A guid with no mission data counts as hidden.
+		/// </summary>
+		public bool IsMissionHidden(GUID guid) {
+			var missiondata = GetMission(guid);
+			return (missiondata == null || missiondata.Hide);
+		}
 
-		public float		FadeIn;
-		public float		FadeOut;
-		public bool			Pause;
+		public int MaxPlayerLevel {
+			get {
+				if (!XDebug.Verify(playerleveldb != null))
+					return 0;
+				// Levels are counted from the table size, so the highest level number equals the
+				// number of entries.
+				return playerleveldb.data.Count;
+			}
+		}
 
-		public float		Scale;
+		public int MaxPlayerExperience {
+			get {
+				if (!XDebug.Verify(playerleveldb != null && playerleveldb.data != null && playerleveldb.data.Count > 0))
+					return 0;
+				return playerleveldb.data[playerleveldb.data.Count - 1].Experience;
+			}
+		}
 
-		public string		Text;
+		/// <summary>
+		/// Clamps xpgain in place so the caller sees what was really granted. Negative gains become
+		/// 0, and gains beyond MaxPlayerExperience are cut. With a level table of 0, 100, 250 and a
+		/// player at level 1 with 90 xp gaining 200, the gain becomes 160 and the player ends at
+		/// level 3 with 250 xp.
+		/// </summary>
+		public bool AddXpAndCheckPlayerLevel(ref int level, ref int experience, ref int xpgain, Rewards rewards = null,
+			int ip = 0) {
+			// Let's automatically reduce our gain so we don't go over the max experience, but we must handle overflows from level to level.
+			int capxpgain = Util.XMath.Max(Instance.MaxPlayerExperience - experience, 0);
+			xpgain = Util.XMath.Clamp(xpgain, 0, capxpgain);
 
-		public bool			EnableDialogLines;
-		public Vector2		DialogLineTargetCoord;
-		public uint			DialogLineColor;
-		public uint			DialogLineGlowColor;
-		public AnchorType 	DialogLineAnchor;
-		public List<AbilitySpec> AbilitySpecs = new List<AbilitySpec>();
-		[System.NonSerialized] public SCardAbility[] Abilities = null;
+			// So we add regardless of whether we go over.
+			experience += xpgain;
 
-		public void PostProcess()
-		{
-			if (AbilitySpecs != null)
-			{
-				foreach (var spec in AbilitySpecs)
-				{
-					// convert constant expressions to literal values
-					spec.PostProcess();
+			// Then we cap the experience, even if we have to lose a bit from the level to do so.
+			bool levelup = false;
+			// Several levels can be gained in one call. The loop stops at the first level whose
+			// Experience is above the new total, or if a level entry is missing.
+			while (level < MaxPlayerLevel) {
+				var nextlevel = playerleveldb.Get(level + 1);
+
+				// If for some reason we don't find this level on the db, let's break.
+				if (!XDebug.Verify(nextlevel != null) || experience < nextlevel.Experience) {
+					break;
+				}
+
+				// "100 < 100" => Just got to the next level
+				levelup = true;
+
+				++level;
+			}
+
+			// After all that, it's also possible that we've just reached our maximum level.  Let's cap the experience here.
+			if (level == MaxPlayerLevel) {
+				// At the top level, experience is pinned to that level's own threshold, so it
+				// never sits above MaxPlayerExperience.
+				var nextlevel = playerleveldb.Get(level);
+
+				if (XDebug.Verify(nextlevel != null)) {
+					experience = nextlevel.Experience;
 				}
 			}
 
-			// The array length follows AbilitySpecs even when lookups fail, which leaves null
-			// slots.
-			Abilities = new SCardAbility[AbilitySpecs == null ? 0 : AbilitySpecs.Count];
-			for (int i = 0; i < Abilities.Length; i++)
-			{
-				var aspec = AbilitySpecs[i];
-
-				var data = CardAbilityDatabase.Instance.GetCardAbilityData(aspec.guid);
-				if ((data != null).Verify())
-				{
-					// Always builds four values; missing parameters get a null parameter.
-					var avalues = new AbilityValue[4];
-					for (int n = 0; n < 4; n++)
-					{
-						string param = null;
-						if (aspec.value != null && n < aspec.value.Length)
-						{
-							param = aspec.value[n];
-						}
-						avalues[n] = new AbilityValue(param);
-					}
-					Abilities[i] = new SCardAbility(data, GUID.Invalid, SCardAbility.Flags.None, avalues, 0);
-				}
-			}
+			return levelup;
 		}
-	}
 
-	public class StoryDatabase
-	{
-		public List<StoryData> inorder = new List<StoryData>();
-
-		[System.NonSerialized] [OmitFromChecksum] public Dictionary<StorySequenceId, StorySequence> storySequences = new Dictionary<StorySequenceId, StorySequence>();
-
-		[System.NonSerialized] [OmitFromChecksum] const string filename = "StoryDb";
-    [System.NonSerialized] [OmitFromChecksum] public uint checksum = 0;
-
-    void PostSerialize()
-    {
-      // Groups rows by mission and trigger, keeping the file order inside each sequence.
-      for( int i = 0; i < inorder.Count; i++ )
-      {
-        var storyData = inorder[i];
-
-        var storyId = new StorySequenceId()
-		{
-			Mission = storyData.Mission,
-			Trigger = storyData.Trigger,
-		};
-
-		var sequence = storySequences.GetOrAdd(storyId);
-        sequence.Sequence.Add(storyData);
-      }
-      
-		// After loading the database propogate any sequence length -1's, 
-		// this can be used by the data setup to denote a seuqence is as long as it's shortest piece
-		foreach (var storySequence in inorder)
-		{
-			if (storySequence.TimeEnd < 0)
-			{
-				var sequence = GetStorySequence(storySequence.Mission, storySequence.Trigger);
-				if ((sequence != null).Verify())
-				{
-					storySequence.TimeEnd = sequence.CalcSequenceLength();
-				}
+		public int MaxMaatIndex {
+			get {
+				if (!XDebug.Verify(playermaatdb != null))
+					return 0;
+				// Gives -1 when the table is empty.
+				return playermaatdb.data.Count - 1;
 			}
 		}
 
-      // set CRC
-      checksum = BrisaTec.Util.CRC32.AddObject(this);
-      XDebug.Log("StoryDb rows: {0} sequences: {1}   crc: {2:x}", inorder.Count, storySequences.Count, checksum);
-      WorldDatabase.Backup(filename, this, checksum);
-    }
-
-		public void PostProcess()
-		{
-			foreach (var storySequence in inorder)
-			{
-				storySequence.PostProcess();
+		public int MaxMaat {
+			get {
+				if (!XDebug.Verify(playermaatdb != null && playermaatdb.data != null && playermaatdb.data.Count > 0))
+					return 0;
+				return playermaatdb.data[playermaatdb.data.Count - 1].Maat;
 			}
 		}
-		
-		public static StoryDatabase LoadFromResource(WorldDatabase wdb)
-		{
-			var StoryDatabase = BrisaTec.Util.Json.FromJsonResouceFile<StoryDatabase>(filename, true, BrisaTec.Util.Json.OptionFlags.PerformVersioning);
-			StoryDatabase.PostSerialize();
-			return StoryDatabase;
+
+		/// <summary>
+		/// Clamps delta in place so maat stays between 0 and MaxMaat. With maat 30 and delta -50,
+		/// delta becomes -30 and maat ends at 0. If maat already exceeds MaxMaat, any positive
+		/// delta becomes 0. The return value is always false.
+		/// </summary>
+		public bool AddAndCheckMaat(ref int maat, ref int delta) {
+			var maxGain = Util.XMath.Max(Instance.MaxMaat - maat, 0);
+			var maxLoss = (-maat);
+			if (delta > maxGain) {
+				delta = maxGain;
+			}
+			else if (delta < maxLoss) {
+				delta = maxLoss;
+			}
+
+			maat += delta;
+			return false;
 		}
 
-		public StorySequence GetStorySequence(GUID missionGuid, StoryTriggerEvent storyTriggerEvent)
-		{
-			if (!(storySequences != null).Verify())
-			{
+		public SeasonData GetSeasonData(int index) {
+			return seasondb.Get(index);
+		}
+
+		public SeasonData GetSeasonData(DBID dbid) {
+			return seasondb.GetByDbid(dbid);
+		}
+
+		public SeasonData GetSeasonData() {
+			return seasondb.GetCurrent();
+		}
+
+		public static PuzzleDatabase PuzzleDatabase { get { return WorldDatabase.Instance.puzzledb; } }
+
+		/// <summary>
+		/// The argument is a position in Data, not the PuzzleData.index field. Out-of-range values
+		/// return null.
+		/// </summary>
+		public static PuzzleData GetPuzzleData(int index) {
+			var db = PuzzleDatabase;
+			if (!XDebug.Verify(db != null && db.Data != null && index >= 0 && index < db.Data.Count)) {
 				return null;
 			}
-
-			var storyId = new StorySequenceId()
-			{
-				Mission = missionGuid,
-				Trigger = storyTriggerEvent,
-			};
-
-			// in case of no entry case gracefully and still return null
-			if (storySequences.ContainsKey(storyId))
-			{
-				return storySequences[storyId];
-			}
-			return null;
+			return db.Data[index];
 		}
-	}
-}
+
+		/// <summary>
+		/// Returns null for an unknown guid instead of throwing.
+		/// </summary>
+		public static PuzzleData GetPuzzleData(GUID guid) {
+			var db = PuzzleDatabase;
+			if (!XDebug.Verify(db != null && db.byguid != null)) {
+				return null;
+			}
+			PuzzleData result;
+			db.byguid.TryGetValue(guid, out result);
+			return result;
+		}
+
+		public static void ReorderDisplayTags(List<string> taglist) {
+			if (XDebug.Verify(taglist != null 
+				&& WorldDatabase.IsInstantiated
+				&& WorldDatabase.Instance.tagsdb != null
+				&& WorldDatabase.Instance.tagsdb.Tags != null
+			)) {
+				var tags = WorldDatabase.Instance.tagsdb.Tags;
+				// Tags missing from the table rank as int.MaxValue, so they sort after every
+				// listed tag. List.Sort is not stable, so tags with equal rank may end in any
+				// order.
+				taglist.Sort((string a, string b) => {
+					int ai = int.MaxValue, bi = int.MaxValue;
+					if (!tags.TryGetValue(a, out ai)) ai = int.MaxValue;
+					if (!tags.TryGetValue(b, out bi)) bi = int.MaxValue;
+					return ai.CompareTo(bi);
+				});
+			}
+		}
+	}//end WorldDatabase class
+}//end BrisaTec.Ccg namespace
