@@ -17,7 +17,7 @@ using System.Text;
 
 namespace BrisaTec.Tests
 {
-    // Issue 6, jobs 1-9: the client's own classes against the stand-in game server on 127.0.0.1.
+    // The client's own classes against the stand-in game server on 127.0.0.1.
     public class ClientFixture : IDisposable
     {
         public readonly StandInGameServer Server = new StandInGameServer();
@@ -49,7 +49,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job1_LoginGuestPasswordToken_PingKeepsLink_WrongPasswordRefused()
+        public void LoginGuestPasswordToken_PingKeepsLink_WrongPasswordRefused()
         {
             Assert.Equal(server.Address, Cc.ServerAddress);
             LoginGuest();
@@ -63,7 +63,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job2_ReconnectAfterDrop_ResendsUnacknowledged()
+        public void ReconnectAfterDrop_ResendsUnacknowledged()
         {
             var account = LoginRegistered("rita@example.com");
             Assert.True(Until(() => account.LastPing != 0));
@@ -75,7 +75,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job3_FramingSequenceAcknowledgement()
+        public void FramingSequenceAcknowledgement()
         {
             var link = new ClientServerConnection();
             link.ConnectTimeout = TimeSpan.FromSeconds(5);
@@ -107,7 +107,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job4_PlayerDataInventoryDecks()
+        public void PlayerDataInventoryDecks()
         {
             LoginGuest();
             Cc.RetrievePlayerData(true);
@@ -120,7 +120,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job5_MatchmakingOnlineMatch_ActionsRelayed_ResultAndRewards()
+        public void MatchmakingOnlineMatch_ActionsRelayed_ResultAndRewards()
         {
             LoginGuest();
             Cc.RetrieveDecklist();
@@ -144,7 +144,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job6_SinglePlayerModesStartThroughBegin()
+        public void SinglePlayerModesStartThroughBegin()
         {
             LoginGuest(true);
             void Started(Action begin, MatchType type)
@@ -163,7 +163,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job6_GauntletArenaTrialsCrucibleStart()
+        public void GauntletArenaTrialsCrucibleStart()
         {
             LoginGuest(true);
             bool? gauntlet = null, arena = null;
@@ -191,7 +191,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job7_StoreGoldPackCode_RealMoneyRefused()
+        public void StoreGoldPackCode_RealMoneyRefused()
         {
             var account = LoginRegistered("sam@example.com");
             Cc.RetrievePlayerData(true);
@@ -227,7 +227,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job8_SettingsAndSavedLoginKeptAcrossRestart()
+        public void SettingsAndSavedLoginKeptAcrossRestart()
         {
             var account = LoginRegistered("lea@example.com");
             Cc.IsHintsEnabled = false;
@@ -254,7 +254,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job9_FollowAndBlock()
+        public void FollowAndBlock()
         {
             var bob = server.AddAccount("bob@example.com", Pw, "Bob");
             LoginGuest();

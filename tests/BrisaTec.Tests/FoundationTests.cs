@@ -1,6 +1,6 @@
 namespace BrisaTec.Tests
 {
-    // Issue 3: the project's Json, XDebug and the Util collections/algorithms the jobs rest on.
+    // The project's Json, XDebug and the Util collections/algorithms that the client and the rules rest on.
     public class FoundationTests
     {
         enum Bit { A, B, C }
@@ -19,7 +19,7 @@ namespace BrisaTec.Tests
             Assert.Equal(MatchType.Versus, gs2.MatchType);
             Assert.Equal(new GUID(4), gs2.players[0].deckOrdered[1]);
 
-            // Version 20 data: GameSetupVersioner renames a player's QueueGroupChallengerId to MatchGroupId (step 29).
+            // Version 20 data: GameSetupVersioner renames a player's QueueGroupChallengerId to MatchGroupId (its step to version 29).
             GameVersioning.Init();
             Assert.True(Json.Parse("{\"$version\":20,\"players\":[{\"name\":\"Bo\",\"QueueGroupChallengerId\":\"5\"}]}", out GameSetup old, out error, Json.OptionFlags.PerformVersioning), error);
             Assert.Equal(new DBID(5), old.players[0].MatchGroupId);

@@ -4,7 +4,7 @@ using Xunit.Abstractions;
 
 namespace BrisaTec.Tests
 {
-    // Issue 14: the shipped game data carries what the rules and screens read. On the client collection's fixture (game data, strings).
+    // The shipped game data carries what the rules and screens read. On the client collection's fixture (game data, strings).
     [Collection("Client")]
     public class GameDataTests
     {
@@ -22,7 +22,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job1_SmiteDestroysAnOpposingCreature_RefusedOnThePlayer_TheAiCastsIt()
+        public void SmiteDestroysAnOpposingCreature_RefusedOnThePlayer_TheAiCastsIt()
         {
             int moments = 0, destroyed = 0, refusedOnPlayer = 0, aiCasts = 0;
             var setup = Practice.BuildGameSetup(new Rng(3), new GameSettings(), Player(7, 200004, 200005, 200006), Player(2, 200001, 200002, 200003), Localization.English);
@@ -47,7 +47,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job4_BrawlSummonsAndBurnsAdvanceTheHoldersMissionsByItsOwnCounts()
+        public void BrawlSummonsAndBurnsAdvanceTheHoldersMissionsByItsOwnCounts()
         {
             var setup = Brawl.BuildGameSetup(new Rng(5), new GameSettings(), Player(1, 200001, 200002, 200003, 200007, 200010), 0, Localization.English);
             var holder = setup.players[0];
@@ -68,7 +68,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job2_StarterDeckLegalAndEquips_OverRarityOrShortRefused_DraftRoundsDistinct()
+        public void StarterDeckLegalAndEquips_OverRarityOrShortRefused_DraftRoundsDistinct()
         {
             bool got = false;
             LoginGuest(true);
@@ -95,7 +95,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job3_CollectionSearchByNameFindsTheCard_UnknownNameNothing_CostFilter()
+        public void CollectionSearchByNameFindsTheCard_UnknownNameNothing_CostFilter()
         {
             var shown = EditorFilterFlags.All & ~EditorFilterFlags.ShowCraftingMake & ~EditorFilterFlags.ShowCraftingUnmake & ~EditorFilterFlags.HideZero;
             CardData[] Find(string search, EditorFilterFlags flags)
@@ -114,7 +114,7 @@ namespace BrisaTec.Tests
             Assert.All(Find(null, costTwo), c => Assert.Equal(2, c.ConvertedManaCost));
         }
 
-        // Issue 22: each key that the client's code names as a literal stands in the loaded English tables. Issue 28: so does
+        // Each key that the client's code names as a literal stands in the loaded English tables. So does
         // each name and text that the shipped data names and the Story, Puzzle, Daily Missions, Achievements and Store
         // screens (and the loading tips) look up.
         [Fact]
@@ -137,7 +137,7 @@ namespace BrisaTec.Tests
             Assert.Empty(keys.Concat(named).Where(k => k == null || !Localization.HasKey(Localization.English, k)));
         }
 
-        // Issue 27: each refusal key that the stand-in server sends, or passes on from the shared classes that it calls, stands in the
+        // Each refusal key that the stand-in server sends, or passes on from the shared classes that it calls, stands in the
         // loaded English tables (the main menu's onErrorMessage shows the key itself otherwise). In the server's files: the literals
         // and Globals' keys of each statement that sends an error or an answer; in the shared classes: the keys they refuse with.
         [Fact]

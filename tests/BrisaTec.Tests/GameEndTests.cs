@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace BrisaTec.Tests
 {
-    // Issue 12: games played to their end against the stand-in server; results, rewards, arena, gauntlet, reconnect.
+    // Games played to their end against the stand-in server; results, rewards, arena, gauntlet, reconnect.
     [Collection("Client")]
     public class GameEndTests
     {
@@ -48,7 +48,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job1_PracticeAndBrawlPlayedToTheEnd_ResultAndRewardsReachTheClient()
+        public void PracticeAndBrawlPlayedToTheEnd_ResultAndRewardsReachTheClient()
         {
             var account = Login(server);
             Cc.BeginSinglePlayerPractice(Cc.DeckList.Equipped);
@@ -59,7 +59,7 @@ namespace BrisaTec.Tests
             Assert.Equal(result.GameId, account.Data.MatchHistory[0].GameId);
             Cc.EndCombat();
 
-            // Issue 25: the brawl counts the player's summons on the SummonTen mission and the Summoner achievement, once;
+            // The brawl counts the player's summons on the SummonTen mission and the Summoner achievement, once;
             // its deck records the game; after a main-menu load the client shows both, claims the achievement and clears the record.
             account.Data.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
             SDailyMissionCollection.RefreshDailyMissions();
@@ -96,10 +96,10 @@ namespace BrisaTec.Tests
             Assert.True(Cc.AchievementCollection.Get(summoner).RewardClaimed == levels && Cc.DeckList.Get(deck).Record == null);
         }
 
-        // Issue 18: a puzzle begun from the client, played from the state it was sent as GameController resumes it:
+        // A puzzle begun from the client, played from the state it was sent as GameController resumes it:
         // the human (seat 0) acts first; Retry loses it, the haste creature's summon and attack win and complete it.
         [Fact]
-        public void Job6_PuzzleFromTheClient_WinningLineWinsRetryLoses()
+        public void PuzzleFromTheClient_WinningLineWinsRetryLoses()
         {
             var account = Login(server);
             var guid = WorldDatabase.PuzzleDatabase.Data[0].guid;
@@ -151,7 +151,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job2_GauntletAndArenaBoutsToTheEnd_RunMovesOnBothSides()
+        public void GauntletAndArenaBoutsToTheEnd_RunMovesOnBothSides()
         {
             var account = Login(server);
             bool? ok = null;
@@ -212,7 +212,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job3_PurchasesAndCode_ClientGoldMatchesServer()
+        public void PurchasesAndCode_ClientGoldMatchesServer()
         {
             var account = Login(server);
             account.Data.Gold = 1000;
@@ -233,7 +233,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job4_LinkDroppedMidGame_ReconnectBringsTurnAndRecord()
+        public void LinkDroppedMidGame_ReconnectBringsTurnAndRecord()
         {
             Login(server);
             Cc.BeginSinglePlayerPractice(Cc.DeckList.Equipped);
@@ -252,7 +252,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job5_ServerRunAlone_PaysABrawlWin()
+        public void ServerRunAlone_PaysABrawlWin()
         {
             var alone = new Process { StartInfo = new ProcessStartInfo("dotnet", "GameServer.dll 0")
                 { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true, RedirectStandardOutput = true } };
@@ -284,7 +284,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job7_CrucibleMatchFromItsScreen_LossCountsWinCompletesTheNode()
+        public void CrucibleMatchFromItsScreen_LossCountsWinCompletesTheNode()
         {
             var account = Login(server);
             CrucibleState crucible = null;
@@ -309,10 +309,10 @@ namespace BrisaTec.Tests
             Object.Destroy(screen);
         }
 
-        // Issue 27: a brawl played to its end is watched from the match history (PlayerProfileDetailsPanel's Watch);
+        // A brawl played to its end is watched from the match history (PlayerProfileDetailsPanel's Watch);
         // HandleReplayMessage validates the record with its checksums and loads it as a replay. An unknown id is refused.
         [Fact]
-        public void Job8_FinishedGameWatchedFromMatchHistory()
+        public void FinishedGameWatchedFromMatchHistory()
         {
             var account = Login(server);
             Cc.BeginSinglePlayerBrawl();
@@ -334,10 +334,10 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => refused != null) && ((ErrorMessage)refused).Error == "GameNotFound");
         }
 
-        // Issue 27: a story game left through Suspend (the escape menu's ExitGameAfterFade ends combat) shows Continue after the
+        // A story game left through Suspend (the escape menu's ExitGameAfterFade ends combat) shows Continue after the
         // player data is read again; Continue resumes it at its turn, finishing it clears the flag. Reset Games clears a suspended one.
         [Fact]
-        public void Job9_StorySuspendedContinuedAndReset()
+        public void StorySuspendedContinuedAndReset()
         {
             Login(server);
             var mission = WorldDatabase.Instance.missiondb.inorder.First(m => !m.Hide);
@@ -377,7 +377,7 @@ namespace BrisaTec.Tests
             Cc.RetrievePlayerData(true);
             Sync(null);
             Assert.False(Cc.StoryGameInProgress);
-            Assert.Equal((true, summons), (summons > 0, Cc.AchievementCollection.Get(new GUID(9101)).Progress));   // Issue 25: the story's summons counted on Summoner
+            Assert.Equal((true, summons), (summons > 0, Cc.AchievementCollection.Get(new GUID(9101)).Progress));   // the story's summons counted on Summoner
 
             Suspend();
             answered = false;
@@ -390,12 +390,12 @@ namespace BrisaTec.Tests
             Assert.False(Cc.IsInGame);
         }
 
-        // Issue 27: a versus game between the client and a second player. The client's emote and hand move, sent as GamePerformer
+        // A versus game between the client and a second player. The client's emote and hand move, sent as GamePerformer
         // sends a local event, reach the other; its selection (not broadcast) and an emote for the other's seat (fails Validate)
         // reach nobody, with no refusal. The client concedes as the escape menu does, applied on a presentation clone of the game
         // as GamePerformer applies a move, and sends it; its GG after the end still reaches the other.
         [Fact]
-        public void Job10_VersusEmotesAndHandMovesRelayed_ConcedeFromTheBoard_GGAfterTheEnd()
+        public void VersusEmotesAndHandMovesRelayed_ConcedeFromTheBoard_GGAfterTheEnd()
         {
             Login(server);
             var opponent = new RawPlayer(server);
@@ -445,10 +445,10 @@ namespace BrisaTec.Tests
             Cc.EndCombat();
         }
 
-        // Issue 25: a versus game played to its end against a second player pays both Maat by its length (GetGoodGameReward);
+        // A versus game played to its end against a second player pays both Maat by its length (GetGoodGameReward);
         // the Maat level reached is claimed once, as MaatRewardSlug claims it, and the claimed bit comes back with the player data.
         [Fact]
-        public void Job11_VersusGameToItsEnd_PaysMaat_ReachedLevelClaimedOnce()
+        public void VersusGameToItsEnd_PaysMaat_ReachedLevelClaimedOnce()
         {
             var account = Login(server);
             var opponent = new RawPlayer(server);

@@ -2,7 +2,7 @@ using Xunit.Abstractions;
 
 namespace BrisaTec.Tests
 {
-    // Jobs 1 and 4 of issue 5: a practice match between two AI players; replay and checksums.
+    // A practice match between two AI players; replay and checksums.
     public class MatchTests
     {
         readonly ITestOutputHelper output;

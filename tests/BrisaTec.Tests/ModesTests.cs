@@ -1,6 +1,6 @@
 namespace BrisaTec.Tests
 {
-    // Jobs 2, 3, 5 and 6 of issue 5: game modes, rewards and ranking; Eval; decks and drafts; missions.
+    // Game modes, rewards and ranking; Eval; decks and drafts; missions.
     public class ModesTests
     {
         // Guids of the shipped game data (Resources/GameData/DailyMissionDb.json, AchievementDb.json).

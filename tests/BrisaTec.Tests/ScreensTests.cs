@@ -4,7 +4,7 @@ using UnityEngine.UI;
 
 namespace BrisaTec.Tests
 {
-    // Screens hold logic that jobs rest on; tests run in the client collection, which boots game data and audio.
+    // Screens hold logic that the game rests on; tests run in the client collection, which boots game data and audio.
     [Collection("Client")]
     public class ScreensTests
     {
@@ -97,7 +97,7 @@ namespace BrisaTec.Tests
             Object.Destroy(go); Object.Destroy(menu.gameObject);
         }
 
-        // Issue 28: a new guest wins brawls played to their end; each mode that the main menu gates on a level is locked below it
+        // A new guest wins brawls played to their end; each mode that the main menu gates on a level is locked below it
         // and unlocked once the account reaches it (Ranked through RankedModeUnlocked, which the profile and rewards screens ask).
         [Fact]
         public void MainMenu2_EachGatedModeUnlocksAtItsLevel_AsWonGamesLiftTheAccount()
@@ -130,7 +130,7 @@ namespace BrisaTec.Tests
             Object.Destroy(menu.gameObject);
         }
 
-        // Issue 28: the store screen lists the core pack's tile with its name and gold price; its gold button buys the tile's sku.
+        // The store screen lists the core pack's tile with its name and gold price; its gold button buys the tile's sku.
         [Fact]
         public void StorePanel_ListsTheCorePackWithNameAndPrice_ItsGoldButtonBuysIt()
         {
@@ -159,7 +159,7 @@ namespace BrisaTec.Tests
             Object.Destroy(go);
         }
 
-        // Issue 28: the matchmaking panels show loading tips while searching. Casual 1v1's Enter shows the search state with its
+        // The matchmaking panels show loading tips while searching. Casual 1v1's Enter shows the search state with its
         // Cancel and a tip, and Cancel leaves the queue; the Ranked panel's Enter joins the queue.
         [Fact]
         public void MatchmakingPanels_CasualSearchShowsCancelAndATip_CancelLeaves_RankedEnterJoins()

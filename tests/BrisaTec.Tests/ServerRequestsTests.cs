@@ -2,7 +2,7 @@ using System.Text;
 
 namespace BrisaTec.Tests
 {
-    // Issue 11, jobs 1-6: the account's requests through the client's own calls against the stand-in server.
+    // The account's requests through the client's own calls against the stand-in server.
     [Collection("Client")] public class ServerRequestsTests
     {
         readonly StandInGameServer server;
@@ -39,11 +39,11 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job1_GuestRegisters_LogsInWithPasswordAfterRestart_EmailInUseRefused()
+        public void GuestRegisters_LogsInWithPasswordAfterRestart_EmailInUseRefused()
         {
             LoginGuest();
             var id = Cc.AccountId;
-            // Issue 27: the guest's Register button (RegisterWarningPanel.ShowPanel) finds its notification; the panel's prefab is engine content.
+            // The guest's Register button (RegisterWarningPanel.ShowPanel) finds its notification; the panel's prefab is engine content.
             var menu = new GameObject("MainMenu").AddComponent<MainMenu2>();
             RegisterWarningPanel.ShowPanel();
             Assert.Equal("RegisterWarning", LoginNotificationDatabase.Instance.Get(new GUID(1087711092680551396UL)).Name);
@@ -65,7 +65,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job2_SaveEquipDelete_ServerDeckListFollows()
+        public void SaveEquipDelete_ServerDeckListFollows()
         {
             var data = LoginGuest().Data;
             var starter = Cc.DeckList.Equipped;
@@ -84,7 +84,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job3_MakeUnmakeAutoUnmake_EssenceAndCount_UnpaidAndMissingRefused()
+        public void MakeUnmakeAutoUnmake_EssenceAndCount_UnpaidAndMissingRefused()
         {
             var data = LoginGuest().Data;
             GUID sprite = new GUID(200001), smite = new GUID(200006);   // common (make 40, unmake 10), rare
@@ -112,7 +112,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job4_ChallengeFollowedPlayer_AcceptStartsGameForBoth()
+        public void ChallengeFollowedPlayer_AcceptStartsGameForBoth()
         {
             var bob = new RawPlayer(server);
             LoginGuest();
@@ -134,7 +134,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job5_DailyMissions_ClaimCompleteOnce_IncompleteRefused_RerollOncePerRefresh()
+        public void DailyMissions_ClaimCompleteOnce_IncompleteRefused_RerollOncePerRefresh()
         {
             var data = LoginGuest().Data;
             data.SetFlag(PlayerDataStatusFlags.DailyMissionsUnlocked);
@@ -162,7 +162,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job6_RankedSeasonLeagueAndLadder()
+        public void RankedSeasonLeagueAndLadder()
         {
             var account = LoginGuest();
             account.Data.Ranking = new Ranking { Data = new List<Ranking.Node> { new Ranking.Node(0, DBID.Invalid, 10500, 10500) } };
@@ -182,9 +182,9 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => Cc.GetLeagueSequenceId(joined.League) != 0));
         }
 
-        // Issue 18: the brawl's and story's mobs are named from the string table.
+        // The brawl's and story's mobs are named from the string table.
         [Fact]
-        public void Job7_OpponentsNamedFromTheStringTable()
+        public void OpponentsNamedFromTheStringTable()
         {
             LoginGuest();
             Cc.BeginSinglePlayerBrawl();
@@ -197,9 +197,9 @@ namespace BrisaTec.Tests
             Cc.EndCombat();
         }
 
-        // Issue 26: the player's choices kept by the server; Unmake's deck list.
+        // The player's choices kept by the server; Unmake's deck list.
         [Fact]
-        public void Job8_ChoicesKeptAcrossPlayerData_LockedPortraitAndUnownedCardbackRefused()
+        public void ChoicesKeptAcrossPlayerData_LockedPortraitAndUnownedCardbackRefused()
         {
             var data = LoginGuest().Data;
             GUID second = new GUID(500001), background = new GUID(510001), trim = new GUID(510002), card = new GUID(200003);
@@ -239,7 +239,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job6_LevelUpRewardAndWeeklyChest_PaidOnce()
+        public void LevelUpRewardAndWeeklyChest_PaidOnce()
         {
             var data = LoginGuest().Data;
             (data.Level, data.Emblems) = (2, Cc.GameSettings.WeeklyChestEmblemCost);
@@ -258,7 +258,7 @@ namespace BrisaTec.Tests
         }
 
         [Fact]
-        public void Job6_NameProfileHistoryFindPlayer_UnknownNameFindsNone()
+        public void NameProfileHistoryFindPlayer_UnknownNameFindsNone()
         {
             var account = LoginGuest();
             var other = server.AddAccount("quin@example.com", new byte[] { 1 }, "Quincy");
@@ -276,7 +276,7 @@ namespace BrisaTec.Tests
             Cc.Send(new GetMatchHistoryMessage_ClFe(Cc.AccountId));
             Assert.True(Until(() => Cc.PlayerData.MatchHistory?.Count == 1));
 
-            // Issue 27: opening one's own profile asks for a link code (PlayerProfileDetailsPanel.UpdateProfileData); the answer has
+            // Opening one's own profile asks for a link code (PlayerProfileDetailsPanel.UpdateProfileData); the answer has
             // no code, and no refusal reaches the default handler, where the main menu's onErrorMessage shows its dialog.
             NetMessage refusal = null; XResult<string>? link = null;
             MessageResponseTable.MessageHandler dialog = m => refusal = m;

@@ -3,7 +3,7 @@ using Caldavo;
 
 namespace BrisaTec.Tests
 {
-    // Issue 7: the tutorial's rule checks through its own code. The match screen is engine content, so it is built
+    // The tutorial's rule checks through its own code. The match screen is engine content, so it is built
     // here as blank placeholders: the project's own components, their prefab and part fields pointing at more blanks.
     [Collection("Client")]
     public class TutorialTests
