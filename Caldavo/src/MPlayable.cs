@@ -115,17 +115,17 @@ namespace Caldavo
                             case MUtil.VoiceLimitBehaviour.IgnoreNew:
                                 return false;
                             case MUtil.VoiceLimitBehaviour.StopOldest:
-                                Voice v = null;
+                                Voice oldest = null;
                                 foreach(Voice voice in activeVoices.Elements)
                                 {
-                                    if(v == null || voice.TimeStamp < v.TimeStamp)
+                                    if(oldest == null || voice.TimeStamp < oldest.TimeStamp)
                                    {
-                                        v = voice;
+                                        oldest = voice;
                                     }
                                 }
-                                if(v != null)
+                                if(oldest != null)
                                 {
-                                    v.Stop();
+                                    oldest.Stop();
                                     return true;
                                 }
                                 return false;
@@ -191,14 +191,12 @@ namespace Caldavo
         /// </summary>
         internal Voice GetLimitingVoice(Voice compareTo)
         {   
-            MPlayable event1 = this;
-
-            if (event1 == null || event1.AdvancedProp == null || event1.AdvancedProp.VoiceLimitBehaviour == MUtil.VoiceLimitBehaviour.None)
+            if (this == null || this.AdvancedProp == null || this.AdvancedProp.VoiceLimitBehaviour == MUtil.VoiceLimitBehaviour.None)
             {
                 return null;
             }
 
-            bool getHighest = event1.AdvancedProp.VoiceLimitBehaviour == MUtil.VoiceLimitBehaviour.StopOldest || event1.AdvancedProp.VoiceLimitBehaviour == MUtil.VoiceLimitBehaviour.VirtualizeOldest;
+            bool getHighest = this.AdvancedProp.VoiceLimitBehaviour == MUtil.VoiceLimitBehaviour.StopOldest || this.AdvancedProp.VoiceLimitBehaviour == MUtil.VoiceLimitBehaviour.VirtualizeOldest;
             Voice limiting = compareTo;
             float now = MTimer.Timestamp;
 
@@ -207,15 +205,15 @@ namespace Caldavo
                 Voice voice = activeVoices[i];
                 // A negative TimeStamp counts as "now", so voices that have not started are
                 // treated as the newest.
-                float t = voice.TimeStamp >= 0 ? voice.TimeStamp : now;
-                float l = limiting.TimeStamp >= 0 ? limiting.TimeStamp : now;
+                float voiceTs = voice.TimeStamp >= 0 ? voice.TimeStamp : now;
+                float limitingTs = limiting.TimeStamp >= 0 ? limiting.TimeStamp : now;
 
-                if (getHighest && t > l)
+                if (getHighest && voiceTs > limitingTs)
                 {
                     continue;
                 }
 
-                if (getHighest || t >= l)
+                if (getHighest || voiceTs >= limitingTs)
                 {
                     limiting = voice;
                 }
@@ -230,10 +228,8 @@ namespace Caldavo
         /// </summary>
         internal Instance GetLimitingInstance(Instance compareTo)
         {
-            MPlayable event1 = this;
-
             // This is gated on the voice behaviour, not on an instance setting.
-            if (event1 == null || event1.AdvancedProp == null || event1.AdvancedProp.VoiceLimitBehaviour == MUtil.VoiceLimitBehaviour.None)
+            if (this == null || this.AdvancedProp == null || this.AdvancedProp.VoiceLimitBehaviour == MUtil.VoiceLimitBehaviour.None)
             {
                 return null;
             }
@@ -311,29 +307,29 @@ namespace Caldavo
         {
             get
             {
-                float l = 0.0f;
+                float longest = 0.0f;
 
                 for (int i = 0; i < PItems.Count; ++i)
                 {
                     float currentLength = 0.0f;
-                    UnityEngine.Object o = PItems[i].Content;
+                    UnityEngine.Object content = PItems[i].Content;
 
-                    if (o is AudioClip)
+                    if (content is AudioClip)
                     {
-                        currentLength = (o as AudioClip).length;
+                        currentLength = (content as AudioClip).length;
                     }
-                    else if (o is MPlayable && !ReferenceEquals(this, o))
+                    else if (content is MPlayable && !ReferenceEquals(this, content))
                     {
-                        currentLength = (o as MPlayable).Length;
+                        currentLength = (content as MPlayable).Length;
                     }
 
-                    if (currentLength > l)
+                    if (currentLength > longest)
                     {
-                        l = currentLength;
+                        longest = currentLength;
                     }
                 }
 
-                return l;
+                return longest;
             }
         }
 
