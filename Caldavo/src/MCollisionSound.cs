@@ -15,12 +15,12 @@ namespace Caldavo {
         {
             if (AudioEvent != null)
             {
-                float m = col.relativeVelocity.magnitude;
-                if (m >= MinMagnitude && (Time.time - _lastCollisionTime) > MinTriggerDelay)
+                float magnitude = col.relativeVelocity.magnitude;
+                if (magnitude >= MinMagnitude && (Time.time - _lastCollisionTime) > MinTriggerDelay)
                 {
                     // Log10 of the speed above the threshold, e.g. 15 against 5 gives 1. A speed
                     // exactly at the threshold gives negative infinity.
-                    float vol = Mathf.Log10(m- MinMagnitude);
+                    float vol = Mathf.Log10(magnitude- MinMagnitude);
                     AudioEvent.Play(transform, new MInstanceParameters(-1,-1) { InputParameter = vol});
                     _lastCollisionTime = Time.time;
                 }

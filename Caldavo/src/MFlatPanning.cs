@@ -76,10 +76,10 @@ namespace Caldavo {
             // is 0.2, so the fade starts at 0.8 from centre (viewport 0.1 or 0.9), and points
             // inside that area end up negative.
             Vector2 deltaViewportPos = new Vector2(Mathf.Abs(viewportPos.x * 2.0f - 1.0f), Mathf.Abs(viewportPos.y * 2.0f - 1.0f)) - new Vector2(1.0f - innerPos, 1.0f - innerPos);
-            float distVecY = innerPos + outerMaxMargin;
+            float fadeSpan = innerPos + outerMaxMargin;
             // Negative offsets clamp to 0, so sounds inside the inner area sit at distance 0.
-            float clampedX = Mathf.Lerp(0, _config.FlatMaxDistance, Mathf.Clamp(deltaViewportPos.x / distVecY, 0, 1f));
-            float clampedY = Mathf.Lerp(0, _config.FlatMaxDistance, Mathf.Clamp(deltaViewportPos.y / distVecY, 0, 1f));
+            float clampedX = Mathf.Lerp(0, _config.FlatMaxDistance, Mathf.Clamp(deltaViewportPos.x / fadeSpan, 0, 1f));
+            float clampedY = Mathf.Lerp(0, _config.FlatMaxDistance, Mathf.Clamp(deltaViewportPos.y / fadeSpan, 0, 1f));
             // In a corner both axes count, as a magnitude capped at the maximum distance.
             return Mathf.Min(Mathf.Sqrt(clampedX * clampedX + clampedY * clampedY), _config.FlatMaxDistance);
         }

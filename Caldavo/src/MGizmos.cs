@@ -93,14 +93,14 @@ namespace Caldavo
                 if (current.outTangent != 0 || next.inTangent != 0)
                 {
                     //cut segment in parts
-                    float steps = (next.time - current.time) / 20;
+                    float stepLength = (next.time - current.time) / 20;
 
                     // Eased segments are split into 20 straight pieces to follow the curve shape.
                     // For keys at time 0 and 1, each piece spans 0.05.
                     for (int s = 0; s < 20; s++)
                     {
-                        float time1 = current.time + s * steps;
-                        float time2 = current.time + (1 + s) * steps;
+                        float time1 = current.time + s * stepLength;
+                        float time2 = current.time + (1 + s) * stepLength;
 
                         float value1 = MManager.Config.FlatPanningDebth.Evaluate(time1);
                         float value2 = MManager.Config.FlatPanningDebth.Evaluate(time2);

@@ -88,10 +88,10 @@ namespace Caldavo
                 } 
             }
 
-            MListener m = listenerGo.GetComponent<MListener>();
-            if (m == null)
-                m = listenerGo.AddComponent<MListener>();
-            return m;
+            MListener listener = listenerGo.GetComponent<MListener>();
+            if (listener == null)
+                listener = listenerGo.AddComponent<MListener>();
+            return listener;
         }
 
         private void Awake()
