@@ -145,7 +145,7 @@ namespace Caldavo {
 		private static double _easeInOutQuad(double start, double end, double value){
 			// Doubling time splits the curve into two halves that are eased separately and meet at
 			// the midpoint.
-			value /= ((double)0.5);
+			value /= 0.5;
 			end -= start;
 			if (value < 1) return end * 0.5 * value * value + start;
 			value--;
@@ -164,7 +164,7 @@ namespace Caldavo {
 		}
 
 		private static double _easeInOutCubic(double start, double end, double value){
-			value /= ((double)0.5);
+			value /= 0.5;
 			end -= start;
 			if (value < 1) return end * 0.5 * value * value * value + start;
 			value -= 2;
@@ -199,7 +199,7 @@ namespace Caldavo {
 		}
 
 		private static double _easeInOutExpo(double start, double end, double value){
-			value /= ((double)0.5);
+			value /= 0.5;
 			end -= start;
 			if (value < 1) return end * 0.5 * Math.Pow(2, 10 * (value - 1)) + start;
 			value--;
