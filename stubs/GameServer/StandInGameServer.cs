@@ -429,7 +429,7 @@ namespace GameServer
                             break;
                         }
                         var response = new SCrucible(new CrucibleContext(this, account), data.CrucibleState).StartMatch(match.Token, match.NodeId);
-                        // StartMatch leaves the human seat unnamed; the standalone client names it (ClientController.Games.cs:599).
+                        // StartMatch leaves the human seat unnamed; the standalone client names it (ClientController.StartCrucibleMatch).
                         if (response.GameSetup != null)
                         {
                             var human = response.GameSetup.players[0];

@@ -329,7 +329,7 @@ namespace BrisaTec.Tests
             return p;
         }
 
-        // Plays the setup's game as GameController.cs:562 and AI.cs join them: SetupGame/BeginGame for `viewer`, then each move
+        // Plays the setup's game as GameController.Start and AI.cs join them: SetupGame/BeginGame for `viewer`, then each move
         // chosen by SAI2 (with `ai`, else the setup's AI) and applied with ApplyAction, each move played going into `history`.
         // seen(sgame, seat) comes before each move, applied(seat, action played, error) after it: a refused move, a move past
         // 20 in a turn or any move of seat `passing` ends the turn instead. Stops at the game's end or after `moves` moves.

@@ -11,7 +11,7 @@ namespace BrisaTec.Tests
         // Card guids of Resources/GameData/CardDb.json: a blue and a red deck.
         static readonly ulong[] Blue = { 200001, 200002, 200003 }, Red = { 200004, 200005, 200006 };
 
-        // As GameController.cs:562 and AI.cs join them: SetupGame/BeginGame, then each move from
+        // As GameController.Start and AI.cs join them: SetupGame/BeginGame, then each move from
         // SAI2 applied with ApplyAction, which must accept it.
         static (SGame, GameHistory) PlayMatch()
         {

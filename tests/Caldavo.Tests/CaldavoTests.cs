@@ -312,7 +312,7 @@ namespace Caldavo.Tests
         }
 
         [Fact]
-        public void SourceSettingsReachTheSource() // Voice.cs:245 and :280-281
+        public void SourceSettingsReachTheSource() // Voice.SetSourceProperty and SetSourceProperties
         {
             var s = Sound(Clip(1));
             Adv(s).BypassListenerFx = true;
