@@ -96,18 +96,18 @@ namespace BrisaTec.Ccg
     /// </summary>
     public static void EndGame(SGame sgame, bool isLocalUIAction)
     {
-      using (var p = Presentation.Build(sgame, "GameSimulator.EndGame"))
+      using (var presentation = Presentation.Build(sgame, "GameSimulator.EndGame"))
       {
         for (int i = 0; i < sgame.players.Count; i++)
         {
           SPlayer player = sgame.players[i];
           if (player.IsWinner)
           {
-            ScenarioScript.FireEvent(GameScriptContext.WinMatch(sgame, player, p));
+            ScenarioScript.FireEvent(GameScriptContext.WinMatch(sgame, player, presentation));
           }
         }
 
-        ScenarioScript.FireEvent(GameScriptContext.EndGame(sgame, p));
+        ScenarioScript.FireEvent(GameScriptContext.EndGame(sgame, presentation));
 
         // The phase is set before closeOpenPhases so that the close step already runs in the
         // game-over state.
@@ -123,7 +123,7 @@ namespace BrisaTec.Ccg
           // to the normal end screen.
           if (sgame.Retry && XDebug.Verify(sgame.MatchType == MatchType.Puzzle, default(ParamGuard)))
           {
-            p.Sequence(IID.Invalid, 1.2f, delegate
+            presentation.Sequence(IID.Invalid, 1.2f, delegate
             {
               // If the game-end modal is already open when the delay elapses, the callback does
               // nothing, so the flow is not started twice.
@@ -137,8 +137,8 @@ namespace BrisaTec.Ccg
           {
             // FindIndex returns -1 when no player is a winner, and that -1 is what OnEndGame
             // receives. With several winners, only the first index is passed.
-            int winnerIndex = sgame.players.FindIndex((SPlayer p2) => p2.IsWinner);
-            p.Sequence(IID.Invalid, 2f, delegate
+            int winnerIndex = sgame.players.FindIndex((SPlayer splayer) => splayer.IsWinner);
+            presentation.Sequence(IID.Invalid, 2f, delegate
             {
               if (!ModalStates.Instance.IsActive(ModalState.GameEnd))
               {
@@ -297,10 +297,9 @@ namespace BrisaTec.Ccg
       /// </summary>
       public void ResolvePreCombatAttack()
       {
-        DefenderContext[] array = defenders;
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < defenders.Length; i++)
         {
-          DefenderContext defenderContext = array[i];
+          DefenderContext defenderContext = defenders[i];
           if (defenderContext.Defender != null)
           {
             SAbilities.TriggerAbilities(new SActivationContext(sgame, attacker, Trigger.PreCombatAttack, defenderContext.Defender));
@@ -320,10 +319,10 @@ namespace BrisaTec.Ccg
       public void CalculatePresentationAtackBuffs()
       {
         // The default of -1 is passed to GetFocus for defenders when there is no live attacker.
-        int num = -1;
+        int attackerLane = -1;
         if (attacker != null && attacker.IsAlive)
         {
-          num = attacker.Lane;
+          attackerLane = attacker.Lane;
           PresentationAttack = attacker.Attack;
           PresentationAttackModifier = 0;
           // Bonuses are computed only for positive base attack. A 0-attack attacker keeps a
@@ -331,10 +330,9 @@ namespace BrisaTec.Ccg
           if (PresentationAttack > 0)
           {
             PresentationAttackModifier += GetFocus(attacker, primaryLaneIndex);
-            DefenderContext[] array = defenders;
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < defenders.Length; i++)
             {
-              SCreature defender = array[i].Defender;
+              SCreature defender = defenders[i].Defender;
               if (defender != null && defender.IsAlive)
               {
                 // Slayer is added once when any defender is alive, not once per defender. The
@@ -350,17 +348,17 @@ namespace BrisaTec.Ccg
         {
           for (int j = 0; j < defenders.Length; j++)
           {
-            SCreature defender2 = defenders[j].Defender;
-            if (defender2 != null && defender2.IsAlive)
+            SCreature defender = defenders[j].Defender;
+            if (defender != null && defender.IsAlive)
             {
-              defenders[j].PresentationAttack = defender2.Attack;
+              defenders[j].PresentationAttack = defender.Attack;
               defenders[j].PresentationAttackModifier = 0;
               if (defenders[j].PresentationAttack > 0)
               {
                 // A defender's focus is taken against the attacker's lane, while the attacker's
                 // focus uses primaryLaneIndex.
-                defenders[j].PresentationAttackModifier = GetFocus(defender2, num);
-                defenders[j].PresentationAttackModifier += defender2.GetCachedValue(CardEffect.EffectCache.Slayer);
+                defenders[j].PresentationAttackModifier = GetFocus(defender, attackerLane);
+                defenders[j].PresentationAttackModifier += defender.GetCachedValue(CardEffect.EffectCache.Slayer);
               }
             }
           }
