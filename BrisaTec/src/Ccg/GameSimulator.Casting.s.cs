@@ -259,8 +259,8 @@ namespace BrisaTec.Ccg {
 			scard.RevealCardFaceAll(sgame);
 
 			// Both PlayCard and the card's own cast trigger fire in one activation context.
-			TriggerSet tri = new TriggerSet(Trigger.PlayCard, trigger);
-			SActivationContext actContext = new SActivationContext(sgame, scard, tri, targets);
+			TriggerSet triggers = new TriggerSet(Trigger.PlayCard, trigger);
+			SActivationContext actContext = new SActivationContext(sgame, scard, triggers, targets);
 			CopyActionValueStoreToContext(action, ref actContext);
 
 			int mapChoiceValue;
@@ -356,7 +356,7 @@ namespace BrisaTec.Ccg {
 							int owner = scard.owner;
 							BurnState scardBurnState = scard.BurnState;
 							CardFlags scardFlags = scard.Flags;
-							uint scardRevealed = scard.revealedStealth;
+							uint scardRevealedStealth = scard.revealedStealth;
 
 							float cardBanishTime = GlobalSingleton<GameDatabase>.Instance.uiData.CardBanishTime;
 							presentation.Sequence(scard.Iid, PresentationChannel.All, 0, cardBanishTime,
@@ -366,7 +366,7 @@ namespace BrisaTec.Ccg {
 										card.BanishFromGame();
 									}
 									GameController.TrackCard(owner, playerIndex, scardIid, scardGuid,
-										scardBurnState, scardFlags, scardRevealed, CardTracker.TrackedZone.Banished);
+										scardBurnState, scardFlags, scardRevealedStealth, CardTracker.TrackedZone.Banished);
 								});
 						}
 						else if (sgame.IsPopulateOnReload) {

@@ -719,12 +719,12 @@ namespace BrisaTec.Ccg
 					{
 						if (existingSEnchantmentIid.IsValid)
 						{
-							var obj = GameController.Instance.GetObject<LaneEnchantment>(existingSEnchantmentIid);
-							if (obj != null)
+							var existingEnchantment = GameController.Instance.GetObject<LaneEnchantment>(existingSEnchantmentIid);
+							if (existingEnchantment != null)
 							{
 								// Lowers the old art's sorting order by one so the new enchantment
 								// draws on top while the old one fades.
-								obj.art.sortingOrder -= 1;
+								existingEnchantment.art.sortingOrder -= 1;
 							}
 						}
 
@@ -744,18 +744,18 @@ namespace BrisaTec.Ccg
 						// Fade out
 						presentation.Sequence(existingSEnchantmentIid, fPause, (fPause * 2f) + 0.1f, () =>
 						{
-							var obj = GameController.Instance.GetObject<LaneEnchantment>(existingSEnchantmentIid);
-							if (obj != null)
+							var existingEnchantment = GameController.Instance.GetObject<LaneEnchantment>(existingSEnchantmentIid);
+							if (existingEnchantment != null)
 							{
 								// restore overwritten abilities
-								obj.OverwriteAbilities(existingSLaneEnchantmentAbilities);
+								existingEnchantment.OverwriteAbilities(existingSLaneEnchantmentAbilities);
 								// An ephemeral enchantment is tracked as banished and removed from
 								// the game; any other goes to the graveyard.
 								if (existingSLaneEnchantmentEphemeral)
 								{
-									if (obj.Card != null)
+									if (existingEnchantment.Card != null)
 									{
-										Card card = obj.Card as Card;
+										Card card = existingEnchantment.Card as Card;
 										if (card != null)
 										{
 											GameController.TrackCard(card.OwnerIndex, card.OwnerIndex, card.Iid, card.CardGuid, card.BurnState, card.CardFlags,
@@ -763,11 +763,11 @@ namespace BrisaTec.Ccg
 										}
 									}
 
-									obj.RemoveFromGame();
+									existingEnchantment.RemoveFromGame();
 								}
 								else
 								{
-									obj.SendToGraveyard();
+									existingEnchantment.SendToGraveyard();
 								}
 							}
 						});
