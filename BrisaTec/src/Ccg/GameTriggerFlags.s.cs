@@ -277,11 +277,11 @@ namespace BrisaTec.Ccg
             {
                 // GetRawConstantValue yields the enum's underlying value; ChangeType turns it into
                 // an int before the cast.
-                Trigger value = (Trigger)Convert.ChangeType(db[tok].Field.GetRawConstantValue(), typeof(int));
+                Trigger trigger = (Trigger)Convert.ChangeType(db[tok].Field.GetRawConstantValue(), typeof(int));
                 // A named Trigger at or past TriggerCount is rejected rather than shifted.
-                if ((int)value < TriggerCount)
+                if ((int)trigger < TriggerCount)
                 {
-                    this.value |= ((ulong)1 << (int)value);
+                    this.value |= ((ulong)1 << (int)trigger);
                 }
                 else
                 {
@@ -296,10 +296,10 @@ namespace BrisaTec.Ccg
             }
             else
             {
-                ulong n;
-                if (BrisaTec.Util.XString.TryParse(tok, out n))
+                ulong bits;
+                if (BrisaTec.Util.XString.TryParse(tok, out bits))
                 {
-                    this.value |= n;
+                    this.value |= bits;
                 }
                 else
                 {
