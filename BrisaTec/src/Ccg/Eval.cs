@@ -86,11 +86,11 @@ namespace BrisaTec.Ccg
         {
             // Folding is limited to addition and subtraction trees; every other node is returned
             // unchanged.
-            return SimplifyAddSubract(eval);
+            return SimplifyAddSubtract(eval);
         }
         
         #region AddSubtract
-        private static IEval<long> SimplifyAddSubract(IEval<long> eval)
+        private static IEval<long> SimplifyAddSubtract(IEval<long> eval)
         {
             // The original node is returned unless something was folded, so an untouched subtree
             // keeps its reference identity.
@@ -98,67 +98,67 @@ namespace BrisaTec.Ccg
 
             if (eval != null)
             {
-                var a = eval as EvalAdd;
-                var s = eval as EvalSubtract;
+                var add = eval as EvalAdd;
+                var subtract = eval as EvalSubtract;
 
-                if (a != null)
+                if (add != null)
                 {
                     // EvalAdd keeps its operands on EvalBinOpBase<long,long,long>. GetField on the
                     // runtime type does not return private fields declared in base classes, but
                     // these fields are protected, so the lookup succeeds.
-                    var aa = GetSubexpression(a, a.GetType(), "A") as IEval<long>;
-                    var ab = GetSubexpression(a, a.GetType(), "B") as IEval<long>;
+                    var operandA = GetSubexpression(add, add.GetType(), "A") as IEval<long>;
+                    var operandB = GetSubexpression(add, add.GetType(), "B") as IEval<long>;
 
-                    if (aa != null && ab != null)
+                    if (operandA != null && operandB != null)
                     {
-                        var ea = SimplifyAddSubract(aa);
-                        var eb = SimplifyAddSubract(ab);
+                        var simplifiedA = SimplifyAddSubtract(operandA);
+                        var simplifiedB = SimplifyAddSubtract(operandB);
 
-                        var a2 = ea as EvalConstant<long>;
-                        var b2 = eb as EvalConstant<long>;
+                        var constantA = simplifiedA as EvalConstant<long>;
+                        var constantB = simplifiedB as EvalConstant<long>;
 
                         // Two constant operands fold into a single constant, e.g. (2 + 3) - 1
                         // becomes 5 - 1 and then 4. Checked arithmetic is not used, so an overflow
                         // wraps.
-                        if (a2 != null && b2 != null)
+                        if (constantA != null && constantB != null)
                         {
                             // A default context is enough here because constants ignore the
                             // context.
                             var c = new SActivationContext();
-                            result = new EvalConstant<long>(a2.Evaluate(ref c) + b2.Evaluate(ref c));
+                            result = new EvalConstant<long>(constantA.Evaluate(ref c) + constantB.Evaluate(ref c));
                         }
-                        else if (aa != ea || ab != eb)
+                        else if (operandA != simplifiedA || operandB != simplifiedB)
                         {
                             // Only partial folding happened, so a new node is built over the
                             // simplified children and the original is left as it was.
-                            result = new EvalAdd(ea, eb);
+                            result = new EvalAdd(simplifiedA, simplifiedB);
                         }
                     }
                 }
 
                 // The add and subtract branches are exclusive, since one object cannot be both
                 // types.
-                if (s != null)
+                if (subtract != null)
                 {
-                    var aa = GetSubexpression(s, s.GetType(), "A") as IEval<long>;
-                    var ab = GetSubexpression(s, s.GetType(), "B") as IEval<long>;
+                    var operandA = GetSubexpression(subtract, subtract.GetType(), "A") as IEval<long>;
+                    var operandB = GetSubexpression(subtract, subtract.GetType(), "B") as IEval<long>;
 
-                    if (aa != null && ab != null)
+                    if (operandA != null && operandB != null)
                     {
-                        var ea = SimplifyAddSubract(aa);
-                        var eb = SimplifyAddSubract(ab);
+                        var simplifiedA = SimplifyAddSubtract(operandA);
+                        var simplifiedB = SimplifyAddSubtract(operandB);
 
-                        var a2 = ea as EvalConstant<long>;
-                        var b2 = eb as EvalConstant<long>;
+                        var constantA = simplifiedA as EvalConstant<long>;
+                        var constantB = simplifiedB as EvalConstant<long>;
 
-                        if (a2 != null && b2 != null)
+                        if (constantA != null && constantB != null)
                         {
                             var c = new SActivationContext();
-                            result = new EvalConstant<long>(a2.Evaluate(ref c) - b2.Evaluate(ref c));
+                            result = new EvalConstant<long>(constantA.Evaluate(ref c) - constantB.Evaluate(ref c));
                         }
-                        else if (aa != ea || ab != eb)
+                        else if (operandA != simplifiedA || operandB != simplifiedB)
                         {
-                            result = new EvalSubtract(ea, eb);
+                            result = new EvalSubtract(simplifiedA, simplifiedB);
                         }
                     }
                 }
