@@ -320,7 +320,7 @@ namespace BrisaTec.Ccg
             }
             // Loses standard legality when the card total is under 40. Only the phantom change is
             // reported in the return value.
-            if (IsStandardLegal && Cards.Count < 40)
+            if (IsStandardLegal && Cards.Count < Globals.StandardLegalMinDeckSize)
             {
                 Flags &= ~DeckFlags.StandardLegal;
                 log.Log($"SetCardMax() Deck not legal. DeckId:{Dbid}; Name:{Name}");
@@ -412,7 +412,7 @@ namespace BrisaTec.Ccg
         public static bool ValidateDeckName(string name)
         {
             // Deck names must be 1 to 40 characters from the listed set.
-            if (String.IsNullOrEmpty(name) || name.Length > 40) return false;
+            if (String.IsNullOrEmpty(name) || name.Length > Globals.MaxDeckNameLength) return false;
             foreach (var c in name)
             {
                 if ("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789 !@#$%^&*()-_+<>?".IndexOf(c) < 0)
@@ -432,7 +432,7 @@ namespace BrisaTec.Ccg
             // Unlike ValidateDeckName, an empty string passes here. Only null or too-long names
             // fail.
             if (name == null) return false;
-            if (name.Length > 40) return false;
+            if (name.Length > Globals.MaxDeckNameLength) return false;
             foreach (var c in name)
             {
                 if ("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789 !@#$%^&*()-_+<>?".IndexOf(c) < 0)
@@ -530,24 +530,24 @@ namespace BrisaTec.Ccg
                     }
                     else
                     {
-                        var num = kvp.Value.Count;
+                        var count = kvp.Value.Count;
 
                         // Entries with a count of 0 are logged here instead of being treated as
                         // valid.
-                        if (num <= 0)
+                        if (count <= 0)
                         {
-                            XDebug.LogWarning($"DeckList.Validate() - {carddata} has invalid count: {num}");
+                            XDebug.LogWarning($"DeckList.Validate() - {carddata} has invalid count: {count}");
                             addToPruneList(ref pruneList, guid, 0);
                         }
                         else
                         {
                             var maxNum = GlobalSingleton<GameDatabase>.Instance.gameData.MaxCountInDeckByRarity[(int)carddata.rarity];
-                            // Mobs are exempt from the rarity cap. Lowering num here only affects
+                            // Mobs are exempt from the rarity cap. Lowering count here only affects
                             // the ownership comparison that follows.
-                            if (!isMob && num > maxNum)
+                            if (!isMob && count > maxNum)
                             {
                                 XDebug.LogWarning("DeckList.Validate() - greater than rarity max guid:{0}", guid);
-                                num = maxNum;
+                                count = maxNum;
                             }
 
                             if (!isMob && collection != null)
@@ -555,7 +555,7 @@ namespace BrisaTec.Ccg
                                 uint numInCollection = collection.GetCardCount(kvp.Key);
                                 // Owning fewer copies than the deck uses marks the deck phantom.
                                 // The deck can still be standard legal.
-                                if (num > numInCollection)
+                                if (count > numInCollection)
                                 {
                                     isPhantom = true;
                                 }
@@ -565,7 +565,7 @@ namespace BrisaTec.Ccg
                 }
                 // Legality depends only on the total card count (at least 40), or on being a mob.
                 // Mobs are never marked phantom.
-                if (isMob || Cards.Count >= 40)
+                if (isMob || Cards.Count >= Globals.StandardLegalMinDeckSize)
                 {
                     Flags |= DeckFlags.StandardLegal;
                 }
@@ -596,8 +596,8 @@ namespace BrisaTec.Ccg
 
             var pathGuid=PathPlayerModifier;
             var pathEN = CardDatabase.Instance.GetEnglishCardNameFromGuid(pathGuid);
-            var paturlGuid=PowerPlayerModifier;
-            var paturlEN = CardDatabase.Instance.GetEnglishCardNameFromGuid(paturlGuid);
+            var powerGuid=PowerPlayerModifier;
+            var powerEN = CardDatabase.Instance.GetEnglishCardNameFromGuid(powerGuid);
 
             if (!string.IsNullOrEmpty(Name))
             {
@@ -617,7 +617,7 @@ namespace BrisaTec.Ccg
             // A missing path or power is written as "none". On import, that name is then looked up
             // like any other card name.
             sb.AppendFormat("path: {0}\r\n", pathEN == null ? "none" : XString.CultureInvariant(pathEN));
-            sb.AppendFormat("power: {0}\r\n", paturlEN == null ? "none" : XString.CultureInvariant(paturlEN));
+            sb.AppendFormat("power: {0}\r\n", powerEN == null ? "none" : XString.CultureInvariant(powerEN));
 
             var checkDupes = new List<ListEntry>();
 
@@ -644,10 +644,10 @@ namespace BrisaTec.Ccg
 
             foreach(var entry in checkDupes)
             {
-                var pter = CardDatabase.Instance.GetEnglishCardNameFromGuid(entry.Data.guid);
-                if (pter != null)
+                var cardEN = CardDatabase.Instance.GetEnglishCardNameFromGuid(entry.Data.guid);
+                if (cardEN != null)
                 {
-                    sb.AppendFormat("{0} {1}\r\n", entry.Count, XString.CultureInvariant(pter));
+                    sb.AppendFormat("{0} {1}\r\n", entry.Count, XString.CultureInvariant(cardEN));
                 }
             }
             return sb.ToString();
@@ -680,15 +680,15 @@ namespace BrisaTec.Ccg
             string name = XString.ReadToDelimiter("name:", str, lineBreakDelimiters, ref pos, out delimiter);
             // Names that are too long are ignored and the default "Deck" is kept. The name is not
             // checked against the allowed character set.
-            if (!string.IsNullOrEmpty(name) && name.Length <= 40)
+            if (!string.IsNullOrEmpty(name) && name.Length <= Globals.MaxDeckNameLength)
             {
                 deck.Name = name;
             }
 
-            string artpter = XString.ReadToDelimiter("coverart:", str, lineBreakDelimiters, ref pos, out delimiter);
-            if (!string.IsNullOrEmpty(artpter))
+            string artName = XString.ReadToDelimiter("coverart:", str, lineBreakDelimiters, ref pos, out delimiter);
+            if (!string.IsNullOrEmpty(artName))
             {
-                var artguid = CardDatabase.Instance.GetCardGuidFromImport(artpter);
+                var artguid = CardDatabase.Instance.GetCardGuidFromImport(artName);
                 if (artguid != GUID.Invalid)
                 {
                     var artcard = CardDatabase.Instance.GetCardData(artguid);
@@ -700,23 +700,23 @@ namespace BrisaTec.Ccg
             }
 
             // player modifiers
-            var pathpter = XString.ReadToDelimiter("path:", str, lineBreakDelimiters, ref pos, out delimiter);
-            if (!string.IsNullOrEmpty(pathpter))
+            var pathName = XString.ReadToDelimiter("path:", str, lineBreakDelimiters, ref pos, out delimiter);
+            if (!string.IsNullOrEmpty(pathName))
             {
-                var pathguid = CardDatabase.Instance.GetCardGuidFromImport(pathpter);
+                var pathguid = CardDatabase.Instance.GetCardGuidFromImport(pathName);
                 if (pathguid != GUID.Invalid)
                 {
                     deck.SetPlayerModifier(pathguid);
                 }
             }
 
-            var paturlpter = XString.ReadToDelimiter("power:", str, lineBreakDelimiters, ref pos, out delimiter);
-            if (!string.IsNullOrEmpty(paturlpter))
+            var powerName = XString.ReadToDelimiter("power:", str, lineBreakDelimiters, ref pos, out delimiter);
+            if (!string.IsNullOrEmpty(powerName))
             {
-                var paturlguid = CardDatabase.Instance.GetCardGuidFromImport(paturlpter);
-                if (paturlguid != GUID.Invalid)
+                var powerguid = CardDatabase.Instance.GetCardGuidFromImport(powerName);
+                if (powerguid != GUID.Invalid)
                 {
-                    deck.SetPlayerModifier(paturlguid);
+                    deck.SetPlayerModifier(powerguid);
                 }
             }
             
@@ -733,19 +733,19 @@ namespace BrisaTec.Ccg
                 var countAndCardPos = 0;
                 // The count is the text before the first space, and the rest of the line is the
                 // card name. Example: "3 Some Card" gives count 3 and name "Some Card".
-                var num_str = XString.ReadToDelimiter(null, countAndCard, ' ', ref countAndCardPos);
-                int num;
+                var count_str = XString.ReadToDelimiter(null, countAndCard, ' ', ref countAndCardPos);
+                int count;
 
-                if (int.TryParse(num_str, out num))
+                if (int.TryParse(count_str, out count))
                 {
                     // Lines with counts outside 1 to 4, or with text that is not a number, are
                     // skipped without an error.
-                    if (num > 0 && num <= 4)
+                    if (count > 0 && count <= 4)
                     {
                         if ( countAndCardPos < countAndCard.Length )
                         {
-                            string cardpter = countAndCard.Substring(countAndCardPos);
-                            var cardguid = CardDatabase.Instance.GetCardGuidFromImport(cardpter);
+                            string cardName = countAndCard.Substring(countAndCardPos);
+                            var cardguid = CardDatabase.Instance.GetCardGuidFromImport(cardName);
                             if (cardguid != GUID.Invalid)
                             {
                                 if (CardDatabase.Instance.GetCardData(cardguid) != null)
@@ -753,7 +753,7 @@ namespace BrisaTec.Ccg
                                     // Goes through the rarity limit, so a count higher than the
                                     // cap is reduced. Repeated lines for the same card add up only
                                     // to the cap.
-                                    deck.AddCard(cardguid, (uint)num);
+                                    deck.AddCard(cardguid, (uint)count);
                                 }
                             }
                         }
