@@ -117,7 +117,7 @@ namespace BrisaTec.Ccg {
                 ret = true;
             }
 
-            if (IsStandardLegal && Cards.Count < 40) {
+            if (IsStandardLegal && Cards.Count < Globals.StandardLegalMinDeckSize) {
                 Flags &= ~DeckFlags.StandardLegal;
                 log.Log(string.Format("SetCardMax() Deck not legal. DeckId:{0}; Name:{1}", Dbid, Name));
                 ret = true;

@@ -138,7 +138,7 @@ namespace BrisaTec.Ccg
 
             // A player may hold at most 100 decks; at that count New and Copy are disabled with
             // the MaxDecksReached tooltip.
-            if (decks.Count >= 100)
+            if (decks.Count >= Globals.MaxDecksCount)
             {
                 return "MaxDecksReached";
             }
@@ -1051,8 +1051,8 @@ namespace BrisaTec.Ccg
                 // next one must be numbered from at least 3.
                 if (slug.DeckName.Length > copyOf.Length && string.Compare(slug.DeckName, 0, copyOf, 0, copyOf.Length, true) == 0)
                 {
-                    var str = slug.DeckName.Substring(copyOf.Length + 1);
-                    if (string.Compare(rootName, str, true) == 0)
+                    var copiedRootName = slug.DeckName.Substring(copyOf.Length + 1);
+                    if (string.Compare(rootName, copiedRootName, true) == 0)
                     {
                         maxDupe = XMath.Max(maxDupe, 2);
                     }
@@ -1066,13 +1066,13 @@ namespace BrisaTec.Ccg
                     if (slug.DeckName[slug.DeckName.Length - 1] == ')')
                     {
                         int pos = slug.DeckName.LastIndexOf('(');
-                        int num;
+                        int copyNumber;
                         // The text between the last '(' and the final ')' must parse as an
                         // integer; names like "Foo (bar)" are ignored.
                         if (pos >= 0 &&
-                            Int32.TryParse(slug.DeckName.Substring(pos + 1, slug.DeckName.Length - pos - 2), out num))
+                            Int32.TryParse(slug.DeckName.Substring(pos + 1, slug.DeckName.Length - pos - 2), out copyNumber))
                         {
-                            maxDupe = XMath.Max(maxDupe, num);
+                            maxDupe = XMath.Max(maxDupe, copyNumber);
                         }
                     }
                 }
@@ -1083,7 +1083,7 @@ namespace BrisaTec.Ccg
             if (maxDupe <= 1)
             {
                 var name = copyOf + " " + rootName;
-                if (name.Length <= 40)
+                if (name.Length <= Globals.MaxDeckNameLength)
                 {
                     return name;
                 }
@@ -1098,8 +1098,8 @@ namespace BrisaTec.Ccg
             // Trim the root so root plus uniquifier fits 40 characters; e.g. uniquifier " (3)" is
             // 4 long, so at most 36 characters of the root are kept. The clamp keeps the length
             // between 0 and the root's own length.
-            var shortName = rootName.Substring(0, XMath.Clamp(40 - uniquifier.Length, 0, rootName.Length)) + uniquifier;
-            if (shortName.Length <= 40)
+            var shortName = rootName.Substring(0, XMath.Clamp(Globals.MaxDeckNameLength - uniquifier.Length, 0, rootName.Length)) + uniquifier;
+            if (shortName.Length <= Globals.MaxDeckNameLength)
             {
                 return shortName;
             }
