@@ -27,7 +27,7 @@ namespace BrisaTec.Ccg
             long iType = ability.Values[effectIndex].EvaluateLong(ref context);
             // The evaluated value must be a valid ManaType index from 0 to 6; anything outside is
             // an error rather than a cast to an undefined enum value.
-            if (iType < 0 || iType >= 7)
+            if (iType < 0 || iType >= (int)ManaType.Count)
                 return new ActivationResult(ActivationResultType.Error, "simulate DecrementManaMax: Unknown mana type");
 
             ManaType type = (ManaType)iType;
@@ -53,8 +53,8 @@ namespace BrisaTec.Ccg
                     player.CaptureMana(out manaGems, out mana, out manaTemporary);
                     presentation.Sequence(player.Iid, PresentationChannel.ManaBar, 0.0f, delegate
                     {
-                        var p = GameController.GetPlayer(playerIndex);
-                        if (XDebug.Verify(p != null)) p.UpdateMana(ManaBarBase.RefreshCause.Destroy, mana, manaTemporary, manaGems);
+                        var playerObject = GameController.GetPlayer(playerIndex);
+                        if (XDebug.Verify(playerObject != null)) playerObject.UpdateMana(ManaBarBase.RefreshCause.Destroy, mana, manaTemporary, manaGems);
                     });
                 }
             }

@@ -574,9 +574,9 @@ namespace BrisaTec.Ccg
 					return (long) data.burn;
 				}
 			}
-			// When there is no entity or no card data, 6 is returned instead of 0, so 0 stays a
-			// real burn value for callers that compare against it.
-			return 6;
+			// When there is no entity or no card data, Clear (6) is returned instead of 0, so 0
+			// stays a real burn value for callers that compare against it.
+			return (long)ManaType.Clear;
 		}
 	}
 
