@@ -228,8 +228,7 @@ public class EditorCard : BaseEditorCard {
         }
       }
     }
-    string text = typestring.ToString();
-    typeText.Text = text;
+    typeText.Text = typestring.ToString();
   }
 
   void setupAttackDefense( CardData carddata ) {

@@ -36,8 +36,7 @@ namespace BrisaTec.Ccg
 				// chaining property reads.
 				return NullSEntity.Instance;
 			}
-			ISEntity path = player.Path;
-			return path;
+			return player.Path;
 		}
 	}
 }

@@ -36,8 +36,7 @@ namespace BrisaTec.Ccg
 				// chaining property reads.
 				return NullSEntity.Instance;
 			}
-			ISEntity power = player.Power;
-			return power;
+			return player.Power;
 		}
 	}
 }
