@@ -467,9 +467,9 @@ public class Graveyard : Entity,
 	{
 		// Reports whether the card was present but leaves the list unchanged; the logical removal
 		// happens through the container calls.
-		var b = cards.IndexOf(card) >= 0;
+		var wasPresent = cards.IndexOf(card) >= 0;
 		card.SetContainerZoomAware(null);
-		return b;
+		return wasPresent;
 	}
 
 	public void Bounce(Card card)
@@ -742,9 +742,9 @@ public class Graveyard : Entity,
 	{
 		BaseCard card = null;
 		if (show && CardCount > 0) {
-			var c = getTopCard();
-			card = c;
-			if (c != null) {
+			var topCard = getTopCard();
+			card = topCard;
+			if (topCard != null) {
 				CardTooltipController.ShowDelayed(this, CardTooltipTarget, card, stillShow: () => {
 					// The tooltip appears after a delay and only if the pointer is still inside,
 					// the pile is not zoomed and it still holds cards.

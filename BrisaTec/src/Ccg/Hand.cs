@@ -132,13 +132,13 @@ public class Hand : BaseHand, IPointerEnterHandler, IPointerExitHandler, IPointe
   }
 
   protected override int getCardFanCount() {
-    int c = base.getCardFanCount();
+    int fanCount = base.getCardFanCount();
     // While a card is dragged outside the hand, with no insertion slot, the fan leaves out its gap
     // so the remaining cards close up.
     if (IsDraggingCard && this.insertionIdx < 0) {
-      --c;
+      --fanCount;
     }
-    return c;
+    return fanCount;
   }
 
   protected override void OnIsInteractionAllowedChanged(bool wasInteractionAllowed) {

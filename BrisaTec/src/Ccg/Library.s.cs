@@ -539,11 +539,11 @@ namespace BrisaTec.Ccg {
 				// A freshly deserialized instance has one owner, whatever refcount was saved.
 				refcount = 1;
 				for (int ii = 0; ii < cards.Count; ii++) {
-					var c = cards[ii];
-					if (!c.OnAfterJsonDeserialize1Self(sgame)) {
+					var libCard = cards[ii];
+					if (!libCard.OnAfterJsonDeserialize1Self(sgame)) {
 						return false;
 					}
-					cards[ii] = c;
+					cards[ii] = libCard;
 				}
 				return true;
 			}
@@ -754,11 +754,11 @@ namespace BrisaTec.Ccg {
 					clone.data = new SortedList<IID, SCardAbility[]>(data.Count);
 					foreach (var kv in data) {
 						if (XDebug.Verify(kv.Value != null)) {
-							var a = new SCardAbility[kv.Value.Length];
+							var abilitiesCopy = new SCardAbility[kv.Value.Length];
 							for (int ii = 0; ii < kv.Value.Length; ii++) {
-								a[ii] = kv.Value[ii].Clone();
+								abilitiesCopy[ii] = kv.Value[ii].Clone();
 							}
-							clone.data.Add(kv.Key, a);
+							clone.data.Add(kv.Key, abilitiesCopy);
 						}
 					}
 				}
