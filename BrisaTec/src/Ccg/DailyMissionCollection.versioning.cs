@@ -43,10 +43,10 @@ public static class DailyMissionCollectionVersioner
                     // Guids A, B, A leave A, B.
                     HashSet<GUID> guidSet = new HashSet<GUID>();
                     // Loop over a copy so removing from records does not break the enumeration.
-                    foreach(object obj in new List<object>(records))
+                    foreach(object entry in new List<object>(records))
                     {
                         // Entries that are not dictionaries are left in place without checks.
-                        Dictionary<string, object> recordData = obj as Dictionary<string, object>;
+                        Dictionary<string, object> recordData = entry as Dictionary<string, object>;
                         if ( null != recordData )
                         {
                             string guidString;
@@ -65,7 +65,7 @@ public static class DailyMissionCollectionVersioner
                                 continue;
 
                             // Duplicate Guid found. Just remove this record and move on.
-                            if ( !XDebug.Verify(records.Remove(obj), new ParamGuard()) )
+                            if ( !XDebug.Verify(records.Remove(entry), new ParamGuard()) )
                                 return false;
                         }
                     }
@@ -76,9 +76,9 @@ public static class DailyMissionCollectionVersioner
                 if (VersionerUtil.TryGetSubobject(data, "BreadcrumbMissions", out records))
                 {
                     HashSet<GUID> guidSet = new HashSet<GUID>();
-                    foreach(object obj in new List<object>(records))
+                    foreach(object entry in new List<object>(records))
                     {
-                        Dictionary<string, object> recordData = obj as Dictionary<string, object>;
+                        Dictionary<string, object> recordData = entry as Dictionary<string, object>;
                         if ( null != recordData )
                         {
                             string guidString;
@@ -95,7 +95,7 @@ public static class DailyMissionCollectionVersioner
                                 continue;
 
                             // Duplicate Guid found. Just remove this record and move on.
-                            if ( !XDebug.Verify(records.Remove(obj), new ParamGuard()) )
+                            if ( !XDebug.Verify(records.Remove(entry), new ParamGuard()) )
                                 return false;
                         }
                     }

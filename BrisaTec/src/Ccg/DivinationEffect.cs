@@ -261,9 +261,9 @@ namespace BrisaTec.Ccg {
                                             // temporary one created above, so each close frees the
                                             // materials it made.
                                             if (oldCardMaterials[i] != null) {
-                                                UnityEngine.Material tmp = cards[i].ArtMesh.material;
+                                                UnityEngine.Material temporaryMaterial = cards[i].ArtMesh.material;
                                                 cards[i].ArtMesh.material = oldCardMaterials[i];
-                                                UnityEngine.Object.Destroy(tmp);
+                                                UnityEngine.Object.Destroy(temporaryMaterial);
                                             }
                                         }
                                     };

@@ -502,24 +502,24 @@ namespace BrisaTec.Ccg
                             {
                                 var str = args[i];
                                 var type = fi.FieldType;
-                                object obj = str;
+                                object value = str;
                                 // A string field takes the raw text. For other fields, only the
                                 // TryParse matching the field's exact type can succeed. A field of
                                 // any other type is silently left unchanged.
                                 if (type == typeof(string)
-                                    || TryParseIfType<byte>(byte.TryParse, type, str, out obj)
-                                    || TryParseIfType<sbyte>(sbyte.TryParse, type, str, out obj)
-                                    || TryParseIfType<short>(short.TryParse, type, str, out obj)
-                                    || TryParseIfType<ushort>(ushort.TryParse, type, str, out obj)
-                                    || TryParseIfType<int>(int.TryParse, type, str, out obj)
-                                    || TryParseIfType<uint>(uint.TryParse, type, str, out obj)
-                                    || TryParseIfType<long>(long.TryParse, type, str, out obj)
-                                    || TryParseIfType<ulong>(ulong.TryParse, type, str, out obj)
-                                    || TryParseIfType<float>(float.TryParse, type, str, out obj)
-                                    || TryParseIfType<double>(double.TryParse, type, str, out obj)
-                                    || TryParseIfType<decimal>(decimal.TryParse, type, str, out obj))
+                                    || TryParseIfType<byte>(byte.TryParse, type, str, out value)
+                                    || TryParseIfType<sbyte>(sbyte.TryParse, type, str, out value)
+                                    || TryParseIfType<short>(short.TryParse, type, str, out value)
+                                    || TryParseIfType<ushort>(ushort.TryParse, type, str, out value)
+                                    || TryParseIfType<int>(int.TryParse, type, str, out value)
+                                    || TryParseIfType<uint>(uint.TryParse, type, str, out value)
+                                    || TryParseIfType<long>(long.TryParse, type, str, out value)
+                                    || TryParseIfType<ulong>(ulong.TryParse, type, str, out value)
+                                    || TryParseIfType<float>(float.TryParse, type, str, out value)
+                                    || TryParseIfType<double>(double.TryParse, type, str, out value)
+                                    || TryParseIfType<decimal>(decimal.TryParse, type, str, out value))
                                 {
-                                    fi.SetValue(cs, obj);
+                                    fi.SetValue(cs, value);
                                 }
                             }
                         }
@@ -534,9 +534,9 @@ namespace BrisaTec.Ccg
         /// Returns false without logging when the type is not T. A warning is logged only when the
         /// type matches but the text does not parse.
         /// </summary>
-        private static bool TryParseIfType<T>(TryParseDelegate<T> tryParse, Type type, string str, out object obj)
+        private static bool TryParseIfType<T>(TryParseDelegate<T> tryParse, Type type, string str, out object value)
         {
-            obj = null;
+            value = null;
             if (type == typeof(T))
             {
                 T outval;
@@ -544,7 +544,7 @@ namespace BrisaTec.Ccg
                 // double argument depends on the machine's locale.
                 if (tryParse(str, out outval))
                 {
-                    obj = outval;
+                    value = outval;
                     return true;
                 }
                 else

@@ -350,14 +350,14 @@ public class Hints : MonoBehaviour
 
     private void cancelHint(Hint hint)
     {
-        int num = this.getMarqueeTicket(hint);
+        int ticket = this.getMarqueeTicket(hint);
         // Stale or unknown tickets are ignored, so cancelling twice does nothing.
-        if (!this.marquee.IsIdValid(num))
+        if (!this.marquee.IsIdValid(ticket))
             return;
         this.deleteMarqueeTicket(hint);
         // Resetting the timer after a cancel restarts the 5 s quiet period.
         this.lastHintTime = Time.time;
-        this.marquee.Cancel(ref num);
+        this.marquee.Cancel(ref ticket);
     }
 
     private void cancelBurnHint()

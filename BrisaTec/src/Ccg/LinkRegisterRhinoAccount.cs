@@ -168,9 +168,9 @@ namespace BrisaTec.Ccg {
                 return false;
             }
             errorText.text = string.Empty;
-            var errorLocalizationKey = validate(field.Text).GetEnumerator();
-            if (errorLocalizationKey.MoveNext()) {
-                errorText.text = Localization.Get(errorLocalizationKey.Current);
+            var errorLocalizationKeys = validate(field.Text).GetEnumerator();
+            if (errorLocalizationKeys.MoveNext()) {
+                errorText.text = Localization.Get(errorLocalizationKeys.Current);
             }
             var isValid = string.IsNullOrEmpty(errorText.text);
             errorText.gameObject.SetActive(!isValid);
