@@ -2828,18 +2828,18 @@ namespace BrisaTec.Ccg
                     return;
                 }
 
-                GUID pp = Deck.PathPlayerModifier;
-                GUID pw = Deck.PowerPlayerModifier;
-                GUID pda = CardDatabase.Instance.Relics.DefaultPath != null
+                GUID deckPath = Deck.PathPlayerModifier;
+                GUID deckPower = Deck.PowerPlayerModifier;
+                GUID defaultPath = CardDatabase.Instance.Relics.DefaultPath != null
                     ? CardDatabase.Instance.Relics.DefaultPath.guid
                     : GUID.Invalid;
-                GUID pdp = CardDatabase.Instance.Relics.DefaultPower != null
+                GUID defaultPower = CardDatabase.Instance.Relics.DefaultPower != null
                     ? CardDatabase.Instance.Relics.DefaultPower.guid
                     : GUID.Invalid;
                 // A path or power counts as chosen only when it is set and differs from the
                 // default relic.
-                bool expectPath = pp != GUID.Invalid && pp != pda;
-                bool expectPower = pw != GUID.Invalid && pw != pdp;
+                bool expectPath = deckPath != GUID.Invalid && deckPath != defaultPath;
+                bool expectPower = deckPower != GUID.Invalid && deckPower != defaultPower;
 
                 if (!expectPath || !expectPower)
                 {
@@ -2847,7 +2847,7 @@ namespace BrisaTec.Ccg
                     bool have_relicPath = false;
                     foreach (GUID relic in Relics)
                     {
-                        if (relic != pda && relic != pdp)
+                        if (relic != defaultPath && relic != defaultPower)
                         {
                             CardData card = CardDatabase.Instance.GetCardData(relic);
                             if (card != null)

@@ -53,11 +53,11 @@ namespace BrisaTec.Ccg
 
             // Counts first so the array is sized once; the sequence is enumerated twice, so it
             // must give the same items both times.
-            ActionTarget[] targits = new ActionTarget[count];
+            ActionTarget[] targets = new ActionTarget[count];
             int idx = 0;
             foreach (var entity in entities)
-                targits[idx++] = entity.BuildActionTarget();
-            return targits;
+                targets[idx++] = entity.BuildActionTarget();
+            return targets;
         }
 
         public static ISEntity[] ToISEntityArray(this IEnumerable<ISEntity> entities)

@@ -803,30 +803,30 @@ namespace BrisaTec.Ccg
 
 		public override long Evaluate(ref SActivationContext context)
 		{
-			ISEntity refSelEnt = this.Subexpression.Evaluate(ref context);
+			ISEntity entity = this.Subexpression.Evaluate(ref context);
 
 			// The lane enchantment check must come before the SLaneEntity check, because the
 			// enchantment case resolves the team through its player and would otherwise take the
 			// TeamIndex branch if it also matched there.
-			SLaneEnchantment refSlenEnt;
-			if((refSlenEnt = refSelEnt as SLaneEnchantment) != null)
+			SLaneEnchantment laneEnchantment;
+			if((laneEnchantment = entity as SLaneEnchantment) != null)
 			{
 				// A lane enchantment is resolved through its owning player's team, and its own
 				// lane index picks the creature slot on that team's side.
-				return context.sgame.GetPlayer(refSlenEnt.GetPlayerIdx(context.sgame)).Team.GetCreatureFromLane(refSlenEnt.Lane) == null ? 0 : 1;
+				return context.sgame.GetPlayer(laneEnchantment.GetPlayerIdx(context.sgame)).Team.GetCreatureFromLane(laneEnchantment.Lane) == null ? 0 : 1;
 			}
 
-			SLaneEntity refLe;
-			if ((refLe = refSelEnt as SLaneEntity) != null)
+			SLaneEntity laneEntity;
+			if ((laneEntity = entity as SLaneEntity) != null)
 			{
 				// Plain lane entities carry their own TeamIndex, so the team is looked up directly
 				// instead of through a player.
-				return context.sgame.GetTeam(refLe.TeamIndex).GetCreatureFromLane(refLe.Lane) == null ? 0 : 1;
+				return context.sgame.GetTeam(laneEntity.TeamIndex).GetCreatureFromLane(laneEntity.Lane) == null ? 0 : 1;
 			}
 
 			// Reaching here with a null entity is treated as a normal 0; only a non-null entity of
 			// an unsupported type raises the verification.
-			XDebug.Verify(refSelEnt == null, "Failed to get creature in lane of {0}", refSelEnt);
+			XDebug.Verify(entity == null, "Failed to get creature in lane of {0}", entity);
 			return 0;
 		}
 	}

@@ -177,30 +177,30 @@ namespace BrisaTec.Ccg
 
             if(AnimatorParameterInjections.SourceLeftLane)
             {
-                bool lariat = (FxParams.Source.GetLaneConstraintType() == FxLaneConstraintType.Left);
-                injectAnimatorParameter(parentObject, ref animators, AnimParamHashSourceLeftLane, lariat);
+                bool isSourceLeftLane = (FxParams.Source.GetLaneConstraintType() == FxLaneConstraintType.Left);
+                injectAnimatorParameter(parentObject, ref animators, AnimParamHashSourceLeftLane, isSourceLeftLane);
             }
 
             if(AnimatorParameterInjections.SourceRightLane)
             {
-                bool lariat = (FxParams.Source.GetLaneConstraintType() == FxLaneConstraintType.Right);
-                injectAnimatorParameter(parentObject, ref animators, AnimParamHashSourceRightLane, lariat);
+                bool isSourceRightLane = (FxParams.Source.GetLaneConstraintType() == FxLaneConstraintType.Right);
+                injectAnimatorParameter(parentObject, ref animators, AnimParamHashSourceRightLane, isSourceRightLane);
             }
 
             if(AnimatorParameterInjections.TargetLeftLane)
             {
-                bool lariat = (FxParams.Target.GetLaneConstraintType() == FxLaneConstraintType.Left);
-                injectAnimatorParameter(parentObject, ref animators, AnimParamHashTargetLeftLane, lariat);
+                bool isTargetLeftLane = (FxParams.Target.GetLaneConstraintType() == FxLaneConstraintType.Left);
+                injectAnimatorParameter(parentObject, ref animators, AnimParamHashTargetLeftLane, isTargetLeftLane);
             }
 
             if(AnimatorParameterInjections.TargetRightLane)
             {
-                bool lariat = (FxParams.Target.GetLaneConstraintType() == FxLaneConstraintType.Right);
-                injectAnimatorParameter(parentObject, ref animators, AnimParamHashTargetRightLane, lariat);
+                bool isTargetRightLane = (FxParams.Target.GetLaneConstraintType() == FxLaneConstraintType.Right);
+                injectAnimatorParameter(parentObject, ref animators, AnimParamHashTargetRightLane, isTargetRightLane);
             }
         }
 
-        private void injectAnimatorParameter(GameObject parentObject, ref Animator[] animators, int animaParamHash, object value)
+        private void injectAnimatorParameter(GameObject parentObject, ref Animator[] animators, int animParamHash, object value)
         {
             if (animators == null)
             {
@@ -217,7 +217,7 @@ namespace BrisaTec.Ccg
                 {
                     foreach (AnimatorControllerParameter param in animator.parameters)
                     {
-                        if (param.nameHash == animaParamHash)
+                        if (param.nameHash == animParamHash)
                         {
                             // The boxed value's runtime type decides which setter is used, so the
                             // caller must pass exactly bool, int or float; other types match a
@@ -225,17 +225,17 @@ namespace BrisaTec.Ccg
                             if (value is bool)
                             {
                                 XDebug.Verify(param.type == AnimatorControllerParameterType.Bool, "Animator parameter needs to be bool type in fx {0}", name);
-                                animator.SetBool(animaParamHash, (bool)value);
+                                animator.SetBool(animParamHash, (bool)value);
                             }
                             else if (value is int)
                             {
                                 XDebug.Verify(param.type == AnimatorControllerParameterType.Int, "Animator parameter needs to be int type in fx {0}", name);
-                                animator.SetInteger(animaParamHash, (int)value);
+                                animator.SetInteger(animParamHash, (int)value);
                             }
                             else if (value is float)
                             {
                                 XDebug.Verify(param.type == AnimatorControllerParameterType.Float, "Animator parameter needs to be float type in fx {0}", name);
-                                animator.SetFloat(animaParamHash, (float)value);
+                                animator.SetFloat(animParamHash, (float)value);
                             }
 
                             // Parameter names are unique within a controller, so the scan stops at

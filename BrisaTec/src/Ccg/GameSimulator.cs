@@ -25,13 +25,13 @@ namespace BrisaTec.Ccg
 				SPlayer pContainer = sgame.players[slaneEnchantment.GetPlayerIdx(sgame)];
 				bool removeFromPlay = banish || slaneEnchantment.IsEphemeral;
 				int controllerIdx = pContainer.Index;
-				IID echantmentIid = slaneEnchantment.Iid;
+				IID enchantmentIid = slaneEnchantment.Iid;
 				SAbilities abilities = slaneEnchantment.Abilities.Clone();
 				float sequenceLength = GameDatabase.Instance.uiData.LaneEnchFadePeriod + (removeFromPlay ? 0.0f : GameDatabase.Instance.uiData.GraveyardAddTimeSec) + 0.1f;
-				presentation.Sequence(echantmentIid, PresentationChannel.Position, 0.0f, sequenceLength, () =>
+				presentation.Sequence(enchantmentIid, PresentationChannel.Position, 0.0f, sequenceLength, () =>
 				{
 					Player player = GameController.GetPlayer(controllerIdx);
-					LaneEnchantment laneEnchantment = GameController.Instance.GetObject<LaneEnchantment>(echantmentIid);
+					LaneEnchantment laneEnchantment = GameController.Instance.GetObject<LaneEnchantment>(enchantmentIid);
 					if (laneEnchantment != null && player != null)
 					{
 						if (removeFromPlay)
@@ -559,20 +559,20 @@ namespace BrisaTec.Ccg
 		/// </summary>
 		static string ResolveAttack(SGame sgame, SPlayer attPlayer, SCreature attacker, ActionTarget target, Presentation presentation, bool isLocalUIAction)
 		{
-			SCreature defacker = GetTargetCreature(sgame, target);
-			if(defacker == null)
+			SCreature defender = GetTargetCreature(sgame, target);
+			if(defender == null)
 				return "invalid Attack action: invalid creature defender"; 
-			if(defacker.lane != target.index)
+			if(defender.lane != target.index)
 				return "invalid Attack action: defender wasn't in expected lane";
-			STeam defteam = defacker.Team;
+			STeam defteam = defender.Team;
 			if(defteam == null)
 				return "invalid Attack action: invalid defender team";
-			if(!attacker.CanAttackLane(sgame, defteam.TeamIndex, defacker.lane))
+			if(!attacker.CanAttackLane(sgame, defteam.TeamIndex, defender.lane))
 				return "invalid Attack action: attacker cannot target defender";
 
 
 			attacker.ConsumeAttackAction();
-			CombatContext context = new CombatContext(sgame, attPlayer, attacker, defteam, defacker.lane, GetAttackLanes(attacker, defteam, defacker.lane));
+			CombatContext context = new CombatContext(sgame, attPlayer, attacker, defteam, defender.lane, GetAttackLanes(attacker, defteam, defender.lane));
 			List<SCreature> revealedCreatures = null;
 			tryRevealCreatureStealth(sgame, attacker, ref revealedCreatures);
 			
@@ -589,7 +589,7 @@ namespace BrisaTec.Ccg
 			}
 			
 			int preCombatAttackerLane = attacker.Lane;
-			int preCombatDefenderLane = defacker.Lane;
+			int preCombatDefenderLane = defender.Lane;
 
 			context.ResolvePreCombatAttack();
 			presentation.MergeChildren();
@@ -599,7 +599,7 @@ namespace BrisaTec.Ccg
 			{
 				// Client checks what animation type the attackers will use
 				IID attackerIid = attacker.Iid;
-				IID defenderIid = defacker.Iid;
+				IID defenderIid = defender.Iid;
 				SCreature.CreatureFlags attackerFlags = attacker.flags;
 				Creature.PresentationFlag attackerPresentationFlags = attacker.GetPresentationFlags(sgame);
 				ushort attackerStandardActions = attacker.StandardActions;
