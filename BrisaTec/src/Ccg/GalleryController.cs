@@ -72,10 +72,10 @@ namespace BrisaTec.Ccg
         {
             if (XDebug.Verify(GalleryArt != null))
             {
-                LerpToggle gallerArtLerp = GalleryArt.GetComponent<LerpToggle>();
-                if (XDebug.Verify(gallerArtLerp != null))
+                LerpToggle galleryArtLerp = GalleryArt.GetComponent<LerpToggle>();
+                if (XDebug.Verify(galleryArtLerp != null))
                 {
-                    gallerArtLerp.OnLerpComplete += OnGalleryMeshLerp;
+                    galleryArtLerp.OnLerpComplete += OnGalleryMeshLerp;
                 }
             }
 
@@ -134,10 +134,10 @@ namespace BrisaTec.Ccg
         {
             if (GalleryArt != null)
             {
-                LerpToggle gallerArtLerp = GalleryArt.GetComponent<LerpToggle>();
-                if (XDebug.Verify(gallerArtLerp != null))
+                LerpToggle galleryArtLerp = GalleryArt.GetComponent<LerpToggle>();
+                if (XDebug.Verify(galleryArtLerp != null))
                 {
-                    gallerArtLerp.OnLerpComplete -= OnGalleryMeshLerp;
+                    galleryArtLerp.OnLerpComplete -= OnGalleryMeshLerp;
                 }
             }
 
@@ -610,12 +610,12 @@ namespace BrisaTec.Ccg
                     DownloadHandlerTexture downloadHandler = GalleryArtGetRequest.downloadHandler as DownloadHandlerTexture;
                     if (XDebug.Verify(downloadHandler != null))
                     {
-                        bool hastLastModifiedTime;
+                        bool hasLastModifiedTime;
                         DateTime lastModifiedTime;
                         {
                             // The last-modified value is read from the GET response, which is the
                             // same header the freshness check later compares against.
-                            hastLastModifiedTime = TryGetLastModified(GalleryArtGetRequest, out lastModifiedTime);
+                            hasLastModifiedTime = TryGetLastModified(GalleryArtGetRequest, out lastModifiedTime);
                         }
 
                         // This waits until the download handler or the request reports done before
@@ -653,7 +653,7 @@ namespace BrisaTec.Ccg
                         {
                             writer.EndWrite(asyncResult);
                             writer.Close();
-                            if (hastLastModifiedTime)
+                            if (hasLastModifiedTime)
                             {
                                 // This stamps the server time on the file so that the comparison
                                 // in IsCachedGalleryArtCurrent holds on the next visit.

@@ -292,9 +292,9 @@ public class Graveyard : Entity,
 			AnimPath.Animate(card.gameObject, path, () => {
 				finishAdd(card);
 			});
-			var gcToGraveyarUiSound = GlobalSingleton<AudioData>.Instance.GameplayCardToGraveyard;
-			if(gcToGraveyarUiSound != null) {
-				gcToGraveyarUiSound.Play(transform);
+			var gcToGraveyardUiSound = GlobalSingleton<AudioData>.Instance.GameplayCardToGraveyard;
+			if(gcToGraveyardUiSound != null) {
+				gcToGraveyardUiSound.Play(transform);
 			}
 		} else {
 			card.SetPosition(topCardTarget.transform.position);

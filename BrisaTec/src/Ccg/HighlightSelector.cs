@@ -144,11 +144,11 @@ namespace BrisaTec.Ccg
         /// Each highlight sees only the flags it was wired to; an object shared by Burning and
         /// Casting with final Casting receives Casting.
         /// </summary>
-        private static void UpdateHighlight(Highlight highlight, HighlightStyleFlags highlightFlags, HighlightStyleFlags visbileFlags)
+        private static void UpdateHighlight(Highlight highlight, HighlightStyleFlags highlightFlags, HighlightStyleFlags visibleFlags)
         {
             if (highlight == null) return;
             // A highlight whose flags are all hidden receives None and so turns off.
-            var finalFlags = highlightFlags & visbileFlags;
+            var finalFlags = highlightFlags & visibleFlags;
             highlight.SetVisibleStyleFlag(finalFlags);
         }
     }

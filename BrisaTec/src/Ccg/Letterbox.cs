@@ -91,7 +91,7 @@ public class Letterbox : MonoBehaviour
 
       // Start coroutine to disable the camera...and render texture with it, after one second so we can reduce frame-rate 
       //            to 0 and give back to the OS at no less than 1Hz (ie. once every second).
-      MonoBehaviourUtil.SafeStartSingleCoroutine(this, ref disableLetterboxCameraCoroutine, disableCouroutine());
+      MonoBehaviourUtil.SafeStartSingleCoroutine(this, ref disableLetterboxCameraCoroutine, disableCoroutine());
 
       if (screenRatio < MinRatio)
       {
@@ -113,7 +113,7 @@ public class Letterbox : MonoBehaviour
     }
   }
 
-  private IEnumerator disableCouroutine()
+  private IEnumerator disableCoroutine()
   {
     // Wait one second and disable the letterbox camera and its target texture.
     yield return new WaitForSecondsRealtime(1);
