@@ -520,11 +520,11 @@ namespace BrisaTec.Ccg {
                     if (action.targets != null) {
                         for (int i = 0; i < action.targets.Length; ++i) {
                             // Each lookup uses action.Target, not targets[i].
-                            int index1 = divinationState.Candidates.FindIndex(x => x.iid == action.Target.iid);
-                            if (index1 == -1) { return "invalid DivinationChoice action: failed to find target in candidates"; }
-                            SCard scard = divinationState.Candidates[index1];
+                            int candidateIndex = divinationState.Candidates.FindIndex(x => x.iid == action.Target.iid);
+                            if (candidateIndex == -1) { return "invalid DivinationChoice action: failed to find target in candidates"; }
+                            SCard scard = divinationState.Candidates[candidateIndex];
                             if (scard == null || scard.owner != targetSplayer.Index) { return "unexpected target player"; }
-                            divinationState.Candidates.RemoveAt(index1);
+                            divinationState.Candidates.RemoveAt(candidateIndex);
                             drawOrPutOnLibrary(sgame, presentation, splayer, targetSplayer, scard, i, presentationAnimateBetweenCardDelay, wheelToLibraryBottomTime);
                         }
                     }
@@ -546,11 +546,11 @@ namespace BrisaTec.Ccg {
                         var toLibraryTopCards = new List<SCard>();
                         if (action.targets != null) {
                             for (int i = 0; i < action.targets.Length; ++i) {
-                                int index1 = divinationState.Candidates.FindIndex(x => x.iid == action.Target.iid);
-                                if (index1 == -1) { return "invalid DivinationChoice action: failed to find target in candidates"; }
-                                SCard scard = divinationState.Candidates[index1];
+                                int candidateIndex = divinationState.Candidates.FindIndex(x => x.iid == action.Target.iid);
+                                if (candidateIndex == -1) { return "invalid DivinationChoice action: failed to find target in candidates"; }
+                                SCard scard = divinationState.Candidates[candidateIndex];
                                 if (scard == null || scard.owner != targetSplayer.Index) { return "unexpected target player"; }
-                                divinationState.Candidates.RemoveAt(index1);
+                                divinationState.Candidates.RemoveAt(candidateIndex);
                                 toLibraryTopCards.Add(scard);
                             }
                         }

@@ -552,11 +552,11 @@ namespace BrisaTec.Ccg
 	        // Last try, just suck in a word. Our words must contain only alphanumeric characters
 	        // It can however contain '/' or '*'
 	        tokenType = TokenType.Word;
-	        int jj1;
+	        int wordEnd;
 	        // The scan starts at ii + 1, so the first character is always taken, even punctuation
 	        // such as "#". A token is therefore never empty and the parse always advances.
-	        for (jj1 = ii + 1; jj1 < str.Length; jj1++) {
-	            ch = str[jj1];
+	        for (wordEnd = ii + 1; wordEnd < str.Length; wordEnd++) {
+	            ch = str[wordEnd];
 	            // A letter or digit continues the word, and so do '*' and '/'. Any other character
 	            // ends it and begins the next token.
 	            if (!Char.IsLetterOrDigit(ch) && "*/".IndexOf(ch) < 0) {
@@ -565,7 +565,7 @@ namespace BrisaTec.Ccg
 	        }
 
 	        // Just gobble the word
-	        string stoken = str.Substring(ii, jj1 - ii);
+	        string stoken = str.Substring(ii, wordEnd - ii);
 
 	        // Special case. The words and, or, strength, health, blue, red, yellow, green, orange, and purple
 	        // can be reduced to some symbols.
@@ -616,7 +616,7 @@ namespace BrisaTec.Ccg
 	            stoken = EnergyAlias;
 	        }
 
-	        advance(ref str, jj1);
+	        advance(ref str, wordEnd);
 	        return stoken;
 	    }
 

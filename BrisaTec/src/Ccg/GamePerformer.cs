@@ -148,8 +148,8 @@ namespace BrisaTec.Ccg {
 				// The validate pass and the apply pass must produce the same checksum. If they
 				// differ, both states are logged so the divergence can be compared, and nothing is
 				// committed.
-				uint postChecksum1 = clonedPostSGame.Checksum();
-				if(!XDebug.Verify(postChecksum1 == postchecksum)) {
+				uint clonedPostChecksum = clonedPostSGame.Checksum();
+				if(!XDebug.Verify(clonedPostChecksum == postchecksum)) {
 					StringBuilder sb = new StringBuilder();
 					if(outValidatedSGame != null) {
 						sb.Append("Validation Game:");

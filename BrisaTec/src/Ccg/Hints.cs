@@ -445,12 +445,12 @@ public class Hints : MonoBehaviour
             if (creature.CanAttack)
             {
                 Team enemyTeam = currentInViewPlayer.EnemyTeam;
-                SCreature ccreature = sGame.GetEntity<SCreature>(creature.Iid);
-                if (ccreature != null)
+                SCreature screature = sGame.GetEntity<SCreature>(creature.Iid);
+                if (screature != null)
                 {
                     foreach (var lane in enemyTeam.Lanes.LaneList)
                     {
-                        var threatenResult = ccreature.ThreatensLane(sGame, lane.TeamIndex, lane.Index);
+                        var threatenResult = screature.ThreatensLane(sGame, lane.TeamIndex, lane.Index);
                         // Counts only results from AttackableCreature1 up to, but not including,
                         // DefenderLane, which relies on the enum ordering.
                         if(threatenResult >= ThreatenResult.CanAttack && threatenResult < ThreatenResult.CanAttackPlayer)

@@ -98,9 +98,9 @@ namespace BrisaTec.Ccg {
         // Picker weighs each index by the stored Weight field as is. An excluded set covering
         // every entry falls back to index 0.
         var pickable = new Picker<int>(i => weighted.Entries[i].Weight);
-        var exNdc = new HashSet<int>(toExclude);
+        var excluded = new HashSet<int>(toExclude);
         for (int i = 0; i < weighted.Entries.Count; ++i) {
-          if (!exNdc.Contains(i)) {
+          if (!excluded.Contains(i)) {
             pickable.Add(i);
           }
         }
