@@ -350,14 +350,14 @@ public class Hints : MonoBehaviour
 
     private void cancelHint(Hint hint)
     {
-        int num = this.getMarqueeTicket(hint);
+        int ticket = this.getMarqueeTicket(hint);
         // Stale or unknown tickets are ignored, so cancelling twice does nothing.
-        if (!this.marquee.IsIdValid(num))
+        if (!this.marquee.IsIdValid(ticket))
             return;
         this.deleteMarqueeTicket(hint);
         // Resetting the timer after a cancel restarts the 5 s quiet period.
         this.lastHintTime = Time.time;
-        this.marquee.Cancel(ref num);
+        this.marquee.Cancel(ref ticket);
     }
 
     private void cancelBurnHint()
@@ -445,12 +445,12 @@ public class Hints : MonoBehaviour
             if (creature.CanAttack)
             {
                 Team enemyTeam = currentInViewPlayer.EnemyTeam;
-                SCreature ccreature = sGame.GetEntity<SCreature>(creature.Iid);
-                if (ccreature != null)
+                SCreature screature = sGame.GetEntity<SCreature>(creature.Iid);
+                if (screature != null)
                 {
                     foreach (var lane in enemyTeam.Lanes.LaneList)
                     {
-                        var threatenResult = ccreature.ThreatensLane(sGame, lane.TeamIndex, lane.Index);
+                        var threatenResult = screature.ThreatensLane(sGame, lane.TeamIndex, lane.Index);
                         // Counts only results from AttackableCreature1 up to, but not including,
                         // DefenderLane, which relies on the enum ordering.
                         if(threatenResult >= ThreatenResult.CanAttack && threatenResult < ThreatenResult.CanAttackPlayer)
