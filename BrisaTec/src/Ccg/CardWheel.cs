@@ -448,7 +448,6 @@ namespace BrisaTec.Ccg
             // Unsubscribed in CloseNoClearModal, so every successful init must end in a close to
             // avoid stacking handlers.
             ModalStates.Instance.Changed += OnModalStatesChanged;
-            var above = Layers.AboveOverlay;
             // The flag makes AddCard calls that come back from SetVisualContainer during setup
             // return early instead of re-adding or rearranging.
             this.initializing = true;
@@ -458,7 +457,7 @@ namespace BrisaTec.Ccg
                 card.BeginAnimating();
                 card.SetVisualContainer(this, i);
                 card.transform.SetParent(CardScroll.content);
-                card.SetLayer(above);
+                card.SetLayer(Layers.AboveOverlay);
                 card.SetCastsShadows(true);
                 card.UpdateCastableHighlight();
             }
@@ -489,27 +488,26 @@ namespace BrisaTec.Ccg
             }
             this.screenWidth = Screen.width;
             this.screenHeight = Screen.height;
-            float num;
+            float canvasHeight;
             if (camera.orthographic)
             {
-                num = camera.orthographicSize * 2f;
+                canvasHeight = camera.orthographicSize * 2f;
             }
             else
             {
-                // The visible height of a perspective frustum at distance z is 2*z*tan(fov/2); the
-                // constant converts degrees to radians.
-                num = 2f * base.transform.localPosition.z * Mathf.Tan(0.5f * camera.fieldOfView * 0.0174532924f);
+                // The visible height of a perspective frustum at distance z is 2*z*tan(fov/2).
+                canvasHeight = 2f * base.transform.localPosition.z * Mathf.Tan(0.5f * camera.fieldOfView * Mathf.Deg2Rad);
             }
             // Dividing by the canvas scale turns world units into canvas units.
-            num /= this.Canvas.transform.localScale.x;
-            var x = num * this.screenWidth / this.screenHeight;
+            canvasHeight /= this.Canvas.transform.localScale.x;
+            var canvasWidth = canvasHeight * this.screenWidth / this.screenHeight;
             var component = this.Canvas.GetComponent<RectTransform>();
             if (Verify(component != null))
             {
-                component.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, x);
-                component.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num);
+                component.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, canvasWidth);
+                component.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, canvasHeight);
             }
-            Log(string.Format("{0}x{1}", x, num));
+            Log(string.Format("{0}x{1}", canvasWidth, canvasHeight));
             return true;
         }
         public void SetLeftRightLabels(string leftLabel, string rightLabel = null)
@@ -550,54 +548,54 @@ namespace BrisaTec.Ccg
             {
                 return;
             }
-            var text = rootKey;
-            var list = new List<object>();
-            var text2 = "";
+            var instructionKey = rootKey;
+            var formatArgs = new List<object>();
+            var cardNamePrefix = "";
             if (cardguid != GUID.Invalid)
             {
                 var cardData = MTSingleton<CardDatabase>.Instance.GetCardData(cardguid, "");
                 if (Verify(cardData != null))
                 {
-                    text2 = Localization.Get(cardData.name) + ": ";
+                    cardNamePrefix = Localization.Get(cardData.name) + ": ";
                 }
             }
             // In the "None" case the title is set here and then overwritten below, with the
             // card-name prefix added when the key exists.
             if (targetsMax == 0)
             {
-                text = rootKey + "None";
+                instructionKey = rootKey + "None";
                 TitleTextLocalized = Localization.Get(rootKey + "None");
             }
             else if (targetsMin == targetsMax)
             {
                 if (targetsMax == 1)
                 {
-                    text = rootKey + "Single";
-                    list.Add(targetsMin);
+                    instructionKey = rootKey + "Single";
+                    formatArgs.Add(targetsMin);
                 }
                 else
                 {
-                    text = rootKey + "Multi";
-                    list.Add(targetsMin);
+                    instructionKey = rootKey + "Multi";
+                    formatArgs.Add(targetsMin);
                 }
             }
             else if (targetsMin > 0)
             {
-                text = rootKey + "Range";
-                list.Add(targetsMin);
-                list.Add(targetsMax);
+                instructionKey = rootKey + "Range";
+                formatArgs.Add(targetsMin);
+                formatArgs.Add(targetsMax);
             }
             else
             {
-                text = rootKey + "Max";
-                list.Add(targetsMax);
+                instructionKey = rootKey + "Max";
+                formatArgs.Add(targetsMax);
             }
-            if (Localization.TryGet(text, out _))
+            if (Localization.TryGet(instructionKey, out _))
             {
-                TitleTextLocalized = text2 + Localization.GetFormatted(text, list.ToArray());
+                TitleTextLocalized = cardNamePrefix + Localization.GetFormatted(instructionKey, formatArgs.ToArray());
                 return;
             }
-            TitleTextLocalized = text2 + Localization.GetFormatted(rootKey, new object[]
+            TitleTextLocalized = cardNamePrefix + Localization.GetFormatted(rootKey, new object[]
             {
                 targetsMin,
                 targetsMax
@@ -643,29 +641,29 @@ namespace BrisaTec.Ccg
         /// </summary>
         public bool AddCard(Card card)
         {
-            var flag = IsInCardWheel(card);
+            var isInWheel = IsInCardWheel(card);
             if (this.initializing)
             {
-                return flag;
+                return isInWheel;
             }
-            if (flag && card.transform.parent == CardScroll.content)
+            if (isInWheel && card.transform.parent == CardScroll.content)
             {
-                return flag;
+                return isInWheel;
             }
             if (this.sourceFilter != null && !this.sourceFilter(card))
             {
-                return flag;
+                return isInWheel;
             }
             // A card already in the list keeps its slot; a new card goes at the end.
-            var num = flag ? this.cards.IndexOf(card) : this.cards.Count;
-            if (!flag)
+            var cardIndex = isInWheel ? this.cards.IndexOf(card) : this.cards.Count;
+            if (!isInWheel)
             {
                 this.cards.Add(card);
             }
             if (!card.ZoomLocked)
             {
                 AnimPath.Cancel(card.gameObject, true);
-                card.SetVisualContainer(this, num);
+                card.SetVisualContainer(this, cardIndex);
                 card.transform.SetParent(CardScroll.content);
                 card.SetLayer(Layers.AboveOverlay);
                 card.SetCastsShadows(true);
@@ -733,19 +731,19 @@ namespace BrisaTec.Ccg
             {
                 return;
             }
-            var flag = true;
+            var allCardsArrived = true;
             if (this.cards != null)
             {
                 foreach (var card in this.cards)
                 {
                     if (!card.CardWheel)
                     {
-                        flag = false;
+                        allCardsArrived = false;
                         break;
                     }
                 }
             }
-            if (flag)
+            if (allCardsArrived)
             {
                 Cancel();
             }
@@ -1003,14 +1001,14 @@ namespace BrisaTec.Ccg
         /// </summary>
         private Card getCardFromScreenPosition(Vector3 position)
         {
-            var array = Physics.RaycastAll(Camera.main.ScreenPointToRay(Input.mousePosition), float.MaxValue);
-            if (array == null)
+            var hits = Physics.RaycastAll(Camera.main.ScreenPointToRay(Input.mousePosition), float.MaxValue);
+            if (hits == null)
             {
                 return null;
             }
-            var num = float.MaxValue;
+            var nearestDistance = float.MaxValue;
             Card result = null;
-            foreach (var raycastHit in array)
+            foreach (var raycastHit in hits)
             {
                 var componentInParent = raycastHit.transform.GetComponentInParent<Card>();
                 if (componentInParent != null)
@@ -1019,10 +1017,10 @@ namespace BrisaTec.Ccg
                     {
                         componentInParent = null;
                     }
-                    if (raycastHit.distance < num)
+                    if (raycastHit.distance < nearestDistance)
                     {
                         result = componentInParent;
-                        num = raycastHit.distance;
+                        nearestDistance = raycastHit.distance;
                     }
                 }
             }
@@ -1137,32 +1135,32 @@ namespace BrisaTec.Ccg
                     // Checks whether more than one card was selected before the single-target
                     // click. If so, listeners get a reset instead of a remove/add pair, because
                     // Clear drops all previous selections.
-                    var num = this.selectedCards.Count > 1;
-                    var card2 = (this.selectedCards.Count > 0) ? this.selectedCards[0] : null;
-                    string text;
+                    var hadSeveralSelected = this.selectedCards.Count > 1;
+                    var previousSelected = (this.selectedCards.Count > 0) ? this.selectedCards[0] : null;
+                    string targetError;
                     // CanTarget returns null to allow the target; any other string is the error
                     // message to show.
-                    if (this.CanTarget == null || (text = this.CanTarget(card)) == null)
+                    if (this.CanTarget == null || (targetError = this.CanTarget(card)) == null)
                     {
                         Clear();
                         Select(card);
-                        if (num)
+                        if (hadSeveralSelected)
                         {
                             RaiseSelectionReset();
                             return;
                         }
-                        if (card2 != null)
+                        if (previousSelected != null)
                         {
-                            RaiseSelectionRemoved(card2);
+                            RaiseSelectionRemoved(previousSelected);
                         }
                         RaiseSelectionAdded(card);
                         return;
                     }
-                    if (text == null)
+                    if (targetError == null)
                     {
                         return;
                     }
-                    showError(text);
+                    showError(targetError);
                     return;
                 }
                 case TargetingMode.Toggle:
@@ -1185,14 +1183,14 @@ namespace BrisaTec.Ccg
                             }
                             else
                             {
-                                string text2;
-                                if (this.CanTarget == null || (text2 = this.CanTarget(card)) == null)
+                                string targetError;
+                                if (this.CanTarget == null || (targetError = this.CanTarget(card)) == null)
                                 {
                                     SelectAndRaise(card);
                                 }
                                 else
                                 {
-                                    showError(text2);
+                                    showError(targetError);
                                 }
                             }
                         }
@@ -1288,20 +1286,20 @@ namespace BrisaTec.Ccg
                 {
                     // The HashSet keeps a canvas that meets more than one condition from being
                     // saved twice, which would otherwise restore it twice.
-                    var hashSet = new HashSet<Canvas>();
+                    var canvasesToOverride = new HashSet<Canvas>();
                     foreach (var canvas in GetComponentsInChildren<Canvas>(true))
                     {
                         if (canvas.overrideSorting || canvas.isRootCanvas || canvas == this.backgroundCanvas)
                         {
-                            hashSet.Add(canvas);
+                            canvasesToOverride.Add(canvas);
                         }
                     }
-                    foreach (var canvas2 in hashSet)
+                    foreach (var canvas in canvasesToOverride)
                     {
-                        this.OverriddenCanvasSortingLayers.Add(new CardWheel.OverriddenCanvasSortingLayer(canvas2));
-                        canvas2.gameObject.layer = Layers.Default;
-                        canvas2.sortingLayerName = "Default";
-                        canvas2.worldCamera = Camera.main;
+                        this.OverriddenCanvasSortingLayers.Add(new CardWheel.OverriddenCanvasSortingLayer(canvas));
+                        canvas.gameObject.layer = Layers.Default;
+                        canvas.sortingLayerName = "Default";
+                        canvas.worldCamera = Camera.main;
                     }
                     CcgUtil.SetLayerRecursively(gameObject, Layers.Default);
                 }
@@ -1339,38 +1337,38 @@ namespace BrisaTec.Ccg
         private void ShowButtons()
         {
             HideButtons();
-            var flag = false;
+            var anyButtonShown = false;
             var list = new List<ProxyButton>();
             if ((this.ControlFlags & CardWheelControlFlags.Ok) != CardWheelControlFlags.None)
             {
                 list.Add(this.OkayButton);
                 OnOkayValidatorChanged();
-                flag = true;
+                anyButtonShown = true;
             }
             if ((this.ControlFlags & CardWheelControlFlags.Custom0) != CardWheelControlFlags.None)
             {
                 list.Add(this.Custom0Button);
                 OnCustom0ValidatorChanged();
-                flag = true;
+                anyButtonShown = true;
             }
             if ((this.ControlFlags & CardWheelControlFlags.Custom1) != CardWheelControlFlags.None)
             {
                 list.Add(this.Custom1Button);
                 OnCustom1ValidatorChanged();
-                flag = true;
+                anyButtonShown = true;
             }
             if ((this.ControlFlags & CardWheelControlFlags.Custom2) != CardWheelControlFlags.None)
             {
                 list.Add(this.Custom2Button);
                 OnCustom2ValidatorChanged();
-                flag = true;
+                anyButtonShown = true;
             }
             if ((this.ControlFlags & CardWheelControlFlags.Cancel) != CardWheelControlFlags.None)
             {
                 list.Add(this.CancelButton);
-                flag = true;
+                anyButtonShown = true;
             }
-            if (flag)
+            if (anyButtonShown)
             {
                 if (Verify(this.ButtonBackground != null))
                 {
@@ -1450,12 +1448,12 @@ namespace BrisaTec.Ccg
             {
                 return;
             }
-            var num = VisualIndex(card);
-            if (!Verify(num >= 0))
+            var cardIndex = VisualIndex(card);
+            if (!Verify(cardIndex >= 0))
             {
-                LogWarning("RaiseSelectionRemoved() invalid card index: {0}", num);
+                LogWarning("RaiseSelectionRemoved() invalid card index: {0}", cardIndex);
             }
-            RaiseSelectionChanged(CardWheelSelectionChangedArgs.Remove(card, num));
+            RaiseSelectionChanged(CardWheelSelectionChangedArgs.Remove(card, cardIndex));
         }
         /// <summary>
         /// Both selection notifications are dropped while the player's UI is disabled. The local
@@ -1467,13 +1465,13 @@ namespace BrisaTec.Ccg
             {
                 return;
             }
-            var num = VisualIndex(card);
-            if (!Verify(num >= 0))
+            var cardIndex = VisualIndex(card);
+            if (!Verify(cardIndex >= 0))
             {
-                LogWarning("RaiseSelectionAdded() invalid card index: {0}", num);
+                LogWarning("RaiseSelectionAdded() invalid card index: {0}", cardIndex);
                 return;
             }
-            RaiseSelectionChanged(CardWheelSelectionChangedArgs.Add(card, num));
+            RaiseSelectionChanged(CardWheelSelectionChangedArgs.Add(card, cardIndex));
         }
         private void RaiseSelectionChanged(CardWheelSelectionChangedArgs args)
         {
