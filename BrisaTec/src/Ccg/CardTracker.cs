@@ -90,11 +90,11 @@ namespace BrisaTec.Ccg
       }
       else
       {
-        bool flag = false;
+        bool statusChanged = false;
         if (cardStatus.CardGuid != cardGuid)
         {
           cardStatus.CardGuid = cardGuid;
-          flag = true;
+          statusChanged = true;
         }
         if (cardStatus.Owner != ownerIndex)
         {
@@ -102,33 +102,33 @@ namespace BrisaTec.Ccg
           // who loses the card also gets a rebuild.
           this.slugsDirty |= this.currentPlayerIndex == cardStatus.Owner;
           cardStatus.Owner = ownerIndex;
-          flag = true;
+          statusChanged = true;
         }
         if (cardStatus.Controller != controllerIndex)
         {
           this.slugsDirty |= this.currentPlayerIndex == cardStatus.Controller;
           cardStatus.Controller = controllerIndex;
-          flag = true;
+          statusChanged = true;
         }
         if (cardStatus.BurnState != burnState)
         {
           cardStatus.BurnState = burnState;
-          flag = true;
+          statusChanged = true;
         }
         if (cardStatus.Flags != flags)
         {
           cardStatus.Flags = flags;
-          flag = true;
+          statusChanged = true;
         }
         // NoChange means keep the current zone, so only a real zone value can move the card.
         if (zone != CardTracker.TrackedZone.NoChange && cardStatus.Zone != zone)
         {
           cardStatus.Zone = zone;
-          flag = true;
+          statusChanged = true;
         }
         // The new owner and controller are tested here; together with the checks above, both the
         // previous and the new player are covered.
-        this.slugsDirty |= flag && (this.currentPlayerIndex == ownerIndex || this.currentPlayerIndex == controllerIndex);
+        this.slugsDirty |= statusChanged && (this.currentPlayerIndex == ownerIndex || this.currentPlayerIndex == controllerIndex);
       }
     }
 
@@ -204,16 +204,16 @@ namespace BrisaTec.Ccg
         this.SortButton.OnClick = new System.Action(this.onClickSort);
       if (XDebug.Verify(this.ScrollUpButtonLerpToggle != null && this.ScrollDownButtonLerpToggle != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 278))
       {
-        Button componentInChildren1 = this.ScrollUpButtonLerpToggle.GetComponentInChildren<Button>();
-        Button componentInChildren2 = this.ScrollDownButtonLerpToggle.GetComponentInChildren<Button>();
-        if (XDebug.Verify(componentInChildren1 != null && componentInChildren2 != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 282))
+        Button scrollUpButton = this.ScrollUpButtonLerpToggle.GetComponentInChildren<Button>();
+        Button scrollDownButton = this.ScrollDownButtonLerpToggle.GetComponentInChildren<Button>();
+        if (XDebug.Verify(scrollUpButton != null && scrollDownButton != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 282))
         {
           // Existing listeners are cleared first, so a second Start does not make one click scroll
           // two pages.
-          componentInChildren1.onClick.RemoveAllListeners();
-          componentInChildren1.onClick.AddListener(() => this.pageUp());
-          componentInChildren2.onClick.RemoveAllListeners();
-          componentInChildren2.onClick.AddListener(() => this.pageDown());
+          scrollUpButton.onClick.RemoveAllListeners();
+          scrollUpButton.onClick.AddListener(() => this.pageUp());
+          scrollDownButton.onClick.RemoveAllListeners();
+          scrollDownButton.onClick.AddListener(() => this.pageDown());
         }
       }
       if (XDebug.Verify(this.SubPanel != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 291))
@@ -248,13 +248,13 @@ namespace BrisaTec.Ccg
       // Cycles Default, Cost, Alpha; stepping past Alpha wraps to Default and flips between the
       // zoned and single-list views, so six combinations are reached before the first repeats.
       // Last is never assigned here.
-      if ((int) (this.sort + 1) >= 3)
+      if ((int) (this.sort + 1) >= (int) CardTracker.SortingStyle.Last)
       {
         this.sort = CardTracker.SortingStyle.Default;
         this.zones = !this.zones;
       }
       else
-        this.sort = (CardTracker.SortingStyle) ((int) (this.sort + 1) % 3);
+        this.sort = (CardTracker.SortingStyle) ((int) (this.sort + 1) % (int) CardTracker.SortingStyle.Last);
       this.PlayerPrefsSortOrder = this.sort;
       this.PlayerPrefsSortZones = this.zones;
       this.slugsDirty = true;
@@ -303,12 +303,7 @@ namespace BrisaTec.Ccg
       }
       else
       {
-        CardData cardData = slug.CardData;
-        MonoBehaviour monoBehaviour = this;
-        Transform target = this.CardTooltipTarget;
-        CardData data = cardData;
-        int num = this.currentPlayerIndex;
-        CardTooltipController.UpdateCard(monoBehaviour, target, data, num);
+        CardTooltipController.UpdateCard(this, this.CardTooltipTarget, slug.CardData, this.currentPlayerIndex);
       }
     }
 
@@ -345,8 +340,8 @@ namespace BrisaTec.Ccg
     {
       foreach (CardTrackerCardSlug slug in this.slugs)
       {
-        CardTrackerCardSlug obj = slug;
-        GameObjectUtil.SafeDestroy<CardTrackerCardSlug>(ref obj);
+        CardTrackerCardSlug slugToDestroy = slug;
+        GameObjectUtil.SafeDestroy<CardTrackerCardSlug>(ref slugToDestroy);
       }
       this.slugs.Clear();
     }
@@ -440,10 +435,10 @@ namespace BrisaTec.Ccg
       List<CardTrackerCardSlug> store = this.slugs;
       this.slugs = new List<CardTrackerCardSlug>();
       // Indexed by TrackedZone; the six slots match Library through Banished.
-      List<CardTrackerCardSlug>[] trackerCardSlugListArray = new List<CardTrackerCardSlug>[6];
+      List<CardTrackerCardSlug>[] slugsByZone = new List<CardTrackerCardSlug>[(int) CardTracker.TrackedZone.NoChange];
       for (CardTracker.TrackedZone trackedZone = CardTracker.TrackedZone.Library; trackedZone < CardTracker.TrackedZone.NoChange; ++trackedZone)
       {
-        List<CardTrackerCardSlug> trackerCardSlugList = new List<CardTrackerCardSlug>();
+        List<CardTrackerCardSlug> zoneSlugs = new List<CardTrackerCardSlug>();
         using (Dictionary<GUID, CardTracker.CardInZone>.Enumerator enumerator = this.getCardsInZone(trackedZone).GetEnumerator())
         {
           while (enumerator.MoveNext())
@@ -454,17 +449,17 @@ namespace BrisaTec.Ccg
               CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(current.Key, "");
               if (XDebug.Verify(cardData != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 594))
               {
-                CardTrackerCardSlug orCreateSlug = this.getOrCreateSlug(store, this.slugs, current.Key);
+                CardTrackerCardSlug slug = this.getOrCreateSlug(store, this.slugs, current.Key);
                 // In the zoned view the total is also passed as the deck count, and the "not in
                 // deck" flag is always false.
-                orCreateSlug.UpdateData(cardData, false, current.Value.totalCount, current.Value.burnedCount, current.Value.totalCount);
-                trackerCardSlugList.Add(orCreateSlug);
+                slug.UpdateData(cardData, false, current.Value.totalCount, current.Value.burnedCount, current.Value.totalCount);
+                zoneSlugs.Add(slug);
               }
             }
           }
         }
-        trackerCardSlugListArray[(int) trackedZone] = trackerCardSlugList;
-        this.sortSlugs(trackerCardSlugList);
+        slugsByZone[(int) trackedZone] = zoneSlugs;
+        this.sortSlugs(zoneSlugs);
       }
       this.destroyStore(store);
       int index = 0;
@@ -472,7 +467,7 @@ namespace BrisaTec.Ccg
       {
         // headers is indexed by zone, so initHeaders must add them in enum order.
         CardTrackerSectionHeader header = this.headers[(int) trackedZone];
-        List<CardTrackerCardSlug> sluglist = trackerCardSlugListArray[(int) trackedZone];
+        List<CardTrackerCardSlug> sluglist = slugsByZone[(int) trackedZone];
         if (sluglist.Count == 0)
         {
           MonoBehaviourUtil.SetGameObjectActive(header, false);
@@ -503,13 +498,13 @@ namespace BrisaTec.Ccg
           {
             // deckCount counts only copies in the player's own library. Burned is counted only for
             // those copies, so a burned card in hand adds 0.
-            uint num = current.Controller == this.currentPlayerIndex && current.Zone == CardTracker.TrackedZone.Library ? 1U : 0U;
-            uint burnedCount = num == 0U || current.BurnState != BurnState.Burned ? 0U : 1U;
+            uint deckCount = current.Controller == this.currentPlayerIndex && current.Zone == CardTracker.TrackedZone.Library ? 1U : 0U;
+            uint burnedCount = deckCount == 0U || current.BurnState != BurnState.Burned ? 0U : 1U;
             CardTracker.CardUnzoned cardUnzoned;
             if (dictionary.TryGetValue(current.CardGuid, out cardUnzoned))
-              dictionary[current.CardGuid] = new CardTracker.CardUnzoned(cardUnzoned.deckCount + num, cardUnzoned.burnedCount + burnedCount, cardUnzoned.totalCount + 1U);
+              dictionary[current.CardGuid] = new CardTracker.CardUnzoned(cardUnzoned.deckCount + deckCount, cardUnzoned.burnedCount + burnedCount, cardUnzoned.totalCount + 1U);
             else
-              dictionary.Add(current.CardGuid, new CardTracker.CardUnzoned(num, burnedCount, 1U));
+              dictionary.Add(current.CardGuid, new CardTracker.CardUnzoned(deckCount, burnedCount, 1U));
           }
         }
       }
@@ -535,14 +530,10 @@ namespace BrisaTec.Ccg
             CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(current.Key, "");
             if (XDebug.Verify(cardData != null, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 679))
             {
-              GUID key = current.Key;
               // A card with no copy left in the library gets a flag so it can be shown
               // differently.
-              bool flag = current.Value.deckCount == 0U;
-              int num1 = (int) current.Value.deckCount;
-              int num2 = (int) current.Value.burnedCount;
-              int num3 = (int) current.Value.totalCount;
-              this.getOrCreateSlug(store, this.slugs, key).UpdateData(cardData, flag, (uint) num1, (uint) num2, (uint) num3);
+              bool noneInDeck = current.Value.deckCount == 0U;
+              this.getOrCreateSlug(store, this.slugs, current.Key).UpdateData(cardData, noneInDeck, current.Value.deckCount, current.Value.burnedCount, current.Value.totalCount);
             }
           }
         }
@@ -562,10 +553,10 @@ namespace BrisaTec.Ccg
         case CardTracker.SortingStyle.Cost:
           sluglist.Sort((a, b) =>
           {
-            int clearCost = a.CardData.ClearCost;
-            int clearCost2 = b.CardData.ClearCost;
-            if (clearCost != clearCost2)
-              return clearCost >= clearCost2 ? 1 : -1;
+            int costA = a.CardData.ClearCost;
+            int costB = b.CardData.ClearCost;
+            if (costA != costB)
+              return costA >= costB ? 1 : -1;
             return string.CompareOrdinal(a.Name.text, b.Name.text);
           });
           break;
@@ -581,9 +572,9 @@ namespace BrisaTec.Ccg
       // index is returned unchanged.
       if (!XDebug.Verify(index + sluglist.Count <= this.Content.childCount, new ParamGuard(), "Assets/Scripts/GameUi/CardTracker.cs", 721))
         return index;
-      for (int index1 = 0; index1 < sluglist.Count; ++index1)
+      for (int i = 0; i < sluglist.Count; ++i)
       {
-        sluglist[index1].transform.SetSiblingIndex(index);
+        sluglist[i].transform.SetSiblingIndex(index);
         ++index;
       }
       return index;
