@@ -94,12 +94,12 @@ namespace BrisaTec.Ccg
 						{
 							// Burn values 0 to 5 set that colour's bit. For example, burn 2 with a
 							// cost in colour 4 gives the mask 0b10100, which is 20.
-							if ((int) cardData.burn < 6) // index 6 is Default that means no burn
+							if ((int) cardData.burn < ManaTypes.ManaTypeCount) // index 6 is Clear, which means no burn
 							{
 								colorMask |= (1u << (int) cardData.burn);
 							}
 
-							for (int ii = 0; ii < 6; ii++)
+							for (int ii = 0; ii < ManaTypes.ManaTypeCount; ii++)
 							{
 								if (cardData.GetCost(ii) > 0)
 								{
