@@ -314,9 +314,9 @@ namespace BrisaTec.Ccg {
 				out float totalWidth,
 				out float totalHeight ) ) {
 
-				float height = rect.height / 2f;
+				float halfHeight = rect.height / 2f;
 				float top = anchorTopLeft.y;
-				float anchorBottom = ( pos.y + height - top ) / scale;
+				float anchorBottom = ( pos.y + halfHeight - top ) / scale;
 				
 				newHeight = newHeight < anchorBottom ? newHeight : anchorBottom;
 
@@ -528,15 +528,15 @@ namespace BrisaTec.Ccg {
 			if( !XDebug.Verify( card != null ) )
 				return;
 
-			var obj = GameObject.Instantiate( TooltipCardPrefab, ScrollRect.content, false );
-			if( XDebug.Verify( obj != null ) ) {
+			var tooltipCard = GameObject.Instantiate( TooltipCardPrefab, ScrollRect.content, false );
+			if( XDebug.Verify( tooltipCard != null ) ) {
 				// In measuring mode the card entry is only instantiated; its height is still
 				// counted for the layout.
 				if( !computeExtentsOnly ) {
-					obj.Init( card );
+					tooltipCard.Init( card );
 				}
 
-				tooltips.Add( obj );
+				tooltips.Add( tooltipCard );
 			}
 		}
 
@@ -862,11 +862,11 @@ namespace BrisaTec.Ccg {
 				return Vector3.zero;
 			}
 
-			var item = camera.WorldToScreenPoint( world );
+			var screenPoint = camera.WorldToScreenPoint( world );
 			Vector2 localPoint;
 			// Converts a world point to the parent canvas's local space through the camera that
 			// renders the card.
-			RectTransformUtility.ScreenPointToLocalPointInRectangle( parentRect, item, camera, out localPoint );
+			RectTransformUtility.ScreenPointToLocalPointInRectangle( parentRect, screenPoint, camera, out localPoint );
 
 			return localPoint;
 		}
