@@ -271,9 +271,9 @@ namespace BrisaTec.Ccg
                 return 0;
             }
             // Returns 0 when not in a game, so callers can tell that nothing was sent.
-            ulong result = GetResponseToken();
-            Send(new GameActionMessage(result, GameId, index, player, action, prechecksum, postchecksum, GameSyncCounter, movesConsidered, 0L));
-            return result;
+            ulong token = GetResponseToken();
+            Send(new GameActionMessage(token, GameId, index, player, action, prechecksum, postchecksum, GameSyncCounter, movesConsidered, 0L));
+            return token;
         }
 
         public ulong SendGameEvent(IGameEvent gameEvent)
@@ -323,16 +323,16 @@ namespace BrisaTec.Ccg
             {
                 ulong token = RegisterMessageHandler(this, (untypedResponse, callbackContext) =>
                 {
-                    bool flag = false;
+                    bool started = false;
                     if (XDebug.Verify(untypedResponse is GetGauntletState_FeCl))
                     {
                         if (XDebug.Verify(playerData.GauntletState != null && playerData.GauntletState.DraftState != null))
                         {
                             GauntletInProgress = true;
-                            flag = true;
+                            started = true;
                         }
                     }
-                    doOnComplete(onComplete, flag);
+                    doOnComplete(onComplete, started);
                 });
                 // The flag sends 1 when gold is false and 0 when gold is true.
                 Send(new GauntletAction_ClFe(token, GauntletState.EAction.Start, (!gold) ? 1 : 0));
@@ -349,16 +349,16 @@ namespace BrisaTec.Ccg
             {
                 ulong token = RegisterMessageHandler(this, (untypedResponse, callbackContext) =>
                 {
-                    bool flag = false;
+                    bool started = false;
                     if (XDebug.Verify(untypedResponse is GetArenaState_FeCl))
                     {
                         if (XDebug.Verify(playerData.ArenaState != null && playerData.ArenaState.DraftState != null))
                         {
                             ArenaInProgress = true;
-                            flag = true;
+                            started = true;
                         }
                     }
-                    doOnComplete(onComplete, flag);
+                    doOnComplete(onComplete, started);
                 });
                 Send(new ArenaAction_ClFe(token, ArenaState.EAction.Start, (!gold) ? 1 : 0));
             }
@@ -381,13 +381,13 @@ namespace BrisaTec.Ccg
             ulong token = RegisterMessageHandler(this, (untypedResponse, callbackContext) =>
             {
                 GauntletActionNextBout_FeCl action = untypedResponse as GauntletActionNextBout_FeCl;
-                bool flag = action != null && action.GameSetup != null && action.Stage != null && GauntletState != null;
-                if (flag)
+                bool boutReady = action != null && action.GameSetup != null && action.Stage != null && GauntletState != null;
+                if (boutReady)
                 {
                     SetGameSetup(action.GameSetup);
                     GauntletState.HandleNextBout(action.Stage);
                 }
-                doOnComplete(onComplete, flag);
+                doOnComplete(onComplete, boutReady);
             });
             Send(new GauntletAction_ClFe(token, GauntletState.EAction.Next));
         }
@@ -622,12 +622,12 @@ namespace BrisaTec.Ccg
         /// </summary>
         public IEnumerable<NetMessage> GetCrucibleMessages()
         {
-            List<NetMessage> enumerable = crucibleNetMessages;
-            if (enumerable.Count > 0)
+            List<NetMessage> messages = crucibleNetMessages;
+            if (messages.Count > 0)
             {
                 crucibleNetMessages = new List<NetMessage>();
             }
-            return enumerable;
+            return messages;
         }
 
         public void OnGameEnd()
