@@ -219,9 +219,9 @@ namespace BrisaTec.Ccg
             // match token will be nonzero if op successful
             if (matchToken != 0 && !ClientController.Instance.IsStandAlone)
             {
-                ClientController.Instance.RegisterMessageHandler(this, matchToken, (u, i) =>
+                ClientController.Instance.RegisterMessageHandler(this, matchToken, (untypedResponse, callbackContext) =>
                 {
-                    handler(u, i);
+                    handler(untypedResponse, callbackContext);
                 });
             }
         }
@@ -456,8 +456,8 @@ namespace BrisaTec.Ccg
             {
                 if (XDebug.Verify(MatchMakingText != null))
                 {
-                    string text = MatchMakingText.text;
-                    MatchMakingText.text = text.EndsWith("...") ? text.Substring(0, text.Length - 2) : text + ".";
+                    string statusText = MatchMakingText.text;
+                    MatchMakingText.text = statusText.EndsWith("...") ? statusText.Substring(0, statusText.Length - 2) : statusText + ".";
                 }
             }
         }
@@ -479,10 +479,10 @@ namespace BrisaTec.Ccg
 
         void updateSelectedDeck()
         {
-            string text;
-            if (MatchPanel.GetSelectedDeckText(IsMatchmaking, out text))
+            string deckText;
+            if (MatchPanel.GetSelectedDeckText(IsMatchmaking, out deckText))
             {
-                setSelectedDeckText(text);
+                setSelectedDeckText(deckText);
             }
             else
             {

@@ -58,9 +58,9 @@ namespace BrisaTec.Ccg {
 
 		void setClickable(bool clickable) {
 			if (XDebug.Verify (ClickableArea != null)) {
-				TouchableGraphic tg = ClickableArea.GetComponent<TouchableGraphic> ();
-				if (XDebug.Verify (tg != null)) {
-					tg.raycastTarget = clickable;
+				TouchableGraphic touchableGraphic = ClickableArea.GetComponent<TouchableGraphic> ();
+				if (XDebug.Verify (touchableGraphic != null)) {
+					touchableGraphic.raycastTarget = clickable;
 				}
 			}
 		}
@@ -93,7 +93,7 @@ namespace BrisaTec.Ccg {
 			if (XDebug.Verify(AdvanceIndicatorLerp != null)) {
 				// The indicator is deactivated only after the fade-out ends, so it stays visible
 				// while lerping.
-				AdvanceIndicatorLerp.SetIsOnWithComplete(false, (s, a) => {
+				AdvanceIndicatorLerp.SetIsOnWithComplete(false, (sender, args) => {
 					AdvanceIndicatorLerp.gameObject.SetActive(false);
 				});
 			}
@@ -169,9 +169,9 @@ namespace BrisaTec.Ccg {
 		void onHidden() {
 			gameObject.SetActive(false);
 			if (onHideComplete != null) {
-				var local = onHideComplete;
+				var hideCallback = onHideComplete;
 				onHideComplete = null;
-				local();
+				hideCallback();
 			}
 		}
 
