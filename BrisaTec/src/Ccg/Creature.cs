@@ -591,9 +591,9 @@ public class Creature
     public static Creature Instantiate()
 	{
 		GameObject prefab = GameDatabase.Instance.prefabs.creature;
-        GameObject obj    = GameObject.Instantiate(prefab);
-        obj.SetActive(true);
-		return obj.GetComponent<Creature>();
+        GameObject creatureObject = GameObject.Instantiate(prefab);
+        creatureObject.SetActive(true);
+		return creatureObject.GetComponent<Creature>();
     }
 
     #endregion
@@ -1619,10 +1619,10 @@ public class Creature
         // Reset the "nose"
         TokenNose = 0.0f;
         // Get the longest height for our slab by looking at the same value for every vertex
-        foreach (var vector3 in mesh.vertices)
+        foreach (var vertex in mesh.vertices)
         {
             // TokenNose is the largest local Z across vertices.
-            TokenNose = Mathf.Max(TokenNose, vector3.z);
+            TokenNose = Mathf.Max(TokenNose, vertex.z);
         }
     }
 
@@ -2474,10 +2474,10 @@ public class Creature
 
     public float EndAttackCreatureAnimation(Creature defender, int attackerLaneIdx, int defenderLaneIdx, int animationAttackPower, int laneLine) {
         AttackAnimationSpec animSpec = Combat.GetAttackAnimationSpec(animationAttackPower);
-        Combat.CreatureAttackCreatureContact cc = new Combat.CreatureAttackCreatureContact();
-        cc.Calculate(this, defender, attackerLaneIdx, defenderLaneIdx, animationAttackPower);
+        Combat.CreatureAttackCreatureContact contact = new Combat.CreatureAttackCreatureContact();
+        contact.Calculate(this, defender, attackerLaneIdx, defenderLaneIdx, animationAttackPower);
         
-        float unwindTime = EndAttackAnimation(cc.AttackerPosition, cc.AttackerRotation, animSpec.AttackUnwindTime, laneLine);
+        float unwindTime = EndAttackAnimation(contact.AttackerPosition, contact.AttackerRotation, animSpec.AttackUnwindTime, laneLine);
         
         PlayFxFromPrefab(animSpec.AttackCreatureUnwindFx);
 
@@ -2486,8 +2486,8 @@ public class Creature
     
     public float EndAttackPlayerAnimation(Lane attackedLane, int animationAttackPower, int creatureLaneLine) {
         AttackAnimationSpec animSpec = Combat.GetAttackAnimationSpec(animationAttackPower);
-        Transform t = attackedLane.PlayerAttackTarget;
-        float unwindTime = EndAttackAnimation(t.position, t.rotation, animSpec.AttackPlayerUnwindTime, creatureLaneLine);
+        Transform attackTarget = attackedLane.PlayerAttackTarget;
+        float unwindTime = EndAttackAnimation(attackTarget.position, attackTarget.rotation, animSpec.AttackPlayerUnwindTime, creatureLaneLine);
         
         PlayFxFromPrefab(animSpec.AttackPlayerUnwindFx);
 
