@@ -243,18 +243,18 @@ namespace BrisaTec.Ccg
                 SelectionController.AllPlayersUnselect(this);
                 GameAction gameAction = GameAction.BuildBurn(this);
                 // Validated before any animation, so a rejected burn just snaps back to the hand.
-                string text = GamePerformer.Instance.ValidateAction(Owner, gameAction);
-                if (text != null)
+                string error = GamePerformer.Instance.ValidateAction(Owner, gameAction);
+                if (error != null)
                 {
                     SnapBackToHand();
                     return;
                 }
 
                 AnimatePlayCard(Owner.BurnTarget, Db.UiData.PlayCardAnimateTime);
-                text = GamePerformer.Instance.Perform(Owner, gameAction);
-                if (text != null)
+                error = GamePerformer.Instance.Perform(Owner, gameAction);
+                if (error != null)
                 {
-                    XDebug.LogWarning(text);
+                    XDebug.LogWarning(error);
                 }
             }
         }
@@ -719,12 +719,12 @@ namespace BrisaTec.Ccg
             GameAction gameAction = ((CardData.type != BrisaTec.Ccg.CardType.Creature)
                 ? GameAction.BuildEnchantLaneOrEnchantLaneOutOfTurn(this, lane)
                 : GameAction.BuildSummonOrSummonOutOfTurn(this, lane));
-            string text = GamePerformer.Instance.ValidateAction(Owner, gameAction);
-            if (text != null)
+            string error = GamePerformer.Instance.ValidateAction(Owner, gameAction);
+            if (error != null)
             {
                 if (GlobalSingleton<ClientController>.IsInstantiated && GlobalSingleton<ClientController>.Instance.IsStandAlone)
                 {
-                    XDebug.LogWarning($"Failed to apply action: {gameAction}: error: {text}");
+                    XDebug.LogWarning($"Failed to apply action: {gameAction}: error: {error}");
                 }
 
                 SnapBackToHand();
@@ -917,10 +917,10 @@ namespace BrisaTec.Ccg
                 action = GameAction.BuildCastSpellOrCastSpellOutOfTurn(sGame, sCard, new ActionTarget[] { target.BuildActionTarget() });
             }
 
-            string text = gameActionPreview.ApplyAction(PlayerIdx, action);
-            if (text != null)
+            string error = gameActionPreview.ApplyAction(PlayerIdx, action);
+            if (error != null)
             {
-                XDebug.Log("Failed to preview cast: " + text);
+                XDebug.Log("Failed to preview cast: " + error);
                 return;
             }
 
