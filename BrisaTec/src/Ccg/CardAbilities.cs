@@ -439,10 +439,10 @@ namespace BrisaTec.Ccg
 
                 strb.Append(ability.IsRemoved ? "\\3" : cardTextMaterials.NormalTextMaterial);
 
-                string s = Localization.Get(description);
+                string descriptionFormat = Localization.Get(description);
                 if (ability.IsRemoved ||
                     (buildData.HighlightedAbilityIndex >= 0 && ii != buildData.HighlightedAbilityIndex))
-                    s = CardTextMaterials.ReplaceWithGrayMaterials(s);
+                    descriptionFormat = CardTextMaterials.ReplaceWithGrayMaterials(descriptionFormat);
 
                 if(ability.IsTriggered(Trigger.Activate))
                     appendCost(strb, carddata, ability, cardTextMaterials);
@@ -483,7 +483,7 @@ namespace BrisaTec.Ccg
                 
                 var errorMsg = string.Format("Error building text for card:{0}  ability:{1}",
                     carddata.name, ability.Data.name);
-                XString.TryAppendFormat(strb, errorMsg, s, values);
+                XString.TryAppendFormat(strb, errorMsg, descriptionFormat, values);
             }
         }
 

@@ -730,18 +730,18 @@ namespace BrisaTec.Ccg
             }
 
             var suppressFlags = GetSuppressedFlags();
-            var flag = 0;
+            var flagIndex = 0;
             // Every suppressed bit found is cleared, so the loop ends once the last set bit has
             // been handled. Example: suppressed bits 0 and 3 take four passes.
             while (suppressFlags.HasAnyFlags)
             {
-                var curFlag = new CardEffectFlagSet((CardEffectFlag)flag);
+                var curFlag = new CardEffectFlagSet((CardEffectFlag)flagIndex);
                 if ((suppressFlags & curFlag).HasAnyFlags)
                 {
-                    abilities.TagsOverride.Remove(EnumUtil.GetName((CardEffectFlag)flag));
+                    abilities.TagsOverride.Remove(EnumUtil.GetName((CardEffectFlag)flagIndex));
                     suppressFlags &= ~curFlag;
                 }
-                ++flag;
+                ++flagIndex;
             }
 
             if (abilities.TagsOverride.SetEquals(data.TagCache))
@@ -2699,10 +2699,10 @@ namespace BrisaTec.Ccg
         public static string TriggerAbilities(SActivationContext context, ref int count)
         {
             const int triggerAbilitiesRecursionMax = 1000;
-            var c = Interlocked.Increment(ref triggerAbilitiesRecursionGuard);
+            var recursionDepth = Interlocked.Increment(ref triggerAbilitiesRecursionGuard);
             try
             {
-                if (!XDebug.Verify(c < triggerAbilitiesRecursionMax))
+                if (!XDebug.Verify(recursionDepth < triggerAbilitiesRecursionMax))
                     return "TriggerAbilities recursion guard reached";
 
                 if (!XDebug.Verify(context.sactor != null))

@@ -798,30 +798,30 @@ namespace BrisaTec.Ccg {
 			strb.AppendFormat("PersistWhileEval: {0} [{1:x}]\n", persistWhileEval,
 				crc = CRC32.Add(persistWhileEval != null, crc));
 
-			var lList = new List<string>(damageImmunityFromTags ?? new HashSet<string>());
-			lList.Sort();
+			var sortedDamageImmunityTags = new List<string>(damageImmunityFromTags ?? new HashSet<string>());
+			sortedDamageImmunityTags.Sort();
 			strb.AppendFormat(
 				"DamageImmunityFromTags [{1}]: {0} [{2:x}]\n",
 				damageImmunityFromTagsChecksum,
-				string.Join(",", lList.ToArray()),
+				string.Join(",", sortedDamageImmunityTags.ToArray()),
 				crc = CRC32.Add(damageImmunityFromTagsChecksum, crc)
 			);
 
-			var lList2 = new List<string>(allowClobberTags ?? new HashSet<string>());
-			lList2.Sort();
+			var sortedClobberTags = new List<string>(allowClobberTags ?? new HashSet<string>());
+			sortedClobberTags.Sort();
 			strb.AppendFormat(
 				"AllowClobberTags [{1}]: {0} [{2:x}]\n",
 				allowClobberTagsChecksum,
-				string.Join(",", lList2.ToArray()),
+				string.Join(",", sortedClobberTags.ToArray()),
 				crc = CRC32.Add(allowClobberTagsChecksum, crc)
 			);
 
-			var lList3 = new List<string>(tagRequirements ?? new HashSet<string>());
-			lList3.Sort();
+			var sortedTagRequirements = new List<string>(tagRequirements ?? new HashSet<string>());
+			sortedTagRequirements.Sort();
 			strb.AppendFormat(
 				"TagRequirements [{1}]: {0} [{2:x}]\n",
 				tagRequirementsChecksum,
-				string.Join(",", lList3.ToArray()),
+				string.Join(",", sortedTagRequirements.ToArray()),
 				crc = CRC32.Add(tagRequirementsChecksum, crc)
 			);
 
@@ -1633,20 +1633,20 @@ namespace BrisaTec.Ccg {
 				if (effect == null || effect.Effect == null) {
 					continue;
 				}
-				ISEntity directedTarget2 = context.STarget;
-				int directedTarget2Lane;
+				ISEntity effectTarget = context.STarget;
+				int effectTargetLane;
 				if (!GetDirectedTarget(
 						ref context,
 						targetFlags,
 						effect.effectTargetFlags,
 						effect.effectTargetTags,
 						effect.ConditionEval,
-						ref directedTarget2,
-						out directedTarget2Lane)) {
+						ref effectTarget,
+						out effectTargetLane)) {
 					continue;
 				}
 
-				if (!directedTarget2.HasTags(effect.effectTargetTags)) {
+				if (!effectTarget.HasTags(effect.effectTargetTags)) {
 					continue;
 				}
 
@@ -1654,7 +1654,7 @@ namespace BrisaTec.Ccg {
 						context.sgame,
 						context.sactor,
 						context.triggers,
-						directedTarget2,
+						effectTarget,
 						context.originalTargets,
 						context.originalSrcLane,
 						context.originalLane,
@@ -2071,7 +2071,7 @@ namespace BrisaTec.Ccg {
 			if (context.sgame.IsPresentation) {
 				float extraTime = 0;
 				string name = "ActivateWithFx1 - " + ability.Data.name;
-				using (Presentation profiling1 = Presentation.Build(context.sgame, name)) {
+				using (Presentation fxPresentation = Presentation.Build(context.sgame, name)) {
 					string fxResourceName = secondaryEffect ? effectData.secondaryEffectVfx : effectData.effectVfx;
 
 					if (!string.IsNullOrEmpty(fxResourceName)) {
@@ -2101,7 +2101,7 @@ namespace BrisaTec.Ccg {
 										out releaseTime
 									);
 
-									profiling1.IncrementCurrentTime(contactTime);
+									fxPresentation.IncrementCurrentTime(contactTime);
 									// Time after contact is added to the outer presentation once
 									// this scope ends.
 									extraTime = releaseTime - contactTime;
@@ -2138,11 +2138,11 @@ namespace BrisaTec.Ccg {
 		private static void handlePreview(ActivationResult activationResult, ref SActivationContext context, SCardAbility ability, int effectIndex) {
 
 			if ((activationResult.Type & ActivationResultType.Warded) != 0 && context.STarget != null) {
-				var e = GameController.Instance.GetEntity(context.STarget);
-				Entity entity = e as Entity;
-				if (e != null) {
+				var targetEntity = GameController.Instance.GetEntity(context.STarget);
+				Entity entity = targetEntity as Entity;
+				if (targetEntity != null) {
 					GameController.Instance.AddKeyedPersistentFx(
-						$"$preview_({e.Iid})_WardedBlock",
+						$"$preview_({targetEntity.Iid})_WardedBlock",
 						GameDatabase.Instance.prefabs.WardedBlockFx,
 						entity,
 						null,
@@ -2402,12 +2402,12 @@ namespace BrisaTec.Ccg {
 			if (Data.targetFlags.TargetsOpposingPlayer ||
 				Data.targetFlags == new TargetFlagSet(new[] { TargetFlag.Opponent, TargetFlag.Player }) ||
 				(GameController.Instance.SGame.SinglularEnemy && Data.targetFlags == (TargetFlagPreset.Enemy | TargetFlag.Player))) {
-				SPlayer target2 = sgame.GetOppositePlayer(player.Index);
-				if (!XDebug.Verify(target2 != null)) {
+				SPlayer opposingPlayer = sgame.GetOppositePlayer(player.Index);
+				if (!XDebug.Verify(opposingPlayer != null)) {
 					return false;
 				}
 
-				target = target2.BuildActionTarget();
+				target = opposingPlayer.BuildActionTarget();
 				return true;
 			}
 			if (Data.targetFlags.TargetsActivator) {
