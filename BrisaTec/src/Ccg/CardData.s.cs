@@ -420,22 +420,22 @@ namespace BrisaTec.Ccg
 						entityAsSourceProvider = screature;
 						break;
 					case CardType.LaneEnchantment:
-						var scard2 = new SCard(sgame, cardData.guid, 0, CardFlags.None, false, true);
-						var slaneEnchantment = new SLaneEnchantment(sgame, sgame.GenerateIID(), scard2, 0);
+						var enchantmentCard = new SCard(sgame, cardData.guid, 0, CardFlags.None, false, true);
+						var slaneEnchantment = new SLaneEnchantment(sgame, sgame.GenerateIID(), enchantmentCard, 0);
 						steam.AddEnchantmentToLane(slaneEnchantment, 3);
 						entityAsSourceProvider = slaneEnchantment;
 						break;
 					case CardType.Artifact:
-						var scard3 = new SCard(sgame, cardData.guid, 0, CardFlags.None, false, true);
-						var splayerModifier = new SPlayerModifier(sgame, scard3, 0);
+						var artifactCard = new SCard(sgame, cardData.guid, 0, CardFlags.None, false, true);
+						var splayerModifier = new SPlayerModifier(sgame, artifactCard, 0);
 						splayer.SetPlayerModifier(sgame, splayerModifier, 0);
 						entityAsSourceProvider = splayerModifier;
 						break;
 					case CardType.Brand:
-						var scard4 = new SCard(sgame, cardData.guid, 0, CardFlags.None, false, true);
-						var splayerModifier2 = new SPlayerModifier(sgame, scard4, 0);
-						splayer.SetPlayerModifier(sgame, splayerModifier2, 0);
-						entityAsSourceProvider = splayerModifier2;
+						var brandCard = new SCard(sgame, cardData.guid, 0, CardFlags.None, false, true);
+						var brandModifier = new SPlayerModifier(sgame, brandCard, 0);
+						splayer.SetPlayerModifier(sgame, brandModifier, 0);
+						entityAsSourceProvider = brandModifier;
 						break;
 					case CardType.Path:
 						var relicpath = new SCard(sgame, cardData.guid, 0, CardFlags.None, false, true);
