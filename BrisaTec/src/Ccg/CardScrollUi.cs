@@ -359,31 +359,31 @@ namespace BrisaTec.Ccg {
                 LayoutRebuilder.MarkLayoutForRebuild(scrollrect.GetComponent<RectTransform>());
             }
             if (this.scrollingToTarget) {
-                float a = GlobalSingleton<GameDatabase>.Instance.uiData.DeckEditorAutoscrollAcceleration;
+                float acceleration = GlobalSingleton<GameDatabase>.Instance.uiData.DeckEditorAutoscrollAcceleration;
                 float maxVelocity = GlobalSingleton<GameDatabase>.Instance.uiData.DeckEditorAutoscrollMaxVelocity;
                 // Autoscroll eases toward scrollTarget in normalized space: velocity grows by the
                 // uiData acceleration each frame up to the max, so the first frames move slowly
                 // and later frames faster.
-                float f0 = this.scrollrect.horizontal ? this.scrollrect.horizontalNormalizedPosition : this.scrollrect.verticalNormalizedPosition;
-                float dir = (this.scrollTarget < f0) ? -1 : 1;
-                this.scrollingVelocity = XMath.Min(this.scrollingVelocity + a * Time.deltaTime, maxVelocity);
-                float f1 = f0 + this.scrollingVelocity * Time.deltaTime * dir;
+                float position = this.scrollrect.horizontal ? this.scrollrect.horizontalNormalizedPosition : this.scrollrect.verticalNormalizedPosition;
+                float dir = (this.scrollTarget < position) ? -1 : 1;
+                this.scrollingVelocity = XMath.Min(this.scrollingVelocity + acceleration * Time.deltaTime, maxVelocity);
+                float newPosition = position + this.scrollingVelocity * Time.deltaTime * dir;
                 // If this step would carry the position past the target, the direction to the
                 // target flips sign; the position then snaps onto the target so the exact-equality
                 // check below can end the scroll.
-                if (((this.scrollTarget < f1) ? -1f : 1f) != dir) {
-                    f1 = this.scrollTarget;
+                if (((this.scrollTarget < newPosition) ? -1f : 1f) != dir) {
+                    newPosition = this.scrollTarget;
                 }
                 if (this.scrollrect.horizontal) {
-                    this.scrollrect.horizontalNormalizedPosition = f1;
+                    this.scrollrect.horizontalNormalizedPosition = newPosition;
                 } else {
-                    this.scrollrect.verticalNormalizedPosition = f1;
+                    this.scrollrect.verticalNormalizedPosition = newPosition;
                 }
                 OnScroll(Vector2.zero);
                 // Exact float equality is reliable here only because the overshoot branch assigns
                 // scrollTarget itself; a target that is never overshot or reached keeps scrolling
                 // disabled until it is.
-                if (f1 == this.scrollTarget) {
+                if (newPosition == this.scrollTarget) {
                     // Pairs with the DisableScrolling call made when a non-instant ScrollToTarget
                     // began, so the disable counter returns to its prior value.
                     EnableScrolling();
@@ -393,11 +393,11 @@ namespace BrisaTec.Ccg {
             // Selection follows the pointer only on the frame where a fling comes to rest
             // (velocity was above the threshold last frame and is not now), and never while
             // dragging.
-            bool a2 = HasVelocity;
-            if (!a2 && this.prevFrameHadScrollVelocity && !IsDragging) {
+            bool hasVelocity = HasVelocity;
+            if (!hasVelocity && this.prevFrameHadScrollVelocity && !IsDragging) {
                 selectCardUnderPointer();
             }
-            this.prevFrameHadScrollVelocity = a2;
+            this.prevFrameHadScrollVelocity = hasVelocity;
         }
 
         /// <summary>

@@ -52,9 +52,9 @@ namespace BrisaTec.Ccg
 						// Each extra row sits one label height below the previous one. With y =
 						// -10, h = 30 and three modifiers, the rows land at -10, -40 and -70.
 						y -= h;
-						var t = Instantiate(Text, Text.transform.parent);
-						setText(tooltipCollection, t, modifiers[i]);
-						rt = t.GetComponent<RectTransform>();
+						var rowText = Instantiate(Text, Text.transform.parent);
+						setText(tooltipCollection, rowText, modifiers[i]);
+						rt = rowText.GetComponent<RectTransform>();
 						if (XDebug.Verify(rt != null)) rt.anchoredPosition = new Vector2(0, y);
 					}
 					if (XDebug.Verify(Card != null))
