@@ -106,13 +106,13 @@ namespace BrisaTec.Ccg
                 string winSCStr = winRewards >= 0 ? Localization.GetFormatted("RulesSingleCard20", winRewards, gs.DailyWinRewards) : "";
 
 
-                int xp2, coins2;
-                bool enoughEntry2;
+                int loseXp, loseCoins;
+                bool loseEnoughEntry;
                 BaseGameMode.GetRewardsPreview(MTSingleton<StandaloneSettingsHandle>.Instance.ServerSettings, matchType,
                     GlobalSingleton<ClientController>.Instance.PlayerData, false,
-                    out xp2, out enoughEntry2, out coins2, out int emblemLoseRewards, out int loseRewards);
+                    out loseXp, out loseEnoughEntry, out loseCoins, out int emblemLoseRewards, out int loseRewards);
 
-                Color32 loseCol = enoughEntry2 ? uidata.UiCostHighlightColor : uidata.UiCostLowlightColor;
+                Color32 loseCol = loseEnoughEntry ? uidata.UiCostHighlightColor : uidata.UiCostLowlightColor;
                 string loseEMBStr = emblemLoseRewards > 0 ? Localization.GetFormatted("RulesEmblem20", emblemLoseRewards) : "";
                 string loseSCStr = loseRewards >= 0 ? Localization.GetFormatted("RulesSingleCard20", loseRewards, gs.DailyWinRewards) : "";
 
@@ -122,8 +122,8 @@ namespace BrisaTec.Ccg
                     coins,
                     xp,
                     winCol.ToHtmlColorString(),
-                    coins2,
-                    xp2,
+                    loseCoins,
+                    loseXp,
                     loseCol.ToHtmlColorString(),
                     winEMBStr,
                     winSCStr,

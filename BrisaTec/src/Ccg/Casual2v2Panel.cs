@@ -212,14 +212,14 @@ namespace BrisaTec.Ccg
                         var ps = challengeState.PlayerStates[i];
                         playerSlot.PlayerName = ps.Player.Name;
                         // Stays empty during matchmaking, for the local seat and for seat 0.
-                        var status2 = string.Empty;
+                        var slotStatus = string.Empty;
                         // Seat 0 holds the challenge issuer, so it never gets an accepted or
                         // challenging status.
                         if (!IsMatchmaking && !youSlot && i!=0)
                         {
-                            status2 = ps.Accepted ? Localization.Get("SocialStatus_Accepted") : (isAllySlot) ? Localization.Get("SocialStatus_ChallengingAlly") : Localization.Get("SocialStatus_Challenging");
+                            slotStatus = ps.Accepted ? Localization.Get("SocialStatus_Accepted") : (isAllySlot) ? Localization.Get("SocialStatus_ChallengingAlly") : Localization.Get("SocialStatus_Challenging");
                         }
-                        playerSlot.UpdateState(showInviteButton, youSlot, selfAccountId, ps.Player.AccountId, challengeGroupId, isAllySlot, status2);
+                        playerSlot.UpdateState(showInviteButton, youSlot, selfAccountId, ps.Player.AccountId, challengeGroupId, isAllySlot, slotStatus);
                         foundPlayerCount++;
                     }
                     else
@@ -227,22 +227,22 @@ namespace BrisaTec.Ccg
                         var matchSelectedAccount = youSlot ? ClientController.Instance.AccountId : DBID.Invalid;
                         playerSlot.PlayerName = youSlot ? ClientController.Instance.PlayerName : Localization.Get("MatchPlayerSlotPlayerUnknown");
 
-                        string status2;
+                        string slotStatus;
                         if (!IsMatchmaking || youSlot)
                         {
-                            status2 = string.Empty;
+                            slotStatus = string.Empty;
                             ++foundPlayerCount;
                         }
                         else if (foundPlayerCount < ClientController.Instance.MatchPlayerCount)
                         {
-                            status2 = Localization.Get("MatchPlayerSlotStatus_Found");
+                            slotStatus = Localization.Get("MatchPlayerSlotStatus_Found");
                             ++foundPlayerCount;
                         }
                         else
                         {
-                            status2 = Localization.Get("MatchPlayerSlotStatus_Looking");
+                            slotStatus = Localization.Get("MatchPlayerSlotStatus_Looking");
                         }
-                        playerSlot.UpdateState(showInviteButton, youSlot, selfAccountId, matchSelectedAccount, challengeGroupId, isAllySlot, status2);
+                        playerSlot.UpdateState(showInviteButton, youSlot, selfAccountId, matchSelectedAccount, challengeGroupId, isAllySlot, slotStatus);
                     }
 
                     DeckDigest deckDigest = null;

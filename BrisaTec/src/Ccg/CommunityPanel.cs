@@ -647,12 +647,12 @@ namespace BrisaTec.Ccg
 			delayedInitializeScrollRect(BlockingScroll, onBlockingScroll);
 			if (XDebug.Verify(tabs.Count > 0))
 			{
-				TabData tabData0 = tabs[0];
-				if (tabData0 != null)
+				TabData firstTab = tabs[0];
+				if (firstTab != null)
 				{
 					// The first tab is selected only after the scroll listeners are attached, one
 					// frame after initialize.
-					setTab(tabData0, true);
+					setTab(firstTab, true);
 				}
 			}
 		}
