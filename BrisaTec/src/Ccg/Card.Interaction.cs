@@ -893,8 +893,7 @@ namespace BrisaTec.Ccg
                 return;
             }
 
-            int index = PlayerIdx;
-            GameActionPreview gameActionPreview = new GameActionPreview(sGame, index, sEntity.Lane);
+            GameActionPreview gameActionPreview = new GameActionPreview(sGame, PlayerIdx, sEntity.Lane);
             GameAction action;
             if (CardData.type == BrisaTec.Ccg.CardType.Artifact)
             {

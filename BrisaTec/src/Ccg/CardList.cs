@@ -424,8 +424,7 @@ namespace BrisaTec.Ccg
 				using (Dictionary<GUID, CardInfo>.Enumerator enumerator = this.Cards.GetEnumerator())
 				{
 					enumerator.MoveNext();
-					var current = enumerator.Current;
-					return current.Key;
+					return enumerator.Current.Key;
 				}
 			}
 		}

@@ -25,24 +25,21 @@ namespace BrisaTec.Ccg {
         /// Add fills only the new side; OldItem is null and OldIndex is -1.
         /// </summary>
         public static CardWheelSelectionChangedArgs Add(Card item, int index) {
-            var changeArgs = new CardWheelSelectionChangedArgs(CardWheelSelectionChangedType.Add, item, index, null, -1);
-            return changeArgs;
+            return new CardWheelSelectionChangedArgs(CardWheelSelectionChangedType.Add, item, index, null, -1);
         }
 
         /// <summary>
         /// Remove fills only the old side; NewItem is null and NewIndex is -1.
         /// </summary>
         public static CardWheelSelectionChangedArgs Remove(Card item, int index) {
-            var changeArgs = new CardWheelSelectionChangedArgs(CardWheelSelectionChangedType.Remove, null, -1, item, index);
-            return changeArgs;
+            return new CardWheelSelectionChangedArgs(CardWheelSelectionChangedType.Remove, null, -1, item, index);
         }
 
         /// <summary>
         /// Reset carries no items: both items null, both indices -1.
         /// </summary>
         public static CardWheelSelectionChangedArgs Reset() {
-            var changeArgs = new CardWheelSelectionChangedArgs(CardWheelSelectionChangedType.Reset, null, -1, null, -1);
-            return changeArgs;
+            return new CardWheelSelectionChangedArgs(CardWheelSelectionChangedType.Reset, null, -1, null, -1);
         }
     }
 }

@@ -140,8 +140,7 @@ namespace BrisaTec.Ccg
 		{
 			if (string.IsNullOrEmpty(filter)) { return true; }
 
-			var lwrInvComp = name.ToLowerInvariant();
-			return lwrInvComp.Contains(filter);
+			return name.ToLowerInvariant().Contains(filter);
 		}
 
 

@@ -1340,8 +1340,7 @@ namespace BrisaTec.Ccg
 								var card = GameController.Instance.GetObject<Card>(carditid);
 								var player = GameController.Instance.TryGetObject<Player>(owningplayeriid);
 								if (XDebug.Verify(card != null) && XDebug.Verify(player != null)) {
-									var gy = player.Graveyard;
-									gy.Bounce (card);
+									player.Graveyard.Bounce (card);
 								}			
 							}
 						});

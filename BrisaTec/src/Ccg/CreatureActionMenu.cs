@@ -104,8 +104,7 @@ namespace BrisaTec.Ccg
             // Page 0 holds indexes 0-3 (or 0-4 when no paging is needed); later pages hold three
             // abilities each, since the previous and next buttons take two of the five slots. Page
             // 1 starts at 4, page 2 at 7.
-            var sg = 4 + (page - 1) * 3;
-            return sg;
+            return 4 + (page - 1) * 3;
         }
 
 

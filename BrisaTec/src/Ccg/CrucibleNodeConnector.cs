@@ -51,8 +51,7 @@ namespace BrisaTec.Ccg
             name = String.Format("CrucibleNodeConnector({0}-{1})", node1.Id, this.node2.Id);
 
             Vector3 middleVector = (node1.transform.position + node2.transform.position) / 2;
-            Vector3 vector = node2.transform.position - node1.transform.position;
-            float distance = vector.magnitude;
+            float distance = (node2.transform.position - node1.transform.position).magnitude;
 
             // Keeps the prefab height so the path stays at its own layer above or below the nodes.
             middleVector.y = transform.position.y;
@@ -117,8 +116,7 @@ namespace BrisaTec.Ccg
                 Vector3 highlightStartingVector = referenceNode.transform.position;
                 highlightStartingVector.y = Highlight.transform.position.y;
 
-                Vector3 vector = target.transform.position - referenceNode.transform.position;
-                float distance = vector.magnitude;
+                float distance = (target.transform.position - referenceNode.transform.position).magnitude;
 
                 var highlightAnimationNodes = new AnimPath.Node[]
                 {
