@@ -73,13 +73,13 @@ namespace BrisaTec.Ccg {
 					if (cardbackTrim != GUID.Invalid) {
 						if (!XDebug.Verify(
 								WorldDatabase.Instance.TryGetCardback(
-									cardbackTrim, out var cardbackData2),
+									cardbackTrim, out var trimCardbackData),
 								$"handleSetOptionMessage() {message.Option} - " +
 								$"invalid cardback {cardbackTrim}.")) {
 							return false;
 						}
 						if (!XDebug.Verify(
-								cardbackData2.Type == CardbackType.Trim, 
+								trimCardbackData.Type == CardbackType.Trim, 
 								$"handleSetOptionMessage() {message.Option} - " +
 								$"invalid cardback type {cardbackTrim}.")) {
 							return false;
