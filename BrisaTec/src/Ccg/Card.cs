@@ -805,16 +805,16 @@ namespace BrisaTec.Ccg
             {
                 for (int i = skip; i < DisplayTags.Count; i++)
                 {
-                    string value = Localization.Get(DisplayTags[i]);
+                    string tagText = Localization.Get(DisplayTags[i]);
                     // Tags with no localized text are skipped, so they add no extra spaces.
-                    if (!string.IsNullOrEmpty(value))
+                    if (!string.IsNullOrEmpty(tagText))
                     {
                         if (strb.Length > 0)
                         {
                             strb.Append(" ");
                         }
 
-                        strb.Append(value);
+                        strb.Append(tagText);
                     }
                 }
 
@@ -1005,10 +1005,10 @@ namespace BrisaTec.Ccg
             if (overflowTags)
             {
                 StringBuilder strb = new StringBuilder();
-                string text = generateTypeString(strb, 0);
-                if (!string.IsNullOrEmpty(text))
+                string typeText = generateTypeString(strb, 0);
+                if (!string.IsNullOrEmpty(typeText))
                 {
-                    tooltips.CreateCardTagsTooltip(null, text, null);
+                    tooltips.CreateCardTagsTooltip(null, typeText, null);
                 }
             }
 
@@ -1038,9 +1038,9 @@ namespace BrisaTec.Ccg
                 return;
             }
 
-            string value = "<#" + ColorUtility.ToHtmlStringRGBA(CardTooltipModifiers.blue) + ">" + Localization.Get(card.name) + "</color>";
-            string item = Localization.GetFormatted("mod_originalcard", value);
-            modifiers.Add(new STuple<string, GUID>(item, guid));
+            string cardNameText = "<#" + ColorUtility.ToHtmlStringRGBA(CardTooltipModifiers.blue) + ">" + Localization.Get(card.name) + "</color>";
+            string modifierText = Localization.GetFormatted("mod_originalcard", cardNameText);
+            modifiers.Add(new STuple<string, GUID>(modifierText, guid));
         }
 
         private void addBlightTooltip(SActivationContext context, CardTooltipCollection tooltips, List<STuple<string, GUID>> modifiers, SCardAbility blight)
@@ -1058,8 +1058,8 @@ namespace BrisaTec.Ccg
             // and 0 show "-1/0".
             if (attackMod < 0 || healthMod < 0)
             {
-                string item = Localization.GetFormatted("mods_blight", $"{attackMod}/{healthMod}");
-                modifiers.Add(new STuple<string, GUID>(item, GUID.Invalid));
+                string modifierText = Localization.GetFormatted("mods_blight", $"{attackMod}/{healthMod}");
+                modifiers.Add(new STuple<string, GUID>(modifierText, GUID.Invalid));
             }
         }
 
@@ -1090,19 +1090,19 @@ namespace BrisaTec.Ccg
 
             string arg = "<#" + ColorUtility.ToHtmlStringRGBA(CardTooltipModifiers.blue) + ">" + Localization.Get(card.name) + "</color>";
             string countstr;
-            string[] array = getModStrings(context, abilities, getVisibileEffectFlags(tooltips), preSuppresionEffectFlags, out countstr);
-            string text = data.ModifierDesc;
+            string[] modStrings = getModStrings(context, abilities, getVisibileEffectFlags(tooltips), preSuppresionEffectFlags, out countstr);
+            string modifierText = data.ModifierDesc;
             // These three formats have nothing to say without a modifier string, so the modifier
             // is left out rather than shown empty.
-            if ((text == "mod" || text == "mod_nocount" || text == "mod_packbuff") && (array == null || string.IsNullOrEmpty(array[0])))
+            if ((modifierText == "mod" || modifierText == "mod_nocount" || modifierText == "mod_packbuff") && (modStrings == null || string.IsNullOrEmpty(modStrings[0])))
             {
                 return;
             }
 
-            text = Localization.GetFormatted(text, arg, array[0], array[1], array[2], array[3], countstr);
-            if (XDebug.Verify(!string.IsNullOrEmpty(text)))
+            modifierText = Localization.GetFormatted(modifierText, arg, modStrings[0], modStrings[1], modStrings[2], modStrings[3], countstr);
+            if (XDebug.Verify(!string.IsNullOrEmpty(modifierText)))
             {
-                modifiers.Add(new STuple<string, GUID>(text, cardGuid));
+                modifiers.Add(new STuple<string, GUID>(modifierText, cardGuid));
             }
         }
 
@@ -1557,17 +1557,17 @@ namespace BrisaTec.Ccg
         private static readonly string[] subScriptDigits = { "₀", "₁", "₂", "₃", "₄", "₅", "₆", "₇", "₈", "₉" };
 
         /// <summary>
-        /// Writes num as superscript or subscript digits, with negatives clamped to 0. For example,
+        /// Writes value as superscript or subscript digits, with negatives clamped to 0. For example,
         /// 12 becomes "¹²", and 0 and -3 both become "⁰".
         /// </summary>
-        private void superOrSubScript(StringBuilder strb, int num, string[] digitTable)
+        private void superOrSubScript(StringBuilder strb, int value, string[] digitTable)
         {
-            num = XMath.Max(0, num);
+            value = XMath.Max(0, value);
             Stack<int> stack = new Stack<int>();
-            while (num != 0)
+            while (value != 0)
             {
-                stack.Push(num % 10);
-                num /= 10;
+                stack.Push(value % 10);
+                value /= 10;
             }
 
             if (stack.Count == 0)

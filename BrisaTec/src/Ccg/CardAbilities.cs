@@ -27,11 +27,11 @@ namespace BrisaTec.Ccg
             UnityEngine.Object[] icons = AssetBundleLoader.Instance.LoadAssetWithSubAssets(path);
             if(icons != null)
             {
-                foreach (UnityEngine.Object obj in icons)
+                foreach (UnityEngine.Object asset in icons)
                 {
-                    Sprite s = obj as Sprite;
-                    if(s)
-                        byname.Add(s.name, s);
+                    Sprite sprite = asset as Sprite;
+                    if(sprite)
+                        byname.Add(sprite.name, sprite);
                 }
             }
         }
