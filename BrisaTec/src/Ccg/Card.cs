@@ -1735,7 +1735,7 @@ namespace BrisaTec.Ccg
             {
                 // Cards that cost all remaining mana show the owner's mana in slot 6, clamped at
                 // 0.
-                displayedCost = XMath.Max(Owner.Mana[6], 0);
+                displayedCost = XMath.Max(Owner.Mana[(int)ManaType.Clear], 0);
             }
             else if (noMana)
             {

@@ -164,13 +164,13 @@ namespace BrisaTec.Ccg
                     // Slot 6 holds the generic mana amount and is drawn as one numbered glyph.
                     // Slots 0 to 5 repeat one colored glyph per point, so 2 in slot 1 gives two
                     // glyphs.
-                    if(cost.costMana.Length > 6 && cost.costMana[6] > 0)
+                    if(cost.costMana.Length > (int)ManaType.Clear && cost.costMana[(int)ManaType.Clear] > 0)
                     {
                         strbCost.AppendFormat("{0}{1}{2}", cardTextMaterials.GlyphTextMaterial, 
-                            ToManaCharCode(cost.costMana[6]), cardTextMaterials.NormalTextMaterial);
+                            ToManaCharCode(cost.costMana[(int)ManaType.Clear]), cardTextMaterials.NormalTextMaterial);
                         bCostNone = false;
                     }
-                    for (int i = 0; i < cost.costMana.Length && i < 6; ++i)
+                    for (int i = 0; i < cost.costMana.Length && i < ManaTypes.ManaTypeCount; ++i)
                     {
                         if(cost.costMana[i] > 0)
                         {

@@ -182,7 +182,7 @@ namespace BrisaTec.Ccg
 	    /// converted cost that ConvertedManaCost and ClearCost read. E.g. {1,0,2,0,0,0,5} gives
 	    /// TotalGemCost 3 and ConvertedManaCost 5.
 	    /// </summary>
-	    public int[] cost = new int[7];
+	    public int[] cost = new int[ManaTypes.TotalManaTypes];
 
 		/// <summary>
 		/// These defaults are shared by every instance that has no tags, abilities or tag cache of
@@ -223,7 +223,7 @@ namespace BrisaTec.Ccg
 					return 0;
 				}
 
-				return cost[6];
+				return cost[(int)ManaType.Clear];
 			}
 		}
 
@@ -238,7 +238,7 @@ namespace BrisaTec.Ccg
 				int totalGemCost = 0;
 				if (cost != null)
 				{
-					for (int i = 0; i < XMath.Min(cost.Length, 6); i++)
+					for (int i = 0; i < XMath.Min(cost.Length, ManaTypes.ManaTypeCount); i++)
 					{
 						totalGemCost += cost[i];
 					}
@@ -257,7 +257,7 @@ namespace BrisaTec.Ccg
 			{
 				if (cost != null)
 				{
-					for (int i = 0; i < 6; i++)
+					for (int i = 0; i < ManaTypes.ManaTypeCount; i++)
 					{
 						if (cost[i] > 0)
 						{
@@ -280,7 +280,7 @@ namespace BrisaTec.Ccg
 			{
 				if (cost != null)
 				{
-					for (int i = 0; i < 6; i++)
+					for (int i = 0; i < ManaTypes.ManaTypeCount; i++)
 					{
                         if (cost[i] > 0 && (ManaType)i != burn)
 						{
@@ -300,8 +300,8 @@ namespace BrisaTec.Ccg
 			get
 			{
 				if (cost == null) { return 0; }
-				if (cost.Length <= 6) { return 0; }
-				return cost[6];
+				if (cost.Length <= (int)ManaType.Clear) { return 0; }
+				return cost[(int)ManaType.Clear];
 			}
 		}
 

@@ -97,13 +97,13 @@ namespace BrisaTec.Ccg
 			// two-colour card add 1.5 to each. A card with no coloured cost adds to no segment at
 			// all.
 			int nonZeroCostColorsCount = 0;
-			for (int c = 0; c < 6; ++c)
+			for (int c = 0; c < ManaTypes.ManaTypeCount; ++c)
 			{
 				if (cardData.GetCost(c) > 0)
 					nonZeroCostColorsCount++;
 			}
 
-			for (int c = 0; c < 6; ++c)
+			for (int c = 0; c < ManaTypes.ManaTypeCount; ++c)
 			{
 				if (cardData.GetCost(c) > 0)
 					increment((ManaType)c, (nonZeroCostColorsCount != 0 ? ((1f / nonZeroCostColorsCount) * count) : 1f));
@@ -182,7 +182,7 @@ namespace BrisaTec.Ccg
 			float h = Background.rect.height;
 
 			float y = 0;
-			for (int c = 0; c < 6; ++c)
+			for (int c = 0; c < ManaTypes.ManaTypeCount; ++c)
 			{
 				ColorSegment colorSeg;
 				if (manaTypeToSegment.TryGetValue((ManaType)c, out colorSeg))

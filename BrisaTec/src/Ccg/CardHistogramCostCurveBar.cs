@@ -87,13 +87,13 @@ namespace BrisaTec.Ccg
 			// Copies are split evenly over the card's cost colours, e.g. 4 copies of a two-colour
 			// card add 2 to each.
 			int nonZeroCostColorsCount = 0;
-			for (int c = 0; c < 6; ++c)
+			for (int c = 0; c < ManaTypes.ManaTypeCount; ++c)
 			{
 				if (cardData.GetCost(c) > 0)
 					nonZeroCostColorsCount++;
 			}
 
-			for (int c = 0; c < 6; ++c)
+			for (int c = 0; c < ManaTypes.ManaTypeCount; ++c)
 			{
 				if (cardData.GetCost(c) > 0)
 					increment((ManaType)c, (nonZeroCostColorsCount != 0 ? ((1f / nonZeroCostColorsCount) * count) : 1f));
@@ -165,7 +165,7 @@ namespace BrisaTec.Ccg
 			float h = Background.rect.height;
 
 			float y = 0;
-			for (int c = 0; c < 6; ++c)
+			for (int c = 0; c < ManaTypes.ManaTypeCount; ++c)
 			{
 				ColorSegment colorSeg;
 				if (manaTypeToSegment.TryGetValue((ManaType)c, out colorSeg))

@@ -20,7 +20,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         public class TooltipKey : System.IComparable
         {
-            public int[] GemCounts = new int[6];
+            public int[] GemCounts = new int[ManaTypes.ManaTypeCount];
 
             /// <summary>
             /// Copies the first six cost slots, so the card's cost array must hold at least six
@@ -28,7 +28,7 @@ namespace BrisaTec.Ccg
             /// </summary>
             public TooltipKey(CardData cardData)
             {
-                for (int i = 0; i < 6; ++i)
+                for (int i = 0; i < ManaTypes.ManaTypeCount; ++i)
                 {
                     this.GemCounts[i] = cardData.cost[i];
                 }
@@ -79,7 +79,7 @@ namespace BrisaTec.Ccg
                     return isThisMulticolor ? 1 : -1;
                 }
 
-                for (int i = 0; i < 6; ++i)
+                for (int i = 0; i < ManaTypes.ManaTypeCount; ++i)
                 {
                     if (this.GemCounts[i] > key.GemCounts[i])
                     {

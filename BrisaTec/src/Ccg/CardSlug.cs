@@ -127,7 +127,7 @@ namespace BrisaTec.Ccg
 						var gemIndex = 0;
 						// Walks the six mana kinds in order, so gems of the same kind sit together
 						// and gemIndex counts up to the total gem cost.
-						for (var manaIndex = 0; manaIndex < 6; manaIndex++)
+						for (var manaIndex = 0; manaIndex < ManaTypes.ManaTypeCount; manaIndex++)
 						{
 							for (var i = 0; i < CardData.GetCost(manaIndex); i++)
 							{

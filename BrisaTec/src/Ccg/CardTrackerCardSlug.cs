@@ -107,7 +107,7 @@ namespace BrisaTec.Ccg
                         // GetCost(i) gems of that symbol. For example, costs of 2 in slot 0 and 1
                         // in slot 3 give three gems in that order. This loop assumes TotalGemCost
                         // equals the sum of those six costs, or indexing runs past the pool.
-                        for (int i = 0; i < 6; ++i)
+                        for (int i = 0; i < ManaTypes.ManaTypeCount; ++i)
                         {
                             for (int j = 0; j < this.CardData.GetCost(i); ++j)
                             {

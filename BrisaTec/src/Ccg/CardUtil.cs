@@ -155,7 +155,7 @@ namespace BrisaTec.Ccg
                 int numCosts = 0;
                 // Walks the six cost colors in order and emits one gem per cost point, so a card
                 // costing 2 of color 0 and 1 of color 3 gets three gems, ordered 0, 0, 3.
-                for (int i = 0; i < 6; ++i)
+                for (int i = 0; i < ManaTypes.ManaTypeCount; ++i)
                 {
                     for (int j = 0; j < cardData.GetCost(i); ++j)
                     {
@@ -261,7 +261,7 @@ namespace BrisaTec.Ccg
                     {
                         // Index 6 is the unburnable blank material, one slot past the six cost
                         // colors.
-                        blank.sharedMaterial = uiData.CardBlankMaterials[6];
+                        blank.sharedMaterial = uiData.CardBlankMaterials[(int)ManaType.Clear];
                     }
 
                     if (nameText != null)

@@ -85,7 +85,7 @@ namespace BrisaTec.Ccg
 		public SAbilities Abilities { get { return scard.Abilities; } }
 
 		public int Lane { get { return this.lane; } }
-		public int PreviousOrCurrentLane { get { return lane < 0 ? lane + 20 : lane; } }
+		public int PreviousOrCurrentLane { get { return lane < 0 ? lane + Globals.RemovedLaneOffset : lane; } }
 		public ActionTarget.Type ActionTargetType { get { return ActionTarget.Type.Creature; } }
 
 		public ActionTarget BuildActionTarget() { return ActionTarget.BuildCreature(this); }
