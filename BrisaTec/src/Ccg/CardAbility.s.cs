@@ -1487,13 +1487,13 @@ namespace BrisaTec.Ccg {
 						return true;
 					}
 
-					bool sourceIsSideLane = source.GetPlayerIdx(sgame) % 2 == 0;
-					bool targetLaneIsSideLane = targetLane < 6;
+					bool sourceOnFirstPlayerSide = source.GetPlayerIdx(sgame) % 2 == 0;
+					bool targetOnFirstPlayerSide = targetLane < 6;
 
-					bool bothAreSideLanes = targetLaneIsSideLane && sourceIsSideLane;
-					bool bothAreMiddleLane = !targetLaneIsSideLane && !sourceIsSideLane;
+					bool bothOnFirstPlayerSide = targetOnFirstPlayerSide && sourceOnFirstPlayerSide;
+					bool bothOnSecondPlayerSide = !targetOnFirstPlayerSide && !sourceOnFirstPlayerSide;
 
-					return bothAreMiddleLane || bothAreSideLanes;
+					return bothOnSecondPlayerSide || bothOnFirstPlayerSide;
 				}
 
 				// If both the source and target are players, both the positive and negative abilities

@@ -2861,12 +2861,12 @@ public class Creature
             Player p0 = GameController.GetPlayer(team0Ctrl);
             Player p1 = GameController.GetPlayer(team0Ctrl + 1);
 
-            bool isNonAiP1 = p0.IsLocal == true && p0.IsAi == false;
+            bool firstIsLocalHuman = p0.IsLocal == true && p0.IsAi == false;
             // A non-local or AI partner gives control to the first player; otherwise Ctrl selects
             // the second player.
             if(p1.IsLocal == false || p1.IsAi == true)
                 return p0.Index;
-            if(isNonAiP1 == false)
+            if(firstIsLocalHuman == false)
                 return p1.Index;
             if(Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))
                 return p1.Index;
