@@ -76,13 +76,13 @@ namespace BrisaTec.Ccg
         private string getRarityString(CardRarity rarity)
         {
             // Falls back to the "Rarity0" localisation key when the rarity has no data.
-            string str = "Rarity0";
+            string rarityKey = "Rarity0";
             RarityData rarityData = WorldDatabase.Instance.GetRarityData(rarity);
             if (XDebug.Verify(rarityData != null))
             {
-                str = rarityData.name;
+                rarityKey = rarityData.name;
             }
-            return Localization.Get(str);
+            return Localization.Get(rarityKey);
         }
 
         public void Clear()
@@ -318,7 +318,7 @@ namespace BrisaTec.Ccg
                 this.LerpToggle.ClearOnLerpComplete();
 
                 // Clearing first stops an earlier completion callback from also firing.
-                this.LerpToggle.SetIsOnWithComplete(false, (s, a) => this.gameObject.SetActive(false));
+                this.LerpToggle.SetIsOnWithComplete(false, (sender, args) => this.gameObject.SetActive(false));
                 if (this.Glow != null)
                 {
                     this.Glow.gameObject.SetActive(false);
@@ -377,7 +377,7 @@ namespace BrisaTec.Ccg
                 }
                 else
                 {
-                    this.LerpToggle.SetIsOnWithComplete(false, (s, a) => this.gameObject.SetActive(false));
+                    this.LerpToggle.SetIsOnWithComplete(false, (sender, args) => this.gameObject.SetActive(false));
                 }
             }
 
