@@ -75,22 +75,22 @@ namespace BrisaTec.Ccg
 					Transform rewardParent = rewardWrapper.Reward;
 
 					animatingItem = true;
-					string text = string.Empty;
+					string rewardText = string.Empty;
 					GameObject rewardGameObject = null;
 					// Only gold and core booster packs get a visual. Any other item type leaves
 					// rewardGameObject null, and the Initialize call below then throws.
 					if (item.ItemTypeGuid == Item.Gold)
 					{
-						text = Localization.Get("Crucible_RewardGold");
+						rewardText = Localization.Get("Crucible_RewardGold");
 						rewardGameObject = Instantiate(GameDatabase.Instance.prefabs.CrucibleChestRewardGold, rewardParent, false);
 					}
 					else if (item.ItemTypeGuid == Item.CoreBoosterPack)
 					{
-						text = Localization.Get("Crucible_RewardCorePack");
+						rewardText = Localization.Get("Crucible_RewardCorePack");
 						rewardGameObject = Instantiate(GameDatabase.Instance.prefabs.CrucibleChestRewardCorePack, rewardParent, false);
 					}
 
-					rewardWrapper.Initialize(rewardGameObject.transform, text, item.Quantity, OnItemAnimated);
+					rewardWrapper.Initialize(rewardGameObject.transform, rewardText, item.Quantity, OnItemAnimated);
 				}
 			}
 			else

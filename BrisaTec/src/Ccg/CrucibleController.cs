@@ -186,14 +186,14 @@ namespace BrisaTec.Ccg
             // The gold object is instantiated now, but it is only initialized when its turn in the
             // queue comes.
             CrucibleReward reward = Instantiate(GameDatabase.Instance.prefabs.CrucibleRewardGoldPieces);
-            string text = Localization.Get("Crucible_RewardGold");
+            string rewardText = Localization.Get("Crucible_RewardGold");
             // The amount is appended only when a localized string exists, so a missing key shows
             // no bare "×N".
-            if (!string.IsNullOrEmpty(text))
+            if (!string.IsNullOrEmpty(rewardText))
             {
-                text += "×" + message.Amount;
+                rewardText += "×" + message.Amount;
             }
-            presentationQueue.Enqueue(() => reward.Initialize(message.Amount, text, OnPresentationComplete));
+            presentationQueue.Enqueue(() => reward.Initialize(message.Amount, rewardText, OnPresentationComplete));
         }
 
         private void HandleCrucibleEventRewardChest(CrucibleEventRewardChest_FeCl message)
