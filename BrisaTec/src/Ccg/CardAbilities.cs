@@ -27,11 +27,11 @@ namespace BrisaTec.Ccg
             UnityEngine.Object[] icons = AssetBundleLoader.Instance.LoadAssetWithSubAssets(path);
             if(icons != null)
             {
-                foreach (UnityEngine.Object obj in icons)
+                foreach (UnityEngine.Object asset in icons)
                 {
-                    Sprite s = obj as Sprite;
-                    if(s)
-                        byname.Add(s.name, s);
+                    Sprite sprite = asset as Sprite;
+                    if(sprite)
+                        byname.Add(sprite.name, sprite);
                 }
             }
         }
@@ -164,13 +164,13 @@ namespace BrisaTec.Ccg
                     // Slot 6 holds the generic mana amount and is drawn as one numbered glyph.
                     // Slots 0 to 5 repeat one colored glyph per point, so 2 in slot 1 gives two
                     // glyphs.
-                    if(cost.costMana.Length > 6 && cost.costMana[6] > 0)
+                    if(cost.costMana.Length > (int)ManaType.Clear && cost.costMana[(int)ManaType.Clear] > 0)
                     {
                         strbCost.AppendFormat("{0}{1}{2}", cardTextMaterials.GlyphTextMaterial, 
-                            ToManaCharCode(cost.costMana[6]), cardTextMaterials.NormalTextMaterial);
+                            ToManaCharCode(cost.costMana[(int)ManaType.Clear]), cardTextMaterials.NormalTextMaterial);
                         bCostNone = false;
                     }
-                    for (int i = 0; i < cost.costMana.Length && i < 6; ++i)
+                    for (int i = 0; i < cost.costMana.Length && i < ManaTypes.ManaTypeCount; ++i)
                     {
                         if(cost.costMana[i] > 0)
                         {
@@ -439,10 +439,10 @@ namespace BrisaTec.Ccg
 
                 strb.Append(ability.IsRemoved ? "\\3" : cardTextMaterials.NormalTextMaterial);
 
-                string s = Localization.Get(description);
+                string descriptionFormat = Localization.Get(description);
                 if (ability.IsRemoved ||
                     (buildData.HighlightedAbilityIndex >= 0 && ii != buildData.HighlightedAbilityIndex))
-                    s = CardTextMaterials.ReplaceWithGrayMaterials(s);
+                    descriptionFormat = CardTextMaterials.ReplaceWithGrayMaterials(descriptionFormat);
 
                 if(ability.IsTriggered(Trigger.Activate))
                     appendCost(strb, carddata, ability, cardTextMaterials);
@@ -483,7 +483,7 @@ namespace BrisaTec.Ccg
                 
                 var errorMsg = string.Format("Error building text for card:{0}  ability:{1}",
                     carddata.name, ability.Data.name);
-                XString.TryAppendFormat(strb, errorMsg, s, values);
+                XString.TryAppendFormat(strb, errorMsg, descriptionFormat, values);
             }
         }
 
