@@ -25,7 +25,7 @@ namespace BrisaTec.Ccg
         {
             // Cancel first, so that a call which finds no eligible mission still leaves no stale
             // reminder pending.
-            GlobalSingleton<LocalNotificationController>.Instance.CancelNotification(10); // cancel old notif
+            GlobalSingleton<LocalNotificationController>.Instance.CancelNotification(Globals.LocalNotificationStoryId); // cancel old notif
 
             if (HasMissionState)
             {
@@ -47,7 +47,7 @@ namespace BrisaTec.Ccg
                                 // The reminder fires one hour after scheduling, in UTC.
                                 DateTime fireTimeUtc = DateTime.UtcNow + TimeSpan.FromHours(1.0);
                                 const string triggerPrefabName = "default";
-                                GlobalSingleton<LocalNotificationController>.Instance.SendNotification(10, fireTimeUtc, Localization.Get("GameTitle"), reminderNotificationText, NotificationImportance.High, null, false, false, true, "", null, triggerPrefabName);
+                                GlobalSingleton<LocalNotificationController>.Instance.SendNotification(Globals.LocalNotificationStoryId, fireTimeUtc, Localization.Get("GameTitle"), reminderNotificationText, NotificationImportance.High, null, false, false, true, "", null, triggerPrefabName);
                                 return; // one story notif per invocation
                             }
                         }
@@ -73,7 +73,7 @@ namespace BrisaTec.Ccg
                 yield return null;
             }
 
-            lnc.CancelNotification(10);
+            lnc.CancelNotification(Globals.LocalNotificationStoryId);
 
             // Clearing the handle lets SafeStartSingleCoroutine start a fresh run next time.
             TryCancelStoryNotificationCoroutine = null;

@@ -163,7 +163,7 @@ namespace BrisaTec.Ccg
             lanes[creature.lane] = new SLane(null, lanes[creature.lane].enchantment);
             // Shifting by 20 marks the creature as off-board while keeping its former lane
             // recoverable; lane 2 becomes -18, which fails IsValidIdx.
-            creature.lane -= 20;
+            creature.lane -= Globals.RemovedLaneOffset;
         }
 
         public SLaneEnchantment GetEnchantment(int ii)
@@ -200,7 +200,7 @@ namespace BrisaTec.Ccg
 
             lanes[enchantment.lane] = new SLane(lanes[enchantment.lane].creature, null);
             // Same off-board marking as RemoveCreature: lane 1 becomes -19.
-            enchantment.lane -= 20;
+            enchantment.lane -= Globals.RemovedLaneOffset;
         }
 
         public SLanes Clone(SGame sgame)
