@@ -358,10 +358,9 @@ namespace BrisaTec.Util
 
 			if (type == typeof(bool))
 			{
-				string text = JsonUtil.GetTokenOrInsideString(context);
-				if (bool.TryParse(text, out bool flag))
+				if (bool.TryParse(JsonUtil.GetTokenOrInsideString(context), out bool boolean))
 				{
-					value = flag;
+					value = boolean;
 					return true;
 				}
 
@@ -784,8 +783,8 @@ namespace BrisaTec.Util
 				return Fail(context, "Missing " + TypeKey + " for " + type);
 			}
 
-			object obj = New(actual);
-			if (obj == null)
+			object instance = New(actual);
+			if (instance == null)
 			{
 				return Fail(context, "Cannot create " + actual);
 			}
@@ -814,7 +813,7 @@ namespace BrisaTec.Util
 							return false;
 						}
 
-						field.Field.SetValue(obj, fieldValue);
+						field.Field.SetValue(instance, fieldValue);
 					}
 					else if (!SkipValue(context))
 					{
@@ -828,8 +827,8 @@ namespace BrisaTec.Util
 				}
 			}
 
-			(obj as IJsonSerializeReceiver)?.OnAfterJsonDeserialize(context.options.flags);
-			value = obj;
+			(instance as IJsonSerializeReceiver)?.OnAfterJsonDeserialize(context.options.flags);
+			value = instance;
 			return true;
 		}
 
@@ -1067,9 +1066,9 @@ namespace BrisaTec.Util
 				return true;
 			}
 
-			if (value is bool flag)
+			if (value is bool boolean)
 			{
-				builder.Append(flag ? "true" : "false");
+				builder.Append(boolean ? "true" : "false");
 				return true;
 			}
 
