@@ -179,10 +179,10 @@ namespace BrisaTec.Util {
 			// Dividing by sin(theta/2) widens the miter so each side keeps lineWidth. At a 90
 			// degree turn sinTheta is about 0.707 and the miter is about 1.41 × lineWidth; a
 			// near-reversal makes it very large.
-			var wi = lineWidth / sinTheta; // linewidth * sec(theta/2)
+			var miterWidth = lineWidth / sinTheta; // linewidth * sec(theta/2)
 			// The x offset is scaled by 1/aspect because projected space is stretched to the
 			// viewport, so width looks the same across and up the screen.
-			var dp = new Vector2(normal.x * ctx.inverseAspectRatio * wi / 2, normal.y * wi / 2);
+			var dp = new Vector2(normal.x * ctx.inverseAspectRatio * miterWidth / 2, normal.y * miterWidth / 2);
 			var pw1 = ctx.p1 + dp;
 			var pw2 = ctx.p1 - dp;
 
@@ -276,7 +276,7 @@ namespace BrisaTec.Util {
 			return Vector3.Cross(p - p1, p2 - p).normalized;
 		}
 
-		Vector3 computeScreenNomral() {
+		Vector3 computeScreenNormal() {
 			return -camera.ViewportPointToRay(new Vector3(0.5f, 0.5f)).direction;
 		}
 
@@ -500,9 +500,9 @@ namespace BrisaTec.Util {
 				vi.cornerPoints = new List<Vector3>(cornerSegments + 2);
 				// The arc spans PI minus the interior angle. It is split into cornerSegments+1
 				// steps, giving cornerSegments+2 points including both tangent points.
-				var segment = Mathf.PI - vi.angle;
-				var a = segment / 2;
-				var da = segment / (cornerSegments + 1);
+				var arcAngle = Mathf.PI - vi.angle;
+				var a = arcAngle / 2;
+				var da = arcAngle / (cornerSegments + 1);
 				for(int ii=0; ii<cornerSegments + 2; ii++) {
 					vi.cornerPoints.Add(vi.cornerCenter + cnr * Mathf.Cos(a) + top * Mathf.Sin(a));
 					a = a - da;
@@ -600,7 +600,7 @@ namespace BrisaTec.Util {
 			}
 			vlist.Add(makeEnd());
 
-			var nscreen = computeScreenNomral();
+			var nscreen = computeScreenNormal();
 			fixNormals(nscreen);
 			if(cornerRadius > 0 && cornerSegments > 0) {
 				tempV.Clear();
@@ -647,8 +647,8 @@ namespace BrisaTec.Util {
 			var dp2 = p2 - p;
 			var l1 = dp1.magnitude;
 			var l2 = dp2.magnitude;
-			var ddd = p2 - p1;
-			var d1 = (ddd * l1 / l2 - p).normalized;
+			var chord = p2 - p1;
+			var d1 = (chord * l1 / l2 - p).normalized;
 		}
 
 		protected void buildMesh2(ref MeshBuilder ctx) {
