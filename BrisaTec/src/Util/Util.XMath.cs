@@ -436,29 +436,29 @@ namespace BrisaTec.Util
 			Vector2 delta2 = start2 - end2;
 			Vector2 t = start1 - start2;
 
-			float num1 = -delta2.x * t.y + delta2.y * t.x;
+			float numerator1 = -delta2.x * t.y + delta2.y * t.x;
 			// A zero denominator means the segments are parallel or collinear, and that case
 			// always returns false.
 			Single denominator = delta1.y * delta2.x - delta1.x * delta2.y;
-			Single num2 = delta1.x * t.y - delta1.y * t.x;
+			Single numerator2 = delta1.x * t.y - delta1.y * t.x;
 
-			// num1/denominator and num2/denominator are the hit parameters along each segment and
+			// numerator1/denominator and numerator2/denominator are the hit parameters along each segment and
 			// must both lie in [0, 1]. The sign branches test this without dividing.
 			if (denominator > 0)
 			{
-				if ((num1 < 0) || (num1 > denominator) || (num2 < 0) || (num2 > denominator))
+				if ((numerator1 < 0) || (numerator1 > denominator) || (numerator2 < 0) || (numerator2 > denominator))
 					return false;
 			}
 			else if (denominator < 0)
 			{
-				if ((num1 > 0) || (num1 < denominator) || (num2 > 0) || (num2 < denominator))
+				if ((numerator1 > 0) || (numerator1 < denominator) || (numerator2 > 0) || (numerator2 < denominator))
 					return false;
 			}
 			else
 				return false;
 
-			Vector2 intVec = new Vector2(num1 * delta1.x, num1 * delta1.y);
-			// The intersection is start1 + (num1 / denominator) * delta1.
+			Vector2 intVec = new Vector2(numerator1 * delta1.x, numerator1 * delta1.y);
+			// The intersection is start1 + (numerator1 / denominator) * delta1.
 			intersection = start1 + intVec / denominator;
 
 			return true;
