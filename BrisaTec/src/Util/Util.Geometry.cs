@@ -28,11 +28,11 @@ namespace BrisaTec.Util
 
 				// A point exactly on an edge gives zero, which counts as non-negative and can
 				// disagree with the other edges' signs.
-				bool signOfDotPositiveStart = Geometry.DotSign2d(point, vertices[0], vertices[1]) < 0;
+				bool startSignNegative = Geometry.DotSign2d(point, vertices[0], vertices[1]) < 0;
 				for(var i = 2; i < vertices.Length; ++i)
 				{
-					bool signOfDotPositiveCurrent = Geometry.DotSign2d(point, vertices[i - 1], vertices[i]) < 0;
-					if (signOfDotPositiveCurrent != signOfDotPositiveStart)
+					bool currentSignNegative = Geometry.DotSign2d(point, vertices[i - 1], vertices[i]) < 0;
+					if (currentSignNegative != startSignNegative)
                     {
                         return false;
                     }
