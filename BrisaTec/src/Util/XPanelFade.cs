@@ -145,11 +145,11 @@ namespace BrisaTec.Util
                 return true;
             }
 
-            float aa = target - expectedOrigin;
-            float aa1 = target - panel.Alpha;
-            if(!XMath.Approximately(aa, aa1))
+            float plannedChange = target - expectedOrigin;
+            float remainingChange = target - panel.Alpha;
+            if(!XMath.Approximately(plannedChange, remainingChange))
             {
-                animationTime = animationTime * aa1 / aa;
+                animationTime = animationTime * remainingChange / plannedChange;
             }
 
             fadeBegin(animationTime);

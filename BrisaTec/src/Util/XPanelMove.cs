@@ -105,11 +105,11 @@ namespace BrisaTec.Util
                 return true;
             }
 
-            float aa = (target - expectedOrigin).magnitude;
-            float aa1 = (target - AnchoredPosition).magnitude;
-            if(!XMath.Approximately(aa, aa1))
+            float plannedDistance = (target - expectedOrigin).magnitude;
+            float remainingDistance = (target - AnchoredPosition).magnitude;
+            if(!XMath.Approximately(plannedDistance, remainingDistance))
             {
-                animationTime = animationTime * aa1 / aa;
+                animationTime = animationTime * remainingDistance / plannedDistance;
             }
 
             moveBegin(animationTime);
