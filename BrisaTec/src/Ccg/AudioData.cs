@@ -103,9 +103,9 @@ namespace BrisaTec.Ccg
 			Caldavo.MSetup.Initialize(CaldavoAudioConfiguration);
 
 			// Let an existing listener pick up the freshly initialized audio setup.
-			CaldavoAudioListener l = FindObjectOfType<CaldavoAudioListener>();
-			if (l != null)
-				l.UpdateMoonListener();
+			CaldavoAudioListener listener = FindObjectOfType<CaldavoAudioListener>();
+			if (listener != null)
+				listener.UpdateMoonListener();
 
 			return true;
 		}

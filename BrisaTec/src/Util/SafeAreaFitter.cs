@@ -125,26 +125,26 @@ namespace BrisaTec.Util
 							switch (ExpandEdge)
 							{
 								case RectTransform.Edge.Left:
-									var width = DefaultSize + safeArea.xMin / UnityEngine.Screen.width * canvasRect.rect.width;
-									ExpandRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width);
+									var leftWidth = DefaultSize + safeArea.xMin / UnityEngine.Screen.width * canvasRect.rect.width;
+									ExpandRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, leftWidth);
 									break;
 
 								case RectTransform.Edge.Right:
 									// For example, safe xMax 950 on a 1000 px screen with a
 									// 2000-wide canvas gives DefaultSize + 0.05 * 2000 =
 									// DefaultSize + 100.
-									var width2 = DefaultSize + (1f - safeArea.xMax / UnityEngine.Screen.width) * canvasRect.rect.width;
-									ExpandRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width2);
+									var rightWidth = DefaultSize + (1f - safeArea.xMax / UnityEngine.Screen.width) * canvasRect.rect.width;
+									ExpandRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, rightWidth);
 									break;
 
 								case RectTransform.Edge.Top:
-									var height2 = DefaultSize + (1f - safeArea.yMax / UnityEngine.Screen.height) * canvasRect.rect.height;
-									ExpandRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height2);
+									var topHeight = DefaultSize + (1f - safeArea.yMax / UnityEngine.Screen.height) * canvasRect.rect.height;
+									ExpandRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, topHeight);
 									break;
 
 								case RectTransform.Edge.Bottom:
-									var height = DefaultSize + (safeArea.yMin / UnityEngine.Screen.height) * canvasRect.rect.height;
-									ExpandRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
+									var bottomHeight = DefaultSize + (safeArea.yMin / UnityEngine.Screen.height) * canvasRect.rect.height;
+									ExpandRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, bottomHeight);
 									break;
 							}
 						}

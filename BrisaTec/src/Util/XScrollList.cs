@@ -282,10 +282,10 @@ namespace BrisaTec.Util
 			scrollVelocity = scrollDestination = Vector2.zero;
 			// The callback is cleared before it is invoked, so a callback that starts a new scroll
 			// keeps its own onScrollEnd.
-			var a = onScrollEnd;
+			var callback = onScrollEnd;
 			onScrollEnd = null;
-			if (a != null)
-				a();
+			if (callback != null)
+				callback();
 		}
 
 		void updateScrolling()

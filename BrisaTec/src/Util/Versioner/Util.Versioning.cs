@@ -263,10 +263,10 @@ namespace BrisaTec.Util.Versioner
 		/// </summary>
 		public static bool Remove<T>(this Dictionary<string, object> data, string key, out T value)
 		{
-			object tmp = null;
-			if (data.TryGetValue(key, out tmp) && tmp is T)
+			object found = null;
+			if (data.TryGetValue(key, out found) && found is T)
 			{
-				value = (T)tmp;
+				value = (T)found;
 				// The value is handed out before removal. This only returns false on a type
 				// mismatch or a missing key.
 				return data.Remove(key);
