@@ -56,22 +56,22 @@ public class ImposterRenderer : SceneSingleton<ImposterRenderer>
       if (textureSizeX <= 0 || textureSizeY <= 0) { return null; }
     }
 
-    // tu stays 0 when minTextureSize is 0 or less, which turns off both throttling and timing
+    // sizeBucket stays 0 when minTextureSize is 0 or less, which turns off both throttling and timing
     // records.
-    int tu = 0; if (minTextureSize > 0) 
+    int sizeBucket = 0; if (minTextureSize > 0) 
     {
       int minsize = Mathf.Max(MIN_DIM, minTextureSize);
       // The bucket is the smaller side rounded up to a power of two, e.g. 300x200 gives 256. Once
       // 256 has THROTTLE slow renders, the size drops to 150x100 and the bucket to 128. Halving
       // stops when the bucket reaches minsize.
-      tu = Mathf.NextPowerOfTwo(XMath.Min(textureSizeX, textureSizeY));
-      while (tu > minsize && performance.TryGetValue(tu, out int m) && m >= THROTTLE)
+      sizeBucket = Mathf.NextPowerOfTwo(XMath.Min(textureSizeX, textureSizeY));
+      while (sizeBucket > minsize && performance.TryGetValue(sizeBucket, out int slowRenders) && slowRenders >= THROTTLE)
       {
-        textureSizeX /= 2; textureSizeY /= 2; tu /= 2;
+        textureSizeX /= 2; textureSizeY /= 2; sizeBucket /= 2;
       }
     }
 
-    long tms = XTime.Milliseconds;
+    long renderStartTime = XTime.Milliseconds;
     myCamera.enabled = true;
     myCamera.clearFlags = CameraClearFlags.SolidColor;
     myCamera.backgroundColor = new Color(0f, 0f, 0f, 0f);
@@ -162,10 +162,10 @@ public class ImposterRenderer : SceneSingleton<ImposterRenderer>
     // Camera is off again
     myCamera.enabled = false;
     // Slow renders are counted under the bucket actually used, and the timing includes readback.
-    if (tu > 0 && (XTime.Milliseconds - tms) > LONG_MSECS)
+    if (sizeBucket > 0 && (XTime.Milliseconds - renderStartTime) > LONG_MSECS)
     {
-      if (performance.TryGetValue(tu, out int count)) { performance[tu] = ++count; }
-      else { performance.Add(tu, 1); }
+      if (performance.TryGetValue(sizeBucket, out int count)) { performance[sizeBucket] = ++count; }
+      else { performance.Add(sizeBucket, 1); }
     }
     return texture;
   }
