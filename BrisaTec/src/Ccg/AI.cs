@@ -234,8 +234,8 @@ public class AI : MonoBehaviour, IEndPlayPhaseHandler, IEventSystemHandler, IEnd
         if (totalThinkTime > 0)
         {
             // totalThinkTime is in milliseconds; for example 45000 ms gives 45.00 s.
-            double num = totalThinkTime / 1000f;
-            XDebug.Log("Player {0} TotalThinkTime: {1:F2} s, MaxMemoryUseForMove {2} MB\nMovesTaken: {3}, Time/Move: {4:F2} s, MovesConsidered/Sec: {5}, FirstMovesImproved: {6}\n", myPlayer.Index, num, maxMemoryUsedForMove / 1024 / 1024, movesTaken, num / movesTaken, (long)(totalMovesConsidered / num), totalFirstMovesImproved);
+            double totalThinkSeconds = totalThinkTime / 1000f;
+            XDebug.Log("Player {0} TotalThinkTime: {1:F2} s, MaxMemoryUseForMove {2} MB\nMovesTaken: {3}, Time/Move: {4:F2} s, MovesConsidered/Sec: {5}, FirstMovesImproved: {6}\n", myPlayer.Index, totalThinkSeconds, maxMemoryUsedForMove / 1024 / 1024, movesTaken, totalThinkSeconds / movesTaken, (long)(totalMovesConsidered / totalThinkSeconds), totalFirstMovesImproved);
         }
     }
 
@@ -316,14 +316,14 @@ public class AI : MonoBehaviour, IEndPlayPhaseHandler, IEventSystemHandler, IEnd
             return;
         }
         sai = buildAi();
-        long num = (long)(SceneSingleton<GameController>.Instance.GetTurnTimeRemaining() * 1000f);
-        num -= aiData.AIThinkTimeEndTurnBuffer;
+        long remainingTime = (long)(SceneSingleton<GameController>.Instance.GetTurnTimeRemaining() * 1000f);
+        remainingTime -= aiData.AIThinkTimeEndTurnBuffer;
         // fixedCount 0 means a timed search: remaining turn time minus the end-of-turn buffer,
         // capped at AIThinkTime. For example with 30 s left, a 2000 ms buffer and AIThinkTime
         // 5000, that is 5000 ms.
-        long thinkTime = ((fixedCount == 0L) ? Math.Min(num, aiData.AIThinkTime) : long.MaxValue);
+        long thinkTime = ((fixedCount == 0L) ? Math.Min(remainingTime, aiData.AIThinkTime) : long.MaxValue);
         // A minimum count applies only when the full AIThinkTime fits in the remaining time.
-        long minCount = ((fixedCount != 0L) ? fixedCount : ((num >= aiData.AIThinkTime) ? aiData.AIThinkMin : 0));
+        long minCount = ((fixedCount != 0L) ? fixedCount : ((remainingTime >= aiData.AIThinkTime) ? aiData.AIThinkMin : 0));
         if (useWorkerThread)
         {
             turnThinkTimer.Start();
