@@ -475,12 +475,12 @@ public class MusicController : MonoBehaviour
             if(!hasPlayedTension && timeRemaining <= TimerWarningTensionStartTime)
             {
                 hasPlayedTension = true;
-                MInstanceParameters p = new MInstanceParameters(-1f, -1d);
-                var i = timerWarningTension?.Trigger2D(p)?.Play(TimerWarningTensionFadeInTime);
+                MInstanceParameters parameters = new MInstanceParameters(-1f, -1d);
+                var tensionInstance = timerWarningTension?.Trigger2D(parameters)?.Play(TimerWarningTensionFadeInTime);
                 // Seeks the tension layer forward by how far past its start time the warning
                 // already is, e.g. start 15.5 with 12 remaining seeks to 3.5.
-                double stp = TimerWarningTensionStartTime - timeRemaining;
-                i.SeekTo((float)stp);
+                double seekTime = TimerWarningTensionStartTime - timeRemaining;
+                tensionInstance.SeekTo((float)seekTime);
                 // Fades the music toward TimerWarningMusicFadeFactor over the fade-in time; Update
                 // spreads the delta across frames.
                 musicFadeDeltaRemaining = TimerWarningMusicFadeFactor - musicFadeFactor;
