@@ -469,8 +469,8 @@ namespace BrisaTec
 							int readOffset, readByteCount;
 							// The protocol error count is passed to the buffer, which may choose
 							// its read region from it.
-							var array = buffer.GetReadBuffer(numProtocolErrors, out readOffset, out readByteCount);
-							int numBytesRead = networkStream.Read(array, readOffset, readByteCount);
+							var readBuffer = buffer.GetReadBuffer(numProtocolErrors, out readOffset, out readByteCount);
+							int numBytesRead = networkStream.Read(readBuffer, readOffset, readByteCount);
 							// A zero read means the server closed the stream or the adapter set a
 							// stop or error flag.
 							if (numBytesRead == 0)
