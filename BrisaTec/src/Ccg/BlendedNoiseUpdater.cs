@@ -81,20 +81,20 @@ public class BlendedNoiseUpdater : MonoBehaviour
         // Clamped to 0..0.5 so the accepted band (MinDistance, 1 - MinDistance) can never be
         // empty.
         MinDistance = Mathf.Clamp(MinDistance, 0f, 0.5f);
-        Vector2 a = textureOffset;
-        Vector2 vector = Vector2.zero;
+        Vector2 oldOffset = textureOffset;
+        Vector2 newOffset = Vector2.zero;
         // Only three tries; if none falls in the band, the last sample is kept anyway, so this
         // never loops forever.
         for (int i = 0; i < 3; i++)
         {
-            vector = new Vector2(UnityEngine.Random.Range(0f, 1f), UnityEngine.Random.Range(0f, 1f));
-            float num = Vector2.Distance(a, vector);
-            if (num > MinDistance && num < 1f - MinDistance)
+            newOffset = new Vector2(UnityEngine.Random.Range(0f, 1f), UnityEngine.Random.Range(0f, 1f));
+            float distance = Vector2.Distance(oldOffset, newOffset);
+            if (distance > MinDistance && distance < 1f - MinDistance)
             {
                 break;
             }
         }
-        textureOffset = vector;
+        textureOffset = newOffset;
         setTextureOffset(texProperty, texSTProperty, textureOffset);
     }
 
