@@ -84,11 +84,11 @@ namespace BrisaTec.Ccg {
       if (framing != null) {
         // Both desert arrays must hold exactly 13 entries; GetSpecialLaneFraming indexes them by
         // lane 0..12 and treats entry 0 as the framing to replace.
-        XDebug.Verify(framing.DesertToken != null && framing.DesertToken.Length == 13, "{0} missing or invalid DesertToken framing", framingDbFilename);
+        XDebug.Verify(framing.DesertToken != null && framing.DesertToken.Length == Globals.NumLanes2v2, "{0} missing or invalid DesertToken framing", framingDbFilename);
         for (int i = 0; i < framing.DesertToken.Length; ++i) {
           XDebug.Verify(framing.DesertToken[i] != GUID.Invalid, "{0} invalid DesertToken framing index: {1}", framingDbFilename, i);
         }
-        XDebug.Verify(framing.DesertBackToken != null && framing.DesertBackToken.Length == 13, "{0} missing or invalid DesertBackToken framing", framingDbFilename);
+        XDebug.Verify(framing.DesertBackToken != null && framing.DesertBackToken.Length == Globals.NumLanes2v2, "{0} missing or invalid DesertBackToken framing", framingDbFilename);
         for (int i = 0; i < framing.DesertBackToken.Length; ++i) {
           XDebug.Verify(framing.DesertBackToken[i] != GUID.Invalid, "{0} invalid DesertBackToken framing index: {1}", framingDbFilename, i);
         }
@@ -169,10 +169,10 @@ namespace BrisaTec.Ccg {
 
       // Only the framing equal to entry 0 of the chosen array is swapped for its lane variant. Any
       // other framing, or a lane outside 0..12, comes back unchanged.
-      var array = back ? DesertBackToken : DesertToken;
-      if (XDebug.Verify(array != null && array.Length == 13 && lane >= 0 && lane < 13)) {
-        if (framing == array[0]) {
-          return array[lane];
+      var laneFramings = back ? DesertBackToken : DesertToken;
+      if (XDebug.Verify(laneFramings != null && laneFramings.Length == Globals.NumLanes2v2 && lane >= 0 && lane < Globals.NumLanes2v2)) {
+        if (framing == laneFramings[0]) {
+          return laneFramings[lane];
         }
       }
       return framing;
