@@ -511,7 +511,7 @@ namespace BrisaTec.Ccg
         /// <summary>
         /// Completion is fixed at three levels, independent of how many levels the spec defines.
         /// </summary>
-        public bool IsComplete { get { return AchievementState.LevelCompleted >= 3; } }
+        public bool IsComplete { get { return AchievementState.LevelCompleted >= AchievementSpec.LevelCount; } }
         public int RewardClaimed { get { return AchievementState.RewardClaimed; } }
         public int LevelCompleted { get { return AchievementState.LevelCompleted; } }
         /// <summary>
