@@ -32,8 +32,8 @@ namespace BrisaTec.Ccg
 				if(!XDebug.Verify((ability.Data.effects != null) && (ability.Data.effects.Length > effectIndex))) { return new ActivationResult(ActivationResultType.Error, "invalid effect index"); }
 				CardAbilityData.EffectData effectData = ability.Data.effects[effectIndex];
 				if(!XDebug.Verify(effectData != null && effectData.secondaryEffectType == Type.ActivateAbility)) { return new ActivationResult(ActivationResultType.Error, "invalid effect"); }
-				CardAbilityData nestedAbiliy = effectData.SecondaryAbility;
-				if(!XDebug.Verify((nestedAbiliy != null))) { return new ActivationResult(ActivationResultType.Error, "missing secondary ability"); }
+				CardAbilityData nestedAbilityData = effectData.SecondaryAbility;
+				if(!XDebug.Verify((nestedAbilityData != null))) { return new ActivationResult(ActivationResultType.Error, "missing secondary ability"); }
 
 				SCardAbility.Flags extraFlags = effectData.secondaryAbilityFlags;
 				// The effect's own values take precedence; otherwise the parent ability's values
@@ -65,13 +65,13 @@ namespace BrisaTec.Ccg
 				
 				// The nested ability runs under the same card and source, with no instance id and
 				// with the effect's extra flags.
-				var ability2 = new SCardAbility(nestedAbiliy, ability.CardGuid, null, extraFlags, values, ability.Source, IID.Invalid, context.sgame.AllPlayersRevealedFlags);
+				var nestedAbility = new SCardAbility(nestedAbilityData, ability.CardGuid, null, extraFlags, values, ability.Source, IID.Invalid, context.sgame.AllPlayersRevealedFlags);
 				var innerContext = new SActivationContext(context);
-				innerContext.Ability = ability2;
+				innerContext.Ability = nestedAbility;
 				bool noPresentationRequired;
 				// A null result from Activate counts as success; anything else is reported as an
 				// error.
-				if (ability2.Activate(context, out noPresentationRequired) == null) {
+				if (nestedAbility.Activate(context, out noPresentationRequired) == null) {
 					return new ActivationResult(ActivationResultType.Success, null);
 				}
 				return new ActivationResult(ActivationResultType.Error, "missing secondary ability");
