@@ -165,8 +165,7 @@ public class ArenaPanel : XBandPanel<ArenaPanel> {
         // Stages scroll list.
         if (XDebug.Verify(StagesScrollList != null)) {
             {
-                bool val = StagesScrollList.ListItemPrefab != null;
-                XDebug.Verify(val);
+                XDebug.Verify(StagesScrollList.ListItemPrefab != null);
             }
 
             const int NUM_STAGES = 9;
