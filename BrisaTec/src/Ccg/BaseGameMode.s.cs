@@ -98,16 +98,16 @@ namespace BrisaTec.Ccg
             player.controller = player.id;
             player.mobGuid = GUID.Invalid;
             player.isAi = false;
-            player.handsize = 7;
-            player.HandCountMax = 9;
-            player.TurnTime = 75;
+            player.handsize = Globals.HandSize;
+            player.HandCountMax = Globals.HandSizeMax;
+            player.TurnTime = Globals.TurnTime;
             if (player.MatchType == MatchType.TwoHG)
             {
-                player.health = gameSettings != null ? gameSettings.DefaultPlayerHealth2v2 : 15;
+                player.health = gameSettings != null ? gameSettings.DefaultPlayerHealth2v2 : Globals.DefaultPlayerHealth2v2;
             }
             else
             {
-                player.health = gameSettings != null ? gameSettings.DefaultPlayerHealth :  20;
+                player.health = gameSettings != null ? gameSettings.DefaultPlayerHealth :  Globals.DefaultPlayerHealth;
             }
 
             player.initiative = 0;
@@ -132,10 +132,10 @@ namespace BrisaTec.Ccg
             player.isAi = true;
             player.Level = mobData.Level;
             // A StartingHandSize of 0 means the default of 7.
-            player.handsize = (mobData.StartingHandSize != 0) ? mobData.StartingHandSize : 7;
+            player.handsize = (mobData.StartingHandSize != 0) ? mobData.StartingHandSize : Globals.HandSize;
             // TurnTime of 0 is used for AI players, while humans get 75.
             player.TurnTime = 0;
-            player.HandCountMax = 9;
+            player.HandCountMax = Globals.HandSizeMax;
             player.health = mobData.HitPoints;
             player.initiative = mobData.Initiative;
             if (mobData.StartingInPlayCards != null)
