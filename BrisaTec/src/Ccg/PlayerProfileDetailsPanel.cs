@@ -179,43 +179,22 @@ namespace BrisaTec.Ccg
 			ProxyButton.VerifySetOpenUrl(this.LinkToFacebookButton, () => this.GetOAuthLinkUrl(OAuthProvider.Facebook));
 			XButton.VerifySetClickAction(this.PortraitButton, new UnityAction(this.onProfilePortraitButtonClicked));
 			ProxyButton.VerifySetButtonClickHandler(this.EditNameButton, new UnityAction(this.onEditNameButtonClicked));
-			bool flag = this._Portrait != null;
-			ParamGuard paramGuard = default(ParamGuard);
-			if (XDebug.Verify(flag, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 334))
+			if (XDebug.Verify(this._Portrait != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 334))
 			{
 				this._Portrait.enabled = false;
 			}
 			ProxyButton.VerifySetButtonClickHandler(this.BackButton, new UnityAction(this.onBackButtonClicked));
-			bool flag2 = this.MiddlePanelScroll != null && this.MiddlePanelScroll.viewport != null && this.MiddlePanelScroll.content != null && this.MiddlePanels != null && this.MiddlePanels.Length != 0;
-			paramGuard = default(ParamGuard);
-			if (XDebug.Verify(flag2, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 341))
+			bool hasMiddlePanels = this.MiddlePanelScroll != null && this.MiddlePanelScroll.viewport != null && this.MiddlePanelScroll.content != null && this.MiddlePanels != null && this.MiddlePanels.Length != 0;
+			if (XDebug.Verify(hasMiddlePanels, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 341))
 			{
 				// Panel names are the keys used by isMiddlePanelActive, getMiddlePanelTabName and
 				// the saved page name, so the prefab order and names must match these five checks.
-				bool flag3 = this.MiddlePanels.Length == 5;
-				string message = "PlayerProfileDetailsPanel: Unexpected MiddlePanels length";
-				paramGuard = default(ParamGuard);
-				XDebug.Verify(flag3, message, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 344);
-				bool flag4 = this.MiddlePanels[0] != null && string.Compare(this.MiddlePanels[0].gameObject.name, "CollectionPanel") == 0;
-				string message2 = "PlayerProfileDetailsPanel: Expected panel 0 to be 'CollectionPanel'";
-				paramGuard = default(ParamGuard);
-				XDebug.Verify(flag4, message2, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 345);
-				bool flag5 = this.MiddlePanels[1] != null && string.Compare(this.MiddlePanels[1].gameObject.name, "MatchHistoryPanel") == 0;
-				string message3 = "PlayerProfileDetailsPanel: Expected panel 0 to be 'MatchHistoryPanel'";
-				paramGuard = default(ParamGuard);
-				XDebug.Verify(flag5, message3, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 347);
-				bool flag6 = this.MiddlePanels[2] != null && string.Compare(this.MiddlePanels[2].gameObject.name, "LorePanel") == 0;
-				string message4 = "PlayerProfileDetailsPanel: Expected panel 0 to be 'LorePanel'";
-				paramGuard = default(ParamGuard);
-				XDebug.Verify(flag6, message4, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 349);
-				bool flag7 = this.MiddlePanels[3] != null && string.Compare(this.MiddlePanels[3].gameObject.name, "PlayerLevelPanel") == 0;
-				string message5 = "PlayerProfileDetailsPanel: Expected panel 0 to be 'PlayerLevelPanel'";
-				paramGuard = default(ParamGuard);
-				XDebug.Verify(flag7, message5, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 351);
-				bool flag8 = this.MiddlePanels[4] != null && string.Compare(this.MiddlePanels[4].gameObject.name, "MaatPanel") == 0;
-				string message6 = "PlayerProfileDetailsPanel: Expected panel 0 to be 'MaatPanel'";
-				paramGuard = default(ParamGuard);
-				XDebug.Verify(flag8, message6, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 353);
+				XDebug.Verify(this.MiddlePanels.Length == 5, "PlayerProfileDetailsPanel: Unexpected MiddlePanels length", default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 344);
+				XDebug.Verify(this.MiddlePanels[0] != null && string.Compare(this.MiddlePanels[0].gameObject.name, "CollectionPanel") == 0, "PlayerProfileDetailsPanel: Expected panel 0 to be 'CollectionPanel'", default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 345);
+				XDebug.Verify(this.MiddlePanels[1] != null && string.Compare(this.MiddlePanels[1].gameObject.name, "MatchHistoryPanel") == 0, "PlayerProfileDetailsPanel: Expected panel 0 to be 'MatchHistoryPanel'", default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 347);
+				XDebug.Verify(this.MiddlePanels[2] != null && string.Compare(this.MiddlePanels[2].gameObject.name, "LorePanel") == 0, "PlayerProfileDetailsPanel: Expected panel 0 to be 'LorePanel'", default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 349);
+				XDebug.Verify(this.MiddlePanels[3] != null && string.Compare(this.MiddlePanels[3].gameObject.name, "PlayerLevelPanel") == 0, "PlayerProfileDetailsPanel: Expected panel 0 to be 'PlayerLevelPanel'", default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 351);
+				XDebug.Verify(this.MiddlePanels[4] != null && string.Compare(this.MiddlePanels[4].gameObject.name, "MaatPanel") == 0, "PlayerProfileDetailsPanel: Expected panel 0 to be 'MaatPanel'", default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 353);
 				this.MiddlePanelScroll.Init(this);
 				this.refreshScrollPosition = true;
 				this.clearMatchHistory();
@@ -292,9 +271,8 @@ namespace BrisaTec.Ccg
 
 		private void setupMiddlePanels(bool isMob, bool isMe)
 		{
-			bool flag = this.MiddlePanelScroll != null && this.MiddlePanelScroll.viewport != null && this.MiddlePanelScroll.content != null && this.MiddlePanels != null && this.MiddlePanels.Length != 0 && this.MiddleTabs.Length == this.MiddlePanels.Length;
-			ParamGuard paramGuard = default(ParamGuard);
-			if (XDebug.Verify(flag, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 401))
+			bool hasMiddlePanelsAndTabs = this.MiddlePanelScroll != null && this.MiddlePanelScroll.viewport != null && this.MiddlePanelScroll.content != null && this.MiddlePanels != null && this.MiddlePanels.Length != 0 && this.MiddleTabs.Length == this.MiddlePanels.Length;
+			if (XDebug.Verify(hasMiddlePanelsAndTabs, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 401))
 			{
 				this.activePanels.Clear();
 				this.activeTabs.Clear();
@@ -306,16 +284,16 @@ namespace BrisaTec.Ccg
 				for (int i = 0; i < this.MiddlePanels.Length; i++)
 				{
 					RectTransform rectTransform = this.MiddlePanels[i];
-					XToggle xtoggle = this.MiddleTabs[i];
-					bool flag2 = PlayerProfileDetailsPanel.isMiddlePanelActive(rectTransform.gameObject.name, isMob, isMe);
+					XToggle tab = this.MiddleTabs[i];
+					bool isActive = PlayerProfileDetailsPanel.isMiddlePanelActive(rectTransform.gameObject.name, isMob, isMe);
 					rectTransform.anchoredPosition = new Vector2(x, 0f);
-					MonoBehaviourUtil.SetGameObjectActive(rectTransform, flag2);
-					MonoBehaviourUtil.SetGameObjectActive(xtoggle, flag2);
+					MonoBehaviourUtil.SetGameObjectActive(rectTransform, isActive);
+					MonoBehaviourUtil.SetGameObjectActive(tab, isActive);
 					if (rectTransform.gameObject.activeSelf)
 					{
 						x += rectTransform.rect.width;
 						this.activePanels.Add(rectTransform);
-						this.activeTabs.Add(xtoggle);
+						this.activeTabs.Add(tab);
 						this.panelCount++;
 					}
 				}
@@ -324,23 +302,19 @@ namespace BrisaTec.Ccg
 				this.MiddlePanelScroll.horizontal = (this.panelCount > 1);
 				for (int j = 0; j < this.activeTabs.Count; j++)
 				{
-					XToggle xtoggle2 = this.activeTabs[j];
-					bool flag3 = xtoggle2 != null;
-					paramGuard = default(ParamGuard);
-					if (XDebug.Verify(flag3, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 430))
+					XToggle activeTab = this.activeTabs[j];
+					if (XDebug.Verify(activeTab != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 430))
 					{
-						TextMeshProUGUI componentInChildren = xtoggle2.GetComponentInChildren<TextMeshProUGUI>();
-						bool flag4 = componentInChildren != null;
-						paramGuard = default(ParamGuard);
-						if (XDebug.Verify(flag4, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 433))
+						TextMeshProUGUI tabLabel = activeTab.GetComponentInChildren<TextMeshProUGUI>();
+						if (XDebug.Verify(tabLabel != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 433))
 						{
-							componentInChildren.text = Localization.Get(PlayerProfileDetailsPanel.getMiddlePanelTabName(this.activePanels[j].gameObject.name));
+							tabLabel.text = Localization.Get(PlayerProfileDetailsPanel.getMiddlePanelTabName(this.activePanels[j].gameObject.name));
 						}
 						int index = j;
 						// This adds a listener on every setup call without removing earlier ones,
 						// so repeated setups stack listeners on the same toggle. index is copied
 						// so each closure keeps its own value.
-						xtoggle2.onValueChanged.AddListener(delegate(bool value)
+						activeTab.onValueChanged.AddListener(delegate(bool value)
 						{
 							// Only an 'on' change counts, so the tab being turned off by the
 							// toggle group is ignored.
@@ -349,11 +323,9 @@ namespace BrisaTec.Ccg
 								this.onClickTab(index);
 							}
 						});
-						bool flag5 = this.tabsToggleGroup != null;
-						paramGuard = default(ParamGuard);
-						if (XDebug.Verify(flag5, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 440))
+						if (XDebug.Verify(this.tabsToggleGroup != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 440))
 						{
-							xtoggle2.group = this.tabsToggleGroup;
+							activeTab.group = this.tabsToggleGroup;
 						}
 					}
 				}
@@ -372,11 +344,11 @@ namespace BrisaTec.Ccg
 			// Building the URL also opens the "log in with browser" dialog, so this runs each time
 			// a link button opens its URL.
 			this.onLinkToOAuthProviderClicked(oauthProvider);
-			string text = HttpUtil.PrefixWithHttpOrHttpsIfMissing(SiteConfig.Instance.GetWebsiteUrl("/Account/ExternalAccountLink?"));
+			string baseUrl = HttpUtil.PrefixWithHttpOrHttpsIfMissing(SiteConfig.Instance.GetWebsiteUrl("/Account/ExternalAccountLink?"));
 			StringBuilder stringBuilder = new StringBuilder();
 			HttpUtil.AppendUrlKeyValue(stringBuilder, "LinkCode", linkCode);
 			HttpUtil.AppendUrlKeyValue(stringBuilder, "OAuthProvider", oauthProvider.ToString());
-			return text + stringBuilder;
+			return baseUrl + stringBuilder;
 		}
 
 		public void UpdateLinkedOAuthProviders()
@@ -391,33 +363,28 @@ namespace BrisaTec.Ccg
 			if (XDebug.Verify(button != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 488))
 			{
 				HashSet<OAuthProvider> linkedOAuthProviders = GlobalSingleton<ClientController>.Instance.PlayerData.LinkedOAuthProviders;
-				bool flag = linkedOAuthProviders != null && linkedOAuthProviders.Contains(oauthProvider);
-				if (flag)
+				bool isLinked = linkedOAuthProviders != null && linkedOAuthProviders.Contains(oauthProvider);
+				if (isLinked)
 				{
 					button.Text = linkedTextKey;
 				}
 				// A provider that is already linked shows its linked label and cannot be pressed
 				// again.
-				button.Instance.Interactable = (!flag && PlayerProfileDetailsPanel.LinkCode != null);
+				button.Instance.Interactable = (!isLinked && PlayerProfileDetailsPanel.LinkCode != null);
 			}
 		}
 
 		public static bool Instantiate(PlayerProfileDetailsPanel prefab, Transform parent, EPanel panel, ModalState modalState, Action onStart = null)
 		{
-			ParamGuard paramGuard;
 			// A second call reuses the existing instance, and prefab, parent and onStart are then
 			// ignored.
 			if (PlayerProfileDetailsPanel.instance == null)
 			{
-				bool flag = prefab != null;
-				paramGuard = default(ParamGuard);
-				if (!XDebug.Verify(flag, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 505))
+				if (!XDebug.Verify(prefab != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 505))
 				{
 					return false;
 				}
-				bool flag2 = parent != null;
-				paramGuard = default(ParamGuard);
-				if (!XDebug.Verify(flag2, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 506))
+				if (!XDebug.Verify(parent != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 506))
 				{
 					return false;
 				}
@@ -430,9 +397,7 @@ namespace BrisaTec.Ccg
 				// because initialize needs Awake to have run.
 				PlayerProfileDetailsPanel.instance.Hide(true);
 			}
-			bool flag3 = PlayerProfileDetailsPanel.instance != null;
-			paramGuard = default(ParamGuard);
-			return XDebug.Verify(flag3, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 520);
+			return XDebug.Verify(PlayerProfileDetailsPanel.instance != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 520);
 		}
 
 		public static bool InstantiateAndShow(PlayerProfileDetailsPanel prefab, Transform parent, EPanel panel, ModalState modalState, bool clearHistory, PlayerProfileData profile, bool pushed = false, bool immediate = false, string page = null, float scrollPos = 1f)
@@ -502,23 +467,17 @@ namespace BrisaTec.Ccg
 		{
 			this.initialize();
 			base.Show(immediate);
-			bool flag = profile != null;
-			ParamGuard paramGuard = default(ParamGuard);
 			// A null profile hides the account panel and leaves the rest of the panel unchanged.
-			if (!XDebug.Verify(flag, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 589))
+			if (!XDebug.Verify(profile != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 589))
 			{
-				bool flag2 = this.AccountPanel != null;
-				paramGuard = default(ParamGuard);
-				if (XDebug.Verify(flag2, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 591))
+				if (XDebug.Verify(this.AccountPanel != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 591))
 				{
 					this.AccountPanel.gameObject.SetActive(false);
 				}
 				return;
 			}
 			this.UpdateProfileData(profile, page, scrollPos);
-			bool flag3 = this.ContextMenu != null;
-			paramGuard = default(ParamGuard);
-			if (XDebug.Verify(flag3, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 600))
+			if (XDebug.Verify(this.ContextMenu != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 600))
 			{
 				this.ContextMenu.Hide(true);
 			}
@@ -529,7 +488,7 @@ namespace BrisaTec.Ccg
 			// Captured before profile is replaced. It is true when re-showing the same, already
 			// visible profile, and in that case the reward lists keep their scroll position
 			// instead of jumping to the first unclaimed reward.
-			bool flag = this.IsActive() && this.profile != null && this.profile.Id == profile.Id;
+			bool reshowingSameProfile = this.IsActive() && this.profile != null && this.profile.Id == profile.Id;
 			this.profile = profile;
 			// The history stack is dropped whenever the signed-in player's own profile is shown,
 			// so Back from there always closes the panel.
@@ -551,9 +510,8 @@ namespace BrisaTec.Ccg
 			this.verifySetText(this.CareerWinsValue, profile.Wins.ToString(), 64608237);
 			this.verifySetText(this.SeasonWinsValue, this.getCurrentSeasonWins().ToString(), 64608238);
 			this.verifySetText(this.LadderWinsValue, this.getLadderWins().ToString(), 64608239);
-			Text renownValue = this.RenownValue;
 			Ranking ranking = profile.Ranking;
-			this.verifySetText(renownValue, ((ranking != null) ? ranking.MMR : 0).ToString(), 64608240);
+			this.verifySetText(this.RenownValue, ((ranking != null) ? ranking.MMR : 0).ToString(), 64608240);
 			this.verifySetText(this.MaatValue, profile.Maat.ToString(), 64608241);
 			if (this.FavoriteCardValue != null)
 			{
@@ -624,10 +582,10 @@ namespace BrisaTec.Ccg
 			// where it closes the panel.
 			bool visibility = PlayerProfileDetailsPanel.history.Count > 0 || !this.IsMe;
 			ProxyButton.VerifySetButtonActive(this.BackButton, visibility);
-			bool flag2 = this.IsMe && SceneSingleton<MainMenu2>.IsInstantiated && GlobalSingleton<ClientController>.Instance.IsLoggedIn;
+			bool showAccountPanel = this.IsMe && SceneSingleton<MainMenu2>.IsInstantiated && GlobalSingleton<ClientController>.Instance.IsLoggedIn;
 			if (XDebug.Verify(this.AccountPanel != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 708))
 			{
-				this.AccountPanel.gameObject.SetActive(flag2);
+				this.AccountPanel.gameObject.SetActive(showAccountPanel);
 			}
 			if (!GlobalSingleton<ClientController>.Instance.IsStandAlone && this.IsMe && SceneSingleton<MainMenu2>.IsInstantiated)
 			{
@@ -644,26 +602,26 @@ namespace BrisaTec.Ccg
 			{
 				ProxyButton.VerifySetButtonInteractable(this.LanguageButton, false);
 			}
-			bool flag3 = this.IsMe && SceneSingleton<MainMenu2>.IsInstantiated && GlobalSingleton<ClientController>.Instance.IsLoggedIn;
-			if (this.verifySetActive(this.LogoutButton, flag3, 64618248))
+			bool showLogoutButton = this.IsMe && SceneSingleton<MainMenu2>.IsInstantiated && GlobalSingleton<ClientController>.Instance.IsLoggedIn;
+			if (this.verifySetActive(this.LogoutButton, showLogoutButton, 64618248))
 			{
-				ProxyButton.VerifySetButtonInteractable(this.LogoutButton, flag3);
+				ProxyButton.VerifySetButtonInteractable(this.LogoutButton, showLogoutButton);
 			}
-			this.initPlayerLevelPanel(this.IsMe, !flag);
-			this.initMaatPanel(this.IsMe, !flag);
+			this.initPlayerLevelPanel(this.IsMe, !reshowingSameProfile);
+			this.initMaatPanel(this.IsMe, !reshowingSameProfile);
 			this.setupMiddlePanels(profile.IsMob, this.IsMe);
 			this.updateTabs();
 			if (profile.IsMob && profile.MobGuid != GUID.Invalid)
 			{
 				if (XDebug.Verify(this.LoreText != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 748))
 				{
-					string text = null;
+					string loreKey = null;
 					MobData mobData = MTSingleton<WorldDatabase>.Instance.TryGetMob(profile.MobGuid);
 					if (mobData != null)
 					{
-						text = mobData.Lore;
+						loreKey = mobData.Lore;
 					}
-					this.LoreText.text = (string.IsNullOrEmpty(text) ? "" : Localization.TryGet(text));
+					this.LoreText.text = (string.IsNullOrEmpty(loreKey) ? "" : Localization.TryGet(loreKey));
 				}
 			}
 			this.targetMatchHistoryScrollPos = scrollPos;
@@ -749,15 +707,15 @@ namespace BrisaTec.Ccg
 			{
 				return result;
 			}
-			int num;
-			DBID dbid;
-			int value;
+			int season;
+			DBID leagueId;
+			int rp;
 			// The rank is shown only when the latest ranking entry is from the current season;
 			// otherwise it reads 'unranked'.
-			this.profile.Ranking.GetLatestInfo(out num, out dbid, out value);
-			if (num == GlobalSingleton<ClientController>.Instance.CurrentSeason)
+			this.profile.Ranking.GetLatestInfo(out season, out leagueId, out rp);
+			if (season == GlobalSingleton<ClientController>.Instance.CurrentSeason)
 			{
-				result = Ranking.GetRankCode(Ranking.GetRankTierFromRP(value), Ranking.GetRankLevelFromRP(value));
+				result = Ranking.GetRankCode(Ranking.GetRankTierFromRP(rp), Ranking.GetRankLevelFromRP(rp));
 			}
 			return result;
 		}
@@ -769,17 +727,17 @@ namespace BrisaTec.Ccg
 			// profile to be set.
 			if (this.profile.Ranking != null && this.profile.Ranking.Data != null && this.profile.Ranking.Data.Count > 0)
 			{
-				int num = 0;
+				int highestRP = 0;
 				using (List<Ranking.Node>.Enumerator enumerator = this.profile.Ranking.Data.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
 						Ranking.Node node = enumerator.Current;
 						// The peak is the largest HighestRP over all seasons, starting from 0.
-						num = Math.Max(num, node.HighestRP);
+						highestRP = Math.Max(highestRP, node.HighestRP);
 					}
 				}
-				result = Ranking.GetRankCode(Ranking.GetRankTierFromRP(num), Ranking.GetRankLevelFromRP(num));
+				result = Ranking.GetRankCode(Ranking.GetRankTierFromRP(highestRP), Ranking.GetRankLevelFromRP(highestRP));
 			}
 			return result;
 		}
@@ -809,7 +767,7 @@ namespace BrisaTec.Ccg
 
 		private int getLadderWins()
 		{
-			int num = 0;
+			int wins = 0;
 			if (this.profile.Ranking != null && this.profile.Ranking.Data != null && this.profile.Ranking.Data.Count > 0)
 			{
 				using (List<Ranking.Node>.Enumerator enumerator = this.profile.Ranking.Data.GetEnumerator())
@@ -817,11 +775,11 @@ namespace BrisaTec.Ccg
 					while (enumerator.MoveNext())
 					{
 						Ranking.Node node = enumerator.Current;
-						num += node.W;
+						wins += node.W;
 					}
 				}
 			}
-			return num;
+			return wins;
 		}
 
 		private bool verifySetActive(MonoBehaviour component, bool value, int verifyId)
@@ -1079,14 +1037,10 @@ namespace BrisaTec.Ccg
 		private bool updateTabs()
 		{
 			bool result = false;
-			bool flag = this.activeTabs != null;
-			ParamGuard paramGuard = default(ParamGuard);
-			if (XDebug.Verify(flag, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1195))
+			if (XDebug.Verify(this.activeTabs != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1195))
 			{
 				int curPage = this.getCurPage();
-				bool flag2 = curPage < this.activeTabs.Count && this.activeTabs[curPage] != null;
-				paramGuard = default(ParamGuard);
-				if (XDebug.Verify(flag2, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1198))
+				if (XDebug.Verify(curPage < this.activeTabs.Count && this.activeTabs[curPage] != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1198))
 				{
 					// Returns true only when the highlighted tab actually changed; callers use
 					// this to play the transition sound once.
@@ -1123,23 +1077,23 @@ namespace BrisaTec.Ccg
 			}
 			// Scrollable width, floored at 1 so the division below never divides by zero when the
 			// content fits inside the viewport.
-			float num = XMath.Max<float>(1f, this.MiddlePanelScroll.content.rect.width - this.MiddlePanelScroll.viewport.rect.width);
+			float scrollableWidth = XMath.Max<float>(1f, this.MiddlePanelScroll.content.rect.width - this.MiddlePanelScroll.viewport.rect.width);
 			int result = -1;
-			float num2 = float.MaxValue;
-			float num3 = 0f;
+			float nearestDistance = float.MaxValue;
+			float pageStart = 0f;
 			for (int i = 0; i < this.activePanels.Count; i++)
 			{
 				// The current page is the one whose left edge, as a normalized offset, is nearest
 				// the scroll position. Example: panels 400 wide, viewport 400, content 1200 gives
 				// a scrollable width of 800; at position 0.5 the page starts are 0, 0.5 and 1, so
 				// page 1 is chosen.
-				float num4 = XMath.Abs(num3 / num - this.MiddlePanelScroll.horizontalNormalizedPosition);
-				if (num4 < num2)
+				float distance = XMath.Abs(pageStart / scrollableWidth - this.MiddlePanelScroll.horizontalNormalizedPosition);
+				if (distance < nearestDistance)
 				{
-					num2 = num4;
+					nearestDistance = distance;
 					result = i;
 				}
-				num3 += this.activePanels[i].rect.width;
+				pageStart += this.activePanels[i].rect.width;
 			}
 			// result is -1 only when the loop never runs; the Verify above already returns 0 for
 			// an empty list.
@@ -1182,8 +1136,8 @@ namespace BrisaTec.Ccg
 			{
 				return 0f;
 			}
-			float num = XMath.Max<float>(1f, this.MiddlePanelScroll.content.rect.width - this.MiddlePanelScroll.viewport.rect.width);
-			float num2 = 0f;
+			float scrollableWidth = XMath.Max<float>(1f, this.MiddlePanelScroll.content.rect.width - this.MiddlePanelScroll.viewport.rect.width);
+			float pageStart = 0f;
 			for (int i = 0; i < this.activePanels.Count; i++)
 			{
 				if (this.activePanels[i].gameObject.activeSelf)
@@ -1193,9 +1147,9 @@ namespace BrisaTec.Ccg
 						// Same normalization as getCurPage, so scrolling to a page and reading the
 						// page back agree. Clamped because the last pages can start past the
 						// scrollable width.
-						return XMath.Clamp<float>(num2 / num, 0f, 1f);
+						return XMath.Clamp<float>(pageStart / scrollableWidth, 0f, 1f);
 					}
-					num2 += this.activePanels[i].rect.width;
+					pageStart += this.activePanels[i].rect.width;
 				}
 			}
 			return 0f;
@@ -1208,12 +1162,12 @@ namespace BrisaTec.Ccg
 				return false;
 			}
 			int curPage = this.getCurPage();
-			int num = XMath.Clamp<int>(curPage + delta, 0, this.activePanels.Count - 1);
-			if (num == curPage)
+			int targetPage = XMath.Clamp<int>(curPage + delta, 0, this.activePanels.Count - 1);
+			if (targetPage == curPage)
 			{
 				return false;
 			}
-			this.onClickTab(num);
+			this.onClickTab(targetPage);
 			// Normalized distance is turned back into pixels so the tween duration depends on
 			// travel distance at ScrollSpeed pixels per second. A ScrollSpeed of zero or less
 			// falls back to 1000.
@@ -1223,27 +1177,27 @@ namespace BrisaTec.Ccg
 		public void OnEndDrag(PointerEventData eventData)
 		{
 			this.refreshScrollPosition = true;
-			int num = 0;
+			int pageStep = 0;
 			// A quick swipe (within FastSwipeTimeThreshold seconds and at least
 			// FastSwipeDistanceThreshold pixels) moves one page against the drag direction.
 			// Otherwise the scroll snaps to the nearest page.
 			if (Time.time - this.beginDragTime <= this.FastSwipeTimeThreshold)
 			{
-				float num2 = eventData.position.x - this.beginDragPos.x;
-				if (XMath.Abs(num2) >= this.FastSwipeDistanceThreshold)
+				float dragDeltaX = eventData.position.x - this.beginDragPos.x;
+				if (XMath.Abs(dragDeltaX) >= this.FastSwipeDistanceThreshold)
 				{
 					// Dragging right (positive dx) reveals the previous page, so it steps -1.
-					num = ((num2 > 0f) ? -1 : 1);
+					pageStep = ((dragDeltaX > 0f) ? -1 : 1);
 				}
 			}
 			this.scrollSource = this.MiddlePanelScroll.horizontalNormalizedPosition;
-			this.scrollTarget = this.getScrollTarget(XMath.Clamp<int>(this.getCurPage() + num, 0, this.activePanels.Count - 1));
-			float num3 = XMath.Max<float>(1f, this.MiddlePanelScroll.content.rect.width - this.MiddlePanelScroll.viewport.rect.width);
-			float num4 = XMath.Abs(this.scrollTarget - this.scrollSource) * num3;
+			this.scrollTarget = this.getScrollTarget(XMath.Clamp<int>(this.getCurPage() + pageStep, 0, this.activePanels.Count - 1));
+			float scrollableWidth = XMath.Max<float>(1f, this.MiddlePanelScroll.content.rect.width - this.MiddlePanelScroll.viewport.rect.width);
+			float scrollDistance = XMath.Abs(this.scrollTarget - this.scrollSource) * scrollableWidth;
 			this.scrollBeginTime = Time.time;
 			// Duration = pixel distance / speed. Example: 0.5 of an 800px scroll is 400px, which
 			// at 500 px/s takes 0.8 s.
-			this.scrollEndTime = this.scrollBeginTime + num4 / ((this.ScrollSpeed > 0f) ? this.ScrollSpeed : 1000f);
+			this.scrollEndTime = this.scrollBeginTime + scrollDistance / ((this.ScrollSpeed > 0f) ? this.ScrollSpeed : 1000f);
 		}
 
 		public void OnDrag(PointerEventData eventData)
@@ -1259,10 +1213,10 @@ namespace BrisaTec.Ccg
 			this.refreshScrollPosition = true;
 			this.scrollSource = this.MiddlePanelScroll.horizontalNormalizedPosition;
 			this.scrollTarget = this.getScrollTarget(XMath.Clamp<int>(index, 0, this.activePanels.Count - 1));
-			float num = XMath.Max<float>(1f, this.MiddlePanelScroll.content.rect.width - this.MiddlePanelScroll.viewport.rect.width);
-			float num2 = XMath.Abs(this.scrollTarget - this.scrollSource) * num;
+			float scrollableWidth = XMath.Max<float>(1f, this.MiddlePanelScroll.content.rect.width - this.MiddlePanelScroll.viewport.rect.width);
+			float scrollDistance = XMath.Abs(this.scrollTarget - this.scrollSource) * scrollableWidth;
 			this.scrollBeginTime = Time.time;
-			this.scrollEndTime = this.scrollBeginTime + num2 / ((this.ScrollSpeed > 0f) ? this.ScrollSpeed : 1000f);
+			this.scrollEndTime = this.scrollBeginTime + scrollDistance / ((this.ScrollSpeed > 0f) ? this.ScrollSpeed : 1000f);
 			GlobalSingleton<AudioData>.Instance.UiPanelTransitionMinor?.Play2D(0f, -1f, 1f, 0f);
 		}
 
@@ -1277,35 +1231,35 @@ namespace BrisaTec.Ccg
 				return;
 			}
 			this.rewardLevels = new List<PlayerLevelData>();
-			int num = -1;
-			// Scans levels 1 to MaxPlayerLevel-1 and keeps only levels that carry rewards. num
-			// becomes the list index of the first reward that is not yet claimed; a null claimed
-			// set counts as nothing claimed.
+			int firstUnclaimed = -1;
+			// Scans levels 1 to MaxPlayerLevel-1 and keeps only levels that carry rewards.
+			// firstUnclaimed becomes the list index of the first reward that is not yet claimed; a
+			// null claimed set counts as nothing claimed.
 			for (int i = 1; i < MTSingleton<WorldDatabase>.Instance.MaxPlayerLevel; i++)
 			{
 				PlayerLevelData playerLevelData = MTSingleton<WorldDatabase>.Instance.GetPlayerLevelData(i);
 				if (XDebug.Verify(playerLevelData != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1386) && playerLevelData.Rewards != null && playerLevelData.Rewards.Count > 0)
 				{
 					this.rewardLevels.Add(playerLevelData);
-					if (num < 0 && (GlobalSingleton<ClientController>.Instance.ClaimedLevelRewards == null || !GlobalSingleton<ClientController>.Instance.ClaimedLevelRewards.Get(playerLevelData.Level)))
+					if (firstUnclaimed < 0 && (GlobalSingleton<ClientController>.Instance.ClaimedLevelRewards == null || !GlobalSingleton<ClientController>.Instance.ClaimedLevelRewards.Get(playerLevelData.Level)))
 					{
-						num = this.rewardLevels.Count - 1;
+						firstUnclaimed = this.rewardLevels.Count - 1;
 					}
 				}
 			}
 			// Content height = padding + count * (slug height + spacing), never less than the
 			// viewport, so a short list still fills the view.
-			float num2 = this.PlayerLevelPadding.top + this.PlayerLevelPadding.bottom + this.rewardLevels.Count * (this.getSlugHeight(this.PlayerLevelScroll, this.playerLevelSlugs, this.PlayerLevelSlugPrefab) + this.PlayerLevelSpacing);
+			float contentHeight = this.PlayerLevelPadding.top + this.PlayerLevelPadding.bottom + this.rewardLevels.Count * (this.getSlugHeight(this.PlayerLevelScroll, this.playerLevelSlugs, this.PlayerLevelSlugPrefab) + this.PlayerLevelSpacing);
 			this.PlayerLevelScroll.ScrollHandler = new UnityAction<Vector2>(this.onPlayerLevelScroll);
-			num2 = XMath.Max<float>(this.PlayerLevelScroll.viewport.rect.height, num2);
-			this.PlayerLevelScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num2);
+			contentHeight = XMath.Max<float>(this.PlayerLevelScroll.viewport.rect.height, contentHeight);
+			this.PlayerLevelScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, contentHeight);
 			this.RefreshPlayerLevelScroll();
 			if (setvpos && XDebug.Verify((this.rewardLevels.Count > 1), default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1403))
 			{
-				num = XMath.Clamp<int>(num, 0, this.rewardLevels.Count - 1);
+				firstUnclaimed = XMath.Clamp<int>(firstUnclaimed, 0, this.rewardLevels.Count - 1);
 				// Vertical normalized position has 1 at the top. Example: 11 rewards with the
 				// first unclaimed at index 3 gives (11-3)/10 = 0.8.
-				this.targetPlayerLevelScrollPos = (this.rewardLevels.Count - num) / (float)(this.rewardLevels.Count - 1);
+				this.targetPlayerLevelScrollPos = (this.rewardLevels.Count - firstUnclaimed) / (float)(this.rewardLevels.Count - 1);
 				MonoBehaviourUtil.SafeStartSingleCoroutine(this, ref this.scrollVertCoroutine, this.doScrollVert(this.PlayerLevelScroll, XMath.Clamp<float>(this.targetPlayerLevelScrollPos, 0f, 1f)));
 			}
 		}
@@ -1354,48 +1308,48 @@ namespace BrisaTec.Ccg
 
 		public void RefreshPlayerLevelScroll()
 		{
-			this.refreshRewardScroll(this.PlayerLevelScroll, this.PlayerLevelSlugPrefab, this.playerLevelSlugs, (this.rewardLevels != null) ? this.rewardLevels.Count : 0, this.PlayerLevelPadding, this.PlayerLevelSpacing, true, delegate(BaseRewardSlug ss, int ii)
+			this.refreshRewardScroll(this.PlayerLevelScroll, this.PlayerLevelSlugPrefab, this.playerLevelSlugs, (this.rewardLevels != null) ? this.rewardLevels.Count : 0, this.PlayerLevelPadding, this.PlayerLevelSpacing, true, delegate(BaseRewardSlug slug, int index)
 			{
-				PlayerLevelSlug playerLevelSlug = ss as PlayerLevelSlug;
+				PlayerLevelSlug playerLevelSlug = slug as PlayerLevelSlug;
 				if (XDebug.Verify(playerLevelSlug != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1463))
 				{
-					playerLevelSlug.SetData(this, ii, this.rewardLevels[ii]);
+					playerLevelSlug.SetData(this, index, this.rewardLevels[index]);
 				}
 			});
 		}
 
 		public void RefreshMaatRewardScroll()
 		{
-			this.refreshRewardScroll(this.MaatRewardsScroll, this.MaatRewardSlugPrefab, this.maatRewardSlugs, (this.maatRewards != null) ? this.maatRewards.Count : 0, this.MaatRewardPadding, this.MaatRewardSpacing, true, delegate(BaseRewardSlug ss, int ii)
+			this.refreshRewardScroll(this.MaatRewardsScroll, this.MaatRewardSlugPrefab, this.maatRewardSlugs, (this.maatRewards != null) ? this.maatRewards.Count : 0, this.MaatRewardPadding, this.MaatRewardSpacing, true, delegate(BaseRewardSlug slug, int index)
 			{
-				MaatRewardSlug maatRewardSlug = ss as MaatRewardSlug;
+				MaatRewardSlug maatRewardSlug = slug as MaatRewardSlug;
 				if (XDebug.Verify(maatRewardSlug != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1477))
 				{
-					maatRewardSlug.SetData(this, ii, this.maatRewards[ii]);
+					maatRewardSlug.SetData(this, index, this.maatRewards[index]);
 				}
 			});
 		}
 
 		private void onPlayerLevelScroll(Vector2 value)
 		{
-			this.refreshRewardScroll(this.PlayerLevelScroll, this.PlayerLevelSlugPrefab, this.playerLevelSlugs, (this.rewardLevels != null) ? this.rewardLevels.Count : 0, this.PlayerLevelPadding, this.PlayerLevelSpacing, false, delegate(BaseRewardSlug ss, int ii)
+			this.refreshRewardScroll(this.PlayerLevelScroll, this.PlayerLevelSlugPrefab, this.playerLevelSlugs, (this.rewardLevels != null) ? this.rewardLevels.Count : 0, this.PlayerLevelPadding, this.PlayerLevelSpacing, false, delegate(BaseRewardSlug slug, int index)
 			{
-				PlayerLevelSlug playerLevelSlug = ss as PlayerLevelSlug;
+				PlayerLevelSlug playerLevelSlug = slug as PlayerLevelSlug;
 				if (XDebug.Verify(playerLevelSlug != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1491))
 				{
-					playerLevelSlug.SetData(this, ii, this.rewardLevels[ii]);
+					playerLevelSlug.SetData(this, index, this.rewardLevels[index]);
 				}
 			});
 		}
 
 		private void onMaatRewardScroll(Vector2 value)
 		{
-			this.refreshRewardScroll(this.MaatRewardsScroll, this.MaatRewardSlugPrefab, this.maatRewardSlugs, (this.maatRewards != null) ? this.maatRewards.Count : 0, this.MaatRewardPadding, this.MaatRewardSpacing, false, delegate(BaseRewardSlug ss, int ii)
+			this.refreshRewardScroll(this.MaatRewardsScroll, this.MaatRewardSlugPrefab, this.maatRewardSlugs, (this.maatRewards != null) ? this.maatRewards.Count : 0, this.MaatRewardPadding, this.MaatRewardSpacing, false, delegate(BaseRewardSlug slug, int index)
 			{
-				MaatRewardSlug maatRewardSlug = ss as MaatRewardSlug;
+				MaatRewardSlug maatRewardSlug = slug as MaatRewardSlug;
 				if (XDebug.Verify(maatRewardSlug != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1505))
 				{
-					maatRewardSlug.SetData(this, ii, this.maatRewards[ii]);
+					maatRewardSlug.SetData(this, index, this.maatRewards[index]);
 				}
 			});
 		}
@@ -1412,25 +1366,24 @@ namespace BrisaTec.Ccg
 			{
 				return;
 			}
-			int num = count;
-			if (!XDebug.Verify((num > 0), default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1525))
+			if (!XDebug.Verify((count > 0), default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1525))
 			{
 				return;
 			}
 			float y = scrollrect.content.anchoredPosition.y;
 			Rect rect = scrollrect.viewport.rect;
-			float num2 = y + rect.height;
-			float num3 = this.getSlugHeight(scrollrect, slugs, prefab) + spacing;
+			float viewportBottom = y + rect.height;
+			float rowHeight = this.getSlugHeight(scrollrect, slugs, prefab) + spacing;
 			// Visible window of item indices, padded by one row above and two below so slugs are
 			// placed before they scroll into view. Example: y=250, top=10, row=60 gives (240/60)-1
 			// = 3 as the first index, clamped to [0, count-1].
-			int num4 = XMath.Clamp<int>((int)((y - padding.top) / num3) - 1, 0, num - 1);
-			int num5 = XMath.Clamp<int>((int)((num2 + padding.bottom) / num3) + 2, 0, num - 1);
+			int firstIndex = XMath.Clamp<int>((int)((y - padding.top) / rowHeight) - 1, 0, count - 1);
+			int lastIndex = XMath.Clamp<int>((int)((viewportBottom + padding.bottom) / rowHeight) + 2, 0, count - 1);
 			int i = 0;
 			// Slugs are reused in pool order, and slug i is reassigned to item j. setData runs
 			// only when the index changes, unless forceRefresh is set.
-			int j = num4;
-			while (j <= num5)
+			int j = firstIndex;
+			while (j <= lastIndex)
 			{
 				if (i < slugs.Count)
 				{
@@ -1445,23 +1398,23 @@ namespace BrisaTec.Ccg
 					}
 					// Items are laid out bottom-up, so index 0 sits at the top. Example: count=10,
 					// j=0, row=60, bottom=5 gives y = 5 + 9.5*60 = 575.
-					PlayerProfileDetailsPanel.setAnchoredPosition(baseRewardSlug.transform, padding.bottom + (num - (float)j - 0.5f) * num3);
+					PlayerProfileDetailsPanel.setAnchoredPosition(baseRewardSlug.transform, padding.bottom + (count - (float)j - 0.5f) * rowHeight);
 					j++;
 					i++;
 				}
 				else
 				{
-					BaseRewardSlug baseRewardSlug2 = UnityEngine.Object.Instantiate<BaseRewardSlug>(prefab, scrollrect.content);
-					if (!baseRewardSlug2.gameObject.activeSelf)
+					BaseRewardSlug newSlug = UnityEngine.Object.Instantiate<BaseRewardSlug>(prefab, scrollrect.content);
+					if (!newSlug.gameObject.activeSelf)
 					{
-						baseRewardSlug2.gameObject.SetActive(true);
+						newSlug.gameObject.SetActive(true);
 					}
-					if (baseRewardSlug2.Index != j || forceRefresh)
+					if (newSlug.Index != j || forceRefresh)
 					{
-						setData(baseRewardSlug2, j);
+						setData(newSlug, j);
 					}
-					PlayerProfileDetailsPanel.setAnchoredPosition(baseRewardSlug2.transform, padding.bottom + (num - (float)j - 0.5f) * num3);
-					slugs.Add(baseRewardSlug2);
+					PlayerProfileDetailsPanel.setAnchoredPosition(newSlug.transform, padding.bottom + (count - (float)j - 0.5f) * rowHeight);
+					slugs.Add(newSlug);
 					j++;
 					i++;
 				}
@@ -1470,10 +1423,10 @@ namespace BrisaTec.Ccg
 			// later scroll can reuse them.
 			while (i < slugs.Count)
 			{
-				BaseRewardSlug baseRewardSlug3 = slugs[i];
-				if (baseRewardSlug3.gameObject.activeSelf)
+				BaseRewardSlug spareSlug = slugs[i];
+				if (spareSlug.gameObject.activeSelf)
 				{
-					baseRewardSlug3.gameObject.SetActive(false);
+					spareSlug.gameObject.SetActive(false);
 				}
 				i++;
 			}
@@ -1490,7 +1443,7 @@ namespace BrisaTec.Ccg
 				return;
 			}
 			this.maatRewards = new List<PlayerMaatData>();
-			int num = -1;
+			int firstUnclaimed = -1;
 			for (int i = 1; i < MTSingleton<WorldDatabase>.Instance.MaxMaatIndex; i++)
 			{
 				PlayerMaatData playerMaatData = MTSingleton<WorldDatabase>.Instance.GetPlayerMaatData(i);
@@ -1499,17 +1452,17 @@ namespace BrisaTec.Ccg
 					this.maatRewards.Add(playerMaatData);
 				}
 			}
-			float num2 = this.MaatRewardPadding.top + this.MaatRewardPadding.bottom + this.maatRewards.Count * (this.getSlugHeight(this.MaatRewardsScroll, this.maatRewardSlugs, this.MaatRewardSlugPrefab) + this.MaatRewardSpacing);
+			float contentHeight = this.MaatRewardPadding.top + this.MaatRewardPadding.bottom + this.maatRewards.Count * (this.getSlugHeight(this.MaatRewardsScroll, this.maatRewardSlugs, this.MaatRewardSlugPrefab) + this.MaatRewardSpacing);
 			this.MaatRewardsScroll.ScrollHandler = new UnityAction<Vector2>(this.onMaatRewardScroll);
-			num2 = XMath.Max<float>(this.MaatRewardsScroll.viewport.rect.height, num2);
-			this.MaatRewardsScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num2);
+			contentHeight = XMath.Max<float>(this.MaatRewardsScroll.viewport.rect.height, contentHeight);
+			this.MaatRewardsScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, contentHeight);
 			this.RefreshMaatRewardScroll();
 			if (setvpos && XDebug.Verify((this.maatRewards.Count > 1), default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1608))
 			{
-				num = XMath.Clamp<int>(num, 0, this.maatRewards.Count - 1);
-				// num is never set above -1 here, so it clamps to 0 and the result is
+				firstUnclaimed = XMath.Clamp<int>(firstUnclaimed, 0, this.maatRewards.Count - 1);
+				// firstUnclaimed is never set above -1 here, so it clamps to 0 and the result is
 				// count/(count-1), over 1, which the clamp below pins to the top.
-				this.targetMaatRewardScrollPos = (this.maatRewards.Count - num) / (float)(this.maatRewards.Count - 1);
+				this.targetMaatRewardScrollPos = (this.maatRewards.Count - firstUnclaimed) / (float)(this.maatRewards.Count - 1);
 				// Shares scrollVertCoroutine with the level panel, so starting this one stops a
 				// pending level-panel scroll started earlier in the same show.
 				MonoBehaviourUtil.SafeStartSingleCoroutine(this, ref this.scrollVertCoroutine, this.doScrollVert(this.MaatRewardsScroll, XMath.Clamp<float>(this.targetMaatRewardScrollPos, 0f, 1f)));
@@ -1526,8 +1479,7 @@ namespace BrisaTec.Ccg
 					child.SetParent(null);
 					UnityEngine.Object.Destroy(child.gameObject);
 				}
-				float num = this.MatchHistoryScroll.viewport.rect.height;
-				this.MatchHistoryScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num);
+				this.MatchHistoryScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, this.MatchHistoryScroll.viewport.rect.height);
 			}
 			// The pool is cleared even when the scroll reference is missing, so no destroyed
 			// entries are reused later.
@@ -1539,15 +1491,11 @@ namespace BrisaTec.Ccg
 			if (untypedMessage != null)
 			{
 				GetMatchHistoryMessage_FeCl getMatchHistoryMessage_FeCl = untypedMessage as GetMatchHistoryMessage_FeCl;
-				bool flag = getMatchHistoryMessage_FeCl != null;
-				ParamGuard paramGuard = default(ParamGuard);
 				// Replies for a profile other than the one now shown are ignored, because
 				// navigation may have moved on before the reply arrived.
-				if (XDebug.Verify(flag, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1641) && getMatchHistoryMessage_FeCl.Account == this.profile.Id)
+				if (XDebug.Verify(getMatchHistoryMessage_FeCl != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1641) && getMatchHistoryMessage_FeCl.Account == this.profile.Id)
 				{
-					bool flag2 = getMatchHistoryMessage_FeCl.MatchHistory != null;
-					paramGuard = default(ParamGuard);
-					if (XDebug.Verify(flag2, paramGuard, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1643))
+					if (XDebug.Verify(getMatchHistoryMessage_FeCl.MatchHistory != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1643))
 					{
 						this.profile.MatchHistory = getMatchHistoryMessage_FeCl.MatchHistory;
 					}
@@ -1559,15 +1507,14 @@ namespace BrisaTec.Ccg
 				this.clearMatchHistory();
 				return;
 			}
-			bool flag3 = this.MatchHistoryScroll != null && this.MatchHistoryScroll.viewport != null && this.MatchHistoryScroll.content != null && this.MatchHistoryEntryPrefab != null;
-			ParamGuard paramGuard2 = default(ParamGuard);
-			if (!XDebug.Verify(flag3, paramGuard2, "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1656))
+			bool hasMatchHistoryScroll = this.MatchHistoryScroll != null && this.MatchHistoryScroll.viewport != null && this.MatchHistoryScroll.content != null && this.MatchHistoryEntryPrefab != null;
+			if (!XDebug.Verify(hasMatchHistoryScroll, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameUi\\PlayerProfileDetailsPanel.cs", 1656))
 			{
 				return;
 			}
-			float num = this.MatchHistoryPadding.top + this.MatchHistoryPadding.bottom + matchHistory.Count * (this.getMatchHistorySlugHeight() + this.MatchHistorySpacing);
-			num = XMath.Max<float>(this.MatchHistoryScroll.viewport.rect.height, num);
-			this.MatchHistoryScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, num);
+			float contentHeight = this.MatchHistoryPadding.top + this.MatchHistoryPadding.bottom + matchHistory.Count * (this.getMatchHistorySlugHeight() + this.MatchHistorySpacing);
+			contentHeight = XMath.Max<float>(this.MatchHistoryScroll.viewport.rect.height, contentHeight);
+			this.MatchHistoryScroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, contentHeight);
 			this.MatchHistoryScroll.ScrollHandler = new UnityAction<Vector2>(this.onMatchHistoryScroll);
 			// Restores the saved vertical position before the slugs are placed, so the first
 			// refresh fills the right window.
@@ -1627,26 +1574,26 @@ namespace BrisaTec.Ccg
 			{
 				return;
 			}
-			bool condition = SceneSingleton<MainMenu2>.IsInstantiated;
+			bool canReplay = SceneSingleton<MainMenu2>.IsInstantiated;
 			float y = this.MatchHistoryScroll.content.anchoredPosition.y;
 			Rect rect = this.MatchHistoryScroll.viewport.rect;
-			float num = y + rect.height;
-			float num2 = this.getMatchHistorySlugHeight() + this.MatchHistorySpacing;
-			int num3 = XMath.Clamp<int>((int)((y - this.MatchHistoryPadding.top) / num2) - 1, 0, count - 1);
-			int num4 = XMath.Clamp<int>((int)((num + this.MatchHistoryPadding.bottom) / num2) + 2, 0, count - 1);
+			float viewportBottom = y + rect.height;
+			float rowHeight = this.getMatchHistorySlugHeight() + this.MatchHistorySpacing;
+			int firstIndex = XMath.Clamp<int>((int)((y - this.MatchHistoryPadding.top) / rowHeight) - 1, 0, count - 1);
+			int lastIndex = XMath.Clamp<int>((int)((viewportBottom + this.MatchHistoryPadding.bottom) / rowHeight) + 2, 0, count - 1);
 			int i = 0;
-			float num5 = this.MatchHistoryPadding.bottom;
+			float bottomOffset = this.MatchHistoryPadding.bottom;
 			rect = this.MatchHistoryScroll.viewport.rect;
 			float height = rect.height;
-			float num6 = this.MatchHistoryPadding.top + this.MatchHistoryPadding.bottom + sortedByTime.Count * (this.getMatchHistorySlugHeight() + this.MatchHistorySpacing);
+			float contentHeight = this.MatchHistoryPadding.top + this.MatchHistoryPadding.bottom + sortedByTime.Count * (this.getMatchHistorySlugHeight() + this.MatchHistorySpacing);
 			// A short list is pushed down by the spare viewport height so entries start at the top
 			// rather than the bottom.
-			if (num6 < height)
+			if (contentHeight < height)
 			{
-				num5 += height - num6;
+				bottomOffset += height - contentHeight;
 			}
-			int j = num3;
-			while (j <= num4)
+			int j = firstIndex;
+			while (j <= lastIndex)
 			{
 				if (i < this.matchHistorySlugs.Count)
 				{
@@ -1657,35 +1604,35 @@ namespace BrisaTec.Ccg
 					}
 					if (matchHistoryEntry.Index != j || forceRefresh)
 					{
-						matchHistoryEntry.SetData(this, j, this.profile.Id, sortedByTime[j], condition, false);
+						matchHistoryEntry.SetData(this, j, this.profile.Id, sortedByTime[j], canReplay, false);
 					}
-					PlayerProfileDetailsPanel.setAnchoredPosition(matchHistoryEntry.transform, num5 + (count - (float)j - 0.5f) * num2);
+					PlayerProfileDetailsPanel.setAnchoredPosition(matchHistoryEntry.transform, bottomOffset + (count - (float)j - 0.5f) * rowHeight);
 					j++;
 					i++;
 				}
 				else
 				{
-					MatchHistoryEntry matchHistoryEntry2 = UnityEngine.Object.Instantiate<MatchHistoryEntry>(this.MatchHistoryEntryPrefab, this.MatchHistoryScroll.content);
-					if (!matchHistoryEntry2.gameObject.activeSelf)
+					MatchHistoryEntry newEntry = UnityEngine.Object.Instantiate<MatchHistoryEntry>(this.MatchHistoryEntryPrefab, this.MatchHistoryScroll.content);
+					if (!newEntry.gameObject.activeSelf)
 					{
-						matchHistoryEntry2.gameObject.SetActive(true);
+						newEntry.gameObject.SetActive(true);
 					}
-					if (matchHistoryEntry2.Index != j || forceRefresh)
+					if (newEntry.Index != j || forceRefresh)
 					{
-						matchHistoryEntry2.SetData(this, j, this.profile.Id, sortedByTime[j], condition, false);
+						newEntry.SetData(this, j, this.profile.Id, sortedByTime[j], canReplay, false);
 					}
-					PlayerProfileDetailsPanel.setAnchoredPosition(matchHistoryEntry2.transform, num5 + (count - (float)j - 0.5f) * num2);
-					this.matchHistorySlugs.Add(matchHistoryEntry2);
+					PlayerProfileDetailsPanel.setAnchoredPosition(newEntry.transform, bottomOffset + (count - (float)j - 0.5f) * rowHeight);
+					this.matchHistorySlugs.Add(newEntry);
 					j++;
 					i++;
 				}
 			}
 			while (i < this.matchHistorySlugs.Count)
 			{
-				MatchHistoryEntry matchHistoryEntry3 = this.matchHistorySlugs[i];
-				if (matchHistoryEntry3.gameObject.activeSelf)
+				MatchHistoryEntry spareEntry = this.matchHistorySlugs[i];
+				if (spareEntry.gameObject.activeSelf)
 				{
-					matchHistoryEntry3.gameObject.SetActive(false);
+					spareEntry.gameObject.SetActive(false);
 				}
 				i++;
 			}
@@ -1719,10 +1666,10 @@ namespace BrisaTec.Ccg
 			// seen within 90 s (RefreshTime in ms) is reused from history instead of being fetched
 			// again.
 			PlayerProfileDetailsPanel.history.Add(new PlayerProfileDetailsPanel.HistoryNode(this.profile, curPageName, this.MatchHistoryScroll.verticalNormalizedPosition));
-			int num = PlayerProfileDetailsPanel.history.FindIndex((PlayerProfileDetailsPanel.HistoryNode ii) => ii.Profile.Id == playerEntry.Id);
-			if (num >= 0 && XTime.Milliseconds - PlayerProfileDetailsPanel.history[num].Profile.Time < 90000L)
+			int historyIndex = PlayerProfileDetailsPanel.history.FindIndex((PlayerProfileDetailsPanel.HistoryNode node) => node.Profile.Id == playerEntry.Id);
+			if (historyIndex >= 0 && XTime.Milliseconds - PlayerProfileDetailsPanel.history[historyIndex].Profile.Time < PlayerProfileDetailsPanel.RefreshTime)
 			{
-				this.UpdateProfileData(PlayerProfileDetailsPanel.history[num].Profile, curPageName, PlayerProfileDetailsPanel.history[num].ScrollPos);
+				this.UpdateProfileData(PlayerProfileDetailsPanel.history[historyIndex].Profile, curPageName, PlayerProfileDetailsPanel.history[historyIndex].ScrollPos);
 				return;
 			}
 			if (SceneSingleton<MainMenu2>.IsInstantiated)
@@ -1743,7 +1690,7 @@ namespace BrisaTec.Ccg
 			PlayerProfileDetailsPanel.history.RemoveAt(PlayerProfileDetailsPanel.history.Count - 1);
 			// A history entry older than 90 s is reopened through the menu so it is fetched fresh.
 			// Its stored data is passed along as the fallback.
-			if (XTime.Milliseconds - historyNode.Profile.Time < 90000L)
+			if (XTime.Milliseconds - historyNode.Profile.Time < PlayerProfileDetailsPanel.RefreshTime)
 			{
 				this.UpdateProfileData(historyNode.Profile, historyNode.Page, historyNode.ScrollPos);
 				return;
@@ -1761,24 +1708,23 @@ namespace BrisaTec.Ccg
 				return;
 			}
 			DBID id = playerEntry.Id;
-			bool flag = playerEntry.GameId != DBID.Invalid && SceneSingleton<MainMenu2>.IsInstantiated;
-			bool flag2 = true;
+			bool canWatch = playerEntry.GameId != DBID.Invalid && SceneSingleton<MainMenu2>.IsInstantiated;
 			// Social actions apply only to other real players while the social service exists.
 			// Block and unblock exclude each other, and follow is offered only when the player is
 			// not blocked.
-			bool flag3 = id != GlobalSingleton<ClientController>.Instance.AccountId && !playerEntry.IsMob && GlobalSingleton<ClientController>.Instance.Social != null;
-			bool flag4 = flag3 && GlobalSingleton<ClientSocialManager>.Instance.CanChallenge(id);
-			bool flag5 = flag3 && !GlobalSingleton<ClientController>.Instance.Social.IsBlocking(id);
-			bool flag6 = flag3 && GlobalSingleton<ClientController>.Instance.Social.IsBlocking(id);
-			bool flag7 = flag3 && flag5 && !GlobalSingleton<ClientController>.Instance.Social.IsFollowing(id);
-			bool flag8 = flag3 && GlobalSingleton<ClientController>.Instance.Social.IsFollowing(id);
+			bool canUseSocial = id != GlobalSingleton<ClientController>.Instance.AccountId && !playerEntry.IsMob && GlobalSingleton<ClientController>.Instance.Social != null;
+			bool canChallenge = canUseSocial && GlobalSingleton<ClientSocialManager>.Instance.CanChallenge(id);
+			bool canBlock = canUseSocial && !GlobalSingleton<ClientController>.Instance.Social.IsBlocking(id);
+			bool canUnblock = canUseSocial && GlobalSingleton<ClientController>.Instance.Social.IsBlocking(id);
+			bool canFollow = canUseSocial && canBlock && !GlobalSingleton<ClientController>.Instance.Social.IsFollowing(id);
+			bool canUnfollow = canUseSocial && GlobalSingleton<ClientController>.Instance.Social.IsFollowing(id);
 			List<STuple<string, Action<MatchEntryContext>, bool>> list = new List<STuple<string, Action<MatchEntryContext>, bool>>();
 			list.Add(new STuple<string, Action<MatchEntryContext>, bool>("ContextMenu_Watch", delegate(MatchEntryContext e)
 			{
 				this.onClickContextWatch(e, id);
-			}, flag));
-			list.Add(new STuple<string, Action<MatchEntryContext>, bool>("ContextMenu_Profile", new Action<MatchEntryContext>(this.onClickContextProfile), flag2));
-			if (flag4)
+			}, canWatch));
+			list.Add(new STuple<string, Action<MatchEntryContext>, bool>("ContextMenu_Profile", new Action<MatchEntryContext>(this.onClickContextProfile), true));
+			if (canChallenge)
 			{
 				list.Add(new STuple<string, Action<MatchEntryContext>, bool>("ContextMenu_Challenge", delegate(MatchEntryContext ctx)
 				{
@@ -1788,21 +1734,21 @@ namespace BrisaTec.Ccg
 					});
 				}, true));
 			}
-			if (flag7)
+			if (canFollow)
 			{
 				list.Add(new STuple<string, Action<MatchEntryContext>, bool>("ContextMenu_Follow", delegate(MatchEntryContext ctx)
 				{
 					this.onClickContextSocialAction(ctx, SocialAction.Follow);
 				}, true));
 			}
-			if (flag8)
+			if (canUnfollow)
 			{
 				list.Add(new STuple<string, Action<MatchEntryContext>, bool>("ContextMenu_Unfollow", delegate(MatchEntryContext ctx)
 				{
 					this.onClickContextSocialAction(ctx, SocialAction.Unfollow);
 				}, true));
 			}
-			if (flag5)
+			if (canBlock)
 			{
 				list.Add(new STuple<string, Action<MatchEntryContext>, bool>("ContextMenu_Block", delegate(MatchEntryContext ctx)
 				{
@@ -1812,7 +1758,7 @@ namespace BrisaTec.Ccg
 					});
 				}, true));
 			}
-			if (flag6)
+			if (canUnblock)
 			{
 				list.Add(new STuple<string, Action<MatchEntryContext>, bool>("ContextMenu_Unblock", delegate(MatchEntryContext ctx)
 				{
@@ -1893,23 +1839,23 @@ namespace BrisaTec.Ccg
 				Pic = playerEntry.Portrait,
 				MobGuid = playerEntry.MobGuid
 			};
-			int num = 1;
+			int level = 1;
 			// The level comes from the mob database when known. Otherwise a negative RP value
 			// carries the level, negated. Failing both, it is 1.
 			MobData mobData = MTSingleton<WorldDatabase>.Instance.TryGetMob(playerEntry.Pic);
 			if (mobData != null)
 			{
-				num = mobData.Level;
+				level = mobData.Level;
 			}
 			else if (playerEntry.RP < 0)
 			{
-				num = -playerEntry.RP;
+				level = -playerEntry.RP;
 			}
-			playerProfileData.Level = num;
+			playerProfileData.Level = level;
 			int xp = 0;
 			// XP is set to the threshold for that level, so the experience bar reads as the start
 			// of the level.
-			PlayerLevelData playerLevelData = MTSingleton<WorldDatabase>.Instance.GetPlayerLevelData(num);
+			PlayerLevelData playerLevelData = MTSingleton<WorldDatabase>.Instance.GetPlayerLevelData(level);
 			if (playerLevelData != null)
 			{
 				xp = playerLevelData.Experience;
