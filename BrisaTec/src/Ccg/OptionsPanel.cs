@@ -123,7 +123,7 @@ namespace BrisaTec.Ccg
 		private void init()
 		{
 			GlobalSingleton<SettingsController>.GetOrCreateInstance().Init();
-			bool flag = (GlobalSingleton<ClientController>.IsInstantiated ? GlobalSingleton<ClientController>.Instance.AllowStandAlone : false);
+			bool allowStandAlone = (GlobalSingleton<ClientController>.IsInstantiated ? GlobalSingleton<ClientController>.Instance.AllowStandAlone : false);
 			int index;
 			// Runs backwards so that RemoveAt doesn't skip the item after a removed one.
 			for (index = Tabs.Count - 1; index >= 0; index--)
@@ -136,44 +136,44 @@ namespace BrisaTec.Ccg
 				{
 					Tabs.RemoveAt(index);
 				}
-				else if (Tabs[index].DevOnly && !flag)
+				else if (Tabs[index].DevOnly && !allowStandAlone)
 				{
 					Tabs.RemoveAt(index);
 				}
 			}
-			for (int num = 0; num < Tabs.Count; num++)
+			for (int i = 0; i < Tabs.Count; i++)
 			{
 				// Copied so that each listener captures its own index rather than the shared loop
 				// variable.
-				int iLocal = num;
-				if (Tabs[num].Tab == null)
+				int iLocal = i;
+				if (Tabs[i].Tab == null)
 				{
 					Tabs[iLocal].Tab = UnityEngine.Object.Instantiate(TabPrefab, TabContainer);
 				}
-				TextMeshProUGUI[] componentsInChildren = Tabs[num].Tab.GetComponentsInChildren<TextMeshProUGUI>();
+				TextMeshProUGUI[] componentsInChildren = Tabs[i].Tab.GetComponentsInChildren<TextMeshProUGUI>();
 				foreach (TextMeshProUGUI textMeshProUGUI in componentsInChildren)
 				{
 					if (XDebug.Verify(textMeshProUGUI != null))
 					{
-						textMeshProUGUI.text = Localization.Get(Tabs[num].TabName);
+						textMeshProUGUI.text = Localization.Get(Tabs[i].TabName);
 					}
 				}
-				Tabs[num].Tab.onValueChanged.AddListener(delegate(bool value)
+				Tabs[i].Tab.onValueChanged.AddListener(delegate(bool value)
 				{
 					onTabValueChanged(iLocal, value);
 				});
 			}
 			// With a shared group, turning one tab on turns the others off, which hides their
 			// panels through onTabValueChanged.
-			ToggleGroup componentInParent = TabContainer.GetComponentInParent<ToggleGroup>();
-			if (XDebug.Verify(componentInParent != null))
+			ToggleGroup toggleGroup = TabContainer.GetComponentInParent<ToggleGroup>();
+			if (XDebug.Verify(toggleGroup != null))
 			{
 				foreach (TabItem tab in Tabs)
 				{
-					Toggle component = tab.Tab.GetComponent<Toggle>();
-					if (XDebug.Verify(component != null))
+					Toggle toggle = tab.Tab.GetComponent<Toggle>();
+					if (XDebug.Verify(toggle != null))
 					{
-						component.group = componentInParent;
+						toggle.group = toggleGroup;
 					}
 				}
 			}

@@ -54,9 +54,9 @@ namespace BrisaTec.Ccg
 			{
 				// When the overlay, the client or the player data is missing, the toggle is
 				// disabled and its isOn is left unchanged.
-				bool flag = GlobalSingleton<TwitchOverlayController>.IsInstantiated && GlobalSingleton<ClientController>.IsInstantiated && GlobalSingleton<ClientController>.Instance.HasPlayerData;
-				ProxyToggle.VerifySetInteractable(EnableStreaming, flag);
-				if (flag)
+				bool canToggleStreaming = GlobalSingleton<TwitchOverlayController>.IsInstantiated && GlobalSingleton<ClientController>.IsInstantiated && GlobalSingleton<ClientController>.Instance.HasPlayerData;
+				ProxyToggle.VerifySetInteractable(EnableStreaming, canToggleStreaming);
+				if (canToggleStreaming)
 				{
 					EnableStreaming.isOn = GlobalSingleton<TwitchOverlayController>.Instance.IsStreamingEnabled && GlobalSingleton<ClientController>.Instance.IsLoggedIn && isTwitchLinkedOAuthProvider;
 				}
@@ -67,16 +67,16 @@ namespace BrisaTec.Ccg
 		{
 			// Linking needs a code, a logged-in player and Twitch not yet linked. Once it is
 			// linked, the details group replaces the enable group.
-			bool b = ((LinkCode != null && GlobalSingleton<ClientController>.Instance.HasPlayerData && GlobalSingleton<ClientController>.Instance.IsLoggedIn && !isTwitchLinkedOAuthProvider) ? true : false);
-			ProxyButton.VerifySetButtonInteractable(LinkAccountButton, b);
-			bool flag = LinkCode != null && GlobalSingleton<ClientController>.Instance.HasPlayerData && GlobalSingleton<ClientController>.Instance.IsLoggedIn && isTwitchLinkedOAuthProvider;
+			bool canLink = ((LinkCode != null && GlobalSingleton<ClientController>.Instance.HasPlayerData && GlobalSingleton<ClientController>.Instance.IsLoggedIn && !isTwitchLinkedOAuthProvider) ? true : false);
+			ProxyButton.VerifySetButtonInteractable(LinkAccountButton, canLink);
+			bool showStreamDetails = LinkCode != null && GlobalSingleton<ClientController>.Instance.HasPlayerData && GlobalSingleton<ClientController>.Instance.IsLoggedIn && isTwitchLinkedOAuthProvider;
 			if (XDebug.Verify(EnableStreamingCanvasGroup != null))
 			{
-				EnableStreamingCanvasGroup.gameObject.SetActive(!flag);
+				EnableStreamingCanvasGroup.gameObject.SetActive(!showStreamDetails);
 			}
 			if (XDebug.Verify(StreamDetailsCanvasGroup != null))
 			{
-				StreamDetailsCanvasGroup.gameObject.SetActive(flag);
+				StreamDetailsCanvasGroup.gameObject.SetActive(showStreamDetails);
 			}
 		}
 
@@ -126,10 +126,10 @@ namespace BrisaTec.Ccg
 		{
 			// Built when the button is pressed, so it carries the current code: the site URL for
 			// "/Account/Twitch?" followed by LinkCode as a key-value pair.
-			string text = HttpUtil.PrefixWithHttpOrHttpsIfMissing(SiteConfig.Instance.GetWebsiteUrl("/Account/Twitch?"));
+			string baseUrl = HttpUtil.PrefixWithHttpOrHttpsIfMissing(SiteConfig.Instance.GetWebsiteUrl("/Account/Twitch?"));
 			StringBuilder stringBuilder = new StringBuilder();
 			HttpUtil.AppendUrlKeyValue(stringBuilder, "LinkCode", LinkCode);
-			return text + stringBuilder;
+			return baseUrl + stringBuilder;
 		}
 
 		private void onOAuthProviderBrowserLinked(NetMessage untypedMessage)
