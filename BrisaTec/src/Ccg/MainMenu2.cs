@@ -1423,14 +1423,14 @@ public class QuickLaunchInfo {
   /// </summary>
   static HashSet<EPanel> Panels(params object[] args) {
     HashSet<EPanel> hs = new HashSet<EPanel>();
-    foreach (object obj in args) {
-      var enumerable = obj as IEnumerable<EPanel>;
+    foreach (object arg in args) {
+      var enumerable = arg as IEnumerable<EPanel>;
       if (enumerable != null) {
         foreach (var panel in enumerable) {
           hs.Add(panel);
         }
       } else {
-        var panel = (EPanel)obj;
+        var panel = (EPanel)arg;
         hs.Add(panel);
       }
     }

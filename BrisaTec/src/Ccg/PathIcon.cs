@@ -114,8 +114,8 @@ namespace BrisaTec.Ccg
 			string file = relicData.icon + suffix;
 			// Matches the sub-asset name case-insensitively, e.g. icon "fire" with "_hover" finds
 			// "Fire_Hover".
-			UnityEngine.Object obj = Array.Find(objs, s => { return string.Compare(s.name, file, ignoreCase: true) == 0; });
-			return obj as Sprite;
+			UnityEngine.Object subAsset = Array.Find(objs, s => { return string.Compare(s.name, file, ignoreCase: true) == 0; });
+			return subAsset as Sprite;
 		}
 
 		public void SetIcon(GUID cardGuid)

@@ -14,10 +14,10 @@ namespace BrisaTec.Ccg
         {
             get
             {
-                var g = GetComponent<TouchableGraphic>();
-                if (XDebug.Verify(g != null))
+                var graphic = GetComponent<TouchableGraphic>();
+                if (XDebug.Verify(graphic != null))
                 {
-                    return g.raycastTarget;
+                    return graphic.raycastTarget;
                 }
 
                 return false;
@@ -26,10 +26,10 @@ namespace BrisaTec.Ccg
             // false.
             set
             {
-                var g = GetComponent<TouchableGraphic>();
-                if (g != null)
+                var graphic = GetComponent<TouchableGraphic>();
+                if (graphic != null)
                 {
-                    g.raycastTarget = value;
+                    graphic.raycastTarget = value;
                 }
 
                 if (this.Label != null)

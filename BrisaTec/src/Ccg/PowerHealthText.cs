@@ -79,10 +79,10 @@ namespace BrisaTec.Ccg
 			Animator.SetTrigger(ParamHealthChange);
 		  // HealthChange is a one-shot request and is cleared after each rebuild.
 		  HealthChange = false;
-		  bool b = LifeSupport && !HasStealthAndHidden;
-		  if (lifeSupport != b)
+		  bool showLifeSupport = LifeSupport && !HasStealthAndHidden;
+		  if (lifeSupport != showLifeSupport)
 		  {
-			lifeSupport = b;
+			lifeSupport = showLifeSupport;
 			Animator.SetBool(ParamLifeSupport, lifeSupport);
 		  }
 		  if (!currDamaged && Damaged)

@@ -44,11 +44,11 @@ namespace BrisaTec.Ccg
             // The entry takes its parent's layer so it renders with the list it was placed in.
             // This requires a parent transform.
             CcgUtil.SetLayerRecursively(gameObject, transform.parent.gameObject.layer);
-            Texture2D tx2 = CardUtil.LoadTexture(Art, ArtTextureQuality.Default);
+            Texture2D artTexture = CardUtil.LoadTexture(Art, ArtTextureQuality.Default);
             if (XDebug.Verify(ArtImage != null))
             {
-                ArtImage.texture = tx2;
-                ArtImage.uvRect = ArtDatabase.Instance.GetUVRect(Art, tx2);
+                ArtImage.texture = artTexture;
+                ArtImage.uvRect = ArtDatabase.Instance.GetUVRect(Art, artTexture);
                 ArtImage.color = Color.white;
                 if (material != null)
                 {
