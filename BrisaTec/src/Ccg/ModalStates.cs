@@ -248,18 +248,18 @@ namespace BrisaTec.Ccg
 
         foreach (var state in Stack)
         {
-          BehaviorData b;
+          BehaviorData behavior;
           // Blur and darken are ORed across the whole stack, so a state lower down still blurs
           // even when a non-blurring state is on top.
-          if (!state.suppressed && behaviorData.TryGetValue(state.mode, out b))
+          if (!state.suppressed && behaviorData.TryGetValue(state.mode, out behavior))
           {
-            if (b.hasOverlay)
+            if (behavior.hasOverlay)
             {
-              isBlur |= b.Blur;
-              isDark |= b.Darken;
-              if (b.Darken)
+              isBlur |= behavior.Blur;
+              isDark |= behavior.Darken;
+              if (behavior.Darken)
               {
-                darknessAlpha = Mathf.Max(darknessAlpha, b.DarkenAlpha);
+                darknessAlpha = Mathf.Max(darknessAlpha, behavior.DarkenAlpha);
               }
             }
           }
@@ -278,16 +278,16 @@ namespace BrisaTec.Ccg
       // new state.
       Stack.Add(stateData);
 
-      BehaviorData b;
-      if (behaviorData.TryGetValue(mode, out b))
+      BehaviorData behavior;
+      if (behaviorData.TryGetValue(mode, out behavior))
       {
-        stateData.hasOverlay = b.hasOverlay;
-        stateData.clickToClear = b.ClickClears;
-        stateData.consumesClicks = b.ConsumesClicks;
+        stateData.hasOverlay = behavior.hasOverlay;
+        stateData.clickToClear = behavior.ClickClears;
+        stateData.consumesClicks = behavior.ConsumesClicks;
 
         // Pushing a state without an overlay skips the refresh, since it cannot add clicks, blur
         // or darkening.
-        if (b.hasOverlay)
+        if (behavior.hasOverlay)
         {
           UpdateFullScreenOverlayClick();
           UpdateFullScreenOverlayFade();
@@ -651,10 +651,10 @@ namespace BrisaTec.Ccg
 
       foreach (var state in Stack)
       {
-        BehaviorData b;
-        if (!state.suppressed && behaviorData.TryGetValue(state.mode, out b))
+        BehaviorData behavior;
+        if (!state.suppressed && behaviorData.TryGetValue(state.mode, out behavior))
         {
-          if (b.disableSelection)
+          if (behavior.disableSelection)
           {
             return true;
           }
