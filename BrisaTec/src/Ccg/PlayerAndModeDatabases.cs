@@ -612,16 +612,16 @@ namespace BrisaTec.Ccg
         private void GenerateRandomPortraitLootTable()
         {
             var loot = LootTableDatabase.Instance.Get(LootTableDatabase.Instance.RandomPortraitTable);
-            var loot2 = LootTableDatabase.Instance.Get(LootTableDatabase.Instance.RandomUnownedPortraitTable);
+            var unownedLoot = LootTableDatabase.Instance.Get(LootTableDatabase.Instance.RandomUnownedPortraitTable);
 
-            if (XDebug.Verify(loot != null) && XDebug.Verify(loot2 != null))
+            if (XDebug.Verify(loot != null) && XDebug.Verify(unownedLoot != null))
             {
                 foreach (var portrait in Data)
                 {
                     if (portrait.RandomLootWeight > 0)
                     {
                         loot.PickOneEntries.Add(CreatePortraitLootTableEntry(portrait));
-                        loot2.PickOneEntries.Add(CreatePortraitLootTableEntry(portrait));
+                        unownedLoot.PickOneEntries.Add(CreatePortraitLootTableEntry(portrait));
                         
                     }
                 }
@@ -629,7 +629,7 @@ namespace BrisaTec.Ccg
                 // Both tables are post-processed after all entries are added, so their derived
                 // state includes the new portraits.
                 loot.PostProcess();
-                loot2.PostProcess();
+                unownedLoot.PostProcess();
             }
         }
 
@@ -747,21 +747,21 @@ namespace BrisaTec.Ccg
         private void GenerateRandomCardbackLootTable()
         {
             var loot = LootTableDatabase.Instance.Get(LootTableDatabase.Instance.RandomCardbackTable);
-            var loot2 = LootTableDatabase.Instance.Get(LootTableDatabase.Instance.RandomUnownedCardbackTable);
+            var unownedLoot = LootTableDatabase.Instance.Get(LootTableDatabase.Instance.RandomUnownedCardbackTable);
 
-            if (XDebug.Verify(loot != null && loot2 != null))
+            if (XDebug.Verify(loot != null && unownedLoot != null))
             {
                 foreach (var cardback in Data)
                 {
                     if (cardback.RandomLootWeight > 0)
                     {
                         loot.PickOneEntries.Add(CreateCardbackLootTableEntry(cardback));
-                        loot2.PickOneEntries.Add(CreateCardbackLootTableEntry(cardback));
+                        unownedLoot.PickOneEntries.Add(CreateCardbackLootTableEntry(cardback));
                     }
                 }
 
                 loot.PostProcess();
-                loot2.PostProcess();
+                unownedLoot.PostProcess();
             }
         }
 

@@ -339,8 +339,8 @@ namespace BrisaTec.Ccg
 						// in that slot.
 						presentation.Sequence(splayer.Iid, PresentationChannel.PlayerModifiers, 0.0f, 0.1f, () =>
 						{
-							var hasPlayer0 = GameController.Instance.Players.IsValidIdx(playerIndex);
-							if (XDebug.Verify(hasPlayer0))
+							var hasPlayer = GameController.Instance.Players.IsValidIdx(playerIndex);
+							if (XDebug.Verify(hasPlayer))
 							{
 								var player = GameController.GetPlayer(playerIndex);
 								var playerSceneIntact = player.ExistsInScene();

@@ -77,13 +77,13 @@ namespace BrisaTec.Ccg
                     
                         // Only IIDs and indices are captured, because the presentation lambda
                         // resolves live objects when it runs.
-                        var starget2 = starget.Iid;
-                        var targetSCretaure2 = targetSCretaure.Iid;
+                        var targetIid = starget.Iid;
+                        var creatureIid = targetSCretaure.Iid;
                         var playerIndex = targetSCretaure.GetPlayerIdx(context.sgame);
                         // The target's property channel is blocked so its updates wait for this
                         // presentation.
-                        presentation.Block(starget2, PresentationChannel.Property, 0, 0);
-                        presentation.Sequence(targetSCretaure2, PresentationChannel.Position | PresentationChannel.Fx, 0, validAnimT, 
+                        presentation.Block(targetIid, PresentationChannel.Property, 0, 0);
+                        presentation.Sequence(creatureIid, PresentationChannel.Position | PresentationChannel.Fx, 0, validAnimT, 
                             () =>
                             {
                                 if (SceneSingleton<GameController>.Instance.Players.IsValidIdx(playerIndex))
@@ -91,12 +91,12 @@ namespace BrisaTec.Ccg
                                     var player = GameController.GetPlayer(playerIndex);
                                     if(player != null)
                                     {
-                                        var creature2 = SceneSingleton<GameController>.Instance.TryGetObject<Creature>(targetSCretaure2);
-                                        if(creature2 != null)
+                                        var creature = SceneSingleton<GameController>.Instance.TryGetObject<Creature>(creatureIid);
+                                        if(creature != null)
                                         {
-                                            player.RemoveCreatureFromLane(creature2);
-                                            player.AddCreatureToLane(creature2, player.GetLaneByIndex(dstLane), creature2.GetLaneLine());
-                                            creature2.Flags |= SCreature.CreatureFlags.MovedThisTurn;
+                                            player.RemoveCreatureFromLane(creature);
+                                            player.AddCreatureToLane(creature, player.GetLaneByIndex(dstLane), creature.GetLaneLine());
+                                            creature.Flags |= SCreature.CreatureFlags.MovedThisTurn;
                                         }
                                     }
                                 }
