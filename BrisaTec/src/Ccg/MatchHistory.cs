@@ -224,7 +224,7 @@ namespace BrisaTec.Ccg {
                 // Used when no RP reward was given: a win becomes 10000, a loss -10000, anything
                 // else 0.
                 if (entry.Result == int.MinValue) {
-                    entry.Result = player.IsWinner ? 10000 : (player.IsLoser ? -10000 : 0);
+                    entry.Result = player.IsWinner ? BaseMatchEntry.WinLoseMagic : (player.IsLoser ? -BaseMatchEntry.WinLoseMagic : 0);
                 }
             }
 

@@ -136,7 +136,7 @@ namespace BrisaTec.Ccg
         {
             // Up to 20 tries. The split is 50% first+last with the female rule, 40% first with
             // table3, and 10% single. A null result triggers another try.
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < MaxAttempts; i++)
             {
                 int rnd = rng.GenerateInt(100);
                 if (rnd < 50)
