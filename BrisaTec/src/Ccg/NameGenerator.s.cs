@@ -118,7 +118,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         public static string Pick( IRng rng, Dictionary<string, string[]> table, string traits )
         {
-            string workingArray = null;
+            string pickedName = null;
 
             int totalNames = 0;
             foreach (KeyValuePair<string, string[]> kv in table)
@@ -137,22 +137,22 @@ namespace BrisaTec.Ccg
                     int index = rng.GenerateInt(totalNames);
                     if (index < nameChoices.Length)
                     {
-                        workingArray = nameChoices[index];
+                        pickedName = nameChoices[index];
                     }
                 }
             }
 
-            if (workingArray == null && table.Count > 0)
+            if (pickedName == null && table.Count > 0)
             {
-                string[] array = getRandomTable(rng, table);
-                if (array != null && array.Length != 0)
+                string[] randomNames = getRandomTable(rng, table);
+                if (randomNames != null && randomNames.Length != 0)
                 {
-                    workingArray = array[rng.GenerateInt(array.Length)];
+                    pickedName = randomNames[rng.GenerateInt(randomNames.Length)];
                 }
             }
 
-            XDebug.Verify(workingArray != null);
-            return workingArray;
+            XDebug.Verify(pickedName != null);
+            return pickedName;
         }
 
         /// <summary>

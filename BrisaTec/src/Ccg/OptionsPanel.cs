@@ -150,12 +150,12 @@ namespace BrisaTec.Ccg
 				{
 					Tabs[iLocal].Tab = UnityEngine.Object.Instantiate(TabPrefab, TabContainer);
 				}
-				TextMeshProUGUI[] componentsInChildren = Tabs[i].Tab.GetComponentsInChildren<TextMeshProUGUI>();
-				foreach (TextMeshProUGUI textMeshProUGUI in componentsInChildren)
+				TextMeshProUGUI[] tabLabels = Tabs[i].Tab.GetComponentsInChildren<TextMeshProUGUI>();
+				foreach (TextMeshProUGUI tabLabel in tabLabels)
 				{
-					if (XDebug.Verify(textMeshProUGUI != null))
+					if (XDebug.Verify(tabLabel != null))
 					{
-						textMeshProUGUI.text = Localization.Get(Tabs[i].TabName);
+						tabLabel.text = Localization.Get(Tabs[i].TabName);
 					}
 				}
 				Tabs[i].Tab.onValueChanged.AddListener(delegate(bool value)
