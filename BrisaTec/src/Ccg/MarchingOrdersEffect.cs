@@ -76,7 +76,7 @@ namespace BrisaTec.Ccg
 						if (XDebug.Verify(storedValue is int))
 						{
 							int intChoice = (int) storedValue;
-							if (Enum.IsDefined(typeof(CastingChoice), storedValue) && intChoice == 1)
+							if (Enum.IsDefined(typeof(CastingChoice), storedValue) && intChoice == (int)CastingChoice.Left)
 							{
 								choice = CastingChoice.Left;
 							}
