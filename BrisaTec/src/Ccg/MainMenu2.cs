@@ -3714,8 +3714,8 @@ public class QuickLaunchInfo {
   {
     bool enable = true;
     tooltip = Localization.Get("MenuTooltip_Brawl");
-    if (ClientController.Instance.PlayerLevel < 1) {
-      tooltip2 = Localization.GetFormatted("EnabledAt", 1);
+    if (ClientController.Instance.PlayerLevel < Globals.BrawlUnlockLevel) {
+      tooltip2 = Localization.GetFormatted("EnabledAt", Globals.BrawlUnlockLevel);
       tooltip2Color = MainMenuTooltip2InvalidColor;
       enable = false;
     } else if (ClientController.Instance.DisabledMatchTypes != null
@@ -3769,8 +3769,8 @@ public class QuickLaunchInfo {
   {
     bool enable = true;
     tooltip = Localization.Get("MenuTooltip_Trials");
-    if (ClientController.Instance.PlayerLevel < 7) {
-      tooltip2 = Localization.GetFormatted("EnabledAt", 7);
+    if (ClientController.Instance.PlayerLevel < Globals.TrialsUnlockLevel) {
+      tooltip2 = Localization.GetFormatted("EnabledAt", Globals.TrialsUnlockLevel);
       tooltip2Color = MainMenuTooltip2InvalidColor;
       enable = false;
     } else if (ClientController.Instance.DisabledMatchTypes != null
@@ -3823,8 +3823,8 @@ public class QuickLaunchInfo {
   {
     bool enable = !ClientController.Instance.IsMob;
     tooltip = Localization.Get("MenuTooltip_Tourney");
-    if (ClientController.Instance.PlayerLevel < 8) {
-      tooltip2 = Localization.GetFormatted("EnabledAt", 8);
+    if (ClientController.Instance.PlayerLevel < Globals.TourneyUnlockLevel) {
+      tooltip2 = Localization.GetFormatted("EnabledAt", Globals.TourneyUnlockLevel);
       tooltip2Color = MainMenuTooltip2InvalidColor;
       enable = false;
     } else if (ClientController.Instance.DisabledMatchTypes != null
@@ -3876,8 +3876,8 @@ public class QuickLaunchInfo {
   {
     bool enable = true;
     tooltip = Localization.Get("MenuTooltip_Puzzle");
-    if (ClientController.Instance.PlayerLevel < 2) {
-      tooltip2 = Localization.GetFormatted("EnabledAt", 2);
+    if (ClientController.Instance.PlayerLevel < Globals.PuzzleUnlockLevel) {
+      tooltip2 = Localization.GetFormatted("EnabledAt", Globals.PuzzleUnlockLevel);
       tooltip2Color = MainMenuTooltip2InvalidColor;
       enable = false;
     } else if (ClientController.Instance.DisabledMatchTypes != null
@@ -3947,8 +3947,8 @@ public class QuickLaunchInfo {
   {
     bool enable = !ClientController.Instance.IsMob;
     tooltip = Localization.Get("MenuTooltip_Gauntlet");
-    if (ClientController.Instance.PlayerLevel < 3) {
-      tooltip2 = Localization.GetFormatted("EnabledAt", 3);
+    if (ClientController.Instance.PlayerLevel < Globals.GauntletUnlockLevel) {
+      tooltip2 = Localization.GetFormatted("EnabledAt", Globals.GauntletUnlockLevel);
       tooltip2Color = MainMenuTooltip2InvalidColor;
       enable = false;
     } else if (ClientController.Instance.DisabledMatchTypes != null
@@ -3994,8 +3994,8 @@ public class QuickLaunchInfo {
   {
     bool enable = !ClientController.Instance.IsMob;
     tooltip = Localization.Get("MenuTooltip_Arena");
-    if (ClientController.Instance.PlayerLevel < 6) {
-      tooltip2 = Localization.GetFormatted("EnabledAt", 6);
+    if (ClientController.Instance.PlayerLevel < Globals.ArenaUnlockLevel) {
+      tooltip2 = Localization.GetFormatted("EnabledAt", Globals.ArenaUnlockLevel);
       tooltip2Color = MainMenuTooltip2InvalidColor;
       enable = false;
     } else if (ClientController.Instance.DisabledMatchTypes != null
@@ -4329,8 +4329,8 @@ public class QuickLaunchInfo {
       tooltip2 = Localization.Get("MenuTooltip_NotLoggedIn");
       tooltip2Color = MainMenuTooltip2InvalidColor;
       enable = false;
-    } else if (ClientController.Instance.PlayerLevel < 1) {
-      tooltip2 = Localization.GetFormatted("EnabledAt", 1);
+    } else if (ClientController.Instance.PlayerLevel < Globals.CasualUnlockLevel) {
+      tooltip2 = Localization.GetFormatted("EnabledAt", Globals.CasualUnlockLevel);
       tooltip2Color = MainMenuTooltip2InvalidColor;
       enable = false;
     } else if (ClientController.Instance.DisabledMatchTypes != null
@@ -4388,8 +4388,8 @@ public class QuickLaunchInfo {
       tooltip2 = Localization.Get("MenuTooltip_NotLoggedIn");
       tooltip2Color = MainMenuTooltip2InvalidColor;
       enable = false;
-    } else if (ClientController.Instance.PlayerLevel < 4) {
-      tooltip2 = Localization.GetFormatted("EnabledAt", 4);
+    } else if (ClientController.Instance.PlayerLevel < Globals.TwoHGUnlockLevel) {
+      tooltip2 = Localization.GetFormatted("EnabledAt", Globals.TwoHGUnlockLevel);
       tooltip2Color = MainMenuTooltip2InvalidColor;
       enable = false;
     } else if (ClientController.Instance.DisabledMatchTypes != null

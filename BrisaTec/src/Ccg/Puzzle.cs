@@ -12,7 +12,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         public static bool PuzzleHasCue (Dictionary<int, ulong> puzzleProgress, int playerLevel)
         {
-            if(playerLevel < 2)
+            if(playerLevel < Globals.PuzzleUnlockLevel)
             {
                 return false;
             }
