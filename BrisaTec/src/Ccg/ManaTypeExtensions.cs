@@ -10,7 +10,7 @@ namespace BrisaTec.Ccg {
     /// size of 7 must cover every ManaType value.
     /// </summary>
     public static class ManaTypeExtensions {
-        public static readonly ManaTypeTextMappingEntry[] ManaTypeToTextEntry = new ManaTypeTextMappingEntry[7];
+        public static readonly ManaTypeTextMappingEntry[] ManaTypeToTextEntry = new ManaTypeTextMappingEntry[ManaTypes.TotalManaTypes];
 
         private static void AddEntry(ManaType manaType, char charCode, String localizationMatch) {
             ManaTypeTextMappingEntry entry = new ManaTypeTextMappingEntry(manaType, charCode, localizationMatch);

@@ -566,8 +566,8 @@ namespace BrisaTec.Ccg
 
 			// Both arrays hold one slot per ManaType, seven in all. Validate and UpdateMana reject
 			// inputs whose length differs.
-			mana = new int[7];
-			manaGems = new int[7];
+			mana = new int[ManaTypes.TotalManaTypes];
+			manaGems = new int[ManaTypes.TotalManaTypes];
 			
 			GameObject portraitZoneActualTransform;
 			GameObject battlematZoneActualTransform;
@@ -2384,15 +2384,15 @@ namespace BrisaTec.Ccg
 			// The mask reports every shortfall at once. Clear mana sets NotEnoughMana and any
 			// coloured type sets NotEnoughGems, and temporary mana counts toward each type's
 			// total.
-			for( ManaType i = 0; (int)i < 7; ++i )
+			for( ManaType i = 0; i < ManaType.Count; ++i )
 			{
 				int splayerTotalMana = splayer.mana[(int)i];
 				if( splayer.ManaTemporary != null )
 				{
 					splayerTotalMana += splayer.ManaTemporary[(int)i];
 				}
-				int requiredColorlessMana = scard.GetCastingCost( i );
-				if( requiredColorlessMana > splayerTotalMana )
+				int requiredMana = scard.GetCastingCost( i );
+				if( requiredMana > splayerTotalMana )
 				{
 					ret |= ((i == ManaType.Clear) ? ECanPayCastingCost.NotEnoughMana : ECanPayCastingCost.NotEnoughGems);
 				}

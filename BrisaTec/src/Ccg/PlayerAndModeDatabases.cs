@@ -171,7 +171,7 @@ namespace BrisaTec.Ccg
         public string NameStyle;
         public string NameTraits;
         public DeckCardback Cardback;
-        public bool[] Mana = new bool[6];
+        public bool[] Mana = new bool[ManaTypes.ManaTypeCount];
     }
 
     [Serializable]
