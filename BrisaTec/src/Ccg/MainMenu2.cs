@@ -3925,9 +3925,9 @@ public class QuickLaunchInfo {
       XMenuItem menuItem)
   {
     menuItem.Tooltip = Localization.GetFormatted("MenuTooltip_Crucible",
-                                                 5);
+                                                 Globals.CrucibleUnlockLevel);
     menuItem.Tooltip2 = Localization.GetFormatted("MenuTooltip_NYI",
-                                                  5);
+                                                  Globals.CrucibleUnlockLevel);
     menuItem.Tooltip2Color = MainMenuTooltip2InvalidColor;
 
     menuItem.Enable(false);
@@ -4476,8 +4476,8 @@ public class QuickLaunchInfo {
   TourneyMenuValidate(
       XMenuItem menuItem)
   {
-    menuItem.Tooltip = Localization.GetFormatted("MenuTooltip_Tourney", 8);
-    menuItem.Tooltip2 = Localization.GetFormatted("MenuTooltip_NYI", 8);
+    menuItem.Tooltip = Localization.GetFormatted("MenuTooltip_Tourney", Globals.TourneyUnlockLevel);
+    menuItem.Tooltip2 = Localization.GetFormatted("MenuTooltip_NYI", Globals.TourneyUnlockLevel);
     menuItem.Tooltip2Color = MainMenuTooltip2InvalidColor;
     menuItem.Enable(false);
     menuItem.EnableIcon(false);
