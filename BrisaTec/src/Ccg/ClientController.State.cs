@@ -278,7 +278,7 @@ namespace BrisaTec.Ccg
 		}
 		#endregion // Hints
 
-		public bool RankedModeUnlocked { get { return HasPlayerData && (ClientController.Instance.PlayerLevel >= 5); } }
+		public bool RankedModeUnlocked { get { return HasPlayerData && (ClientController.Instance.PlayerLevel >= Globals.RankedUnlockLevel); } }
 
 		//////////////////////////////////////////////////////////////////////////////
 
