@@ -70,11 +70,11 @@ namespace BrisaTec.Ccg
                     return null;
                 }
 
-                ISEntity e = sgame.GetEntity(Action.actor.iid);
+                ISEntity entity = sgame.GetEntity(Action.actor.iid);
 
-                XDebug.Verify(e != null);
+                XDebug.Verify(entity != null);
 
-                return e;
+                return entity;
             }
         }
 
@@ -82,15 +82,14 @@ namespace BrisaTec.Ccg
         {
             get
             {
-                bool b = (sgame != null) && (this.Action.TargetCount > 0);
-                if (!XDebug.Verify(b))
+                if (!XDebug.Verify((sgame != null) && (this.Action.TargetCount > 0)))
                 {
                     return null;
                 }
 
-                ISEntity e = sgame.GetEntity(Action.targets[0].iid);
-                XDebug.Verify(e != null);
-                return e;
+                ISEntity entity = sgame.GetEntity(Action.targets[0].iid);
+                XDebug.Verify(entity != null);
+                return entity;
             }
         }
 
@@ -121,8 +120,7 @@ namespace BrisaTec.Ccg
 
         public bool Init(VisualHistory visualHistory, SGame sgame, ISEntity sactor, int playerIdx, Sprite bar, Sprite icon, GameAction action, bool simulateAction)
         {
-            bool b0 = sgame != null;
-            if (!XDebug.Verify(b0))
+            if (!XDebug.Verify(sgame != null))
             {
                 return false;
             }
@@ -141,23 +139,21 @@ namespace BrisaTec.Ccg
 
             // Actor resolves SActor first and then the game by action actor id; sactor is a last
             // resort when neither gives an entity.
-            ISEntity e = this.Actor ?? sactor;
-            if (e == null)
+            ISEntity entity = this.Actor ?? sactor;
+            if (entity == null)
             {
                 return false;
             }
             
-            bool b1 = Art != null;
-            if (!XDebug.Verify(b1))
+            if (!XDebug.Verify(Art != null))
             {
                 return false;
             }
 
             // A card that stays hidden to the local player after the move shows stealth creature
             // art, so the tile never leaks its identity.
-            CardData cardData = this.isSActorPostRevealedStealthToLocalPlayer ? CardDatabase.Instance.GetCardData(e.CardGuid) : CardDatabase.Instance.StealthCreatureCardData;
-            bool b3 = cardData != null;
-            if (!XDebug.Verify(b3))
+            CardData cardData = this.isSActorPostRevealedStealthToLocalPlayer ? CardDatabase.Instance.GetCardData(entity.CardGuid) : CardDatabase.Instance.StealthCreatureCardData;
+            if (!XDebug.Verify(cardData != null))
             {
                 return false;
             }
@@ -165,8 +161,7 @@ namespace BrisaTec.Ccg
             // Prefers the mini framing and falls back to the square one; if neither is valid the
             // tile is not initialised.
             GUID art = cardData.mini != GUID.Invalid ? cardData.mini : cardData.square;
-            bool b2 = art.IsValid;
-            if (!XDebug.Verify(b2))
+            if (!XDebug.Verify(art.IsValid))
             {
                 XDebug.LogWarning("Failed to find mini or square framing for {0}", cardData);
                 return false;
@@ -176,8 +171,7 @@ namespace BrisaTec.Ccg
             Art.texture = artTexture;
             Art.uvRect = ArtDatabase.Instance.GetUVRect(art, artTexture);
 
-            bool b4 = Icon != null;
-            if (XDebug.Verify(b4))
+            if (XDebug.Verify(Icon != null))
             {
                 if (icon != null)
                 {
@@ -190,14 +184,12 @@ namespace BrisaTec.Ccg
                 }
             }
             
-            bool b5 = Bar != null;
-            if (XDebug.Verify(b5))
+            if (XDebug.Verify(Bar != null))
             {
                 Bar.sprite = bar;
             }
             
-            bool b6 = Lerp != null;
-            if (XDebug.Verify(b6))
+            if (XDebug.Verify(Lerp != null))
             {
                 Lerp.IsOn = true;
             }
@@ -255,15 +247,14 @@ namespace BrisaTec.Ccg
 
         public ISEntity GetSpellTarget()
         {
-            bool b0 = this.sgame != null && (this.Action.type == GameAction.Type.CastSpell || this.Action.type == GameAction.Type.CastSpellOutOfTurn || this.Action.type == GameAction.Type.Pillage);
-            if (!XDebug.Verify(b0))
+            bool isSpellAction = this.sgame != null && (this.Action.type == GameAction.Type.CastSpell || this.Action.type == GameAction.Type.CastSpellOutOfTurn || this.Action.type == GameAction.Type.Pillage);
+            if (!XDebug.Verify(isSpellAction))
             {
                 return null;
             }
 
             SCard sactorCard = this.sgame.GetEntity<SCard>(this.Action.actor.iid);
-            bool b1 = sactorCard != null && sactorCard.HasCard;
-            if (!XDebug.Verify(b1))
+            if (!XDebug.Verify(sactorCard != null && sactorCard.HasCard))
             {
                 return null;
             }
@@ -275,8 +266,7 @@ namespace BrisaTec.Ccg
             }
 
             CardAbilityData data = SAbilities.GetFirstAbilityWithTrigger(sactorCard, trigger);
-            bool b2 = data != null;
-            if (!XDebug.Verify(b2))
+            if (!XDebug.Verify(data != null))
             {
                 return null;
             }
@@ -293,8 +283,8 @@ namespace BrisaTec.Ccg
         public ISEntity GetActivateAbilityTarget(out bool isEnergyAction)
         {
             isEnergyAction = false;
-            bool b0 = this.sgame != null && (this.Action.type == GameAction.Type.ActivateAbility || this.Action.type == GameAction.Type.ActivateTriggeredAbility);
-            if (!XDebug.Verify(b0))
+            bool isActivateAction = this.sgame != null && (this.Action.type == GameAction.Type.ActivateAbility || this.Action.type == GameAction.Type.ActivateTriggeredAbility);
+            if (!XDebug.Verify(isActivateAction))
             {
                 return null;
             }
@@ -370,15 +360,13 @@ namespace BrisaTec.Ccg
         
         public List<ISEntity> GetAttackDefenders()
         {
-            bool b0 = this.sgame != null && this.Action.type == GameAction.Type.Attack;
-            if (!XDebug.Verify(b0))
+            if (!XDebug.Verify(this.sgame != null && this.Action.type == GameAction.Type.Attack))
             {
                 return null;
             }
 
             SCreature sactorCreature = this.sgame.GetEntity<SCreature>(this.Action.actor.iid);
-            bool b1 = sactorCreature != null && sactorCreature.HasCard;
-            if (!XDebug.Verify(b1))
+            if (!XDebug.Verify(sactorCreature != null && sactorCreature.HasCard))
             {
                 return null;
             }
@@ -487,15 +475,13 @@ namespace BrisaTec.Ccg
         {
             string text = "";
             
-            bool b0 = sgame != null;
-            if (!XDebug.Verify(b0))
+            if (!XDebug.Verify(sgame != null))
             {
                 return text;
             }
             
             SPlayer player = sgame.GetPlayer(playerIdx);
-            bool b1 = player != null;
-            if (!XDebug.Verify(b1))
+            if (!XDebug.Verify(player != null))
             {
                 return text;
             }
@@ -505,8 +491,7 @@ namespace BrisaTec.Ccg
                 case GameAction.Type.Burn:
                 {
                     SCard sourceCard = player.GetCardFromIid(sgame, action.actor.iid);
-                    bool b2 = sourceCard != null && sourceCard.HasCard;
-                    if (!XDebug.Verify(b2))
+                    if (!XDebug.Verify(sourceCard != null && sourceCard.HasCard))
                     {
                         return text;
                     }
@@ -521,8 +506,7 @@ namespace BrisaTec.Ccg
                 case GameAction.Type.CastSpellOutOfTurn:
                 {
                     SCard sourceCard = player.GetCardFromIid(sgame, action.actor.iid);
-                    bool b2 = sourceCard != null && sourceCard.HasCard;
-                    if (!XDebug.Verify(b2))
+                    if (!XDebug.Verify(sourceCard != null && sourceCard.HasCard))
                     {
                         return text;
                     }
@@ -534,8 +518,7 @@ namespace BrisaTec.Ccg
                     }
                     
                     CardAbilityData cardAbilityData = SAbilities.GetFirstAbilityWithTrigger(sourceCard, trigger);
-                    bool b3 = cardAbilityData != null;
-                    if (!XDebug.Verify(b3))
+                    if (!XDebug.Verify(cardAbilityData != null))
                     {
                         return text;
                     }
@@ -569,8 +552,7 @@ namespace BrisaTec.Ccg
                 case GameAction.Type.EnchantLaneOutOfTurn:
                 {
                     SCard sourceCard = player.GetCardFromIid(sgame, action.actor.iid);
-                    bool b2 = sourceCard != null;
-                    if (!XDebug.Verify(b2))
+                    if (!XDebug.Verify(sourceCard != null))
                     {
                         return text;
                     }
@@ -598,8 +580,7 @@ namespace BrisaTec.Ccg
                         return text;
                     }
 
-                    bool b2 = sourceCreature != null && sourceCreature.HasCard;
-                    if (!XDebug.Verify(b2))
+                    if (!XDebug.Verify(sourceCreature != null && sourceCreature.HasCard))
                     {
                         return text;
                     }
@@ -631,8 +612,7 @@ namespace BrisaTec.Ccg
                         return text;
                     }
 
-                    bool b2 = sourceEntity.HasCard;
-                    if (!XDebug.Verify(b2))
+                    if (!XDebug.Verify(sourceEntity.HasCard))
                     {
                         return text;
                     }
@@ -644,8 +624,7 @@ namespace BrisaTec.Ccg
                     if (action.value0 < (ulong)abilities.Length)
                     {
                         CardAbilityData cardAbilityData = abilities[action.value0].Data;
-                        bool b3 = cardAbilityData != null;
-                        if (XDebug.Verify(b3))
+                        if (XDebug.Verify(cardAbilityData != null))
                         {
                             history = cardAbilityData.HistoryFormat;
                         }
@@ -715,8 +694,7 @@ namespace BrisaTec.Ccg
                 {
                     SCreature sourceCreature = sgame.GetEntity<SCreature>(action.actor.iid);
                     List<string> names = getDisplayNames(simulateAction, sgame, playerIdx, action, action.actor);
-                    bool b2 = sourceCreature != null && sourceCreature.HasCard && names[0] != null;
-                    if (!XDebug.Verify(b2))
+                    if (!XDebug.Verify(sourceCreature != null && sourceCreature.HasCard && names[0] != null))
                     {
                         return text;
                     }
@@ -731,8 +709,7 @@ namespace BrisaTec.Ccg
                 {
                     SCreature sourceCreature = sgame.GetEntity<SCreature>(action.actor.iid);
                     List<string> names = getDisplayNames(simulateAction, sgame, playerIdx, action, action.actor, action.Target);
-                    bool b2 = (sourceCreature != null) && sourceCreature.HasCard && (action.TargetCount == 1) && names[0] != null && names[1] != null;
-                    if (!XDebug.Verify(b2))
+                    if (!XDebug.Verify((sourceCreature != null) && sourceCreature.HasCard && (action.TargetCount == 1) && names[0] != null && names[1] != null))
                     {
                         return text;
                     }
@@ -752,19 +729,18 @@ namespace BrisaTec.Ccg
                     }
                     // The only event captioned is depletion; any other event card fails
                     // verification and yields an empty caption.
-                    bool b2 = sentityCard.HasCard && sentityCard.CardData == CardDatabase.Instance.DepletionCardData;
-                    if (!XDebug.Verify(b2))
+                    if (!XDebug.Verify(sentityCard.HasCard && sentityCard.CardData == CardDatabase.Instance.DepletionCardData))
                     {
                         return text;
                     }
                     
-                    SPlayer player2 = sgame.GetPlayer(playerIdx);
-                    if (!XDebug.Verify(player2 != null))
+                    SPlayer depletedPlayer = sgame.GetPlayer(playerIdx);
+                    if (!XDebug.Verify(depletedPlayer != null))
                     {
                         return text;
                     }
 
-                    string name = player2.Name;
+                    string name = depletedPlayer.Name;
 
                     int index = sentityCard.abilities.GetFirstAbilityWithGuid(sentityCard.CardData, CardAbilityDatabase.Instance.Depletion.guid);
                     if (!XDebug.Verify(index >= 0))
@@ -773,15 +749,13 @@ namespace BrisaTec.Ccg
                     }
 
                     SCardAbility[] abilities = sentityCard.GetAbilities();
-                    bool b4 = abilities != null && index < abilities.Length;
-                    if (!XDebug.Verify(b4))
+                    if (!XDebug.Verify(abilities != null && index < abilities.Length))
                     {
                         return text;
                     }
 
                     SCardAbility sability = abilities[index];
-                    bool b3 = sability != null && sability.Values != null;
-                    if (!XDebug.Verify(b3))
+                    if (!XDebug.Verify(sability != null && sability.Values != null))
                     {
                         return text;
                     }
@@ -877,8 +851,8 @@ namespace BrisaTec.Ccg
             // in getDisplayName use the current reveal state rather than the state after the move.
             if (simulateAction)
             {
-                string text = GameSimulator.ApplyAction(sgamePost, playerIdx, action);
-                XDebug.Verify(text == null, "Failed to apply game action: " + text);
+                string applyError = GameSimulator.ApplyAction(sgamePost, playerIdx, action);
+                XDebug.Verify(applyError == null, "Failed to apply game action: " + applyError);
             }
 
             foreach (var pair in pairs)
@@ -909,16 +883,16 @@ namespace BrisaTec.Ccg
                     {
                         return "unknown";
                     }
-                    string c = card.Name;
+                    string cardName = card.Name;
                     // The stealth check uses the post-action card, so a card revealed by this very
                     // move shows its real name, while one still hidden afterwards shows the
                     // stealth creature name.
                     if(cardPost != null && !Player.IsRevealedToLocalPlayer(cardPost.revealedStealth))
                     {
-                        c = CardDatabase.Instance.StealthCreatureCardData.name;
+                        cardName = CardDatabase.Instance.StealthCreatureCardData.name;
                     }
 
-                    return Localization.Get(c);
+                    return Localization.Get(cardName);
                 case ActionTarget.Type.LibraryCard:
                     SLibCardEntity libCard = sentity as SLibCardEntity;
                     if (libCard == null)
