@@ -23,19 +23,16 @@ namespace BrisaTec.Ccg {
             SCardAbility ability,
             int effectIndex) {
             SCreature screature = context.STarget as SCreature;
-            bool flag = screature == null;
-            if (flag) {
+            if (screature == null) {
                 return new ActivationResult(ActivationResultType.Error, "simulate TransformEffect: invalid target creature");
             }
-            bool flag2 = !screature.IsAlive;
-            if (flag2) {
+            if (!screature.IsAlive) {
                 // A dead target is reported as destroyed instead of as an error.
                 return new ActivationResult(ActivationResultType.Destroyed, null);
             }
             GUID value = ability.Values[effectIndex].EvaluateGuid(ref context);
             CardData cardData = MTSingleton<CardDatabase>.Instance.GetCardData(value, "TransformEffect::Activate");
-            bool flag3 = cardData == null;
-            if (flag3) {
+            if (cardData == null) {
                 return new ActivationResult(
                     ActivationResultType.Error,
                     string.Format(
@@ -44,15 +41,13 @@ namespace BrisaTec.Ccg {
             }
             // The new card must be the same type as the old one, so a creature can only become
             // another creature.
-            bool flag4 = cardData.type != screature.SCard.CardData.type;
-            if (flag4) {
+            if (cardData.type != screature.SCard.CardData.type) {
                 return new ActivationResult(ActivationResultType.Error, "simulate TransformEffect: card transformation type mismatch.");
             }
-            bool flag5 = screature.lane < 0;
-            if (flag5) {
+            if (screature.lane < 0) {
                 return new ActivationResult(ActivationResultType.Error, "simulate TransformEffect: invalid lane index.");
             }
-            ActivationResult initializeAndTryRevealStealthAndPresent =
+            ActivationResult revealResult =
                 CardEffect.InitializeAndTryRevealStealthAndPresent(
                     context.sgame,
                     context.sactor,
@@ -67,7 +62,7 @@ namespace BrisaTec.Ccg {
             SCardAbility[] abilities = screature.Abilities.GetAbilities(screature.CardData);
             // The memento is built while the old card is still attached, so it captures that
             // card's guid before SetSCard replaces it.
-            SCardAbility orCreateMemento =
+            SCardAbility memento =
                 getOrCreateMemento(
                     context,
                     screature,
@@ -83,35 +78,34 @@ namespace BrisaTec.Ccg {
                     screature));
             // The new card is generated for the creature's owner, and it keeps the old card's burn
             // state.
-            SCard scard = new SCard(context.sgame, value, screature.OwnerIndex, CardFlags.Generated, false, true);
-            SCard scard2 = screature.SCard;
-            scard.RevealCardFaceToAllAndStealthToTeam(context.sgame);
-            scard.BurnState = scard2.BurnState;
-            screature.SetSCard(context.sgame, scard);
-            bool isPresentation = context.sgame.IsPresentation;
-            if (isPresentation) {
+            SCard newSCard = new SCard(context.sgame, value, screature.OwnerIndex, CardFlags.Generated, false, true);
+            SCard oldSCard = screature.SCard;
+            newSCard.RevealCardFaceToAllAndStealthToTeam(context.sgame);
+            newSCard.BurnState = oldSCard.BurnState;
+            screature.SetSCard(context.sgame, newSCard);
+            if (context.sgame.IsPresentation) {
                 using (Presentation presentation = new Presentation("TransformEffect")) {
                     // The old card's view is marked for destruction now, because the sequenced
                     // delegate destroys its game object later.
-                    SceneSingleton<GameController>.Instance.PendingDestruction.Add(scard2.Iid);
+                    SceneSingleton<GameController>.Instance.PendingDestruction.Add(oldSCard.Iid);
                     // Every value the presentation needs is captured here, because the delegate
                     // runs after the simulation has moved on and the state could be different by
                     // then.
-                    int owner = scard2.owner;
-                    IID oldIid = scard2.iid;
-                    GUID oldCardGuid = scard2.CardGuid;
-                    BurnState oldCardBurnState = scard2.BurnState;
-                    CardFlags oldCardFlags = scard2.Flags;
-                    IID transformedCardIid = scard.Iid;
-                    CardData transformedCardData = scard.CardData;
+                    int owner = oldSCard.owner;
+                    IID oldIid = oldSCard.iid;
+                    GUID oldCardGuid = oldSCard.CardGuid;
+                    BurnState oldCardBurnState = oldSCard.BurnState;
+                    CardFlags oldCardFlags = oldSCard.Flags;
+                    IID transformedCardIid = newSCard.Iid;
+                    CardData transformedCardData = newSCard.CardData;
                     IID creatureIid = screature.Iid;
                     int attack = screature.Attack;
                     int presentedCurHealth = screature.CurHealth;
                     int maxHealth = screature.MaxHealth;
-                    BurnState burnState = scard.BurnState;
-                    CardFlags cardFlags = scard.Flags;
-                    uint revealed = scard.revealed;
-                    uint revealedStealth = scard.revealedStealth;
+                    BurnState burnState = newSCard.BurnState;
+                    CardFlags cardFlags = newSCard.Flags;
+                    uint revealed = newSCard.revealed;
+                    uint revealedStealth = newSCard.revealedStealth;
                     SCreature.CreatureFlags creatureFlags = screature.flags & SCreature.CreatureFlags.PresentMask;
                     Creature.PresentationFlag presentationFlags = screature.GetPresentationFlags(context.sgame);
                     ushort standardActions = screature.StandardActions;
@@ -123,18 +117,15 @@ namespace BrisaTec.Ccg {
                     presentation.Sequence(creatureIid, 0f, delegate () {
                         Player player = GameController.GetPlayer(owner);
                         Creature creature = SceneSingleton<GameController>.Instance.GetObject<Creature>(creatureIid);
-                        bool hasCreatureAndPlayer = creature != null && player != null;
-                        if (XDebug.Verify(hasCreatureAndPlayer)) {
+                        if (XDebug.Verify(creature != null && player != null)) {
                             Card card = Card.Instantiate(transformedCardData);
-                            bool hasCard = card != null;
-                            if (XDebug.Verify(hasCard)) {
+                            if (XDebug.Verify(card != null)) {
                                 card.Init(transformedCardIid, transformedCardData, burnState, owner, cardFlags, revealed,
                                     revealedStealth, true, true);
                                 card.SetState(CardState.InPlay);
                                 card.SetActive(false);
                                 BaseCard oldCard = creature.Card;
-                                bool hasOldCard = oldCard != null;
-                                if (XDebug.Verify(hasOldCard)) {
+                                if (XDebug.Verify(oldCard != null)) {
                                     // The old card is tracked as banished, and the new card as in
                                     // play under the creature's current controller, which can
                                     // differ from its owner.
@@ -164,15 +155,14 @@ namespace BrisaTec.Ccg {
                     });
                 }
             } else if (context.sgame.IsPopulateOnReload) {
-                bool flag7 = scard2 != null;
-                if (flag7) {
-                    GameController.TrackCard(scard2.owner, scard2.owner, scard2.Iid, scard2.cardguid,
-                        scard2.BurnState, scard2.Flags, context.sgame.AllPlayersRevealedFlags,
+                if (oldSCard != null) {
+                    GameController.TrackCard(oldSCard.owner, oldSCard.owner, oldSCard.Iid, oldSCard.cardguid,
+                        oldSCard.BurnState, oldSCard.Flags, context.sgame.AllPlayersRevealedFlags,
                         CardTracker.TrackedZone.Banished);
                 }
                 // The controller index comes from the creature, not from the card's owner.
-                GameController.TrackCard(scard.owner, screature.GetPlayerIdx(context.sgame), scard.Iid, scard.cardguid,
-                    scard.BurnState, scard.Flags, context.sgame.AllPlayersRevealedFlags,
+                GameController.TrackCard(newSCard.owner, screature.GetPlayerIdx(context.sgame), newSCard.Iid, newSCard.cardguid,
+                    newSCard.BurnState, newSCard.Flags, context.sgame.AllPlayersRevealedFlags,
                     CardTracker.TrackedZone.InPlay);
             }
             CardAbilityData sapModifier = MTSingleton<CardAbilityDatabase>.Instance.SapModifier;
@@ -180,46 +170,40 @@ namespace BrisaTec.Ccg {
             for (int i = 0; i < abilities.Length; i++) {
                 // Only non-base abilities are carried over; the existing transformation memento is
                 // skipped here because a single merged memento is added after the loop.
-                bool flag10 = false;
+                bool carriedOver = false;
                 SCardAbility scardAbility = abilities[i];
-                bool flag11 = scardAbility.IsNonBase && scardAbility.Data != transformationMemento;
-                if (flag11) {
+                if (scardAbility.IsNonBase && scardAbility.Data != transformationMemento) {
                     // When KeepAbilities is off, an ability granted by another source that expires
                     // when that source leaves still stays on the creature, since its own source
                     // handles its removal.
-                    bool flag12 = this.KeepAbilities || (scardAbility.ExpiresWhenSourceLeaves && scardAbility.Source != screature.Iid);
-                    if (flag12) {
+                    if (this.KeepAbilities || (scardAbility.ExpiresWhenSourceLeaves && scardAbility.Source != screature.Iid)) {
                         screature.AddAbility(ref context, scardAbility);
-                        flag10 = true;
+                        carriedOver = true;
                     } else {
                         // With KeepHealth, the sap modifier is kept so that the health it changed
                         // stays consistent with the health restored below.
-                        bool flag13 = this.KeepHealth && abilities[i].Data == sapModifier;
-                        if (flag13) {
+                        if (this.KeepHealth && abilities[i].Data == sapModifier) {
                             screature.AddAbility(ref context, scardAbility);
-                            flag10 = true;
+                            carriedOver = true;
                         }
                     }
                 }
                 // An ability that this creature's old card was the source of, and that is not
                 // carried over, is removed from the old card before that card leaves the game.
-                bool flag14 = !flag10 && (scardAbility.AbilityFlags & SCardAbility.Flags.AbilitySource) != 0;
-                if (flag14) {
-                    scard2.Abilities.RemoveAbility(scard2.CardData, scardAbility, ref addOrRemoveAbilityContext);
+                if (!carriedOver && (scardAbility.AbilityFlags & SCardAbility.Flags.AbilitySource) != 0) {
+                    oldSCard.Abilities.RemoveAbility(oldSCard.CardData, scardAbility, ref addOrRemoveAbilityContext);
                 }
             }
-            bool flag15 = orCreateMemento != null;
-            if (flag15) {
-                screature.AddAbility(ref context, orCreateMemento);
+            if (memento != null) {
+                screature.AddAbility(ref context, memento);
             }
             // The ability-change notification is scheduled only once, after every add and remove
             // has been made.
             SAbilities.TryScheduleOnAbilitiesChanged(ref addOrRemoveAbilityContext, screature);
             // The old card entity is removed after its abilities have been stripped, because
             // RemoveAbility still reads it.
-            context.sgame.RemoveEntity(scard2.Iid);
-            bool keepHealth = this.KeepHealth;
-            if (keepHealth) {
+            context.sgame.RemoveEntity(oldSCard.Iid);
+            if (this.KeepHealth) {
                 // Base and temporary health are cleared and the saved health is added back, so
                 // current health ends at the old value. For example, 3 of 5 health becomes 3
                 // health on a card whose printed health is 7.
@@ -239,7 +223,7 @@ namespace BrisaTec.Ccg {
                     context.ValueStore));
             // The result from reveal and present is returned, so the caller sees that outcome and
             // not the success of the swap itself.
-            return initializeAndTryRevealStealthAndPresent;
+            return revealResult;
         }
         private SCardAbility getOrCreateMemento(
             SActivationContext context,
@@ -249,9 +233,8 @@ namespace BrisaTec.Ccg {
             int effectIndex) {
             // If the memento data, the target or its card is missing, null is returned, and no
             // memento is added.
-            bool flag = !XDebug.Verify(MTSingleton<CardAbilityDatabase>.Instance.TransformationMemento != null && target != null && target.HasCard);
             SCardAbility result;
-            if (flag) {
+            if (!XDebug.Verify(MTSingleton<CardAbilityDatabase>.Instance.TransformationMemento != null && target != null && target.HasCard)) {
                 result = null;
             } else {
                 AbilityValue[] values = null;
@@ -259,11 +242,9 @@ namespace BrisaTec.Ccg {
                 // If the creature was already transformed, the existing memento's values are
                 // reused, so the memento keeps recording the first card rather than the previous
                 // transformed one.
-                bool flag2 = oldAbilities != null;
-                if (flag2) {
+                if (oldAbilities != null) {
                     foreach (SCardAbility scardAbility in oldAbilities) {
-                        bool flag3 = scardAbility.Data == transformationMemento;
-                        if (flag3) {
+                        if (scardAbility.Data == transformationMemento) {
                             values = scardAbility.Values;
                             break;
                         }
@@ -279,9 +260,8 @@ namespace BrisaTec.Ccg {
             SCardAbility ability,
             int effectIndex,
             AbilityValue[] values) {
-            bool flag = !XDebug.Verify(MTSingleton<CardAbilityDatabase>.Instance.TransformationMemento != null && target != null && target.HasCard);
             SCardAbility result;
-            if (flag) {
+            if (!XDebug.Verify(MTSingleton<CardAbilityDatabase>.Instance.TransformationMemento != null && target != null && target.HasCard)) {
                 result = null;
             } else {
                 CardAbilityData transformationMemento = MTSingleton<CardAbilityDatabase>.Instance.TransformationMemento;
@@ -291,8 +271,7 @@ namespace BrisaTec.Ccg {
                                   SCardAbility.Flags.NonBaseAbility;
                 // The memento is built from scratch only on the first transformation; slot 0 holds
                 // the guid of the card being replaced, and the other three slots stay unset.
-                bool flag2 = values == null;
-                if (flag2) {
+                if (values == null) {
                     values = new AbilityValue[4];
                     values[0] = new AbilityValue((long)target.SCard.CardGuid.value);
                 }
