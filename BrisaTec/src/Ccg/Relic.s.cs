@@ -469,24 +469,24 @@ namespace BrisaTec.Ccg {
     #region IChecksummable
 
     public uint Checksum(uint cur, ChecksumFlags checksumFlags) {
-      uint num = cur;
+      uint crc = cur;
       // Field order here must match Print, or the printed per-field values will not reproduce the
       // checksum.
-      if ((checksumFlags & ChecksumFlags.IgnoreIid) == 0) { num = CRC32.Add((uint)Iid, num); }
-      num = scard.Checksum(num, checksumFlags);
-      num = CRC32.Add((uint)energy,                   num);
+      if ((checksumFlags & ChecksumFlags.IgnoreIid) == 0) { crc = CRC32.Add((uint)Iid, crc); }
+      crc = scard.Checksum(crc, checksumFlags);
+      crc = CRC32.Add((uint)energy,                   crc);
       // hasAction is hashed as a float 1 or 0. Print must use the same conversion.
-      num = CRC32.Add(hasAction ? 1 : 0,     num);
-      return num;
+      crc = CRC32.Add(hasAction ? 1 : 0,     crc);
+      return crc;
     }
 
     public uint Print(StringBuilder strb, uint cur, ChecksumFlags checksumFlags) {
-      uint num = cur;
-      if ((checksumFlags & ChecksumFlags.IgnoreIid) == 0) { num = CRC32.Add((uint)Iid, num); }
-      num = scard.Print(strb, num, checksumFlags);
-      strb.AppendFormat("energy: {0} [{1:x}]\n",    energy,    num = CRC32.Add((uint)energy, num));
-      strb.AppendFormat("hasAction: {0} [{1:x}]\n", hasAction, num = CRC32.Add(hasAction ? 1 : 0, num));
-      return num;
+      uint crc = cur;
+      if ((checksumFlags & ChecksumFlags.IgnoreIid) == 0) { crc = CRC32.Add((uint)Iid, crc); }
+      crc = scard.Print(strb, crc, checksumFlags);
+      strb.AppendFormat("energy: {0} [{1:x}]\n",    energy,    crc = CRC32.Add((uint)energy, crc));
+      strb.AppendFormat("hasAction: {0} [{1:x}]\n", hasAction, crc = CRC32.Add(hasAction ? 1 : 0, crc));
+      return crc;
     }
 
     #endregion
