@@ -86,13 +86,13 @@ namespace BrisaTec.Ccg
       textTransform = GetComponent<RectTransform>();
       XDebug.Verify(textTransform != null);
 
-      foreach (var obj in TintedObjects)
+      foreach (var graphic in TintedObjects)
       {
         // Particle systems take the colours through their main module and colour-by-speed
         // gradient, not through Graphic.color.
-        if (obj is UIParticleSystem)
+        if (graphic is UIParticleSystem)
         {
-          var particleSystem = obj.GetComponent<ParticleSystem>();
+          var particleSystem = graphic.GetComponent<ParticleSystem>();
           if (particleSystem != null)
           {
             var main = particleSystem.main;
@@ -113,17 +113,17 @@ namespace BrisaTec.Ccg
             }
           }
         }
-        else if (obj is Image)
+        else if (graphic is Image)
         {
-          (obj as Image).color = Color;
+          (graphic as Image).color = Color;
         }
       }
 
-      foreach (var obj in GlowTintedObjects)
+      foreach (var graphic in GlowTintedObjects)
       {
-        if (obj is Image)
+        if (graphic is Image)
         {
-          (obj as Image).color = ColorGlow;
+          (graphic as Image).color = ColorGlow;
         }
       }
 
