@@ -633,21 +633,21 @@ namespace BrisaTec.Ccg
             if (!XDebug.Verify(tierOption != null))
                 return;
 
-            RankTier tier1 = tierOption.Tier;
+            RankTier tier = tierOption.Tier;
             DBID leagueId = tierOption.LeagueId;
 
-            SeasonInfo.TierInfo tierInfo = seasonInfo.GetTier(tier1);
+            SeasonInfo.TierInfo tierInfo = seasonInfo.GetTier(tier);
             if (!XDebug.Verify(tierInfo != null && tierInfo.Leagues != null && tierInfo.Leagues.Count > 0))
                 return;
 
-            List<Dropdown.OptionData> leagues1 = new List<Dropdown.OptionData>();
+            List<Dropdown.OptionData> leagues = new List<Dropdown.OptionData>();
             foreach (var kvp in tierInfo.Leagues)
-                leagues1.Add(new LeagueOption(seasonInfo, tier1, kvp.Key, kvp.Value.Name));
+                leagues.Add(new LeagueOption(seasonInfo, tier, kvp.Key, kvp.Value.Name));
 
-            leagues1.Sort((a, b) => compareLeagueOption(a, b, leagueId));
+            leagues.Sort((a, b) => compareLeagueOption(a, b, leagueId));
 
             leagueDropdown.Instance.ClearOptions();
-            leagueDropdown.Instance.AddOptions(leagues1);
+            leagueDropdown.Instance.AddOptions(leagues);
             leagueDropdown.SetValueChanged(onValueChange);
 
             int index = 0;
@@ -655,7 +655,7 @@ namespace BrisaTec.Ccg
             // league stored on the tier option, if there is one. An unknown current league gives
             // -1.
             if (currentLeague != DBID.Invalid)
-                index = leagues1.FindIndex(a => (a as LeagueOption).LeagueId == currentLeague);
+                index = leagues.FindIndex(a => (a as LeagueOption).LeagueId == currentLeague);
 
             // The handler is called directly when the value does not change, for the same reason
             // as in the tier dropdown.
