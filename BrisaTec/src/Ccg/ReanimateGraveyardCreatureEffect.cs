@@ -153,26 +153,26 @@ namespace BrisaTec.Ccg
             // the scene have diverged.
             if (!XDebug.Verify(player.Team.Lanes.GetCreature(lane) == null)) { return; }
 
-            var card1 = SceneSingleton<GameController>.Instance.GetObject<Card>(cardIid);
-            if (!XDebug.Verify(card1 != null)) { return; }
+            var clientCard = SceneSingleton<GameController>.Instance.GetObject<Card>(cardIid);
+            if (!XDebug.Verify(clientCard != null)) { return; }
 
-            if (!XDebug.Verify(player.Graveyard.TryRemove(card1))) { return; }
+            if (!XDebug.Verify(player.Graveyard.TryRemove(clientCard))) { return; }
 
             var creature = Creature.Instantiate();
             if (!XDebug.Verify(creature != null)) { return; }
 
-            creature.Init(iid, card1, teamIndex, standardActions, moveActions, flags, presentationFlags, attack, curHealth, maxHealth);
+            creature.Init(iid, clientCard, teamIndex, standardActions, moveActions, flags, presentationFlags, attack, curHealth, maxHealth);
 
             player.AddCreatureToLane(creature, player.Team.Lanes.Get(lane), laneLine);
             creature.SetState(Creature.State.IdleInPlay);
             creature.UpdateTargetableIfTargeting();
 
-            if (!card1.ZoomLocked)
+            if (!clientCard.ZoomLocked)
             {
-              card1.GoIdleInPlay(null);
+              clientCard.GoIdleInPlay(null);
             }
             var allPlayersRevealed = SceneSingleton<GameController>.Instance.SGame.AllPlayersRevealedFlags;
-            GameController.TrackCard(owner, playerIndex, cardIid, card1.CardGuid, burnState, cardFlags, allPlayersRevealed, CardTracker.TrackedZone.InPlay);
+            GameController.TrackCard(owner, playerIndex, cardIid, clientCard.CardGuid, burnState, cardFlags, allPlayersRevealed, CardTracker.TrackedZone.InPlay);
           });
         }
       }
