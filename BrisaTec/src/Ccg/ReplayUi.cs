@@ -84,10 +84,10 @@ namespace BrisaTec.Ccg
             if (XDebug.Verify(PauseButtonIcon != null, new ParamGuard()))
             {
                 // While paused the button shows the play icon, since pressing it resumes.
-                Sprite s = (GameRecorder.IsPaused ? PlayIcon : PauseIcon);
-                if (XDebug.Verify(s != null, new ParamGuard()))
+                Sprite icon = (GameRecorder.IsPaused ? PlayIcon : PauseIcon);
+                if (XDebug.Verify(icon != null, new ParamGuard()))
                 {
-                    PauseButtonIcon.sprite = s;
+                    PauseButtonIcon.sprite = icon;
                 }
             }
 
@@ -143,19 +143,19 @@ namespace BrisaTec.Ccg
                 // SpeedSetting indexes ReplaySpeedText directly, so it must stay within that
                 // array's bounds; the slow and fast buttons are disabled at the min and max
                 // settings.
-                string temp = string.Format(Localization.Get(GameRecorder.ReplaySpeedText[GameRecorder.SpeedSetting]), GameRecorder.GameSpeed.ToString("G2"));
+                string speedLabel = string.Format(Localization.Get(GameRecorder.ReplaySpeedText[GameRecorder.SpeedSetting]), GameRecorder.GameSpeed.ToString("G2"));
                 if (GameRecorder.IsPaused)
                 {
-                    temp += " " + Localization.Get("ReplaySpeed_Paused");
+                    speedLabel += " " + Localization.Get("ReplaySpeed_Paused");
                 }
 
                 if (GameController.IsGameValid)
                 {
                     // Turn is zero-based; add one for display, so turn 0 reads as turn 1.
-                    temp += " " + string.Format(Localization.Get("Replay_TurnIndicator"), GameController.Instance.SGame.Turn + 1);
+                    speedLabel += " " + string.Format(Localization.Get("Replay_TurnIndicator"), GameController.Instance.SGame.Turn + 1);
                 }
 
-                SpeedText.text = temp;
+                SpeedText.text = speedLabel;
             }
         }
 
