@@ -223,18 +223,18 @@ namespace BrisaTec.Ccg
                     // more than one of these
                     if( reward.type == Rewards.Type.Item )
                     {
-                        var g = new GUID( reward.value.ulValue );
-                        if( Item.IsBooster( g ) )
+                        var itemGuid = new GUID( reward.value.ulValue );
+                        if( Item.IsBooster( itemGuid ) )
                         {
                             Rewards.Reward combinedReward;
-                            if( boosterRewards.TryGetValue( g, out combinedReward ) )
+                            if( boosterRewards.TryGetValue( itemGuid, out combinedReward ) )
                             {
                                 combinedReward.value.iValue += reward.value.iValue;
                                 combinedRewards.Add( reward );
                             }
                             else
                             {
-                                boosterRewards[ g ] = reward;
+                                boosterRewards[ itemGuid ] = reward;
                             }
                         }
                     }
