@@ -330,23 +330,23 @@ namespace BrisaTec.Ccg
 			var firstOfEpisode = new Dictionary<STuple<int, int>, MissionData>();
 			for (int i = 0; i < inorder.Count; i++)
 			{
-				var m = inorder[i];
-				m.Index = i;
+				var mission = inorder[i];
+				mission.Index = i;
 				// A duplicate guid is reported and skipped, although its Index has already been
 				// set.
-				if ((!byguid.ContainsKey(m.Guid)).Verify())
+				if ((!byguid.ContainsKey(mission.Guid)).Verify())
 				{
-					byguid.Add(m.Guid, m);
+					byguid.Add(mission.Guid, mission);
 				
-					var epkey = new STuple<int, int>(m.Chapter, m.Episode);
+					var epkey = new STuple<int, int>(mission.Chapter, mission.Episode);
 					if (!firstOfEpisode.ContainsKey(epkey))
 					{
-						firstOfEpisode.Add(epkey, m);
+						firstOfEpisode.Add(epkey, mission);
 						// The chapter number indexes chapters directly, so chapters must be listed
 						// in order starting at 0.
-						if ((m.Chapter < chapters.Count).Verify())
+						if ((mission.Chapter < chapters.Count).Verify())
 						{
-							var ch = chapters[m.Chapter];
+							var ch = chapters[mission.Chapter];
 							if(ch.Episodes == null)
 							{
 								ch.Episodes = new List<MissionData>();
@@ -355,12 +355,12 @@ namespace BrisaTec.Ccg
 								ch.Hide = true;
 								ch.DevOnly = true;
 							}
-							ch.Episodes.Add(m);
-							if (!m.Hide)
+							ch.Episodes.Add(mission);
+							if (!mission.Hide)
 							{
 								ch.Hide = false;
 							}
-							if (!m.DevOnly)
+							if (!mission.DevOnly)
 							{
 								ch.DevOnly = false;
 							}
@@ -368,9 +368,9 @@ namespace BrisaTec.Ccg
 					}
 					else
 					{
-					m.Parent = firstOfEpisode[epkey].Guid;
+					mission.Parent = firstOfEpisode[epkey].Guid;
 
-						firstOfEpisode[epkey].Children.Add(m);
+						firstOfEpisode[epkey].Children.Add(mission);
 					}
 				}
 			}
