@@ -644,9 +644,9 @@ namespace BrisaTec.Ccg {
                     // warning once per entry each time it becomes active, not once every frame.
                     if(!instancedObject.instanced) {
                         // instance prefab
-                        var obj = AssetBundleLoader.Instance.Load<UnityEngine.Object>(storyData.Asset);
-                        if(obj is Caldavo.MPlayable) {
-                            instancedObject.audioObject = obj as Caldavo.MPlayable;
+                        var asset = AssetBundleLoader.Instance.Load<UnityEngine.Object>(storyData.Asset);
+                        if(asset is Caldavo.MPlayable) {
+                            instancedObject.audioObject = asset as Caldavo.MPlayable;
                             instancedObject.audioHandle = instancedObject.audioObject?.Play2D();
                             // When the entry starts midway, for example after a skip or a long
                             // frame, the audio is jumped to match. Offsets of 0.1 s or less are
@@ -655,8 +655,8 @@ namespace BrisaTec.Ccg {
                             if(offset > 0.1f) {
                                 seekAudioClip(instancedObject.audioObject, instancedObject.audioHandle, offset);
                             }
-                        } else if(obj is GameObject) {
-                            var prefab = obj as GameObject;
+                        } else if(asset is GameObject) {
+                            var prefab = asset as GameObject;
                             instancedObject.objectInstance = GameObject.Instantiate<GameObject>(prefab, LoadInParent);
                             if(XDebug.Verify(instancedObject.objectInstance != null)) {
                                 instancedObject.objectLocalScale = instancedObject.objectInstance.transform.localScale;
@@ -798,10 +798,10 @@ namespace BrisaTec.Ccg {
                 foreach(var deadStory in deadStoriesBuffer) {
                     // The record is kept with instanced set to false, not removed, so cached data
                     // such as relativeAnchorObjectOffset survive.
-                    var i = PrefabInstances[deadStory];
-                    GameObjectUtil.SafeDestroy(ref i.objectInstance);
-                    UtilCaldavo.SafeStop(i.audioHandle);
-                    i.instanced = false;
+                    var deadInstance = PrefabInstances[deadStory];
+                    GameObjectUtil.SafeDestroy(ref deadInstance.objectInstance);
+                    UtilCaldavo.SafeStop(deadInstance.audioHandle);
+                    deadInstance.instanced = false;
                 }
             }
 
@@ -997,8 +997,8 @@ namespace BrisaTec.Ccg {
                         // The dot count cycles every 2 seconds. The fraction of time/2 times 3,
                         // rounded, gives 0 to 3 dots.
                         var t = Time.time * 0.5f;
-                        var v = Mathf.RoundToInt(((t - Mathf.Floor(t)) * 3));
-                        LoadingPercentText.text = LoadingPercentText.text.PadRight(LoadingPercentText.text.Length + v, '.');
+                        var dotCount = Mathf.RoundToInt(((t - Mathf.Floor(t)) * 3));
+                        LoadingPercentText.text = LoadingPercentText.text.PadRight(LoadingPercentText.text.Length + dotCount, '.');
                     }
                     if(LoadingProgressBar != null) {
                         LoadingProgressBar.CurrentValue = AssetBundleLoader.Instance.CompletionPercent;
