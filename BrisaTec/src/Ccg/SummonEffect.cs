@@ -142,10 +142,10 @@ namespace BrisaTec.Ccg
 
                 // The sound plays at the world origin if the team or lane cannot be found.
                 var enterSfxPoint = Vector3.zero;
-                var steam1 = GameController.GetTeam(teamIndex);
-                if (XDebug.Verify(steam1 != null))
+                var team = GameController.GetTeam(teamIndex);
+                if (XDebug.Verify(team != null))
                 {
-                  var lane = steam1.GetLaneByIndex(laneIdx);
+                  var lane = team.GetLaneByIndex(laneIdx);
                   if (XDebug.Verify(lane != null))
                   {
                     enterSfxPoint = lane.transform.position;
