@@ -274,11 +274,11 @@ namespace BrisaTec.Ccg
                     // Projects the target onto the y=0 plane along the camera ray, so the arrow
                     // lies on the board and still appears over the target on screen.
                     var screenPoint = Camera.main.WorldToScreenPoint(stickyTargetPos);
-                    var r = Camera.main.ScreenPointToRay( screenPoint );
+                    var ray = Camera.main.ScreenPointToRay( screenPoint );
                     var plane = new Plane(Vector3.up, 0);
-                    if (plane.Raycast(r, out var enter))
+                    if (plane.Raycast(ray, out var enter))
                     {
-                        stickyTargetPos = r.GetPoint(enter);
+                        stickyTargetPos = ray.GetPoint(enter);
                     }
                 }
             }
@@ -291,17 +291,17 @@ namespace BrisaTec.Ccg
                 }
                 if (bOptionA)
                 {
-                    var p2 = default(Vector3);
+                    var screenPoint = default(Vector3);
                     // Clamped to the screen so the ray stays inside the view when the pointer
                     // leaves the window.
-                    p2.x = Mathf.Clamp( Input.mousePosition.x, 0, Screen.width );
-                    p2.y = Mathf.Clamp( Input.mousePosition.y, 0, Screen.height );
+                    screenPoint.x = Mathf.Clamp( Input.mousePosition.x, 0, Screen.width );
+                    screenPoint.y = Mathf.Clamp( Input.mousePosition.y, 0, Screen.height );
 
-                    var r = Camera.main.ScreenPointToRay( p2 );
-                    var p = new Plane( Vector3.up, 0 );
-                    if (p.Raycast( r, out var enter ))
+                    var ray = Camera.main.ScreenPointToRay( screenPoint );
+                    var plane = new Plane( Vector3.up, 0 );
+                    if (plane.Raycast( ray, out var enter ))
                     {
-                        stickyTargetPos = r.GetPoint( enter );
+                        stickyTargetPos = ray.GetPoint( enter );
                     }
                 }
 
@@ -314,15 +314,15 @@ namespace BrisaTec.Ccg
                     }
                     else
                     {
-                        var p2 = default(Vector3);
-                        p2.x = Mathf.Clamp( Input.mousePosition.x, 0, Screen.width );
-                        p2.y = Mathf.Clamp( Input.mousePosition.y, 0, Screen.height );
+                        var screenPoint = default(Vector3);
+                        screenPoint.x = Mathf.Clamp( Input.mousePosition.x, 0, Screen.width );
+                        screenPoint.y = Mathf.Clamp( Input.mousePosition.y, 0, Screen.height );
 
-                        var r = Camera.main.ScreenPointToRay( p2 );
-                        var p = new Plane( Vector3.up, 0 );
-                        if (p.Raycast( r, out var enter ))
+                        var ray = Camera.main.ScreenPointToRay( screenPoint );
+                        var plane = new Plane( Vector3.up, 0 );
+                        if (plane.Raycast( ray, out var enter ))
                         {
-                            stickyTargetPos = r.GetPoint( enter );
+                            stickyTargetPos = ray.GetPoint( enter );
                         }
 
                     }
@@ -334,11 +334,11 @@ namespace BrisaTec.Ccg
             if (bOptionA)
             {
                 var screenPoint = Camera.main.WorldToScreenPoint(origin);
-                var r = Camera.main.ScreenPointToRay( screenPoint );
+                var ray = Camera.main.ScreenPointToRay( screenPoint );
                 var plane = new Plane(Vector3.up, 0);
-                if (plane.Raycast( r, out var enter ))
+                if (plane.Raycast( ray, out var enter ))
                 {
-                    origin = r.GetPoint( enter );
+                    origin = ray.GetPoint( enter );
                 }
             }
 
