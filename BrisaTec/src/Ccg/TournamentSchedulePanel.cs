@@ -63,19 +63,19 @@ namespace BrisaTec.Ccg
 			// Connect ScrollButton behaviors
 			if (Verify(ScrollLeftButtonLerpToggle != null && ScrollRightButtonLerpToggle != null)) {
 				// Get Buttons
-				Button button1 = ScrollLeftButtonLerpToggle.GetComponentInChildren<Button>();
+				Button leftButton = ScrollLeftButtonLerpToggle.GetComponentInChildren<Button>();
 				// The left toggle scrolls with +1 and the right with -1. A positive velocity moves
 				// the content to the right, which shows earlier days.
-				Button button2 = ScrollRightButtonLerpToggle.GetComponentInChildren<Button>();
-				if (Verify(button1 != null && button2 != null)) {
+				Button rightButton = ScrollRightButtonLerpToggle.GetComponentInChildren<Button>();
+				if (Verify(leftButton != null && rightButton != null)) {
 					// Remove all onClick events from the buttons (if any)
-					button1.onClick.RemoveAllListeners();
+					leftButton.onClick.RemoveAllListeners();
 					// Add our scroll event and pass it some data
-					button1.onClick.AddListener(() => onClickScrollButton(1));
+					leftButton.onClick.AddListener(() => onClickScrollButton(1));
 					// Remove all onClcik events from the buttons (if any)
-					button2.onClick.RemoveAllListeners();
+					rightButton.onClick.RemoveAllListeners();
 					// Add our scroll event and pass it some data
-					button2.onClick.AddListener(() => onClickScrollButton(-1));
+					rightButton.onClick.AddListener(() => onClickScrollButton(-1));
 				}
 			}
 
