@@ -99,8 +99,8 @@ namespace BrisaTec.Ccg
 				// The loop count is evaluated into a fresh value store, so its results can be
 				// passed on to target lookup and to the pushed phase state.
 				valueStore = EvalValueStore.Create();
-				var context2 = new SActivationContext( context, valueStore );
-				eLoopCount.Evaluate( ref context2 );
+				var loopCountContext = new SActivationContext( context, valueStore );
+				eLoopCount.Evaluate( ref loopCountContext );
 			}
 
 			ActivationResult result;
