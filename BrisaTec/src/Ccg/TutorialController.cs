@@ -324,8 +324,8 @@ namespace BrisaTec.Ccg
                     arrowDir = TutorialHintInfoArrow.Left;
                 }
             }
-            var offset2 = getTutorialHintOffset(lane.transform, offset);
-            return ShowTutorialHintInfo(text, offset2, arrowDir, muted, 0f);
+            var hintOffset = getTutorialHintOffset(lane.transform, offset);
+            return ShowTutorialHintInfo(text, hintOffset, arrowDir, muted, 0f);
         }
 
         public void Init()
