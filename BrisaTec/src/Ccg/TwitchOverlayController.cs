@@ -426,8 +426,8 @@ namespace BrisaTec.Ccg
 					MemoryStream ms = new MemoryStream();
 					using (GZipStream gZipStream = new GZipStream(ms, CompressionMode.Compress, true))
 					{
-						Byte[] b = Encoding.UTF8.GetBytes(gameDataJson);
-						gZipStream.Write(b, 0, b.Length);
+						Byte[] jsonBytes = Encoding.UTF8.GetBytes(gameDataJson);
+						gZipStream.Write(jsonBytes, 0, jsonBytes.Length);
 					}
 					// GetBuffer can return more bytes than were written, so only the first
 					// ms.Length bytes are encoded. The GZip stream is opened with leaveOpen and
