@@ -440,19 +440,19 @@ namespace BrisaTec.Ccg {
         public bool Parse(BrisaTec.Util.Json.ReadContext context)
         {
             bool success = false;
-            object obj;
-            if (BrisaTec.Util.Json.ParseGenericDictionary(context, typeof(Dictionary<string, object>), typeof(Dictionary<string, object>), out obj))
+            object parsed;
+            if (BrisaTec.Util.Json.ParseGenericDictionary(context, typeof(Dictionary<string, object>), typeof(Dictionary<string, object>), out parsed))
             {
-                if (obj == null)
+                if (parsed == null)
                 {
                     success = true;
                 }
                 else
                 {
-                    var tmpDict = obj as Dictionary<string, object>;
-                    if (tmpDict != null)
+                    var parsedStore = parsed as Dictionary<string, object>;
+                    if (parsedStore != null)
                     {
-                        this.InternalStore = new InternalValueStore(tmpDict);
+                        this.InternalStore = new InternalValueStore(parsedStore);
                         success = true;
                     }
                 }
