@@ -152,10 +152,10 @@ namespace BrisaTec.Ccg
 			{
 				return false;
 			}
-			var tempposition = position;
+			var edgePosition = position;
 			// Shifts to the left or right edge: half the width times the sign of the direction.
-			tempposition.x += scale * dxMultiplier * .5f;
-			var screenpoint = Camera.main.WorldToViewportPoint(tempposition);
+			edgePosition.x += scale * dxMultiplier * .5f;
+			var screenpoint = Camera.main.WorldToViewportPoint(edgePosition);
 			return isInBounds(screenpoint.x, viewportBounds);
 		}
 
@@ -165,9 +165,9 @@ namespace BrisaTec.Ccg
 			{
 				return false;
 			}
-			var tempposition = position;
-			tempposition += rotation * Vector3.up * scale * dyMultiplier * .5f;
-			var screenpoint = Camera.main.WorldToViewportPoint(tempposition);
+			var edgePosition = position;
+			edgePosition += rotation * Vector3.up * scale * dyMultiplier * .5f;
+			var screenpoint = Camera.main.WorldToViewportPoint(edgePosition);
 			return isInBounds(screenpoint.y, viewportBounds);
 		}
 	}
