@@ -496,20 +496,20 @@ public class VisualHistory : SceneSingleton<VisualHistory>
             case GameAction.Type.ActivateTriggeredAbility:
                 bool isEnergyActivate;
                 var abilityTarget = tile.GetActivateAbilityTarget(out isEnergyActivate);
-                Sprite icon2 = isEnergyActivate ? EnergyActivateIcon : ActivateIcon;
+                Sprite activateIcon = isEnergyActivate ? EnergyActivateIcon : ActivateIcon;
                 if (abilityTarget != null)
                 {
                     Sprite actorIcon; string actorText;
                     getActionResults(tile, tile.Actor, out actorIcon, out actorText);
                     createTooltipCard(panel.transform, tile, tile.Actor, false, actorIcon, actorText);
-                    createArrowIcon(panel.transform, Arrow1, icon2);
+                    createArrowIcon(panel.transform, Arrow1, activateIcon);
                     Sprite postIcon; string postText;
                     getActionResults(tile, abilityTarget, out postIcon, out postText);
                     createTooltipCard(panel.transform, tile, abilityTarget, false, postIcon, postText);
                 }
                 else
                 {
-                    createTooltipCard(panel.transform, tile, tile.Actor, false, icon2);
+                    createTooltipCard(panel.transform, tile, tile.Actor, false, activateIcon);
                 }
                 break;
 
@@ -1017,9 +1017,9 @@ public class VisualHistory : SceneSingleton<VisualHistory>
                 int playerIdx = sgame.GetPlayer(node.AccountId);
                 if (!XDebug.Verify(playerIdx >= 0, ParamGuard.WarnAssert))
                 {
-                    var s = String.Format("VisualHistory.Populate index:{0}  action:{1}  invalid player:{2}",
+                    var message = String.Format("VisualHistory.Populate index:{0}  action:{1}  invalid player:{2}",
                         ii, node.Action, node.AccountId);
-                    XDebug.LogWarning(s);
+                    XDebug.LogWarning(message);
                     Clear();
                     return;
                 }
