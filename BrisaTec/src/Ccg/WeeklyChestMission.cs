@@ -76,9 +76,9 @@ namespace BrisaTec.Ccg
 			int emblemCount = clientController.PlayerData.Emblems;
 
 			// The panel is shown once the cooldown has ended or when at least one emblem is held.
-			bool haveNoEmblems = cooldown <= TimeSpan.FromSeconds(0);
-			bool hideEmblems = haveNoEmblems || emblemCount > 0;
-			this.EmblemsPanel.gameObject.SetActive(hideEmblems);
+			bool cooldownEnded = cooldown <= TimeSpan.FromSeconds(0);
+			bool showEmblems = cooldownEnded || emblemCount > 0;
+			this.EmblemsPanel.gameObject.SetActive(showEmblems);
 
 			for (var i = 0; i < this.Emblems.Count; ++i)
 			{
