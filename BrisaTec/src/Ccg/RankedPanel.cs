@@ -1091,7 +1091,7 @@ namespace BrisaTec.Ccg
             {    
                 // The ranked queue requires player level 5 and a usable equipped deck. Without
                 // both, the match panel gets no enter-queue callback and only shows the intro.
-                bool hasRequiredLevel = ClientController.Instance.PlayerLevel >= 5;
+                bool hasRequiredLevel = ClientController.Instance.PlayerLevel >= Globals.RankedUnlockLevel;
                 bool isDeckValid = ClientController.Instance.IsEquippedDeckUsable;
                 if (!hasRequiredLevel || !isDeckValid)
                 {
@@ -1102,7 +1102,7 @@ namespace BrisaTec.Ccg
                         if (!hasRequiredLevel)
                         {
                             ErrorText.gameObject.SetActive(true);
-                            ErrorText.text = Localization.GetFormatted("Ranked_InvalidLevel", 5);
+                            ErrorText.text = Localization.GetFormatted("Ranked_InvalidLevel", Globals.RankedUnlockLevel);
                         }
                         else if (!isDeckValid)
                         {
