@@ -385,35 +385,35 @@ namespace BrisaTec.Ccg
                                     Rewards.rewards.Insert( 0, reward );
                                     return;
                                 }
-                                else if( levelupState < LevelupState.PuzzleModeUnlocked && newLevel == 2 )
+                                else if( levelupState < LevelupState.PuzzleModeUnlocked && newLevel == Globals.PuzzleUnlockLevel )
                                 {
                                     levelupState = LevelupState.PuzzleModeUnlocked;
                                     showRewardText( reward, Localization.Get( "PuzzleModeUnlocked" ) );
                                     Rewards.rewards.Insert( 0, reward );
                                     return;
                                 }
-                                else if( levelupState < LevelupState.GauntletModeUnlocked && newLevel == 3 )
+                                else if( levelupState < LevelupState.GauntletModeUnlocked && newLevel == Globals.GauntletUnlockLevel )
                                 {
                                     levelupState = LevelupState.GauntletModeUnlocked;
                                     showRewardText( reward, Localization.Get( "GauntletModeUnlocked" ) );
                                     Rewards.rewards.Insert( 0, reward );
                                     return;
                                 }
-                                else if( levelupState < LevelupState.TwoVsTwoModeUnlocked && newLevel == 4 )
+                                else if( levelupState < LevelupState.TwoVsTwoModeUnlocked && newLevel == Globals.TwoHGUnlockLevel )
                                 {
                                     levelupState = LevelupState.TwoVsTwoModeUnlocked;
                                     showRewardText( reward, Localization.Get( "TwoVsTwoModeUnlocked" ) );
                                     Rewards.rewards.Insert( 0, reward );
                                     return;
                                 }
-                                else if( levelupState < LevelupState.RankedModeUnlocked && newLevel == 5 )
+                                else if( levelupState < LevelupState.RankedModeUnlocked && newLevel == Globals.RankedUnlockLevel )
                                 {
                                     levelupState = LevelupState.RankedModeUnlocked;
                                     showRewardText( reward, Localization.Get( "RankedModeUnlocked" ) );
                                     Rewards.rewards.Insert( 0, reward );
                                     return;
                                 }
-                                else if( levelupState < LevelupState.ArenaModeUnlocked && newLevel == 6 )
+                                else if( levelupState < LevelupState.ArenaModeUnlocked && newLevel == Globals.ArenaUnlockLevel )
                                 {
                                     levelupState = LevelupState.ArenaModeUnlocked;
                                     showRewardText( reward, Localization.Get( "ArenaModeUnlocked" ) );
