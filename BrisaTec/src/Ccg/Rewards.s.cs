@@ -717,7 +717,7 @@ namespace BrisaTec.Ccg
 			if ( !XDebug.Verify( count > 0 && count <= 4 ) )
 				return;
 
-			if ( !XDebug.Verify( (int) set < 1 && (int) rarity < 4 ) )
+			if ( !XDebug.Verify( (int) set < 1 && (int) rarity < (int) CardRarity.Count ) )
 				return;
 
 			if ( !XDebug.Verify( scheduleIndex >= 0 && scheduleIndex <= 100 ) )
@@ -743,13 +743,13 @@ namespace BrisaTec.Ccg
 
 			// These shifts and masks mirror the packing in AddScheduledWildCard, so both must
 			// change together.
-			var s = (int)( entry.value.ulValue >> 16 );
-			var r = (int)( ( entry.value.ulValue >> 8 ) & 0xff );
-			var i = (int)( entry.value.ulValue & 0xff );
+			var packedSet = (int)( entry.value.ulValue >> 16 );
+			var packedRarity = (int)( ( entry.value.ulValue >> 8 ) & 0xff );
+			var packedIndex = (int)( entry.value.ulValue & 0xff );
 
 			// On any out-of-range field, all outputs fall back to Core/Common/0 and false is
 			// returned, so callers must check the result before using them.
-			if ( !XDebug.Verify( s >= 0 && s < 1 ) )
+			if ( !XDebug.Verify( packedSet >= 0 && packedSet < 1 ) )
 			{
 				set = CardSet.Core;
 				rarity = CardRarity.Common;
@@ -757,7 +757,7 @@ namespace BrisaTec.Ccg
 				return false;
 			}
 
-			if ( !XDebug.Verify( r >= 0 && r < 4 ) )
+			if ( !XDebug.Verify( packedRarity >= 0 && packedRarity < (int) CardRarity.Count ) )
 			{
 				set = CardSet.Core;
 				rarity = CardRarity.Common;
@@ -767,7 +767,7 @@ namespace BrisaTec.Ccg
 
 			// The index upper bound here is exclusive (< 100), while packing allows 100 inclusive.
 			// A packed index of 100 therefore fails to unpack.
-			if ( !XDebug.Verify( i >= 0 && i < 100 ) )
+			if ( !XDebug.Verify( packedIndex >= 0 && packedIndex < 100 ) )
 			{
 				set = CardSet.Core;
 				rarity = CardRarity.Common;
@@ -775,9 +775,9 @@ namespace BrisaTec.Ccg
 				return false;
 			}
 
-			set = (CardSet) s;
-			rarity = (CardRarity) r;
-			scheduleIndex = i;
+			set = (CardSet) packedSet;
+			rarity = (CardRarity) packedRarity;
+			scheduleIndex = packedIndex;
 
 			return true;
 		}
