@@ -1907,7 +1907,7 @@ namespace BrisaTec.Ccg
 			if (!XDebug.Verify(controller == sgame.GetTeamIndex(splayer.Index), "Creature deserialization controller mismatch")) {
 				return false;
 			}
-			if (!XDebug.Verify(splayer.badbad.GetCreature(lane) == this, "Creature deserialization lane mismatch")) {
+			if (!XDebug.Verify(splayer.OwnLanes.GetCreature(lane) == this, "Creature deserialization lane mismatch")) {
 				return false;
 			}
 			 

@@ -743,7 +743,7 @@ namespace BrisaTec.Ccg
                 return false;
             }
 
-            if (!XDebug.Verify(ReferenceEquals(splayer.badbad.GetEnchantment(lane), this), "Lane enchantment deserialization lane mismatch", default(ParamGuard)))
+            if (!XDebug.Verify(ReferenceEquals(splayer.OwnLanes.GetEnchantment(lane), this), "Lane enchantment deserialization lane mismatch", default(ParamGuard)))
             {
                 return false;
             }

@@ -374,7 +374,7 @@ namespace BrisaTec.Ccg
         /// Gives raw access to this player's own lanes field. The public Lanes property returns the
         /// team's lanes instead.
         /// </summary>
-        internal SLanes badbad
+        internal SLanes OwnLanes
         {
             get { return this.lanes; }
         }
@@ -2789,8 +2789,8 @@ namespace BrisaTec.Ccg
         {
             int delta = value - CurHealth;
             SCard defyDeath = null;
-            var cantReduceHealthTo1 = isDamage ? internalModifyDamageToPlayer(sgame, ref delta, out defyDeath) : false;
-            return internalModifyHealth(sgame, sactor, ref delta, isDamage, true, true, cantReduceHealthTo1, defyDeath);
+            var savedByCantTakeDamageBelowOne = isDamage ? internalModifyDamageToPlayer(sgame, ref delta, out defyDeath) : false;
+            return internalModifyHealth(sgame, sactor, ref delta, isDamage, true, true, savedByCantTakeDamageBelowOne, defyDeath);
         }
 
         // Should not be used publically, but is used by ResolveCombat to
@@ -2809,8 +2809,8 @@ namespace BrisaTec.Ccg
         {
             isDamage = delta < 0 && isDamage;
             SCard defyDeath = null;
-            var cantReduceHealthTo1 = isDamage ? internalModifyDamageToPlayer(sgame, ref delta, out defyDeath) : false;
-            var finalHealth = internalModifyHealth(sgame, sactor, ref delta, isDamage, true, triggerScriptEvent, cantReduceHealthTo1, defyDeath);
+            var savedByCantTakeDamageBelowOne = isDamage ? internalModifyDamageToPlayer(sgame, ref delta, out defyDeath) : false;
+            var finalHealth = internalModifyHealth(sgame, sactor, ref delta, isDamage, true, triggerScriptEvent, savedByCantTakeDamageBelowOne, defyDeath);
             if (isDamage)
             {
                 scheduleDealDamageToArtifacts(sgame, sactor, -delta);

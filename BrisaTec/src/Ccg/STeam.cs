@@ -109,7 +109,7 @@ namespace BrisaTec.Ccg
         /// <summary>
         /// Lane state is shared by the whole team and lives on the primary player.
         /// </summary>
-        internal SLanes lanes { get { return sgame.players[PrimaryPlayerIndex].badbad; } }
+        internal SLanes lanes { get { return sgame.players[PrimaryPlayerIndex].OwnLanes; } }
 
         public bool CanControl(SGame sgame, int playerIndex, int laneIndex)
         {
