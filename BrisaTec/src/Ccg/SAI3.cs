@@ -290,8 +290,7 @@ namespace BrisaTec.Ccg
                         return 0;
 
                     var tcr = target as SCreature;
-                    var vtcr = XDebug.Verify(tcr != null);
-                    if (!vtcr)
+                    if (!XDebug.Verify(tcr != null))
                         return 0;
 
                     // Infusing a friendly creature that cannot attack is demoted.
