@@ -752,7 +752,7 @@ namespace BrisaTec.Ccg
             bool isCardPackTextHiding = false;
             bool isRewardGoldFxHiding = false;
             bool isRewardEssenceFxHiding = false;
-            int isDailyMissionsHiding = 0;
+            int dailyMissionsHidingCount = 0;
             bool isCardHiding = false;
             bool isPathCardHiding = false;
             bool isRankLevelHiding = false;
@@ -768,7 +768,7 @@ namespace BrisaTec.Ccg
                     !isCardbackHiding && 
                     !isCardPackHiding && 
                     !isCardPackTextHiding && 
-                    isDailyMissionsHiding == 0 && 
+                    dailyMissionsHidingCount == 0 && 
                     !isCardHiding && 
                     !isPathCardHiding && 
                     !isRankLevelHiding && 
@@ -929,12 +929,12 @@ namespace BrisaTec.Ccg
                     // before it is assigned.
                     Action<DailyMission> hideDailyMission = dailyMission =>
                     {
-                        isDailyMissionsHiding++;
+                        dailyMissionsHidingCount++;
                         EventHandler onAnimatedOut = null;
                         onAnimatedOut = new EventHandler((sender, args) =>
                         {
                             dailyMission.AnimatedOut -= onAnimatedOut;
-                            isDailyMissionsHiding--;
+                            dailyMissionsHidingCount--;
                             tryCallCallbackIfAllHidden();
                         });
                         dailyMission.AnimatedOut += onAnimatedOut;
