@@ -488,12 +488,12 @@ namespace BrisaTec.Ccg
 			T ret = default(T);
 			foreach (var result in results)
 			{
-				var isl = result.transform.GetComponentInParent<T>();
-				if (isl != null)
+				var slug = result.transform.GetComponentInParent<T>();
+				if (slug != null)
 				{
 					if (result.distance < dist)
 					{
-						ret = isl;
+						ret = slug;
 						dist = result.distance;
 					}
 				}
