@@ -1023,7 +1023,7 @@ namespace BrisaTec.Ccg
 		/// </summary>
 		public bool AddLootTableResults( IEnumerable< Item > items, bool sanityCheck = false )
 		{
-			uint ct = 0;
+			uint addedCount = 0;
 
 			foreach ( var i in items )
 			{
@@ -1036,10 +1036,10 @@ namespace BrisaTec.Ccg
 					{
 						// For more-minor-than-usual paranoia, we sanity check the amounts and trust the rest.
 						// Client sanity checks are meaningless for hacked clients.
-						if ( XDebug.Verify( !sanityCheck || i.Quantity < 20000 ) )
+						if ( XDebug.Verify( !sanityCheck || i.Quantity < Globals.GoldRewardSanityCheck ) )
 						{
 							AddGold( i.Quantity );
-							ct++;
+							addedCount++;
 						}
 					}
 				}
@@ -1047,10 +1047,10 @@ namespace BrisaTec.Ccg
 				{
 					if ( i.Quantity > 0 )
 					{
-						if ( XDebug.Verify( !sanityCheck || i.Quantity < 500 ) )
+						if ( XDebug.Verify( !sanityCheck || i.Quantity < Globals.ExperienceRewardSanityCheck ) )
 						{
 							AddExperience( i.Quantity );
-							ct++;
+							addedCount++;
 						}
 					}
 				}
@@ -1058,10 +1058,10 @@ namespace BrisaTec.Ccg
 				{
 					if ( i.Quantity > 0 )
 					{
-						if ( XDebug.Verify( !sanityCheck || i.Quantity < 2000 ) )
+						if ( XDebug.Verify( !sanityCheck || i.Quantity < Globals.MaatRewardSanityCheck ) )
 						{
 							AddMaat( i.Quantity );
-							ct++;
+							addedCount++;
 						}
 					}
 				}
@@ -1069,10 +1069,10 @@ namespace BrisaTec.Ccg
 				{
 					if ( i.Quantity > 0 )
 					{
-						if ( XDebug.Verify( !sanityCheck || i.Quantity < 50 ) )
+						if ( XDebug.Verify( !sanityCheck || i.Quantity < Globals.Karma2RewardSanityCheck ) )
 						{
 							AddKarma2( i.Quantity );
-							ct++;
+							addedCount++;
 						}
 					}
 				}
@@ -1080,10 +1080,10 @@ namespace BrisaTec.Ccg
 				{
 					if ( i.Quantity > 0 )
 					{
-						if ( XDebug.Verify( !sanityCheck || i.Quantity < 5000 ) )
+						if ( XDebug.Verify( !sanityCheck || i.Quantity < Globals.EssenceRewardSanityCheck ) )
 						{
 							AddEssence( i.Quantity );
-							ct++;
+							addedCount++;
 						}
 					}
 				}
@@ -1091,10 +1091,10 @@ namespace BrisaTec.Ccg
 				{
 					if ( i.Quantity > 0 )
 					{
-						if ( XDebug.Verify( !sanityCheck || i.Quantity < 100 ) )
+						if ( XDebug.Verify( !sanityCheck || i.Quantity < Globals.PremiumRewardSanityCheck ) )
 						{
 							AddPremium( i.Quantity );
-							ct++;
+							addedCount++;
 						}
 					}
 				}
@@ -1106,7 +1106,7 @@ namespace BrisaTec.Ccg
 						// but it improves the UI code significantly to do this fixup here instead
 						// of in four places downstream of this container.
 						AddItems( i.ItemTypeGuid, i.Quantity );
-						ct++;
+						addedCount++;
 					}
 				}
 				else
@@ -1119,7 +1119,7 @@ namespace BrisaTec.Ccg
 						if ( !playerPortrait.Hidden && i.Quantity > 0 )
 						{
 							AddPortrait( i.ItemTypeGuid );
-							ct++;
+							addedCount++;
 						}
 					}
 					else if ( MTSingleton< WorldDatabase >.Instance.GetCardbacks().ByGuid.TryGetValue( i.ItemTypeGuid, out var cardback ) )
@@ -1127,7 +1127,7 @@ namespace BrisaTec.Ccg
 						if ( i.Quantity > 0 )
 						{
 							AddCardback( i.ItemTypeGuid );
-							ct++;
+							addedCount++;
 						}
 					}
 					else if ( MTSingleton< CardDatabase >.Instance.Relics.ByCardGuid.TryGetValue( i.ItemTypeGuid, out var relic ) )
@@ -1135,7 +1135,7 @@ namespace BrisaTec.Ccg
 						if ( i.Quantity > 0 )
 						{
 							AddPlayerModifier( i.ItemTypeGuid );
-							ct++;
+							addedCount++;
 						}
 					}
 					else if ( MTSingleton< CardDatabase >.Instance.byguid.TryGetValue( i.ItemTypeGuid, out var data ) )
@@ -1143,7 +1143,7 @@ namespace BrisaTec.Ccg
 						if ( i.Quantity > 0 )
 						{
 							AddCards( i.ItemTypeGuid, i.Quantity, false );
-							ct++;
+							addedCount++;
 						}
 					}
 					else
@@ -1155,7 +1155,7 @@ namespace BrisaTec.Ccg
 
 			// The result is true when at least one item was accepted. It says nothing about how
 			// many were rejected.
-			return ( ct > 0 );
+			return ( addedCount > 0 );
 		}
 
 		/// <summary>
@@ -1169,7 +1169,7 @@ namespace BrisaTec.Ccg
 			initCheck();
 
 			// How much more gold can we store?
-			var eff = Math.Max( 50000 - playerData.Gold, 0 );
+			var goldRoom = Math.Max( Globals.MaxGold - playerData.Gold, 0 );
 
 			var exceeded = 0;
 
@@ -1182,20 +1182,20 @@ namespace BrisaTec.Ccg
 				// and later ones absorb the cut.
 				if ( cur.type == Type.Gold )
 				{
-					eff -= cur.value.iValue;
+					goldRoom -= cur.value.iValue;
 
-					if ( eff < 0 )
+					if ( goldRoom < 0 )
 					{
 						// we must remove the excess, because the client can't store more than the
 						// capped amount of gold, so all other effects (ui, etc) should be run against
 						// the effective gold they will earn.
-						cur.value.iValue += eff;
+						cur.value.iValue += goldRoom;
 
-						exceeded += -eff;
+						exceeded += -goldRoom;
 
 						// Once the cap is reached, every later gold stack is reduced to zero and
 						// its whole amount counts as excess.
-						eff = 0;
+						goldRoom = 0;
 					}
 				}
 			}
@@ -1204,7 +1204,7 @@ namespace BrisaTec.Ccg
 			rewards.RemoveAll( r => r.type == Type.Gold && r.value.iValue <= 0 );
 
 			// Conversion of coin to packs.
-			var packs = exceeded / 1200;
+			var packs = exceeded / Globals.BoosterPackCoinCost;
 
 			// Integer division discards any remainder below a full pack's worth of coin.
 			if ( packs > 0 )
