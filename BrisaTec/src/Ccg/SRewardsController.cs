@@ -224,7 +224,7 @@ namespace BrisaTec.Ccg
                                 // On failure the reward's iValue is already clamped to 0.
                                 // PlayerData.Karma is left as it was and no persistence flag is
                                 // set.
-                                if (!applyReward(ref updateMessages, reward, ref curKarma, 100, Property.Karma))
+                                if (!applyReward(ref updateMessages, reward, ref curKarma, Globals.MaxKarma, Property.Karma))
                                     break;
 
                                 result |= PersistenceTableAsFlags.Player;
@@ -236,7 +236,7 @@ namespace BrisaTec.Ccg
                             // Gold is not wrapped in its own block, so curGold is scoped to the
                             // whole switch and its name can't be reused in other cases.
                             var curGold = PlayerData.Gold;
-                            if (applyReward(ref updateMessages, reward, ref curGold, 50000, Property.Gold))
+                            if (applyReward(ref updateMessages, reward, ref curGold, Globals.MaxGold, Property.Gold))
                             {
                                 result |= PersistenceTableAsFlags.Player;
 
@@ -258,7 +258,7 @@ namespace BrisaTec.Ccg
                         case Rewards.Type.Essence:
                         {
                             var curEssence = PlayerData.Essence;
-                            if (!applyReward(ref updateMessages, reward, ref curEssence, 100000, Property.Essence))
+                            if (!applyReward(ref updateMessages, reward, ref curEssence, Globals.MaxEssence, Property.Essence))
                                 break;
 
                             result |= PersistenceTableAsFlags.Player;
@@ -272,7 +272,7 @@ namespace BrisaTec.Ccg
                         case Rewards.Type.Premium:
                         {
                             var curPremium = PlayerData.Premium;
-                            if (!applyReward(ref updateMessages, reward, ref curPremium, 100000, Property.Mythril))
+                            if (!applyReward(ref updateMessages, reward, ref curPremium, Globals.MaxPremium, Property.Mythril))
                                 break;
 
                             result |= PersistenceTableAsFlags.Player;
@@ -285,9 +285,8 @@ namespace BrisaTec.Ccg
                         }
                         case Rewards.Type.Emblem:
                         {
-                            var maxEmblems = 5;
                             var currentEmblems = PlayerData.Emblems;
-                            if (!applyReward(ref updateMessages, reward, ref currentEmblems, maxEmblems, Property.Emblems))
+                            if (!applyReward(ref updateMessages, reward, ref currentEmblems, Globals.MaxEmblems, Property.Emblems))
                                 break;
 
                             result |= PersistenceTableAsFlags.Player;
