@@ -360,7 +360,7 @@ namespace BrisaTec.Ccg
                 if (emptyDrawDamage > 0)
                 {
                     //exponential
-                    return XMath.Min(emptyDrawDamage * 2, 1048576);
+                    return XMath.Min(emptyDrawDamage * 2, Globals.MaxEmptyDrawDamage);
                 }
                 else
                 {
