@@ -14,7 +14,7 @@ namespace BrisaTec.Ccg
 		{
 			if (data != null)
 			{
-				const int version7 = 7; // (CARD-97413) cards move to new 'library' object
+				const int version7 = 7; // cards move to new 'library' object
 				// Moves the top-level "cards" list into a new "library" object; fails if "cards"
 				// is missing or "library" already exists.
 				if (dataVersion < version7 && targetVersion >= version7)
