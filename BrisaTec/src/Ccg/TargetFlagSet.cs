@@ -26,13 +26,13 @@ namespace BrisaTec.Ccg
             if (PresetNameToPresets != null)
                 return;
 
-            var flags = new Dictionary<string, TargetFlagSet>();
+            var presets = new Dictionary<string, TargetFlagSet>();
             var fields = typeof(TargetFlagPreset).GetFields(BindingFlags.Public | BindingFlags.Static);
             if (fields != null)
                 foreach (var field in fields)
-                    flags.Add(field.Name, (TargetFlagSet)field.GetValue(null));
+                    presets.Add(field.Name, (TargetFlagSet)field.GetValue(null));
 
-            PresetNameToPresets = flags;
+            PresetNameToPresets = presets;
         }
 
         public TargetFlagSet(TargetFlag flag)
