@@ -69,7 +69,7 @@ namespace BrisaTec.Ccg
         Color [] colors                         = null;
 
 
-        bool bOptionA                           = true;
+        bool lieFlatOnBoard                     = true;
 
         public Vector3 ManualSourcePosition     = Vector3.zero;
         public Vector3 ManualTargetPosition     = Vector3.zero;
@@ -195,7 +195,7 @@ namespace BrisaTec.Ccg
         {
             Vector3 pos = c.sourcePosition + c.scaledDirVector * t + new Vector3(0, GetParabolicHeight(t, c.parabolicArc), 0);
             var side = default(Vector3);
-            if (bOptionA)
+            if (lieFlatOnBoard)
             {
                 side = c.sideVector * c.halfWidth;
             }
@@ -269,7 +269,7 @@ namespace BrisaTec.Ccg
             if (stickyTarget != null)
             {
                 stickyTargetPos = stickyTarget.position;
-                if (bOptionA)
+                if (lieFlatOnBoard)
                 {
                     // Projects the target onto the y=0 plane along the camera ray, so the arrow
                     // lies on the board and still appears over the target on screen.
@@ -289,7 +289,7 @@ namespace BrisaTec.Ccg
                     End();
                     return;
                 }
-                if (bOptionA)
+                if (lieFlatOnBoard)
                 {
                     var screenPoint = default(Vector3);
                     // Clamped to the screen so the ray stays inside the view when the pointer
@@ -331,7 +331,7 @@ namespace BrisaTec.Ccg
 
             // With no anchor the arrow starts at the world origin.
             var origin = anchor != null ? anchor.position : Vector3.zero;
-            if (bOptionA)
+            if (lieFlatOnBoard)
             {
                 var screenPoint = Camera.main.WorldToScreenPoint(origin);
                 var ray = Camera.main.ScreenPointToRay( screenPoint );
@@ -391,9 +391,9 @@ namespace BrisaTec.Ccg
             // 0.333.
             if (headLength + tailLength > directionLength)                                   // head and tail must not overlap
             {
-                var chg = directionLength > 0 ? (directionLength / (headLength + tailLength)) : 0;
-                headLength *= chg;
-                tailLength *= chg;
+                var shrinkFactor = directionLength > 0 ? (directionLength / (headLength + tailLength)) : 0;
+                headLength *= shrinkFactor;
+                tailLength *= shrinkFactor;
             }
 
             bool hasHead            = headLength > 0;
