@@ -223,18 +223,18 @@ namespace BrisaTec.Ccg
                     // more than one of these
                     if( reward.type == Rewards.Type.Item )
                     {
-                        var g = new GUID( reward.value.ulValue );
-                        if( Item.IsBooster( g ) )
+                        var itemGuid = new GUID( reward.value.ulValue );
+                        if( Item.IsBooster( itemGuid ) )
                         {
                             Rewards.Reward combinedReward;
-                            if( boosterRewards.TryGetValue( g, out combinedReward ) )
+                            if( boosterRewards.TryGetValue( itemGuid, out combinedReward ) )
                             {
                                 combinedReward.value.iValue += reward.value.iValue;
                                 combinedRewards.Add( reward );
                             }
                             else
                             {
-                                boosterRewards[ g ] = reward;
+                                boosterRewards[ itemGuid ] = reward;
                             }
                         }
                     }
@@ -385,35 +385,35 @@ namespace BrisaTec.Ccg
                                     Rewards.rewards.Insert( 0, reward );
                                     return;
                                 }
-                                else if( levelupState < LevelupState.PuzzleModeUnlocked && newLevel == 2 )
+                                else if( levelupState < LevelupState.PuzzleModeUnlocked && newLevel == Globals.PuzzleUnlockLevel )
                                 {
                                     levelupState = LevelupState.PuzzleModeUnlocked;
                                     showRewardText( reward, Localization.Get( "PuzzleModeUnlocked" ) );
                                     Rewards.rewards.Insert( 0, reward );
                                     return;
                                 }
-                                else if( levelupState < LevelupState.GauntletModeUnlocked && newLevel == 3 )
+                                else if( levelupState < LevelupState.GauntletModeUnlocked && newLevel == Globals.GauntletUnlockLevel )
                                 {
                                     levelupState = LevelupState.GauntletModeUnlocked;
                                     showRewardText( reward, Localization.Get( "GauntletModeUnlocked" ) );
                                     Rewards.rewards.Insert( 0, reward );
                                     return;
                                 }
-                                else if( levelupState < LevelupState.TwoVsTwoModeUnlocked && newLevel == 4 )
+                                else if( levelupState < LevelupState.TwoVsTwoModeUnlocked && newLevel == Globals.TwoHGUnlockLevel )
                                 {
                                     levelupState = LevelupState.TwoVsTwoModeUnlocked;
                                     showRewardText( reward, Localization.Get( "TwoVsTwoModeUnlocked" ) );
                                     Rewards.rewards.Insert( 0, reward );
                                     return;
                                 }
-                                else if( levelupState < LevelupState.RankedModeUnlocked && newLevel == 5 )
+                                else if( levelupState < LevelupState.RankedModeUnlocked && newLevel == Globals.RankedUnlockLevel )
                                 {
                                     levelupState = LevelupState.RankedModeUnlocked;
                                     showRewardText( reward, Localization.Get( "RankedModeUnlocked" ) );
                                     Rewards.rewards.Insert( 0, reward );
                                     return;
                                 }
-                                else if( levelupState < LevelupState.ArenaModeUnlocked && newLevel == 6 )
+                                else if( levelupState < LevelupState.ArenaModeUnlocked && newLevel == Globals.ArenaUnlockLevel )
                                 {
                                     levelupState = LevelupState.ArenaModeUnlocked;
                                     showRewardText( reward, Localization.Get( "ArenaModeUnlocked" ) );
@@ -752,7 +752,7 @@ namespace BrisaTec.Ccg
             bool isCardPackTextHiding = false;
             bool isRewardGoldFxHiding = false;
             bool isRewardEssenceFxHiding = false;
-            int isDailyMissionsHiding = 0;
+            int dailyMissionsHidingCount = 0;
             bool isCardHiding = false;
             bool isPathCardHiding = false;
             bool isRankLevelHiding = false;
@@ -768,7 +768,7 @@ namespace BrisaTec.Ccg
                     !isCardbackHiding && 
                     !isCardPackHiding && 
                     !isCardPackTextHiding && 
-                    isDailyMissionsHiding == 0 && 
+                    dailyMissionsHidingCount == 0 && 
                     !isCardHiding && 
                     !isPathCardHiding && 
                     !isRankLevelHiding && 
@@ -929,12 +929,12 @@ namespace BrisaTec.Ccg
                     // before it is assigned.
                     Action<DailyMission> hideDailyMission = dailyMission =>
                     {
-                        isDailyMissionsHiding++;
+                        dailyMissionsHidingCount++;
                         EventHandler onAnimatedOut = null;
                         onAnimatedOut = new EventHandler((sender, args) =>
                         {
                             dailyMission.AnimatedOut -= onAnimatedOut;
-                            isDailyMissionsHiding--;
+                            dailyMissionsHidingCount--;
                             tryCallCallbackIfAllHidden();
                         });
                         dailyMission.AnimatedOut += onAnimatedOut;
