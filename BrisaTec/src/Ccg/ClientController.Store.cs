@@ -153,16 +153,16 @@ namespace BrisaTec.Ccg
                         case Rewards.Type.Gold:
                             // The third argument is the cap handed to applyReward: 50000 for gold,
                             // 100000 for essence and premium, 5 for emblems.
-                            applied |= applyReward(reward, ref playerData.Gold, 50000, Property.Gold, fromServer);
+                            applied |= applyReward(reward, ref playerData.Gold, Globals.MaxGold, Property.Gold, fromServer);
                             break;
 
                         case Rewards.Type.Essence:
-                            applied |= applyReward(reward, ref playerData.Essence, 100000, Property.Essence, fromServer);
+                            applied |= applyReward(reward, ref playerData.Essence, Globals.MaxEssence, Property.Essence, fromServer);
                             break;
 
                         case Rewards.Type.Premium:
                             // Premium currency is reported through Property.Mythril.
-                            applied |= applyReward(reward, ref playerData.Premium, 100000, Property.Mythril, fromServer);
+                            applied |= applyReward(reward, ref playerData.Premium, Globals.MaxPremium, Property.Mythril, fromServer);
                             break;
 
                         case Rewards.Type.Emblem:
@@ -171,8 +171,7 @@ namespace BrisaTec.Ccg
                             if (fromServer) {
                                 break;
                             }
-                            const int emblemMax = 5;
-                            applied |= applyReward(reward, ref playerData.Emblems, emblemMax, Property.Emblems, fromServer);
+                            applied |= applyReward(reward, ref playerData.Emblems, Globals.MaxEmblems, Property.Emblems, fromServer);
                             break;
 
                         case Rewards.Type.RP:

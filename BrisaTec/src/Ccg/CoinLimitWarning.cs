@@ -51,7 +51,7 @@ namespace BrisaTec.Ccg
 
             // Only the projected total is tested, so a player already at 50000 sees it for any
             // positive delta; a delta of 0 at exactly 50000 does not trigger it.
-            if (now > hideUntil && playerGoldPreDelta + goldDelta > 50000)
+            if (now > hideUntil && playerGoldPreDelta + goldDelta > Globals.MaxGold)
             {
                 var warning = Instantiate(GlobalSingleton<GameDatabase>.Instance.prefabs.CoinLimitWarning, parent);
                 warning.Init(callback);
@@ -78,13 +78,13 @@ namespace BrisaTec.Ccg
             {
                 // A player already at or above the cap gets the "Max" text; otherwise the text
                 // reports current gold against the cap.
-                var key = GlobalSingleton<ClientController>.Instance.PlayerData.Gold >= 50000
+                var key = GlobalSingleton<ClientController>.Instance.PlayerData.Gold >= Globals.MaxGold
                     ? "CoinLimitWarningTextMax"
                     : "CoinLimitWarningText";
 
                 Text.text = Localization.GetFormatted(key,
                     Localization.GetFormattedNumber(GlobalSingleton<ClientController>.Instance.PlayerData.Gold),
-                    Localization.GetFormattedNumber(50000));
+                    Localization.GetFormattedNumber(Globals.MaxGold));
 
             }
 

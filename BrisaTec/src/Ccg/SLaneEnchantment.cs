@@ -139,7 +139,7 @@ namespace BrisaTec.Ccg
                 // maps -20 back to 0 and -18 back to 2.
                 if (lane < 0)
                 {
-                    return lane + 20;
+                    return lane + Globals.RemovedLaneOffset;
                 }
                 return lane;
             }
