@@ -312,9 +312,9 @@ namespace BrisaTec.Ccg
 						var playerSetup = new PlayerSetup();
 						playerSetup.deck = State.Deck.Cards.ToSetupList();
 						playerSetup.deckName = State.Deck.Name;
-						playerSetup.health = 20;
-						playerSetup.handsize = 7;
-						playerSetup.HandCountMax = 9;
+						playerSetup.health = Globals.DefaultPlayerHealth;
+						playerSetup.handsize = Globals.HandSize;
+						playerSetup.HandCountMax = Globals.HandSizeMax;
 						playerSetup.TurnTime = 0;
 						playerSetup.initiative = 0;
 						playerSetup.playerModifiers = State.Deck.PlayerModifiers;
@@ -335,9 +335,9 @@ namespace BrisaTec.Ccg
 										opponentSetup.deck = deck.Cards.ToSetupList();
 										opponentSetup.portrait = playerData.portrait;
 										opponentSetup.deckName = deck.Name;
-										opponentSetup.health = 20;
-										opponentSetup.handsize = 7;
-										opponentSetup.HandCountMax = 9;
+										opponentSetup.health = Globals.DefaultPlayerHealth;
+										opponentSetup.handsize = Globals.HandSize;
+										opponentSetup.HandCountMax = Globals.HandSizeMax;
 										opponentSetup.TurnTime = 0;
 										opponentSetup.initiative = 0;
 										opponentSetup.name = playerData.name;

@@ -42,8 +42,8 @@ namespace BrisaTec.Ccg
             player.name = playerData.Name;
             player.portrait = playerData.Portrait;
             player.Level = playerData.Level;
-            player.handsize = 7;
-            player.HandCountMax = 9;
+            player.handsize = Globals.HandSize;
+            player.HandCountMax = Globals.HandSizeMax;
             player.TurnTime = 0;
             missionDummy.players.Add(player);
             SGame sGame = new SGame(missionDummy, false);
@@ -255,9 +255,9 @@ namespace BrisaTec.Ccg
             player.isAi = false;
             player.Level = mobData.Level;
             // A StartingHandSize of 0 in the data means the default of 7.
-            player.handsize = mobData.StartingHandSize != 0 ? mobData.StartingHandSize : 7;
+            player.handsize = mobData.StartingHandSize != 0 ? mobData.StartingHandSize : Globals.HandSize;
             player.TurnTime = 0;
-            player.HandCountMax = 9;
+            player.HandCountMax = Globals.HandSizeMax;
             player.CardBurnStyle = missionData.CardBurnStyle;
 
             player.health = mobData.HitPoints;

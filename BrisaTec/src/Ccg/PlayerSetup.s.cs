@@ -209,10 +209,10 @@ namespace BrisaTec.Ccg
             return new PlayerSetup()
             {
                 name = "Dummy",
-                handsize = 7,
-                HandCountMax = 9,
-                health = 20,
-                PlayerModifiersMax = 5
+                handsize = Globals.HandSize,
+                HandCountMax = Globals.HandSizeMax,
+                health = Globals.DefaultPlayerHealth,
+                PlayerModifiersMax = Globals.MaxPlayerModifiers
             };
         }
     }
