@@ -26,11 +26,13 @@ namespace Caldavo
             }
             set
             {
-                // Writes past Count are ignored. The old item stays in _set and the new one is not
-                // added to it, so the two collections can drift apart.
+                // Writes past Count are ignored. The old item is replaced in _set by the new one,
+                // so the two collections stay in step.
                 if (i < Count)
                 {
+                    _set.Remove(Elements[i]);
                     Elements[i] = value;
+                    _set.Add(value);
                 }
             }            
         }
