@@ -69,11 +69,11 @@ namespace Caldavo {
 		}
 
 		public void AddObject(MObject obj) {
-			// AddObject does not register a Sounds list; until AddSound or the rebuild in Update
-			// runs, Play fails for this object.
+			// AddObject also registers a Sounds list, so Play works for this object right away.
 			if(!Objects.Contains(obj)) {
 				Objects.Add(obj);
 			}
+			AddSound(obj);
 		}
 
 		public void AddSound(MObject obj) {
