@@ -37,12 +37,12 @@ namespace Caldavo {
 		}
 
 		public void Export(string filename){
-			Export(filename, string.Empty);
+			Export(filename, Application.persistentDataPath + "/");
 		}
 
 		public void Export(string filename, string path) {
-			// An empty path writes nothing, so the overload that takes only a filename never
-			// exports.
+			// An empty path writes nothing; the overload that takes only a filename uses the
+			// persistent data path.
 			if(path == string.Empty) {
 				return;
 			}
