@@ -14,6 +14,7 @@ namespace Caldavo {
 		private bool running = false;
 		private bool initialized = true;
 		private float fadeVolume = 1.0f;
+		private volatile bool callbackPending = false;
 		private float start;
 		private float end;
 		MManager.Action callback;
@@ -34,6 +35,7 @@ namespace Caldavo {
 		public void FadeIn(float fadeTime, MManager.Action callback)
 		{
 			this.initialized = false;
+			this.callbackPending = false;
 			this.callback = callback;
 
 			// The fade length is measured in output samples, e.g. 0.5 s at 48000 Hz is 24000.
@@ -49,6 +51,7 @@ namespace Caldavo {
 		public void FadeOut(float fadeTime, MManager.Action callback)
 		{
 			this.initialized = false;
+			this.callbackPending = false;
 			this.callback = callback;
 
 			this.fadeSamples = (int)(fadeTime * AudioSettings.outputSampleRate);
@@ -71,6 +74,19 @@ namespace Caldavo {
 
 			this.initialized = true;
 			this.muteAfterFade = false;
+			this.callbackPending = false;
+		}
+
+		void Update()
+		{
+			if (this.callbackPending) {
+				this.callbackPending = false;
+				MManager.Action pending = this.callback;
+				this.callback = null;
+				if (pending != null) {
+					pending();
+				}
+			}
 		}
 
 		void OnAudioFilterRead(float[] buffer, int numChannels)
@@ -87,9 +103,8 @@ namespace Caldavo {
 				float divFactor = 1f / this.fadeSamples;
 				for (int i = 0; i < buffer.Length; i++)
 				{
-					// The counter steps over interleaved values, so on stereo output the fade ends
-					// after about half the time.
-					percent = (this.startSample + i) * divFactor;
+					// The counter steps over frames, so every channel of a frame gets the same level.
+					percent = (this.startSample + i / numChannels) * divFactor;
 					if (percent < 1.0f)
 					{
 						this.fadeVolume = Mathf.Lerp(this.start, this.end, percent);
@@ -97,21 +112,20 @@ namespace Caldavo {
 					}
 					else
 					{
-						// Past the end the sample is replaced by the end level itself, not scaled
-						// by it.
-						buffer[i] = this.end;
+						// Past the end the sample is scaled by the end level.
+						buffer[i] *= this.end;
 					}
 				}
-				this.startSample += buffer.Length;
+				this.startSample += buffer.Length / numChannels;
 			}
 			else
 			{
-				// After a fade, until ResetFader, the callback runs on every audio buffer and on
-				// the audio thread; a fade-out also keeps the output silent.
+				// After a fade the callback is run once from Update on the main thread; until
+				// ResetFader, a fade-out also keeps the output silent.
 				if (!this.initialized)
 				{
 					if (this.callback != null) {
-						this.callback();
+						this.callbackPending = true;
 					}
 					if (this.muteAfterFade)
 					{
