@@ -48,21 +48,20 @@ namespace Caldavo
 
             start.x += radius;
             end.x -= radius;
-            // The Vector3 ends convert implicitly to Vector2, so DrawViewPortLine reads only their
-            // x and y, as viewport coordinates.
-            DrawViewPortLine(start, end);
+            // The ends are world positions, so the lines are drawn in world space.
+            Gizmos.DrawLine(start, end);
 
             start = position;
             end = position;
             start.y += radius;
             end.y -= radius;
-            DrawViewPortLine(start, end);
+            Gizmos.DrawLine(start, end);
 
             start = position;
             end = position;
             start.z += radius;
             end.z -= radius;
-            DrawViewPortLine(start, end);
+            Gizmos.DrawLine(start, end);
         }
 
         /// <summary>
@@ -180,7 +179,7 @@ namespace Caldavo
             }
 
             Gizmos.color = new Color(1, 0.5f, 0.5f, 0.4f);
-            DrawViewPortLine(position, new Vector2(pan, 0.2f));
+            Gizmos.DrawLine(position, ViewPortToWorld(pan, 0.2f));
         }
 
         /// <summary>
@@ -198,7 +197,7 @@ namespace Caldavo
             // With no main camera, cam stays null and this call throws.
             Vector3 vp = cam.WorldToViewportPoint(position);
             // The bounds are inclusive, so a point exactly on a screen edge counts as on screen.
-            return vp.x >= 0 && vp.x <= 1 && vp.y >= 0 && vp.y <= 1;
+            return vp.z > 0 && vp.x >= 0 && vp.x <= 1 && vp.y >= 0 && vp.y <= 1;
         }
 
         /// <summary>
