@@ -34,8 +34,9 @@ namespace Caldavo {
                 reverb.enabled = false;
                 return;
             }
-            // Each call starts a new coroutine and earlier ones keep running, so a second zone
-            // entered mid-fade is blended by both until the older one ends.
+            // Each call stops any earlier fade first, so a second zone entered mid-fade
+            // continues from the live filter values with a single coroutine.
+            StopAllCoroutines();
             StartCoroutine(ReverbTransition(preset));
         }
         IEnumerator ReverbTransition(MReverbPreset input) {
