@@ -163,7 +163,7 @@ namespace Caldavo
 
                 // Advances to the beat where the intro ends on a downbeat. With measure 4, intro
                 // 1, offset 0 and _index 5, the result is 7, since 7 + 1 = 8.
-                while (((scheduleIndex + intro + _offset) % _beatsPerMeasure) != 0)
+                while (_beatsPerMeasure != 0 && ((scheduleIndex + intro + _offset) % _beatsPerMeasure) != 0)
                 {
                     scheduleIndex++;
                 }
@@ -210,7 +210,7 @@ namespace Caldavo
             Handles[0].Play(-1, TimeStamp);
 
             // A negative PlayNext schedules nothing further.
-            if(s.next >= 0)
+            if(s.next >= 0 && Playing.NextIndex < Playing.PItems.Count)
             {
                 Schedule(Playing);
             }
