@@ -31,8 +31,8 @@ namespace Caldavo
         {
             MaxCapacity = Mathf.Max(0, maxCount);
 
-            _stack = new Stack<SourceWrapper>(maxCount);
-            _active = new ActiveChildList(maxCount);
+            _stack = new Stack<SourceWrapper>(MaxCapacity);
+            _active = new ActiveChildList(MaxCapacity);
 
             GeneratePrefab();
 
