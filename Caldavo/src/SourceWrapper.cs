@@ -530,7 +530,7 @@ namespace Caldavo
             }
             _fadeProgress = 0;
             _fadeTime = Mathf.Max(0, fadeTime);
-            FadeVolume = _startVolume = 1f;
+            _startVolume = FadeVolume;
             _targetVolume = 0f;
             _fadeState = FadeDirection.FadingOut;
             _fadeCurve = fadeCurve;
