@@ -17,8 +17,8 @@ namespace Caldavo
         /// <returns></returns>
         public static AnimationCurve StrechCurve(this AnimationCurve input, float timeScale)
         {
-            // Key times are scaled and values kept. Tangents are divided by 100 whatever timeScale
-            // is. For example, a key at time 2 with scale 0.5 moves to time 1.
+            // Key times are scaled and values kept. Tangents are divided by timeScale.
+            // For example, a key at time 2 with scale 0.5 moves to time 1.
             if (input == null)
             {
                 return null;
@@ -28,8 +28,8 @@ namespace Caldavo
             {
                 Keyframe frame = input.keys[i];
                 Keyframe newKey = new Keyframe(frame.time * timeScale, frame.value);
-                newKey.inTangent = frame.inTangent / 100f;
-                newKey.outTangent = frame.outTangent / 100f;
+                newKey.inTangent = frame.inTangent / timeScale;
+                newKey.outTangent = frame.outTangent / timeScale;
                 keys[i] = newKey;
             }
             AnimationCurve curve = new AnimationCurve(keys);
