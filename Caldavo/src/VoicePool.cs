@@ -51,9 +51,7 @@ namespace Caldavo
             _inactive.Remove(obj);
             obj.State = EntityState.Stopped;
 
-            if (!MManager.Config.EnableCulling) return;
-
-            if (obj.ParentObject != null)
+            if (MManager.Config.EnableCulling && obj.ParentObject != null)
             {
                 obj.ParentObject.activeVoices.Remove(obj);
                 obj.ParentObject.inActiveVoices.Remove(obj);
