@@ -299,7 +299,7 @@ namespace BrisaTec.Ccg
 								//		  If a move was not simulated, i.e. was only in the action list that was passed in, 
 								//		  this could be indicative of either a shitty move, or some other reason the move is ignored.
 								//		  In this case the game simulator is used to filter the clearly shitty moves.
-								MoveNode initMove = turn.next ?? match;
+								MoveNode initMove = turn.next ?? new MoveNode(null, nodeid++) { player = action.Item1, action = action.Item2, parentTurn = turn, scoreModifier = scoreModifier };
 								match.initiatingMove = initMove;
 								FirstMovesImproved++;
 							}
@@ -474,6 +474,8 @@ namespace BrisaTec.Ccg
 
 			// take the best combination and move it to the current turn.
 			turn.gameState = best.gameState;
+			turn.myScore = best.myScore;
+			turn.scoreModifier = best.scoreModifier;
 			turn.maxDepth = best.maxDepth + 1;
 			if (turn.turnDepth == 0)
 			{
