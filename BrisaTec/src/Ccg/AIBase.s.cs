@@ -542,15 +542,17 @@ namespace BrisaTec.Ccg
 			}
 			List<SCard> reusableCardList = new List<SCard>(state.maxCount);
 			// Runs hand-size rounds. Each round shuffles the indexes and picks a random count in
-			// minCount..maxCount. Every growing prefix of that shuffle is offered as its own move,
-			// so prefixes shorter than minCount are offered as well. This code requires maxCount
-			// to be no larger than the hand size, otherwise cardIndexes[j] goes out of range.
+			// minCount..maxCount, capped at the hand size. Every growing prefix of that shuffle
+			// that holds at least minCount cards is offered as its own move.
 			for (int i = 0; i < targetPlayer.hand.Count; ++i) {
-				int countCards = evaluator.Rng.GenerateInt(state.minCount, state.maxCount);
+				int countCards = Math.Min(evaluator.Rng.GenerateInt(state.minCount, state.maxCount), cardIndexes.Count);
 				reusableCardList.Clear();
 				Algorithm.Shuffle(cardIndexes, evaluator.Rng);
 				for (int j = 0; j < countCards; ++j) {
 					reusableCardList.Add(targetPlayer.hand[cardIndexes[j]]);
+					if (j + 1 < state.minCount) {
+						continue;
+					}
 					// The same list instance is passed on every call. Whether the builder copies
 					// it is up to BuildShuffleHandCardsIntoLibrary.
 					GameAction choice = GameAction.BuildShuffleHandCardsIntoLibrary(targetPlayer, reusableCardList);
@@ -664,8 +666,9 @@ namespace BrisaTec.Ccg
 				sortedHandList.Sort(SCardComparerRankingDescending);
 			}
 
-			ActionTarget[] actTArray = new ActionTarget[state.count];
-			for (int i = 0; i < state.count; ++i) {
+			int discardCount = Math.Min(state.count, sortedHandList.Count);
+			ActionTarget[] actTArray = new ActionTarget[discardCount];
+			for (int i = 0; i < discardCount; ++i) {
 				actTArray[i] = sortedHandList[i].BuildActionTarget();
 			}
 			evaluator.AddAction(gs, actingPlayer, GameAction.BuildDiscardEffect(actingPlayer, actTArray.ToArray()),
