@@ -92,7 +92,7 @@ namespace BrisaTec.Ccg
             List<GUID> achievementGuids = new List<GUID>();
             foreach (SAchievementState achievementState in ActiveAchievements)
             {
-                if (GameScript.MatchesConditionContext(matchType, achievementState.AchievementSpec.ConditionContext))
+                if ((achievementState.AchievementSpec != null) && GameScript.MatchesConditionContext(matchType, achievementState.AchievementSpec.ConditionContext))
                 {
                     achievementGuids.Add(achievementState.Guid);
                 }
@@ -190,7 +190,7 @@ namespace BrisaTec.Ccg
         {
             foreach (SAchievementState achievementState in ActiveAchievements)
             {
-                if (achievementState.AchievementSpec.Enabled)
+                if ((achievementState.AchievementSpec != null) && achievementState.AchievementSpec.Enabled)
                 {
                     if (!(achievementState.AchievementSpec.GameScriptEvent & gameEvent).HasAnyFlags)
                     {
@@ -427,7 +427,7 @@ namespace BrisaTec.Ccg
             List<GUID> achievementGuids = new List<GUID>();
             foreach (SAchievementState achievementState in ActiveAchievements)
             {
-                if (GameScript.MatchesConditionContext(matchType, achievementState.AchievementSpec.ConditionContext))
+                if ((achievementState.AchievementSpec != null) && GameScript.MatchesConditionContext(matchType, achievementState.AchievementSpec.ConditionContext))
                 {
                     achievementGuids.Add(achievementState.Guid);
                 }
