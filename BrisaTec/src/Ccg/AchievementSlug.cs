@@ -146,7 +146,7 @@ namespace BrisaTec.Ccg
         {
             if (XDebug.Verify(ClaimButton != null, XDebug.Params))
             {
-                // Disabled immediately to block repeated claims. OnClaimed re-enables it.
+                // Disabled immediately to block repeated claims. OnClaimed, or declining the warning, re-enables it.
                 ClaimButton.Instance.interactable = false;
             }
 
@@ -174,6 +174,10 @@ namespace BrisaTec.Ccg
                     }
 
                     ClientController.Instance.ClaimAchievementReward(AchievementState.Guid, this, OnClaimed);
+                }
+                else if (ClaimButton != null)
+                {
+                    ClaimButton.Instance.interactable = true;
                 }
             });
         }
