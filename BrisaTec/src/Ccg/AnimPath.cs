@@ -222,7 +222,7 @@ namespace BrisaTec.Ccg {
     /// <summary>
     /// When the list is empty, a start node is seeded from the current transform unless the range
     /// already begins at time 0 with more than one node. The seeded node takes its UV and texture
-    /// scale from the material only if the first incoming node animates them.
+    /// scale from the material only if some incoming node animates them.
     /// </summary>
     public void AddNodes(IEnumerable<Node> range) {
       if (range == null || !range.Any()) {
@@ -248,12 +248,12 @@ namespace BrisaTec.Ccg {
           node.scale = transform.localScale;
           using (var it = range.GetEnumerator()) {
             if (it.MoveNext()) {
-              if ((it.Current.flags & FieldFlags.UV) != 0) {
+              if (range.Any(n => (n.flags & FieldFlags.UV) != 0)) {
                 Material material = Material;
                 node.param0 = material.mainTextureOffset.x;
                 node.param1 = material.mainTextureOffset.y;
               }
-              if ((it.Current.flags & FieldFlags.MaterialScale) != 0) {
+              if (range.Any(n => (n.flags & FieldFlags.MaterialScale) != 0)) {
                 Material material = Material;
                 node.param2 = material.mainTextureScale.x;
                 node.param3 = material.mainTextureScale.y;
@@ -281,6 +281,14 @@ namespace BrisaTec.Ccg {
         }
         if ((node.flags & FieldFlags.Scale) == 0) {
           node.scale = prevNode.scale;
+        }
+        if ((node.flags & FieldFlags.UV) == 0) {
+          node.param0 = prevNode.param0;
+          node.param1 = prevNode.param1;
+        }
+        if ((node.flags & FieldFlags.MaterialScale) == 0) {
+          node.param2 = prevNode.param2;
+          node.param3 = prevNode.param3;
         }
         nodes[i] = node;
       }
@@ -494,6 +502,10 @@ namespace BrisaTec.Ccg {
           }
         }
 
+        if (!deactivated && nodes[curNode].action != null) {
+          nodes[curNode].action();
+        }
+
         Cancel();
       }
     }
@@ -657,6 +669,7 @@ namespace BrisaTec.Ccg {
         Node curnend = ani.nodes[ani.Count - 1];
         nend.time = nend.time > curnend.time ? nend.time : curnend.time;
         ani.nodes[ani.Count - 1] = nend;
+        ani.spline = null;
         ani.validate();
       }
 
