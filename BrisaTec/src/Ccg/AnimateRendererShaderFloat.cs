@@ -33,6 +33,7 @@ namespace BrisaTec.Ccg
                 // With a final material set, the animated copy is a separate instance that can be
                 // thrown away on disable.
                 animatingMaterial = new Material(Renderer.material);
+                Renderer.material = animatingMaterial;
             } else
             {
                 animatingMaterial = Renderer.material;
