@@ -90,6 +90,7 @@ namespace BrisaTec.Ccg
         {
             ToAnimateRectTransform.anchoredPosition = TargetAnchor;
             ToAnimateRectTransform.sizeDelta = TargetSize;
+            IsScheduledForDestroy = true;
             if( Callback != null )
             {
                 Callback.Invoke();
