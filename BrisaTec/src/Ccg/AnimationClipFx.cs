@@ -75,7 +75,7 @@ namespace BrisaTec.Ccg
             }
 
             // play the animation clip
-            if (referenceAnimation != null)
+            if (referenceAnimation != null && AnimationClip != null)
             {
                 // AddClip is called on every start so the clip exists by name before the state
                 // lookup; AnimationClip must be non-null here or the name access throws.
