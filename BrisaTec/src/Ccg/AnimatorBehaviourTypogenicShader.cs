@@ -37,6 +37,7 @@ namespace BrisaTec.Ccg
                 // A separate copy, so the final material can replace it on exit and the copy can
                 // be destroyed.
                 animatingMaterial = new Material(meshRenderer.material);
+                meshRenderer.material = animatingMaterial;
             }
             else
             {
