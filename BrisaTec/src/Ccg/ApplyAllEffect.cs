@@ -307,6 +307,7 @@ namespace BrisaTec.Ccg
                         // Lane targets are visited even when the lane holds no creature or
                         // enchantment.
                         var subcontext = new SActivationContext(context.sgame, context.sactor, context.triggers, team.GetLaneEntity(i), context.originalTargets, context.relation, context.sactor.Lane, i, context.originalSrcLane, context.originalLane, context.ValueStore);
+                        subcontext.Ability = context.Ability;
                         string error = TryActivateSecondaryEffect(ref subcontext, ref context, ability, effectIndex, secondaryEffect, ref activationResult);
 
                         if (error != null)
