@@ -632,6 +632,8 @@ public class ArenaPanel : XBandPanel<ArenaPanel> {
                         ClientController.Instance.Send(new ArenaAction_ClFe(token,
                           ArenaState.EAction.CollectReward, 0));
                     }
+                } else {
+                    Interactable = true;
                 }
             });
     }
