@@ -97,6 +97,10 @@ namespace BrisaTec.Ccg
     public void Reset()
     {
       MonoBehaviourUtil.SafeStopCoroutine(this, ref DoUpdateAndLoadAssetBundlesAsyncCoroutine);
+      foreach (string loadedBundleName in loadedAssetBundles.Keys.ToList())
+      {
+        UnloadAssetBundle(loadedBundleName);
+      }
       State = EState.NotLoaded;
       Error = null;
     }
@@ -421,6 +425,13 @@ namespace BrisaTec.Ccg
           }
         }
         bundledResourceDictionary.RemoveAll(keysToRemove);
+        if (bundle.assetBundle.isStreamedSceneAssetBundle)
+        {
+          foreach (string scenePath in bundle.assetBundle.GetAllScenePaths())
+          {
+            sceneAssetLookup.Remove(Path.GetFileNameWithoutExtension(scenePath));
+          }
+        }
         // Unload(true) also destroys objects already loaded from this bundle.
         bundle.assetBundle.Unload(true);
       }
@@ -514,8 +525,7 @@ namespace BrisaTec.Ccg
         string[] scenePaths = assetBundle.GetAllScenePaths();
         foreach (string scenePath in scenePaths)
         {
-          // Dictionary.Add throws if two scene files share a file name, or if a scene bundle is
-          // loaded again after an unload, because scene entries are never removed.
+          // Dictionary.Add throws if two scene files share a file name.
           sceneAssetLookup.Add(Path.GetFileNameWithoutExtension(scenePath), scenePath);
         }
       }
