@@ -187,6 +187,13 @@ namespace BrisaTec.Ccg
 			if(!XDebug.Verify(null != collection))
 				yield break;
 
+			// In stand-alone mode there is no server to perform the trade, so the panel just closes.
+			if(ClientController.Instance.IsStandAlone)
+			{
+				ModalStates.Instance.Clear(ModalState.Crafting);
+				yield break;
+			}
+
 			// buttons are one time clicks enough to lock these.
 			ProxyButton.VerifySetButtonInteractable(OKButton, false);
 			ProxyButton.VerifySetButtonInteractable(CancelButton, false);
