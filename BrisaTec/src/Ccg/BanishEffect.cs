@@ -42,11 +42,14 @@ namespace BrisaTec.Ccg
                 
                 if (creature != null)
                 {
-                    // Ward handling runs even on the dry run, and a warded target does not clear
-                    // NoTargets or set Success.
+                    // Ward handling is checked even on the dry run, but the ward only triggers when
+                    // performing, and a warded target does not clear NoTargets or set Success.
                     if (respectWarded && creature.HasEffectFlag(CardEffectFlag.Warded))
                     {
-                        creature.WardEffect(context.sgame);
+                        if (perform)
+                        {
+                            creature.WardEffect(context.sgame);
+                        }
                         result.Warded = true;
                         continue;
                     }
