@@ -1032,14 +1032,18 @@ namespace BrisaTec.Ccg
                 {
                     if ( XDebug.Verify( GameDatabase.UiData.CardTextMaterialInverse != null ) )
                     {
-                        cardTextRenderer.materials[ 0 ] = GameDatabase.UiData.CardTextMaterialInverse;
+                        Material[] textMats = cardTextRenderer.materials;
+                        textMats[ 0 ] = GameDatabase.UiData.CardTextMaterialInverse;
+                        cardTextRenderer.materials = textMats;
                     }
                 }
                 else
                 {
                     if ( XDebug.Verify( GameDatabase.UiData.CardTextMaterialDefault != null ) )
                     {
-                        cardTextRenderer.materials[ 0 ] = GameDatabase.UiData.CardTextMaterialDefault;
+                        Material[] textMats = cardTextRenderer.materials;
+                        textMats[ 0 ] = GameDatabase.UiData.CardTextMaterialDefault;
+                        cardTextRenderer.materials = textMats;
                     }
                 }
             }
