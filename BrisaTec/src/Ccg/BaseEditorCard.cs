@@ -690,7 +690,7 @@ namespace BrisaTec.Ccg
             {
                 // Makes at most one VFX instance per card. It needs the container to have a
                 // NewCardVfx prefab.
-                if (newVfx == null && container.NewCardVfx != null)
+                if (newVfx == null && container != null && container.NewCardVfx != null)
                 {
                     newVfx = Instantiate<ParticleSystem>(container.NewCardVfx, transform);
                     newVfx.transform.localPosition = Vector3.zero;
