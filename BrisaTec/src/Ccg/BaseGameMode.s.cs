@@ -20,7 +20,7 @@ namespace BrisaTec.Ccg
 
         /// <summary>
         /// Keeps one deck chosen among the non-empty decks as it walks the list. The first
-        /// non-empty deck is always taken. Each later one replaces it when GenerateInt(i) returns
+        /// non-empty deck is always taken. Each later one replaces it when GenerateInt(i + 1) returns
         /// 0, where i counts the non-empty decks seen before it. Null or empty decks neither count
         /// nor get picked. Returns null if none are usable.
         /// </summary>
@@ -35,7 +35,7 @@ namespace BrisaTec.Ccg
             {
                 if (deck != null && deck.Count > 0)
                 {
-                    if ((selectedDeck == null) || (rng.GenerateInt(i) == 0))
+                    if ((selectedDeck == null) || (rng.GenerateInt(i + 1) == 0))
                     {
                         selectedDeck = deck;
                     }
