@@ -284,10 +284,16 @@ namespace BrisaTec.Ccg
 			}
 
 			// Remove the card from it's current place
+			bool priorSuccess = result.Success;
+			result.Success = false;
 			removeCardFromSource(ref context, scard, ability, effectIndex, perform, ref result);
 			// Stops if the source check failed. A card found in neither hand nor graveyard still
 			// counts as Success and is sent on.
-			if (!result.Success) return;
+			if (!result.Success)
+			{
+				result.Success = priorSuccess;
+				return;
+			}
 
 			// Send the card somewhere
 			sendCardToDestination(ref context, scard, destination, ability, effectIndex, perform, ref result);
