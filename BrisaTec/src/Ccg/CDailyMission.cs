@@ -28,12 +28,13 @@ namespace BrisaTec.Ccg {
         }
 
         /// <summary>
-        /// Keeps the same state object so the slot can be reused; Data is left unchanged.
+        /// Keeps the same state object so the slot can be reused; Data is cleared.
         /// </summary>
         public void Clear() {
             State.Guid = GUID.Invalid;
             State.IsComplete = false;
             State.CurrentValue = 0;
+            Data = null;
         }
         
         public override string ToString() {
