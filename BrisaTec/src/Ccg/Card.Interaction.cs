@@ -966,9 +966,10 @@ namespace BrisaTec.Ccg
         private bool canTargetPlayerCard(SGame sgame, SCard scard, SCardAbility ability, SCard targetCard, TriggerSet trigger)
         {
             SActivationContext context = new SActivationContext(sgame, scard, trigger, targetCard);
-            // A passing trigger condition is enough on its own; otherwise the ability's own target
-            // test decides.
-            if (ability.Data.triggerConditionEval != null && ability.Data.triggerConditionEval.Evaluate(ref context) != 0L)
+            // A passing trigger condition still needs the ability's own target test; otherwise the
+            // ability's own target test decides.
+            if (ability.Data.triggerConditionEval != null && ability.Data.triggerConditionEval.Evaluate(ref context) != 0L
+                && ability.IsTriggeredOnTarget(context))
             {
                 return true;
             }
