@@ -74,7 +74,7 @@ namespace BrisaTec.Ccg
                     SnapBackToHand();
                     ModalStates.Instance.Set(ModalState.TargetingPlayerCard);
                     SPlayer targetSPlayer = sgame.GetPlayer(player.Index);
-                    sgame.ActingPlayer = player.Index;
+                    sgame.ActingPlayer = Owner.Index;
                     CardAbilities.GetPlayerCardTargetCounts(sgame, sCard, Trigger.CastSpell, targetSPlayer, out var minCount, out var maxCount);
                     cardWheel.Cancel();
                     cardWheel.ClearValues();
@@ -216,6 +216,7 @@ namespace BrisaTec.Ccg
                     else
                     {
                         cancelCasting();
+                        ModalStates.Instance.Clear(ModalState.TargetingPlayerCard);
                     }
                 }
                 else
