@@ -740,7 +740,7 @@ namespace BrisaTec.Ccg
                 }
             }
 
-            return false;
+            return CardData.abilityCascadeType == AbilityCascadeType.PriorDependency && GetAbilities().Length > 0;
         }
 
         public bool CanClobber(SCreature toClobber)
