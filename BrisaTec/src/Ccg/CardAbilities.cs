@@ -211,36 +211,42 @@ namespace BrisaTec.Ccg
                     if(bCostNone == false)
                         strbCost.Append(", ");
                     strbCost.AppendFormat(Localization.Get(cost.costDiscardCards == 1 ? "Discard1Desc" : "DiscardNDesc"), cost.costDiscardCards);
+                    bCostNone = false;
                 }
                 if(cost.costSacrificeGem > 0)
                 {
                     if(bCostNone == false)
                         strbCost.Append(", ");
                     strbCost.AppendFormat(Localization.Get(cost.costSacrificeGem == 1 ? "Sac1GemDesc" : "SacNGemDesc"), cost.costSacrificeGem);
+                    bCostNone = false;
                 }
                 if(cost.costCreatureLife > 0)
                 {
                     if(bCostNone == false)
                         strbCost.Append(", ");
                     strbCost.AppendFormat(Localization.Get("CreatureLifeCostDesc"), cost.costCreatureLife);
+                    bCostNone = false;
                 }
                 if(cost.costPlayerLife > 0)
                 {
                     if(bCostNone == false)
                         strbCost.Append(", ");
                     strbCost.AppendFormat(Localization.Get("PlayerLifeCostDesc"), cost.costPlayerLife);
+                    bCostNone = false;
                 }
                 if(cost.costSacrificeSelf == true)
                 {
                     if (bCostNone == false)
                         strbCost.Append(", ");
                     strbCost.AppendFormat(Localization.Get("SacrificeSelf"));
+                    bCostNone = false;
                 }
                 if(cost.costSacrificeCreature > 0)
                 {
                     if(bCostNone == false)
                         strbCost.Append(", ");
                     strbCost.AppendFormat(Localization.Get(cost.costSacrificeCreature == 1 ? "SacACreature" : "SacNCreatures"), cost.costSacrificeCreature);
+                    bCostNone = false;
                 }
             }
             // An ability with no cost at all still shows a zero-mana glyph before the colon.
