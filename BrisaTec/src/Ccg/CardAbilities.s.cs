@@ -1157,10 +1157,11 @@ namespace BrisaTec.Ccg
             {
                 for (var ii = 0; ii < ability.Data.effects.Length; ++ii)
                 {
-                    if (ability.Data.effects[ii].effectType == CardEffect.Type.TriggeredTargetedAbility)
+                    if (ability.Data.effects[ii].effectType == CardEffect.Type.TriggeredTargetedAbility &&
+                        ability.Data.effects[ii].secondaryAbility != GUID.Invalid)
                     {
                         var innerAbility = GrantAbilityEffect.SetupTriggeredAbility(context.ActivationContext.sgame, carddata, ability, ii);
-                        if (alreadySilenced && isUnsilenceable &&
+                        if (alreadySilenced && !isUnsilenceable &&
                             (innerAbility.Data.abilityFlags & CardAbilityData.Flags.Unsilenceable) == 0 &&
                             (innerAbility.AbilityFlags & SCardAbility.Flags.Unsilenceable) == 0)
                         {
