@@ -371,11 +371,12 @@ namespace BrisaTec.Ccg {
 					continue;
 				}
 
-				// Effect is null when effectType is None, so the read of effect.Effect.Flags below
-				// requires every present slot to have a type.
+				// Effect is null when effectType is None, so such a slot adds no effect flags.
 				effect.Effect = TryGetCardEffect(effect.effectType);
 				effect.SecondaryEffect = TryGetCardEffect(effect.secondaryEffectType);
-				effectFlags |= effect.Effect.Flags;
+				if (effect.Effect != null) {
+					effectFlags |= effect.Effect.Flags;
+				}
 
 				if (effect.secondaryCost != null) {
 					// Interns the cost so equal secondary costs across abilities share one
@@ -661,12 +662,13 @@ namespace BrisaTec.Ccg {
 				}
 				else {
 					// An untyped first effect takes its type from the ability name. If that also
-					// fails, the ability is logged and skipped without PostProcess, yet it stays
-					// in byguid.
+					// fails, the ability is logged and removed without PostProcess.
 					if (ca.effects[0].effectType == CardEffect.Type.None) {
 						ca.effects[0].effectType = CardEffect.GetTypeFromName(ca.name);
 						if (ca.effects[0].effectType == CardEffect.Type.None) {
 							XDebug.LogError("Invalid CardEffect.Type for ability {0}.", ca.name);
+							removeGuids.Add(item.Key);
+							byname.Remove(ca.name);
 							continue;
 						}
 					}
@@ -700,7 +702,8 @@ namespace BrisaTec.Ccg {
 			XDebug.Verify((Depletion = GetByName("Depletion")) != null);
 
 
-			// Removed abilities keep their byname entry; only byguid drops them.
+			// Removed abilities keep their byname entry, except one with no effect type, which
+			// left it above; byguid drops them all.
 			foreach (var guid in removeGuids) {
 				byguid.Remove(guid);
 			}
