@@ -278,6 +278,7 @@ namespace BrisaTec.Ccg
 			{
 				base.Update();
 				handleKeyboardInput();
+				handleJoystickInput();
 				handleMouseInput();
 			}
 		}
