@@ -769,7 +769,7 @@ namespace BrisaTec.Ccg
 
 		protected static void MergeStealthActivationResult(ref ActivationResultType result, ActivationResultType stealthActivationResult)
 		{
-			result &= (stealthActivationResult & ActivationResultType.HasStealth);
+			result |= (stealthActivationResult & ActivationResultType.HasStealth);
 			result |= (stealthActivationResult & ActivationResultType.IsAbilityRevealedToLocalPlayer);
 		}
 
