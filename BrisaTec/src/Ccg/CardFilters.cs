@@ -120,12 +120,12 @@ public class CardFilters : MonoBehaviour{
         animateSize.WidthStart = buttonSize.x;
         animateSize.WidthEnd = sizerSize.x;
         groupButton.SetClickAction(() => onClickExpandGroupButton(groupType));
-        groupInfos.Add(groupType, new GroupInfo {
+        groupInfos[groupType] = new GroupInfo {
             GroupAnimator = groupAnimator,
             GroupButton = groupButton,
             GroupSizer = sizerRectTransform,
             GroupAnimateSize = animateSize
-        });
+        };
         updateGroupName(groupType, false);
     }
 
@@ -448,7 +448,7 @@ public class CardFilters : MonoBehaviour{
 
             // Shift combinations reuse letters that plain shortcuts already use, which is why they
             // need the exact-modifier check.
-            if (InputController.IsShiftModifier && !InputController.IsControlModifier && !InputController.IsAltModifier) {
+            if (InputController.IsShiftModifier && !InputController.IsControlModifier && !InputController.IsAltModifier && !searchFocused) {
                 if (Input.GetKeyDown(KeyCode.R)) {
                     keyToggleButton(GroupType.Rarity, RarityButtons, 2);
                 }
