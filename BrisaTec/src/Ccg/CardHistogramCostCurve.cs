@@ -49,10 +49,7 @@ namespace BrisaTec.Ccg
 				}
 			}
 
-			if (!anyCards)
-			{
-				MonoBehaviourUtil.SetGameObjectActive(this.gameObject, false);
-			}
+			MonoBehaviourUtil.SetGameObjectActive(this.gameObject, anyCards);
 
 			return anyCards;
 		}
