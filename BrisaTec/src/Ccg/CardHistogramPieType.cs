@@ -30,7 +30,7 @@ namespace BrisaTec.Ccg
     }
 
     /// <summary>
-    /// Only indexes 0..3 are filled. Type 4 gets the array's default, a transparent black.
+    /// Indexes 0..3 have their own colours. Type 4 gets white, the same colour used for unknown types.
     /// </summary>
     private static Color[] ColorLookup = null;
 
@@ -48,6 +48,7 @@ namespace BrisaTec.Ccg
         ColorLookup[1]   = mc(0xC5ACD3);
         ColorLookup[2]   = mc(0xD5E6AF);
         ColorLookup[3]   = mc(0xABB7DD);
+        ColorLookup[4]   = Color.white;
       }
     }
 
