@@ -474,6 +474,7 @@ namespace BrisaTec.Ccg
 					if (pair.Value.Count > cardCount)
 					{
 						// restrict by owned count
+						this.count -= pair.Value.Count - cardCount;
 						pair.Value.Count = cardCount;
 						anyChanges = true;
 					}
@@ -485,6 +486,7 @@ namespace BrisaTec.Ccg
 						if (pair.Value.Count > maxCount)
 						{
 							// restrict by rarity
+							this.count -= pair.Value.Count - maxCount;
 							pair.Value.Count = maxCount;
 							anyChanges = true;
 						}
