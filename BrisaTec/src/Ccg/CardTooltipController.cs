@@ -465,8 +465,8 @@ namespace BrisaTec.Ccg
         }
         private void showDelayed(MonoBehaviour behaviour, Transform target, BaseCard card, bool temp, Func<bool> stillShow = null, bool checkModalStateSelectionDisabled = true, bool reposition = true)
         {
-            // The same behaviour hovering again does not restart the delay timer.
-            if (cur != null && cur.behaviour == behaviour) return;
+            // The same behaviour hovering again over the same card does not restart the delay timer.
+            if (cur != null && cur.behaviour == behaviour && cur.card == card) return;
             hideOthers();
             hideAll();
 
@@ -665,6 +665,7 @@ namespace BrisaTec.Ccg
                 if (cur.temp)
                 {
                     hiding.Add(card);
+                    cur = null;
                 }
                 yield break;
             }
