@@ -226,9 +226,9 @@ namespace BrisaTec.Ccg
 				height += y;
 				width = XMath.Max(width - x, 100f);
 				var lh = rt.rect.height;
-				// Adds one label height per modifier beyond the first. With three modifiers and lh
-				// = 30 this adds 60, and with none or one it adds 0.
-				height += XMath.Max(0, modifiers?.Count - 1 ?? 0) * lh;
+				// Adds one label height per modifier. With three modifiers and lh = 30 this adds
+				// 90, and with none it adds 0.
+				height += XMath.Max(0, modifiers?.Count ?? 0) * lh;
 			}
 			return height;
 		}
