@@ -49,10 +49,9 @@ namespace BrisaTec.Ccg
         while (enumerator.MoveNext())
         {
           SLibCard current = enumerator.Current;
-          // A card that fails the filter ends the whole loop with return, not continue, so the
-          // cards after it are not recorded and the dirty flag below is not set.
+          // A card that fails the filter is skipped, and the loop moves on to the next card.
           if (!shouldTrackCard(playerIndex, current.iid, current.Guid, 0U, CardTracker.TrackedZone.Library))
-            return;
+            continue;
           CardTracker.CardStatus cardStatus;
           // Each iid may be added once only; a duplicate trips the verify and keeps the existing
           // entry unchanged.
