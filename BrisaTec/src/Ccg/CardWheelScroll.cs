@@ -226,7 +226,7 @@ namespace BrisaTec.Ccg
                     visible = false;
                 }
                 midX = host - rad * Mathf.Sin(rat) * XSplay;
-                midZ = rad * Mathf.Sin(rat) * ZSplay;
+                midZ = rad * (1f - Mathf.Cos(rat)) * ZSplay;
             }
             else if (midX > hoxt + 2f)
             {
@@ -239,7 +239,7 @@ namespace BrisaTec.Ccg
                     visible = false;
                 }
                 midX = hoxt + rad * Mathf.Sin(rat) * XSplay;
-                midZ = rad * Mathf.Sin(rat) * ZSplay;
+                midZ = rad * (1f - Mathf.Cos(rat)) * ZSplay;
             }
 
             pos = this.content.TransformPoint(new Vector3(midX, 0f, midZ));
