@@ -54,6 +54,7 @@ namespace BrisaTec.Ccg
 
             initLookup();
 
+            if (this.Title != null) this.Title.text = title;
             this.callback = callback;
             int idx;
             // Existing child buttons are reused first, extra ones are instantiated, and leftovers
