@@ -183,7 +183,7 @@ namespace BrisaTec.Ccg
 							DailyMissionData data = MTSingleton<DailyMissionDatabase>.Instance.Get(dailyMissionGuid);
 
 							dailyMission.CurrentValue += incrementAmount;
-							if (dailyMission.IsComplete == false && dailyMission.CurrentValue > data.Threshold)
+							if (dailyMission.IsComplete == false && dailyMission.CurrentValue >= data.Threshold)
 								dailyMission.IsComplete = true;
 
 							SaveLocal();
