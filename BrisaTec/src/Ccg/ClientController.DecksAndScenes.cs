@@ -338,15 +338,20 @@ namespace BrisaTec.Ccg {
 		}
 
 		void getAllDecksHasDecklist(Action<bool> onRetrieveDecks = null) {
-			// Neither early check returns, so the request below is sent even when not logged in or
-			// when all decks are held, and the callback can then run a second time from the reply.
-			if (!XDebug.Verify(IsLoggedIn) &&
-				onRetrieveDecks != null) {
-				onRetrieveDecks(false);
+			// Both early checks return, so the request below is sent only when logged in and some
+			// decks are still missing, and the callback runs once.
+			if (!XDebug.Verify(IsLoggedIn)) {
+				if (onRetrieveDecks != null) {
+					onRetrieveDecks(false);
+				}
+				return;
 			}
 
-			if (HasAllDecks && onRetrieveDecks != null) {
-				onRetrieveDecks(true);
+			if (HasAllDecks) {
+				if (onRetrieveDecks != null) {
+					onRetrieveDecks(true);
+				}
+				return;
 			}
 
 			// The Known list carries every deck id already held, so the reply can skip those; the
