@@ -878,11 +878,15 @@ namespace BrisaTec.Ccg
                     var response = untypedResponse as WeeklyChestOpenResponse_FeCl;
                     if (response != null)
                     {
-                        // The chest timestamps are taken from the response, and the emblem cost is
-                        // deducted from the local count before the callback runs.
+                        // The chest timestamps are taken from the response, and when the chest
+                        // opened without error the emblem cost is deducted from the local count
+                        // before the callback runs.
                         this.playerData.WeeklyChestLastOpen = response.LastOpen;
                         this.playerData.WeeklyChestEnergyTimestamp = response.EnergyTimestamp;
-                        this.playerData.Emblems -= GameSettings.WeeklyChestEmblemCost;
+                        if (response.Error == null)
+                        {
+                            this.playerData.Emblems -= GameSettings.WeeklyChestEmblemCost;
+                        }
                         callback?.Invoke(response.Rewards, response.Error);
                         return;
                     }
