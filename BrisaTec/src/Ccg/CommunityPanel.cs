@@ -140,6 +140,7 @@ namespace BrisaTec.Ccg
 				}
 
 				Instance = UnityEngine.Object.Instantiate(prefab, parent, false);
+				Instance.panelParams = panelParams;
 				Instance.SetActive(true);
 				Instance.initialize();
 
@@ -151,6 +152,7 @@ namespace BrisaTec.Ccg
 				return Instance;
 			}
 
+			Instance.panelParams = panelParams;
 			Instance.SetActive(true);
 			Instance.setup();
 			Instance.CanvasGroupLerpToggle.IsOn = true;
