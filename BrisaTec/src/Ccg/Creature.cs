@@ -2002,7 +2002,7 @@ public class Creature
             }
         }
         else if (AttackProngState == EAttackProngState.FrenzySingleProng && !isAttacking) {
-            if ((!couldActivateForFrenzySwing || !hasAttackPower) || hasCreatureForcingBlock || DefenderCantAttack || AttackRestriction) {
+            if ((!couldActivateForFrenzySecondSwing || !hasAttackPower) || hasCreatureForcingBlock || DefenderCantAttack || AttackRestriction) {
                 AddAttackProngClipAndPlay(frenzySingleSwingEndClip);
                 AttackProngState = EAttackProngState.None;
 				RemoveAttackProngClip(frenzySingleSwingBeginClip);
