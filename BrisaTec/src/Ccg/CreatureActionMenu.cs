@@ -323,8 +323,8 @@ namespace BrisaTec.Ccg
 
 
         /// <summary>
-        /// This refreshes interactability every frame. Unlike ShowPage, it checks only
-        /// CanActivateAbility and not HasValidTargets.
+        /// This refreshes interactability every frame. Like ShowPage, it checks both
+        /// CanActivateAbility and HasValidTargets.
         /// </summary>
         void Update()
         {
@@ -350,7 +350,8 @@ namespace BrisaTec.Ccg
                         bool isInteractable = false;
                         isInteractable = SceneSingleton<GameController>.Instance.ForEachPlayerUntilSuccess(player =>
                         {
-                            if (this.creature.CanActivateAbility(player, ability, actionMenuTarget.AbilityIndex, false))
+                            if (this.creature.CanActivateAbility(player, ability, actionMenuTarget.AbilityIndex, false) &&
+                                this.creature.HasValidTargets(player, ability, actionMenuTarget.AbilityIndex))
                             {
                                 return true;
                             }
