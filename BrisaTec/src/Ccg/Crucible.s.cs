@@ -67,8 +67,7 @@ namespace BrisaTec.Ccg
 			{
 				foreach (var connection in layoutData.Connections)
 				{
-					// A connection naming a node index that has no state entry is skipped, so a
-					// tile that failed to resolve during generation also drops every link to it.
+					// A connection naming a node index that has no state entry is skipped.
 					if (GetSCrucibleNodeOrVerify(idToSCrucibleNode, connection, connection.Id1, out var node1) && GetSCrucibleNodeOrVerify(idToSCrucibleNode, connection, connection.Id2, out var node2))
 					{
 						// Links are added both ways, so the graph is undirected.
@@ -127,7 +126,7 @@ namespace BrisaTec.Ccg
 			var state = new CrucibleState(DBID.Generate(DBID.Class.Other), layoutData.Guid, deck);
 			var defaultTileListPicker = new Picker<CrucibleTileListEntry>(GetWeight);
 			// Fallback with a single entry of weight 1, used when a node's tile list is missing;
-			// its GUID is not expected to resolve, so that node is then skipped.
+			// its GUID is not expected to resolve, so that node then gets a placeholder state.
 			defaultTileListPicker.Add(new CrucibleTileListEntry { TileGuid = new GUID(ulong.MaxValue), Weight = 1 });
 			var defaultMobListPicker = new Picker<CrucibleMobTableEntry>(GetWeight);
 			defaultMobListPicker.Add(new CrucibleMobTableEntry { MobGuid = new GUID(ulong.MaxValue), Weight = 1 });
@@ -225,9 +224,13 @@ namespace BrisaTec.Ccg
 							eventHandler.InitializeNodeState(nodeState);
 						}
 					}
-					// Reached only when the tile resolved, so a node whose tile is missing leaves
-					// no entry and later indices shift relative to layout ids.
+					// Reached only when the tile resolved; a node whose tile is missing gets a
+					// placeholder entry below so indices stay aligned with layout ids.
 					state.Nodes.Add(nodeState);
+				}
+				else
+				{
+					state.Nodes.Add(new CrucibleNodeState(GUID.Invalid, GUID.Invalid, GUID.Invalid, 0UL));
 				}
 			}
 
