@@ -243,6 +243,7 @@ namespace BrisaTec.Ccg
         {
             int connectionCount = this.Connections.Count;
             int connectionsAnimated = 0;
+            Action completeCallback = this.animateCompleteCallback;
             foreach (var c in this.Connections)
             {
                 c.Connector.AnimateReachable(c.Other, () =>
@@ -251,17 +252,17 @@ namespace BrisaTec.Ccg
                     // so the count can complete during this loop.
                     if (++connectionsAnimated >= connectionCount)
                     {
-                        if (this.animateCompleteCallback != null)
+                        if (completeCallback != null)
                         {
-                            this.animateCompleteCallback();
+                            completeCallback();
                         }
                     }
                 });
             }
 
             SetIsComplete(true);
-            // Cleared after the loop, so callbacks deferred by path animations read null when they
-            // finish later and are skipped.
+            // Cleared after the loop; callbacks deferred by path animations use the captured copy
+            // when they finish later.
             this.animateCompleteCallback = null;
         }
 
