@@ -138,7 +138,7 @@ public class CDailyMissionCollection {
 	            // A new daily mission fills the first empty slot; if none is free it is silently
 	            // dropped.
 	            foreach (var mission in DailyMissions) {
-	                if (!mission.Guid.IsValid) {
+	                if (!mission.Guid.IsValid && !GuidToDailyMissions.ContainsKey(newMission.Guid)) {
 	                    mission.setValues(newMission);
 	                    if (!newMission.Guid.IsValid) break;    // setting invalid does not change state
 	                    GuidToDailyMissions.Add(newMission.Guid, mission);
@@ -196,8 +196,9 @@ public class CDailyMissionCollection {
 	public bool HandleDailyMissionsRemoved(DailyMissionsRemoved_FeCl message) {
         if (!XDebug.Verify(message != null && DailyMissions != null)) return false;
 
-        // A null Missions list would throw here, unlike the null check in
+        // A null Missions list means nothing to remove, as with the null check in
         // HandleDailyMissionsAdded.
+        if (message.Missions == null) return true;
         foreach (SDailyMissionState ms in message.Missions) {
             remove(ms.Guid);
             if (DailyMissionsPanel.Instance.ExistsInScene()) 
