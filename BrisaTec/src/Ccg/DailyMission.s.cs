@@ -291,6 +291,9 @@ namespace BrisaTec.Ccg {
 				// This reads and advances RollSeed on every pick, so each mission added in this
 				// loop sees the ones added before it through the exclusive tags.
 				var mission = AddDailyMission( playerData.Level );
+				if( mission == null ) {
+					break;
+				}
 				addedMissions.Add( mission.SerializeForClient() );
 				SMetrics.Instance.BeginWrite( new SMetricsDailyMissionAdd( playerData.AccountId, mission.Guid ) );
 			}
