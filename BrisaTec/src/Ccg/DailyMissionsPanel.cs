@@ -304,6 +304,10 @@ namespace BrisaTec.Ccg
       RewardsRefreshTimeText.text = Localization.GetCountdownTimer("RewardsRefresh", NextRewardsRefreshCountDown);
       var tenSeconds = TimeSpan.FromSeconds(5); // server updates mission data every ten seconds, just request more often than that
       var dailyMissionCollection = GlobalSingleton<ClientController>.Instance.DailyMissionCollection;
+      if (dailyMissionCollection == null)
+      {
+        return;
+      }
       // Missions are requested only while some daily slot has no valid Guid, the collection
       // predates the last reward refresh, and at least 5 local seconds have passed since the last
       // request.
