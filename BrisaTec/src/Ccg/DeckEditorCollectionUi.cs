@@ -501,12 +501,14 @@ namespace BrisaTec.Ccg {
 			{
 				EditorCard editorCard = card.GetComponent<EditorCard>();
 				// Only cards in this panel are selected; when the pointer is on no card here the
-				// selection is left as it is.
+				// selection is cleared.
 				if (editorCard != null && editorCard.container == this)
 				{
 					DeckEditor.Select(editorCard);
+					return;
 				}
 			}
+			DeckEditor.Select((EditorCard)null);
         }
 	}
 }
