@@ -329,7 +329,6 @@ namespace BrisaTec.Ccg
                 {
                     DeckPanel = DeckUi.IsVertical ? deckPanelV : deckPanelH;
                 }
-                DeckPanel = CollectionUi.IsVertical ? collectionPanelV : collectionPanelH;
 
                 HistogramToggle = horz.GetComponentInChildren<DraftPicksContainerResizer>(true);
                 XDebug.Verify(HistogramToggle != null);
