@@ -508,6 +508,9 @@ namespace BrisaTec.Ccg
                         }
                     }
                 } 
+                if (pruneList != null)
+                    foreach (var pruneGuid in pruneList)
+                        PlayerModifiers.Remove(pruneGuid);
             }
 
             if (Cards != null)
@@ -563,6 +566,10 @@ namespace BrisaTec.Ccg
                         }
                     }
                 }
+                // RemoveCard with the held count also drops an entry whose count is 0.
+                if (pruneList != null)
+                    foreach (var prune in pruneList)
+                        Cards.RemoveCard(prune.Item1, Cards.GetCardCount(prune.Item1));
                 // Legality depends only on the total card count (at least 40), or on being a mob.
                 // Mobs are never marked phantom.
                 if (isMob || Cards.Count >= Globals.StandardLegalMinDeckSize)
