@@ -113,7 +113,7 @@ public class DiscardEffect : CardEffect
 			foreach (var target in context.GetTargets())
 			{
 				// The acting player picks while each target player gives up cards; the phase state
-				// is still built with the target player in both slots.
+				// records the acting player as the chooser.
 				ActivationResult localResult = DiscardPhaseState(ref context, ability, effectIndex, context.ActingPlayer, target as SPlayer, perform);
 				if (localResult.Error != null)
 					return localResult;
@@ -179,7 +179,7 @@ public class DiscardEffect : CardEffect
 				var discardPhaseState = new DiscardEffectPhaseState
 				(
 					context.sgame.GenerateIID(),
-					targetSplayer,
+					actingPlayer,
 					targetSplayer,
 					ability.CardGuid,
 					ability.Data.guid,
@@ -471,9 +471,12 @@ public class DiscardEffect : CardEffect
 		if (action.actor.iid != discardPhaseState.actingPlayerIID)
 			return "invalid DivinationChoice action: actor doesn't match divination state";
 
-		// The action must name exactly the stored count, so a partial or padded selection is
-		// rejected before any card moves.
-		if (discardPhaseState.count != action.TargetCount)
+		// The action must name exactly the stored count, or the whole hand when it holds fewer
+		// cards, so a partial or padded selection is rejected before any card moves.
+		SPlayer targetPlayer = sgame.GetPlayer(discardPhaseState.targetPlayerIndex);
+		if (targetPlayer == null)
+			return "invalid DiscardEffect action: invalid target player";
+		if (Math.Min(discardPhaseState.count, targetPlayer.HandCount) != action.TargetCount)
 			return string.Format("invalid DiscardEffect action: Expected discard {0}, but actually got {1}", discardPhaseState.count, action.TargetCount);
 
 		// Now validate all the card targets in the action.
@@ -506,7 +509,7 @@ public class DiscardEffect : CardEffect
 		{
 			// The public overload also presents each discard, so each card gets its own
 			// presentation.
-			string error = DiscardCard(sgame, actingPlayer, card);
+			string error = DiscardCard(sgame, targetPlayer, card);
 			if (error != null)
 				return "invalid Discard action: " + error;
 		}
