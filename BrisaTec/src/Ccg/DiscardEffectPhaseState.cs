@@ -28,7 +28,8 @@ namespace BrisaTec.Ccg
     public override PhaseState Clone(SGame sgame) {
       var phaseState = new DiscardEffectPhaseState();
       phaseState.clone(this);
-      // cardGuid is not copied, so a clone carries its default value.
+      // cardGuid is copied, so a clone keeps the card that caused the effect.
+      phaseState.cardGuid = cardGuid;
       phaseState.targetPlayerIndex = targetPlayerIndex;
       phaseState.targetPlayerIID = targetPlayerIID;
       phaseState.abilityGuid = abilityGuid;
@@ -78,8 +79,8 @@ namespace BrisaTec.Ccg
         return "invalid target player in discard effect state";
       }
       var targets = new List<ActionTarget>();
-      // When count equals the hand size the whole hand is discarded without using the rng.
-      if (count == target.HandCount) {
+      // When count reaches the hand size the whole hand is discarded without using the rng.
+      if (count >= target.HandCount) {
         foreach (var card in target.hand) {
           targets.Add(card.BuildActionTarget());
         }
