@@ -43,7 +43,7 @@ namespace BrisaTec.Ccg
             // The unzoom pose is captured when zoom starts, so the card returns to where it was,
             // such as its hover lerp position, instead of the pose given at construction.
             UnzoomPosition = Card.transform.position;
-            UnzoomRotation = Card.transform.localRotation;
+            UnzoomRotation = Card.transform.rotation;
             UnzoomScale = Card.transform.lossyScale;
 
             container.OnCardZoomBegin();
