@@ -378,6 +378,10 @@ namespace BrisaTec.Ccg
                         if (picker.Count == 0)
                         {
                             // No cards exist for this color pool, cull the color (on a global mask, since it's not in the palette), and try again
+                            if (IsPathOrPower)
+                            {
+                                return null;
+                            }
                             unavailableColorMask |= 1 << (int)pickColor;
                             attempts++;
                             continue;
@@ -400,6 +404,10 @@ namespace BrisaTec.Ccg
                             if (cardCountInCollection >= limit)
                             {
                                 attempts++;
+                                if (attempts > MaxAttempts)
+                                {
+                                    break;
+                                }
                                 continue;
                             }
                         }
