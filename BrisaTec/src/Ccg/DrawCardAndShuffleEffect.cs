@@ -247,7 +247,8 @@ namespace BrisaTec.Ccg
 			// used.
 			foreach( CardAbilityData.EffectData ed in abilities[ abilityIndex ].Data.effects )
 			{
-				if( ed.effectType == Type.DrawCardAndShuffle || ed.effectType == Type.DrawCardAndShuffleLibrary )
+				if( ed.effectType == Type.DrawCardAndShuffle || ed.effectType == Type.DrawCardAndShuffleLibrary
+					|| ed.effectType == Type.DrawCardAndShuffleNotTop )
 				{
 					effectData = ed;
 					break;
