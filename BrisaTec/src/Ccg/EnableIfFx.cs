@@ -18,9 +18,8 @@ namespace BrisaTec.Ccg
                 XDebug.LogWarning("Failed to initialize base");
                 return false;
             }
-            // When IsTopBarAvailableConsidered is false the group is always excluded, not always
-            // enabled.
-            if (IsTopBarAvailableConsidered && SceneSingleton<TopBar>.IsInstantiated == IsTopBarAvailable)
+            // When IsTopBarAvailableConsidered is false the group is always enabled.
+            if (!IsTopBarAvailableConsidered || SceneSingleton<TopBar>.IsInstantiated == IsTopBarAvailable)
             {
                 return true;
             }
