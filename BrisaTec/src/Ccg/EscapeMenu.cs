@@ -225,6 +225,7 @@ namespace BrisaTec.Ccg
             if (show)
             {
                 Glows.gameObject.SetActive(true);
+                LerpToggleCanvasGroup.OnLerpComplete -= OnHideAndDisable;
             }
             else
             {
