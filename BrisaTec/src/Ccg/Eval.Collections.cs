@@ -342,7 +342,9 @@ namespace BrisaTec.Ccg
             // Check all teams
             foreach (var team in context.sgame.teams)
             {
-                // Unlike EvalCreatures, this loop has no null check on team.
+                // Team slots can be null and are skipped, as in EvalCreatures.
+                if (team == null)
+                    continue;
                 for (var ii = 0; ii < team.lanes.Count; ++ii)
                 {
                     var senchant = team.lanes.GetEnchantment(ii);
