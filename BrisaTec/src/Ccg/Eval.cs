@@ -690,7 +690,7 @@ namespace BrisaTec.Ccg
         {
             // In preview the RNG is not consumed, so a preview cannot shift the random sequence of
             // the real game. Min and Max are also left unevaluated in that case.
-            if (context.sgame != null && context.sgame.IsPreview)
+            if (context.sgame == null || context.sgame.IsPreview)
                 return Preview;
 
             // The range bounds come from the rng's GenerateLong.
