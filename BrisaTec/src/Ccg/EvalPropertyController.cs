@@ -30,7 +30,11 @@ namespace BrisaTec.Ccg
 			{
 				return player;
 			}
-			// A null subexpression result is not guarded here and fails on the call.
+			// A null subexpression result has no controller.
+			if (entity == null)
+			{
+				return null;
+			}
 			return context.sgame.GetPlayer(entity.GetPlayerIdx(context.sgame));
 		}
 	}
