@@ -111,6 +111,9 @@ namespace BrisaTec.Ccg
 
 	                case "!":
 	                case "-":
+	                    if (last == 0) {
+	                        pushOperator(operatorStack, operandStack, new SearchNodeAnd(), ref last);
+	                    }
 	                    pushOperator(operatorStack, operandStack, new SearchNodeNot(), ref last);
 	                    break;
 
