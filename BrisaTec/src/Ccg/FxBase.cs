@@ -105,7 +105,8 @@ namespace BrisaTec.Ccg
                 case StatusT.Initialized:
                     return true;
                 case StatusT.Excluded:
-                    return true;
+                    Status = StatusT.Uninitialized;
+                    goto default;
                 case StatusT.Error:
                     return false;
                 case StatusT.Initializing:
