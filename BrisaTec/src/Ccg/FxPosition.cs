@@ -515,6 +515,8 @@ namespace BrisaTec.Ccg
                 return null;
            
             Player player = getRefPlayer(fxParams, sourceOrTarget);
+            if (player == null)
+                return null;
             if (enemy)
                 player = SceneSingleton<GameController>.Instance.GetOppositePlayer(player.Index);
 
