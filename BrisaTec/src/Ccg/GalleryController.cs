@@ -744,7 +744,7 @@ namespace BrisaTec.Ccg
                 // copy is not newer than the local write time. After a download that time is set
                 // to the server's last-modified value, so an unchanged file matches.
                 if ((byteSize == localFile.Length) &&
-                    lastModifiedTime <= localFile.LastWriteTimeUtc)
+                    lastModifiedTime.ToUniversalTime() <= localFile.LastWriteTimeUtc)
                 {
                     return true;
                 }
@@ -849,6 +849,7 @@ namespace BrisaTec.Ccg
                 return;
             }
 
+            CancelGalleryFullArtCoroutine();
             AnimPath.Cancel(GalleryFrame.gameObject);
 
             if (Canvas != null)
