@@ -278,6 +278,27 @@ namespace BrisaTec.Ccg
         {
             yield return new WaitForSeconds(delay);
 
+            int index = this.stack.FindIndex(n => n.Token == tok);
+            if (index < 0)
+            {
+                yield break;
+            }
+
+            if (index < this.stack.Count - 1)
+            {
+                // A covered entry runs its own last button's action without touching the shown one.
+                ButtonDesc[] descs = this.stack[index].Buttons;
+                if (descs != null && descs.Length > 0 && descs[descs.Length - 1].Action != null)
+                {
+                    descs[descs.Length - 1].Action(tok);
+                }
+                else
+                {
+                    Hide(tok);
+                }
+                yield break;
+            }
+
             bool buttonClicked = false;
             // On timeout, the last visible button is clicked, so its action runs as if the user
             // chose it; Hide is used only when no button is shown.
