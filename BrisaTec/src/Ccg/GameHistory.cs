@@ -435,12 +435,15 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
-		/// Removes nodes from history only; gameActionHistory still lists the removed action nodes.
+		/// Removes nodes from history, and the removed action nodes from gameActionHistory.
 		/// </summary>
 		public void TruncateAtNode( int nodeIndex )
 		{
 			if( nodeIndex >= 0 && nodeIndex < history.Count )
+			{
 				history.RemoveRange( nodeIndex, history.Count - nodeIndex );
+				gameActionHistory.RemoveAll( node => !history.Contains( node ) );
+			}
 		}
 
 		public void OnBeforeJsonSerialize( OptionFlags flags )
