@@ -39,9 +39,10 @@ namespace BrisaTec.Ccg
 		GameData gameData = new GameData();
 		public void BeginGame(SGame game)
 		{
-			// Only live games reset and fill gameData.
+			// Only live games fill gameData; other games clear it.
 			if (!GameRecorder.IsLive)
 			{
+				gameData = null;
 				return;
 			}
 			
