@@ -4,7 +4,7 @@ namespace BrisaTec.Ccg
 {
   // Initialize all Subconditions or evaluate them in order. Returns true if all of the conditions returned true,
   // stopping at the first condition that returns false.
-  public class GameScriptConditionAnd
+  public class GameScriptConditionAnd : IGameScriptCondition
   {
     public List<IGameScriptCondition> Subconditions;
 
