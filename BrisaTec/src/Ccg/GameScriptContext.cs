@@ -155,10 +155,10 @@ namespace BrisaTec.Ccg
                 {GameScriptContextValueStoreKeys.DamageDealt, amount}
             };
             // Both flags are set so that triggers listening for plain DealDamage also fire on
-            // combat damage to a player. The player is both actor and target.
+            // combat damage to a player. The attacker is the actor and the player is the target.
             GameScriptEventSet events =
                 new GameScriptEventSet(GameScriptEvent.DealCombatDamageToPlayer, GameScriptEvent.DealDamage);
-            return new GameScriptContext(sgame, player, events, player, presentation, valueStore);
+            return new GameScriptContext(sgame, attacker, events, player, presentation, valueStore);
         }
 
         public static GameScriptContext DealCombatDamageToCreature(SGame sgame, ISEntity attacker, ISEntity defender,
