@@ -472,10 +472,13 @@ namespace BrisaTec.Ccg
             if (!string.IsNullOrEmpty(clientSettingsJson))
             {
                 XDebug.Log($"Client settings read from: {clientSettingsPath}");
-                // Parse writes into cs through out, so a failed parse may leave cs in a state
-                // other than the defaults.
+                // Parse writes into cs through out, so a failed parse puts the defaults back
+                // into cs.
                 if (!Json.Parse(clientSettingsJson, out cs, out string exception))
+                {
                     XDebug.LogError($"Failed to parse client settings: {exception}");
+                    cs = new ClientSettings();
+                }
             }
             else
             {
