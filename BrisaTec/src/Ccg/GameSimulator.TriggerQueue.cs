@@ -402,7 +402,7 @@ namespace BrisaTec.Ccg {
 				var phaseState = sgame.CurrentPhaseState;
 				// A pending phase state is started only after both the queue and the pending
 				// ability set are empty.
-				if (phaseState != null && phaseState.Pending) {
+				if (activatePendingPhaseStates && phaseState != null && phaseState.Pending) {
 					phaseState.Activate(sgame);
 
 					//if this triggered more abilities make sure they get processed before the next phase state
