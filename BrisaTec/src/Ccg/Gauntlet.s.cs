@@ -161,6 +161,7 @@ namespace BrisaTec.Ccg
 				if(!XDebug.Verify(DraftState != null, new ParamGuard()))
 					return false;
 
+				XHashSet.GetOrCreate(ref Relics);
 				var parameters = getDraftParameters();
 				if(XDebug.Verify(parameters != null, new ParamGuard()))
 					DraftState.Init(null, parameters, Relics, Collection, AvailableDraftColors);
