@@ -101,7 +101,7 @@ namespace BrisaTec.Ccg
                         if ((abilityData.globalTargetFlags & targetFlagSet) == targetFlagSet)
                         {
                             abilityData.globalTriggerFlags |= Trigger.ChangeController;
-                            abilityData.globalTriggerFlags |= Trigger.OwnerGlobal;
+                            abilityData.globalTriggerFlags |= relationTrigger.Item1;
                         }
                     }
                 }
