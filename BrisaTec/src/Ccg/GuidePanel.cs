@@ -198,12 +198,10 @@ namespace BrisaTec.Ccg
                 for (int i = 0; i < sortedItems.Count; i++)
                 {
                     var item        = sortedItems[i];
-                    // Column size is (count + 1) / columns. With 7 items and 2 columns that is 4,
-                    // so items 0-3 go to column 0 and items 4-6 to column 1. If the columns
-                    // outnumber count + 1, the size is 0 and the division throws. Some counts also
-                    // give an index past the last column, for example 4 items and 3 columns give
-                    // size 1, and item 3 maps to column 3.
-                    var whichColumn = (i / ((sortedItems.Count + 1) / vlg.Length));
+                    // Column size is count / columns, rounded up. With 7 items and 2 columns that
+                    // is 4, so items 0-3 go to column 0 and items 4-6 to column 1. The size is
+                    // never 0 and the index never passes the last column.
+                    var whichColumn = (i / ((sortedItems.Count + vlg.Length - 1) / vlg.Length));
 
                     var name    = Localization.Get(item.name);
                     var tooltip = (string)null;
