@@ -841,14 +841,14 @@ namespace BrisaTec.Ccg
 			if (srcCreature == null)
 				return;
 
-			// Both branches are separate ifs, so a lane that allows attack and move performs both
-			// actions from a single click.
+			// Attack is checked before move, so a lane that allows both performs only one action
+			// from a single click.
 			if (creature.CanAttackLane(this))
 			{
 				creature.PerformedTargetedAction = true;
 				buildAndPerformAttack(SceneSingleton<GameController>.Instance.SGame, actingPlayerIdx, creature);
 			}
-			if (creature.CanMoveToLane(this))
+			else if (creature.CanMoveToLane(this))
 			{
 				creature.PerformedTargetedAction = true;
 				var ourplayer = GameController.GetPlayer(actingPlayerIdx);
