@@ -587,6 +587,11 @@ public class LaneEnchantment :
     SetState(State.Dying);
     SetState(State.GoingToGraveyard);
     EnableCollider(false);
+    SelectionController.AllPlayersUnselect(this);
+    // A caller that already took it off its lane (GameSimulator's destroy) keeps previousLane,
+    // which places the card before it goes to the graveyard.
+    if (lane != null)
+      Controller.RemoveEnchantmentFromLane(this);
 
     GameController.Instance.PendingDestruction.Add(iid);
 
