@@ -349,7 +349,7 @@ namespace BrisaTec.Ccg {
       // With Shift alone, R, M and C reach rarities and crafting instead of their unmodified
       // meanings.
       if (InputController.IsShiftModifier && !InputController.IsControlModifier &&
-          !InputController.IsAltModifier) {
+          !InputController.IsAltModifier && !isSearchActive) {
         if (Input.GetKeyDown(KeyCode.R)) {
           if (filterRares != null) {
             filterRares.isOn = !filterRares.isOn;
@@ -388,10 +388,10 @@ namespace BrisaTec.Ccg {
         if (label != null) {
           label.SetActive(toggle.gameObject.activeSelf);
         }
+        if (!initialized) {
+          toggle.onValueChanged.AddListener(listener);
+        }
         if (toggle.gameObject.activeSelf) {
-          if (!initialized) {
-            toggle.onValueChanged.AddListener(listener);
-          }
           // A hidden toggle keeps its previous value, because only shown toggles are seeded.
           toggle.isOn = source.isOn;
         }
@@ -403,12 +403,12 @@ namespace BrisaTec.Ccg {
         // Crafting is hidden in draft and is seeded from the main filters only outside draft.
         filterCraftingLabel.SetActive(!draft);
         filterCrafting.gameObject.SetActive(!draft);
+        if (!initialized) {
+          filterCrafting.onValueChanged.AddListener((val) => {
+            onSingleToggle(filterCrafting, previewFilters);
+          });
+        }
         if (!draft) {
-          if (!initialized) {
-            filterCrafting.onValueChanged.AddListener((val) => {
-              onSingleToggle(filterCrafting, previewFilters);
-            });
-          }
           if (Filters.filterCrafting != null) {
             filterCrafting.isOn = Filters.filterCrafting.isOn;
           }
@@ -570,7 +570,7 @@ namespace BrisaTec.Ccg {
         flags |= EditorFilterFlags.ShowCost6Plus;
       }
 
-      if (filterCrafting != null && filterCrafting.isOn) {
+      if (filterCrafting != null && filterCrafting.gameObject.activeSelf && filterCrafting.isOn) {
         flags |= EditorFilterFlags.ShowCraftingMake;
         // Turning on crafting also shows unowned cards, whatever the unowned toggle says.
         flags |= EditorFilterFlags.ShowUnowned;
