@@ -79,10 +79,11 @@ namespace BrisaTec.Ccg {
                     }
                 }
                 // This runs after the branches above and rewrites the outline with the lerped
-                // colour's own alpha, overriding any alpha just set.
+                // colour, keeping the alpha just set.
                 if (OutlineColorAffected) {
                     var outlineColor = Color.Lerp(OutlineColorOff, OutlineColorOn, ConversionProportion);
                     foreach (var material in MeshRenderer.materials) {
+                        outlineColor.a = material.GetColor("_OutlineColor").a;
                         material.SetColor("_OutlineColor", outlineColor);
                     }
                 }
