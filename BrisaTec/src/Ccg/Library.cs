@@ -351,7 +351,7 @@ namespace BrisaTec.Ccg {
 
     void clearKnownList() {
       // leave card wheel cards alone
-      if( CardWheel != null && !CardWheel.IsActive ) {
+      if( !IsCardWheelActive ) {
         foreach( var card in knownCards ) {
           // If card was in hand, it's been stolen (Sly Griffin), so don't delete it, it's in the wheel
           if( !card.ZoomLocked ) {
@@ -816,9 +816,8 @@ namespace BrisaTec.Ccg {
 
       var wasTargeting = TargetingController.Instance.IsTargeting;
       SelectionController.FrontPlayer.TrySelect( this );
-      // This compares the absolute Time.time of the pointer press with the sensitivity value, not
-      // the time that has passed since the press.
-      if( !wasTargeting && pointerDownTime < GameDatabase.Instance.uiData.DoubleTapTimeSensitivity ) {
+      // This compares the time that has passed since the pointer press with the sensitivity value.
+      if( !wasTargeting && Time.time - pointerDownTime < GameDatabase.Instance.uiData.DoubleTapTimeSensitivity ) {
         Zoom();
       }
     }
