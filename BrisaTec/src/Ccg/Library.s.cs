@@ -228,6 +228,7 @@ namespace BrisaTec.Ccg {
 		public void Remember(SLibCardEntity libcard) {
 			if (!XDebug.Verify(libcard != null && libcard.Iid != IID.Invalid)) return;
 			if (library == null) return;
+			modify();
 			library.Remember(libcard.Iid, getPersistOutOfPlayAbilities(libcard));
 		}
 
@@ -348,6 +349,7 @@ namespace BrisaTec.Ccg {
 		public void Forget(IID iid) {
 			if (library == null) return;
 			if (iid == IID.Invalid) return;
+			modify();
 			library.memory.Forget(iid);
 		}
 
@@ -768,7 +770,12 @@ namespace BrisaTec.Ccg {
 			}
 
 			public SLibraryMemoryInternal Modify() {
-				if (refcount > 1) return clone();
+				if (refcount > 1) {
+					var copy = clone();
+					copy.cachedChecksum = 0;
+					copy.cachedChecksumFlags = ChecksumFlags.None;
+					return copy;
+				}
 				cachedChecksum = 0;
 				cachedChecksumFlags = ChecksumFlags.None;
 				return this;
