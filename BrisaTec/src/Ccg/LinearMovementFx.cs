@@ -157,10 +157,10 @@ namespace BrisaTec.Ccg
                 float h = destination.y - origin.y;
 
                 float v = ArcHeight + Mathf.Max(0, h);
-                // Since v >= h, v*v - h stays non-negative whenever v >= 1 or h <= 0. Example:
+                // Since v >= h and v > 0, v*v - v*h stays non-negative. Example:
                 // ArcHeight 1 and h 0 give v 1, w 2, a 4, b -4, so the peak at s = 0.5 is 1 unit
                 // above the origin.
-                float w = 2 * Mathf.Sqrt(v * v - h);
+                float w = 2 * Mathf.Sqrt(v * v - v * h);
                 float a = 2 * v + w;
                 float b = h - a;
 
