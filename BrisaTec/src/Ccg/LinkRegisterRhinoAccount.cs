@@ -102,9 +102,12 @@ namespace BrisaTec.Ccg {
         }
 
         /// <summary>
-        /// Registration starts without running the field validators.
+        /// Registration starts only after all field validators pass.
         /// </summary>
         private void OnRegisterClicked() {
+            if (!(ValidateEmail() & ValidatePassword() & ValidatePasswordConfirm())) {
+                return;
+            }
             SceneSingleton<MainMenu2>.Instance.ShowCancelModalPanel(Localization.Get("MainMenu_Registering"), true);
             var cancellationSource = new CancellationTokenSource();
             EventHandler<CancelModalPanelClosedEventArgs> onClosed = null;
