@@ -251,7 +251,7 @@ namespace BrisaTec.Ccg {
                 rng = new Rng((uint)itemDbid.value);
             }
 
-            LootTable table = null;
+            LootTable table = Instance.Get(itemGuid);
 
             // Special case table generation for the core boosterpack (we have a couple variants for different ratios)
             if (itemGuid == Item.CoreBoosterPack) {
