@@ -56,13 +56,10 @@ namespace BrisaTec.Ccg
 
         public override void UpdateMana(RefreshCause refreshCause, int[] gems, int[] mana, int[] temp)
         {
-            // The base call copies the new counts into the fields, so the previous values are read
-            // before it and must not be relied on here.
-            base.UpdateMana(refreshCause, gems, mana, temp);
-
             // UpdateMana can arrive before Init has created the gems.
             if (manaGems == null)
             {
+                base.UpdateMana(refreshCause, gems, mana, temp);
                 return;
             }
 
@@ -154,6 +151,10 @@ namespace BrisaTec.Ccg
 
                 ++gemIndex;
             }
+
+            // The base call copies the new counts into the fields, so the previous values are read
+            // before it.
+            base.UpdateMana(refreshCause, gems, mana, temp);
 
             // Glows are placed again after the gems change state, so pending glows land on the new
             // unused gems.
