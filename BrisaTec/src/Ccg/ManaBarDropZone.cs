@@ -97,6 +97,7 @@ namespace BrisaTec.Ccg
             // Clears the drop action first so one drop cannot fire twice.
             card.SetDropAction(null);
             CapturedCardIid = IID.Invalid;
+            underZoneBurn = false;
 
             ManaBarBase manaBar = card.Owner.ManaBar;
             if (manaBar != null && manaBar.CanReactToCard(card))
