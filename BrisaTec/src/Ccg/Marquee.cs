@@ -321,6 +321,7 @@ namespace BrisaTec.Ccg
 
             textComponent.alignment = item.Alignment;
             dPos = getPosX(item.Alignment, item.Position);
+            sPos = dPos;
 
             switch (item.EntryBehavior)
             {
