@@ -504,7 +504,7 @@ namespace BrisaTec.Ccg
                 // disabled button.
                 if (!ClientController.Instance.MatchLocalPlayerReady)
                 {
-                    button1Action = () => startMatch(Button0);
+                    button1Action = () => startMatch(Button1);
                 }
 
                 // Already localized and filled in with ready and total player counts, hence
