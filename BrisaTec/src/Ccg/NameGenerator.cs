@@ -27,9 +27,9 @@ namespace BrisaTec.Ccg
             char penultimateChar = name[name.Length - 2];
             char thirdLetterFromEnd = name[name.Length - 3];
             bool isFemale = (traits != null && traits.IndexOf('f') >= 0);
-            // Female form of a surname with a v-o or v-e stem plus one final letter: the surname
+            // Female form of a surname ending in o-v or e-v: the surname
             // gets a trailing "a".
-            if (name != null && isFemale && (penultimateChar == 'o' || penultimateChar == 'e') && thirdLetterFromEnd == 'v') { return name + "a"; }
+            if (name != null && isFemale && (penultimateChar == 'o' || penultimateChar == 'e') && lastChar == 'v') { return name + "a"; }
             if (isFemale && penultimateChar == 'i' && lastChar == 'n') { return name + "a"; }
             // Drops the last two letters and appends "aya".
             if (isFemale && penultimateChar == 'o' && lastChar == 'y') { return name.Substring(0, name.Length - 2) + "aya"; }
