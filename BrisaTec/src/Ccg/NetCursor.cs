@@ -20,11 +20,11 @@ namespace BrisaTec.Ccg
 
       float delta = targetTime - Time.time;
       float dist = (targetPosition - transform.position).magnitude;
-      // Step is distance / (remaining seconds * 0.035). For example, 2 units left with 0.5 s left
-      // gives a step of about 114, which MoveTowards clamps to reach the target at once. Under
-      // 0.05 s left it jumps straight to the target.
+      // Step is distance * (frame time / remaining seconds), so the cursor covers the rest of the
+      // way evenly and arrives around the target time. Under 0.05 s left it jumps straight to the
+      // target.
       if (delta >= 0.05f)
-        dist /= (delta * 0.035f);
+        dist *= (Time.deltaTime / delta);
 
       transform.position = Vector3.MoveTowards(transform.position, targetPosition, dist);
     }
