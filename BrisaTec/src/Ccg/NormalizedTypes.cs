@@ -107,6 +107,9 @@ namespace BrisaTec.Ccg
     {
         protected Picker<LootTableEntry> picker;
 
+        [ThreadStatic]
+        private static HashSet<GUID> activeRecursionGuard;
+
         /// <summary>
         /// Every PickAllEntries entry inside its date window is granted. Then exactly one
         /// PickOneEntries entry is granted, redrawing if a pick proves not unique. Picks from
@@ -118,9 +121,10 @@ namespace BrisaTec.Ccg
             // with the server.
             DateTime serverNow = GlobalSingleton<ClientController>.Instance.ServerTimeUtc;
             
-            // Seeded with this table's GUID so a nested entry that points back to this table is
-            // refused instead of recursing forever.
-            HashSet<GUID> cyclicalDependencyGuard = new HashSet<GUID> {Guid};
+            // Shared with the enclosing roll when nested, otherwise seeded with this table's GUID,
+            // so a nested entry that points back to a table on the chain is refused instead of
+            // recursing forever.
+            HashSet<GUID> cyclicalDependencyGuard = activeRecursionGuard ?? new HashSet<GUID> {Guid};
 
             if (PickAllEntries != null)
             {
@@ -315,12 +319,22 @@ namespace BrisaTec.Ccg
 
                         for (int i = 0; i < quantity; i++)
                         {
-                            LootTableResult status = lootTable.GenerateItems(
-                                generatedItems,
-                                serverSettings,
-                                playerData,
-                                rng,
-                                validateUnique);
+                            HashSet<GUID> previousGuard = activeRecursionGuard;
+                            activeRecursionGuard = recursionGuard;
+                            LootTableResult status;
+                            try
+                            {
+                                status = lootTable.GenerateItems(
+                                    generatedItems,
+                                    serverSettings,
+                                    playerData,
+                                    rng,
+                                    validateUnique);
+                            }
+                            finally
+                            {
+                                activeRecursionGuard = previousGuard;
+                            }
 
                             switch (status)
                             {
