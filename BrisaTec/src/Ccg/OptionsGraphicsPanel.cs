@@ -145,9 +145,9 @@ namespace BrisaTec.Ccg
         options.AddOption(Localization.GetFormatted("ResolutionFmt", resolutions[i].Width, resolutions[i].Height));
       }
       ResolutionDropdown.AddOptions(options);
-      // The current client size is selected by its formatted label, so this must use the same
+      // The current matched size is selected by its formatted label, so this must use the same
       // "ResolutionFmt" format as the options.
-      ResolutionDropdown.SetValue(Localization.GetFormatted("ResolutionFmt", Screen.width, Screen.height));
+      ResolutionDropdown.SetValue(Localization.GetFormatted("ResolutionFmt", width, height));
 
       WindowedToggle.isOn = !Screen.fullScreen;
 
