@@ -211,6 +211,12 @@ namespace BrisaTec.Ccg
 		
 		private void OnPackDataReceived(CardPack pack, List<GUID> cardGuids, string error)
 		{
+			if (!string.IsNullOrEmpty(error) || cardGuids == null)
+			{
+				Animator.SetBool(animatorParamRevealingCards, false);
+				ModalStates.Instance.Clear(ModalState.PackOpening, null);
+				return;
+			}
 			this.cardGuids = cardGuids;
 			// The list is shuffled in place with a clock seed, so the deal order differs from the
 			// order the server sent. This changes the order used by every slot index below.
