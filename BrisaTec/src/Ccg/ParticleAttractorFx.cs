@@ -132,6 +132,7 @@ namespace BrisaTec.Ccg
             particleAttractor.SizeAsMass = SizeAsMass;
             particleAttractor.ParticleSystem = particleSystem;
             particleAttractor.Initialize();
+            particleAttractor.enabled = false;
         }
 
         protected override bool OnStopFx(bool hardStop)
