@@ -75,8 +75,8 @@ namespace BrisaTec.Ccg
 		{
 			if (!XDebug.Verify(CardTooltipTarget != null)) { return; }
 
-			// Only the first card is parented and hidden; later calls only change the icon.
-			if (tooltipPathCard == null)
+			// Only the first non-null card is parented and hidden; later calls only change the icon.
+			if (tooltipPathCard == null && card != null)
 			{
 				tooltipPathCard = card;
 				tooltipPathCard.transform.SetParent(CardTooltipTarget);
