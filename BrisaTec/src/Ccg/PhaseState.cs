@@ -429,7 +429,7 @@ namespace BrisaTec.Ccg
         {
             var clone = new DivinationPhaseState();
             clone.clone(this);
-            // cardGuid is not copied here, so a clone keeps its default value.
+            clone.cardGuid = cardGuid;
             clone.targetPlayerIndex = targetPlayerIndex;
             clone.targetPlayerIID = targetPlayerIID;
             clone.abilityGuid = abilityGuid;
@@ -647,6 +647,7 @@ namespace BrisaTec.Ccg
             clone.targetPlayerIID = targetPlayerIID;
             clone.minCount = minCount;
             clone.maxCount = maxCount;
+            clone.cardGuid = cardGuid;
             clone.abilityGuid = abilityGuid;
             clone.effectIndex = effectIndex;
             return clone;
