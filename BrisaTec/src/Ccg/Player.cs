@@ -759,7 +759,7 @@ namespace BrisaTec.Ccg
 				}
 				else
 				{
-					burnHealthIndicator.gameObject.SetActive( false );
+					sharedHealthIndicatorZone.SetActive( false );
 					burnHealthIndicator = null;
 				}
 			}
@@ -1919,13 +1919,13 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
-		/// Mathf.Min caps the time at the configured minimum value, so longer strings never display
-		/// for longer than that value. For example, with a minimum of 4 and 0.1 per character, a
-		/// 60-character emote gets 4 seconds and a 20-character emote gets 2.
+		/// Mathf.Max raises the time to at least the configured minimum value, so shorter strings
+		/// still display for that long. For example, with a minimum of 4 and 0.1 per character, a
+		/// 60-character emote gets 6 seconds and a 20-character emote gets 4.
 		/// </summary>
 		public static float CalculateEmoteDisplaySec( string emote )
 		{
-			return Mathf.Min( GameDatabase.Instance.uiData.EmoteDisplaySecMinimum, emote.Length * GameDatabase.Instance.uiData.EmoteDisplaySecPerCharacter );
+			return Mathf.Max( GameDatabase.Instance.uiData.EmoteDisplaySecMinimum, emote.Length * GameDatabase.Instance.uiData.EmoteDisplaySecPerCharacter );
 		}
 
 		/// <summary>
