@@ -296,10 +296,10 @@ namespace BrisaTec.Ccg
             // load. The other collections are taken from the save as they are.
             Hints               = playerSave.Hints == null ? new SHints() : playerSave.Hints;
             PlayerSurvey        = playerSave.PlayerSurvey;
-            // The set objects are taken from the save as they are, with no copy and no null
-            // replacement, so they can be null after this even though the field initialisers
-            // create empty sets.
-            PlayerModifiers     = playerSave.playerModifiersUnlocked;
+            // The set objects are taken from the save as they are, with no copy. Apart from
+            // PlayerModifiers, which gets an empty set when the save has none, they can be null
+            // after this even though the field initialisers create empty sets.
+            PlayerModifiers     = playerSave.playerModifiersUnlocked ?? new HashSet<GUID>();
             Missions            = playerSave.Missions;
             GauntletState       = playerSave.GauntletState;
             ArenaState          = playerSave.ArenaState;
@@ -322,14 +322,14 @@ namespace BrisaTec.Ccg
             }
 
             SavedPuzzleState    = playerSave.SavedPuzzleState;
-            // This writes InProgressGuid, the same field the story check above uses, so a valid
-            // puzzle in progress replaces a story mission set just before. InProgressPuzzleGuid is
-            // not touched here.
+            // This writes InProgressPuzzleGuid, not the field the story check above uses, so a
+            // valid puzzle in progress leaves a story mission set just before in place.
+            // InProgressGuid is not touched here.
             if(SavedPuzzleState != null && playerSave.GetFlag(PlayerDataStatusFlags.PuzzleGameInProgress))
             {
                 if(XDebug.Verify(SavedPuzzleState.GameSetup != null && SavedPuzzleState.GameSetup.MatchType == MatchType.Puzzle))
                     if(XDebug.Verify(WorldDatabase.GetPuzzleData(SavedPuzzleState.GameSetup.MissionGuid) != null))
-                        InProgressGuid = SavedPuzzleState.GameSetup.MissionGuid;
+                        InProgressPuzzleGuid = SavedPuzzleState.GameSetup.MissionGuid;
             }
             
             // Only decks that came from the save are recorded as retrieved. GetDeck refuses any id
