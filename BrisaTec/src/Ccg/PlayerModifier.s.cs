@@ -164,20 +164,20 @@ namespace BrisaTec.Ccg
 		{
 		}
 		/// <summary>
-		/// The card is revealed to everyone and attached before the IID is made. setSCard therefore
-		/// sets the card's parent IID to the value at that point, before Iid is assigned.
+		/// The card is revealed to everyone and the IID is made before the card is attached, so
+		/// setSCard sets the card's parent IID to the assigned Iid.
 		/// </summary>
 		public SPlayerModifier(SGame sgame, SCard scard, int index)
 		{
 			scard.RevealAll(sgame);
 			this.sgame = sgame;
+			Iid = sgame.GenerateIID();
 			setSCard(scard);
 			slotIndex = index;
 			// A new modifier starts with the card's full energy and with durability equal to its
 			// health.
 			energy = scard.CardData.Energy;
 			durability = scard.CardData.health;
-			Iid = sgame.GenerateIID();
 			playerIndex = scard.owner;
 			sgame.AddEntity(Iid, this);
 			owner = scard.owner;
@@ -416,7 +416,7 @@ namespace BrisaTec.Ccg
 			// Expiry at the beginning of turn runs on both players' turns and after the phase
 			// triggers, so an ability can still fire once before it is removed. The return value
 			// tells whether any ability was removed.
-			var expireContext = new SActivationContext(sgame, this, Trigger.DealCombatDamageToPlayer, this, null);
+			var expireContext = new SActivationContext(sgame, this, new TriggerSet(Trigger.BeginPlayPhase, Trigger.BeginOpponentPlayPhase), this, null);
 			return RemoveExpiredAbilities(ref expireContext,
 				SCardAbility.Flags.ExpiresAtBeginningOfTurn);
 		}
