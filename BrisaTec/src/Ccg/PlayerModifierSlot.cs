@@ -244,6 +244,10 @@ namespace BrisaTec.Ccg
       {
         show = false;
         this.SafeStopCoroutine(ref showCoroutine);
+        if (!Art.activeSelf)
+        {
+          initialized = false;
+        }
         Animator.enabled = true;
         Animator.SetBool(animatorParamShow, false);
       }
