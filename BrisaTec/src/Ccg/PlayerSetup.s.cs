@@ -120,6 +120,8 @@ namespace BrisaTec.Ccg
                 CardBurnStyle = CardBurnStyle,
                 AIData = AIData,
                 MissionState = (MissionState != null) ? MissionState.Clone() : null,
+                DailyMissionCollection = DailyMissionCollection,
+                ActiveAchievements = ActiveAchievements,
                 ServerPlayer = ServerPlayer,
             };
         }
