@@ -106,9 +106,9 @@ namespace BrisaTec.Ccg
 		private IEnumerator rebuildDelayed()
 		{
 			yield return TempObject.WaitForFixedUpdate;
-			// Only clears the flag; it does not call rebuild, so the animator state catches up on
-			// the next Rebuild call.
+			// Clears the flag and rebuilds, so the animator state catches up once it is initialized.
 			pendingRebuild = false;
+			Rebuild();
 		}
 
 		bool pendingRebuild;
