@@ -165,6 +165,10 @@ namespace BrisaTec.Ccg
 					gameObject.SetActive(false);
 				}
 			}
+			else if (HideIfEmpty)
+			{
+				gameObject.SetActive(true);
+			}
 		}
 
 		/// <summary>
