@@ -116,7 +116,7 @@ namespace BrisaTec.Ccg
 
                 if (FillRightAnchor != null)
                 {
-                    this.FillRightAnchor.anchoredPosition = new Vector2(fillWidth, this.FillRightAnchor.localPosition.y);
+                    this.FillRightAnchor.anchoredPosition = new Vector2(fillWidth, this.FillRightAnchor.anchoredPosition.y);
                 }
             }
         }
