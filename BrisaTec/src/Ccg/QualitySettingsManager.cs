@@ -134,6 +134,10 @@ public class QualitySettingsManager : GlobalSingleton<QualitySettingsManager>
             shadowQuality = (ShadowQualityT)shQuality;
 
         softParticles = (PlayerPrefs.GetInt("SoftParticles", 0) != 0);
+
+        int dLevel = PlayerPrefs.GetInt("DpiLevel", (int)GetDefaultDpiLevel());
+        if (Enum.IsDefined(typeof(DpiLevelT), dLevel))
+            dpiLevel = (DpiLevelT)dLevel;
         
         // Captured before applyQualitySettings runs, so these are the engine's own startup values.
         defaultVSyncCount = QualitySettings.vSyncCount;
