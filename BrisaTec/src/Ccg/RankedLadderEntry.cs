@@ -115,8 +115,8 @@ namespace BrisaTec.Ccg {
 					Streak.text = string.Format("+{0}", data.S);
 					Streak.color = Color.green;
 				} else if(data.S < 0) {
-					// A losing streak leaves the text empty; only the red color is set.
-					Streak.text = "";
+					// A losing streak shows its negative length in red.
+					Streak.text = data.S.ToString();
 					Streak.color = Color.red;
 				} else {
 					Streak.text = "-";
