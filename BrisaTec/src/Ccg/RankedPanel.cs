@@ -239,7 +239,8 @@ namespace BrisaTec.Ccg
                 // A saved tab index is clamped into the list range, so params from a different tab
                 // layout cannot index outside it.
                 int tabIndex = XMath.Clamp((panelParams != null ? panelParams.Tab : 0), 0, tabs.Count-1);        
-                tabs[tabIndex].Toggle.isOn = true;
+                if (tabs[tabIndex].Toggle != null)
+                    tabs[tabIndex].Toggle.isOn = true;
                 setTab(tabs[tabIndex], true);
             }
 
@@ -584,6 +585,7 @@ namespace BrisaTec.Ccg
                     dropdown.Instance.ClearOptions();
                     dropdown.Instance.AddOptions(datas);
                     dropdown.SetValueChanged(onValueChange);
+                    initializedTiersDropdown = true;
 
                     // Only a remembered tier strictly between Placement and Master is reselected.
                     // Otherwise the first tier in sorted order becomes current.
@@ -609,8 +611,6 @@ namespace BrisaTec.Ccg
                         onValueChange(0);
                     }
                 }
-
-                initializedTiersDropdown = true;
             }
         }
 
@@ -650,6 +650,8 @@ namespace BrisaTec.Ccg
             leagueDropdown.Instance.AddOptions(leagues);
             leagueDropdown.SetValueChanged(onValueChange);
 
+            initializedLeaguesDropdown = true;
+
             int index = 0;
             // With no current league, the first option is selected, which after sorting is the
             // league stored on the tier option, if there is one. An unknown current league gives
@@ -663,8 +665,6 @@ namespace BrisaTec.Ccg
                 onValueChange(index);
             else
                 leagueDropdown.Value = index;
-
-            initializedLeaguesDropdown = true;
         }
 
         private void initializeSeasonsDropdown(SeasonInfo currentSeasonInfo, ProxyDropdown seasonsDropdown, UnityAction<int> onValueChange)
@@ -679,6 +679,8 @@ namespace BrisaTec.Ccg
             seasonsDropdown.Instance.AddOptions(seasonOptions);
             seasonsDropdown.SetValueChanged(onValueChange);
 
+            initializedSeasonsDropdown = true;
+
             int optionIndex = 0;
             // The selection made before the options were rebuilt is kept by matching the season
             // Dbid. On the first build, the option at the old index is matched, which is index 0
@@ -691,8 +693,6 @@ namespace BrisaTec.Ccg
                 onValueChange(optionIndex);
             else
                 seasonsDropdown.Value = optionIndex;
-
-            initializedSeasonsDropdown = true;
         }
 
         private void updateLadders()
