@@ -58,8 +58,8 @@ namespace BrisaTec.Ccg
 
       if (reanimateTarget == null)
       {
-        // NoTargets is not an error, so CanTarget still returns true here and Activate goes on
-        // with a null card.
+        // The message is set as Error, so CanTarget returns false and Activate returns this result
+        // without a card.
         return new ActivationResult(ActivationResultType.NoTargets, "simulate ReanimateGraveyardCreature: no last creature");
       }
 
