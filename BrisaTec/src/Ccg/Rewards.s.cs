@@ -656,8 +656,9 @@ namespace BrisaTec.Ccg
 		/// </summary>
 		public void AddFlag( Type type )
 		{
-			// No initCheck is done here, so rewards must already be non-null before this call.
 			// Only one flag of each type is kept.
+			initCheck();
+
 			foreach ( var cur in rewards )
 			{
 				if ( cur.type == type )
