@@ -90,7 +90,7 @@ namespace BrisaTec.Ccg
             }
             else
             {
-                Destroy( Instance.gameObject );
+                return;
             }
         }
 
@@ -618,9 +618,8 @@ namespace BrisaTec.Ccg
                             XDebug.LogWarning
                                 ( "Failed to find daily mission: {0}"
                                 , dailyMissionGuid );
-                            // Returns without showing anything or completing, so the queue stalls
-                            // until something else calls showInternal or Hide.
-                            return;
+                            // Skips this reward and moves on to the next one in the queue.
+                            break;
                         }
 
                         if( !XDebug.Verify( DailyProgressController != null ) )
