@@ -1607,7 +1607,7 @@ namespace BrisaTec.Ccg
 
             //Clear any combat expiration abilities
             {
-                var activationContext = new SActivationContext(sgame, this, (TriggerSet)Trigger.DealCombatDamageToPlayer, this);
+                var activationContext = new SActivationContext(sgame, this, new TriggerSet(Trigger.BeginPlayPhase, Trigger.BeginOpponentPlayPhase), this);
                 // Removes abilities that expire at the beginning of a turn. This runs for both
                 // players.
                 RemoveExpiredAbilities(ref activationContext, SCardAbility.Flags.ExpiresAtBeginningOfTurn, NullSEntity.Instance);
@@ -3260,7 +3260,7 @@ namespace BrisaTec.Ccg
                     return false;
                 }
 
-                int delta = ability.Cost.costPlayerLife;
+                int delta = -ability.Cost.costPlayerLife;
                 ModifyHealth(sgame, this, ref delta, false);
             }
 
@@ -3336,7 +3336,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         public bool CanSummonInLane(SCard card, int lane)
         {
-            if (card.CardData.type != CardType.Creature || (card.owner != index && !CanPayCastingCost(card)))
+            if (card.CardData.type != CardType.Creature || (card.owner == index && !CanPayCastingCost(card)))
                 return false;
             int minLane, maxLane;
             GetLaneIndexes(out minLane, out maxLane);
