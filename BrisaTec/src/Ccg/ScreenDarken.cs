@@ -53,7 +53,7 @@ namespace BrisaTec.Ccg {
 			startColor = onColor;
 			// Same backdating idea: an image that is already half transparent finishes fading out
 			// in half of fadeTime.
-			startTime = Time.time - ((1.0f - image.color.a) * fadeTime);
+			startTime = Time.time - ((onColor.a > 0.0f ? 1.0f - image.color.a / onColor.a : 0.0f) * fadeTime);
 		}
 	}
 }
