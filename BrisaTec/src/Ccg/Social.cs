@@ -269,8 +269,7 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
-		/// Clears the player but leaves Accepted as it was, so a later Add to this slot inherits
-		/// the old acceptance.
+		/// Clears the player and its acceptance, so a later Add to this slot starts unaccepted.
 		/// </summary>
 		public bool Remove(DBID otherId)
 		{
@@ -278,6 +277,7 @@ namespace BrisaTec.Ccg
 			if (slotIndex != -1)
 			{
 				ChallengeSlots[slotIndex].Other = default(NameIdPair);
+				ChallengeSlots[slotIndex].Accepted = false;
 				return true;
 			}
 			return false;
