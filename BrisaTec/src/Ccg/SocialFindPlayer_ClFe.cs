@@ -13,7 +13,7 @@ namespace BrisaTec.Ccg
 		public bool OnlineOnly;
 
 		private SocialFindPlayer_ClFe() : base(EMessage.SocialFindPlayer) {}
-		public SocialFindPlayer_ClFe(ulong token, string searchText, int maxResults, bool onlineOnly) : base(EMessage.SocialAction, token)
+		public SocialFindPlayer_ClFe(ulong token, string searchText, int maxResults, bool onlineOnly) : base(EMessage.SocialFindPlayer, token)
 		{
 			SearchText = searchText;
 			MaxResults = maxResults;
@@ -28,7 +28,7 @@ namespace BrisaTec.Ccg
 		private SocialFindPlayerResults_FeCl() : base(EMessage.SocialFindPlayer)
 		{
 		}
-		public SocialFindPlayerResults_FeCl(ulong token, IEnumerable<NameIdPair> results) : base(EMessage.SocialAction, token)
+		public SocialFindPlayerResults_FeCl(ulong token, IEnumerable<NameIdPair> results) : base(EMessage.SocialFindPlayer, token)
 		{
 			// Copies into a new list; a null results argument throws ArgumentNullException.
 			Results = new List<NameIdPair>(results);
