@@ -225,7 +225,9 @@ namespace BrisaTec.Ccg
 					Interactable = true;
 					Button.SetClickAction(() =>
 					{
-						node.OnClick();
+						var onClick = node.OnClick;
+						if (onClick != null)
+							onClick();
 					});
 				}
 				else
@@ -604,6 +606,7 @@ namespace BrisaTec.Ccg
 
 			var node = new Node();
 			node.Ticket = ticket;
+			node.Icon = icon;
 			node.MinTime = minTime;
 			node.MaxTime = maxTime;
 			node.Text = Localization.GetFormatted(formatStr, csr.Name);
