@@ -387,7 +387,7 @@ namespace BrisaTec.Ccg
             else if (TargetsOpposingController)
                 this |= TargetFlagPreset.AnyRelation | TargetFlag.Player;
             else if (TargetsOpposingPlayer)
-                this |= TargetFlag.Graveyard;
+                this |= new TargetFlagSet(TargetFlag.Opponent, TargetFlag.Player);
             else if (TargetsOccupyingCreature)
             {
                 this |= TargetFlag.Creature;
