@@ -93,6 +93,7 @@ namespace BrisaTec.Ccg
 		public TournamentSchedule(int index)
 		{
 			PersistenceSequenceNumber = 0;
+			Index = index;
 			Dbid = GetTourneyScheduleDbid(index);
 			Start = GetStartTimeFromIndex(index);
 			Tracks = new SortedList<DBID, TournamentDigest>[NumTracks];
