@@ -1480,6 +1480,7 @@ namespace BrisaTec.Ccg
 				int minCount, maxCount;
 				if( !XDebug.Verify( GetTargetCounts( SceneSingleton<GameController>.Instance.SGame, phaseState, targetPlayerIdx, out minCount, out maxCount ) ) )
 				{
+					returnLibraryCandidates( cardToLibCardActionTarget );
 					return;
 				}
 
@@ -1546,6 +1547,22 @@ namespace BrisaTec.Ccg
 				cardWheel.SetLeftRightLabels( null, Localization.Get( "LibraryTop" ) );
 
 				cardWheel.Show( CardWheelType.LibraryTargeting, targetPlayer.Library, candidatesCards );
+			}
+			else
+			{
+				returnLibraryCandidates( cardToLibCardActionTarget );
+			}
+		}
+
+		private static void returnLibraryCandidates( Dictionary<Card, ActionTarget> cardToLibCardActionTarget )
+		{
+			// Return the temporary library cards to the top of their library
+			foreach( var tempLibraryCard in cardToLibCardActionTarget.Keys )
+			{
+				tempLibraryCard.Owner.Library.AnimateAddCardTop(
+					tempLibraryCard,
+					GlobalSingleton<GameDatabase>.Instance.uiData.UnzoomTime
+				);
 			}
 		}
 
