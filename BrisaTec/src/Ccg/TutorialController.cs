@@ -3297,18 +3297,21 @@ namespace BrisaTec.Ccg
         {
             if (!XDebug.Verify(SceneSingleton<GameController>.IsInstantiated && SceneSingleton<GameController>.Instance.SGame != null))
             {
+                EndCurrentTutorial();
                 return;
             }
 
             var gameSetup = SceneSingleton<GameController>.Instance.SGame.GameSetup;
             if (!XDebug.Verify(gameSetup != null && gameSetup.MissionGuid != GUID.Invalid))
             {
+                EndCurrentTutorial();
                 return;
             }
 
             var puzzleData = WorldDatabase.GetPuzzleData(gameSetup.MissionGuid);
             if (!XDebug.Verify(puzzleData != null && !String.IsNullOrEmpty(puzzleData.guide) && Localization.HasKey(puzzleData.guide)))
             {
+                EndCurrentTutorial();
                 return;
             }
 
@@ -3316,6 +3319,7 @@ namespace BrisaTec.Ccg
             // two named players exist.
             if (!XDebug.Verify(gameSetup.players != null && gameSetup.players.Count >=2 && gameSetup.players[0] != null && gameSetup.players[1] != null))
             {
+                EndCurrentTutorial();
                 return;
             }
 
@@ -3323,6 +3327,7 @@ namespace BrisaTec.Ccg
             var name1 = gameSetup.players[1].name;
             if (!XDebug.Verify(!String.IsNullOrEmpty(name0) && !String.IsNullOrEmpty(name1)))
             {
+                EndCurrentTutorial();
                 return;
             }
 
