@@ -258,7 +258,7 @@ namespace BrisaTec.Ccg
 						// The path icon gets the same path tooltips as the path, even when the
 						// path itself was skipped above.
 						var pathIcon = player?.Portrait?.pathIcon;
-						if (pathIcon != null)
+						if (pathIcon != null && path != null)
 						{
 							var pathIconRect = pathIcon.PointerHitRect;
 							if(XDebug.Verify(pathIconRect != null))
