@@ -115,6 +115,14 @@ namespace Caldavo.Tests
             starter.VolumeAttenuation = -6;
             EngineLoop.Step();
             Assert.Equal(MUtil.DecibelToLinear(-6), Vol(V(starter.Handle)), 3);
+
+            var caster = new GameObject("Caster").AddComponent<MCaster>();
+            caster.AddObject(s);
+            EngineLoop.Step();
+            var added = Sound(Clip(1f));
+            caster.AddObject(added); // at run time, beside a sound it already holds
+            caster.Play(added);
+            Assert.True(caster.Sounds[added].Single().IsPlaying());
         }
 
         [Fact]
@@ -355,6 +363,25 @@ namespace Caldavo.Tests
             sched.Stop(0.5f);
             Assert.Empty(sched.Handles);
 
+            Func<int, int, MusicObject> music = (bpm, items) =>
+            {
+                var m = ScriptableObject.CreateInstance<MusicObject>();
+                m.MusicProp = new MMusicProp { Bpm = bpm, Measure = 4 };
+                for (int i = 0; i < items; i++) m.PItems.Add(new MPlayableItem(Clip(1)) { PlayNext = 4 });
+                return m;
+            };
+            var once = music(120, 1);
+            once.LoopStart = -1; // no loop: its last item plays and nothing follows
+            once.Play();
+            Assert.Same(once, sched.Playing);
+            Assert.Single(sched.Handles);
+            var free = music(0, 2); // no tempo, then another without one
+            free.Play();
+            var next = music(0, 1);
+            next.Play();
+            Assert.Same(next, sched.Playing);
+            sched.Stop(0f);
+
             var s = Sound(Clip(2));
             MTimer.SyncronizationTime = () => 2.5f;
             var h = s.PlaySynced(null, null);
@@ -485,6 +512,9 @@ namespace Caldavo.Tests
             Assert.Equal(3, csv.LineCount);
             csv.Export("voices");
             Assert.False(Directory.Exists(dir));
+            var saved = Directory.GetFiles(Application.persistentDataPath, "voices_*.csv"); // the filename alone saves there
+            Assert.NotEmpty(saved);
+            Array.ForEach(saved, File.Delete);
             csv.Export("voices", dir); // makes the folder
             var file = Directory.GetFiles(dir, "voices_*.csv").Single();
             var index = new CsvIndex(MFileIO.ImportStringData(file));
