@@ -1034,12 +1034,7 @@ namespace Caldavo
             _inactive.Remove(obj);
             obj.State = EntityState.Stopped;
             
-            // With culling off, stopped instances are not kept for reuse. Each Get then creates a
-            // new instance.
-            if(!MManager.Config.EnableCulling) { 
-                return; 
-            }
-
+            // Stopped instances are kept for reuse, with culling on or off.
             if (!_available.Contains(obj))
             {
                 _available.Push(obj);
