@@ -16,7 +16,7 @@ namespace BrisaTec.Ccg
 
         public override bool CanTarget(SActivationContext context, SCardAbility ability, int effectIndex, bool evaluateForTriggerScheduling)
         {
-            return InternalActivate(ref context, ability, 0, false).Error == null;
+            return InternalActivate(ref context, ability, effectIndex, false).Error == null;
         }
 		
 		public override ActivationResult Activate(ref SActivationContext context, SCardAbility ability, int effectIndex)
@@ -68,10 +68,13 @@ namespace BrisaTec.Ccg
 				var nestedAbility = new SCardAbility(nestedAbilityData, ability.CardGuid, null, extraFlags, values, ability.Source, IID.Invalid, context.sgame.AllPlayersRevealedFlags);
 				var innerContext = new SActivationContext(context);
 				innerContext.Ability = nestedAbility;
+				if(!perform) {
+					return new ActivationResult(ActivationResultType.Success, null);
+				}
 				bool noPresentationRequired;
 				// A null result from Activate counts as success; anything else is reported as an
 				// error.
-				if (nestedAbility.Activate(context, out noPresentationRequired) == null) {
+				if (nestedAbility.Activate(innerContext, out noPresentationRequired) == null) {
 					return new ActivationResult(ActivationResultType.Success, null);
 				}
 				return new ActivationResult(ActivationResultType.Error, "missing secondary ability");
