@@ -108,9 +108,10 @@ namespace BrisaTec.Ccg {
                                     SActivationContext local = new SActivationContext(sgame, actingPlayer, TriggerSet.None, NullSEntity.Instance);
                                     minCount = abilityData.effects[effectIndex].Values[0].EvaluateInteger(ref local);
                                     maxCount = abilityData.effects[effectIndex].Values[1].EvaluateInteger(ref local);
-                                    // The minimum is not restricted, so it can end up above the
-                                    // capped maximum when few candidates carry the tags.
+                                    // The minimum is lowered to the capped maximum when few
+                                    // candidates carry the tags.
                                     maxCount = getRestrictedMaxCount(maxCount, divinationState, abilityData, effectIndex);
+                                    minCount = XMath.Min(minCount, maxCount);
                                 }
                             }
                             return divinationEffect;
@@ -519,8 +520,8 @@ namespace BrisaTec.Ccg {
                 case Style.Bottom:
                     if (action.targets != null) {
                         for (int i = 0; i < action.targets.Length; ++i) {
-                            // Each lookup uses action.Target, not targets[i].
-                            int candidateIndex = divinationState.Candidates.FindIndex(x => x.iid == action.Target.iid);
+                            // Each lookup uses targets[i].
+                            int candidateIndex = divinationState.Candidates.FindIndex(x => x.iid == action.targets[i].iid);
                             if (candidateIndex == -1) { return "invalid DivinationChoice action: failed to find target in candidates"; }
                             SCard scard = divinationState.Candidates[candidateIndex];
                             if (scard == null || scard.owner != targetSplayer.Index) { return "unexpected target player"; }
@@ -546,7 +547,7 @@ namespace BrisaTec.Ccg {
                         var toLibraryTopCards = new List<SCard>();
                         if (action.targets != null) {
                             for (int i = 0; i < action.targets.Length; ++i) {
-                                int candidateIndex = divinationState.Candidates.FindIndex(x => x.iid == action.Target.iid);
+                                int candidateIndex = divinationState.Candidates.FindIndex(x => x.iid == action.targets[i].iid);
                                 if (candidateIndex == -1) { return "invalid DivinationChoice action: failed to find target in candidates"; }
                                 SCard scard = divinationState.Candidates[candidateIndex];
                                 if (scard == null || scard.owner != targetSplayer.Index) { return "unexpected target player"; }
