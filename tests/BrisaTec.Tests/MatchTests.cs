@@ -51,5 +51,32 @@ namespace BrisaTec.Tests
             history.GameAction(history.GameActionCount / 2).PostChecksum ^= 1;
             Assert.Null(GameRecord.Validate(setup, history, setup.players[0].id));
         }
+
+        // A discard effect whose count outgrew the target's hand (P1 chooses from P2's hand): the AI's
+        // choice and a forced decision each discard P2's whole hand.
+        [Fact]
+        public void DiscardEffectPastTheHandSize_AiAndForcedDecisionDiscardTheWholeHand()
+        {
+            DBID.Init(0);
+            if (!GameDatabase.IsInstantiated)
+                GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
+            var setup = Practice.BuildGameSetup(new Rng(3), new GameSettings(), Player(7, Blue), Player(2, Red), "en");
+            setup.rngSeed = 11;
+            var sgame = new SGame(setup, true);
+            GameSimulator.SetupGame(sgame, setup.players[0].id);
+            GameSimulator.BeginGame(sgame);
+            int hand = sgame.players[1].HandCount, own = sgame.players[0].HandCount;
+            sgame.PushPhaseState(new DiscardEffectPhaseState(sgame.GenerateIID(), sgame.players[0], sgame.players[1], GUID.Invalid, GUID.Invalid, hand + 1));
+            var sai = new SAI2(AIData.Default, sgame.Clone(), 0, 1, new SAILongTermMemory());
+            sai.Think(0, 30, CancellationToken.None);
+            foreach (var action in new[] { sai.BestAction, GameAction.BuildForceDecision(sgame.players[0]) })
+            {
+                var next = sgame.Clone();
+                Assert.Null(GameSimulator.ApplyAction(next, 0, action));
+                Assert.Equal(0, next.players[1].HandCount);
+                Assert.Equal(hand, next.players[1].graveyard.Count);
+                Assert.Equal(own, next.players[0].HandCount);
+            }
+        }
     }
 }
