@@ -78,5 +78,36 @@ namespace BrisaTec.Tests
                 Assert.Equal(own, next.players[0].HandCount);
             }
         }
+
+        // At the first turn of the same match: an ability's life cost is taken from the payer's health, an own creature
+        // whose mana is not there can't be summoned, and an opposing-player target means the opponent player.
+        [Fact]
+        public void LifeCostIsPaid_UnpaidCreatureNotSummoned_OpposingPlayerTargetsTheOpponent()
+        {
+            DBID.Init(0);
+            if (!GameDatabase.IsInstantiated)
+                GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
+            var setup = Practice.BuildGameSetup(new Rng(3), new GameSettings(), Player(7, Blue), Player(2, Red), "en");
+            setup.rngSeed = 11;
+            var sgame = new SGame(setup, true);
+            GameSimulator.SetupGame(sgame, setup.players[0].id);
+            GameSimulator.BeginGame(sgame);
+            var sp = sgame.players[sgame.curPlayerIdx];
+
+            int health = sp.CurHealth;
+            var ability = new SCardAbility(CardAbilityDatabase.Instance.GetByName("Defender"), GUID.Invalid, new SCardAbilityCost { costPlayerLife = 3 }, SCardAbility.Flags.None, new AbilityValue[0], 0);
+            var context = new SActivationContext(sgame, sp, Trigger.Activate, sp);
+            Assert.True(sp.PayAbilityCost(sgame, sp, ability, ref context));
+            Assert.Equal(health - 3, sp.CurHealth);
+
+            var creature = sp.hand.First(c => c.CardData.type == CardType.Creature);
+            Array.Clear(sp.mana);
+            sp.GetLaneIndexes(out int lane, out _);
+            Assert.False(sp.CanSummonInLane(creature, lane));
+
+            var flags = new TargetFlagSet(TargetFlag.OpposingPlayer);
+            flags.PostProcess();   // Game.GetTargets hands such a card the opponent for exactly this set
+            Assert.Equal(new TargetFlagSet(TargetFlag.OpposingPlayer, TargetFlag.Opponent, TargetFlag.Player), flags);
+        }
     }
 }
