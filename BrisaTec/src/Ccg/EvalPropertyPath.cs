@@ -26,7 +26,7 @@ namespace BrisaTec.Ccg
 			ISEntity entity = base.Subexpression.Evaluate(ref context);
 			SPlayer player = entity as SPlayer;
 			// Non-player entities are resolved to their controlling player first.
-			if (player == null)
+			if (player == null && entity != null)
 			{
 				player = context.sgame.GetPlayer(entity.GetPlayerIdx(context.sgame));
 			}
