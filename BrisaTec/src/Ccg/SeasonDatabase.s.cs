@@ -108,9 +108,10 @@ namespace BrisaTec.Ccg
             }
             if (this.current != index)
             {
-                // Setting the cache past the last row makes later calls return null without
-                // searching.
-                this.current = this.data.Count;
+                // The cache moves to the first season that has not ended yet, or past the last row
+                // when every season has ended.
+                var next = this.data.FindIndex(s => s.End > timestamp);
+                this.current = next < 0 ? this.data.Count : next;
             }
             return null;
         }
