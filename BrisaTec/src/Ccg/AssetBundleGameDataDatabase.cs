@@ -9,7 +9,7 @@ namespace BrisaTec.Ccg {
 	public class AssetBundleGameDataConfig {
     public int AssetsPerBundle = 1000;
     /// <summary>
-    /// Each line after the version line holds guid, path and bundle, separated by whitespace.
+    /// Each line after the version line holds guid, path and bundle, separated by tabs.
     /// </summary>
     public HashSet<string> GameDataReferencedAssets; //the assets to re-locate in the assetbundles
     public string AssetBundlePrefix; // asset bundle name should be '{AssetBundlePrefix}{AssetBundleVersion}_{guid}', ex: 'ccgassets0_32f1ab7cb69bc4448b1dbf24e40a7e42'
@@ -91,9 +91,9 @@ namespace BrisaTec.Ccg {
 
       string line;
       while ((line = stream.ReadLine()) != null) {
-        // Split() with no arguments splits on any whitespace, so a path containing a space yields
-        // more than three items and that line is skipped.
-        var items = line.Trim().Split();
+        // Items are split on the tab written by Save(), so a path containing a space stays
+        // one item.
+        var items = line.Trim().Split('\t');
         if (!XDebug.Verify(items.Length == 3)) {
           continue;
         }
