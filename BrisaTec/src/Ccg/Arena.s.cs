@@ -168,6 +168,9 @@ namespace BrisaTec.Ccg
         /// </summary>
         public bool PostReceiveFixup()
         {
+            // In all cases, if Relics is null, create a new one, before the draft shares it.
+            XHashSet.GetOrCreate(ref Relics);
+
             if (State == EState.Drafting)
             {
                 if (!XDebug.Verify(Collection != null, ParamGuard.Default) ||
@@ -203,9 +206,6 @@ namespace BrisaTec.Ccg
                     DraftState.Init(null, draftParams, Relics, Collection, AvailableDraftColors);
                 }
             }
-
-            // In all cases, if Relics is null, create a new one.
-            XHashSet.GetOrCreate(ref Relics);
 
             return true;
         }
