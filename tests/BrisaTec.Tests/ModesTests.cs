@@ -137,12 +137,21 @@ namespace BrisaTec.Tests
             Assert.Equal(max, deck.AddCard(common.guid, max + 5));
             Assert.Equal(0u, deck.AddCard(common.guid, 1));
             var owned = new CardList(); owned.AddCard(common.guid, 1);
+            var unknown = new GUID(999999);
+            deck.Cards.AddCard(unknown, 1);   // a card that has left the card database since the deck was saved
             deck.Validate(owned, null, false, new GameSettings());
             Assert.True((deck.Flags & DeckFlags.Phantom) != 0);
+            Assert.Equal((0u, max), (deck.GetCardCount(unknown), deck.Count));
 
             var draft = new SDraft(new Rng(3), SDraftParameters.GetOrLoadFromResource("DraftParameters"), new HashSet<GUID>(), new CardList(), new HashSet<ManaType>(), 0);
             draft.HandlePickResponse(new DraftResponse { PickedCard = common.guid });
             Assert.Equal(1u, draft.Collection.GetCardCount(common.guid));
+            // Every card of the pool already drafted up to its deck limit: the slot stays empty instead of retrying forever.
+            var pool = new SDraftParameters.CardPool(false); pool.Add(common);
+            var drafted = new CardList(); drafted.AddCard(common.guid, max);
+            List<CardData> options = null;
+            Assert.True(System.Threading.Tasks.Task.Run(() => options = pool.GenerateOptions(new Rng(3), 1, drafted, new int[(int)ManaType.Count], null)).Wait(10000));
+            Assert.Empty(options);
         }
 
         [Fact]
@@ -161,6 +170,10 @@ namespace BrisaTec.Tests
             dispatcher.Fire(ref messages, GameScriptEvent.Summon, MatchType.Brawl, null, 2);
             dispatcher.Fire(ref messages, GameScriptEvent.WinMatch, MatchType.Brawl, null);
             Assert.Equal(2, achievements.Get(SummonAchievement).Progress);
+            // Saved progress on an achievement no longer in the database is skipped, not dereferenced.
+            var retired = new SAchievementCollection(new List<AchievementState> { new AchievementState(new GUID(9199)) { Progress = 1 } });
+            retired.OnGameEvent(ref messages, new GameScriptEventSet(GameScriptEvent.Summon), MatchType.Brawl, null, 1);
+            Assert.DoesNotContain(new GUID(9199), retired.GetActiveAchievements(MatchType.Brawl) ?? new List<GUID>());
             Assert.True(missions.Get(WinMission).IsComplete);
             Assert.False(missions.Get(SummonMission).IsComplete);
 
