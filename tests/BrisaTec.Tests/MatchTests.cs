@@ -50,6 +50,11 @@ namespace BrisaTec.Tests
             Assert.Equal(sgame.Checksum(), replay.Checksum());
             history.GameAction(history.GameActionCount / 2).PostChecksum ^= 1;
             Assert.Null(GameRecord.Validate(setup, history, setup.players[0].id));
+
+            // Replaying to a turn (GameRecorder.BeginReplay) truncates the history: its clone and replay hold only the kept actions.
+            history.TruncateAtNode(history.Count / 4);
+            Assert.Equal(history.GameActionCount, history.Clone().GameActionCount);
+            Assert.NotNull(GameRecord.Validate(setup, history, setup.players[0].id));
         }
 
         // A discard effect whose count outgrew the target's hand (P1 chooses from P2's hand): the AI's

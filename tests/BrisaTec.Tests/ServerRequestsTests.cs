@@ -252,9 +252,10 @@ namespace BrisaTec.Tests
             Cc.OpenWeeklyChest((r, e) => (rewards, error) = (r, e));
             Assert.True(Until(() => error != "pending") && error == null && rewards.Count == 1);
             Assert.True(data.Emblems == 0 && data.Gold == gold + 200);
-            error = "pending";
+            error = "pending"; int emblems = Cc.PlayerData.Emblems;
             Cc.OpenWeeklyChest((r, e) => error = e);
             Assert.True(Until(() => error != "pending") && error == "WeeklyChestOnCooldown");
+            Assert.Equal(emblems, Cc.PlayerData.Emblems);   // a refused open takes no emblems from the client's count
         }
 
         [Fact]
