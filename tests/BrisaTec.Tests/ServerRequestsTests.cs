@@ -131,6 +131,13 @@ namespace BrisaTec.Tests
             Assert.True(Until(() => Cc.IsInGame && bob.Get<StartMultiplayerGame_FeCl>(m => true) != null));
             Assert.Contains(Cc.GetGameSetup().players, p => p.id == bob.Id);
             Cc.EndCombat();
+
+            // A slot whose player accepted and then left starts the next invitee unaccepted (Challenge.Remove).
+            var challenge = new Challenge(MatchType.Versus, DBID.Invalid, new NameIdPair(Cc.AccountId, "Me"), DBID.Invalid);
+            challenge.Add(SocialAction.Challenge1v1, new NameIdPair(bob.Id, "Bob"));
+            Assert.True(challenge.Accept(bob.Id) && challenge.CanAutoBegin && challenge.Remove(bob.Id));
+            challenge.Add(SocialAction.Challenge1v1, new NameIdPair(DBID.Generate(DBID.Class.Player, 99), "Cal"));
+            Assert.False(challenge.CanAutoBegin);
         }
 
         [Fact]
