@@ -78,7 +78,7 @@ namespace BrisaTec.Ccg
 					string rewardText = string.Empty;
 					GameObject rewardGameObject = null;
 					// Only gold and core booster packs get a visual. Any other item type leaves
-					// rewardGameObject null, and the Initialize call below then throws.
+					// rewardGameObject null, and its wrapper is discarded below.
 					if (item.ItemTypeGuid == Item.Gold)
 					{
 						rewardText = Localization.Get("Crucible_RewardGold");
@@ -90,7 +90,16 @@ namespace BrisaTec.Ccg
 						rewardGameObject = Instantiate(GameDatabase.Instance.prefabs.CrucibleChestRewardCorePack, rewardParent, false);
 					}
 
-					rewardWrapper.Initialize(rewardGameObject.transform, rewardText, item.Quantity, OnItemAnimated);
+					if (rewardGameObject != null)
+					{
+						rewardWrapper.Initialize(rewardGameObject.transform, rewardText, item.Quantity, OnItemAnimated);
+					}
+					else
+					{
+						animatingItem = false;
+						Destroy(rewardWrapper.gameObject);
+						rewardWrapper = null;
+					}
 				}
 			}
 			else
