@@ -110,6 +110,8 @@ namespace BrisaTec.Tests
             Assert.Equal("Fire Brute", Assert.Single(Find("brute", shown)).name);
             Assert.Equal(new[] { "Ember Imp", "Tide Sprite" }, Find("imp | sprite", shown).Select(c => c.name).OrderBy(n => n));
             Assert.Empty(Find("dragonfly", shown));
+            Assert.Equal("Tide Sprite", Assert.Single(Find("sprite -ember", shown)).name);
+            Assert.Equal("Tide Sprite", Assert.Single(Find("sprite !imp", shown)).name);
             var costTwo = shown & ~(EditorFilterFlags.ShowCost1 | EditorFilterFlags.ShowCost3 | EditorFilterFlags.ShowCost4 | EditorFilterFlags.ShowCost5 | EditorFilterFlags.ShowCost6Plus);
             Assert.All(Find(null, costTwo), c => Assert.Equal(2, c.ConvertedManaCost));
         }

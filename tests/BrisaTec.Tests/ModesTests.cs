@@ -142,6 +142,13 @@ namespace BrisaTec.Tests
             deck.Validate(owned, null, false, new GameSettings());
             Assert.True((deck.Flags & DeckFlags.Phantom) != 0);
             Assert.Equal((0u, max), (deck.GetCardCount(unknown), deck.Count));
+            var picks = new CardList(); picks.AddCard(common.guid, max + 2);
+            Assert.True(picks.Prune(owned, false));                              // down to the one owned copy
+            Assert.Equal((1u, 1u), (picks.GetCardCount(common.guid), picks.Count));
+            var many = new CardList(); many.AddCard(common.guid, max + 2);
+            picks.AddCard(common.guid, max + 1);
+            Assert.True(picks.Prune(many, true));                                // down to the rarity's limit
+            Assert.Equal((max, max), (picks.GetCardCount(common.guid), picks.Count));
 
             var draft = new SDraft(new Rng(3), SDraftParameters.GetOrLoadFromResource("DraftParameters"), new HashSet<GUID>(), new CardList(), new HashSet<ManaType>(), 0);
             draft.HandlePickResponse(new DraftResponse { PickedCard = common.guid });
