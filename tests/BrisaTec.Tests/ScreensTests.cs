@@ -36,6 +36,30 @@ namespace BrisaTec.Tests
             Assert.Empty(noCreatures.MatchingCards);
         }
 
+        // The deck editor's ResetFilter sets the filters up again each time it runs.
+        [Fact]
+        public void CardFilters_InitButtonsRunsAgainForTheNextEditorShow()
+        {
+            var go = new GameObject("Filters");
+            go.SetActive(false);
+            var filters = go.AddComponent<CardFilters>();
+            filters.GemButtons = filters.CostButtons = filters.TypeButtons = filters.RarityButtons = new XToggle[0];
+            (XButton, Animator) Group()
+            {
+                var button = New<XButton>(); button.gameObject.AddComponent<RectTransform>();
+                New<TMPro.TextMeshProUGUI>().transform.SetParent(button.transform);
+                var animator = New<Animator>();
+                var sizer = new GameObject("GroupSizer"); sizer.AddComponent<RectTransform>(); sizer.AddComponent<AnimateRectSize>();
+                sizer.transform.SetParent(animator.transform);
+                return (button, animator);
+            }
+            (filters.GemGroupButton, filters.GemGroupAnimator) = Group(); (filters.CostGroupButton, filters.CostGroupAnimator) = Group();
+            (filters.TypeGroupButton, filters.TypeGroupAnimator) = Group(); (filters.RarityGroupButton, filters.RarityGroupAnimator) = Group();
+            filters.InitButtons(() => { }, new CardList(), null, false);
+            filters.InitButtons(() => { }, new CardList(), null, true);
+            Object.Destroy(go);
+        }
+
         [Fact]
         public void CraftingPanel_UndoOfLastCraftTradesBackAtTheSameAmount()
         {
