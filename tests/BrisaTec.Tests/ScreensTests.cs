@@ -231,6 +231,31 @@ namespace BrisaTec.Tests
             Object.Destroy(ranked); Object.Destroy(menu.gameObject);
         }
 
+        // A path icon's first tooltip card may be none, as PathObject passes it; nothing is parented then.
+        [Fact]
+        public void PathIcon_FirstTooltipCardNone_IsSkipped()
+        {
+            var icon = New<PathIcon>();
+            icon.CardTooltipTarget = New<RectTransform>();
+            icon.InitTooltipCard(null);
+            Assert.Equal(0, icon.CardTooltipTarget.childCount);
+            Object.Destroy(icon.gameObject);
+        }
+
+        // A path of one node runs that node's action when it ends.
+        [Fact]
+        public void AnimPath_OneNodeWithAnAction_RunsItAtTheEnd()
+        {
+            var go = new GameObject("Path");
+            bool ran = false;
+            AnimPath.Animate(go, new[] { new AnimPath.Node(Vector3.one, Quaternion.identity, () => ran = true, 0.1f) });
+            for (int i = 0; i < 100 && AnimPath.IsAnimating(go); i++) EngineLoop.Step();
+            Assert.False(AnimPath.IsAnimating(go));
+            Assert.True(ran);
+            Assert.Equal(Vector3.one, go.transform.position);
+            Object.Destroy(go);
+        }
+
         [Fact]
         public void MusicController_PlaysTheMenuIntroThenItsLoopThroughTheLibrary()
         {
