@@ -164,7 +164,8 @@ namespace BrisaTec.Ccg
 
                             if (isDamage && sctarget.HasEffectFlag(CardEffectFlag.Warded))
                             {
-                                sctarget.WardEffect(sgame);
+                                if (perform)
+                                    sctarget.WardEffect(sgame);
                                 originalResult.Warded = true;
                                 continue;
                             }
