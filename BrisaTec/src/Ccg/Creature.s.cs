@@ -962,7 +962,7 @@ namespace BrisaTec.Ccg
 				// opponent's turn
 				SAbilities.TriggerAbilities(new SActivationContext(sgame, this, Trigger.BeginOpponentPlayPhase, this));
 			}
-			var context = new SActivationContext(sgame, this, new TriggerSet(Trigger.BeginPlayPhase, Trigger.BeginOpponentPlayPhase), this);
+			var context = new SActivationContext(sgame, this, TriggerSet.BeginPlayPhases, this);
 			return RemoveExpiredAbilities(ref context, SCardAbility.Flags.ExpiresAtBeginningOfTurn);
 		}
 		public void EndPlayPhase(SGame sgame, bool isActiveTurn) {

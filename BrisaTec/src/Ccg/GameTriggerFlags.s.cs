@@ -148,6 +148,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         public static TriggerSet NotGlobal = ~Global;
         public static TriggerSet DealCombatDamage = new TriggerSet(Trigger.DealCombatDamageToPlayer, Trigger.DealCombatDamageToCreature);
+        public static TriggerSet BeginPlayPhases = new TriggerSet(Trigger.BeginPlayPhase, Trigger.BeginOpponentPlayPhase);
         
         public static TriggerSet NeverGlobalTrigger = new TriggerSet(Trigger.BeginPlayPhase, Trigger.BeginOpponentPlayPhase, Trigger.EndPlayPhase, Trigger.EndOpponentPlayPhase);
         /// <summary>

@@ -416,7 +416,7 @@ namespace BrisaTec.Ccg
 			// Expiry at the beginning of turn runs on both players' turns and after the phase
 			// triggers, so an ability can still fire once before it is removed. The return value
 			// tells whether any ability was removed.
-			var expireContext = new SActivationContext(sgame, this, new TriggerSet(Trigger.BeginPlayPhase, Trigger.BeginOpponentPlayPhase), this, null);
+			var expireContext = new SActivationContext(sgame, this, TriggerSet.BeginPlayPhases, this, null);
 			return RemoveExpiredAbilities(ref expireContext,
 				SCardAbility.Flags.ExpiresAtBeginningOfTurn);
 		}

@@ -174,7 +174,7 @@ namespace BrisaTec.Ccg {
       } else {
         SAbilities.TriggerAbilities(new SActivationContext(sgame, this, Trigger.BeginOpponentPlayPhase, this));
       }
-      var activationContext = new SActivationContext(sgame, this, new TriggerSet(Trigger.BeginPlayPhase, Trigger.BeginOpponentPlayPhase), this);
+      var activationContext = new SActivationContext(sgame, this, TriggerSet.BeginPlayPhases, this);
       // Abilities flagged ExpiresAtBeginningOfTurn are cleared on both players' turns, after the
       // triggers have run.
       return RemoveExpiredAbilities(ref activationContext, SCardAbility.Flags.ExpiresAtBeginningOfTurn);

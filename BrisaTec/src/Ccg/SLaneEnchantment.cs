@@ -645,7 +645,7 @@ namespace BrisaTec.Ccg
             }
 
             SActivationContext activationContext = new SActivationContext(
-                 sgame, this, new TriggerSet(Trigger.BeginPlayPhase, Trigger.BeginOpponentPlayPhase), this);
+                 sgame, this, TriggerSet.BeginPlayPhases, this);
 
             return RemoveExpiredAbilities(ref activationContext, SCardAbility.Flags.ExpiresAtBeginningOfTurn);
         }

@@ -1607,7 +1607,7 @@ namespace BrisaTec.Ccg
 
             //Clear any combat expiration abilities
             {
-                var activationContext = new SActivationContext(sgame, this, new TriggerSet(Trigger.BeginPlayPhase, Trigger.BeginOpponentPlayPhase), this);
+                var activationContext = new SActivationContext(sgame, this, TriggerSet.BeginPlayPhases, this);
                 // Removes abilities that expire at the beginning of a turn. This runs for both
                 // players.
                 RemoveExpiredAbilities(ref activationContext, SCardAbility.Flags.ExpiresAtBeginningOfTurn, NullSEntity.Instance);
