@@ -1693,13 +1693,7 @@ namespace BrisaTec.Ccg
 			// Return any remaining temporary library cards to the top of their library
 			if( targetPlayer.LibraryCardTargets != null )
 			{
-				foreach( var tempLibraryCard in targetPlayer.LibraryCardTargets.Keys )
-				{
-					tempLibraryCard.Owner.Library.AnimateAddCardTop(
-						tempLibraryCard,
-						GlobalSingleton<GameDatabase>.Instance.uiData.UnzoomTime
-					);
-				}
+				returnLibraryCandidates( targetPlayer.LibraryCardTargets );
 			}
 			targetPlayer.LibraryCardTargets = null;
 		}
