@@ -476,8 +476,9 @@ public class DiscardEffect : CardEffect
 		SPlayer targetPlayer = sgame.GetPlayer(discardPhaseState.targetPlayerIndex);
 		if (targetPlayer == null)
 			return "invalid DiscardEffect action: invalid target player";
-		if (Math.Min(discardPhaseState.count, targetPlayer.HandCount) != action.TargetCount)
-			return string.Format("invalid DiscardEffect action: Expected discard {0}, but actually got {1}", discardPhaseState.count, action.TargetCount);
+		int expectedCount = Math.Min(discardPhaseState.count, targetPlayer.HandCount);
+		if (expectedCount != action.TargetCount)
+			return string.Format("invalid DiscardEffect action: Expected discard {0}, but actually got {1}", expectedCount, action.TargetCount);
 
 		// Now validate all the card targets in the action.
 		List<SCard> discardCards = new List<SCard>();
