@@ -37,7 +37,7 @@ namespace Caldavo
                     for (var i = 0; i < p.PItems.Count; i++)
                     {
                         if (  p.PItems[i].Content is AudioClip 
-                            ||(p.PItems[i].Content is MObject && (p.PItems[i].Content as MObject).ReturnsInstance)
+                            ||(p.PItems[i].Content is MObject mobject && mobject.ReturnsInstance)
                             ) return true;
                     }
                 }
