@@ -15,13 +15,26 @@ namespace BrisaTec.Tests
         // SAI2 applied with ApplyAction, which must accept it.
         static (SGame, GameHistory) PlayMatch()
         {
+            var setup = PracticeSetup();
+            var history = new GameHistory();
+            return (Play(setup, setup.players[0].id, history, applied: (p, action, error) => Assert.Null(error)), history);
+        }
+
+        static GameSetup PracticeSetup()
+        {
             DBID.Init(0);
             if (!GameDatabase.IsInstantiated)
                 GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
             var setup = Practice.BuildGameSetup(new Rng(3), new GameSettings(), Player(7, Blue), Player(2, Red), "en");
             setup.rngSeed = 11;
-            var history = new GameHistory();
-            return (Play(setup, setup.players[0].id, history, applied: (p, action, error) => Assert.Null(error)), history);
+            return setup;
+        }
+
+        // The same match at its first turn, before any move.
+        static SGame FirstTurn()
+        {
+            var setup = PracticeSetup();
+            return Play(setup, setup.players[0].id, new GameHistory(), moves: 0);
         }
 
         [Fact]
@@ -62,14 +75,7 @@ namespace BrisaTec.Tests
         [Fact]
         public void DiscardEffectPastTheHandSize_AiAndForcedDecisionDiscardTheWholeHand()
         {
-            DBID.Init(0);
-            if (!GameDatabase.IsInstantiated)
-                GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
-            var setup = Practice.BuildGameSetup(new Rng(3), new GameSettings(), Player(7, Blue), Player(2, Red), "en");
-            setup.rngSeed = 11;
-            var sgame = new SGame(setup, true);
-            GameSimulator.SetupGame(sgame, setup.players[0].id);
-            GameSimulator.BeginGame(sgame);
+            var sgame = FirstTurn();
             int hand = sgame.players[1].HandCount, own = sgame.players[0].HandCount;
             sgame.PushPhaseState(new DiscardEffectPhaseState(sgame.GenerateIID(), sgame.players[0], sgame.players[1], GUID.Invalid, GUID.Invalid, hand + 1));
             var sai = new SAI2(AIData.Default, sgame.Clone(), 0, 1, new SAILongTermMemory());
@@ -89,14 +95,7 @@ namespace BrisaTec.Tests
         [Fact]
         public void LifeCostIsPaid_UnpaidCreatureNotSummoned_OpposingPlayerTargetsTheOpponent()
         {
-            DBID.Init(0);
-            if (!GameDatabase.IsInstantiated)
-                GameDatabase.GetOrCreateInstance().gameData = Json.FromJsonResouceFile<GameData>("GameData");
-            var setup = Practice.BuildGameSetup(new Rng(3), new GameSettings(), Player(7, Blue), Player(2, Red), "en");
-            setup.rngSeed = 11;
-            var sgame = new SGame(setup, true);
-            GameSimulator.SetupGame(sgame, setup.players[0].id);
-            GameSimulator.BeginGame(sgame);
+            var sgame = FirstTurn();
             var sp = sgame.players[sgame.curPlayerIdx];
 
             int health = sp.CurHealth;
