@@ -89,7 +89,12 @@ public class VisualHistory : SceneSingleton<VisualHistory>
 
     void Clear()
     {
+        foreach (var tile in tiles)
+            if (tile != null)
+                Destroy(tile.gameObject);
         tiles.Clear();
+        if (ScrollRect != null && ScrollRect.content != null)
+            ScrollRect.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, TileMargin * 2);
         oldScreen = Vector2.zero;
         mouseOverTile = null;
         StopAllCoroutines();
