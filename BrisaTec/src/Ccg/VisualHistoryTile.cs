@@ -524,9 +524,9 @@ namespace BrisaTec.Ccg
                     }
 
                     string name = Localization.Get(sourceCard.Name);
-                    // TargetCount >= 0 always holds for a non-negative count, so this branch is
-                    // taken for every cast_avo spell, including those with no target.
-                    if (cardAbilityData.HistoryFormat == HistoryFormat.cast_avo && action.TargetCount >= 0)
+                    // Only a cast_avo spell with at least one target takes this branch; others
+                    // use the untargeted caption.
+                    if (cardAbilityData.HistoryFormat == HistoryFormat.cast_avo && action.TargetCount > 0)
                     {
                         var targetName = getDisplayNames(simulateAction, sgame, playerIdx, action, action.Target)[0];
 
