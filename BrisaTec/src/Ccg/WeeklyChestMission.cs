@@ -161,6 +161,7 @@ namespace BrisaTec.Ccg
 				{
 					ModalStates.Instance.Set(ModalState.StoreWeeklyChest);
 					this.UIReadyForRewards = false;
+					this.Rewards = null;
 					this.ChestAnimator.SetBool(AnimatorParamOpen, true);
 					foreach (var emblem in this.Emblems)
 					{
