@@ -284,6 +284,7 @@ namespace BrisaTec.Ccg
                 last.Lerp.gameObject.SetActive(false);
 
                 SceneSingleton<FullScreenOverlay>.Instance.OnPointerClickEvent -= OnClick;
+                SceneSingleton<GameController>.Instance.OnScrollWheel = null;
                 ModalStates.Instance.Clear(ModalState.CardZoom);
 
                 if (endFn != null)
