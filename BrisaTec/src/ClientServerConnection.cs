@@ -388,7 +388,7 @@ namespace BrisaTec
 							if (socketStreamAdapter.HasSendError)
 								break;
 
-							if (readyState != ReadyState.Connected)
+							if (readyState != ReadyState.Connected && !(flush && readyState == ReadyState.Closing))
 							{
 								Log("ClientServerConnection.doSend() stopping due to ready state {0}", readyState);
 								break;
@@ -476,7 +476,8 @@ namespace BrisaTec
 							if (numBytesRead == 0)
 							{
 								Log("Receive loop stopped - Detected end-of stream");
-								flush = false;
+								if (!IsClosed)
+									flush = false;
 								doClose();
 								break;
 							}
@@ -516,7 +517,8 @@ namespace BrisaTec
 				}
 
 				Log("ClientServerConnection.doReceive() End");
-				flush = false;
+				if (!IsClosed)
+					flush = false;
 				doClose();
 			}
 
