@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using BrisaTec.Util;
 
 namespace BrisaTec
@@ -173,11 +174,11 @@ namespace BrisaTec
             {
                 // Class goes in the top 3 bits. Example: Card (2) << 61 gives 0x4000000000000000.
                 long c = ((long)idclass) << 61;
-                // The increment is not locked, so concurrent Generate calls on one generator can
-                // yield the same value.
-                ++incrementor;
+                // The increment is atomic, so concurrent Generate calls on one generator each
+                // get their own value.
+                long inc = Interlocked.Increment(ref incrementor);
 
-                return new DBID((ulong)(c | incrementor));
+                return new DBID((ulong)(c | inc));
             }
 
             /// <summary>
