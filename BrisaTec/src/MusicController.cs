@@ -291,6 +291,7 @@ public class MusicController : MonoBehaviour
             if (MusicMode == MusicModeT.Matchmaking) return;
 
             Stop(1f);
+            isMatchmaking = true;
             MusicMode = MusicModeT.Matchmaking;
             matchmaking?.Play(MusicIndex.Intro);
             return;
