@@ -172,10 +172,14 @@ namespace BrisaTec.Util
 			int newLength = getBitReq ( newsize );
 			int oldLength = bits == null ? 0 : bits.Length;
 
-			// If the word count stays the same, only size changes and the words are left as they
-			// are.
+			// If the word count stays the same, only size changes, and a shrink clears the bits
+			// past the new size in the last word.
 			if ( newLength == oldLength )
 			{
+				if ( newsize < size && newsize % 64 > 0 )
+				{
+					bits[newLength - 1] &= ( 1UL << ( newsize % 64 ) ) - 1;
+				}
 				size = newsize;
 				return;
 			}
@@ -371,9 +375,10 @@ namespace BrisaTec.Util
 				{
 					bits[ii] ^= other.bits[ii];
 				}
+				// Words past other's length are XORed with zero, so they stay as they are.
 				for ( ; ii < bits.Length; ++ii )
 				{
-					bits[ii] = UInt64.MaxValue;
+					bits[ii] ^= 0UL;
 				}
 				if ( size % 64 != 0 )
 				{
@@ -415,7 +420,7 @@ namespace BrisaTec.Util
 		/// </summary>
 		private ulong getBitMask ( int ii )
 		{
-			return ii != ( 64 - 1 ) ? ( (1UL << ( size % 64 )) - 1 ) : UInt64.MaxValue;
+			return ii != 64 ? ( (1UL << ( size % 64 )) - 1 ) : UInt64.MaxValue;
 		}
 
 		private int getBitReq ( int count )
