@@ -28,11 +28,12 @@ namespace BrisaTec.Util
             normalized.y /= rectTransform.rect.height;
 
             Texture2D texture = optionalAlphaMask != null ? optionalAlphaMask : image.sprite.texture;
+            Rect texRect = optionalAlphaMask != null ? new Rect(0, 0, texture.width, texture.height) : image.sprite.textureRect;
             Color color = texture.GetPixel(
-                (int) (normalized.x * texture.width),
-                (int) (normalized.y * texture.height)
+                (int) (texRect.x + normalized.x * texRect.width),
+                (int) (texRect.y + normalized.y * texRect.height)
             );
-            return color.a > 0 && (!ExcludeBlack || ExcludeBlack && color.r > 0 && color.g > 0 && color.b > 0);
+            return color.a > 0 && (!ExcludeBlack || ExcludeBlack && (color.r > 0 || color.g > 0 || color.b > 0));
         }
     }
 }

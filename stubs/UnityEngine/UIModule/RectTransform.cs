@@ -149,6 +149,7 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
+        public Rect textureRect => rect;
         public float pixelsPerUnit { get; private set; } = 100f;
     }
 }
