@@ -8,18 +8,28 @@ namespace BrisaTec.Util
 	{
 		public int orderInLayer;
 
+		private Material sortMaterial;
+
 		private void updateOrderInLayer ()
 		{
 			Graphic graphic = GetComponent<Graphic> ();
 
-			// Each call clones the current material and assigns orderInLayer as its render queue,
-			// so every edit-time validation makes another copy.
+			// Clones the current material once and assigns orderInLayer as its render queue;
+			// later calls reuse that copy.
 			if (graphic && graphic.material)
 			{
-				// must create a new instance, otherwise we would set the queue on the same material for all of our cards
-				graphic.material = new Material ( graphic.material ) {
-					renderQueue = orderInLayer
-				};
+				if (sortMaterial && graphic.material == sortMaterial)
+				{
+					sortMaterial.renderQueue = orderInLayer;
+				}
+				else
+				{
+					// must create a new instance, otherwise we would set the queue on the same material for all of our cards
+					sortMaterial = new Material ( graphic.material ) {
+						renderQueue = orderInLayer
+					};
+					graphic.material = sortMaterial;
+				}
 			}
 		}
 
