@@ -67,16 +67,16 @@ namespace BrisaTec.Util
 				new Vector3(Width, 0, 0),
 		                       
 				// Row 2
-				new Vector3(0, topY, 0),
-				new Vector3(leftX, topY, 0),
-				new Vector3(Width - rightX, topY, 0),
-				new Vector3(Width, topY, 0),
+				new Vector3(0, bottomY, 0),
+				new Vector3(leftX, bottomY, 0),
+				new Vector3(Width - rightX, bottomY, 0),
+				new Vector3(Width, bottomY, 0),
 		                       		                       
 				// Row 3                 
-				new Vector3(0, Height - bottomY, 0),
-				new Vector3(leftX, Height - bottomY, 0),
-				new Vector3(Width - rightX, Height - bottomY, 0),
-				new Vector3(Width, Height - bottomY, 0),
+				new Vector3(0, Height - topY, 0),
+				new Vector3(leftX, Height - topY, 0),
+				new Vector3(Width - rightX, Height - topY, 0),
+				new Vector3(Width, Height - topY, 0),
 		                       
 				// Row 4
 				new Vector3(0, Height, 0),
@@ -96,16 +96,16 @@ namespace BrisaTec.Util
 				new Vector2(1, 0),
 
 				// Row 2
-				new Vector2(0, TopSlice),
-				new Vector2(LeftSlice, TopSlice),
-				new Vector2(1.0f - RightSlice, TopSlice),
-				new Vector2(1, TopSlice),
+				new Vector2(0, BottomSlice),
+				new Vector2(LeftSlice, BottomSlice),
+				new Vector2(1.0f - RightSlice, BottomSlice),
+				new Vector2(1, BottomSlice),
 
 				// Row 3 
-				new Vector2(0, 1.0f - BottomSlice),
-				new Vector2(LeftSlice, 1.0f - BottomSlice),
-				new Vector2(1.0f - RightSlice, 1.0f - BottomSlice),
-				new Vector2(1, 1.0f - BottomSlice),
+				new Vector2(0, 1.0f - TopSlice),
+				new Vector2(LeftSlice, 1.0f - TopSlice),
+				new Vector2(1.0f - RightSlice, 1.0f - TopSlice),
+				new Vector2(1, 1.0f - TopSlice),
 
 				// Row 4
 				new Vector2(0, 1.0f),
