@@ -112,6 +112,8 @@ namespace BrisaTec.Util
 			scaleValues.startSpeedMultiplier = particleSystem.main.startSpeedMultiplier;
 			scaleValues.startLifetimeMultiplier = particleSystem.main.startLifetimeMultiplier;
 			scaleValues.startSizeMultiplier = particleSystem.main.startSizeMultiplier;
+			scaleValues.startSizeYMultiplier = particleSystem.main.startSizeYMultiplier;
+			scaleValues.startSizeZMultiplier = particleSystem.main.startSizeZMultiplier;
 			scaleValues.emissionRateOverTime = particleSystem.emission.rateOverTime.curveMultiplier;
 			scaleValues.emissionRateOverDistance = particleSystem.emission.rateOverDistance.curveMultiplier;
 			scaleValues.gravityModifierMultiplier = particleSystem.main.gravityModifierMultiplier;
@@ -140,13 +142,12 @@ namespace BrisaTec.Util
 
 			if (scaleParams.scaleStartSize)
 			{
-				// All three axes are set from the single startSizeMultiplier read in
-				// GetScaleValues.
+				// Each axis is set from its own multiplier read in GetScaleValues.
 				if (main.startSize3D)
 				{
 					main.startSizeXMultiplier = scaleValues.startSizeMultiplier * factor;
-					main.startSizeYMultiplier = scaleValues.startSizeMultiplier * factor;
-					main.startSizeZMultiplier = scaleValues.startSizeMultiplier * factor;
+					main.startSizeYMultiplier = scaleValues.startSizeYMultiplier * factor;
+					main.startSizeZMultiplier = scaleValues.startSizeZMultiplier * factor;
 				}
 				else
 				{
@@ -229,6 +230,8 @@ namespace BrisaTec.Util
 			public float startSpeedMultiplier;
 			public float startLifetimeMultiplier;
 			public float startSizeMultiplier;
+			public float startSizeYMultiplier;
+			public float startSizeZMultiplier;
 			public float emissionRateOverTime;
 			public float emissionRateOverDistance;
 			public float gravityModifierMultiplier;
