@@ -58,7 +58,14 @@ namespace BrisaTec.Util
 
 		public static void DestroyObject(GameObject obj)
 		{
-			Object.Destroy(obj);
+			if (Application.isPlaying)
+			{
+				Object.Destroy(obj);
+			}
+			else
+			{
+				Object.DestroyImmediate(obj);
+			}
 		}
 	}
 
