@@ -41,7 +41,7 @@ namespace BrisaTec.Util
 			get => sortingLayer;
 			set { 
 				sortingLayer = value;
-				sortingLayerID = SortingLayer.GetLayerValueFromName(sortingLayer);
+				sortingLayerID = SortingLayer.NameToID(sortingLayer);
 			}
 		}
 
