@@ -102,7 +102,7 @@ namespace BrisaTec.Util {
 						if (curlinewidth + wordwidth > text.WordWrap)
                         {
                             // measure the total width of this block
-                            width = XMath.Max(width, curlinewidth + wordwidth);
+                            width = XMath.Max(width, curlinewidth);
 
                             // start a new line;
                             curlinewidth = 0;
