@@ -128,9 +128,8 @@ namespace BrisaTec.Util
 
 		public static string[] GetFilesInDirectory(string filepath)
 		{
-			// Checks the parent of the given path, not the path itself. Directory.GetFiles can
-			// still throw if the path is a missing directory whose parent exists.
-			if (!(DirectoryExists(GetDirectoryFromFilePath(filepath))))
+			// A missing directory yields an empty array.
+			if (!(DirectoryExists(filepath)))
 			{
 				return new string[0];
 			}
