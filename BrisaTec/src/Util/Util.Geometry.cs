@@ -38,7 +38,8 @@ namespace BrisaTec.Util
                     }
 				}
 
-                return true;
+                bool closingSignNegative = Geometry.DotSign2d(point, vertices[vertices.Length - 1], vertices[0]) < 0;
+                return closingSignNegative == startSignNegative;
 			}
 
 			/// <summary>
