@@ -13,9 +13,9 @@ namespace BrisaTec.Util
         /// <returns>a string with debug information.</returns>
         public static string GetErrorLine(Json.ReadContext context)
         {
-            // Scans forward from the start of the current line to its newline (or the end of text)
+            // Scans forward from the read position to the next newline (or the end of text)
             // so the message shows the whole line, split at the read position by ">>>".
-            int lineEnd = context.lineStart;
+            int lineEnd = context.pos;
             while (lineEnd < context.jsonStr.Length && context.jsonStr[lineEnd] != '\n')
                 lineEnd++;
 
