@@ -82,7 +82,7 @@ namespace BrisaTec.Util
         public void Add(K key, V value)
         {
             // Remove oldest items (from front of linked list)
-            if (dict.Count >= capacity)
+            if (dict.Count >= capacity && !dict.ContainsKey(key))
             {
                 prune();
             }
@@ -103,7 +103,7 @@ namespace BrisaTec.Util
         public V GetOrAdd(K key, V value)
         {
             // Remove oldest items if over capacity.
-            if (dict.Count >= capacity)
+            if (dict.Count >= capacity && !dict.ContainsKey(key))
             {
                 prune();
             }
