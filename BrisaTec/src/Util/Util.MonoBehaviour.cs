@@ -76,7 +76,7 @@ namespace BrisaTec.Util
 
         public static Coroutine DoAtEndOfFrame(this MonoBehaviour obj, Action action)
         {
-            return obj.StartCoroutine(doActionDelayed(action, TempObject.WaitForFixedUpdate));
+            return obj.StartCoroutine(doActionDelayed(action, new WaitForEndOfFrame()));
         }
 
         public static Coroutine DoAtFixedUpdate(this MonoBehaviour obj, Action action)
