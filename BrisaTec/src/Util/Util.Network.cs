@@ -13,7 +13,7 @@ namespace BrisaTec.Util{
             var cancelTask = Task.Run(() => { cancellationTokenSource.Cancel(); });
 
             // we must wait here because we need the conversation to be fully cancelled in order to teardown without resource conflicts
-            cancellationTokenSource.Token.WaitHandle.WaitOne();
+            Task.WaitAny(cancelTask);
         }
         
         /// <summary>
