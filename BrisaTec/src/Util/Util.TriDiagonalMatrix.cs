@@ -48,7 +48,7 @@ namespace BrisaTec.Util
 				}
 				else if (d == 1)
 				{
-                    if (row < 1 || row >= Size - 1)
+                    if (row < 1 || row >= Size)
                     {
 						throw new System.ArgumentException("Index violates TridiagonalMatrix constraints.");
                     }
@@ -77,7 +77,7 @@ namespace BrisaTec.Util
 				}
 				else if (d == 1)
 				{
-                    if (row < 1 || row >= Size - 1)
+                    if (row < 1 || row >= Size)
                     {
 						throw new System.ArgumentException("Index violates TridiagonalMatrix constraints.");
                     }
