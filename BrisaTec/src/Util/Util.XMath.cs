@@ -490,7 +490,7 @@ namespace BrisaTec.Util
 				return false;
 			}
 
-			Single delta = velocity * Time.time;
+			Single delta = velocity * Time.deltaTime;
 			if (delta > 0f)
 			{
 				if (diff > 0f)
