@@ -19,6 +19,7 @@ namespace BrisaTec.Util
 		private bool isOver = false;
 		private bool isTooltipShowing = false;
 		private bool isTooltipShownWhenNotInteractable = false;
+		private bool lastInteractable = true;
 
 		public float NormalEmissionRate = 5f;
 		public float MouseOverEmissionRate = 15f;
@@ -138,6 +139,8 @@ namespace BrisaTec.Util
 		{
 			base.OnDisable();
 			refreshHotkeyBinding();
+			isOver = false;
+			updateTooltipShowing();
 		}
 
 		/// <summary>
@@ -454,11 +457,12 @@ namespace BrisaTec.Util
 
 		protected override void DoStateTransition(SelectionState state, bool instant)
 		{
-			bool wasInteractable = interactable;
+			bool wasInteractable = lastInteractable;
 			base.DoStateTransition(state, instant);
 			if (OnStateTransitionEvent != null)
 				OnStateTransitionEvent.Invoke(translateSelectionState(state));
 			bool isInteractable = interactable;
+			lastInteractable = isInteractable;
 			if (wasInteractable != isInteractable)
 				refreshHotkeyBinding();
 		}
@@ -477,6 +481,7 @@ namespace BrisaTec.Util
 				pointerEventData = new PointerEventData(EventSystem.current);
 				pointerEventData.selectedObject = eventData.selectedObject;
 			}
+			events.onSubmit.Invoke(eventData);
 			OnPointerClick(pointerEventData);
 		}
 
