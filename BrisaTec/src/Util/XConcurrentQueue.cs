@@ -174,6 +174,7 @@ namespace BrisaTec.Util
 			lock ( queue )
 			{
 				queue.Clear ();
+				waitHandle.Reset ();
 			}
 		}
 	}
