@@ -565,7 +565,7 @@ namespace BrisaTec.Util {
 
 					// Point on the prev-to-next chord split in proportion l1/(l1+l2); the
 					// direction from the vertex to it is used as the offset direction for width.
-					vout = vbegin + va.normalized * vlist[ii].l1 / (vlist[ii].l1 + vlist[ii].l2);
+					vout = vbegin + va * vlist[ii].l1 / (vlist[ii].l1 + vlist[ii].l2);
 					var n = (vout - vcur).normalized;
 					if(vlist[ii].angle > Mathf.PI) {
 						n = -n;
@@ -794,6 +794,8 @@ namespace BrisaTec.Util {
 				if (visible) {
 					if (XDebug.Verify(points.Count >= 2)) {
 						precompute();
+						mesh.vertices = tempV.ToArray();
+						mesh.triangles = tempT.ToArray();
 					}
 				}
 
