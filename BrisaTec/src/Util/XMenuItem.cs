@@ -192,7 +192,8 @@ namespace BrisaTec.Util
                     // The extra 0.1 s lets the Appear clip finish before switching to Normal.
                     MonoBehaviourUtil.DoAfterDelay(this, GetAnimLength(EState.Appear) + .1f, () =>
                     {
-                        SetState(EState.Normal);
+                        if (State == EState.Appear)
+                            SetState(EState.Normal);
                     });
                     break;
             }
