@@ -118,6 +118,7 @@ namespace BrisaTec.Util
             {
                 MonoBehaviourUtil.SafeStopCoroutine(this, ref delayedHideCoroutine);
                 gameObject.SetActive(false);
+                if(fade == null && onEndAction != null) onEndAction();
             }
         }
         /// <summary>
