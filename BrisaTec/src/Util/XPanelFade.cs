@@ -79,9 +79,10 @@ namespace BrisaTec.Util
         {
             if(endAction != null)
             {
-                endAction();
-                // Cleared after invoking, so each callback runs at most once per fade.
+                System.Action action = endAction;
+                // Cleared before invoking, so each callback runs at most once per fade.
                 endAction = null;
+                action();
             }
         }
        
