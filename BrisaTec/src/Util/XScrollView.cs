@@ -109,12 +109,14 @@ namespace BrisaTec.Util
 			// fix it to one-pixel width so that edge behavior is correct
 			cur = XMath.Clamp(cur, 0.001f, 0.999f);
 			target = XMath.Clamp(target, 0.001f, 0.999f);
+			// The sign is the content's velocity: a positive velocity moves the content right or
+			// up, which lowers the normalized position.
 			if (!Mathf.Approximately(cur, target))
 			{
 				if (cur < target)
-					return 1;
-				if (cur > target)
 					return -1;
+				if (cur > target)
+					return 1;
 			}
 			return 0;
 		}
