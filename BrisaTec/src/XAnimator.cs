@@ -64,7 +64,8 @@ public class XAnimator : MonoBehaviour
         // Lerping by this fraction each frame covers the remaining distance exactly by timeEnd.
         // For example, a delta of 0.1 with 0.4 s left gives 0.1/0.5 = 0.2. Once timeEnd has
         // passed, the value clamps to 1.
-        float tt = XMath.Clamp(Time.deltaTime / (node.timeEnd - Time.time + Time.deltaTime), 0, 1);
+        float remaining = node.timeEnd - Time.time + Time.deltaTime;
+        float tt = remaining > 0 ? XMath.Clamp(Time.deltaTime / remaining, 0, 1) : 1;
 
         switch (node.type)
         {
