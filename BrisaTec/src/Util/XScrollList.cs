@@ -232,13 +232,13 @@ namespace BrisaTec.Util
 			// set needed target normalized position
 			if (ScrollRect.horizontal)
 			{
-				// The target is the item's index over the item count, as a 0..1 normalized
-				// position. Example: index 3 of 10 gives 0.3. An item not in the list yields 0.
-				destination.x = index >= 0 ? (index / (float)items.Count) : 0;
+				// The target is the item's index over the last index, as a 0..1 normalized
+				// position (flipped vertically, where 0 is the bottom). Example: index 3 of 10 gives 0.333. An item not in the list yields 0.
+				destination.x = index >= 0 && items.Count > 1 ? (index / (float)(items.Count - 1)) : 0;
 			}
 			else
 			{
-				destination.y = index >= 0 ? (index / (float)items.Count) : 0;
+				destination.y = index >= 0 ? (items.Count > 1 ? 1f - (index / (float)(items.Count - 1)) : 1f) : 0;
 			}
 			return destination;
 		}
