@@ -284,6 +284,9 @@ namespace BrisaTec.Tests
             for (int i = 0; i < 200 && sched.Handles[0].GetLongestVoice()?.Clip.name != "menu-loop"; i++) EngineLoop.Step();
             Assert.Equal("menu-loop", sched.Handles[0].GetLongestVoice().Clip.name);
             Assert.Equal(MusicIndex.Loop, mc.menu.NextIndex);                        // past the end it wraps to the loop again
+            mc.SetMatchmaking(true);
+            mc.PlayMenu();                                                           // a menu shown while queued keeps the matchmaking music
+            Assert.Equal(MusicController.MusicModeT.Matchmaking, mc.MusicMode);
             mc.Stop(0f);
             Object.Destroy(go);
         }
