@@ -84,7 +84,8 @@ namespace BrisaTec.Util
             {
                 MonoBehaviourUtil.DoAfterDelay(this, GetAnimLength(EState.Appear), () =>
                 {
-                    SetState(EState.Idle);
+                    if (State == EState.Appear)
+                        SetState(EState.Idle);
                 });
             }
         }
