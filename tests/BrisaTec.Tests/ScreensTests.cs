@@ -90,11 +90,17 @@ namespace BrisaTec.Tests
             dialog.RankedVsAiWLT = NewText(); dialog.RankedVsAiStrk = NewText();
             dialog.RankedVsHuWLT = NewText(); dialog.RankedVsHuStrk = NewText();
             dialog.LastPlayed = NewText(); dialog.LastModified = NewText();
+            dialog.Panel = New<XPanel>();   // a panel without a fade
             DeckStatsDialog.InstantiateAndShow(dialog, true, deck);
             var shown = DeckStatsDialog.Instance;
             Assert.Equal(Localization.GetFormatted("DeckStatsWLT", 3u, 1u, 0u), shown.CasualVsAiWLT.text);
             Assert.Equal(Localization.GetFormatted("DeckStatsStreak", 1u, 2u), shown.CasualVsAiStrk.text);
             Assert.Equal(Localization.GetFormatted("DeckStatsWLT", 0u, 0u, 0u), shown.RankedVsHuWLT.text);
+            // Closing hides the panel and then the dialog.
+            ModalStates.Instance.Clear(ModalState.DeckStatsDialog);
+            Assert.False(shown.Panel.gameObject.activeSelf);
+            Assert.False(shown.gameObject.activeSelf);
+            Object.Destroy(shown.Panel.gameObject);
             Object.Destroy(shown.gameObject); DeckStatsDialog.instance = null;
         }
 
