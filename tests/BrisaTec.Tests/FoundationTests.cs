@@ -78,6 +78,21 @@ namespace BrisaTec.Tests
 
             Assert.True(XString.TryParse("0x1F", out ulong hex) && hex == 31);
             Assert.False(XString.TryParse("0X1F", out _));
+
+            // A list's scroll (XScrollList.updateScrolling, each frame) steps by one frame's time, not the time since start.
+            EngineLoop.Run(3);
+            Vector2 pos = Vector2.zero, velocity = new Vector2(1f, 0f);
+            Assert.True(XMath.MoveTowards(ref pos, Vector2.right, ref velocity));
+            Assert.Equal(Time.deltaTime, pos.x, 5);
+
+            // A wrapped line's width leaves out the word that wrapped: "aaa " and "bbb " are 4 wide each, wrapped at 5.
+            var text = new GameObject("Text").AddComponent<TypogenicText>();
+            text.Font = ScriptableObject.CreateInstance<TypogenicFont>();
+            text.Size = 2f; text.WordWrap = 5f; text.Text = "aaa bbb";
+            text.ComputeTypogenicTextSize(out float height, out float width);
+            Assert.Equal(4f, width);
+            Assert.Equal(4f, height);
+            Object.Destroy(text.gameObject);
         }
     }
 }
