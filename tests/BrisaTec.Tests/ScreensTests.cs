@@ -237,6 +237,28 @@ namespace BrisaTec.Tests
             Object.Destroy(ranked); Object.Destroy(menu.gameObject);
         }
 
+        // A vertical list lays item 0 at the top (as the puzzle list shows its puzzles): scrolling it into view from the
+        // bottom ends at the top.
+        [Fact]
+        public void XScrollList_ScrollIntoView_TheFirstItemScrollsToTheTop()
+        {
+            var list = New<XScrollList>();
+            list.ScrollRect.horizontal = false;
+            (list.ScrollRect.viewport = list.RectTransform).sizeDelta = new Vector2(100, 100);
+            list.ScrollRect.content = New<RectTransform>();
+            list.Content.SetParent(list.transform, false);
+            list.Content.pivot = list.Content.anchorMin = list.Content.anchorMax = new Vector2(0, 1);
+            list.ListItemPrefab = New<XScrollListItem>();
+            list.ListItemPrefab.RectTransform.sizeDelta = new Vector2(100, 40);
+            for (int i = 0; i < 10; i++) list.AddItem("", i);
+            list.ScrollRect.verticalNormalizedPosition = 0;
+            bool done = false;
+            list.ScrollIntoView(list.GetItem(0), 2f, () => done = true);
+            Assert.True(Until(() => done));
+            Assert.Equal(1f, list.ScrollRect.verticalNormalizedPosition, 3);
+            Object.Destroy(list.gameObject); Object.Destroy(list.ListItemPrefab.gameObject);
+        }
+
         // A path icon's first tooltip card may be none, as PathObject passes it; nothing is parented then.
         [Fact]
         public void PathIcon_FirstTooltipCardNone_IsSkipped()
