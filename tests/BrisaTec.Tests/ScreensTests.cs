@@ -259,6 +259,23 @@ namespace BrisaTec.Tests
             Object.Destroy(list.gameObject); Object.Destroy(list.ListItemPrefab.gameObject);
         }
 
+        // A button's hotkey hint shows only while the button is interactable, also when it turns interactable later.
+        [Fact]
+        public void XButton_HotkeyHintFollowsInteractable()
+        {
+            var button = New<XButton>();
+            button.HotkeyHint = New<Image>();
+            button.HotkeyHint.sprite = new Sprite();
+            button.Interactable = false;
+            button.SetHotkeyBinding("escape");
+            Assert.False(button.HotkeyHint.gameObject.activeSelf);
+            button.Interactable = true;
+            Assert.True(button.HotkeyHint.gameObject.activeSelf);
+            button.Interactable = false;
+            Assert.False(button.HotkeyHint.gameObject.activeSelf);
+            Object.Destroy(button.gameObject); Object.Destroy(button.HotkeyHint.gameObject);
+        }
+
         // A path icon's first tooltip card may be none, as PathObject passes it; nothing is parented then.
         [Fact]
         public void PathIcon_FirstTooltipCardNone_IsSkipped()
