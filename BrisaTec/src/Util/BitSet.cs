@@ -376,10 +376,6 @@ namespace BrisaTec.Util
 					bits[ii] ^= other.bits[ii];
 				}
 				// Words past other's length are XORed with zero, so they stay as they are.
-				for ( ; ii < bits.Length; ++ii )
-				{
-					bits[ii] ^= 0UL;
-				}
 				if ( size % 64 != 0 )
 				{
 					bits[size / 64] &= getBitMask ( size % 64 );
