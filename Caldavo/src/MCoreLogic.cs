@@ -221,11 +221,10 @@ namespace Caldavo
                 return false;
 
             // HierarchyAdd fails when this playable is already on the stack, which prevents
-            // endless recursion through self-reference. HierarchyRemove finds nothing to pop in
-            // that case and just returns.
+            // endless recursion through self-reference. The entry further up the stack is its
+            // own and stays for that level to pop.
             if (!HierarchyAdd(input))
             {
-                HierarchyRemove(input);
                 return false;
             }
 

@@ -156,6 +156,11 @@ namespace Caldavo.Tests
             Assert.Equal("ab", string.Concat(blended.Select(v => v.Clip.name).OrderBy(n => n)));
             Assert.All(blended, v => Assert.Equal(MUtil.DecibelToLinear(-6), Vol(v), 3));
 
+            var self = Playable<MContainer>(a);
+            self.PItems.Insert(0, new MPlayableItem(self));
+            self.Playmode = MPlayMode.Blending;
+            Assert.Equal("a", play(self)); // the self-reference is refused, the clip after it plays
+
             var randomVolume = Sound(a);
             randomVolume.AudioProp.Volume = -6;
             randomVolume.AudioProp.ParentOverride = randomVolume.AudioProp.RandomizeVolume = true;
