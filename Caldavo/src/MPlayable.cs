@@ -43,6 +43,11 @@ namespace Caldavo
 		/// </summary>
 		[NonSerialized] private float	_lastTrigger = -1;
 		[NonSerialized] public List<int>	LastPlayed = new List<int>();
+		/// <summary>
+		/// Set while Length or IsLooping reads a nested playable, so a playable reached again
+		/// through its own items, directly or through others, is not read again.
+		/// </summary>
+		[NonSerialized] private bool	_readingNested;
 
 		#region Unserialized Properties
 		
@@ -318,9 +323,11 @@ namespace Caldavo
                     {
                         currentLength = (content as AudioClip).length;
                     }
-                    else if (content is MPlayable && !ReferenceEquals(this, content))
+                    else if (content is MPlayable && !ReferenceEquals(this, content) && !(content as MPlayable)._readingNested)
                     {
+                        _readingNested = true;
                         currentLength = (content as MPlayable).Length;
+                        _readingNested = false;
                     }
 
                     if (currentLength > longest)
@@ -335,7 +342,7 @@ namespace Caldavo
 
         /// <summary>
         /// Reads AudioProp without a null check, so AudioProp must be set. Nested playables are
-        /// checked recursively.
+        /// checked recursively, each once along a path, so a playable that holds itself ends the check.
         /// </summary>
         public bool IsLooping
         {
@@ -377,7 +384,10 @@ namespace Caldavo
                              * stacking multiple dependant playables which loop endlessly eventually returns true. 
                              * e.g. playable1(other playables) -> ... -> playable2(other playables) -> ... -> playable3(loop)
                             */
-                            if(p.IsLooping)
+                            _readingNested = true;
+                            bool nestedLooping = !p._readingNested && p.IsLooping;
+                            _readingNested = false;
+                            if(nestedLooping)
                             {
                                 return true;
                             }

@@ -160,6 +160,10 @@ namespace Caldavo.Tests
             self.PItems.Insert(0, new MPlayableItem(self));
             self.Playmode = MPlayMode.Blending;
             Assert.Equal("a", play(self)); // the self-reference is refused, the clip after it plays
+            var other = Playable<MContainer>(self, b);
+            self.PItems.Add(new MPlayableItem(other)); // a cycle through another container
+            Assert.False(self.IsLooping);
+            Assert.Equal(1f, other.Length);
 
             var randomVolume = Sound(a);
             randomVolume.AudioProp.Volume = -6;
