@@ -109,7 +109,10 @@ namespace Caldavo {
 		}
 
 		public void OnDestroy() {
-			Quit();
+			// A second manager destroyed by its own Awake leaves the live one running.
+			if(Instance == this) {
+				Quit();
+			}
 		}
 
 		#endregion

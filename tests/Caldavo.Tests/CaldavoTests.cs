@@ -72,6 +72,9 @@ namespace Caldavo.Tests
             var v = V(s.Play2D());
             EngineLoop.Run(10);
             Assert.Equal(0.4f, Vol(v), 3);
+            new GameObject("Second").AddComponent<MManager>(); // refused: destroys itself, not the live manager
+            Assert.True(MManager.Instance != null && MManager.Pool != null);
+            Assert.NotNull(Sound(Clip(1)).Play2D());
         }
 
         [Fact]
