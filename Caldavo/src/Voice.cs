@@ -258,7 +258,8 @@ namespace Caldavo
             CachedLpf = 22000f;
             CachedHpf = 10f;
             Distance = -1d;
-            PlaybackPosition = 0f;
+            // Starts at the play offset drawn above, wrapped or capped to the clip.
+            PlaybackPosition = _playbackPosition;
         }
 
         /// <summary>

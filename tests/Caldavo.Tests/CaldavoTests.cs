@@ -342,7 +342,9 @@ namespace Caldavo.Tests
             Adv(s).Hpf = true;
             Adv(s).HpfFrequency = 200;
             Adv(s).HpfQ = 3;
+            Adv(s).PlayOffsetTime = 0.5f;
             var v = V(s.Play2D());
+            Assert.Equal(0.5f, v.Source.PlaybackPosition, 3);
             Assert.True(v.Source.Source.bypassListenerEffects);
             Assert.False(v.Source.Source.ignoreListenerVolume);
             Assert.Equal(5000f, v.Source.LpfFreq);
