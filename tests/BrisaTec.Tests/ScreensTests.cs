@@ -301,6 +301,21 @@ namespace BrisaTec.Tests
             Object.Destroy(go);
         }
 
+        // A template tooltip shown without a setValues callback, which the overload leaves optional, is created and stays.
+        [Fact]
+        public void TooltipManager_TemplateShownWithoutSetValues_Stays()
+        {
+            var manager = New<UITooltipManager>();
+            manager.TooltipDelay = 0;
+            var template = New<UITooltip>();
+            template.LerpToggle = template.gameObject.AddComponent<LerpToggleBase>();
+            var host = new GameObject("Host");
+            TooltipManager<UITooltip>.ShowTooltip(host, Vector3.zero, template);
+            Assert.True(Until(() => host.transform.childCount == 1, 10));
+            Assert.True(TooltipManager<UITooltip>.IsTooltipVisible(host));
+            Object.Destroy(host); Object.Destroy(template.gameObject); Object.Destroy(manager.gameObject);
+        }
+
         [Fact]
         public void MusicController_PlaysTheMenuIntroThenItsLoopThroughTheLibrary()
         {

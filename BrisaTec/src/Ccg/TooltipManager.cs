@@ -388,9 +388,9 @@ namespace BrisaTec.Ccg
 
 		private static bool setTooltipValues(Node node)
 		{
-			// A null SetValues yields false, so the caller removes and destroys the tooltip; a
-			// callback must return true to keep it shown.
-			var shouldShow = false;
+			// A null SetValues keeps the tooltip shown; a callback returning false makes the caller
+			// remove and destroy it.
+			var shouldShow = true;
 
 			if (node.SetValues != null)
 			{
