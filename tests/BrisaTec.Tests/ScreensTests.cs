@@ -316,6 +316,26 @@ namespace BrisaTec.Tests
             Object.Destroy(host); Object.Destroy(template.gameObject); Object.Destroy(manager.gameObject);
         }
 
+        // A card on the default layer gets its tooltip panel on the default canvas, whose camera places it.
+        [Fact]
+        public void CardTooltipCollection_DefaultLayerCard_PanelGoesToTheDefaultCanvas()
+        {
+            var manager = New<UITooltipManager>();
+            manager.Margins = new RectOffset();
+            (manager.DefaultCanvas = New<Canvas>()).worldCamera = New<Camera>();
+            (manager.DefaultCanvasContent = New<RectTransform>()).sizeDelta = new Vector2(800, 600);
+            manager.AboveOverlayCanvasContent = New<RectTransform>();
+            var panel = New<CardTooltipCollection>();
+            panel.gameObject.AddComponent<RectTransform>();
+            (panel.ScrollRect = New<ScrollRect>()).viewport = New<RectTransform>();
+            panel.ScrollRect.content = New<RectTransform>();
+            var card = new GameObject("Card");
+            panel.Init(card, Common, default, -1, true, false, null, null);
+            panel.SetBias(Vector3.zero);
+            Assert.Same(manager.DefaultCanvasContent, panel.transform.parent);
+            Object.Destroy(card); Object.Destroy(panel.gameObject); Object.Destroy(manager.gameObject);
+        }
+
         [Fact]
         public void MusicController_PlaysTheMenuIntroThenItsLoopThroughTheLibrary()
         {

@@ -705,15 +705,15 @@ namespace BrisaTec.Ccg {
 			CardPositioning.GetCardCorners( carddata, tform.position, tform.rotation, tform.lossyScale, out cardTopLeft, out cardBottomRight );
 
 			Camera camera;
-			// The parent is the above-overlay canvas in both branches; only the camera and layer
-			// differ.
+			// The panel goes to the canvas of the card's layer, converted through that canvas's
+			// camera.
 			if( cardobj.layer == Layers.AboveOverlay ) {
 				camera = TooltipManager<UITooltip>.Instance.AboveOverlayCamera;
 				transform.SetParent( TooltipManager<UITooltip>.Instance.AboveOverlayCanvasContent );
 				SetLayerRecursively( Layers.AboveOverlay );
 			} else {
 				camera = TooltipManager<UITooltip>.Instance.DefaultCamera;
-				transform.SetParent( TooltipManager<UITooltip>.Instance.AboveOverlayCanvasContent );
+				transform.SetParent( TooltipManager<UITooltip>.Instance.DefaultCanvasContent );
 				SetLayerRecursively( Layers.Default );
 			}
 			cardBottomRight = worldToLocal( camera, cardBottomRight );
