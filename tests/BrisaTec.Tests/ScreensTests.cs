@@ -336,6 +336,27 @@ namespace BrisaTec.Tests
             Object.Destroy(card); Object.Destroy(panel.gameObject); Object.Destroy(manager.gameObject);
         }
 
+        // A slot's find-player dialog, opened for an ally and later for a challenger, offers the challenge then.
+        [Fact]
+        public void MatchPlayerSlot_DialogReopenedForAChallenger_OffersTheChallenge()
+        {
+            var overlay = New<OverlayCamera>();
+            overlay.Canvas = New<Canvas>();
+            var prefab = New<FindPlayerDialog>();
+            prefab.gameObject.SetActive(false);
+            (prefab.TabPrefab, prefab.TabContainer, prefab.SelectButton, prefab.TitleText) = (New<Toggle>(), New<RectTransform>(), Button(), New<TMPro.TextMeshProUGUI>());
+            var slot = New<MatchPlayerSlot>();
+            (slot.FindPlayerDialogPrefab, slot.PlayerNameText, slot.StatusText, slot.Button0, slot.ButtonX) = (prefab, New<Text>(), New<Text>(), Button(), Button());
+            foreach (var ally in new[] { true, false })
+            {
+                slot.UpdateState(true, true, DBID.Invalid, DBID.Invalid, DBID.Invalid, ally, "");
+                Click(slot.Button0);
+            }
+            Assert.Equal(Localization.Get("MatchPlayerSlotChallenge"), prefab.SelectButton.Text);
+            ModalStates.Instance.Clear(ModalState.FindPlayerDialog, slot);
+            Object.Destroy(slot.gameObject); Object.Destroy(prefab.gameObject); Object.Destroy(overlay.Canvas.gameObject); Object.Destroy(overlay.gameObject);
+        }
+
         [Fact]
         public void MusicController_PlaysTheMenuIntroThenItsLoopThroughTheLibrary()
         {

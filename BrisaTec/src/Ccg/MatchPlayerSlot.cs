@@ -64,15 +64,14 @@ namespace BrisaTec.Ccg
 
             if (XDebug.Verify(SceneSingleton<OverlayCamera>.IsInstantiated) && XDebug.Verify(SceneSingleton<OverlayCamera>.Instance.Canvas != null))
             {
-                // The dialog is created once and reused, so the title, button text and callbacks
-                // from the first Init stay in place even when a later call passes different ones.
+                // The dialog is created once and reused; each call sets its title, button text and
+                // callbacks again.
                 if (findPlayerDialog == null)
                 {
                     var parent = SceneSingleton<OverlayCamera>.Instance.Canvas.transform;
                     findPlayerDialog = UnityEngine.Object.Instantiate(FindPlayerDialogPrefab, parent, false);
-
-                    findPlayerDialog.Init(titleText, buttonText, onFindPlayerSelected, availableSources, selector);
                 }
+                findPlayerDialog.Init(titleText, buttonText, onFindPlayerSelected, availableSources, selector);
 
                 findPlayerDialog.Show();
                 // Registered as modal state so clearing FindPlayerDialog for this owner hides the
