@@ -201,19 +201,18 @@ namespace BrisaTec.Ccg {
                 return;
             }
 
-            if ( !IsInteractionAllowed )
-                return;
-
-            // Tooltips run before the change check, so they rely on interaction being allowed this
-            // frame.
-            UpdateTooltips();
-
-            // Because of the early return above, a change to disallowed is never seen here.
-            // lastIsInteractionAllowed stays true until interaction is allowed again.
+            // The change check runs before the early return below, so a change to disallowed is
+            // seen too.
             if ( lastIsInteractionAllowed != IsInteractionAllowed ) {
                 OnIsInteractionAllowedChanged( lastIsInteractionAllowed );
             }
             lastIsInteractionAllowed = IsInteractionAllowed;
+
+            if ( !IsInteractionAllowed )
+                return;
+
+            // Tooltips run only while interaction is allowed this frame.
+            UpdateTooltips();
         }
 
         protected void UpdateTooltips() {
