@@ -94,5 +94,13 @@ namespace BrisaTec.Tests
             Assert.Equal(4f, height);
             Object.Destroy(text.gameObject);
         }
+
+        [Fact]
+        public void Localization_TypogenicMarkup()
+        {
+            Assert.Equal("a<#FF0000FF>b</color>c", Localization.ConvertTypogenicMarkupToTextMeshProMarkup("a\\1b\\0c", new[] { Color.white, Color.red }));
+            // With fewer than two colours (a tooltip prefab's array) the colour marker is left as it is.
+            Assert.Equal("a\\1bc", Localization.ConvertTypogenicMarkupToTextMeshProMarkup("a\\1b\\0c", new[] { Color.white }));
+        }
     }
 }

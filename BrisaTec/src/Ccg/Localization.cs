@@ -907,15 +907,14 @@ namespace BrisaTec.Ccg {
         int read = 0;
         read = value.FindSubstringI("\\1", read);
         // Each \1 starts a span colored with colors[1] that runs up to the next \0, or to the end
-        // of the text. The search resumes at the same index, which now points at the inserted tag.
+        // of the text. The search resumes one past the same index, inside the inserted tag.
         while (read >= 0) {
           int morphEnd = value.FindSubstringI("\\0", read);
           if (morphEnd < 0) {
             morphEnd = value.Length;
           }
 
-          // With fewer than two colors the text is left unchanged, and this loop can no longer
-          // advance past that \1.
+          // With fewer than two colors that \1 is left unchanged, and the search moves past it.
           if (XDebug.Verify(colors != null && colors.Length >= 2)) {
             value =
               value.Substring(0, read)
@@ -925,7 +924,7 @@ namespace BrisaTec.Ccg {
               + value.Substring(Math.Min(morphEnd + 2, value.Length));
           }
 
-          read = value.FindSubstringI("\\1", read);
+          read = value.FindSubstringI("\\1", read + 1);
         }
 
         // Symbol codes wrapped as \2 code \0 must be replaced before the bare \0 and \2 markers
