@@ -102,5 +102,33 @@ namespace BrisaTec.Tests
             // With fewer than two colours (a tooltip prefab's array) the colour marker is left as it is.
             Assert.Equal("a\\1bc", Localization.ConvertTypogenicMarkupToTextMeshProMarkup("a\\1b\\0c", new[] { Color.white }));
         }
+
+        // A remote string table answering at once, as HttpAccessUnity's callback does.
+        class StringsHttp : IHttpAccess, IHttpResponse
+        {
+            public System.Net.HttpStatusCode StatusCode => System.Net.HttpStatusCode.OK;
+            public Dictionary<string, IEnumerable<string>> Headers { get; set; }
+            public byte[] Content { get; set; }
+            public void Request(string method, string url, Dictionary<string, IEnumerable<string>> headers, System.IO.Stream body, Action<XResult<IHttpResponse>> callback) => callback(XResult.FromResult<IHttpResponse>(this));
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void Localization_LoadFromHttp_CachesEachNewTableWhole()
+        {
+            var loc = new Localization();
+            loc.LoadStringTables(false);
+            var http = new StringsHttp { Content = System.Text.Encoding.UTF8.GetBytes("{\"language\":\"English_US\",\"items\":{\"Hi\":\"Hello there\"}}"),
+                Headers = new Dictionary<string, IEnumerable<string>> { { "etag", new[] { "\"first-table-etag\"" } } } };
+            loc.LoadFromHttp(http, "http://strings", Localization.English, "1", "1", "1", true);
+            // A newer, shorter table without an etag replaces both cached files whole.
+            (http.Content, http.Headers) = (System.Text.Encoding.UTF8.GetBytes("{\"language\":\"English_US\",\"items\":{}}"), new Dictionary<string, IEnumerable<string>>());
+            loc.LoadFromHttp(http, "http://strings", Localization.English, "2", "2", "2", true);
+            string path = System.IO.Path.Combine(FileSystem.PersistentDataPath, Localization.English + Localization.BaseStringsSuffix);
+            Assert.Equal("{\"language\":\"English_US\",\"items\":{}}", System.IO.File.ReadAllText(path + ".json"));
+            string metaText = System.IO.File.ReadAllText(path + ".meta");
+            Assert.True(Json.Parse(metaText, out Localization.CachedLanguageMeta meta, out string error) && meta.Hash == "2" && meta.ETag == null, error);
+            Assert.Equal(metaText.Length, metaText.IndexOf('}') + 1);   // the meta's one object and nothing after it
+        }
     }
 }

@@ -370,13 +370,12 @@ namespace BrisaTec.Ccg {
               // use the result from the cache as the the status for the cache to be deemed fresh
               if (!resultFromCache && cache) {
                 FileSystem.VerifyDirectoryExists(FileSystem.PersistentDataPath);
-                // OpenOrCreate does not truncate. A shorter new body leaves the tail of the older
-                // file in place.
-                using (var fileStream = new FileStream(FileSystem.PathCombine(FileSystem.PersistentDataPath, filename + ".json"), FileMode.OpenOrCreate, FileAccess.Write)) {
+                // Create truncates, so a shorter new body leaves no tail of the older file.
+                using (var fileStream = new FileStream(FileSystem.PathCombine(FileSystem.PersistentDataPath, filename + ".json"), FileMode.Create, FileAccess.Write)) {
                   fileStream.Write(xresult.Result.Content, 0, xresult.Result.Content.Length);
                 }
 
-                using (var fileStream = new FileStream(FileSystem.PathCombine(FileSystem.PersistentDataPath, filename + ".meta"), FileMode.OpenOrCreate, FileAccess.Write)) {
+                using (var fileStream = new FileStream(FileSystem.PathCombine(FileSystem.PersistentDataPath, filename + ".meta"), FileMode.Create, FileAccess.Write)) {
                   using (var sw = new StreamWriter(fileStream)) {
                     string etag = null;
                     int maxAge = 0;
