@@ -193,21 +193,22 @@ namespace BrisaTec.Util
 
 				using (MemoryStream ms = new MemoryStream())
 				{
-					using (CryptoStream cs = new CryptoStream(ms, aes.CreateDecryptor(), CryptoStreamMode.Write))
+					try
 					{
-						try
+						using (CryptoStream cs = new CryptoStream(ms, aes.CreateDecryptor(), CryptoStreamMode.Write))
 						{
 							CopyTo(encryptedData, cs);
 							cs.FlushFinalBlock();
 							cs.Close();
 						}
-						catch (CryptographicException e)
-						{
-							// Decryption failures from a bad key or truncated data become an error
-							// result. Other exception types still propagate.
-							return XResult<byte[]>.FromError(string.Format(
-								"Failed to decrypt: {0}", e));
-						}
+					}
+					catch (CryptographicException e)
+					{
+						// Decryption failures from a bad key or truncated data become an error
+						// result, also when disposing the stream retries the failed final block.
+						// Other exception types still propagate.
+						return XResult<byte[]>.FromError(string.Format(
+							"Failed to decrypt: {0}", e));
 					}
 
 					decryptedBytes = ms.ToArray();
