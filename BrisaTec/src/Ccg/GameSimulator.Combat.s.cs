@@ -126,20 +126,16 @@ namespace BrisaTec.Ccg
 									break;
 								}
 								HashSet<string> damageImmunityFromTags = attacker.DamageImmunityFromTags;
-								if (damageImmunityFromTags != null)
+								HashSet<string> defenderTags = defenders[i].Defender.Tags;
+								if (damageImmunityFromTags != null && defenderTags != null && damageImmunityFromTags.Overlaps(defenderTags))
 								{
-									HashSet<string> defenderTags = defenders[i].Defender.Tags;
-									if (defenderTags != null && damageImmunityFromTags.Overlaps(defenderTags))
-									{
-										damageReduced += damage;
-										break;
-									}
+									damageReduced += damage;
+									break;
 								}
 								else
 								{
-									// The clamp caps a single hit's damage. It is checked only
-									// when the attacker has no tag-immunity set, because of the
-									// else branch.
+									// The clamp caps a single hit's damage. It is checked
+									// whenever no tag immunity applies to this defender.
 									int combatDamageClamp = attacker.CombatDamageClamp;
 									if (combatDamageClamp > 0 && combatDamageClamp < damage)
 									{
