@@ -113,5 +113,40 @@ namespace BrisaTec.Tests
             flags.PostProcess();   // Game.GetTargets hands such a card the opponent for exactly this set
             Assert.Equal(new TargetFlagSet(TargetFlag.OpposingPlayer, TargetFlag.Opponent, TargetFlag.Player), flags);
         }
+
+        // At the first turn of the same match: a summon effect's targeting check leaves its stealthed actor hidden, and an
+        // attacker whose damage clamp comes with a tag immunity that the defender's tags miss still takes only the clamp.
+        [Fact]
+        public void SummonCheckKeepsStealth_ClampHoldsWhenTheTagImmunityMisses()
+        {
+            var sgame = FirstTurn();
+            var sp = sgame.players[sgame.curPlayerIdx]; var foe = sgame.players[1 - sgame.curPlayerIdx];
+            sp.GetLaneIndexes(out int lane, out int free);
+            SActivationContext At(ISEntity actor, SPlayer side, int at) => new SActivationContext(sgame, actor, Relation.Owner, Trigger.Activate, new SLaneEntity(sgame, side.TeamIndex, at), -1, -1);
+            SCardAbility Ability(CardAbilityData data, long value) => new SCardAbility(data, GUID.Invalid, SCardAbility.Flags.None, new[] { new AbilityValue(value) }, 0);
+            var summon = CardAbilityDatabase.Instance.GetByName("Haste");   // any ability data: the effect reads the card from its value
+            SCreature Summon(SPlayer side, ulong guid)
+            {
+                var context = At(side, side, lane);
+                Assert.Null(new SummonEffect().Activate(ref context, Ability(summon, (long)guid), 0).Error);
+                return side.Team.GetCreatureFromLane(lane);
+            }
+            var attacker = Summon(sp, 200005);   // Fire Brute, 4/3
+            Summon(foe, 200011);                 // Lava Golem, 4/4
+            var grant = new SActivationContext(sgame, sp, Trigger.Activate, attacker);
+            Assert.True(attacker.AddAbility(ref grant, Ability(CardAbilityDatabase.Instance.GetByName("Stealth"), 0)));
+            Assert.True(attacker.HasStealth);
+            Assert.True(new SummonEffect().CanTarget(At(attacker, sp, free), Ability(summon, 200001), 0, false));
+            Assert.False(attacker.HasBrokenStealth);
+
+            var clampData = new CardAbilityData { name = "Clamp" };
+            clampData.effects[0] = new CardAbilityData.EffectData { effectType = CardEffect.Type.CombatDamageClamp };
+            clampData.PostProcess(CardAbilityDatabase.Instance);
+            var clamp = Ability(clampData, 1);
+            clamp.AddDamageImmunityFromTag("Dragon");
+            Assert.True(attacker.AddAbility(ref grant, clamp));
+            new GameSimulator.CombatContext(sgame, sp, attacker, foe.Team, lane, GameSimulator.GetAttackLanes(attacker, foe.Team, lane)).ResolveCombat();
+            Assert.Equal(2, attacker.CurHealth);
+        }
     }
 }

@@ -88,8 +88,8 @@ namespace BrisaTec.Ccg
       }
 
       string err = null;
-      // Reveal and presentation run even when perform is false, as CanTarget calls this path too.
-      var result = CardEffect.InitializeAndTryRevealStealthAndPresent(context.sgame, context.sactor, ability, context.STarget);
+      // CanTarget calls this path too, so with perform false the reveal is only simulated.
+      var result = CardEffect.InitializeAndTryRevealStealthAndPresent(context.sgame, context.sactor, ability, context.STarget, null, perform);
       if (perform)
       {
         // Summoned cards are marked Generated, cannot be burned and are revealed to all players at
