@@ -159,6 +159,18 @@ namespace BrisaTec.Tests
             Assert.Empty(keys.Distinct().Where(k => !Localization.HasKey(Localization.English, k)));
         }
 
+        // A loot table's entries of Experience and Maat, both item names of the data, are granted as those currencies
+        // (loot rolls read the client's server time).
+        [Fact]
+        public void LootOfExperienceAndMaatIsGranted()
+        {
+            var loot = new List<Item>();
+            var table = new StandardLootTable { PickAllEntries = new List<LootTableEntry> {
+                new LootTableEntry { Guid = Item.Experience, QuantityMin = 5, QuantityMax = 5 }, new LootTableEntry { Guid = Item.Maat, QuantityMin = 2, QuantityMax = 2 } } };
+            Assert.Equal(LootTableResult.Success, table.GenerateItems(loot, new StandaloneServerSettings(), new PlayerData(), new Rng(1)));
+            Assert.Equal(new[] { (Item.Experience, 5), (Item.Maat, 2) }, loot.Select(i => (i.ItemTypeGuid, i.Quantity)));
+        }
+
         class Holder : IServerPlayer
         {
             readonly Dictionary<GUID, long> progress = new Dictionary<GUID, long>();

@@ -228,7 +228,7 @@ namespace BrisaTec.Ccg
 
             // Each currency becomes a single stacked item holding the whole quantity. Boosters
             // below become one item per pack; rolling 3 gives three items of quantity 1.
-            if (entry.Guid == Item.Gold || entry.Guid == Item.Essence || entry.Guid == Item.Premium || entry.Guid == Item.Karma2)
+            if (entry.Guid == Item.Gold || entry.Guid == Item.Essence || entry.Guid == Item.Premium || entry.Guid == Item.Karma2 || entry.Guid == Item.Experience || entry.Guid == Item.Maat)
             {
                 Item item = new Item(DBID.Generate(DBID.Class.Other), entry.Guid);
                 XDebug.Verify(quantity >= 0);
