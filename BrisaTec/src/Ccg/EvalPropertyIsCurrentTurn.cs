@@ -31,12 +31,11 @@ namespace BrisaTec.Ccg
 				return context.sgame.IsPlayersTurn(entity.GetPlayerIdx(context.sgame)) ? 1 : 0;
 			}
 			// Reached only when the entity is null or has no player; lane entities then report
-			// whether their lane holds a creature.
+			// whether it is their team's turn.
 			SLaneEntity laneEntity = entity as SLaneEntity;
 			if (XDebug.Verify(entity != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameCore\\Eval.cs", 2552) && XDebug.Verify(laneEntity != null, default(ParamGuard), "D:\\Program Files (x86)\\Jenkins\\workspace\\CCGGit_branches_v15.3\\CCG\\Assets\\Scripts\\GameCore\\Eval.cs", 2553))
 			{
-				// This fallback returns lane occupancy, not turn ownership.
-				return (context.sgame.GetTeam(laneEntity.TeamIndex).lanes[laneEntity.Lane].creature == null) ? 0 : 1;
+				return context.sgame.IsTeamsTurn(laneEntity.TeamIndex) ? 1 : 0;
 			}
 			return 0L;
 		}
