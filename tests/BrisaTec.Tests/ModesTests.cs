@@ -30,6 +30,16 @@ namespace BrisaTec.Tests
             return sgame.players.ToArray();
         }
 
+        class CrucibleRun : ISCrucibleContext
+        {
+            public int Gold { get; set; }
+            public int Level => 1;
+            public Inventory Inventory { get; } = new Inventory();
+            public void SendMessage(NetMessage message) { }
+            public IServerSettings IServerSettings => null;
+            public IPlayerData IPlayerData => null;
+        }
+
         [Fact]
         public void EvalParsesEvaluatesAndReportsMalformed()
         {
@@ -43,6 +53,13 @@ namespace BrisaTec.Tests
             Assert.False(string.IsNullOrEmpty(error));
             Assert.False(EvalParser.TryParse("hello", out bad, out error));
             Assert.Contains("hello", error);
+            // A lane on a side with no player seated tells whether it is its team's turn.
+            var sgame = Game(MatchType.Practice, Player(1), Player(2))[0].SGame;
+            sgame.players.RemoveAt(1);
+            sgame.curPlayerIdx = 1;
+            Assert.True(EvalParser.TryParse(":= Target.IsCurrentTurn", out IEval<long> turn, out error));
+            var lane = new SActivationContext(sgame, sgame.players[0], Relation.Owner, Trigger.Activate, new SLaneEntity(sgame, 1, 0), -1, -1);
+            Assert.Equal(1, turn.Evaluate(ref lane));
         }
 
         [Fact]
@@ -70,6 +87,24 @@ namespace BrisaTec.Tests
             var brawlRewards = BaseGameMode.GetRewards(rng, brawl, settings, DateTime.UtcNow, result, playerData);
             Assert.Contains(brawlRewards.rewards, r => r.type == Rewards.Type.Experience && r.value.iValue > 0);
             Assert.Null(BaseGameMode.GetRewards(rng, practice, settings, DateTime.UtcNow, result, playerData));
+            // A crucible node's weighted choice after a gold event pays what its hint shows, whatever the node's seed.
+            var args = new CrucibleEventTableHandlerBaseArguments(new GUID(1), "E");
+            var oneOf = new CrucibleEventOneOf(args);
+            oneOf.Entries.Add(new CrucibleEventOneOf.Entry { Handler = new CrucibleEventChest(args, GUID.Invalid), Weight = 1 });
+            oneOf.Entries.Add(new CrucibleEventOneOf.Entry { Handler = new CrucibleEventGold(args, 1000, 1000), Weight = 1 });
+            var allOf = new CrucibleEventAllOf(args);
+            allOf.Entries.Add(new CrucibleEventAllOf.Entry { Handler = new CrucibleEventGold(args, 1, 10) });
+            allOf.Entries.Add(new CrucibleEventAllOf.Entry { Handler = oneOf });
+            var run = new CrucibleRun();
+            for (ulong seed = 1; seed <= 20; seed++)
+            {
+                var node = new CrucibleNodeState(GUID.Invalid, GUID.Invalid, GUID.Invalid, seed);
+                allOf.InitializeNodeState(node);
+                var crucible = new SCrucible(run, new CrucibleState { LayoutGuid = new GUID(800001), Nodes = { node } });
+                run.Gold = 0;
+                allOf.Evaluate(new SCrucibleEventContext(crucible, run, new SCrucibleNode(crucible, node, 0)));
+                Assert.Equal(node.EventHint == CrucibleEventHint.Chest, run.Gold < 1000);
+            }
         }
 
         [Fact]

@@ -526,6 +526,7 @@ namespace BrisaTec.Ccg
 
 		public DBID Id => scrucible.State.Id;
 		public int NodeId => node.Id;
+		public ulong EventSeed => node.EventSeed;
 		public Rng Rng => rng;
 
 		public int Gold

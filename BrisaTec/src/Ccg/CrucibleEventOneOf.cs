@@ -33,9 +33,8 @@ namespace BrisaTec.Ccg
         {
             base.InitializeNodeState(nodeState);
 
-            // Setup uses a fresh Rng seeded from the node's stored seed, so the hint is the same
-            // every time; only the low 32 bits of EventSeed are used. Evaluate uses context.Rng
-            // instead, so the evaluated pick can differ from the one used for the hint.
+            // Setup and Evaluate each use a fresh Rng seeded from the node's stored seed, so the
+            // hint and the evaluated pick always agree; only the low 32 bits of EventSeed are used.
             CrucibleEventTableHandler handler = PickHandler(new Rng((uint)nodeState.EventSeed));
             if (handler != null)
             {
@@ -45,7 +44,7 @@ namespace BrisaTec.Ccg
         
         public override void Evaluate(SCrucibleEventContext context)
         {
-            CrucibleEventTableHandler handler = PickHandler(context.Rng);
+            CrucibleEventTableHandler handler = PickHandler(new Rng((uint)context.EventSeed));
             if (handler != null)
             {
                 handler.Evaluate(context);
