@@ -468,7 +468,7 @@ namespace Caldavo
             CachedLpf = RtpcLpf < LpfFreq ? RtpcLpf : LpfFreq;
             CachedHpf = RtpcHpf > HpfFreq ? RtpcHpf : HpfFreq;
 
-            return CachedVolume >= MManager.Config.CullingVolumeLinear && CachedPitch >= MManager.Config.CullingPitch;
+            return CachedVolume >= MManager.Config.CullingVolumeLinear && Mathf.Abs(CachedPitch) >= MManager.Config.CullingPitch;
         }
 
         void CalculateDistanceVolume()
