@@ -582,6 +582,7 @@ namespace Caldavo
                         if (!EnsureReturnInstance(clip))
                         {
                             Debug.LogError($"MCore Logic - could not ensure a return Instance! {pItem.Name}");
+                            voice.Stop(-1f);
                             return false;
                         }
 
@@ -589,11 +590,13 @@ namespace Caldavo
 
                     float totalTime = sData.PlayOffsetTime + sData.PlayOffsetRange;
 
-                    // A non-looping clip that could be started past its end is skipped.
+                    // A non-looping clip that could be started past its end is skipped; its voice goes back
+                    // to the pool.
                     if (!sData.Loop && totalTime > clip.length)
                     {
                         if (MConfig.DebugMode)
                             Debug.LogWarning($"{_soundHierarchy[_hierarchyLevel].name} can seek up to {sData.PlayOffsetTime + sData.PlayOffsetRange} past it's clip length{clip.length}");
+                        voice.Stop(-1f);
                         return false;
                     }
 
