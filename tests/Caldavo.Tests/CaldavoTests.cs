@@ -351,6 +351,18 @@ namespace Caldavo.Tests
             Assert.Equal(2f, v.Source.LpfQ);
             Assert.Equal(200f, v.Source.HpfFreq);
             Assert.Equal(3f, v.Source.HpfQ);
+
+            var reversed = Sound(Clip(1));
+            Adv(reversed).Reverse = true;
+            var rv = V(reversed.Play2D());
+            Assert.Equal(EntityState.Playing, rv.State);
+            Assert.Equal(-1f, rv.Source.Pitch, 3);
+
+            V(Sound(Clip(1)).Play2D()).Stop(); // one voice back in the pool
+            Adv(s).PlayOffsetTime = 2f; // past the non-looping clip's end: refused
+            int available = MManager.Pool.Voices.AvailableCount;
+            Assert.Null(s.Play2D());
+            Assert.Equal(available, MManager.Pool.Voices.AvailableCount);
         }
 
         [Fact]
