@@ -259,6 +259,18 @@ namespace BrisaTec.Tests
             Object.Destroy(list.gameObject); Object.Destroy(list.ListItemPrefab.gameObject);
         }
 
+        // A line's vertices read and assigned back stay where they were on a moved object.
+        [Fact]
+        public void XLineRenderer_VerticesReadAndAssignedBack_StayInPlace()
+        {
+            var line = New<XLineRenderer>();
+            line.transform.position = new Vector3(5, 0, 0);
+            line.AddVertices(new[] { Vector3.zero, Vector3.up });
+            line.Vertices = line.Vertices;
+            Assert.Equal(new[] { Vector3.zero, Vector3.up }, line.Vertices);
+            Object.Destroy(line.gameObject);
+        }
+
         // A button's hotkey hint shows only while the button is interactable, also when it turns interactable later.
         [Fact]
         public void XButton_HotkeyHintFollowsInteractable()

@@ -75,7 +75,7 @@ namespace BrisaTec.Util {
 			}
 			set {
 				ClearVertices();
-				AddWorldVertices(value);
+				AddVertices(value);
 			}
 		}
 
