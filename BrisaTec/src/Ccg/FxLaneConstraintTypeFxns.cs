@@ -27,8 +27,8 @@ namespace BrisaTec.Ccg
 			var isInnerLane = lane == 0;
 			var isOuterLane = lane == sGame.LanesPerSide - 1;
 
-			// Inner lane 0 maps to the opposite side's outer constraint, while the last lane maps
-			// to the same side's; every other lane is Inner.
+			// Lane 0 maps to Left on the front team and Right on the other, the last lane the
+			// other way round; every other lane is Middle.
 			return (( isMyPlayer && isInnerLane ) ? FxLaneConstraintType.Left : ( !isMyPlayer && isInnerLane ) ? FxLaneConstraintType.Right :
 					( isMyPlayer && isOuterLane ) ? FxLaneConstraintType.Right : ( !isMyPlayer && isOuterLane ) ? FxLaneConstraintType.Left : FxLaneConstraintType.Middle );
 		}
